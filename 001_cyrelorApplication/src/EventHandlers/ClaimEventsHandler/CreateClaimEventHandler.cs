@@ -1,0 +1,3 @@
+namespace cyrelor.Application.EventHandlers.ClaimEventsHandler
+{
+}

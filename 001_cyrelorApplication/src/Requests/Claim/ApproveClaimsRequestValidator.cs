@@ -1,0 +1,11 @@
+using FluentValidation;
+
+namespace cyrelor.Application.Requests.Claim;
+
+/// <summary>
+/// Declares no rules.
+/// </summary>
+public class ApproveClaimsRequestValidator : AbstractValidator<ApproveClaimsRequestValidator>
+{
+      
+}

@@ -1,0 +1,9 @@
+namespace cyrelor.Application.Responses.ClaimResponse
+{
+    /// <summary>
+    /// Adds no members; every field comes from ClaimResponseBase.
+    /// </summary>
+    public class AllClaims : ClaimResponseBase
+    {
+    }
+}

@@ -1,0 +1,5 @@
+namespace cyrelor.Application.Responses.ClaimResponse;
+
+public class ClaimDetailsResponse
+{
+}

@@ -1,0 +1,149 @@
+using AutoMapper;
+using CsvHelper;
+using CsvHelper.Configuration;
+using Microsoft.EntityFrameworkCore;
+using MediatR;
+using cyrelor.Application.Dto;
+using cyrelor.Application.Interfaces;
+using cyrelor.Application.Responses.ClaimResponse;
+using cyrelor.Domain.Dto;
+using cyrelor.Domain.Entities.ClaimAggregate;
+using cyrelor.Domain.Entities.InspectionAggregate.Relations;
+using cyrelor.Domain.Entities.UserAggregate;
+using cyrelor.Domain.Entities.UserAggregate.Relations;
+using cyrelor.Domain.InterFaces;
+using cyrelor.Infrastructure.Data.Context;
+using cyrelor.Shared.Abstractions;
+using cyrelor.Shared.Enums;
+using cyrelor.Shared.Extensions;
+using cyrelor.Shared.HandlingApiRequestResult;
+using cyrelor.Shared.Result;
+using static cyrelor.Shared.Data.PermissionsService.Permissions;
+using OfficeOpenXml;
+
+namespace cyrelor.Application.Services
+{
+    public partial class ClaimService : IClaimService, IAppService
+    {
+
+        /// <summary>
+        /// Builds one page of per-user assignment counts for the given day, plus counts for claims
+        /// imported from one file by one importer on that day. Returns not-found when no user has
+        /// an assignment that day.
+        /// </summary>
+        public async Task<ApiResult<SearchPageResponse<AssignedClaimsByUserSearchOptions>>> GetAssignedClaimsByUser(SearchPageRequest request, string? assignedDate, Guid importedById,  string? fileName, CancellationToken cancellationToken = default)
+        {
+            try
+            {
+                var searchPageQueryable = request.MapToSearchPage<AssignedClaimByUserDto, AssignedClaimsByUserSearchOptions>();
+                var currentUserId = _currentUser.GetCurrentUser().Id;
+                var tenantId = _tenantProvider.GetCurrentTenantId();
+                // Every option returns the query unchanged, so FilterBy never narrows the results.
+                Func<IQueryable<AssignedClaimByUserDto>, IQueryable<AssignedClaimByUserDto>> filter = request.FilterBy switch
+                {
+                    AssignedClaimsByUserSearchOptions.WorkPercentage => q => q,
+                    AssignedClaimsByUserSearchOptions.WorkedClaimsCount => q => q,
+                    AssignedClaimsByUserSearchOptions.ID => q => q,
+                    AssignedClaimsByUserSearchOptions.PendingClaimsCount => q => q,
+                    AssignedClaimsByUserSearchOptions.AssignedClaimsCount => q => q,
+                    _ => q => q
+                };
+
+                // Matches the day by comparing the SQL date's string form with assignedDate, so
+                // assignedDate must be in the exact form the database converts dates to, or
+                // nothing matches.
+                var searchDateQuery = _context.ClaimAssignments.Where(ic => ic.TenantId == tenantId && EF.Functions.DateFromParts(ic.CreatedAt.Year, ic.CreatedAt.Month, ic.CreatedAt.Day).ToString() == assignedDate);
+
+
+                // One row per assigned user and day. WorkedClaimsCount counts completed claims
+                // created by that user across all days and tenants, not only the chosen day.
+                var searchResult = await searchDateQuery
+                        .GroupBy(ic => new
+                        {
+                            AssignedUserId = ic.AssignedUserId,
+                            AssignedUserName = ic.AssignedUser.Username.UniqueName,
+                            CreatedDate = ic.CreatedAt.Date
+                        })
+                        .Select(g => new AssignedClaimByUserDto
+                        {
+                            AssignedAt = g.Key.CreatedDate.ToString("yyyy-MM-dd"),
+                            AssignedUserId = g.Key.AssignedUserId,
+                            AssignedUserName = g.Key.AssignedUserName,
+                            AssignedClaimsCount = g.Count(),
+                            PendingClaimsCount = 0,
+                            WorkedClaimsCount = _context
+                            .UserCompletedClaims.Count(p => p.IsCompleted && p.CreatedById == g.Key.AssignedUserId)
+                        }).AsQueryable().ToSearchPageAsync(searchPageQueryable, filter);
+
+
+                // The imported-file counts are only reached when at least one assignment row
+                // exists for the day.
+                if (searchResult == null || !searchResult.Data.Any())
+
+                    return ApiResult.ResponseNotFound("Assigned Claims not Found!")!;
+
+
+                // Parsed only after the search has returned rows, so a null or empty assignedDate
+                // has already produced no match before this point.
+                var date = assignedDate.ToDateTime();
+                 var importedClaimsList = await _context.ImportedClaims
+                                .Where(ic => ic.ImportedFileName == fileName && ic.ImportedByID == importedById && ic.TenantId == _tenantProvider.GetCurrentTenantId() && EF.Functions.DateFromParts(ic.CreatedAt.Year, ic.CreatedAt.Month, ic.CreatedAt.Day) == EF.Functions.DateFromParts(date.Year, date.Month, date.Day))
+                                .Select(p => p.ImportedClaimId)
+                                .ToListAsync();
+
+                // Counts assignment rows, not distinct claims. A claim assigned twice adds two,
+                // and UnAssignedClaims can then go below zero, e.g. 10 imported with 12 assignment
+                // rows gives -2.
+                var importedClaims = await _context.ClaimAssignments
+                    .Where(p => importedClaimsList.Contains((Guid?)p.ClaimId))
+                     .ToListAsync();
+
+                var resutleList = searchResult.Data.ToList();
+
+
+                var response = new AssignedClaimsByUserResponses();
+
+                foreach (var p in resutleList)
+                {
+                  
+
+                    response.AssignedClaimsByUserResponseList.Add(new AssignedClaimsByUserResponse
+                    {                        
+                        AssignedAt = p.AssignedAt,
+                        AssignedClaimsCount = p.AssignedClaimsCount,
+                        AssignedUserId = p.AssignedUserId,
+                        AssignedUserName = p.AssignedUserName,
+                        PendingClaimsCount = p.PendingClaimsCount,
+                        WorkedClaimsCount = p.WorkedClaimsCount
+                    });
+
+                }
+
+
+                response.ImportedClaimsCount = new ImportClaimCounts
+                {
+                    AssignedClaims = importedClaims.Count,
+                    TotalClaims = importedClaimsList.Count,
+
+                    UnAssignedClaims = importedClaimsList.Count - importedClaims.Count,
+                };
+
+
+                // Keeps the paging figures from the search, but Data is replaced by the response,
+                // which also carries the file counts.
+                var searchPageResponse = searchResult.MapToSearchPageResponse<AssignedClaimByUserDto, AssignedClaimsByUserSearchOptions>();
+                searchPageResponse.Data = response;
+
+
+                return ApiResult.ResponseSuccess(searchPageResponse);
+            }
+            catch (Exception e)
+            {
+
+                // The inner exception's message is preferred because database errors usually carry
+                // the detail there.
+                return ApiResult.ResponseServerError(e.InnerException?.Message ?? e.Message);
+            }
+        }
+    }
+}

@@ -1,0 +1,515 @@
+using System;
+using System.Collections.Generic;
+using System.Linq;
+using System.Linq.Expressions;
+using System.Threading.Tasks;
+using Microsoft.EntityFrameworkCore;
+using CrossCutting.Models;
+using cyrelor.Domain.Entities.Admin;
+using cyrelor.Domain.Entities.ClaimAggregate;
+using cyrelor.Domain.Entities.RolePermissionAggregate;
+using cyrelor.Domain.Entities.UserAggregate;
+using cyrelor.Domain.Repositories;
+using cyrelor.Infrastructure.CloudStorage;
+using cyrelor.Infrastructure.Data.Context;
+using cyrelor.Infrastructure.Extensions;
+using cyrelor.Shared;
+using cyrelor.Shared.Abstractions;
+using cyrelor.Shared.Enums;
+using cyrelor.Shared.Enums.RolePermission;
+using cyrelor.Shared.Exceptions;
+using cyrelor.Shared.Extensions;
+using cyrelor.Shared.Helpers;
+using cyrelor.Shared.Result;
+using static cyrelor.Shared.Enums.OrderByEnums;
+using Microsoft.Extensions.Logging;
+namespace cyrelor.Infrastructure.Data.Repositories
+{
+    public partial class ClaimRepository : IClaimRepository
+    {
+        public async Task<List<ClaimConfigurationRuleField>> GetFieldNamesList(Guid moduleId)
+        {
+            // Returns the fields of one module, limited to the current tenant.
+            return await qp.ClaimConfigurationRuleFields.FilterByTenant(qr).Where(p => p.ModuleId == moduleId).ToListAsync();
+        }
+        /// <summary>
+        /// Uses the same filter as GetFieldNamesList.
+        /// </summary>
+        public async Task<List<ClaimConfigurationRuleField>> GetFieldNamesListByModuleId(Guid id)
+        {
+            return await qp.ClaimConfigurationRuleFields.FilterByTenant(qr).Where(x => x.ModuleId == id).ToListAsync();
+        }
+        /// <summary>
+        /// Values must match both the field and the module, limited to the current tenant.
+        /// </summary>
+        public async Task<List<ClaimConfigurationRuleFieldValue>> GetFieldValues(Guid id, Guid moduleId) => await qp.ClaimConfigurationRuleFieldValues.FilterByTenant(qr).Where(p => p.FieldId == id && p.ModuleId == moduleId).ToListAsync();
+        /// <summary>
+        /// Gets the claim configuration rules.
+        /// </summary>
+        /// <param name="request">The request.</param>
+        /// <returns>PageResponse</returns>
+        public async Task<ApiResult<SearchPageResponse<ClaimsRulesSearchOptions>>> GetClaimConfigurationRules(Guid appModuleId, SearchPageRequest<ClaimsRulesSearchOptions> request = null, Guid? ruleId = null, Guid? userId = null, SegregationRulesOrderBy orderBy = SegregationRulesOrderBy.CreatedAt, bool orderByDesc = true)
+        {
+            // CASE maps 1 to true, 2 to false and any other value to NULL. STUFF(...,1,1,'') drops
+            // the first character of the FOR XML PATH list, so values A and B turn ", A, B" into "
+            // A, B". Rules with no UserId show as 'Global'. RuleCount counts
+            // WorkLoadManagementDetails when SetFieldId is set, otherwise
+            // WorkLoadManagementRuleDetails. With {1} as NULL every rule of the module is
+            // returned; with a user id, only that user's rules plus the global ones.
+            const string template = @"Select * From 
+                                               (Select ccr.Id,ccrf.FieldName as RuleParentFieldName, 
+                                                (Select FieldName From ClaimConfigurationRuleFields 
+                                                       Where Id=ccr.SetFieldId) as RuleChildFieldName,
+                                                Case SetPayerGroups when 1 THEN CAST('true' As bit) when 2 THEN CAST('false' As bit) END As SetPayerGroups,
+                                                Case SetDateType when 1 THEN CAST('true' As bit) when 2 THEN CAST('false' As bit) END As SetDateType,
+                                                Case IsAutoAssigned when 1 THEN CAST('true' As bit) when 2 THEN CAST('false' As bit) END As IsAutoAssigned,ccr.CreatedAt,
+                                                Stuff(
+                                                (Select ', ' + e.FieldValue From ClaimConfigurationRuleFieldValues as  e Where Id in ( 
+                                                Select ClaimConfigurationRuleFieldValueId From WorkLoadManagementRuleDetails As s where s.WorkloadRuleId=ccr.Id) For XML PATH('')
+                                                ),1,1,'') as RuleParentFieldValue,
+                                                Stuff((Select ', ' +e.FieldValue From ClaimConfigurationRuleFieldValues as e Where Id in(
+                                                Select ClaimConfigurationRuleFieldValueId From WorkLoadManagementRuleDetails As s where s.WorkloadRuleId=ccr.Id
+                                                ) For XML PATH('')),1,1,'') as RuleParentFieldValue,
+                                                Stuff((Select ', '+e.FieldValue From ClaimConfigurationRuleFieldValues as e where Id in
+                                                  (Select Top 1 ClaimConfigurationRuleFieldValueId from WorkLoadManagementDetails As w Where w.WorkloadRuleId=ccr.Id)
+                                                ) for XML PATH(''),1,1,'') As RuleChildFieldValue,
+																									    Case When UserId IS NOT NULL THEN (Select FirstName+' '+SurName From Users where Id=ccr.UserId)
+																										Else 'Global' END as UserGroup,
+                                                Case WHEN SetFieldId is not null THEN (Select Count(*) From WorkLoadManagementDetails Where WorkloadRuleId=ccr.Id) Else (Select Count(*) From WorkLoadManagementRuleDetails Where WorkloadRuleId=ccr.Id) END as RuleCount,ccr.formulae
+                                                From ClaimConfigurationRules as ccr
+                                                Inner Join ClaimConfigurationRuleFields as ccrf On ccrf.Id=ccr.SetConfigurationFieldId
+                                                Where ccr.ModuleId={0} and ({1} IS NULL Or ccr.UserId IS NULL or ccr.UserId={1})) tblData";
+
+            // The Guids are written into the SQL as quoted literals, and a missing userId becomes
+            // the keyword NULL. The full result set is loaded here and paged in memory below, so
+            // the cost grows with the module's rule count.
+            var totalItems = await qp.Database.ExecuteAndLoadObjectsAsync<ClaimsRulesSearchOptions>(string.Format(template, string.Concat("'", appModuleId, "'"), userId.HasValue ? string.Concat("'", userId, "'") : "NULL"));
+            // A missing request falls back to page 1 with 10 rows.
+            if (request == null)
+            {
+                request = new SearchPageRequest<ClaimsRulesSearchOptions>();
+                request.CurrentPage = 1;
+                request.PageSize = 10;
+            }
+            // Page 3 at size 10 skips 20 rows. A page below 1 gives a negative skip, which Skip
+            // treats as zero.
+            var skip = (request.CurrentPage - 1) * request.PageSize;
+            // TotalPages rounds up, so 23 rows at size 10 give 3 pages. A PageSize of 0 makes the
+            // decimal division throw DivideByZeroException.
+            var response = new SearchPageResponse<ClaimsRulesSearchOptions>
+            {
+                Data = totalItems.Skip(skip).Take(request.PageSize).ToList(),
+                TotalRecords = totalItems.Count,
+                TotalPages = (int)Math.Ceiling((decimal)(totalItems.Count) / request.PageSize),
+                CurrentPage = request.CurrentPage,
+                PageSize = request.PageSize
+            };
+            return ApiResult<SearchPageResponse<ClaimsRulesSearchOptions>>
+                .Success(response);
+        }
+        /// <summary>
+        /// Gets the claim Configuration field detail.
+        /// </summary>
+        /// <param name="fieldName">Name of the field.</param>
+        /// <param name="appModuleid">app module</param>
+        /// <returns>List<ClaimConfigurationRuleField></returns>
+        public async Task<List<ClaimConfigurationRuleField>> GetClaimConfigurationFieldDetail(string fieldName, Guid appModuleid)
+        {
+            // && binds tighter than ||, so a blank or whitespace name returns every field of the
+            // tenant across all modules, with their values. The module filter applies only when a
+            // name is given. Names compare trimmed and case-insensitive.
+            return await qp.ClaimConfigurationRuleFields.FilterByTenant(qr).Include(configFieldValue => configFieldValue.ClaimConfigurationRuleFieldValues).Where(c => fieldName.Trim() == string.Empty || c.FieldName.ToLower().Trim() == fieldName.ToLower().Trim() && c.ModuleId == appModuleid).ToListAsync().ConfigureAwait(false);
+        }
+        /// <summary>
+        /// Adds the field names.
+        /// </summary>
+        /// <param name="claimConfigurationRuleField">claim Configuration RuleField.</param>
+        /// <returns>Task<int></returns>
+        public async Task<int> AddFieldNames(ClaimConfigurationRuleField claimConfigurationRuleField)
+        {
+            int isSaveChanges = 0;
+            // Field names must be unique per module within the tenant, compared trimmed and
+            // case-insensitive. A duplicate returns 0 and nothing is added.
+            if (!await qp.ClaimConfigurationRuleFields.FilterByTenant(qr).AnyAsync(p => p.FieldName.Trim().ToLower() == claimConfigurationRuleField.FieldName.Trim().ToLower()
+             && claimConfigurationRuleField.ModuleId == p.ModuleId).ConfigureAwait(false))
+            {
+                await qp.ClaimConfigurationRuleFields.AddAsync(claimConfigurationRuleField).ConfigureAwait(false);
+                isSaveChanges = await qp.SaveChangesAsync().ConfigureAwait(false);
+            }
+            return isSaveChanges;
+        }
+        /// <summary>
+        /// Updates the field names.
+        /// </summary>
+        /// <param name="claimConfigurationRuleField">claim Configuration Rule Field.</param>
+        /// <returns>Task<int></returns>
+        public async Task<int> UpdateFieldNames(ClaimConfigurationRuleField claimConfigurationRuleField)
+        {
+            int isSaveChanges = 0;
+            var fieldName = qp.ClaimConfigurationRuleFields.FilterByTenant(qr).Where(p => p.Id == claimConfigurationRuleField.Id).FirstOrDefault();
+
+            // Returns 0 when no field with this id exists in the tenant. Only FieldName and
+            // UpdatedAt are copied.
+            if (fieldName != null)
+            {
+                fieldName.FieldName = claimConfigurationRuleField.FieldName;
+                fieldName.UpdatedAt = claimConfigurationRuleField.UpdatedAt;
+                isSaveChanges = await qp.SaveChangesAsync().ConfigureAwait(false);
+            }
+            return isSaveChanges;
+        }
+        /// <summary>
+        /// Addfields the value.
+        /// </summary>
+        /// <param name="claimConfigurationRuleFieldValue">claim Configuration Rule Field Value.</param>
+        /// <param name="moduleId"></param>
+        /// <param name="isAddingPayerTypeValue"></param>
+        /// <param name="roleId">Assign Default appmodule viewing right to Selected or Default role</param>
+        /// <param name="userIdList">list of userids for which we assigning this new Payer Type</param>
+        /// <returns>Task<int></returns>
+        public async Task<int> AddFieldValue(ClaimConfigurationRuleFieldValue  claimConfigurationRuleFieldValue , Guid moduleId, bool isAddingPayerTypeValue = false, Guid? roleId = null, List<Guid> userIdList = null)
+        {
+            int isSaveChanges = 0;
+            // Values must be unique per module within the tenant, compared trimmed and
+            // case-insensitive, whichever field they belong to. A duplicate returns 0 and nothing
+            // is added.
+            var validate =  qp.ClaimConfigurationRuleFieldValues.FilterByTenant(qr).AsNoTracking().Where(p => p.FieldValue.Trim().ToLower() == claimConfigurationRuleFieldValue.FieldValue.Trim().ToLower() 
+                                                                                                         && claimConfigurationRuleFieldValue.ModuleId == p.ModuleId);
+                       if (!await validate.AnyAsync().ConfigureAwait(false))
+            {
+                await qp.ClaimConfigurationRuleFieldValues.AddAsync(claimConfigurationRuleFieldValue).ConfigureAwait(false);
+                isSaveChanges = await qp.SaveChangesAsync().ConfigureAwait(false);
+            }
+            return isSaveChanges;
+        }
+
+        private async Task<bool> AssignPayerTypeToUsers(Guid payerTypeId, List<Guid> userIdList)
+        {
+            bool bResult = false;
+            // A null list or an empty payer type id changes nothing and returns false. An empty
+            // list removes every user link for the payer type but leaves permissions in place.
+            if (userIdList == null ||  payerTypeId == Guid.Empty)
+            {
+                return bResult;
+            }
+
+            try
+            {
+                if (userIdList.Count > 0)
+                {
+
+                    // Existing assignments are replaced, not merged. All user links for the payer
+                    // type and the permissions of its linked app module are deleted first.
+                    var assignedPayerTypes = await qp.UserPayerTypes.Where(p => p.PayerTypeId == payerTypeId).ToListAsync();
+                    
+                    qp.UserPayerTypes.RemoveRange(assignedPayerTypes);
+
+                    var appmodules = qp.AppModules.FirstOrDefault(a => a.PayerTypeId == payerTypeId);
+
+                    if(appmodules != null)
+                    {
+                        var appNodulePermissions = await qp.Permissions.Where(p => p.AppModuleId == appmodules.Id).ToListAsync();
+                        qp.Permissions.RemoveRange(appNodulePermissions);
+                    }
+                                        
+                    // This save commits the removals on their own. If adding the new links or
+                    // permissions fails later, the removals stay and the method returns false.
+                    await qp.SaveChangesAsync();
+
+                    List<UserPayerType> usePayerList = new List<UserPayerType>();
+                    foreach (Guid userId in userIdList)
+                    {
+                        usePayerList.Add(new UserPayerType { CreatedAt = DateTime.UtcNow, PayerTypeId = payerTypeId, UserId = userId, IsDeleted = false });
+                    }
+                    await qp.UserPayerTypes.AddRangeAsync(usePayerList);
+                    await qp.SaveChangesAsync();
+
+                   // One view-only permission is added per distinct role of the listed users, so
+                   // several users sharing a role add a single row.
+                   var assignedUserList = qp.Users.Where(p => userIdList.Contains(p.Id)).Select(p=>p.RoleId).Distinct().ToList();
+                    List<Permission> permissions = new List<Permission>();
+                    foreach (var item in assignedUserList)
+                    {
+                        // The tenant id falls back to Guid.Empty when it does not parse as a Guid.
+                        permissions.Add(new Permission { 
+                            IsView = true, IsCreate=false, IsUpdate = false, IsDelete=false, IsImport=false,
+                            VisibilityLevel = PermissionVisibilityLevel.Same,
+                            RoleId  = item.Value,
+                            AppModuleId = payerTypeId,
+                            TenantId = Guid.TryParse( qr.GetCurrentTenantId().ToString(), out var tenantId) ? tenantId : Guid.Empty
+                        } );
+                    }
+
+                    if (permissions.Count > 0)
+                    {
+                        qp.Permissions.AddRange(permissions);
+                        await qp.SaveChangesAsync(); 
+                    }
+                   
+                }
+                else // remove all payertype assignment
+                {  
+                    var assignedPayerTypes = await qp.UserPayerTypes.Where(p => p.PayerTypeId == payerTypeId).ToListAsync();
+                    qp.UserPayerTypes.RemoveRange(assignedPayerTypes);
+                    await qp.SaveChangesAsync();
+                }
+                bResult = true;
+            }
+            catch (Exception ex)
+            {
+                // Any exception is swallowed and reported only as false.
+                bResult = false;
+            }
+
+            return bResult;
+        }
+        /// <summary>
+        /// Updates the field value.
+        /// </summary>
+        /// <param name="id">id.</param>
+        /// <param name="fieldId">field Id.</param>
+        /// <param name="fieldValue">field value.</param>
+        /// <param name="userIdList">User id list.</param>
+        /// <returns>Task<int></returns>
+        public async Task<int> UpdateFieldValue(Guid id, Guid? fieldId, string fieldValue, List<Guid> userIdList)
+        {
+            int isSaveChanges = 0;
+            
+            var configurationRuleFieldValue = qp.ClaimConfigurationRuleFieldValues.FilterByTenant(qr).Where(p => p.Id == id).FirstOrDefault();
+            if (configurationRuleFieldValue != null)
+            {
+                configurationRuleFieldValue.FieldValue = fieldValue;
+                configurationRuleFieldValue.UpdatedAt = DateTime.UtcNow;
+                // The app module linked to this value through PayerTypeId is renamed so its title
+                // stays in step with the value.
+                var existingAppModule = qp.AppModules.Where(x => x.PayerTypeId == configurationRuleFieldValue.Id).FirstOrDefault();
+                if (existingAppModule != null)
+                {
+                    existingAppModule.Title = fieldValue;
+                    qp.AppModules.Update(existingAppModule);
+                }
+                // The returned count covers only this save. The payer-type reassignment runs after
+                // it, and its outcome is not reported. A null user list leaves assignments
+                // unchanged.
+                isSaveChanges = await qp.SaveChangesAsync().ConfigureAwait(false);
+
+                //Add user payer types as well
+                await AssignPayerTypeToUsers(configurationRuleFieldValue.Id, userIdList);
+            }
+            return isSaveChanges;
+        }
+        /// <summary>
+        /// Deletes the field names.
+        /// </summary>
+        /// <param name="claimConfigurationRuleFieldID">claim Configuration RuleField ID.</param>
+        /// <returns>Task<int></returns>
+        public async Task<int> DeleteFieldNames(Guid claimConfigurationRuleFieldID)
+        {
+            var result = 0;
+            try
+            {
+                // The values are loaded with the field so EF Core can apply the relationship's
+                // delete behaviour to them when the field is removed. Errors are logged and 0 is
+                // returned.
+                var claimconfigfields = await qp.ClaimConfigurationRuleFields
+               .Include(c => c.ClaimConfigurationRuleFieldValues)
+               .Where(clm => clm.Id == claimConfigurationRuleFieldID)
+               .FilterByTenant(qr).FirstOrDefaultAsync().ConfigureAwait(false);
+
+                if (claimconfigfields != null)
+                {
+                    qp.ClaimConfigurationRuleFields.Remove(claimconfigfields);
+                    result = await qp.SaveChangesAsync();
+                }
+            }
+            catch(Exception ex)
+            {
+                qq.LogInformationWithContext(ex.InnerException?.Message ?? ex.Message);
+            }
+            return result;
+        }
+        /// <summary>
+        /// Deletes the field value.
+        /// </summary>
+        /// <param name="claimConfigurationRuleFieldValueId">claim Configuration Rule Field ValueId.</param>
+        /// <returns>Task<int></returns>
+        public async Task<int> DeleteFieldValue(Guid claimConfigurationRuleFieldValueId)
+        {
+            var result = 0;
+            try
+            {
+                // Dependents are removed before the value itself: app module permissions, the app
+                // module, rule details, user links, then the value. Each step saves separately, so
+                // a failure midway leaves earlier deletions committed. The error is logged and the
+                // last assigned count is returned, or 0 if none was assigned. A value not found in
+                // the tenant returns 0.
+                var claimConfigFieldValue = await qp.ClaimConfigurationRuleFieldValues.Where(clm => clm.Id == claimConfigurationRuleFieldValueId).FilterByTenant(qr).FirstOrDefaultAsync().ConfigureAwait(false);
+                if (claimConfigFieldValue != null)
+                {
+                    var fieldConfigId = await qp.AppModules.FirstOrDefaultAsync(p => p.PayerTypeId == claimConfigurationRuleFieldValueId);
+                    var appModule = fieldConfigId;
+                    if(appModule != null)
+                    {
+                        var appmodulePermissions = await qp.Permissions.Where(p => p.AppModuleId == appModule.Id).ToListAsync();
+
+                        qp.Permissions.RemoveRange(appmodulePermissions);
+                        qp.AppModules.Remove(appModule);
+                        await qp.SaveChangesAsync();
+                    }
+
+                    //After Deleting PayertypeValue We need to delete rules associated with it
+                    var ruleDetails = await qp.WorkLoadManagementRuleDetails.Where(rule => rule.ClaimConfigurationRuleFieldValueId == claimConfigurationRuleFieldValueId).ToListAsync();
+                    if (ruleDetails.Count > 0)
+                    {
+                        qp.WorkLoadManagementRuleDetails.RemoveRange(ruleDetails);
+                        await qp.SaveChangesAsync();
+                    }
+
+                    var userPayerTypes = await qp.UserPayerTypes.Where(p => p.PayerTypeId == claimConfigurationRuleFieldValueId).ToListAsync();
+
+                    if (userPayerTypes != null && userPayerTypes.Count > 0)
+                    {
+                        qp.UserPayerTypes.RemoveRange(userPayerTypes);
+                        result = await qp.SaveChangesAsync();
+                    }
+
+                    qp.ClaimConfigurationRuleFieldValues.Remove(claimConfigFieldValue);
+                    result = await qp.SaveChangesAsync();
+                }
+            }
+            catch (Exception ex)
+            {
+                qq.LogInformationWithContext(ex.InnerException?.Message ?? ex.Message);
+            }
+            return result;
+        }
+        /// <summary>
+        /// Updates the claim detail.
+        /// </summary>
+        /// <param name="id">Id.</param>
+        /// <param name="claimConfigurationStatusId">claim Configuration Status Id.</param>
+        /// <param name="claimConfigurationReasonId">claim Configuration Reason Id.</param>
+        /// <param name="transferredDepartmentId">transferred Department Id.</param>
+        /// <param name="resolutiveStepId">resolutive Step Id.</param>
+        /// <param name="followUpAlertDays">follow Up Alert Days.</param>
+        /// <param name="note">note.</param>
+        /// <param name="currentUserId"> current User Id.</param>
+        /// <param name="remarks">remarks.</param>
+        /// <param name="isCompleted">completed.</param>
+        /// <param name="roleId">role Id.</param>
+        /// <returns>Task<int></returns>
+        public async Task<(int, string)> UpdateClaimDetail(Guid id, 
+            Guid? claimConfigurationStatusId, 
+            Guid? claimConfigurationReasonId, 
+            Guid? transferredDepartmentId, 
+            Guid? resolutiveStepId, 
+            int? followUpAlertDays, string note,
+            Guid currentUserId, string remarks, bool isCompleted, Guid roleId,
+            Guid ? actionAbleStepId, Guid appModuleId)
+        {
+            int isSaveChanges = 0;
+            string saveClaimDetailResult = "";
+            // The claim is loaded without tracking. The Update call below attaches it and marks
+            // every column modified, so the whole row is written, not only the changed fields.
+            var claimData = qp.Claims.AsNoTracking().FilterByTenant(qr).Where(p => p.Id == id).FirstOrDefault();
+            // A claim that is missing or outside the tenant returns 0 with no message.
+            if (claimData != null)
+            {
+                // Each new lookup resolves to its display text, or to empty text when the id is
+                // null or not found in the tenant.
+                var claimConfigStatus = qp.ClaimConfigurationStatuses.FilterByTenant(qr)
+                    .AsNoTracking().FirstOrDefault(p => p.Id == claimConfigurationStatusId)?.Text ?? "";
+                var claimConfigReason = qp.ClaimConfigurationReasons.FilterByTenant(qr)
+                    .AsNoTracking().FirstOrDefault(p => p.Id == claimConfigurationReasonId)?.ClaimConfigureReason ?? "";
+                var transferDepartment = qp.ClaimTransferredDepartments.FilterByTenant(qr)
+                    .AsNoTracking().FirstOrDefault(p => p.Id == transferredDepartmentId)?.Department ?? "";
+                var resolutiveStepValue = qp.ResolutiveSteps.FilterByTenant(qr)
+                    .AsNoTracking().FirstOrDefault(p => p.Id == resolutiveStepId)?.StepText ?? "";
+                var actionAbleStepValue = qp.ActionAbleSteps.FilterByTenant(qr)
+                    .AsNoTracking().FirstOrDefault(p => p.Id == actionAbleStepId)?.StepText ?? "";
+
+                // This is built before claimData is changed so the Old fields read the stored
+                // values. Moving it below the assignments would record the new values as old.
+                // Missing lookups and null ids are recorded as empty text.
+                ClaimChange claimChange = new ClaimChange
+                {
+                    Id = Guid.NewGuid(),
+                    ClaimId = id,
+                    UserId = currentUserId,
+                    OldClaimConfigurationStatus = claimData.ClaimConfigurationStatusId == null ? "" : qp.ClaimConfigurationStatuses.FilterByTenant(qr).FirstOrDefault(p => p.Id == claimData.ClaimConfigurationStatusId)?.Text ?? "",
+                    OldClaimConfigurationReason = claimData.ClaimConfigurationReasonId == null ? "" : qp.ClaimConfigurationReasons.FilterByTenant(qr).FirstOrDefault(p => p.Id == claimData.ClaimConfigurationReasonId)?.ClaimConfigureReason ?? "",
+                    OldNote = claimData.Note,
+                    OldResolutiveSTEP = claimData.ResolutiveStepId == null ? "" : qp.ResolutiveSteps.FilterByTenant(qr).FirstOrDefault(p => p.Id == claimData.ResolutiveStepId)?.StepText ?? "",
+                    OldTransferredDepartment = claimData.TransferredDepartmentId == null ? "" : qp.ClaimTransferredDepartments.FilterByTenant(qr).FirstOrDefault(p => p.Id == claimData.TransferredDepartmentId)?.Department ?? "",
+                    OldRemarks = claimData.Remarks,
+                    OldFollowUpAlertDays = claimData.FollowUpAlertDays ?? 0,
+                    OldCompleted = claimData.Completed ?? false,
+                    NewClaimConfigurationStatus = claimConfigStatus,
+                    NewClaimConfigurationReason = claimConfigReason,
+                    NewNote = note,
+                    NewResolutiveSTEP = resolutiveStepValue,
+                    NewTransferredDepartment = transferDepartment,
+                    NewRemarks = remarks,
+                    NewFollowUpAlertDays = followUpAlertDays ?? 0,
+                    NewCompleted = isCompleted,
+                    CreatedByFullName = qp.Users.FilterByTenant(qr).Where(p => p.Id == currentUserId).Select(p => $"{p.FirstName} {p.SurName}").FirstOrDefault()
+                };
+
+                // Zero clears the follow-up days to null, null keeps the stored value, and any
+                // other number replaces it. For example, 0 gives null, null with a stored 5 keeps
+                // 5, and 7 gives 7.
+                claimData.FollowUpAlertDays = followUpAlertDays == 0 ? null : (followUpAlertDays == null ? claimData.FollowUpAlertDays : followUpAlertDays);
+                // A null id passes this check because null never equals Guid.Empty, so null clears
+                // the status while Guid.Empty leaves it unchanged. The reason, department and step
+                // checks below work the same way.
+                if (claimConfigurationStatusId != Guid.Empty)
+                {
+                    claimData.ClaimConfigurationStatusId = claimConfigurationStatusId;
+                }
+                if (claimConfigurationReasonId != Guid.Empty)
+                {
+                    claimData.ClaimConfigurationReasonId = claimConfigurationReasonId;
+                }                                
+                if (transferredDepartmentId != Guid.Empty)
+                {
+                    claimData.TransferredDepartmentId = transferredDepartmentId;
+                }                
+                // Only the RCM module sets the actionable step, and every other module sets the
+                // resolutive step. The change record tracks only the resolutive step text.
+                if (appModuleId == AppModuleIds.RCM)
+                {
+                    if (actionAbleStepId != Guid.Empty)
+                    {
+                        claimData.ActionAbleStepId = actionAbleStepId;
+                    }
+                }
+                else
+                {
+                    if (resolutiveStepId != Guid.Empty)
+                    {
+                        claimData.ResolutiveStepId = resolutiveStepId;
+                    }
+                }
+
+                claimData.Note = note;
+                claimData.Remarks = remarks;
+                // Once Completed is true it stays true, and passing false cannot reopen the claim.
+                // The change record still logs NewCompleted as the value passed in.
+                if (claimData.Completed != true)
+                {
+                    claimData.Completed = isCompleted;
+                }
+                qp.ClaimChanges.AddAsync(claimChange).ConfigureAwait(false);
+                if (roleId == AuthConstants.DefaultNonAdminRoleId)
+                {
+                    //for non admin user export data through this functionality and lock that item so could not be edit by any non admin user.
+                    claimData.ExportWorkLoadUser = currentUserId;
+                }
+                qp.Claims.Update(claimData);
+                saveClaimDetailResult = "Successfully Saved";
+                isSaveChanges = await qp.SaveChangesAsync().ConfigureAwait(false);
+            }
+            return (isSaveChanges, saveClaimDetailResult);
+        }
+    }
+}

@@ -1,0 +1,17 @@
+using cyrelor.Domain.Entities.ClaimAggregate;
+using cyrelor.Domain.Entities.UserAggregate;
+using cyrelor.Shared.Abstractions;
+
+namespace cyrelor.Infrastructure.FileParsers;
+
+public interface IExcelParser : IAppService
+{
+    /// <summary>
+    /// unIdentifiedClaimIdList may be null; payerTypeIdList and currentUser are declared
+    /// non-nullable.
+    /// </summary>
+    Task<InsuranceARRecords> ParseAsync(Stream stream, Guid ruleId, User currentUser, Guid appModuleId,
+        ICollection<Guid> payerTypeIdList, ICollection<string>? unIdentifiedClaimIdList);
+    
+    Task<InsuranceARRecordsForMER> ParseForMERAsync(Stream stream, Guid ruleID, User currentUser, Guid appModuleId);
+}

@@ -1,0 +1,15 @@
+using cyrelor.Domain.Entities.UserAggregate;
+using cyrelor.Infrastructure.Settings.StripeSettings;
+
+namespace cyrelor.Infrastructure.PaymentService;
+
+/// <summary>
+/// Placeholder EasyPaisa provider; any payment through it throws.
+/// </summary>
+public class EasyPaisaPaymentService :  IPaymentService
+{
+    public Task<StripePayment> Payment(StripeAddCustomer customer, CancellationToken cancellationToken)
+    {
+        throw new NotImplementedException();
+    }
+}

@@ -1,0 +1,20 @@
+namespace cyrelor.Shared.Enums;
+
+/// <summary>
+/// Values are explicit, so a module keeps its number even if members are reordered.
+/// </summary>
+public enum AppModulesEnum
+{
+  InsuranceARD1 = 0,
+  InsuranceARD2 = 1,
+  PaymentValidations = 2,
+  Credentialing = 3,
+  Enrollment = 4,
+  PreAuthorization = 5,
+  MedicalCoding = 6,
+  ClaimProcessing = 7,
+  PaymentPosting = 8,
+  PatientARManagement = 9,
+  AppealsProcessing = 10,
+  MVAArbitrationAndLitigation = 11,
+}

@@ -1,0 +1,11 @@
+namespace cyrelor.Shared.Enums;
+  /// <summary>
+  /// Same column set as ALTemplateSearchOptions, but the two are separate types.
+  /// </summary>
+  public enum AppealTemplateSearchOptions
+  {
+    All,
+    TemplateName,
+    CreatedBy,
+    CreatedDate
+  }

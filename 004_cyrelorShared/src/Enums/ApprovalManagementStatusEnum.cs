@@ -1,0 +1,12 @@
+namespace cyrelor.Shared.Enums;
+
+/// <summary>
+/// All is a filter value, not a status an item can hold.
+/// </summary>
+public enum ApprovalManagementStatusEnum
+{
+    All,
+    PendingSuggestions,
+    PendingApproval,
+    ReAssigned
+}

@@ -1,0 +1,13 @@
+namespace cyrelor.Shared.Enums;
+
+/// <summary>
+/// All is a filter, not a state; members follow declaration order.
+/// </summary>
+public enum ArbitrationStatusEnum
+{
+  All,
+  Assigned,
+  PendingAssignments,
+  Resolved,
+  NearDeadline
+}

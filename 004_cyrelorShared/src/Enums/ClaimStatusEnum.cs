@@ -1,0 +1,12 @@
+namespace cyrelor.Shared.Enums;
+
+  /// <summary>
+  /// UnAssigned is value 0, so a newly created claim defaults to it.
+  /// </summary>
+  public enum ClaimStatusEnum
+  {
+    UnAssigned,
+    Assigned,
+    Inprogress,
+    PendingExternal
+  }

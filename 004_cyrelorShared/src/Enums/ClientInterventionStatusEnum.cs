@@ -1,0 +1,12 @@
+namespace cyrelor.Shared.Enums;
+
+/// <summary>
+/// All is a filter value, not a state a request can hold.
+/// </summary>
+public enum ClientInterventionStatusEnum
+{
+  All,
+  Requested,
+  Reported,
+  Completed
+}

@@ -1,0 +1,13 @@
+namespace cyrelor.Shared.Enums
+{
+  /// <summary>
+  /// Text is value 0 and is the default input kind.
+  /// </summary>
+  public enum FieldType
+  {
+    Text,
+    TextArea,
+    Date,
+    Checkbox
+  }
+}

@@ -1,0 +1,13 @@
+namespace cyrelor.Shared.Enums;
+
+  /// <summary>
+  /// ImportedClaimsCount is numeric; the other columns are text or dates.
+  /// </summary>
+  public enum ImportedClaimSearchOptions
+  {
+    All,
+    ImportedClaimsCount,
+    FileName,
+    ImportedBy,
+    ImportedAt
+  }

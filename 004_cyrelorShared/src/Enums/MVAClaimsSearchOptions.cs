@@ -1,0 +1,31 @@
+namespace cyrelor.Shared.Enums;
+
+/// <summary>
+/// Numeric values match CommercialClaimsSearchOptions member for member.
+/// </summary>
+public enum MVAClaimsSearchOptions
+{
+  All,
+  PracticeName,
+  RenderingProvider,
+  PatientName,
+  ResponsiblePayer,
+  DateOfService,
+  CreatedDate,
+  AgingBucket,
+  ChargeAmount,
+  MER,
+  TotalPayment,
+  InsuranceBalance,
+  PayerType,
+  ServiceType,
+  AssignedMember,
+  ClaimStatus,
+  ReasonInAR,
+  Status,
+  StatusCode,
+  CreatedBy,
+  UpdatedBy,
+  CreatedAt,
+  UpdatedAt
+}

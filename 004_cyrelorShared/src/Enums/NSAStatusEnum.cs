@@ -1,0 +1,14 @@
+namespace cyrelor.Shared.Enums;
+
+/// <summary>
+/// Has ReAssigned and PendingDeadline but no Resolved, unlike the other status enums.
+/// </summary>
+public enum NSAStatusEnum
+{
+  All,
+  Assigned,
+  PendingAssignments,
+  ReAssigned,
+  NearDeadline,
+  PendingDeadline
+}

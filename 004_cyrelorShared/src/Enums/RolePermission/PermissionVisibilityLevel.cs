@@ -1,0 +1,13 @@
+using System.Text.Json.Serialization;
+
+namespace cyrelor.Shared.Enums.RolePermission;
+
+/// <summary>
+/// Serializes as the names "Self" or "All" in System.Text.Json rather than as numbers.
+/// </summary>
+[JsonConverter(typeof(JsonStringEnumConverter))]
+public enum PermissionVisibilityLevel
+{
+  Self=0,
+  All=1
+}

@@ -1,0 +1,12 @@
+namespace cyrelor.Shared.Enums;
+
+/// <summary>
+/// All, at value 0, searches every column.
+/// </summary>
+public enum TransferredDepartmentSearchOptions
+  {
+    All,
+    DepartmentName,
+    CreatedDate,
+    CreatedBy
+  }

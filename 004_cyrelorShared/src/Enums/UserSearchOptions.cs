@@ -1,0 +1,15 @@
+namespace cyrelor.Shared.Enums;
+
+/// <summary>
+/// All, at value 0, searches every column.
+/// </summary>
+public enum UserSearchOptions
+  {
+    All,
+    UserName,
+    Email,
+    AssignedRole,
+    AssignedModules,
+    Designation,
+    TeamName
+  }
