@@ -350,6 +350,8 @@ public class OrderByEnums
         /// As in PayerTypeOrderBy, the date-only member sorts by the time-only alias.
         /// </summary>
         [Description("createdAtTimeOnlyFormatted")]
-        CreatedAtDateOnlyFormatted
+        CreatedAtDateOnlyFormatted,
+        [Description("createdAt")]
+        LastCreated
     }
 }

@@ -15,4 +15,16 @@ public enum TokenTypeEnum
 
   [Display(Name = "AccountVerification")]
   AccountVerification = 2,
+
+  [Display(Name = "Bearer")]
+  Bearer = 3,
+
+  [Display(Name = "Access")]
+  Access = 4,
+
+  [Display(Name = "EmailValidation")]
+  EmailValidation = 5,
+
+  [Display(Name = "VerifyEmail")]
+  VerifyEmail = 6,
 }

@@ -44,7 +44,7 @@ namespace cyrelor.Shared.Extensions
         /// <summary>
         /// Copies the request paging inputs; totals and Data are filled later by ToSearchPageAsync.
         /// </summary>
-        public static SearchPage<T, Q> MapToSearchPage<T, Q>(SearchPageRequest<Q> request) =>
+        public static SearchPage<T, Q> MapToSearchPage<T, Q>(this SearchPageRequest<Q> request) =>
         new()
         {
             SearchTerm = request.SearchTerm,
@@ -56,7 +56,7 @@ namespace cyrelor.Shared.Extensions
         /// <summary>
         /// Copies paging metadata only; Data is not included in the response.
         /// </summary>
-        public static SearchPageResponse<Q> MapToSearchPageResponse<T, Q>(SearchPage<T, Q> request) =>
+        public static SearchPageResponse<Q> MapToSearchPageResponse<T, Q>(this SearchPage<T, Q> request) =>
         new()
         {
             SearchTerm = request.SearchTerm,

@@ -1,4 +1,5 @@
 using cyrelor.Domain.Entities.UserAggregate;
+using cyrelor.Domain.Entities.ClaimAggregate;
 using System.ComponentModel.DataAnnotations.Schema;
 
 namespace cyrelor.Domain.Entities.Arbitration

@@ -9,5 +9,14 @@ namespace cyrelor.Shared.Enums.RolePermission;
 public enum PermissionVisibilityLevel
 {
   Self=0,
-  All=1
+  All=1,
+  /// <summary>
+  /// No matching permission: nothing is visible.
+  /// </summary>
+  None=2,
+  /// <summary>
+  /// Other names the code gives the two levels.
+  /// </summary>
+  OnlyMyProfile=Self,
+  Level1=All
 }
