@@ -21,4 +21,22 @@ public static class DependencyInjectionRegister
     /// </summary>
     private static readonly Assembly[] AssembliesToScan = { Assembly.GetExecutingAssembly() };
 
+    /// <summary>
+    /// Registers the MediatR handlers, validators, AutoMapper profiles and every IAppService class
+    /// of the scanned assemblies, each service under all its interfaces.
+    /// </summary>
+    public static IServiceCollection AddApplication(this IServiceCollection services)
+    {
+        services.AddMediatR(cfg => cfg.RegisterServicesFromAssemblies(AssembliesToScan));
+        services.AddValidatorsFromAssemblies(AssembliesToScan);
+        services.AddAutoMapper(AssembliesToScan);
+        services.Scan(scan => scan
+            .FromAssemblies(AssembliesToScan)
+            .AddClasses(impl => impl.AssignableTo<IAppService>())
+            .UsingRegistrationStrategy(RegistrationStrategy.Skip)
+            .AsImplementedInterfaces()
+            .WithScopedLifetime());
+
+        return services;
+    }
 }

@@ -24,6 +24,10 @@ using Stripe.Checkout;
 using cyrelor.Infrastructure.Extensions;
 using cyrelor.Infrastructure.CloudStorage;
 using cyrelor.Infrastructure.PaymentService;
+using cyrelor.Infrastructure.Data.Context;
+using cyrelor.Shared.AppSettings;
+using Microsoft.EntityFrameworkCore;
+using Microsoft.Extensions.Options;
 
 namespace cyrelor.Infrastructure;
 
@@ -140,8 +144,8 @@ public static class DependencyInjectionRegister
             return services;
         }
 
-        // An empty default recipient means each email must set its own To address.
-        services.AddFluentEmail(fromEmail: emailSettings.DefaultFromEmail, defaultToEmail: string.Empty)
+        // The sender name is left empty, so mail goes out under the bare From address.
+        services.AddFluentEmail(defaultFromEmail: emailSettings.DefaultFromEmail, defaultFromName: string.Empty)
         .AddSmtpSender(new System.Net.Mail.SmtpClient(emailSettings.SmtpSettings.Server)
         {
             Port = emailSettings.SmtpSettings.Port,
@@ -165,6 +169,8 @@ public static class DependencyInjectionRegister
     {
         services.AddScoped<PublishDomainEventsInterceptor>();
         services.AddScoped<CreateOrUpdateAuditableEntitiesInterceptor>();
+        services.AddDbContext<DatabaseContext>((provider, options) =>
+            options.UseNpgsql(provider.GetRequiredService<IOptions<ConnectionStrings>>().Value.Database));
 
         return services;
     }

@@ -15,7 +15,6 @@ using MimeTypes.Core;
 using cyrelor.Domain.Dto;
 using cyrelor.Domain.Entities.AppealManagement;
 using cyrelor.Domain.Entities.ClaimAggregate;
-using cyrelor.Shared.Application.Services;
 using cyrelor.Shared.Enums;
 using System.Dynamic;
 using System.Reflection;

@@ -8,6 +8,10 @@ namespace cyrelor.Shared.Enums
     Text,
     TextArea,
     Date,
-    Checkbox
+    Checkbox,
+    /// <summary>
+    /// The name the PDF filling code gives TextArea.
+    /// </summary>
+    Multiline = TextArea
   }
 }

@@ -32,9 +32,9 @@ public class Token : BaseEntity
     public string Refresh { get; private init; } = string.Empty;
 
     /// <summary>
-    /// The token type enum is stored in an nvarchar(100) column.
+    /// The token type enum is stored in a varchar(100) column.
     /// </summary>
-    [Column(TypeName = "nvarchar(100)")]
+    [Column(TypeName = "varchar(100)")]
     public TokenTypeEnum TokenType { get; private init; }
 
     public DateTime ExpiresAt { get; private init; }

@@ -124,9 +124,9 @@ public class User : BaseEntity, IAggregateRoot
     }
 
     /// <summary>
-    /// The status enum is stored as text in an nvarchar(100) column.
+    /// The status enum is stored as text in a varchar(100) column.
     /// </summary>
-    [Column(TypeName = "nvarchar(100)")]
+    [Column(TypeName = "varchar(100)")]
     public UserStatus Status { get; set; }
 
     public Setting Setting { get; set; }

@@ -14,7 +14,6 @@ using cyrelor.Domain.Entities.BackgroundJob;
 using cyrelor.Domain.Entities.ImageAggregate;
 using cyrelor.Domain.Entities.NewsletterAggregate;
 using cyrelor.Domain.Entities.PatientAggregate;
-using cyrelor.Domain.Entities.Transformer;
 using cyrelor.Domain.Entities.UserAggregate.ValueObjects;
 using cyrelor.Domain.Entities.PaymentValidation;
 using cyrelor.Domain.Entities.RolePermissionAggregate;

@@ -167,11 +167,9 @@ public static class DatabaseContextSeed
     {
         try
         {
-            // The module filter compares the tenant id as a string, so it depends on how the
-            // provider formats Guid values. A format or letter-case mismatch returns no modules
-            // and adds nothing.
+            // Only the modules of the fixed tenant get admin permissions.
             var modules = context.AppModules
-                .Where(a => a.TenantId.ToString() == "5DD9A417-4FC8-4DC5-B1EB-4B3E919DA27A").ToList();
+                .Where(a => a.TenantId == Guid.Parse("5DD9A417-4FC8-4DC5-B1EB-4B3E919DA27A")).ToList();
 
             // FirstOrDefault gives a nullable id. When no role is named Admin, the id is null, and
             // the permission lookup matches rows whose RoleId is null.
@@ -228,7 +226,7 @@ public static class DatabaseContextSeed
         try
         {
             var modules = context.AppModules
-                .Where(a => a.TenantId.ToString() == "5DD9A417-4FC8-4DC5-B1EB-4B3E919DA27A" && a.IsMainModule).ToList();
+                .Where(a => a.TenantId == Guid.Parse("5DD9A417-4FC8-4DC5-B1EB-4B3E919DA27A") && a.IsMainModule).ToList();
 
             var adminRoleId = context.Roles.Where(r => r.Name == "Admin")
                 ?.Select(r => r.Id)
@@ -274,7 +272,7 @@ public static class DatabaseContextSeed
         try
         {
             var modules = context.AppModules
-                .Where(a => a.TenantId.ToString() == "5DD9A417-4FC8-4DC5-B1EB-4B3E919DA27A" && a.IsMainModule).ToList();
+                .Where(a => a.TenantId == Guid.Parse("5DD9A417-4FC8-4DC5-B1EB-4B3E919DA27A") && a.IsMainModule).ToList();
 
             // If no user has this address, the id is null and the lookup of existing links matches
             // rows whose UserId is null.
