@@ -33,6 +33,7 @@ public class GoogleCloudStorageService : IFileStorageService
     private readonly ILogger<GoogleCloudStorageService> _logger;
     private readonly GoogleCredential _googleCredential;
     private readonly string _bucketName;
+    private readonly string? _baseUri;
     private const string ConfigurationFolderName = "Configuration";
     /// <summary>
     /// Resolved from the executing assembly's directory, not the working directory, so the key file
@@ -45,6 +46,8 @@ public class GoogleCloudStorageService : IFileStorageService
     {
         _logger = logger;
         _bucketName = configuration["BucketSettings:BucketName"];
+        // Empty for Google; a storage server's address otherwise.
+        _baseUri = configuration["BucketSettings:BaseUri"];
         string configFileJsonPath = Path.Combine(FolderPath, "service-account-key.json");
         try
         {
@@ -66,9 +69,9 @@ public class GoogleCloudStorageService : IFileStorageService
 
         try
         {
-            // Signing needs a service account credential; if the loaded credential is of another
-            // kind the cast yields null and signing fails inside the try, returning Status 500.
-            string signedUrl = await UrlSigner.FromServiceAccountCredential(_googleCredential.UnderlyingCredential as ServiceAccountCredential)
+            // Signing needs a service account credential; with a credential of another kind the
+            // signer cannot sign and the call fails inside the try, returning Status 500.
+            string signedUrl = await (await CreateStorageClientAsync()).CreateUrlSigner()
                 .SignAsync(_bucketName, fileName, TimeSpan.FromMinutes(timeOutInMinutes));
             response.Status = 200;
             response.Message = "File url fetched successfully!";
@@ -90,7 +93,7 @@ public class GoogleCloudStorageService : IFileStorageService
 
         try
         {
-            string signedUrl = await UrlSigner.FromServiceAccountCredential(_googleCredential.UnderlyingCredential as ServiceAccountCredential)
+            string signedUrl = await (await CreateStorageClientAsync()).CreateUrlSigner()
                 .SignAsync(_bucketName, fileName, TimeSpan.FromMinutes(timeOutInMinutes));
 
             // Add query parameters to request PDF preview
@@ -119,7 +122,7 @@ public class GoogleCloudStorageService : IFileStorageService
         try
         {
             // Initialize storage client
-            var storageClient = await StorageClient.CreateAsync(_googleCredential);
+            var storageClient = await CreateStorageClientAsync();
 
             // Download existing file from bucket
             using (var inputStream = new MemoryStream())
@@ -223,8 +226,7 @@ public class GoogleCloudStorageService : IFileStorageService
                     );
                     _logger.LogInformation("Uploaded modified PDF to " + uploadedFile.Name);
 
-                    var signedUrl = await UrlSigner.FromServiceAccountCredential(
-                        _googleCredential.UnderlyingCredential as ServiceAccountCredential)
+                    var signedUrl = await (await CreateStorageClientAsync()).CreateUrlSigner()
                         .SignAsync(_bucketName, modifiedFileName, TimeSpan.FromMinutes(30));
 
                     _logger.LogInformation("Generated signed URL: " + signedUrl);
@@ -252,7 +254,7 @@ public class GoogleCloudStorageService : IFileStorageService
         try
         {
             // Initialize storage client
-            var storageClient = await StorageClient.CreateAsync(_googleCredential);
+            var storageClient = await CreateStorageClientAsync();
 
             // Download existing PDF from bucket
             using (var inputStream = new MemoryStream())
@@ -394,8 +396,7 @@ public class GoogleCloudStorageService : IFileStorageService
                     );
                     _logger.LogInformation("Replaced PDF at " + uploadedFile.Name);
 
-                    var signedUrl = await UrlSigner.FromServiceAccountCredential(
-                        _googleCredential.UnderlyingCredential as ServiceAccountCredential)
+                    var signedUrl = await (await CreateStorageClientAsync()).CreateUrlSigner()
                         .SignAsync(_bucketName, request.FilePath, TimeSpan.FromMinutes(30));
 
                     _logger.LogInformation("Generated signed URL: " + signedUrl);
@@ -421,7 +422,7 @@ public class GoogleCloudStorageService : IFileStorageService
         var pdfStreams = new List<MemoryStream>();
         // Created outside the try, so a failure here is neither logged nor wrapped by the catch
         // below.
-        var _storageClient = await StorageClient.CreateAsync(_googleCredential);
+        var _storageClient = await CreateStorageClientAsync();
         try
         {
             // Download and validate each PDF from bucket
@@ -493,8 +494,7 @@ public class GoogleCloudStorageService : IFileStorageService
             }
 
             // Generate signed URL
-            var signedUrl = await UrlSigner.FromServiceAccountCredential(
-                _googleCredential.UnderlyingCredential as ServiceAccountCredential)
+            var signedUrl = await (await CreateStorageClientAsync()).CreateUrlSigner()
                 .SignAsync(_bucketName, mergedFileName, TimeSpan.FromMinutes(30));
             _logger.LogInformation("Generated signed URL: " + signedUrl);
 
@@ -526,7 +526,7 @@ public class GoogleCloudStorageService : IFileStorageService
             using var memoryStream = new MemoryStream();
             await fileContent.CopyToAsync(memoryStream);
             memoryStream.Position = 0;
-            using var storageClient = await StorageClient.CreateAsync(_googleCredential);
+            using var storageClient = await CreateStorageClientAsync();
 
             // An explicit content type takes precedence over the one the client sent with the form
             // file.
@@ -566,7 +566,7 @@ public class GoogleCloudStorageService : IFileStorageService
         dynamic response = new ExpandoObject();
         try
         {
-            using var storageClient = await StorageClient.CreateAsync(_googleCredential);
+            using var storageClient = await CreateStorageClientAsync();
             await storageClient.CopyObjectAsync(_bucketName, originalFileName, _bucketName, newFileName);
 
             response.Status = 200;
@@ -587,7 +587,7 @@ public class GoogleCloudStorageService : IFileStorageService
         dynamic response = new ExpandoObject();
         try
         {
-            using var storageClient = await StorageClient.CreateAsync(_googleCredential);
+            using var storageClient = await CreateStorageClientAsync();
             await storageClient.DeleteObjectAsync(_bucketName, fileName);
 
             response.Status = 200;
@@ -615,7 +615,7 @@ public class GoogleCloudStorageService : IFileStorageService
             // extension is stored as application/octet-stream.
             var contentType = MimeTypeMap.GetMimeType(Path.GetExtension(fileName), "application/octet-stream");
 
-            using var storageClient = await StorageClient.CreateAsync(_googleCredential);
+            using var storageClient = await CreateStorageClientAsync();
             await storageClient.UploadObjectAsync(_bucketName, fileName, contentType, memoryStream);
 
             response.Status = 200;
@@ -632,6 +632,12 @@ public class GoogleCloudStorageService : IFileStorageService
     }
 
     #region Private Methods
+
+    /// <summary>
+    /// A client of the configured storage server; its URL signer signs links to that server.
+    /// </summary>
+    private Task<StorageClient> CreateStorageClientAsync()
+        => new StorageClientBuilder { Credential = _googleCredential, BaseUri = string.IsNullOrEmpty(_baseUri) ? null : _baseUri }.BuildAsync();
 
     /// <summary>
     /// Checks only for the leading "%PDF-" marker. It leaves the stream rewound to the start for
