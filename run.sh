@@ -10,7 +10,8 @@ ROOT="$PWD"
 RUN="$ROOT/.run"
 mkdir -p "$RUN"
 export ConnectionStrings__Database="${ConnectionStrings__Database:-Host=127.0.0.1;Port=5432;Database=cyrelor;Username=cyrelor;Password=cyrelor}"
-export STANDINS_DATA="$RUN/standins"
+# One stand-in process serves every checkout on this machine, so its data has one place.
+export STANDINS_DATA="${STANDINS_DATA:-/tmp/cyrelor-standins}"
 
 listening() { (exec 3<>"/dev/tcp/127.0.0.1/$1") 2>/dev/null; }
 
