@@ -28,6 +28,10 @@ using cyrelor.Infrastructure.Data.Context;
 using cyrelor.Shared.AppSettings;
 using Microsoft.EntityFrameworkCore;
 using Microsoft.Extensions.Options;
+using cyrelor.Infrastructure.BackgroundJobs;
+using cyrelor.Infrastructure.BackgroundJobs.ClaimAssignmentJob;
+using cyrelor.Infrastructure.BackgroundJobs.EmailNotifications;
+using cyrelor.Infrastructure.Reminders.BackgroundServices;
 
 namespace cyrelor.Infrastructure;
 
@@ -53,7 +57,8 @@ public static class DependencyInjectionRegister
             .AddPaymentServices(configuration, isProduction)
             .AddPersistence()
             .AddRepositories()
-            .AddTenantProvider();
+            .AddTenantProvider()
+            .AddBackgroundServices(configuration);
     }
 
     /// <summary>
@@ -121,12 +126,15 @@ public static class DependencyInjectionRegister
         return services;
     }
     /// <summary>
-    /// AddInfrastructure never calls this, so FluentEmail and SMTP are registered only if something
-    /// else invokes it.
+    /// FluentEmail and SMTP, the scheduled claim jobs (Worker) and the hourly marketing e-mail.
     /// </summary>
     private static IServiceCollection AddBackgroundServices(this IServiceCollection services, IConfiguration configuration)
     {
         services.AddEmailNotifications(configuration);
+        services.AddScoped<IEmailNotificationPublisher, NotificationPublisher>();
+        services.AddScoped<IClaimAssignmentService, ClaimAssignmentService>();
+        services.AddHostedService<Worker>();
+        services.AddHostedService<EmailBackgroundService>();
 
         return services;
     }

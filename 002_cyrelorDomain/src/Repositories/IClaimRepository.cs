@@ -116,6 +116,12 @@ public interface IClaimRepository:IAsyncRepository<Claim>
     Task<ApiResult<SearchPageResponse<ClaimsRulesSearchOptions>>> GetClaimConfigurationRules(
         Guid appModuleId, SearchPageRequest<ClaimsRulesSearchOptions>? request = default, Guid? ruleId = null,Guid? userId = null, OrderByEnums.SegregationRulesOrderBy orderBy = OrderByEnums.SegregationRulesOrderBy.LastCreated,
         bool orderByDesc = true);
+    /// <summary>
+    /// The same listing through EF (the SQL above is SQL Server's): the rules with their details;
+    /// ruleId narrows it to one rule.
+    /// </summary>
+    Task<ApiResult<SearchPageResponse<ClaimsRulesSearchOptions>>> GetPagedClaimConfigurationRules(SearchPageRequest<ClaimsRulesSearchOptions> request,
+        OrderByEnums.SegregationRulesOrderBy orderBy, bool orderByDesc, Guid? userId = null, Guid? appModuleId = null, Guid? ruleId = null);
 
     #region Get field details against field name
     Task<List<ClaimConfigurationRuleField>> GetClaimConfigurationFieldDetail(string fieldName, Guid appModuleid);

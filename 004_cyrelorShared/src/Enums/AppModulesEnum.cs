@@ -17,4 +17,11 @@ public enum AppModulesEnum
   PatientARManagement = 9,
   AppealsProcessing = 10,
   MVAArbitrationAndLitigation = 11,
+  /// <summary>
+  /// Other names the claim repository gives the two insurance AR divisions.
+  /// </summary>
+  Clinical_AR = InsuranceARD1,
+  Insurance_AR = InsuranceARD2,
+  Department1 = InsuranceARD1,
+  Department2 = InsuranceARD2,
 }

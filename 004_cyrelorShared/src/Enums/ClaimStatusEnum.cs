@@ -8,5 +8,9 @@ namespace cyrelor.Shared.Enums;
     UnAssigned,
     Assigned,
     Inprogress,
-    PendingExternal
+    PendingExternal,
+    /// <summary>
+    /// Nothing sets a claim's status, so an imported claim keeps the default, UnAssigned.
+    /// </summary>
+    ImportCompleted = UnAssigned
   }

@@ -8,5 +8,11 @@ public enum ClaimsRulesSearchOptions
   All,
   RuleName,
   CreatedDate,
-  CreatedBy
+  CreatedBy,
+  PayerType,
+  /// <summary>
+  /// Other names the claim repository gives these options.
+  /// </summary>
+  Rules = RuleName,
+  Date = CreatedDate
 }

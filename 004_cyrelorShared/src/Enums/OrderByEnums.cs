@@ -352,6 +352,12 @@ public class OrderByEnums
         [Description("createdAtTimeOnlyFormatted")]
         CreatedAtDateOnlyFormatted,
         [Description("createdAt")]
-        LastCreated
+        LastCreated,
+        /// <summary>
+        /// Other names the claim repository gives these orders.
+        /// </summary>
+        CreatedAt = LastCreated,
+        Id = Rule,
+        CreatedBy = CreatedByUserName
     }
 }

@@ -29,6 +29,10 @@ public class SearchPage<T, Q> : SearchPageRequest<Q>
 public class SearchPageResponse<Q> : SearchPageRequest<Q>
 {
     public int TotalCount { get; set; }
+    /// <summary>
+    /// The name the claim repository's SQL listing gives TotalCount.
+    /// </summary>
+    public int TotalRecords { get => TotalCount; set => TotalCount = value; }
     public int TotalPages { get; set; }
     public bool HasPrevious { get; set; }
     public bool HasNext { get; set; }

@@ -62,6 +62,10 @@ public class ApiResult<T> : IApiResult
         {
             Value = value
         };
+    /// <summary>
+    /// The name the claim repository's SQL listing gives ResponseSuccess.
+    /// </summary>
+    public static ApiResult<T> Success(T value) => ResponseSuccess(value);
     public static ApiResult<T> ResponseSuccess<T>(T value, string successMessage) =>
         new(ResultStatus.Ok)
         {

@@ -10,6 +10,8 @@ using cyrelor.Domain.Entities.UserAggregate;
 using cyrelor.Infrastructure.BackgroundJobs.EmailNotifications;
 using cyrelor.Infrastructure.Data.Context;
 using cyrelor.Shared.Abstractions;
+using cyrelor.Shared.Enums;
+using cyrelor.Shared.Enums.User;
 using System.Linq.Expressions;
 using System.Reflection;
 
@@ -408,7 +410,7 @@ namespace cyrelor.Infrastructure.BackgroundJobs.ClaimAssignmentJob
                     var allUsers = await context.Users
                         .Include(u => u.UserPayerTypes)
                             .ThenInclude(pt => pt.PayerType)
-                        .Where(u => u.Status == 1 && !u.IsDeleted && u.RoleId != excludedRoleId)
+                        .Where(u => u.Status == UserStatus.Active && !u.IsDeleted && u.RoleId != excludedRoleId)
                         .Include(u => u.Email)
                         .Include(u => u.Role)
                         .ToListAsync();
@@ -485,7 +487,7 @@ namespace cyrelor.Infrastructure.BackgroundJobs.ClaimAssignmentJob
                     var allUsers = await context.Users
                         .Include(u => u.UserPayerTypes)
                             .ThenInclude(pt => pt.PayerType)
-                        .Where(u => u.Status == 1 && !u.IsDeleted && u.RoleId != excludedRoleId)
+                        .Where(u => u.Status == UserStatus.Active && !u.IsDeleted && u.RoleId != excludedRoleId)
                         .Include(u => u.Email)
                         .Include(u => u.Role)
                         .ToListAsync();
@@ -563,7 +565,7 @@ namespace cyrelor.Infrastructure.BackgroundJobs.ClaimAssignmentJob
                                      && ca.CreatedAt.Date == DateTime.UtcNow.Date
                                      && ca.AppModuleId == appModuleId
                                      && ca.Status != "Refunded"
-                                     && ca.Claim.ClaimStatus != 3
+                                     && ca.Claim.ClaimStatus != ClaimStatusEnum.PendingExternal
                                      && ca.Status.ToLower() == "pending"
                                     )
                         .Select(ca => new { ca.Claim.ClaimID, ca.CreatedAt })

@@ -3,7 +3,6 @@ using Microsoft.Extensions.Logging;
 using cyrelor.Domain.Dto;
 using cyrelor.Domain.Entities;
 using cyrelor.Domain.Entities.ClaimAggregate;
-using cyrelor.Domain.Entities.InsurancePayerAggregate.Enums;
 using cyrelor.Domain.Repositories;
 using cyrelor.Infrastructure.Data.Context;
 using cyrelor.Infrastructure.Extensions;
@@ -16,24 +15,19 @@ using System;
 using System.Collections.Generic;
 using System.Linq;
 using System.Threading.Tasks;
-using cyrelor.Domain.Entities.ClaimAggregate.Enums;
-using cyrelor.Domain.Entities.InsurancePayerAggregate;
-using cyrelor.Domain.Entities.CPTCodeRecordAggregate.Enums;
 using cyrelor.Infrastructure.Services;
 
 namespace cyrelor.Infrastructure.Data.Repositories
 {
 	public partial class ClaimRepository : IClaimRepository
 	{
-		private readonly DatabaseContext _dbContext;
-		private readonly IVisibilityLevelService _visibilityLevelService;
-
 		public async Task<ApiResult<SearchPageResponse<ClaimsRulesSearchOptions>>> GetPagedClaimConfigurationRules(
 	SearchPageRequest<ClaimsRulesSearchOptions> request,
 	OrderByEnums.SegregationRulesOrderBy orderBy,
 	bool orderByDesc,
 	Guid? userId = null,
-	Guid? appModuleId = null)
+	Guid? appModuleId = null,
+	Guid? ruleId = null)
 		{
 			// A null request becomes a default request, so the method pages with its defaults
 			// rather than failing.
@@ -50,12 +44,12 @@ namespace cyrelor.Infrastructure.Data.Repositories
 			}
 			// The filter is built before the base query and applied through ApplyDynamicFilter;
 			// Rules and unknown options leave the set unfiltered.
-			var query = request.FilterBy switch
+			Func<IQueryable<ClaimConfigurationRule>, IQueryable<ClaimConfigurationRule>> query = request.FilterBy switch
 			{
 				ClaimsRulesSearchOptions.Rules => (IQueryable<ClaimConfigurationRule> q) => q,
 				ClaimsRulesSearchOptions.CreatedBy => (IQueryable<ClaimConfigurationRule> q) => q.Where(cf => cf.CreatedBy.Username.UniqueName.Contains(request.SearchTerm)),
-				ClaimsRulesSearchOptions.Date => (IQueryable<ClaimConfigurationRule> q) => q.Where(cf => EF.Functions.DateDiffDay(cf.CreatedAt, startDate) >= 0 && EF.Functions.DateDiffDay(cf.CreatedAt, endDate) <= 0),
-				ClaimsRulesSearchOptions.PayerType => (IQueryable<ClaimConfigurationRule> q) => q.Where(cf => cf.PayerType.Type.Contains((request.SearchTerm!))),
+				ClaimsRulesSearchOptions.Date => (IQueryable<ClaimConfigurationRule> q) => q.Where(cf => startDate.Date >= cf.CreatedAt.Date && endDate.Date <= cf.CreatedAt.Date),
+				ClaimsRulesSearchOptions.PayerType => (IQueryable<ClaimConfigurationRule> q) => q.Where(cf => _dbContext.PayerTypes.Any(p => p.Id == cf.PayerTypeId && p.Type.Contains((request.SearchTerm!)))),
 				_ => (IQueryable<ClaimConfigurationRule> q) => q
 			};
 
@@ -68,6 +62,7 @@ namespace cyrelor.Infrastructure.Data.Repositories
 			// come back, not all modules.
 			var qurey = _dbContext.ClaimConfigurationRules
 		.Where(cf => cf.AppModuleId == appModuleId)
+		.Where(cf => ruleId == null || cf.Id == ruleId)
 		.Include(x => x.ClaimConfigurationRuleDetail)
 		.FilterByTenant(_dbTenant)
 		.AsQueryable().ApplyDynamicFilter(query);

@@ -1,4 +1,3 @@
-using cyrelor.Shared.Exceptions;
 using cyrelor.Shared.Utility;
 using System.Linq.Expressions;
 using Microsoft.EntityFrameworkCore;
@@ -22,18 +21,18 @@ namespace cyrelor.Infrastructure.Data.Repositories
         /// </summary>
         public async Task<(int, string)> UpdateClaimDetail(
             Guid id,
-            Guid? transferredDepartmentId,
             Guid? claimConfigurationStatusId,
             Guid? claimConfigurationReasonId,
+            Guid? transferredDepartmentId,
             Guid? resolutiveStepId,
-            Guid? actionAbleStepId,
             int? followUpAlertDays,
             string? note,
+            Guid currentUserId,
             string? remarks,
-            Guid appModuleId,
             bool isCompleted,
             Guid roleId,
-            Guid currentUserId)
+            Guid? actionAbleStepId,
+            Guid appModuleId)
         {
             try
             {

@@ -10,14 +10,10 @@ using cyrelor.Domain.Entities.ClaimAggregate;
 using cyrelor.Domain.Repositories;
 using cyrelor.Domain.ValueObjects;
 using cyrelor.Infrastructure.Data.Context;
-using cyrelor.Infrastructure.DTos;
 using cyrelor.Infrastructure.Extensions;
 using cyrelor.Shared.Constants;
 using cyrelor.Shared.Enums;
-using cyrelor.Shared.Exceptions;
 using cyrelor.Shared.Extensions;
-using cyrelor.Shared.Models;
-using cyrelor.Shared.Resources;
 using System.Data.Common;
 
 namespace cyrelor.Infrastructure.Data.Repositories

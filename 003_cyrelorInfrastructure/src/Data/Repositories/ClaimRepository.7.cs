@@ -3,21 +3,14 @@ using Microsoft.EntityFrameworkCore;
 using Microsoft.Extensions.Configuration;
 using Microsoft.Extensions.Logging;
 using cyrelor.Domain.Entities.ClaimAggregate;
-using cyrelor.Domain.Entities.IntegrationAggregate;
 using cyrelor.Domain.Entities.RolePermissionAggregate;
 using cyrelor.Domain.Entities.UserAggregate;
-using cyrelor.Domain.Entities.WorkflowAggregate;
-using cyrelor.Domain.QueryParameters;
 using cyrelor.Domain.Repositories;
 using cyrelor.Infrastructure.CloudStorage;
-using cyrelor.Infrastructure.Data.DatabaseContext;
 using cyrelor.Infrastructure.Extensions;
 using cyrelor.Shared.Enums;
-using cyrelor.Shared.Enums.EnumHelper;
 
 using cyrelor.Shared.Enums.RolePermission;
-using cyrelor.Shared.Models.Dashboards;
-using cyrelor.Shared.Models.Workflows;
 
 namespace cyrelor.Infrastructure.Data.Repositories;
 
@@ -29,7 +22,7 @@ public partial class ClaimRepository : IClaimRepository
     /// of rows saved or -1 for a duplicate. For payer types it also creates a menu module, grants
     /// permissions to it, and links it to users.
     /// </summary>
-    public async Task<int> AddFieldValue(ClaimConfigurationRuleFieldValue claimConfigurationRuleFieldValue, bool isAddingPayerTypeValue, Guid moduleId, List<Guid> userIdList)
+    public async Task<int> AddFieldValue(ClaimConfigurationRuleFieldValue claimConfigurationRuleFieldValue, Guid moduleId, bool isAddingPayerTypeValue = false, Guid? roleId = null, List<Guid> userIdList = null)
     {
         var field = _context.ClaimConfigurationRuleFields.FilterByTenant(_currentTenantService).FirstOrDefault(p => claimConfigurationRuleFieldValue.FieldId == p.Id && moduleId == p.ModuleId);
 

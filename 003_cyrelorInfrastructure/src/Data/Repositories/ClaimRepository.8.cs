@@ -2,22 +2,17 @@ using Ardalis.GuardClauses;
 using MediatR;
 using Microsoft.EntityFrameworkCore;
 using Microsoft.Extensions.Logging;
-using cyrelor.Domain.Constants;
 using cyrelor.Domain.Dto;
 using cyrelor.Domain.Entities;
 using cyrelor.Domain.Entities.BackgroundJob;
 using cyrelor.Domain.Entities.ClaimAggregate;
-using cyrelor.Domain.Entities.DocumentAggregate;
 using cyrelor.Domain.Entities.RolePermissionAggregate;
-using cyrelor.Domain.Entities.UploaderAggregate;
 using cyrelor.Domain.Entities.UserAggregate;
-using cyrelor.Domain.Exceptions;
 using cyrelor.Domain.Repositories;
-using cyrelor.Domain.ViewModels;
 using cyrelor.Infrastructure.BackgroundJobs;
-using cyrelor.Infrastructure.Commands;
 using cyrelor.Shared;
-using cyrelor.Shared.Repository;
+using cyrelor.Shared.Enums;
+using cyrelor.Shared.Enums.User;
 using System;
 using System.Linq.Expressions;
 using UserAssignedClaims = cyrelor.Infrastructure.BackgroundJobs.ClaimAssignmentJob.UserAssignedClaims;
@@ -26,7 +21,7 @@ namespace cyrelor.Infrastructure.Data.Repositories;
 
 public partial class ClaimRepository : IClaimRepository
 {
-    public async Task AssignClaimToUsersAsync(Guid? appmoduleId)
+    public async Task AssignClaimsToUsersAsync(List<Claim> Claims, Guid? appmoduleId = null)
     {
         var appModuleTitle = "";
         if (appmoduleId.HasValue)
@@ -35,7 +30,7 @@ public partial class ClaimRepository : IClaimRepository
         }
         // Only claims whose import has completed are considered; this replaces the Claims list on
         // the instance.
-        Claims = Claims.Where(x => x.ClaimStatus == ClaimStatus.ImportCompleted).ToList();
+        Claims = Claims.Where(x => x.ClaimStatus == ClaimStatusEnum.ImportCompleted).ToList();
 
         var userAssignmentList = new List<ClaimAssignment>();
         var claimNote = new List<Note>();
@@ -45,7 +40,7 @@ public partial class ClaimRepository : IClaimRepository
         // Users on a full-day leave that covers today's UTC date are excluded. Users on a half-day
         // leave stay in the pool.
         var users = await _dbContext.Users
-            .Where(u => u.Status == 1 && 
+            .Where(u => u.Status == UserStatus.Active && 
             !u.IsDeleted && 
             u.RoleId != Guid.Parse("5DD9A762-4FC8-4DC5-B1EB-4B3E919DA27A") && 
             u.TenantId == _tenantProvider.GetCurrentTenantId()
@@ -70,7 +65,7 @@ public partial class ClaimRepository : IClaimRepository
                 // not yet in the Assigned status.
                 var assignedClaims = await _dbContext.ClaimAssignments
                     .Include(x => x.Claim)
-                    .Where(ca => !ca.IsDeleted && ca.AssignedUserId == user.Id && ca.Status.ToLower() == "pending" && ca.CreatedAt.Date == DateTime.UtcNow.Date && ca.Claim.ClaimStatus != ClaimStatus.Assigned)
+                    .Where(ca => !ca.IsDeleted && ca.AssignedUserId == user.Id && ca.Status.ToLower() == "pending" && ca.CreatedAt.Date == DateTime.UtcNow.Date && ca.Claim.ClaimStatus != ClaimStatusEnum.Assigned)
                     .Include(ca => ca.Claim)
                     .ToListAsync();
 
@@ -81,8 +76,7 @@ public partial class ClaimRepository : IClaimRepository
                     PayerTypes = user.UserPayerTypes.Select(x => new EmbeddedValueDto()
                     {
                         Id = x.PayerTypeId,
-                        Description = x.PayerType.Description,
-                        Title = x.PayerType.Title
+                        Value = x.PayerType.FieldValue
                     }).ToList(),
                     RoleId = user.RoleId.Value,
                     IsHalfLeave = user.UserLeaves != null && user.UserLeaves.Any() ? user.UserLeaves.Where(leave => !leave.IsHalfLeave).FirstOrDefault().IsHalfLeave : false,

@@ -1,17 +1,10 @@
 using cyrelor.Domain.Entities;
 using cyrelor.Domain.Entities.ClaimAggregate;
-using cyrelor.Domain.Entities.ClaimConfigAggregate;
-using cyrelor.Domain.Entities.PermissionAggregate;
 using cyrelor.Domain.Repositories;
 using cyrelor.Domain.Entities.UserAggregate;
 using cyrelor.Infrastructure.Data.Context;
 using cyrelor.Infrastructure.Extensions;
-using cyrelor.Infrastructure.Security.Constants;
 using cyrelor.Infrastructure.Security.CurrentUserExtract;
-using cyrelor.Shared.DataTransferObjects.PagedResults;
-using cyrelor.Shared.Dto.DashboardAggregate.WidgetAggregate.Claim;
-using cyrelor.Shared.DataTransferObjects;
-using cyrelor.Shared.DataTransferObjects.Tenant;
 using cyrelor.Shared.Enums;
 using cyrelor.Shared.Extensions;
 using cyrelor.Shared.Utility;
@@ -27,7 +20,6 @@ using System.Text.Encodings.Web;
 using System.Text.Json;
 using System.Threading.Tasks;
 using OrderByEnums = cyrelor.Shared.Enums.OrderByEnums;
-using GroupByEnums = cyrelor.Shared.Dto.DashboardAggregate.GroupByEnums;
 namespace cyrelor.Infrastructure.Data.Repositories
 {
     public partial class ClaimRepository : IClaimRepository
@@ -86,13 +78,13 @@ namespace cyrelor.Infrastructure.Data.Repositories
                 Guid? practiceDivisionId = null;
                 Guid? locationId = null;
 
-                await GetClaimConfigurationRules(
-                    appModuleId,
+                await GetPagedClaimConfigurationRules(
                     null,
-                    practiceDivisionId,
+                    OrderByEnums.SegregationRulesOrderBy.NoSort,
+                    true,
                     locationId,
-                    OrderByEnums.SegregationRulesOrderBy.order,
-                    true
+                    appModuleId,
+                    practiceDivisionId
                 );
 
                 await _dbContext.PayerTypes.FilterByTenant(_tenantProvider).ToListAsync();
@@ -357,8 +349,8 @@ namespace cyrelor.Infrastructure.Data.Repositories
                 // parsed claims, not what was stored.
                 insARRecord.ImportedClaims = _allNewClaims;
                 List<ClaimConfigurationRuleField> claimConfigurationRuleFields = await GetClaimConfigurationFieldDetail(
-                            configurationField: "payer type",
-                            appModuleId: appModuleId);
+                            fieldName: "payer type",
+                            appModuleid: appModuleId);
 
                 // Counting and the unidentified list only run when a "payer type" configuration
                 // field exists for this module. Otherwise UnIdentifiedClaims is left as it was.

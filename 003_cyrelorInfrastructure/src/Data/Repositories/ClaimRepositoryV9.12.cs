@@ -207,27 +207,6 @@ namespace cyrelor.Infrastructure.Data.Repositories
         }
 
         /// <summary>
-        /// Loads one claim with its status, reason, steps, department, service lines, notes and
-        /// assignments. A claim of another tenant is never returned. An unknown id or a foreign
-        /// tenant gives null.
-        /// </summary>
-        public async Task<Claim> GetClaimById(Guid id)
-        {
-            var selectedClaim = _context.Claims
-                                  .Include(clm => clm.ClaimConfigurationStatus)
-                                  .Include(clm => clm.ClaimConfigurationReason)
-                                  .Include(clm => clm.ResolutiveStep)
-                                  .Include(clm => clm.TransferredDepartment)
-                                  .Include(clm => clm.ServiceLines)
-                                  .Include(clm => clm.Notes)
-                                  .Include(clm => clm.ClaimFollowUpAssignment)
-                                  .Include(clm => clm.ClaimAssignments)
-                                  .Where(clm => clm.Id == id && clm.TenantId == _tenantProvider.GetCurrentTenantId()) 
-                                  .FirstOrDefault();
-            return selectedClaim;
-        }
-
-        /// <summary>
         /// Records a disposition on one claim of the current tenant in a single transaction. It
         /// returns the saved-row count from the first save, plus the reject-reason template text,
         /// or null when the claim has no completion reject reason with a matching completion

@@ -18,5 +18,7 @@ public enum PermissionVisibilityLevel
   /// Other names the code gives the two levels.
   /// </summary>
   OnlyMyProfile=Self,
-  Level1=All
+  Level1=All,
+  Same=Self,
+  Global=All
 }
