@@ -114,6 +114,11 @@ public static class DependencyInjectionRegister
             services.AddScoped<TokenService>();
         }
 
+        // Empty for Stripe; a stand-in's address otherwise. Set after ApiKey, which clears the
+        // client; the services DI builds (parameterless) use this client.
+        var apiBase = configuration["StripeOptions:ApiBase"];
+        if (!string.IsNullOrEmpty(apiBase))
+            StripeConfiguration.StripeClient = new StripeClient(StripeConfiguration.ApiKey, apiBase: apiBase);
 
         // StripePaymentService is registered in both modes, after the Stripe services it can take
         // from the container.
