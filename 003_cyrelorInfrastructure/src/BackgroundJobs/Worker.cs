@@ -144,11 +144,11 @@ public class Worker : BackgroundService
         using var scope = _serviceProvider.CreateScope();
         var dbContext = scope.ServiceProvider.GetRequiredService<DatabaseContext>();
 
-        // Settings rows with an empty tenant id are left out; ToDictionaryAsync throws if two rows
-        // share a tenant id.
+        // Settings rows with an empty tenant id are left out. Settings are per user, so a tenant
+        // with several takes one of their time zones.
         return await dbContext.Settings.AsNoTracking()
             .Where(s => s.TenantId != Guid.Empty)
-            .Select(s => new { s.TenantId, s.Timezone })
+            .GroupBy(s => s.TenantId).Select(g => new { TenantId = g.Key, Timezone = g.Min(s => s.Timezone) })
             .ToDictionaryAsync(
                 s => s.TenantId,
                 s => s.Timezone,

@@ -238,7 +238,8 @@ namespace cyrelor.Infrastructure.BackgroundJobs.ClaimAssignmentJob
                     // AssignClaimsToUsers uses its own scope and context, so the new assignments
                     // are saved there. This happens before the cleared watch flags are saved
                     // below, and each save succeeds or fails on its own.
-                    await AssignClaimsToUsers(claims);
+                    foreach (var tenantClaims in claims.GroupBy(c => c.TenantId))
+                        await AssignClaimsToUsers(tenantClaims.ToList());
                 }
 
                 if (expiredWatches.Count > 0)
@@ -350,8 +351,8 @@ namespace cyrelor.Infrastructure.BackgroundJobs.ClaimAssignmentJob
         }
 
         /// <summary>
-        /// Assigns only the given claims, for example those from expired follow-up watches. Uses
-        /// the first tenant id that the Tenants query returns.
+        /// Assigns only the given claims, for example those from expired follow-up watches, under
+        /// the rules of the first claim's tenant.
         /// </summary>
         public async Task AssignClaimsToUsers(List<Claim> claims)
         {
@@ -365,7 +366,7 @@ namespace cyrelor.Infrastructure.BackgroundJobs.ClaimAssignmentJob
                 StartedAt = DateTime.UtcNow,
             };
 
-                var tenantId = await context.Tenants.Select(t => t.Id).FirstOrDefaultAsync();
+                var tenantId = claims.Select(c => c.TenantId).FirstOrDefault();
                 var approvalManagements = await context.ApprovalManagements.Where(x => !x.IsDeleted).ToListAsync();
                 await AssignClaimsBasedOnClaimList(context, claims, tenantId, approvalManagements, backgroundJob);
             Console.WriteLine("Message: Job completed!");
