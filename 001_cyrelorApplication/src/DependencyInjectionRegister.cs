@@ -1,6 +1,7 @@
 using FluentValidation;
 using Microsoft.Extensions.DependencyInjection;
 using Scrutor;
+using cyrelor.Application.Services;
 using cyrelor.Shared.Abstractions;
 using System.Diagnostics.CodeAnalysis;
 using System.Reflection;
@@ -36,6 +37,8 @@ public static class DependencyInjectionRegister
             .UsingRegistrationStrategy(RegistrationStrategy.Skip)
             .AsImplementedInterfaces()
             .WithScopedLifetime());
+        // Injected by class, not by interface, into AuthenticationService.
+        services.AddScoped<DecryptionService>();
 
         return services;
     }

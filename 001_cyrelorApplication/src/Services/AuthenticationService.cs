@@ -175,7 +175,7 @@ public class AuthenticationService : IAuthenticationService, IAppService
             _userRepository.Update(user);
             await _uow.CommitAsync();
             return ApiResult<TokenResponse>.ResponseSuccess(
-                new(accessToken,
+                new TokenResponse(accessToken,
                     createdAt,
                     expiresAt,
                     refreshToken,
@@ -238,7 +238,7 @@ public class AuthenticationService : IAuthenticationService, IAppService
             _userRepository.Update(user);
             await _uow.CommitAsync();
             return ApiResult<TokenResponse>.ResponseSuccess(
-                new(accessToken,
+                new TokenResponse(accessToken,
                     createdAt,
                     expiresAt,
                     newRefreshToken,
@@ -414,7 +414,7 @@ public class AuthenticationService : IAuthenticationService, IAppService
                     IsPasswordSet = !string.IsNullOrEmpty(userInfo.HashedPassword)
                 }, $"Your account has already been verified.");
             }
-            var _adminRole=_context.Roles.Where(r=>r.Name=="Admin").SingleOrDefault();
+            var _adminRole=_context.Roles.Where(r=>r.Name=="Admin" && r.TenantId == userInfo.TenantId).SingleOrDefault();
             userInfo.Status = UserStatus.Confirmed;
             // Users whose role is not the Admin role get default settings on verification. The
             // Admin branch, and users without a role, raise AccountVerified instead.

@@ -1,7 +1,5 @@
 using MediatR;
-using cyrelor.Application.Extentions;
 using cyrelor.Domain.Entities.UserAggregate.Events.LoginEvents;
-using cyrelor.Domain.Entities.UserAggregate.Events.UserSignUpEvents;
 using cyrelor.Domain.Interfaces;
 using System.Collections.Immutable;
 using System.Reflection;

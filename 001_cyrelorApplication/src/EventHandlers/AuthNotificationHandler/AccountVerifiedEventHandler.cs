@@ -1,5 +1,4 @@
 using MediatR;
-using cyrelor.Application.Extentions;
 using cyrelor.Domain.Entities.UserAggregate.Events.LoginEvents;
 using cyrelor.Domain.Interfaces;
 using System.Collections.Immutable;

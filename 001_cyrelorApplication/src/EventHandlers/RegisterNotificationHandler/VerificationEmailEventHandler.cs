@@ -5,7 +5,6 @@ using Microsoft.Extensions.Hosting;
 using cyrelor.Domain.Entities.ClaimAggregate.Events;
 using cyrelor.Domain.Entities.UserAggregate.Events.RegisterAccountEvents;
 using cyrelor.Domain.Interfaces;
-using cyrelor.Infrastructure.Mail.Service;
 using System.Reflection;
 
 namespace cyrelor.Application.EventHandlers.RegisterNotificationHandler;

@@ -2,7 +2,6 @@ using Microsoft.Extensions.Configuration;
 using MediatR;
 using cyrelor.Domain.Entities.ClaimAggregate.Events;
 using cyrelor.Domain.Interfaces;
-using cyrelor.Infrastructure.Mail.Service;
 using System.Reflection;
 using cyrelor.Domain.Entities.UserAggregate;
 using cyrelor.Domain.Entities.UserAggregate.Events.RegisterAccountEvents;

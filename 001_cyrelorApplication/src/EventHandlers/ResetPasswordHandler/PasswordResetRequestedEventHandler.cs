@@ -5,7 +5,6 @@ using Microsoft.Extensions.Hosting;
 using cyrelor.Domain.Entities.ClaimAggregate.Events;
 using cyrelor.Domain.Entities.UserAggregate.Events.ResetPasswordEvents;
 using cyrelor.Domain.Interfaces;
-using cyrelor.Domain.Settings;
 using System.Reflection;
 
 namespace cyrelor.Application.EventHandlers.ResetPasswordHandler;

@@ -1,5 +1,6 @@
 using MediatR;
 using cyrelor.Domain.Entities.UserAggregate.Events;
+using UserEvents = cyrelor.Domain.Entities.UserAggregate.Events.UserEvents;
 using cyrelor.Domain.Interfaces;
 using System.Reflection;
 

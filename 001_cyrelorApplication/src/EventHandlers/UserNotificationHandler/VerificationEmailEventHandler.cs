@@ -4,8 +4,8 @@ using Microsoft.Extensions.Configuration;
 using Microsoft.Extensions.Hosting;
 using cyrelor.Domain.Entities.UserAggregate.Events.ResetPasswordEvents;
 using cyrelor.Domain.Entities.UserAggregate.Events;
+using UserEvents = cyrelor.Domain.Entities.UserAggregate.Events.UserEvents;
 using cyrelor.Domain.Interfaces;
-using cyrelor.Domain.Settings;
 using System.Reflection;
 
 namespace cyrelor.Application.EventHandlers.UserNotificationHandler;

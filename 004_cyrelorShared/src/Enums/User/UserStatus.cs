@@ -13,4 +13,10 @@ public enum UserStatus
 
   [Display(Name = "Active")]
   Active = 1,
+
+  /// <summary>
+  /// Another name of Active: verification and reset set Confirmed, login asks IsActive().
+  /// </summary>
+  [Display(Name = "Active")]
+  Confirmed = Active,
 }

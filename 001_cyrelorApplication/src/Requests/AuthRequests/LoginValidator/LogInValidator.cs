@@ -1,5 +1,4 @@
 using FluentValidation;
-using cyrelor.Application.Exceptions;
 using cyrelor.Application.Services;
 using cyrelor.Shared;
 using cyrelor.Shared.Constants;

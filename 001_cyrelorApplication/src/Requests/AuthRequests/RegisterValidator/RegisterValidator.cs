@@ -1,10 +1,8 @@
 using FluentValidation;
 using Microsoft.EntityFrameworkCore;
-using cyrelor.Application.Exceptions;
 using cyrelor.Shared;
 using cyrelor.Shared.Constants;
 using cyrelor.Shared.Extensions;
-using cyrelor.Shared.Helpers.Validate;
 using cyrelor.Shared.Messages;
 
 namespace cyrelor.Application.Requests.AuthRequests.RegisterValidator;

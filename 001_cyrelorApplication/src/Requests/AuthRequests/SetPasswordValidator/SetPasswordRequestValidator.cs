@@ -1,8 +1,6 @@
 using FluentValidation;
-using cyrelor.Application.Exceptions;
 using cyrelor.Application.Requests.AuthRequests.ResetPasswordValidator;
 using cyrelor.Shared.Constants;
-using cyrelor.Shared.Exceptions;
 
 namespace cyrelor.Application.Requests.AuthRequests.SetPasswordValidator;
 
