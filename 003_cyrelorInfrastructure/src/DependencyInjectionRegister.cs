@@ -25,6 +25,7 @@ using cyrelor.Infrastructure.Extensions;
 using cyrelor.Infrastructure.CloudStorage;
 using cyrelor.Infrastructure.PaymentService;
 using cyrelor.Infrastructure.Data.Context;
+using cyrelor.Infrastructure.FileParsers;
 using cyrelor.Shared.AppSettings;
 using Microsoft.EntityFrameworkCore;
 using Microsoft.Extensions.Options;
@@ -199,6 +200,7 @@ public static class DependencyInjectionRegister
             .UsingRegistrationStrategy(RegistrationStrategy.Skip)
             .AsImplementedInterfaces()
             .WithScopedLifetime());
+        services.AddScoped<ICsvParser, CsvParser>();
 
         return services;
     }

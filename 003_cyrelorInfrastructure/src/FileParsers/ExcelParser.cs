@@ -44,7 +44,7 @@ namespace cyrelor.Infrastructure.FileParsers
                 string payerType = string.Empty;
                 // Routing rules for this module are loaded once and checked against every row. A
                 // rule that matches leaves its Id on claim.RuleID.
-                var result = await _claimRepository.GetClaimConfigurationRules(appModuleId: appModuleId, segregationRuleRequestPram: null, sourceModuleId: null, reasonCodeGroupId: null, orderByEnums: 0, pageRequest: true);
+                var result = await _claimRepository.GetClaimConfigurationRules(appModuleId: appModuleId, request: null, ruleId: null, userId: null, orderBy: 0, orderByDesc: true);
                 #endregion
                 #region ClaimConfigurationRulesV2
                 // These are the configured field values that a row's "Payer Type" text is matched
@@ -446,7 +446,7 @@ namespace cyrelor.Infrastructure.FileParsers
             try
             {
                 #region Get Rules  
-                var result = await _claimRepository.GetClaimConfigurationRules(appModuleId: appModuleId, segregationRuleRequestPram: null, sourceModuleId: null, reasonCodeGroupId: null, orderByEnums: 0, pageRequest: true);
+                var result = await _claimRepository.GetClaimConfigurationRules(appModuleId: appModuleId, request: null, ruleId: null, userId: null, orderBy: 0, orderByDesc: true);
                 #endregion
 
                 #region ClaimConfigurationRulesV2

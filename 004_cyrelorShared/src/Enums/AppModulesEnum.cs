@@ -17,4 +17,7 @@ public enum AppModulesEnum
   PatientARManagement = 9,
   AppealsProcessing = 10,
   MVAArbitrationAndLitigation = 11,
+  AR_D1_INS = InsuranceARD1,
+  AR_D2_INS = InsuranceARD2,
+  AR_D1_PAT = PatientARManagement,
 }

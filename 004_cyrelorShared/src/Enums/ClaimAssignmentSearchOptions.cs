@@ -8,5 +8,7 @@ namespace cyrelor.Shared.Enums;
     Id,
     ImportedClaims,
     ImportedBy,
-    ImportedAt
+    ImportedAt,
+    Date = ImportedAt,
+    Amount
   }

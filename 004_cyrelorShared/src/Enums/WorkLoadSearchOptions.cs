@@ -7,5 +7,7 @@ public enum WorkLoadSearchOptions
   {
     All,
     RoleName,
-    ModuleName
+    ModuleName,
+    None = All,
+    AppModuleName = ModuleName
   }

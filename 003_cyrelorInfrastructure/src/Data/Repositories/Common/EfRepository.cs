@@ -13,7 +13,7 @@ namespace cyrelor.Infrastructure.Data.Repositories.Common
     /// shared context, and the add, update and remove calls only stage changes until the context is
     /// saved elsewhere.
     /// </summary>
-    public class EfRepository<T> : IAsyncRepository<T> where T : class
+    public class EfRepository<T> : IAsyncRepository<T> where T : class, IAggregateRoot
     {
         private readonly DatabaseContext _dbContext;
 
@@ -59,6 +59,16 @@ namespace cyrelor.Infrastructure.Data.Repositories.Common
         {
             return await (readOnly ? _dbContext.Set<T>().AsNoTracking() : _dbContext.Set<T>())
                 .AnyAsync(predicate);
+        }
+
+        public void Add(T entity)
+        {
+            _dbContext.Set<T>().Add(entity);
+        }
+
+        public void AddRange(IEnumerable<T> entities)
+        {
+            _dbContext.Set<T>().AddRange(entities);
         }
 
         public async Task AddAsync(T entity)

@@ -1,0 +1,153 @@
+using System.ComponentModel.DataAnnotations;
+using System.IdentityModel.Tokens.Jwt;
+using System.Security.Claims;
+using Claim = System.Security.Claims.Claim;
+using Microsoft.AspNetCore.Http;
+using Microsoft.EntityFrameworkCore;
+using Microsoft.Extensions.DependencyInjection;
+using OfficeOpenXml;
+using SixLabors.ImageSharp;
+using SixLabors.ImageSharp.PixelFormats;
+using cyrelor.Domain.Entities.ClaimAggregate;
+using cyrelor.Domain.Entities.RolePermissionAggregate;
+using cyrelor.Domain.Entities.UserAggregate.ValueObjects;
+using cyrelor.Domain.Interfaces;
+using cyrelor.Domain.Repositories;
+using cyrelor.Domain.ValueObjects;
+using cyrelor.Infrastructure.Data.Context;
+using cyrelor.Infrastructure.ValidationAttributes;
+using cyrelor.Shared.Abstractions;
+
+namespace cyrelor.Tests;
+
+[Collection("program")]
+public class InfrastructureTests(ProgramFixture program)
+{
+    private static readonly Guid AdminRoleId = Guid.Parse("5DD9A762-4FC8-4DC5-B1EB-4B3E919DA27A");
+
+    private static Claim[] User(Guid userId, Guid tenantId) =>
+        [new(ClaimTypes.NameIdentifier, userId.ToString()), new("TenantId", tenantId.ToString())];
+
+    [Fact]
+    public async Task A_password_hash_compares_to_its_text_and_a_token_carries_its_claims_and_lifetime()
+    {
+        await using var scope = program.Scope();
+        var hashes = scope.ServiceProvider.GetRequiredService<IHashService>();
+        var tokens = scope.ServiceProvider.GetRequiredService<ITokenClaimsService>();
+
+        var hash = hashes.Hash("Pa55word!");
+        Assert.True(hashes.Compare("Pa55word!", hash));
+        Assert.False(hashes.Compare("pa55word!", hash));
+
+        var (token, createdAt, expiresAt) = tokens.GenerateAccessToken([new("TenantId", "t-1"), new("RoleName", "Admin")], 5000);
+        var jwt = new JwtSecurityTokenHandler().ReadJwtToken(token);
+        Assert.Equal("t-1", jwt.Claims.Single(c => c.Type == "TenantId").Value);
+        Assert.Equal("Admin", jwt.Claims.Single(c => c.Type == "RoleName").Value);
+        Assert.Equal(createdAt.AddSeconds(5000), expiresAt);
+        Assert.Equal(expiresAt, jwt.ValidTo, TimeSpan.FromSeconds(1));
+        Assert.NotEqual(tokens.GenerateRefreshToken(), tokens.GenerateRefreshToken());
+    }
+
+    [Fact]
+    public async Task The_repositories_find_the_seeded_admin_and_the_main_modules_of_its_role()
+    {
+        await using var scope = program.Scope(User(ProgramFixture.SeedAdminId, ProgramFixture.SeedTenantId));
+        var users = scope.ServiceProvider.GetRequiredService<IUserRepository>();
+        var context = scope.ServiceProvider.GetRequiredService<DatabaseContext>();
+
+        Assert.Equal(ProgramFixture.SeedAdminId, (await users.GetByEmailAsync(new Email("admin@yopmail.com")))!.Id);
+        Assert.Equal(ProgramFixture.SeedAdminId, (await users.GetByUsernameAsync(new Username(" Admin")))!.Id);
+        Assert.True(await users.CheckIfEmailExistsAsync(new Email("admin@yopmail.com")));
+        Assert.False(await users.CheckIfEmailExistsAsync(new Email("nobody@yopmail.com")));
+
+        var modules = await scope.ServiceProvider.GetRequiredService<IAppModuleRepository>().GetMainModulesByRoleId(AdminRoleId);
+        var expected = await context.AppModules
+            .Where(m => m.TenantId == ProgramFixture.SeedTenantId && m.IsMainModule && m.IsActive)
+            .OrderBy(m => m.Index).Select(m => m.Id).ToListAsync();
+        Assert.NotEmpty(expected);
+        Assert.Equal(expected, modules.Select(m => m.Id));
+
+        // These two read the request's user when the container creates them.
+        Assert.Empty(await scope.ServiceProvider.GetRequiredService<IWorkloadRepository>().GetWorkLoadManagement(Guid.NewGuid()));
+        Assert.Equal(0, await scope.ServiceProvider.GetRequiredService<IApprovalManagementRepository>().DeleteApprovalManagement(Guid.NewGuid()));
+    }
+
+    [Fact(Skip = "ExcelParser needs an IClaimRepository in the container: ClaimRepository (issue 5)")]
+    public async Task An_AR_workbook_comes_back_as_claims_per_charge_with_rules_and_payer_types_applied()
+    {
+        var tenantId = Guid.NewGuid();
+        await using var scope = program.Scope(User(ProgramFixture.SeedAdminId, tenantId));
+        var context = scope.ServiceProvider.GetRequiredService<DatabaseContext>();
+        var module = new AppModule { Title = "AR", IsMainModule = true };
+        context.AppModules.Add(module);
+        await context.SaveChangesAsync();
+        var commercial = new ClaimConfigurationRuleFieldValue { FieldValue = "Commercial", ModuleId = module.Id };
+        var clinicA = new ClaimConfigurationRuleFieldValue { FieldValue = "Clinic A", ModuleId = module.Id };
+        var practice = new ClaimConfigurationRuleField { FieldName = "Practice Name", ModuleId = module.Id, ClaimConfigurationRuleFieldValues = [clinicA] };
+        context.ClaimConfigurationRuleFields.AddRange(practice,
+            new ClaimConfigurationRuleField { FieldName = "Payer Type", ModuleId = module.Id, ClaimConfigurationRuleFieldValues = [commercial] });
+        await context.SaveChangesAsync();
+        var admin = await context.Users.SingleAsync(u => u.Id == ProgramFixture.SeedAdminId);
+        var rule = new ClaimConfigurationRule { Rule = "Clinic A", AppModuleId = module.Id, CreatedById = admin.Id, UpdatedBy = admin };
+        rule.ClaimConfigurationRuleDetail.Add(new ClaimConfigurationRuleDetail
+        {
+            ClaimConfigurationRuleFieldId = practice.Id, ClaimConfigurationRuleFieldValueId = clinicA.Id, Operation = "==", LogicalOperator = ""
+        });
+        context.ClaimConfigurationRules.Add(rule);
+        await context.SaveChangesAsync();
+
+        using var package = new ExcelPackage();
+        var sheet = package.Workbook.Worksheets.Add("AR");
+        object[][] rows =
+        [
+            ["Charge ID", "Practice Name", "Payer Type", "Charge Amount", "Insurance Balance", "Procedure Code"],
+            ["100", "Clinic A", "Commercial", "$10.00", "5", "99213"],
+            ["100", "Clinic A", "Commercial", "$20.00", "7", "99214"],
+            ["", "", "", "", "", ""],
+            ["200", "Clinic B", "Medicare", "$40.00", "0", "99215"]
+        ];
+        for (var r = 0; r < rows.Length; r++)
+            for (var c = 0; c < rows[r].Length; c++)
+                sheet.Cells[r + 1, c + 1].Value = rows[r][c];
+        var parser = scope.ServiceProvider.GetRequiredService<IFileParserService>();
+
+        var records = await parser.ProcessFileAsync(new MemoryStream(package.GetAsByteArray()), ".xlsx", Guid.Empty, admin, module.Id, [], null!);
+
+        Assert.Equal(["100", "200"], records.Claims.Select(c => c.ChargeID).Order());
+        var first = records.Claims.Single(c => c.ChargeID == "100");
+        Assert.Equal([30m, 12m, 2], [first.ChargeAmount, first.InsuranceBalance, first.ServiceLines.Count]);
+        Assert.Equal((rule.Id, commercial.Id), (first.RuleID, first.PayerTypeId));
+        Assert.Equal((Guid.Empty, (Guid?)null), (records.Claims.Single(c => c.ChargeID == "200").RuleID, records.Claims.Single(c => c.ChargeID == "200").PayerTypeId));
+        // The CSV parser is a placeholder: it reads nothing and gives an empty record set.
+        Assert.Empty((await parser.ProcessFileAsync(new MemoryStream("Charge ID\n100\n"u8.ToArray()), ".csv", Guid.Empty, admin, module.Id, [], null!)).Claims);
+        await Assert.ThrowsAsync<NotSupportedException>(() => parser.ProcessFileAsync(Stream.Null, ".XLSX", Guid.Empty, admin, module.Id, [], null!));
+    }
+
+    [Fact]
+    public async Task The_validation_attributes_accept_a_good_upload_and_refuse_what_their_rules_refuse()
+    {
+        await using var scope = program.Scope();
+        var context = new ValidationContext(new object(), scope.ServiceProvider, null);
+        string? Error(ValidationAttribute attribute, object? value) => attribute.GetValidationResult(value, context)?.ErrorMessage;
+
+        var image = Png("face.PNG", 2, 2);
+        Assert.Null(Error(new FileSizeAttribute(1048576), image));
+        Assert.Null(Error(new AllowedFileExtensionsAttribute([".png", ".jpg"]), image));
+        Assert.Null(Error(new ImageDimensionsAttribute { Width = 2, Height = 2 }, image));
+        Assert.Null(Error(new EmailExistsAttribute(), "someone.new@yopmail.com"));
+
+        var large = new FormFile(new MemoryStream(new byte[1048577]), 0, 1048577, "file", "large.png");
+        Assert.Equal("The file size cannot exceed 1 MB.", Error(new FileSizeAttribute(1048576), large));
+        Assert.Equal("Only the following file types are allowed: .png, .jpg.", Error(new AllowedFileExtensionsAttribute([".png", ".jpg"]), Png("face.gif", 2, 2)));
+        Assert.Equal("Image dimensions must be 2x2 pixels.", Error(new ImageDimensionsAttribute { Width = 2, Height = 2 }, Png("face.png", 3, 2)));
+        Assert.Equal("The email `admin@yopmail.com` has already been taken. Please try again with a different email.",
+            Error(new EmailExistsAttribute(), "admin@yopmail.com"));
+    }
+
+    private static FormFile Png(string name, int width, int height)
+    {
+        var stream = new MemoryStream();
+        using (var image = new Image<Rgba32>(width, height)) image.SaveAsPng(stream);
+        return new FormFile(stream, 0, stream.Length, "file", name);
+    }
+}
