@@ -17,6 +17,9 @@ public enum AppModulesEnum
   PatientARManagement = 9,
   AppealsProcessing = 10,
   MVAArbitrationAndLitigation = 11,
+  AR_D1_INS = InsuranceARD1,
+  AR_D2_INS = InsuranceARD2,
+  AR_D1_PAT = PatientARManagement,
   /// <summary>
   /// Other names the claim repository gives the two insurance AR divisions.
   /// </summary>
