@@ -82,6 +82,12 @@ public sealed class JobWorld
         claim.DateOfService = DateTime.UtcNow.Date.AddDays(claimId - 100);
         return claim;
     }
+
+    public static async Task Until(Func<Task<bool>> done, int seconds)
+    {
+        for (var end = DateTime.UtcNow.AddSeconds(seconds); !await done(); await Task.Delay(500))
+            Assert.True(DateTime.UtcNow < end, "Timed out");
+    }
 }
 
 /// <summary>The mails the SMTP stand-in keeps as .eml files.</summary>
@@ -100,12 +106,6 @@ public static class Mail
                     return message;
             }
         throw new Xunit.Sdk.XunitException($"No mail \"{subject}\" to {address}");
-    }
-
-    public static async Task Wait(Func<Task<bool>> done, int seconds)
-    {
-        for (var end = DateTime.UtcNow.AddSeconds(seconds); !await done(); await Task.Delay(500))
-            Assert.True(DateTime.UtcNow < end, "Timed out");
     }
 }
 
@@ -224,7 +224,7 @@ public class BackgroundJobTests(ProgramFixture program)
 
         using var scope = JobScope();
         var db = scope.ServiceProvider.GetRequiredService<DatabaseContext>();
-        await Mail.Wait(() => db.ClaimAssignments.AnyAsync(a => a.ClaimId == claim.Id), 60);
+        await JobWorld.Until(() => db.ClaimAssignments.AnyAsync(a => a.ClaimId == claim.Id), 60);
         Assert.True(await db.BackgroundJobs.AnyAsync(j => j.JobName == "RecurringClaimAssignment" && j.IsSucceeded && j.ClaimIds!.Contains(claim.Id.ToString())));
     }
 
@@ -232,16 +232,14 @@ public class BackgroundJobTests(ProgramFixture program)
     public async Task The_hourly_marketing_mail_reaches_every_user()
     {
         var w = await JobWorld.Make(program, users: 2);
-        using var scope = JobScope();
-        var everyone = await scope.ServiceProvider.GetRequiredService<DatabaseContext>().Users.Select(u => u.Email.Address).ToListAsync();
 
         // A second instance of the program's service: its timer fires at once, as the program's
         // did at start, before these users existed.
         var started = DateTime.UtcNow;
         using var service = ActivatorUtilities.CreateInstance<EmailBackgroundService>(program.Factory.Services);
         await service.StartAsync(CancellationToken.None);
-        foreach (var address in everyone)
-            Assert.Contains("Explore cyrelor", (await Mail.To(address, "Marketing - cyrelor", started)).HtmlBody);
+        foreach (var user in w.Users)
+            Assert.Contains("Explore cyrelor", (await Mail.To(user.Email.Address, "Marketing - cyrelor", started)).HtmlBody);
         await service.StopAsync(CancellationToken.None);
     }
 }
