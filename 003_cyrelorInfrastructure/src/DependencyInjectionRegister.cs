@@ -205,11 +205,15 @@ public static class DependencyInjectionRegister
 
     private static IServiceCollection AddRepositories(this IServiceCollection services)
     {
-        // Registers every class assignable to IRepository in this assembly under all the
-        // interfaces it implements.
+        // Registers every class assignable to IRepository, and every IAppService class (the
+        // parsers), in this assembly under all the interfaces it implements.
         services.Scan(scan => scan
             .FromCallingAssembly()
             .AddClasses(impl => impl.AssignableTo<IRepository>())
+            .UsingRegistrationStrategy(RegistrationStrategy.Skip)
+            .AsImplementedInterfaces()
+            .WithScopedLifetime()
+            .AddClasses(impl => impl.AssignableTo<IAppService>())
             .UsingRegistrationStrategy(RegistrationStrategy.Skip)
             .AsImplementedInterfaces()
             .WithScopedLifetime());
