@@ -80,7 +80,23 @@ namespace cyrelor.Application.Services
                         IsDeleted = false,
                         RoleId = item.RoleId,
                         UpdatedAt = null,
-                        UpdatedByID = null
+                        UpdatedByID = null,
+                        AppModuleId = item.AppModuleId,
+                        RuleName = item.RuleName,
+                        IsActive = item.IsActive,
+                        WorkLoadManagementRuleDetails = item.WorkLoadManagementRuleDetail.Select(detail => new WorkLoadManagementRuleDetail
+                        {
+                            ClaimConfigurationRuleFieldId = detail.ClaimConfigurationRuleFieldId,
+                            ClaimConfigurationRuleFieldValueId = detail.ClaimConfigurationRuleFieldValueId,
+                            Operation = detail.Operation,
+                            LogicalOperator = detail.LogicalOperator,
+                            DisplayOrder = detail.DisplayOrder,
+                            CreatedByID = _currentUser.GetCurrentUser().Id,
+                            CreatedAt = DateTime.Now,
+                            MinRangeValue = detail.MinRangeValue,
+                            MaxRangeValue = detail.MaxRangeValue,
+                            OtherFieldValue = detail.OtherFieldValue
+                        }).ToList()
                     });
                 }
 
@@ -115,8 +131,8 @@ namespace cyrelor.Application.Services
             var workloadManagementsResult = await _workLoadRepository.GetWorkLoadManagementRoleBased(_tenantProvider.GetCurrentTenantId(),request, startDate, endDate);
             var workloadManagements = new List<WorkLoadRoleBasedResponse>();
             // The repository page Data is cast to the DTO list type. If it holds any other type,
-            // the cast throws and nothing here catches it.
-            foreach (var item in (IList<cyrelor.Domain.Dto.WorkLoadManagementRoleBasedDto>)workloadManagementsResult.Data)
+            // the cast throws and nothing here catches it. An empty page has no Data: no rows.
+            foreach (var item in (IList<cyrelor.Domain.Dto.WorkLoadManagementRoleBasedDto>)workloadManagementsResult.Data ?? new List<cyrelor.Domain.Dto.WorkLoadManagementRoleBasedDto>())
             {
                 // Assigned modules are copied into the response shape as an array. A role with no
                 // modules gives an empty array.
@@ -312,7 +328,7 @@ namespace cyrelor.Application.Services
             }
             var workLoadResponse = new WorkLoadResponse(
                 workloadManagement.Id
-                , workloadManagement.RoleId, workloadManagement.RoleName,
+                , workloadManagement.RoleId, workloadManagement.RuleName,
                 workloadManagement.AppModuleId,
                 workloadManagement.CreatedAt,
                 workloadManagement.CreatedByID,

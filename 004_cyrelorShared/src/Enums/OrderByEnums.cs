@@ -296,7 +296,10 @@ public class OrderByEnums
         [Description("arwlm.CreatedAt")]
         CreatedAt,
         [Description("u.fullname")]
-        CreatedBy
+        CreatedBy,
+        None = NoSort,
+        Name = WorkLoadName,
+        FilterDay = CreatedAt
     }
     /// <summary>
     /// Enum for Payer types in orderby.

@@ -13,5 +13,6 @@ namespace cyrelor.Shared.Enums;
     CreatedAt,
     UpdatedAt,
     CreatedBy,
-    UpdatedByID
+    UpdatedByID,
+    RuleName
   }

@@ -51,7 +51,9 @@ namespace cyrelor.Infrastructure.Data.Repositories
                 using var transaction = await _context.Database.BeginTransactionAsync();
                 try
                 {
-                    var items = await _context.WorkLoadManagementRules.Where(p => p.TenantId == tenantId).ToListAsync();
+                    var items = await _context.WorkLoadManagementRules.Include(p => p.WorkLoadManagementRuleDetails).Where(p => p.TenantId == tenantId).ToListAsync();
+                    // Deletes don't cascade in this model: the details go first, with their rules.
+                    _context.WorkLoadManagementRuleDetails.RemoveRange(items.SelectMany(p => p.WorkLoadManagementRuleDetails));
                     _context.WorkLoadManagementRules.RemoveRange(items);
                     // Saving the removal first detaches the deleted entities, so incoming rules
                     // that reuse their keys can be tracked without a key conflict.
@@ -196,7 +198,7 @@ namespace cyrelor.Infrastructure.Data.Repositories
 
             // 2) run your paged search for roles
             var result = await _context.Roles
-                .Where(r => r.AssignedRoleAppModules != null && r.Name.ToLower().Trim() != "admin")
+                .Where(r => r.TenantId == tenantId && r.AssignedRoleAppModules != null && r.Name.ToLower().Trim() != "admin")
                 .AsQueryable()
                 .ToSearchPageAsync(searchPageRequest, filterExp);
 
@@ -319,6 +321,7 @@ namespace cyrelor.Infrastructure.Data.Repositories
                     RoleName = _context.Roles.Where(p => p.Id == obj.RoleId).Select(p => p.Name).FirstOrDefault(),
                     UpdatedAt = obj.UpdatedAt,
                     UpdatedByID = obj.UpdatedByID,
+                    IsActive = obj.IsActive,
                     WorkLoadManagementRuleDetails = obj.WorkLoadManagementRuleDetails.Select(detail => new WorkLoadManagementRuleDetailsDto
                     {
                         ClaimConfigurationRuleFieldId = detail.ClaimConfigurationRuleFieldId,
@@ -379,6 +382,7 @@ namespace cyrelor.Infrastructure.Data.Repositories
                     UpdatedByID = obj.UpdatedByID,
                     CreatedByName = obj.CreatedBy.FullName,
                     RuleName = obj.RuleName,
+                    IsActive = obj.IsActive,
 
                     WorkLoadManagementRuleDetails = obj.WorkLoadManagementRuleDetails.Select(detail => new WorkLoadManagementRuleDetailsDto
                     {
@@ -412,7 +416,7 @@ namespace cyrelor.Infrastructure.Data.Repositories
         /// </summary>
         public async Task<bool> DeleteWorkloadRule(Guid id)
         {
-            var entity = await _context.WorkLoadManagementRules.FirstOrDefaultAsync(p => p.Id == id && p.TenantId == _tenantProvider.GetCurrentTenantId());
+            var entity = await _context.WorkLoadManagementRules.Include(p => p.WorkLoadManagementRuleDetails).FirstOrDefaultAsync(p => p.Id == id && p.TenantId == _tenantProvider.GetCurrentTenantId());
             if (entity != null)
             {
                 entity.IsDeleted = true;

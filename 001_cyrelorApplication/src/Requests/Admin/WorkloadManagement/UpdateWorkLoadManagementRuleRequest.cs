@@ -1,5 +1,4 @@
 using FluentValidation;
-using cyrelor.Domain.Entities.Admin.AppModule;
 using cyrelor.Shared;
 using cyrelor.Shared.Messages;
 using System;
