@@ -1,7 +1,7 @@
 using cyrelor.Shared.Abstractions;
 using cyrelor.Application.Requests.Claim;
 using cyrelor.Shared.Enums;
-using cyrelor.Shared.Enums.OrderByEnums;
+using static cyrelor.Shared.Enums.OrderByEnums;
 using cyrelor.Shared.Extensions;
 using cyrelor.Shared.Result;
 using System;

@@ -5,28 +5,20 @@ using cyrelor.Application.Interfaces;
 using cyrelor.Application.Requests.User;
 using cyrelor.Domain.Entities.UserAggregate;
 using cyrelor.Infrastructure.CloudStorage;
-using cyrelor.Infrastructure.Common;
-using cyrelor.Infrastructure.Contracts;
 using cyrelor.Infrastructure.Data;
 using cyrelor.Infrastructure.Data.Context;
 using cyrelor.Infrastructure.Extensions;
-using cyrelor.Infrastructure.MessageBroker;
 using cyrelor.Infrastructure.Security.CurrentUserExtract;
-using cyrelor.Infrastructure.Security.Identity;
-using cyrelor.Infrastructure.Security.Tokens;
 using cyrelor.Shared.Abstractions;
 using cyrelor.Shared.Extensions;
 using cyrelor.Shared.Result;
 using cyrelor.Shared.Enums;
-using cyrelor.Domain.Entities.CustomerAggregate;
 using cyrelor.Domain.Entities;
 using System.Linq.Expressions;
-using cyrelor.Application.Responses.Customer;
 using cyrelor.Application.Requests.Claim;
 using cyrelor.Domain.Entities.ClaimAggregate;
 using cyrelor.Application.Responses.ClaimResponse;
-using cyrelor.Infrastructure.ACL;
-using cyrelor.Shared.Enums.OrderByEnums;
+using static cyrelor.Shared.Enums.OrderByEnums;
 
 namespace cyrelor.Application.Services
 {
@@ -114,7 +106,7 @@ namespace cyrelor.Application.Services
                 return ApiResult.ResponseBadRequest("No document found with the id specified!");
             }
 
-            var downloadFile = await _fileStorageService.GetFileUrlAsync(filePath, 30);
+            dynamic downloadFile = await _fileStorageService.GetFileUrlAsync(filePath, 30);
             if (downloadFile.Status == 200)
             {
                 return ApiResult.ResponseSuccess(downloadFile.Location);
@@ -130,7 +122,7 @@ namespace cyrelor.Application.Services
             try
             {
   
-                var filterSearchPage = request.MapToSearchPage();
+                var filterSearchPage = request.MapToSearchPage<ClaimDocument, ClaimDocumentSearchOptions>();
                 var userId = _currentUserProvider.GetCurrentUser().Id;                
                 DateTime.TryParse(request.SearchTerm, out DateTime dateSearchTerm);
                 dateSearchTerm = (request.FilterBy == ClaimDocumentSearchOptions.CreatedAt ? dateSearchTerm : DateTime.MinValue).Date;

@@ -7,7 +7,8 @@ using cyrelor.Infrastructure.Data.Context;
 using cyrelor.Infrastructure.Extensions;
 using cyrelor.Infrastructure.Security.CurrentUserExtract;
 using cyrelor.Shared.Abstractions;
-using cyrelor.Shared.Enums.OrderByEnums;
+using static cyrelor.Shared.Enums.OrderByEnums;
+using cyrelor.Shared.Extensions;
 using cyrelor.Shared.Result;
 
 namespace cyrelor.Application.Services;
@@ -228,94 +229,6 @@ public partial class ClaimService : IClaimService, IAppService
         }
     }
 
-    /// <summary>
-    /// Lists the statuses of one module within the current tenant, ordered by the requested field
-    /// and direction, and wraps them in a search-page response.
-    /// </summary>
-    public async Task<ApiResult<Shared.Extensions.SearchPageResponse<Shared.Enums.ClaimsStatusesSearchOptions>>> GetClaimsStatusesByFilter(Shared.Extensions.SearchPageRequest<Shared.Enums.ClaimsStatusesSearchOptions> request, Guid moduleId, GetClaimStatusOrderBy orderBy, bool orderByDesc = true)
-    {
-        try
-        {
-            var result1 = _context.ClaimsConfigurationStatus.Where(c => c.AppModuleId == moduleId)
-                .FilterByTenant(_tenantProvider).AsQueryable();
-
-           
-            // Any orderBy value outside Name, UpdatedAt and CreatedAt falls back to newest
-            // CreatedAt first, whichever direction is asked for.
-            if (orderByDesc == false)
-            {
-                result1 = orderBy switch
-                {
-                    GetClaimStatusOrderBy.Name => result1.OrderBy(o => o.Name),
-                    GetClaimStatusOrderBy.UpdatedAt => result1.OrderBy(o => o.UpdatedAt),               
-                    GetClaimStatusOrderBy.CreatedAt => result1.OrderBy(o => o.CreatedAt),
-
-                    _ => result1.OrderByDescending(o => o.CreatedAt)
-                };
-            }
-
-            else
-            {
-                result1 = orderBy switch
-                {
-                    GetClaimStatusOrderBy.Name => result1.OrderByDescending(o => o.Name),
-                    GetClaimStatusOrderBy.UpdatedAt => result1.OrderByDescending(o => o.UpdatedAt),
-                    GetClaimStatusOrderBy.CreatedAt => result1.OrderByDescending(o => o.CreatedAt),                   
-
-                    _ => result1.OrderByDescending(o => o.CreatedAt)
-                };
-            }
-
-            // Runs the ordered query and loads every matching status, so the response items are
-            // not limited to one page.
-            List<ClaimConfigurationStatus> list = result1.ToList();
-
-            if (!list.Any())
-            {
-                return ApiResult.ResponseNotFound("No Statuses Found!");
-            }
-            int count = list.Count();
-            var items = new List<ClaimsStatusResponse>();
-
-            foreach (var item in list)
-            {
-              
-
-                items.Add(new ClaimsStatusResponse
-                {
-                    Id = item.Id,
-                    Status = item.Name,
-                    CreatedById = item?.CreatedById ?? default,
-                    IsActive = item.isActive,
-                    UpdateBy = item?.UpdateById ?? default,
-                    CreatedAt = item.CreatedAt,
-                    UpdatedAt = item.UpdatedAt
-                });
-            }
-
-
-
-            // Paging fields in the response come from this second query over the same module and
-            // tenant filter with the caller's paging request, while Data is replaced below by
-            // every ordered item from the first query.
-            Shared.Extensions.SearchPage<ClaimConfigurationStatus, Shared.Enums.ClaimsStatusesSearchOptions>? response1 = await _context.ClaimsConfigurationStatus.Where(c => c.AppModuleId == moduleId)
-                .FilterByTenant(_tenantProvider).AsQueryable().ToSearchPageAsync(request.MapToSearchPage<ClaimConfigurationStatus, Shared.Enums.ClaimsStatusesSearchOptions>());
-
-
-            var response = response1.MapToSearchPageResponse();
-
-            // The response Data is the full ordered list built above, not the page read by the
-            // second query.
-            response.Data = items;
-
-            return ApiResult<ApiResult>.ResponseSuccess(response);
-
-        }
-        catch (Exception e)
-        {
-            return ApiResult.ResponseServerError(e.InnerException?.Message ?? e.Message);
-        }
-    }
 
     /// <summary>
     /// Returns one status by id within the current tenant.

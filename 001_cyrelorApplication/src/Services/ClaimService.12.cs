@@ -65,7 +65,7 @@ public partial class ClaimService : IClaimService, IAppService
         if (getUser is null)
             return ApiResult.ResponseUnauthorized("There is no active user session found. Please log in to continue.");
 
-        int result = await _claimRepository.UpdateFieldValue(id, fieldId, fieldValue);
+        int result = await _claimRepository.UpdateFieldValue(id, fieldId, fieldValue, null);
 
         if (result == 0)
             return ApiResult.ResponseFound("Payer type value not found.");
@@ -189,7 +189,7 @@ public partial class ClaimService : IClaimService, IAppService
 
             DateTime dateSearchTerm = request.FilterBy == TransferredDepartmentSearchOptions.Date && DateTime.TryParse(request.SearchTerm, out var d) ? d.Date : DateTime.MinValue;
 
-            var filter = request.FilterBy switch
+            Func<IQueryable<TransferredDepartment>, IQueryable<TransferredDepartment>> filter = request.FilterBy switch
             {
                 TransferredDepartmentSearchOptions.Department => (IQueryable<TransferredDepartment> q) => q.Where(r => r.Department.Contains(request.SearchTerm)),
                 TransferredDepartmentSearchOptions.Date => (IQueryable<TransferredDepartment> q) => q.Where(r => r.CreatedAt.Date.ToString().Contains(dateSearchTerm.Date.ToString())),
@@ -197,7 +197,7 @@ public partial class ClaimService : IClaimService, IAppService
             };
 
             var visibilityLevel = await _visibilityLevelService.GetVisibilityAsync(userId, "Transferred Department",
-                                                                    claimId: null, moduleId: null, rolePermissionId: null);
+                                                                    appModuleId: null, payerTypeId: null, specificSubModuleId: null);
             Func<IQueryable<TransferredDepartment>, IQueryable<TransferredDepartment>> visibilityFilter = visibilityLevel switch
             {
                 PermissionVisibilityLevel.All => q => q,

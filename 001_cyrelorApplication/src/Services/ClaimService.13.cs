@@ -1,5 +1,4 @@
 using Microsoft.EntityFrameworkCore;
-using cyrelor.Application.Constants;
 using cyrelor.Application.Interfaces;
 using cyrelor.Application.Requests.Claim;
 using cyrelor.Domain.Entities.ClaimAggregate;
@@ -7,11 +6,9 @@ using cyrelor.Domain.Entities.UserAggregate;
 using cyrelor.Infrastructure.Data.Context;
 using cyrelor.Infrastructure.Extensions;
 using cyrelor.Infrastructure.Security.CurrentUserExtract;
-using cyrelor.Infrastructure.Security.HashingPassword;
 using cyrelor.Shared.Abstractions;
 using cyrelor.Shared.Enums;
 using cyrelor.Shared.Extensions;
-using cyrelor.Shared.Helper;
 using cyrelor.Shared.Result;
 
 namespace cyrelor.Application.Services
@@ -175,24 +172,6 @@ namespace cyrelor.Application.Services
             return ApiResult.ResponseSuccess(feedback);
         }
 
-        /// <summary>
-        /// Only the Step ordering is handled. Any other enum value returns 400 even when steps
-        /// exist.
-        /// </summary>
-        public async Task<ApiResult<SearchPageResponse<ResolutiveStepSearchOptions>>> GetResolutiveStepsByFilter(SearchPageRequest<ResolutiveStepSearchOptions> request, Guid moduleId, OrderByEnums.GetResolutiveStepOrderBy orderBy, bool orderByDesc = true)
-        {
-            switch (orderBy)
-            {
-                case OrderByEnums.GetResolutiveStepOrderBy.Step:
-                   // The query is deferred, so Count and GetPageData each run a separate database
-                   // query and can disagree if rows change in between.
-                   var steps = _context.ResolutiveSteps.Where(x => x.AppModuleId == moduleId && x.TenantId == _tenantProvider.GetCurrentTenantId()).OrderByCondition(orderByDesc, request.SearchObject.OrderBy);
-                    // The total count covers all of the module's steps in the tenant, not just the
-                    // requested page.
-                    return ApiResult.ResponseSuccess(new SearchPageResponse<ResolutiveStepSearchOptions>(steps.Count(), steps.GetPageData(request.PageNumber, request.PageSize), request.SearchObject));
-            }
-            return ApiResult.ResponseBadRequest("No Resolutive Steps Found");
-        }
 
         /// <summary>
         /// Only the step text and audit fields change. AppModuleId stays as it was created.

@@ -1,25 +1,21 @@
+using System.Globalization;
 using CsvHelper;
 using MediatR;
 using Microsoft.EntityFrameworkCore;
 using cyrelor.Shared.Result;
 using cyrelor.Application.Interfaces;
-using cyrelor.Application.Responses.CPTEditResponse;
 using cyrelor.Application.Responses.ClaimResponse;
 using cyrelor.Domain.Dto;
 using cyrelor.Domain.Entities.ClaimAggregate;
-using cyrelor.Domain.Entities.MasterAggregate;
 using cyrelor.Domain.Entities.RolePermissionAggregate;
 using cyrelor.Domain.Entities.UserAggregate;
 using cyrelor.Domain.Repositories;
 using cyrelor.Infrastructure.Data.Context;
 using cyrelor.Infrastructure.Extensions;
-using cyrelor.Infrastructure.Notification.NotificationHub;
 using cyrelor.Infrastructure.Security.CurrentUserExtract;
 using cyrelor.Shared.Abstractions;
 using cyrelor.Shared.Enums;
-using cyrelor.Shared.ExceptionError;
 using cyrelor.Shared.Extensions;
-using cyrelor.Shared.v2.Mvc.ApplicationModels;
 namespace cyrelor.Application.Services
 {
     public partial class ClaimService : IClaimService, IAppService
@@ -33,6 +29,8 @@ namespace cyrelor.Application.Services
             {
                 var searchPage = request.MapToSearchPage<AssignedClaimByUserDetailDto, AssignedClaimsByUserDetailSearchOptions>();
                 var userInfo = _currentUser.GetCurrentUser();
+                // The day assignedDate names (yyyy-MM-dd); text of another form matches no day.
+                DateTime? assignedDay = DateTime.TryParseExact(assignedDate, "yyyy-MM-dd", CultureInfo.InvariantCulture, DateTimeStyles.None, out var day) ? day : null;
 
                 // Each filter matches the search term as a substring of one column, and the
                 // unmatched option returns the query unchanged, so an unknown FilterBy value lists
@@ -62,7 +60,7 @@ namespace cyrelor.Application.Services
                        .Include(clm => clm.Claim)
                        .Include(clm => clm.Claim.UserCompletedClaim)
                        .Where(ic => ic.TenantId == _tenantProvider.GetCurrentTenantId() && ic.AssignedUser.Id == userId && ic.Claim.UserCompletedClaim.IsCompleted == true &&
-                                    ic.Claim.UserCompletedClaim.ClaimId == ic.Claim.Id && EF.Functions.DateFromParts(ic.CreatedAt.Year, ic.CreatedAt.Month, ic.CreatedAt.Day).ToString() == assignedDate)
+                                    ic.Claim.UserCompletedClaim.ClaimId == ic.Claim.Id && ic.CreatedAt.Date == assignedDay)
                        .Select(g => new AssignedClaimByUserDetailDto
                        {
                            ClaimId = g.ClaimId,
@@ -82,7 +80,7 @@ namespace cyrelor.Application.Services
                     // day.
                     page = await _context.ClaimAssignments
                         .Where(ic => ic.TenantId == _tenantProvider.GetCurrentTenantId() && ic.AssignedUser.Id == userId &&
-                                     EF.Functions.DateFromParts(ic.CreatedAt.Year, ic.CreatedAt.Month, ic.CreatedAt.Day).ToString() == assignedDate)
+                                     ic.CreatedAt.Date == assignedDay)
                         .Select(g => new AssignedClaimByUserDetailDto
                         {
                             ClaimId = g.ClaimId,

@@ -13,22 +13,15 @@ using cyrelor.Shared.Result;
 using cyrelor.Infrastructure.Services;
 using cyrelor.Domain.Entities.UserAggregate;
 using MediatR;
-using cyrelor.Domain.Enums;
 
 using AutoMapper;
 using cyrelor.Shared.Extensions;
 using Microsoft.EntityFrameworkCore;
-using cyrelor.Infrastructure.Repositories;
-using cyrelor.Application.RequestParameter;
 using cyrelor.Infrastructure.Extensions;
 using cyrelor.Shared.Enums;
 using cyrelor.Domain.Entities.ClaimAggregate;
 using cyrelor.Shared.Abstractions;
-using cyrelor.Infrastructure.Services.External;
 
-using cyrelor.Application.Messages.Jobs;
-using cyrelor.Application.Messages.Commands;
-using cyrelor.Domain.Constants;
 using static cyrelor.Domain.Entities.ClaimAggregate.ClaimConfigurationRule;
 using System.ComponentModel.Design;
 using System.Linq.Expressions;
@@ -100,7 +93,9 @@ namespace cyrelor.Application.Services
                     request.Remarks,
                      request.IsCompleted,
                      user.RoleId ?? Guid.Empty,
-                     request.ActionableStepid                    
+                     request.ActionableStepid,
+                     // The claim stays in its own module until the transfer is approved.
+                     await _context.Claims.FilterByTenant(_tenantProvider).Where(c => c.Id == request.Id).Select(c => c.AppModuleId).FirstOrDefaultAsync() ?? Guid.Empty
                     );
                 if (response == -1)
                 {
@@ -262,50 +257,6 @@ namespace cyrelor.Application.Services
         }
 
 
-        public async Task<ApiResult<SearchPageResponse<ClaimNotesSearchOptions>>> GetClaimNotes(SearchPageRequest<ClaimNotesSearchOptions> request, Guid claimId)
-        {
-            try
-            {
-                var userInfo = _currentUser.GetCurrentUser();
-                var user = await _context.Users
-                    .FilterByTenant(_tenantProvider)
-                    .Where(query => query.Id == userInfo.Id)
-                    .FirstOrDefaultAsync();
-                if (user == null)
-                {
-                    return ApiResult.ResponseUnauthorized("There is no active user session found. Please log in to continue.");
-                }
-                var all_data = from p in _context.Notes
-                               join u in _context.Users on p.CreatedById equals u.Id into g
-                               from subUser in g.DefaultIfEmpty()                              
-                               select new ClaimNoteDetailResponse()
-                               {
-                                   ClaimId = (Guid)p.ClaimId,                               
-                                   Note = p.NoteDetail,
-                                   Id = p.Id,
-                                   CreatedAt = p.CreatedAt,
-                                   CreatedBy = subUser.Name
-                               };
-                all_data = all_data.FilterByTenant(_tenantProvider).Where(p => p.ClaimId == claimId);
-                var total = await all_data.CountAsync();
-
-                var alldataDto = await all_data
-               .ApplySearchColumnsAndGenerateResult(request.Search, request.SearchOptions.Value)
-               .ApplySortingAndGenerateResult(request.Sort, request.SortOption.Value)
-               .ApplyPagingAndGenerateResult(request.Page, request.PerPage, total).ToListAsync();
-                var result = new SearchPageResponse<ClaimNotesSearchOptions>()                                                       
-                {
-                    TotalCount = total,
-                    Items = alldataDto,
-                    HasNextPage = ((request.Page - 1) * request.PerPage) + request.PerPage < total
-                };
-                return ApiResult.ResponseSuccess(result);
-            }
-            catch (Exception e)
-            {
-                return ApiResult.ResponseServerError(e.InnerException?.Message ?? e.Message);
-            }
-        }
 
         public static string FormatDateTime(Setting setting, DateTime dateTime)
         {

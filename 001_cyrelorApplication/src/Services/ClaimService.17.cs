@@ -9,7 +9,7 @@ using cyrelor.Infrastructure.Extensions;
 using cyrelor.Infrastructure.Security.CurrentUserExtract;
 using cyrelor.Shared.Abstractions;
 using cyrelor.Shared.Enums;
-using cyrelor.Shared.Enums.OrderByEnums;
+using static cyrelor.Shared.Enums.OrderByEnums;
 using cyrelor.Shared.Extensions;
 using cyrelor.Shared.Result;
 using System.Collections.Generic;
@@ -35,7 +35,7 @@ namespace cyrelor.Application.Services
             try
             {
 
-                SearchPage<PayerTypeDto, PayerTypeSearchOptions> searchPage = request.MapToSearchPage();
+                SearchPage<PayerTypeDto, PayerTypeSearchOptions> searchPage = request.MapToSearchPage<PayerTypeDto, PayerTypeSearchOptions>();
 
                 CurrentUser userInfo = _currentUser.GetCurrentUser();
 

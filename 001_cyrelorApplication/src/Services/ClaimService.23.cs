@@ -3,16 +3,14 @@ using cyrelor.Application.Interfaces;
 using cyrelor.Application.Requests;
 using cyrelor.Application.Responses;
 using cyrelor.Application.Responses.ClaimResponse;
-using cyrelor.Application.Results;
 using cyrelor.Domain.Entities;
 using cyrelor.Domain.Entities.ClaimAggregate;
 using cyrelor.Domain.Entities.UserAggregate;
-using cyrelor.Infrastructure.Context;
 using cyrelor.Infrastructure.Extensions;
 using cyrelor.Shared;
 using cyrelor.Shared.Abstractions;
 using cyrelor.Shared.Enums;
-using cyrelor.Shared.Enums.OrderByEnums;
+using static cyrelor.Shared.Enums.OrderByEnums;
 using cyrelor.Shared.Enums.RolePermission;
 using cyrelor.Shared.Extensions;
 using cyrelor.Shared.Result;
@@ -28,7 +26,7 @@ namespace cyrelor.Application.Services
     public partial class ClaimService : IClaimService, IAppService
     {
         /*---Get All Claims Using Filteration--*/
-        public async Task<ApiResult<SearchPageResponse<AllClaimsSearchOptions>>> ApplySearchByType(AlliClaimsRequest request, Guid appModuleId, ClaimsOrderBy orderBy, bool orderByDesc, bool isShowingUnIdentifiedClaims, ArbitrationClaimsEnum? source)
+        public async Task<ApiResult<SearchPageResponse<AllClaimsSearchOptions>>> ApplySearchByType(SearchPageRequest<AllClaimsSearchOptions> request, Guid appModuleId, ClaimsOrderBy orderBy, bool orderByDesc, bool isShowingUnIdentifiedClaims, ArbitrationClaimsEnum? source)
         {
             try
             {
@@ -111,16 +109,16 @@ namespace cyrelor.Application.Services
 
                     AllClaimsSearchOptions.Service_Facility_NPINumber => q => q.Where(x => x.ServiceFacilityNPINumber.ToLower().Contains(request.SearchTerm.ToLower())),
 
-                    AllClaimsSearchOptions.Service_Facility_Name => q => q.Where(x => x.ServiceFacilityName.ToLower().Contains(request.SearchTerm.ToLower())),
+                    AllClaimsSearchOptions.Service_Facility_Name => q => q.Where(x => x.LocationName.ToLower().Contains(request.SearchTerm.ToLower())),
 
-                    AllClaimsSearchOptions.ServiceFacility => q => q.Where(x => x.ServiceFacilityName.ToLower().Contains(request.SearchTerm.ToLower())),
+                    AllClaimsSearchOptions.ServiceFacility => q => q.Where(x => x.LocationName.ToLower().Contains(request.SearchTerm.ToLower())),
 
-                    AllClaimsSearchOptions.BilledCptCode => q => q.Where(x => x.BilledCptCode.ToLower().Contains(request.SearchTerm.ToLower())),
+                    AllClaimsSearchOptions.BilledCptCode => q => q.Where(x => x.ProcedureCode.ToLower().Contains(request.SearchTerm.ToLower())),
 
                     AllClaimsSearchOptions.BilledCptCodeDescription => q => q.Where(x => x.BilledCptCodeDescription.ToLower().Contains(request.SearchTerm.ToLower())),
 
-                    AllClaimsSearchOptions.AssignedUserId => q => q.Where(x =>x.AssignedUserId==AssignedUserId),
-                    AllClaimsSearchOptions.AssignedUserTeamId => q => q.Where(x =>x.Team.Id == AssignedUserId),
+                    AllClaimsSearchOptions.AssignedUserId => q => q.Where(x => x.ClaimAssignments.Any(a => a.AssignedUserId == AssignedUserId)),
+                    AllClaimsSearchOptions.AssignedUserTeamId => q => q.Where(x => x.ClaimAssignments.Any(a => a.AssignedUser.UserTeams.Any(t => t.TeamId == AssignedUserId))),
 
                     AllClaimsSearchOptions.Claim_Status => q => q.Where(x => x.ClaimConfigurationStatus.Name.Contains(request.SearchTerm)),
 
@@ -141,7 +139,7 @@ namespace cyrelor.Application.Services
                 var visibilityFilter = (await visibilityLevelTask) switch
                 {
                     PermissionVisibilityLevel.full => (Func<IQueryable<Claim>, IQueryable<Claim>>)(q => q),
-                    PermissionVisibilityLevel.limited => (Func<IQueryable<Claim>, IQueryable<Claim>>)(q => q.Where(x => x.HasUserAssigned(userId))),   
+                    PermissionVisibilityLevel.limited => (Func<IQueryable<Claim>, IQueryable<Claim>>)(q => q.Where(x => x.ClaimAssignments.Any(a => a.AssignedUserId == userId))),   
                     _ => q => q
                 };
                 #endregion

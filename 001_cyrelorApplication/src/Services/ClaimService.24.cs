@@ -3,9 +3,7 @@ using CsvHelper.Configuration;
 using Microsoft.AspNetCore.Http;
 using Microsoft.EntityFrameworkCore;
 using OpenAI_API.Chat;
-using cyrelor.Application.Extensions;
 using cyrelor.Application.Interfaces;
-using cyrelor.Application.Requests.ClaimRequest;
 using cyrelor.Application.Responses;
 using cyrelor.Application.Responses.ClaimResponse;
 using cyrelor.Domain.Entities.ClaimAggregate;
@@ -15,7 +13,6 @@ using cyrelor.Infrastructure.Security.CurrentUserExtract;
 using cyrelor.Shared.Abstractions;
 using cyrelor.Shared.Enums;
 using cyrelor.Shared.Extensions;
-using cyrelor.Shared.Helpers;
 using cyrelor.Shared.Result;
 
 namespace cyrelor.Application.Services

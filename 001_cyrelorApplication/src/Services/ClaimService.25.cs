@@ -9,69 +9,33 @@ using MediatR;
 using Microsoft.Extensions.Logging;
 using Microsoft.VisualBasic.FileIO;
 using cyrelor.Application.Interfaces;
-using cyrelor.Application.Requests.BulkProcess;
 using cyrelor.Application.Requests.Claim;
-using cyrelor.Application.Requests.ClaimAssignment;
-using cyrelor.Application.Requests.ClaimAssignments;
-using cyrelor.Application.Requests.ClaimStatus;
-using cyrelor.Application.Requests.ClaimStatus.ViewRequests;
-using cyrelor.Application.Requests.Export;
-using cyrelor.Application.Requests.FileManagement;
-using cyrelor.Application.Requests.FileManagement.ViewRequests;
-using cyrelor.Application.Requests.Note;
-using cyrelor.Application.Responses.Budget;
-using cyrelor.Application.Responses.ClaimAssignedUserOrTeamResponse;
-using cyrelor.Application.Responses.ClaimFollowUpLogResponse;
-using cyrelor.Application.Responses.ClaimNoteResponse;
 using cyrelor.Application.Responses.ClaimResponse;
-using cyrelor.Application.Responses.ClaimStatusResponse;
-using cyrelor.Application.Responses.DashboardResponse;
-using cyrelor.Application.Responses.File;
-using cyrelor.Application.Responses.Payer.ViewRequests;
-using cyrelor.Application.Responses.ResolutiveStepResponse;
-using cyrelor.Application.Responses.TaskResponse;
-using cyrelor.Application.Services.Handlers;
-using cyrelor.Application.Services.Handlers.LLM;
-using cyrelor.Application.Services.Handlers.Notifications;
 using cyrelor.Shared.Constants;
 using cyrelor.Shared.Extensions;
-using cyrelor.Shared.Interfaces;
-using cyrelor.Shared.IntegrationEvent;
 using cyrelor.Shared.Result;
 using System;
 using System.Collections.Generic;
 using System.ComponentModel.Design.Serialization;
 using System.Security.Claims;
 using System.Security.Cryptography;
-using cyrelor.Domain.Entities.ActivityLogAggregate;
-using cyrelor.Domain.Entities.BudgetAggregate;
 using cyrelor.Domain.Entities.ClaimAggregate;
-using cyrelor.Infrastructure.Context;
 using cyrelor.Infrastructure.Extensions;
-using cyrelor.Infrastructure.Identity.Permissions;
-using cyrelor.Infrastructure.Identity.RoleScope;
-using cyrelor.Infrastructure.Repositories;
 using cyrelor.Infrastructure.Security.CurrentUserExtract;
-using cyrelor.Infrastructure.SettingsDependencyInjection;
 using cyrelor.Shared.Abstractions;
-using cyrelor.Application.Validators;
 
 using System.Linq.Expressions;
 using Microsoft.VisualBasic;
-using ExceptionContext = cyrelor.Application.Resources.ExceptionContext;
 using Claim = cyrelor.Domain.Entities.ClaimAggregate.Claim;
+using Payer = cyrelor.Application.Responses.ClaimResponse.Payer;
+using ServiceLocation = cyrelor.Application.Responses.ClaimResponse.ServiceLocation;
 using cyrelor.Domain.Entities.UserAggregate;
 using cyrelor.Shared.Enums;
 using cyrelor.Domain.Entities.RolePermissionAggregate;
 
-using cyrelor.Application.Responses.ClaimSearchResponse;
-using cyrelor.Domain.Entities.TaskAggregate;
-using cyrelor.Application.Helpers.ClaimSorters;
 using System.Linq;
 using CsvHelper.Configuration.Attributes;
 using cyrelor.Infrastructure.Services;
-using cyrelor.Shared.Services;
-using cyrelor.Application.Extensions;
 using System.Reflection.Metadata.Ecma335;
 using Microsoft.EntityFrameworkCore.ChangeTracking;
 
@@ -251,79 +215,5 @@ public partial class ClaimService :
         }
     }
 
-    /// <summary>
-    /// Returns one page of a claim's notes, newest first, each with an author name and local time.
-    /// Any exception becomes a server error result.
-    /// </summary>
-    public async Task<ApiResult<SearchPageResponse<ClaimNotesSearchOptions>>> ClaimNotesSearchResult(
-    SearchPageRequest<ClaimNotesSearchOptions> request,
-    Guid claimId)
-    {
-        try
-        {
-            // Build the query for notes
-            Func<IQueryable<Note>, IQueryable<Note>> builder = queryable => queryable
-                .Where(note => note.ClaimId == claimId)
-                .ByKeyword(request.QueryString)
-                .OrderByDescending(note => note.CreatedAtUtc); // Ensure notes are ordered by creation date
-
-            // Fetch search results asynchronously
-            SearchPage<Note, ClaimNotesSearchOptions> searchResult = await _claimNotesRepository
-                .SearchAsync(request.SearchCriteria, request.Paging, builder);
-
-            // Calculate TAT values
-            var notes = searchResult.Results.ToList();
-            // Holds one entry per note on the current page only, in the same order as the notes.
-            // Gaps are never measured across page boundaries.
-            var tatValues = new List<TimeSpan>();
-
-            // Notes arrive newest first, so each gap is the current note's time minus the previous
-            // (newer) note's time. For example, notes created at 10:00 and then 09:30 give the
-            // second entry -30 minutes.
-            for (int i = 0; i < notes.Count; i++)
-            {
-                // The first note on the page has nothing before it to compare with, so its value
-                // is zero.
-                if (i == 0)
-                {
-                    // TAT of the first note is 0, as there is no prior note
-                    tatValues.Add(TimeSpan.Zero);
-                }
-                else
-                {
-                    // Calculate TAT as the difference with the previous note
-                    TimeSpan tat = notes[i].CreatedAtUtc - notes[i - 1].CreatedAtUtc;
-                    tatValues.Add(tat);
-                }
-            }
-
-            // Fetch user information
-            User? user = await _context.Users
-                .FilterByTenant(this._tenantProvider)
-                .AsNoTracking()
-                .FirstOrDefaultAsync(x => x.Id == notes.FirstOrDefault().CreatedByUserId);
-
-            // Map notes to response objects
-            var searchResponse = searchResult.Map(note => new ClaimNoteResponse
-            {
-                Id = note.Id,
-                Message = note.Body,
-                CreatedAt =userService.ConvertUtcToUserLocal(note.CreatedAtUtc) ,
-                UserOrTeam = user?.Name ?? "",
-                NoteType = note.NoteType,
-            });
-
-            // Transform the SearchPageResponse if needed
-            var response = searchResponse.Transform(request.SearchCriteria);
-
-            // Return the success response
-            return ApiResult.ResponseSuccess(response);
-        }
-        catch (Exception ex)
-        {
-            // Handle exceptions and return an error response
-            return ApiResult.ResponseServerError(exception: ex);
-        }
-    }
 
 }

@@ -7,12 +7,8 @@ using cyrelor.Application.Responses.ClaimResponse;
 using cyrelor.Domain.Entities;
 using cyrelor.Domain.Entities.ClaimAggregate;
 using cyrelor.Domain.Entities.UserAggregate;
-using cyrelor.Domain.Enums;
-using cyrelor.Domain.Repositories.IBaseRepository;
 using cyrelor.Infrastructure.Extensions;
-using cyrelor.Infrastructure.Security.HashService.Interface;
 using cyrelor.Shared.Abstractions;
-using cyrelor.Shared.Common;
 using cyrelor.Shared.Enums;
 using cyrelor.Shared.Extensions;
 using cyrelor.Shared.Result;
@@ -33,7 +29,7 @@ public partial class ClaimService : IClaimService, IAppService
     {
         try
         {
-            var searchRequest = request.MapToSearchPage();
+            var searchRequest = request.MapToSearchPage<Note, ClaimNotesSearchOptions>();
 
             // Maps FilterBy to an ordering for the note query; None and any unknown value leave
             // the query unordered.
@@ -172,17 +168,17 @@ public partial class ClaimService : IClaimService, IAppService
             // the loaded navigations.
             var claimStatusResult = new ClaimsStatusDetailResponse
             {
-                ClaimStatus = DeterMineClaimStatus(claim)
+                ClaimStatus = DeterMineClaimStatus(claim),
+                ClaimConfigurationStatusId = claim.ClaimConfigurationStatusId ?? null,
+                // A missing reason, step, department or actionable step gives an empty name while its
+                // id stays null.
+                ReasonInAr = claim.ClaimConfigurationReason?.Name ?? string.Empty,
+                ClaimConfigurationReasonId = claim.ClaimConfigurationReasonId ?? null,
+                ResolutiveStep = claim.ResolutiveStep?.Step ?? string.Empty,
+                ResolutiveStepId = claim.ResolutiveStepId ?? null,
+                TransferredDepartment = claim.TransferredDepartment?.Title ?? string.Empty,
+                TransferredDepartmentId = claim.TransferredDepartmentId ?? null,
             };
-            claimStatusResult.ClaimConfigurationStatusId = claim.ClaimConfigurationStatusId ?? null;
-            // A missing reason, step, department or actionable step gives an empty name while its
-            // id stays null.
-            claimStatusResult.ReasonInAr = claim.ClaimConfigurationReason?.Name ?? string.Empty;
-            claimStatusResult.ClaimConfigurationReasonId = claim.ClaimConfigurationReasonId ?? null;
-            claimStatusResult.ResolutiveStep = claim.ResolutiveStep?.Step ?? string.Empty;
-            claimStatusResult.ResolutiveStepId = claim.ResolutiveStepId ?? null;
-            claimStatusResult.TransferredDepartment = claim.TransferredDepartment?.Title ?? string.Empty;
-            claimStatusResult.TransferredDepartmentId = claim.TransferredDepartmentId ?? null;
             claimStatusResult.ActionableStep = claim.ActionAbleStep?.StepName ?? string.Empty;
             claimStatusResult.ActionableStepid = claim.ActionAbleStepId ?? null;
 

@@ -1,12 +1,11 @@
 using Microsoft.EntityFrameworkCore;
 using cyrelor.Application.Interfaces;
-using cyrelor.Application.Requests.ClaimRequest;
 using cyrelor.Application.Responses.ClaimResponse;
 using cyrelor.Domain.Entities.ClaimAggregate;
 using cyrelor.Infrastructure.Extensions;
 using cyrelor.Shared.Abstractions;
 using cyrelor.Shared.Enums;
-using cyrelor.Shared.Enums.OrderByEnums;
+using static cyrelor.Shared.Enums.OrderByEnums;
 using cyrelor.Shared.Enums.RolePermission;
 using cyrelor.Shared.Extensions;
 using cyrelor.Shared.Result;
@@ -34,7 +33,7 @@ public partial class ClaimService : IClaimService, IAppService
                         "There is no active user session found. Please log in to continue.");
             }
 
-            var specification = request.MapToSearchPage();
+            var specification = request.MapToSearchPage<ClaimConfigurationReason, ClaimsReasonsSearchOptions>();
             var userId = currentUser.Id;
             DateTime StartDate, EndDate;
 

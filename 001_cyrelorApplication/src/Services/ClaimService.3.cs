@@ -3,15 +3,10 @@ using FluentValidation.Results;
 using MediatR;
 using Microsoft.AspNetCore.Http;
 using Microsoft.EntityFrameworkCore;
-using cyrelor.Application.Features.ClaimsManagement.Command;
 using cyrelor.Application.Interfaces;
-using cyrelor.Application.Queries.GetClaim;
-using cyrelor.Domain.Constants;
 using cyrelor.Domain.Entities;
 using cyrelor.Domain.Entities.ClaimAggregate;
-using cyrelor.Domain.Entities.ClaimAggregate.ClaimEntities;
 using cyrelor.Domain.Entities.UserAggregate;
-using cyrelor.Domain.Events;
 using cyrelor.Domain.Interfaces;
 using cyrelor.Infrastructure.Data.Context;
 using cyrelor.Infrastructure.Extensions;
@@ -19,7 +14,6 @@ using cyrelor.Infrastructure.Security.CurrentUserExtract;
 using cyrelor.Shared.Abstractions;
 using cyrelor.Shared.Enums;
 using cyrelor.Shared.Extensions;
-using cyrelor.Shared.Helpers;
 using cyrelor.Shared.Result;
 using System;
 using System.Collections.Concurrent;
@@ -27,14 +21,8 @@ using System.Collections.Generic;
 using System.Linq;
 using System.Net.Http;
 using System.Threading.Tasks;
-using cyrelor.Application.Responses.Dashboard;
-using cyrelor.Shared.Common;
-using cyrelor.Shared.Enums.CMS;
-using GetClaim = cyrelor.Application.Queries.GetClaim;
-using cyrelor.Application.Responses.NotificationResponse;
 using cyrelor.Shared.Messages;
 using cyrelor.Application.Responses.ClaimResponse;
-using cyrelor.Application.Queries.GetOTPClaims;
 using cyrelor.Infrastructure.Services;
 using cyrelor.Domain.Repositories;
 
@@ -102,9 +90,9 @@ public partial class ClaimService : IClaimService, IAppService
             Func<IQueryable<Claim>, IQueryable<Claim>> claimFilters = request.FilterBy switch
             {
                 MVAClaimsSearchOptions.PracticeName => q => q.Where(c => c.PracticeName.Contains(request.SearchTerm)),
-                MVAClaimsSearchOptions.DateOfService => q => q.Where(c => c.DateOfService.Date == dateSearchTerm),
-                MVAClaimsSearchOptions.AgingFromDate => q => q.Where(c => c.CreatedDate.Date == dateSearchTerm),
-                MVAClaimsSearchOptions.AgingToDate => q => q.Where(c => c.CreatedDate.Date == dateSearchTerm),
+                MVAClaimsSearchOptions.DateOfService => q => q.Where(c => c.DateOfService.Value.Date == dateSearchTerm),
+                MVAClaimsSearchOptions.AgingFromDate => q => q.Where(c => c.CreatedDate.Value.Date == dateSearchTerm),
+                MVAClaimsSearchOptions.AgingToDate => q => q.Where(c => c.CreatedDate.Value.Date == dateSearchTerm),
                 MVAClaimsSearchOptions.ChargeAmount => q => q.Where(s => s.ChargeAmount == decimalSearchTerm),
                 MVAClaimsSearchOptions.MER => q => q.Where(c => c.MER == decimalSearchTerm),
                 MVAClaimsSearchOptions.TotalPayment => q => q.Where(c => c.TotalPayment == decimalSearchTerm),
@@ -116,7 +104,7 @@ public partial class ClaimService : IClaimService, IAppService
                 MVAClaimsSearchOptions.Status => q => q.Where(c => c.Status.Contains(request.SearchTerm)),
                 MVAClaimsSearchOptions.StatusCode => q => q.Where(c => c.StatusCode.Contains(request.SearchTerm)),
                 MVAClaimsSearchOptions.AssignedToName => q => q.Where(c => c.AssignedMember.Contains(request.SearchTerm)),
-                MVAClaimsSearchOptions.CreatedAt => q => q.Where(c => c.CreatedDate.Date == dateSearchTerm),
+                MVAClaimsSearchOptions.CreatedAt => q => q.Where(c => c.CreatedDate.Value.Date == dateSearchTerm),
                 MVAClaimsSearchOptions.CreatedById => q => q.Where(c => c.CreatedBy == guidSearchTerm),
                 _ => q => q
             };

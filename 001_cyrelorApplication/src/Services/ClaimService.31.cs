@@ -3,10 +3,7 @@ using Microsoft.AspNetCore.Http;
 using Microsoft.EntityFrameworkCore;
 using cyrelor.Domain.Entities;
 using cyrelor.Domain.Entities.ClaimAggregate;
-using cyrelor.Domain.Entities.FacilityAggregate;
 using cyrelor.Domain.Entities.PatientAggregate;
-using cyrelor.Domain.Entities.ProviderAggregate;
-using cyrelor.Domain.Entities.TenantAggregate;
 using cyrelor.Domain.Entities.UserAggregate;
 using cyrelor.Infrastructure.Data;
 using cyrelor.Infrastructure.Extensions;
@@ -14,7 +11,6 @@ using cyrelor.Infrastructure.Security.CurrentUserExtract;
 using cyrelor.Shared.Abstractions;
 using cyrelor.Shared.Enums;
 using cyrelor.Shared.Extensions;
-using cyrelor.Shared.Interfaces;
 using cyrelor.Shared.Result;
 using cyrelor.Application.Interfaces;
 using System;
@@ -24,7 +20,6 @@ using System.Threading.Tasks;
 using System.Transactions;
 using Microsoft.AspNetCore.Http;
 using System.Net.Http.Headers;
-using TransactionStatus = cyrelor.Domain.Entities.TransactionAggregate.TransactionStatus;
 using System.Security.Cryptography;
 using ClaimAssignment = cyrelor.Domain.Entities.ClaimAggregate.ClaimAssignment;
 using cyrelor.Application.Responses.ClaimResponse;
@@ -50,7 +45,7 @@ namespace cyrelor.Application.Services
                 {
                     return ApiResult.ResponseUnauthorized("There is no active user session found. Please log in to continue.");
                 }
-                var statusFilter = status switch
+                Func<IQueryable<Claim>, IQueryable<Claim>> statusFilter = status switch
                 {
                     ClientInterventionStatusEnum.Scheduled => (IQueryable<Claim> q) => q,
                     ClientInterventionStatusEnum.Pending => (IQueryable<Claim> q) => q,
@@ -71,27 +66,21 @@ namespace cyrelor.Application.Services
                 // that map to the identity lambda return the whole role- and tenant-scoped set.
                 // Text matches here are exact equality against SearchTerm, except CPTAssigned,
                 // which also accepts a case-insensitive substring.
-                var filter = request.FilterBy switch
+                Func<IQueryable<Claim>, IQueryable<Claim>> filter = request.FilterBy switch
                 {
                     ClaimSearchOptions.None => (IQueryable<Claim> q) => q,
                     ClaimSearchOptions.ClaimId => (IQueryable<Claim> q) => q,
                     ClaimSearchOptions.ClaimStatus => (IQueryable<Claim> q) => q,
                     ClaimSearchOptions.Priority => (IQueryable<Claim> q) => q,
-                    ClaimSearchOptions.DatesOfService => (IQueryable<Claim> q) => q.Where(x => x.DateOfService.Date == request.SearchTerm.GetValueOrDefault()),
                     ClaimSearchOptions.CreatedDate => (IQueryable<Claim> q) => q.Where(x => x.CreatedAt == createdAt),
                     ClaimSearchOptions.LastActionDate => (IQueryable<Claim> q) => q.Where(x => x.UpdatedAt == updatedAt),
-                    ClaimSearchOptions.FacilityName => (IQueryable<Claim> q) => q.Where(x => x.PracticeName.Value == request.SearchTerm),
                     ClaimSearchOptions.PatientDOB => (IQueryable<Claim> q) => q,
-                    ClaimSearchOptions.AgingStatus => (IQueryable<Claim> q) => q.Where(x => x.AgingBucket.Value == request.SearchTerm),
-                    ClaimSearchOptions.AgingDays => (IQueryable<Claim> q) => q.Where(x => x.AgingBucket.Value == request.SearchTerm),
-                    ClaimSearchOptions.AssignedUser => (IQueryable<Claim> q) => q.Where(x => x.AssignedMember.Value == request.SearchTerm),
                     ClaimSearchOptions.BillingModel => (IQueryable<Claim> q) => q,
                     ClaimSearchOptions.PatientLastName => (IQueryable<Claim> q) => q,
                     ClaimSearchOptions.PatientFirstName => (IQueryable<Claim> q) => q,
                     ClaimSearchOptions.PatientMemberID => (IQueryable<Claim> q) => q,
                     ClaimSearchOptions.FinancialClass => (IQueryable<Claim> q) => q,
                     ClaimSearchOptions.ProviderPIN => (IQueryable<Claim> q) => q,
-                    ClaimSearchOptions.CPTAssigned => (IQueryable<Claim> q) => q.Where(x => x.Services.Any(s => s.ProcedureCode.Code.Contains(request.SearchTerm!, StringComparison.OrdinalIgnoreCase) || s.ProcedureCode.Code == request.SearchTerm)),
                     ClaimSearchOptions.AssignmentType => (IQueryable<Claim> q) => q,
                     ClaimSearchOptions.AssignmentStatus => (IQueryable<Claim> q) => q,
                     ClaimSearchOptions.AssignmentDate => (IQueryable<Claim> q) => q,

@@ -6,31 +6,21 @@ using System.Threading.Tasks;
 using AutoMapper;
 using Microsoft.EntityFrameworkCore;
 using Microsoft.EntityFrameworkCore.Query;
-using cyrelor.Infrastructure.Context;
 using cyrelor.Infrastructure.Extensions;
-using cyrelor.Infrastructure.FtpServices;
-using cyrelor.Infrastructure.Tenant;
 using cyrelor.Application.Helpers;
 using cyrelor.Application.Interfaces;
 using cyrelor.Application.Requests;
 using cyrelor.Application.Responses;
+using ClaimResponse = cyrelor.Application.Responses.ClaimResponse;
 using cyrelor.Domain.Entities;
-using cyrelor.Domain.Entities.Account;
-using cyrelor.Domain.Entities.AI;
-using cyrelor.Domain.Entities.AppModules;
 using cyrelor.Domain.Entities.ClaimAggregate;
-using cyrelor.Domain.Entities.Credentialing;
-using cyrelor.Domain.Entities.GroupAggregate;
-using cyrelor.Domain.Entities.Logs;
 using cyrelor.Domain.Entities.UserAggregate;
 using cyrelor.Shared.Abstractions;
 using cyrelor.Shared.Enums;
 using cyrelor.Shared.Enums.RolePermission;
-using cyrelor.Shared.Exceptions;
 using cyrelor.Shared.Extensions;
 using cyrelor.Shared.Result;
 using cyrelor.Infrastructure.Security.CurrentUserExtract;
-using cyrelor.Shared.Services;
 using Microsoft.AspNetCore.Http;
 
 namespace cyrelor.Application.Services
@@ -82,10 +72,9 @@ namespace cyrelor.Application.Services
                 {
                     AllClaimsSearchOptions.ID => (Func<IQueryable<Claim>, IQueryable<Claim>>)
                         (q => q.Where(x => x.IsDeleted == false && EF.Functions.Like(x.Id.ToString(), "%" + request.SearchTerm + "%"))),
-                    AllClaimsSearchOptions.ClaimID => q => q.Where(x => x.IsDeleted == false && EF.Functions.Like(x.ClaimID, "%" + request.SearchTerm + "%")),
+                    AllClaimsSearchOptions.ClaimID => q => q.Where(x => x.IsDeleted == false && EF.Functions.Like(x.ClaimID.ToString(), "%" + request.SearchTerm + "%")),
                     AllClaimsSearchOptions.PracticeName => q => q.Where(x => x.IsDeleted == false && EF.Functions.Like(x.PracticeName, "%" + request.SearchTerm + "%")),
                     AllClaimsSearchOptions.ServiceTypeCode => q => q.Where(x => x.IsDeleted == false && EF.Functions.Like(x.ServiceType, "%" + request.SearchTerm + "%")),
-                AllClaimsSearchOptions.PatientAccountNumber => q => q.Where(x => x.IsDeleted == false && EF.Functions.Like(x.PatientAccountNumber, "%" + request.SearchTerm + "%")),
                 AllClaimsSearchOptions.DateOfService => q => q.Where(x => x.IsDeleted == false && (x.DateOfService == dateSearchTerm)),
                 AllClaimsSearchOptions.ChargeAmount => q => q.Where(x => x.IsDeleted == false && x.ChargeAmount == decimalSearchTerm),
                 AllClaimsSearchOptions.ChargeId => q => q.Where(x => x.IsDeleted == false && EF.Functions.Like(x.ChargeID, "%" + request.SearchTerm + "%")),
@@ -96,24 +85,17 @@ namespace cyrelor.Application.Services
                 AllClaimsSearchOptions.ResponsiblePayer => q => q.Where(x => x.IsDeleted == false && EF.Functions.Like(x.ResponsiblePayer, "%" + request.SearchTerm + "%")),
                 AllClaimsSearchOptions.RenderingProvider => q => q.Where(x => x.IsDeleted == false && EF.Functions.Like(x.RenderingProvider, "%" + request.SearchTerm + "%")),
                 AllClaimsSearchOptions.PatientName => q => q.Where(x => x.IsDeleted == false && EF.Functions.Like(x.PatientName, "%" + request.SearchTerm + "%")),
-                AllClaimsSearchOptions.AssociationType => q => q.Where(x => x.IsDeleted == false && EF.Functions.Like(x.AssociationType, "%" + request.SearchTerm + "%")),
                 AllClaimsSearchOptions.AssignedMember => q => q.Where(x => x.IsDeleted == false && EF.Functions.Like(x.AssignedMember, "%" + request.SearchTerm + "%")),
                 AllClaimsSearchOptions.CreatedBy => q => q.Where(x => x.IsDeleted == false && x.CreatedBy == guidSearchTerm),
                 AllClaimsSearchOptions.UpdatedBy => q => q.Where(x => x.IsDeleted == false && x.UpdatedBy == guidSearchTerm),
                 AllClaimsSearchOptions.CreatedAt => q => q.Where(x => x.IsDeleted == false && (x.CreatedAt.Date == dateSearchTerm)),
                 AllClaimsSearchOptions.UpdatedAt => q => q.Where(x => x.IsDeleted == false && x.UpdatedAt.HasValue && x.UpdatedAt.Value.Date == dateSearchTerm),
-                AllClaimsSearchOptions.ClaimConfigurationStatus => q => q.Where(x => x.IsDeleted == false && (x.ClaimConfigurationStatus != null && x.ClaimConfigurationStatus.Status.Contains(request.SearchTerm))),
-                AllClaimsSearchOptions.ClaimConfigurationReason => q => q.Where(x => x.IsDeleted == false && (x.ClaimConfigurationReason != null && x.ClaimConfigurationReason.Reason.Contains(request.SearchTerm))),
+                AllClaimsSearchOptions.ClaimConfigurationStatus => q => q.Where(x => x.IsDeleted == false && (x.ClaimConfigurationStatus != null && x.ClaimConfigurationStatus.Name.Contains(request.SearchTerm))),
+                AllClaimsSearchOptions.ClaimConfigurationReason => q => q.Where(x => x.IsDeleted == false && (x.ClaimConfigurationReason != null && x.ClaimConfigurationReason.Name.Contains(request.SearchTerm))),
                 AllClaimsSearchOptions.IcdCode1 => q => q.Where(x => x.IsDeleted == false && EF.Functions.Like(x.DiagnosisCode1, "%" + request.SearchTerm + "%")),
                 AllClaimsSearchOptions.IcdCode2 => q => q.Where(x => x.IsDeleted == false && EF.Functions.Like(x.DiagnosisCode2, "%" + request.SearchTerm + "%")),
                 AllClaimsSearchOptions.IcdCode3 => q => q.Where(x => x.IsDeleted == false && EF.Functions.Like(x.DiagnosisCode3, "%" + request.SearchTerm + "%")),
                 AllClaimsSearchOptions.IcdCode4 => q => q.Where(x => x.IsDeleted == false && EF.Functions.Like(x.DiagnosisCode4, "%" + request.SearchTerm + "%")),
-                AllClaimsSearchOptions.Cpt => q => q.Where(x => x.IsDeleted == false && EF.Functions.Like(x.MPIN, "%" + request.SearchTerm + "%")),
-                AllClaimsSearchOptions.EncounterProviderName => q => q.Where(x => x.IsDeleted == false && EF.Functions.Like(x.EncounterProviderLastName, "%" + request.SearchTerm + "%")),
-                AllClaimsSearchOptions.PaidAmountReportDate => q => q.Where(x => x.IsDeleted == false && (x.ChequeDate == dateSearchTerm || x.DepositDate == dateSearchTerm)),
-                AllClaimsSearchOptions.SupportingStatus => q => q.Where(x => x.IsDeleted == false && (x.Imprest != null && x.Imprest.Status.Contains(request.SearchTerm))),
-                AllClaimsSearchOptions.BillingProviderReportDate => q => q.Where(x => x.IsDeleted == false && x.BillingProviderReportDate == dateSearchTerm),
-                AllClaimsSearchOptions.GeneralNotes => q => q.Where(x => x.IsDeleted == false && EF.Functions.Like(x.ClaimNote, "%" + request.SearchTerm + "%")),
                 _ => q => q
             };
 

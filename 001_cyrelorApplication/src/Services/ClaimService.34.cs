@@ -1,24 +1,19 @@
+using System.Globalization;
 using AutoMapper;
 using CsvHelper;
 using CsvHelper.Configuration;
 using Microsoft.EntityFrameworkCore;
 using MediatR;
-using cyrelor.Application.Dto;
 using cyrelor.Application.Interfaces;
 using cyrelor.Application.Responses.ClaimResponse;
 using cyrelor.Domain.Dto;
 using cyrelor.Domain.Entities.ClaimAggregate;
-using cyrelor.Domain.Entities.InspectionAggregate.Relations;
 using cyrelor.Domain.Entities.UserAggregate;
-using cyrelor.Domain.Entities.UserAggregate.Relations;
-using cyrelor.Domain.InterFaces;
 using cyrelor.Infrastructure.Data.Context;
 using cyrelor.Shared.Abstractions;
 using cyrelor.Shared.Enums;
 using cyrelor.Shared.Extensions;
-using cyrelor.Shared.HandlingApiRequestResult;
 using cyrelor.Shared.Result;
-using static cyrelor.Shared.Data.PermissionsService.Permissions;
 using OfficeOpenXml;
 
 namespace cyrelor.Application.Services
@@ -31,7 +26,7 @@ namespace cyrelor.Application.Services
         /// imported from one file by one importer on that day. Returns not-found when no user has
         /// an assignment that day.
         /// </summary>
-        public async Task<ApiResult<SearchPageResponse<AssignedClaimsByUserSearchOptions>>> GetAssignedClaimsByUser(SearchPageRequest request, string? assignedDate, Guid importedById,  string? fileName, CancellationToken cancellationToken = default)
+        public async Task<ApiResult<SearchPageResponse<AssignedClaimsByUserSearchOptions>>> GetAssignedClaimsByUser(SearchPageRequest<AssignedClaimsByUserSearchOptions> request, string? assignedDate, Guid importedById,  string? fileName, CancellationToken cancellationToken = default)
         {
             try
             {
@@ -49,10 +44,10 @@ namespace cyrelor.Application.Services
                     _ => q => q
                 };
 
-                // Matches the day by comparing the SQL date's string form with assignedDate, so
-                // assignedDate must be in the exact form the database converts dates to, or
-                // nothing matches.
-                var searchDateQuery = _context.ClaimAssignments.Where(ic => ic.TenantId == tenantId && EF.Functions.DateFromParts(ic.CreatedAt.Year, ic.CreatedAt.Month, ic.CreatedAt.Day).ToString() == assignedDate);
+                // Matches the day assignedDate names, written yyyy-MM-dd (the form SQL Server gives
+                // a date as text); text of another form matches nothing.
+                DateTime? assignedDay = DateTime.TryParseExact(assignedDate, "yyyy-MM-dd", CultureInfo.InvariantCulture, DateTimeStyles.None, out var day) ? day : null;
+                var searchDateQuery = _context.ClaimAssignments.Where(ic => ic.TenantId == tenantId && ic.CreatedAt.Date == assignedDay);
 
 
                 // One row per assigned user and day. WorkedClaimsCount counts completed claims
@@ -87,7 +82,7 @@ namespace cyrelor.Application.Services
                 // has already produced no match before this point.
                 var date = assignedDate.ToDateTime();
                  var importedClaimsList = await _context.ImportedClaims
-                                .Where(ic => ic.ImportedFileName == fileName && ic.ImportedByID == importedById && ic.TenantId == _tenantProvider.GetCurrentTenantId() && EF.Functions.DateFromParts(ic.CreatedAt.Year, ic.CreatedAt.Month, ic.CreatedAt.Day) == EF.Functions.DateFromParts(date.Year, date.Month, date.Day))
+                                .Where(ic => ic.ImportedFileName == fileName && ic.ImportedByID == importedById && ic.TenantId == _tenantProvider.GetCurrentTenantId() && ic.CreatedAt.Date == date.Date)
                                 .Select(p => p.ImportedClaimId)
                                 .ToListAsync();
 

@@ -7,7 +7,6 @@ using CsvHelper;
 using MediatR;
 using Microsoft.EntityFrameworkCore;
 using cyrelor.Application.Interfaces;
-using cyrelor.Application.Options;
 using cyrelor.Application.Responses.ClaimResponse;
 using cyrelor.Domain.Entities.Admin;
 using cyrelor.Domain.Entities.ClaimAggregate;
@@ -26,7 +25,8 @@ namespace cyrelor.Application.Services
     public partial class ClaimService : IClaimService, IAppService
     {
         public async Task<ApiResult<SearchPageResponse<ClaimSearchOptions>>> GetDynamicClaims(
-            SearchPageRequest request, Guid appModuleId, Guid payerTypeId)
+            SearchPageRequest<ClaimSearchOptions> request, Guid appModuleId, Guid payerTypeId,
+            TabbedClaimSearchOptions tabbedClaimSearchOption, ArbitrationClaimsEnum? source, OrderByEnums.ClaimsOrderBy orderBy, bool orderByDesc)
         {
             try
             {
@@ -58,10 +58,10 @@ namespace cyrelor.Application.Services
                     EndDateObject = DateTime.MaxValue;
                 }
 
-                var predicate = request.FilterBy switch
+                Func<IQueryable<Claim>, IQueryable<Claim>> predicate = request.FilterBy switch
                 {
                     ClaimSearchOptions.ChargeId => (IQueryable<Claim> q) => q.Where(c => c.ChargeID.ToLower().Contains(request.SearchTerm.ToLower())),
-                    ClaimSearchOptions.ClaimId => q => q.Where(c => c.ClaimID.ToLower().Contains(request.SearchTerm.ToLower())),
+                    ClaimSearchOptions.ClaimId => q => q.Where(c => c.ClaimID.ToString().ToLower().Contains(request.SearchTerm.ToLower())),
                     ClaimSearchOptions.PracticeName => q => q.Where(c => c.PracticeName.ToLower().Contains(request.SearchTerm.ToLower())),
                     ClaimSearchOptions.RenderingProvider => q => q.Where(c => c.RenderingProvider.ToLower().Contains(request.SearchTerm.ToLower())),
                     ClaimSearchOptions.PatientName => q => q.Where(c => c.PatientName.ToLower().Contains(request.SearchTerm.ToLower())),
@@ -84,13 +84,10 @@ namespace cyrelor.Application.Services
                     ClaimSearchOptions.UpdatedAt => q => q.Where(c => c.UpdatedAt.ToString().ToLower().Contains(request.SearchTerm.ToLower())),
                     ClaimSearchOptions.TransferredDepartment => q => q.Where(c => c.TransferredDepartment!.Title.ToLower().Contains(request.SearchTerm.ToLower())),
                     ClaimSearchOptions.FollowUpDate => q => q.Where(c => c.ClaimFollowUpAssignment!.FollowUpDate >= StartDateObject && c.ClaimFollowUpAssignment.FollowUpDate <= EndDateObject),
-                    ClaimSearchOptions.CreatorName => q => q.Where(c => c.CreatorName.Contains(request.SearchTerm)),
-                    ClaimSearchOptions.LastRemarkDate => q => q.Where(c => c.LastRemarkDate >= StartDateObject && c.LastRemarkDate <= EndDateObject),
+                    ClaimSearchOptions.CreatorName => q => q.Where(c => _context.Users.Any(u => u.Id == c.CreatedBy && u.FullName.Contains(request.SearchTerm))),
+                    ClaimSearchOptions.LastRemarkDate => q => q.Where(c => c.Remarks.Max(r => (DateTime?)r.CreatedAt) >= StartDateObject && c.Remarks.Max(r => (DateTime?)r.CreatedAt) <= EndDateObject),
                     _ => q => q
                 };
-
-                var tabbedClaimSearchOption =
-                    request.QueryFilters?.TabbedClaimSearchOptions ?? TabbedClaimSearchOptions.AllClaims;
 
                 var visibilityLevelPredicate = tabbedClaimSearchOption switch
                 {
@@ -112,253 +109,96 @@ namespace cyrelor.Application.Services
                 //Implement role base access denied
                 var visibilityLevel = await _visibilityLevelService.GetVisibilityAsync(userId, visibilityLevelPredicate, appModuleId);
 
-                Func<IQueryable<Claim>, IQueryable<Claim>> visibilityFilter = visibilityLevel switch
-                {
-                    PermissionVisibilityLevel.EntireData => q => q,
-                    PermissionVisibilityLevel.MemberLevelData => q =>
-                    {
-                        Expression<Func<Claim, bool>> assignedMemberCondition =
-                            c => c.ClaimAssignments.Any(p => p.AssignedUserId == userInfo.Id);
-
-                        if (user.Role.Name.ToLower() == "admin")
-                        {
-                            return q.Where(assignedMemberCondition);
-                        }
-                        else
-                        {
-                            return q;
-                        }
-                    },
-                    _ => q => q
-                };
-
-                var query = _context.Claims.Include(u => u.Remarks)
-                        .Include(p => p.Notes).Include(clm => clm.ClaimFollowUpAssignment)
-                        .Include(clm => clm.UserCompletedClaim)
-                        .Include(clm => clm.ClaimAssignments!).ThenInclude(p => p.AssignedUser)
-                        .FilterByTenant(_tenantProvider).AsQueryable()
-                        .ApplyDynamicFilter(visibilityFilter);
-
+                var query = await DynamicClaimsQuery(user, userInfo, visibilityLevel, appModuleId, payerTypeId, tabbedClaimSearchOption, source);
                 var isImportedClaims = CommonMethods.GetAppModule(appModuleId) == AppModulesEnum.ImportedClaim;
                 var isPersonalPlaceClaims = CommonMethods.GetAppModule(appModuleId) == AppModulesEnum.PersonalPlace;
-
-                if (isPersonalPlaceClaims) query = query.Where(c => c.PracticeDivision.ToLower() == "d1");
-                if (isImportedClaims) query = query.Where(c => c.PracticeDivision.ToLower() == "d2");
-
-                if ((appModuleId == Guid.Parse("C8B24B21-4116-48D7-AFA6-9E9E086A78B7")))
-                {
-                    var arbitrationImportedIds = _context.ImportedClaims
-                        .Where(c => c.AppModuleId == appModuleId)
-                        .Select(c => c.ImportedClaimId)
-                        .ToList();
-
-                    if (payerTypeId == ArbitrationClaimsEnum.Arbitration.GetId())
-                        query = query.Where(c => arbitrationImportedIds.Contains(c.Id));
-                    else
-                        query = query.Where(c => !arbitrationImportedIds.Contains(c.Id));
-                }
-
-                var approvalManagements = _context.ApprovalManagements.FilterByTenant(_tenantProvider);
-                var pendingApprovalSupervisor = await approvalManagements.Where(p => p.AppModuleId == appModuleId &&
-                p.SupervisorRoleId == user.Role.Id).ToListAsync();
-
-                switch (tabbedClaimSearchOption)
-                {
-                    case TabbedClaimSearchOptions.AssignedClaims:
-                        query = query.Where(x => x.ClaimAssignments.Any(p => p.Status.ToLower() == "pending"
-                           && (p.IsSentBack == null || p.IsSentBack.Value == false))
-                           && (x.ClaimAssignments.Any(p => p.AssignedUserId == userInfo.Id)
-                           || visibilityLevel == PermissionVisibilityLevel.EntireData
-                           || user.Role.Name.ToLower() == "admin"));
-                        break;
-
-                    case TabbedClaimSearchOptions.PendingAssignments:
-                        query = query.Where(x => !x.ClaimAssignments.Any(p => p.AppModuleId == appModuleId))
-                            .Where(x => pendingApprovalSupervisor.Count > 0 || user.Role.Name.ToLower() == "admin");
-                        break;
-
-                    case TabbedClaimSearchOptions.PendingApproval:
-
-                        query = query.Where(x => x.AppModuleId == appModuleId &&
-                        x.TransferredDepartmentId != null && x.TransferredDepartmentId != appModuleId
-                        && (userInfo.RoleName.ToLower() == "admin"
-                           || x.ClaimAssignments.Any(p => p.AssignedUserId == userInfo.Id)
-                           || visibilityLevel == PermissionVisibilityLevel.EntireData));
-
-                        break;
-
-                    case TabbedClaimSearchOptions.ReAssignedClaims:
-                        query = query.Where(x => x.ClaimAssignments.Any(cl => cl.IsSentBack == true &&
-                           cl.AppModuleId == appModuleId &&
-                           (cl.AssignedUserId == userInfo.Id
-                           || visibilityLevel == PermissionVisibilityLevel.EntireData
-                           || user.Role.Name.ToLower() == "admin")));
-                        break;
-
-                    case TabbedClaimSearchOptions.WorkedClaims:
-                        if (CommonMethods.GetAppModule(appModuleId) == AppModulesEnum.CompletedClaims)
-                        {
-                            query = query.Where(x => x.UserCompletedClaim != null && x.UserCompletedClaim.IsCompleted == true &&
-                            (user.Role.Name.ToLower() == "admin"
-                            || x.ClaimAssignments.Any(p => p.AssignedUserId == userInfo.Id)
-                            || visibilityLevel == PermissionVisibilityLevel.EntireData));
-                        }
-                        else
-                        {
-                            query = query.Where(x => x.ClaimAssignments.Any(p => p.AppModuleId == appModuleId) &&
-                            x.TransferredDepartmentId != null && x.TransferredDepartmentId != appModuleId
-                            && x.AppModuleId != appModuleId
-                            && (userInfo.RoleName.ToLower() == "admin"
-                            || x.ClaimAssignments.Any(p => p.AssignedUserId == userInfo.Id)
-                            || visibilityLevel == PermissionVisibilityLevel.EntireData));
-                        }
-                        break;
-
-                    case TabbedClaimSearchOptions.PendingClaims:
-
-                        query = query.Where(x => x.UserCompletedClaim == null &&
-                        x.ClaimFollowUpAssignment == null && !x.Remarks.Any()
-                        && (user.Role.Name.ToLower() == "admin"
-                        || x.ClaimAssignments.Any(p => p.AssignedUserId == userInfo.Id)
-                        || visibilityLevel == PermissionVisibilityLevel.EntireData));
-                        break;
-
-                    case TabbedClaimSearchOptions.CompletedClaims:
-                        query = query.Where(x => x.InsuranceBalance == 0
-                        && (user.Role.Name.ToLower() == "admin"
-                        || x.ClaimAssignments.Any(p => p.AssignedUserId == userInfo.Id)
-                        || visibilityLevel == PermissionVisibilityLevel.EntireData));
-                        break;
-
-                    case TabbedClaimSearchOptions.TransferredDepartment:
-                        query = query.Where(x => x.ClaimAssignments.Any(p => p.AppModuleId == appModuleId)
-                            && x.TransferredDepartmentId != null && x.TransferredDepartmentId != appModuleId
-                            && x.AppModuleId != appModuleId
-                            && (userInfo.RoleName.ToLower() == "admin"
-                            || x.ClaimAssignments.Any(p => p.AssignedUserId == userInfo.Id)
-                            || visibilityLevel == PermissionVisibilityLevel.EntireData));
-                        break;
-
-                    case TabbedClaimSearchOptions.ClientIntervention:
-                        query = query.Where(x => x.PayerType == "CLIENT INTERVENTION");
-                        break;
-
-                    case TabbedClaimSearchOptions.DeclinedClaims:
-                        query = query.Where(c => c.ClaimAssignments.Any(ca => ca.Status.ToLower() == "Declined".ToLower() &&
-                                                (ca.DeclinedByUserId == user.Id ||
-                                                 ca.AssignedUserId == user.Id ||
-                                                 user.Role.Name.ToLower() == "Admin".ToLower() ||
-                                                 visibilityLevel == PermissionVisibilityLevel.EntireData)));
-                        break;
-                }
-
-                if (tabbedClaimSearchOption is TabbedClaimSearchOptions.AllClaims or TabbedClaimSearchOptions.WorkedClaims or
-                    TabbedClaimSearchOptions.TransferredDepartment)
-                {
-                    query = query.Where(p => p.ClaimAssignments != null &&
-                    p.ClaimAssignments.Count > 0 && p.ClaimAssignments.Any(x => x.AppModuleId == appModuleId
-                    && x.PayerTypeId == payerTypeId)
-                    || (
-                    !p.ClaimAssignments.Any(x => x.AppModuleId == appModuleId) &&
-                    p.AppModuleId == appModuleId && p.PayerTypeId == payerTypeId));
-                }
-                else
-                {
-                    query = query.Where(p =>
-                    p.AppModuleId == appModuleId && p.PayerTypeId == payerTypeId);
-                }
-
-                //Do not display claims with insurance balance = 0;
-                if (tabbedClaimSearchOption != TabbedClaimSearchOptions.AllClaims
-                    && tabbedClaimSearchOption != TabbedClaimSearchOptions.CompletedClaims)
-                {
-                    query = query.Where(p => p.InsuranceBalance > 0);
-                }
+                var pendingApprovalSupervisor = await _context.ApprovalManagements.FilterByTenant(_tenantProvider)
+                    .Where(p => p.AppModuleId == appModuleId && p.SupervisorRoleId == user.Role.Id).ToListAsync();
 
                 query = query.ApplyDynamicFilter(predicate);
 
-                if (request.OrderBy != OrderByEnums.ClaimsOrderBy.None)
+                if (orderBy != OrderByEnums.ClaimsOrderBy.None)
                 {
-                    query = request.OrderBy switch
+                    query = orderBy switch
                     {
                         OrderByEnums.ClaimsOrderBy.PracticeName =>
-                            request.OrderByDesc
+                            orderByDesc
                                 ? query.OrderByDescending(u => u.PracticeName)
                                 : query.OrderBy(u => u.PracticeName),
                         OrderByEnums.ClaimsOrderBy.RenderingProvider =>
-                            request.OrderByDesc
+                            orderByDesc
                                 ? query.OrderByDescending(u => u.RenderingProvider)
                                 : query.OrderBy(u => u.RenderingProvider),
                         OrderByEnums.ClaimsOrderBy.PatientName =>
-                            request.OrderByDesc
+                            orderByDesc
                                 ? query.OrderByDescending(u => u.PatientName)
                                 : query.OrderBy(u => u.PatientName),
                         OrderByEnums.ClaimsOrderBy.ResponsiblePayer =>
-                            request.OrderByDesc
+                            orderByDesc
                                 ? query.OrderByDescending(u => u.ResponsiblePayer)
                                 : query.OrderBy(u => u.ResponsiblePayer),
                         OrderByEnums.ClaimsOrderBy.DateOfService =>
-                            request.OrderByDesc
+                            orderByDesc
                                 ? query.OrderByDescending(u => u.DateOfService)
                                 : query.OrderBy(u => u.DateOfService),
                         OrderByEnums.ClaimsOrderBy.ChargesId =>
-                            request.OrderByDesc
+                            orderByDesc
                                 ? query.OrderByDescending(u => u.ChargeID)
                                 : query.OrderBy(u => u.ChargeID),
                         OrderByEnums.ClaimsOrderBy.CreatedDate =>
-                            request.OrderByDesc
+                            orderByDesc
                                 ? query.OrderByDescending(u => u.CreatedDate)
                                 : query.OrderBy(u => u.CreatedDate),
                         OrderByEnums.ClaimsOrderBy.AgingBucket =>
-                            request.OrderByDesc
+                            orderByDesc
                                 ? query.OrderByDescending(u => u.AgingBucket)
                                 : query.OrderBy(u => u.AgingBucket),
                         OrderByEnums.ClaimsOrderBy.ChargeAmount =>
-                            request.OrderByDesc
+                            orderByDesc
                                 ? query.OrderByDescending(u => u.ChargeAmount)
                                 : query.OrderBy(u => u.ChargeAmount),
                         OrderByEnums.ClaimsOrderBy.MedicalExpenseRatio =>
-                            request.OrderByDesc
+                            orderByDesc
                                 ? query.OrderByDescending(u => u.MER)
                                 : query.OrderBy(u => u.MER),
                         OrderByEnums.ClaimsOrderBy.TotalPayment =>
-                            request.OrderByDesc
+                            orderByDesc
                                 ? query.OrderByDescending(u => u.TotalPayment)
                                 : query.OrderBy(u => u.TotalPayment),
                         OrderByEnums.ClaimsOrderBy.InsuranceBalance =>
-                            request.OrderByDesc
+                            orderByDesc
                                 ? query.OrderByDescending(u => u.InsuranceBalance)
                                 : query.OrderBy(u => u.InsuranceBalance),
                         OrderByEnums.ClaimsOrderBy.PayerType =>
-                            request.OrderByDesc
+                            orderByDesc
                                 ? query.OrderByDescending(u => u.PayerType)
                                 : query.OrderBy(u => u.PayerType),
                         OrderByEnums.ClaimsOrderBy.AssignedMember =>
-                            request.OrderByDesc
+                            orderByDesc
                                 ? query.OrderByDescending(u => u.AssignedMember)
                                 : query.OrderBy(u => u.AssignedMember),
                         OrderByEnums.ClaimsOrderBy.ClaimConfigurationStatus =>
-                            request.OrderByDesc ?
+                            orderByDesc ?
                             query.OrderByDescending(u => u.ClaimConfigurationStatus) :
                             query.OrderBy(u => u.ClaimConfigurationStatus),
                         OrderByEnums.ClaimsOrderBy.ClaimConfigurationReason =>
-                            request.OrderByDesc
+                            orderByDesc
                                 ? query.OrderByDescending(u => u.ClaimConfigurationReason)
                                 : query.OrderBy(u => u.ClaimConfigurationReason),
                         OrderByEnums.ClaimsOrderBy.CreatedBy =>
-                            request.OrderByDesc
+                            orderByDesc
                                 ? query.OrderByDescending(u => u.CreatedBy)
                                 : query.OrderBy(u => u.CreatedBy),
                         OrderByEnums.ClaimsOrderBy.UpdatedBy =>
-                            request.OrderByDesc
+                            orderByDesc
                                 ? query.OrderByDescending(u => u.UpdatedBy)
                                 : query.OrderBy(u => u.UpdatedBy),
                         OrderByEnums.ClaimsOrderBy.CreatedAt =>
-                            request.OrderByDesc
+                            orderByDesc
                                 ? query.OrderByDescending(u => u.CreatedAt)
                                 : query.OrderBy(u => u.CreatedAt),
                         OrderByEnums.ClaimsOrderBy.UpdatedAt =>
-                            request.OrderByDesc
+                            orderByDesc
                                 ? query.OrderByDescending(u => u.UpdatedAt)
                                 : query.OrderBy(u => u.UpdatedAt),
                         _ => query
@@ -460,6 +300,180 @@ namespace cyrelor.Application.Services
             {
                 return ApiResult.ResponseServerError(db.InnerException?.Message ?? db.Message);
             }
+        }
+
+        /// <summary>
+        /// The work queue of one module, payer type (null: every payer type) and tab, as the user
+        /// may see it; GetDynamicClaims pages it and GetTabbedClaimsCounts counts it. Moved from
+        /// GetDynamicClaims.
+        /// </summary>
+        private async Task<IQueryable<Claim>> DynamicClaimsQuery(User user, CurrentUser userInfo, PermissionVisibilityLevel visibilityLevel,
+            Guid appModuleId, Guid? payerTypeId, TabbedClaimSearchOptions tabbedClaimSearchOption, ArbitrationClaimsEnum? source)
+        {
+            Func<IQueryable<Claim>, IQueryable<Claim>> visibilityFilter = visibilityLevel switch
+            {
+                PermissionVisibilityLevel.EntireData => q => q,
+                PermissionVisibilityLevel.MemberLevelData => q =>
+                {
+                    Expression<Func<Claim, bool>> assignedMemberCondition =
+                        c => c.ClaimAssignments.Any(p => p.AssignedUserId == userInfo.Id);
+
+                    if (user.Role.Name.ToLower() == "admin")
+                    {
+                        return q.Where(assignedMemberCondition);
+                    }
+                    else
+                    {
+                        return q;
+                    }
+                },
+                _ => q => q
+            };
+
+            var query = _context.Claims.Include(u => u.Remarks)
+                    .Include(p => p.Notes).Include(clm => clm.ClaimFollowUpAssignment)
+                    .Include(clm => clm.UserCompletedClaim)
+                    .Include(clm => clm.ClaimAssignments!).ThenInclude(p => p.AssignedUser)
+                    .FilterByTenant(_tenantProvider).AsQueryable()
+                    .ApplyDynamicFilter(visibilityFilter);
+
+            var isImportedClaims = CommonMethods.GetAppModule(appModuleId) == AppModulesEnum.ImportedClaim;
+            var isPersonalPlaceClaims = CommonMethods.GetAppModule(appModuleId) == AppModulesEnum.PersonalPlace;
+
+            if (isPersonalPlaceClaims) query = query.Where(c => c.PracticeDivision.ToLower() == "d1");
+            if (isImportedClaims) query = query.Where(c => c.PracticeDivision.ToLower() == "d2");
+
+            if ((appModuleId == Guid.Parse("C8B24B21-4116-48D7-AFA6-9E9E086A78B7")))
+            {
+                var arbitrationImportedIds = _context.ImportedClaims
+                    .Where(c => c.AppModuleId == appModuleId)
+                    .Select(c => c.ImportedClaimId)
+                    .ToList();
+
+                if (source == ArbitrationClaimsEnum.Arbitration)
+                    query = query.Where(c => arbitrationImportedIds.Contains(c.Id));
+                else
+                    query = query.Where(c => !arbitrationImportedIds.Contains(c.Id));
+            }
+
+            var approvalManagements = _context.ApprovalManagements.FilterByTenant(_tenantProvider);
+            var pendingApprovalSupervisor = await approvalManagements.Where(p => p.AppModuleId == appModuleId &&
+            p.SupervisorRoleId == user.Role.Id).ToListAsync();
+
+            switch (tabbedClaimSearchOption)
+            {
+                case TabbedClaimSearchOptions.AssignedClaims:
+                    query = query.Where(x => x.ClaimAssignments.Any(p => p.Status.ToLower() == "pending"
+                       && (p.IsSentBack == null || p.IsSentBack.Value == false))
+                       && (x.ClaimAssignments.Any(p => p.AssignedUserId == userInfo.Id)
+                       || visibilityLevel == PermissionVisibilityLevel.EntireData
+                       || user.Role.Name.ToLower() == "admin"));
+                    break;
+
+                case TabbedClaimSearchOptions.PendingAssignments:
+                    query = query.Where(x => !x.ClaimAssignments.Any(p => p.AppModuleId == appModuleId))
+                        .Where(x => pendingApprovalSupervisor.Count > 0 || user.Role.Name.ToLower() == "admin");
+                    break;
+
+                case TabbedClaimSearchOptions.PendingApproval:
+
+                    query = query.Where(x => x.AppModuleId == appModuleId &&
+                    x.TransferredDepartmentId != null && x.TransferredDepartmentId != appModuleId
+                    && (userInfo.RoleName.ToLower() == "admin"
+                       || x.ClaimAssignments.Any(p => p.AssignedUserId == userInfo.Id)
+                       || visibilityLevel == PermissionVisibilityLevel.EntireData));
+
+                    break;
+
+                case TabbedClaimSearchOptions.ReAssignedClaims:
+                    query = query.Where(x => x.ClaimAssignments.Any(cl => cl.IsSentBack == true &&
+                       cl.AppModuleId == appModuleId &&
+                       (cl.AssignedUserId == userInfo.Id
+                       || visibilityLevel == PermissionVisibilityLevel.EntireData
+                       || user.Role.Name.ToLower() == "admin")));
+                    break;
+
+                case TabbedClaimSearchOptions.WorkedClaims:
+                    if (CommonMethods.GetAppModule(appModuleId) == AppModulesEnum.CompletedClaims)
+                    {
+                        query = query.Where(x => x.UserCompletedClaim != null && x.UserCompletedClaim.IsCompleted == true &&
+                        (user.Role.Name.ToLower() == "admin"
+                        || x.ClaimAssignments.Any(p => p.AssignedUserId == userInfo.Id)
+                        || visibilityLevel == PermissionVisibilityLevel.EntireData));
+                    }
+                    else
+                    {
+                        query = query.Where(x => x.ClaimAssignments.Any(p => p.AppModuleId == appModuleId) &&
+                        x.TransferredDepartmentId != null && x.TransferredDepartmentId != appModuleId
+                        && x.AppModuleId != appModuleId
+                        && (userInfo.RoleName.ToLower() == "admin"
+                        || x.ClaimAssignments.Any(p => p.AssignedUserId == userInfo.Id)
+                        || visibilityLevel == PermissionVisibilityLevel.EntireData));
+                    }
+                    break;
+
+                case TabbedClaimSearchOptions.PendingClaims:
+
+                    query = query.Where(x => x.UserCompletedClaim == null &&
+                    x.ClaimFollowUpAssignment == null && !x.Remarks.Any()
+                    && (user.Role.Name.ToLower() == "admin"
+                    || x.ClaimAssignments.Any(p => p.AssignedUserId == userInfo.Id)
+                    || visibilityLevel == PermissionVisibilityLevel.EntireData));
+                    break;
+
+                case TabbedClaimSearchOptions.CompletedClaims:
+                    query = query.Where(x => x.InsuranceBalance == 0
+                    && (user.Role.Name.ToLower() == "admin"
+                    || x.ClaimAssignments.Any(p => p.AssignedUserId == userInfo.Id)
+                    || visibilityLevel == PermissionVisibilityLevel.EntireData));
+                    break;
+
+                case TabbedClaimSearchOptions.TransferredDepartment:
+                    query = query.Where(x => x.ClaimAssignments.Any(p => p.AppModuleId == appModuleId)
+                        && x.TransferredDepartmentId != null && x.TransferredDepartmentId != appModuleId
+                        && x.AppModuleId != appModuleId
+                        && (userInfo.RoleName.ToLower() == "admin"
+                        || x.ClaimAssignments.Any(p => p.AssignedUserId == userInfo.Id)
+                        || visibilityLevel == PermissionVisibilityLevel.EntireData));
+                    break;
+
+                case TabbedClaimSearchOptions.ClientIntervention:
+                    query = query.Where(x => x.PayerType == "CLIENT INTERVENTION");
+                    break;
+
+                case TabbedClaimSearchOptions.DeclinedClaims:
+                    query = query.Where(c => c.ClaimAssignments.Any(ca => ca.Status.ToLower() == "Declined".ToLower() &&
+                                            (ca.DeclinedByUserId == user.Id ||
+                                             ca.AssignedUserId == user.Id ||
+                                             user.Role.Name.ToLower() == "Admin".ToLower() ||
+                                             visibilityLevel == PermissionVisibilityLevel.EntireData)));
+                    break;
+            }
+
+            if (tabbedClaimSearchOption is TabbedClaimSearchOptions.AllClaims or TabbedClaimSearchOptions.WorkedClaims or
+                TabbedClaimSearchOptions.TransferredDepartment)
+            {
+                query = query.Where(p => p.ClaimAssignments != null &&
+                p.ClaimAssignments.Count > 0 && p.ClaimAssignments.Any(x => x.AppModuleId == appModuleId
+                && (payerTypeId == null || x.PayerTypeId == payerTypeId))
+                || (
+                !p.ClaimAssignments.Any(x => x.AppModuleId == appModuleId) &&
+                p.AppModuleId == appModuleId && (payerTypeId == null || p.PayerTypeId == payerTypeId)));
+            }
+            else
+            {
+                query = query.Where(p =>
+                p.AppModuleId == appModuleId && (payerTypeId == null || p.PayerTypeId == payerTypeId));
+            }
+
+            //Do not display claims with insurance balance = 0;
+            if (tabbedClaimSearchOption != TabbedClaimSearchOptions.AllClaims
+                && tabbedClaimSearchOption != TabbedClaimSearchOptions.CompletedClaims)
+            {
+                query = query.Where(p => p.InsuranceBalance > 0);
+            }
+
+            return query;
         }
     }
 }

@@ -8,7 +8,7 @@ using cyrelor.Domain.Entities.UserAggregate.ValueObjects;
 using cyrelor.Infrastructure.Extensions;
 using cyrelor.Shared.Abstractions;
 using cyrelor.Shared.Enums;
-using cyrelor.Shared.Enums.OrderByEnums;
+using static cyrelor.Shared.Enums.OrderByEnums;
 using cyrelor.Shared.Enums.RolePermission;
 using cyrelor.Shared.Extensions;
 using cyrelor.Shared.Result;

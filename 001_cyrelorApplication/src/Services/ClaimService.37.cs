@@ -1,10 +1,7 @@
 using AutoMapper;
 using cyrelor.Application.Interfaces;
 using cyrelor.Application.Responses;
-using cyrelor.Application.Utilities;
-using cyrelor.Domain.Entites;
-using cyrelor.Infrastructure.Interfaces;
-using cyrelor.Infrastructure.ModelFilters;
+using ClaimResponse = cyrelor.Application.Responses.ClaimResponse;
 using cyrelor.Shared.Abstractions;
 using cyrelor.Shared.Enums;
 using cyrelor.Shared.Result;
@@ -22,7 +19,7 @@ namespace cyrelor.Application.Services
 
             return result;
         }
-        public async Task<ApiResult> UpdateReasonStatusAsync(string reasonId, ReasonStatusEnum newStatus)
+        public async Task<ApiResult> UpdateReasonStatusAsync(string reasonId, ClaimsReasonStatusEnum newStatus)
         {
             try
             {

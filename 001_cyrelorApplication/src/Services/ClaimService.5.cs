@@ -1,20 +1,13 @@
 using MediatR;
 using Microsoft.EntityFrameworkCore;
 using OpenAI_API;
-using cyrelor.Application.Attributes;
-using cyrelor.Application.CQRS.Claims.Commands;
-using cyrelor.Application.CQRS.Claims.Quries;
 using cyrelor.Application.Interfaces;
-using cyrelor.Application.Mapping;
 using cyrelor.Application.Responses;
 using cyrelor.Application.Responses.ClaimResponse;
-using cyrelor.Application.Services.Jobs;
-using cyrelor.Domain.Entities.AffiliateAggregate;
 using cyrelor.Domain.Entities.ClaimAggregate;
 using cyrelor.Domain.Entities.UserAggregate;
 using cyrelor.Infrastructure.Data.Context;
 using cyrelor.Infrastructure.Extensions;
-using cyrelor.Infrastructure.Options.FlatFormSetting;
 using cyrelor.Infrastructure.Security.CurrentUserExtract;
 using cyrelor.Shared.Abstractions;
 using cyrelor.Shared.Enums;
@@ -43,7 +36,7 @@ public partial class ClaimService : IClaimService, IAppService
             var searchPage = request.MapToSearchPage<Claim, WCClaimsSearchOptions>();
             _ = _currentUser.GetCurrentUser().Id;
 
-            var baseFilter = status switch
+            Func<IQueryable<Claim>, IQueryable<Claim>> baseFilter = status switch
             {
                 WCStatusEnum.AllWcClaims => (IQueryable<Claim> q) => q,
                 WCStatusEnum.Aging => (IQueryable<Claim> q) => q,
@@ -78,7 +71,7 @@ public partial class ClaimService : IClaimService, IAppService
                                  (Guid.TryParse(request.SearchTerm, out var guid) ? guid : Guid.Empty) : Guid.Empty;
 
             // Apply filter based on selected option
-            var filter = request.FilterBy switch
+            Func<IQueryable<Claim>, IQueryable<Claim>> filter = request.FilterBy switch
             {
                 WCClaimsSearchOptions.PracticeName => (IQueryable<Claim> q) => q.Where(c => c.PracticeName.Contains(request.SearchTerm)),
                 WCClaimsSearchOptions.DateOfService => (IQueryable<Claim> q) => q.FilterBydateOfService(dateSearchTerm),

@@ -24,7 +24,7 @@ namespace cyrelor.Application.Services
                 // ToSearchPageAsync.
                 var filter = request.MapToSearchPage<Claim, ArbitrationClaimsSearchOptions>();
                 _ = _currentUser.GetCurrentUser().Id;
-                var statusFilter = status switch
+                Func<IQueryable<Claim>, IQueryable<Claim>> statusFilter = status switch
                 {
                     ArbitrationStatusEnum.All =>
                        (IQueryable<Claim> q) => q,
@@ -62,7 +62,7 @@ namespace cyrelor.Application.Services
                 // Picks the single field filter that the paging step applies. Text fields use
                 // substring matching on the raw search term. Fields not listed here, and a missing
                 // FilterBy, fall through unfiltered.
-                var classificationFilter = request.FilterBy switch
+                Func<IQueryable<Claim>, IQueryable<Claim>> classificationFilter = request.FilterBy switch
                 {
                     ArbitrationClaimsSearchOptions.PracticeName =>
                     (IQueryable<Claim> q) =>
@@ -70,11 +70,11 @@ namespace cyrelor.Application.Services
 
                     ArbitrationClaimsSearchOptions.DateOfService =>
                     (IQueryable<Claim> q) =>
-                       q.Where(c => dateSearchTerm == c.DateOfService.Date),
+                       q.Where(c => dateSearchTerm == c.DateOfService.Value.Date),
 
                     ArbitrationClaimsSearchOptions.CreatedDate =>
                     (IQueryable<Claim> q) =>
-                       q.Where(c => dateSearchTerm == c.CreatedDate.Date),
+                       q.Where(c => dateSearchTerm == c.CreatedDate.Value.Date),
 
                     ArbitrationClaimsSearchOptions.AgingBucket =>
                     (IQueryable<Claim> q) =>
@@ -126,11 +126,11 @@ namespace cyrelor.Application.Services
 
                     ArbitrationClaimsSearchOptions.CreatedAt =>
                     (IQueryable<Claim> q) =>
-                      q.Where(c => dateSearchTerm == c.CreatedDate.Date),
+                      q.Where(c => dateSearchTerm == c.CreatedDate.Value.Date),
 
                     ArbitrationClaimsSearchOptions.UpdatedAt =>
                     (IQueryable<Claim> q) =>
-                      q.Where(c => dateSearchTerm == c.UpdatedDate.Date),
+                      q.Where(c => dateSearchTerm == c.UpdatedAt.Value.Date),
 
                     _ =>
                         (IQueryable<Claim> q) => q

@@ -5,7 +5,6 @@ using cyrelor.Application.Responses.ClaimResponse;
 using cyrelor.Domain.Entities.UserAggregate;
 using cyrelor.Infrastructure.Data.Context;
 using cyrelor.Infrastructure.Extensions;
-using cyrelor.Infrastructure.Security.ApiIntegrationAttribute;
 using cyrelor.Infrastructure.Security.CurrentUserExtract;
 using cyrelor.Shared.Abstractions;
 using cyrelor.Shared.Enums;
@@ -26,7 +25,7 @@ public partial class ClaimService : IClaimService, IAppService
     {
         try
         {
-            var searchPage = request.MapToSearchPage();
+            var searchPage = request.MapToSearchPage<Claim, ClaimSearchOptions>();
             var userInfo = _currentUser.GetCurrentUser();
             // The user lookup is scoped to the current tenant, so an id from another tenant yields
             // no user and an unauthorized result.
@@ -172,7 +171,7 @@ public partial class ClaimService : IClaimService, IAppService
 
             // Soft-deleted rows are excluded, and the tenant filter scopes the list to the current
             // tenant.
-            var claims = await _context.LitigationClaims.FilterByTenant(_tenantProvider).AsQueryable().Where(c => c.IsDeleted ==false).ToListAsync();
+            var claims = await _context.Claims.FilterByTenant(_tenantProvider).AsQueryable().Where(c => c.ClaimType == "2").Where(c => c.IsDeleted ==false).ToListAsync();
 
             // As with the NSA list, an empty result is reported as not found.
             if (claims == null || !claims.Any())
@@ -182,7 +181,7 @@ public partial class ClaimService : IClaimService, IAppService
 
 
 
-            return ApiResult.ResponseSuccess(claims.ToList());
+            return ApiResult.ResponseSuccess<ICollection<LitigationClaim>>(claims.Select(ToClaimResponse<LitigationClaim>).ToList());
 
         }
         catch (Exception ex)

@@ -1,5 +1,4 @@
 using Microsoft.EntityFrameworkCore;
-using cyrelor.Application.Helpers.ClaimHelper;
 using cyrelor.Application.Interfaces;
 using cyrelor.Application.Responses.ClaimResponse;
 using cyrelor.Domain.Entities.ClaimAggregate;
@@ -56,7 +55,7 @@ public partial class ClaimService : IClaimService
             Func<IQueryable<Claim>, IQueryable<Claim>> selectedSearchOption = request.FilterBy switch
             {
                 CommercialClaimsSearchOptions.Client => q => q.Where(c => c.PracticeName.Contains(request.SearchTerm)),
-                CommercialClaimsSearchOptions.CreatedDate => q => q.Where(c => c.CreatedDate.Date == dateSearchTerm),
+                CommercialClaimsSearchOptions.CreatedDate => q => q.Where(c => c.CreatedDate.Value.Date == dateSearchTerm),
                 CommercialClaimsSearchOptions.AgingDueDate => q => q.Where(c => c.AgingDueDate.HasValue && c.AgingDueDate.HasValue && c.AgingDueDate.Value.Date == dateSearchTerm),
                 CommercialClaimsSearchOptions.ChargeAmount => q => q.Where(c => c.ChargeAmount == decimalSearchTerm),
                 CommercialClaimsSearchOptions.MER => q => q.Where(c => c.MER == decimalSearchTerm),
@@ -70,9 +69,9 @@ public partial class ClaimService : IClaimService
                 CommercialClaimsSearchOptions.RetractionStatus => q => q.Where(c => c.StatusCode.Contains(request.SearchTerm)),
                 CommercialClaimsSearchOptions.CreatedBy => q => q.Where(c => c.CreatedBy == guidSearchTerm),
                 CommercialClaimsSearchOptions.UpdatedBy => q => q.Where(c => c.UpdatedBy == guidSearchTerm),
-                CommercialClaimsSearchOptions.UpdatedDate => q => q.Where(c => c.UpdatedDate.HasValue && c.UpdatedDate.Value.Date >= dateSearchTerm.Date),
-                CommercialClaimsSearchOptions.CreatedDateRange => q => q.Where(c => c.CreatedDate.Date >= dateSearchTerm.Date
-                                                                && c.CreatedDate.Date <= dateSearchTerm.Date.AddDays(31)),
+                CommercialClaimsSearchOptions.UpdatedDate => q => q.Where(c => c.UpdatedAt.HasValue && c.UpdatedAt.Value.Date >= dateSearchTerm.Date),
+                CommercialClaimsSearchOptions.CreatedDateRange => q => q.Where(c => c.CreatedDate.Value.Date >= dateSearchTerm.Date
+                                                                && c.CreatedDate.Value.Date <= dateSearchTerm.Date.AddDays(31)),
                 _ => q => q
             };
 

@@ -3,26 +3,20 @@ using AutoMapper.Internal;
 using Microsoft.EntityFrameworkCore;
 using Microsoft.Extensions.Configuration;
 using Microsoft.IdentityModel.Tokens;
-using cyrelor.Application.Factories;
 using cyrelor.Application.Interfaces;
-using cyrelor.Application.Models.Options;
 using cyrelor.Application.Responses.ClaimResponse;
-using cyrelor.Domain.Constants;
 using cyrelor.Domain.Entities.ClaimAggregate;
 using cyrelor.Domain.Entities.UserAggregate;
 using cyrelor.Domain.Repositories;
 using cyrelor.Infrastructure.CloudStorage;
-using cyrelor.Infrastructure.Configuration.Configuration.Interface;
 using cyrelor.Infrastructure.Data.Context;
 using cyrelor.Infrastructure.Extensions;
 using cyrelor.Infrastructure.Security.CurrentUserExtract;
 using cyrelor.Infrastructure.Services;
 using cyrelor.Shared.Abstractions;
 using cyrelor.Shared.Enums;
-using cyrelor.Shared.Enums.OrderByEnums;
+using static cyrelor.Shared.Enums.OrderByEnums;
 using cyrelor.Shared.Extensions;
-using cyrelor.Shared.Helpers;
-using cyrelor.Shared.OptionModels;
 using cyrelor.Shared.Result;
 using System.Linq.Expressions;
 
@@ -157,157 +151,6 @@ public partial class ClaimService : IClaimService, IAppService
         }
     }
 
-    /// <summary>
-    /// Lists tenant claims with no arbitration, created between startDate and endDate inclusive.
-    /// Results are narrowed by the request's dynamic filter, the optional source, and the
-    /// status-code and column filters below. orderByDesc defaults to true.
-    /// </summary>
-    public async Task<ApiResult<SearchPageResponse<AllClaimsSearchOptions>>> GetDashboardAllClaimsByFilter(
-        SearchPageRequest<AllClaimsSearchOptions> request,
-        string startDate,
-        string endDate,
-        ArbitrationClaimsEnum? source,
-        Guid appModuleId,
-        ClaimsOrderBy orderBy,
-        bool orderByDesc = true)
-    {
-        try
-        {
-            if (request is null)
-                return ApiResult.ResponseBadRequest("No Request Found!");
-
-            SearchPage<Claim, AllClaimsSearchOptions>? claims = null;
-            var cfg = request.MapToSearchPage<Claim, AllClaimsSearchOptions>();
-
-            // DateTime.Parse uses the current culture and throws on text it cannot read. That
-            // exception reaches the catch and becomes a server error, not a bad request.
-            // DateOnly.FromDateTime drops the time of day, so an end value at any hour still
-            // includes that whole day.
-            claims = await _context.Claims
-                                    .FilterByTenant(_tenantProvider)
-                                    .Where(x => x.ArbitrationId == null)
-                                    .Where(x => x.CreatedDate >= DateOnly.FromDateTime(DateTime.Parse(startDate)) &&
-                                                x.CreatedDate <= DateOnly.FromDateTime(DateTime.Parse(endDate)))
-                                    .Include(c => c.ClaimAssignments).ThenInclude(x => x.AssignedUser)
-                                    .ApplyDynamicFilter(cfg)
-                                    .ToSearchPageAsync(cfg);
-            
-            if (claims == null || !claims.Data.Any())
-                return ApiResult.ResponseNotFound("No Claims Found!");
-
-
-            // Ordering runs after ToSearchPageAsync, so it reorders only the rows already on this
-            // page. None and any unlisted value keep the page's existing order.
-            switch (orderBy)
-            {
-                case ClaimsOrderBy.None:
-                    break;
-
-                case ClaimsOrderBy.IdOrder:
-
-                    if (orderByDesc)
-                        claims.Data = claims.Data.OrderByDescending(c => c.Id);
-                    else
-                        claims.Data = claims.Data.OrderBy(c => c.Id);
-                    break;
-
-                case ClaimsOrderBy.DateOfServiceFilter:
-
-                    if (orderByDesc)
-                        claims.Data = claims.Data.OrderByDescending(c => c.DateOfService);
-                    else
-                        claims.Data = claims.Data.OrderBy(c => c.DateOfService);
-                    break;
-
-                case ClaimsOrderBy.DenialCode:
-                    if (orderByDesc)
-                        claims.Data = claims.Data.OrderByDescending(c => c.DenialCode);
-                    else
-                        claims.Data = claims.Data.OrderBy(c => c.DenialCode);
-                    break;
-
-                default:
-                    break;
-            }
-
-            var cloneClaimsFromQuery = claims.Clone();  // to apply filtering to AllClaims and sometimes IsoloadAge column filtering
-            var cloneClaims = claims.Clone();     // Strongly used in counting the number of claims depending on their StatusCode  
-
-            if (source.HasValue)
-            {
-                // request.SearchOptions is dereferenced only when a source is given. A null
-                // SearchOptions then throws and lands in the catch.
-                claims.Data = FilterByAppModuleType(source.Value, request.SearchOptions.UserId, claims.Data.ToQueryable());
-            }
-            List<Claim> entities = claims.Data.ToList();
-
-            // This check sees the data after the source filter, so a source that matches nothing
-            // gives NotFound even when the date range had claims.
-            if (!entities.Any())
-                return ApiResult.ResponseNotFound("No Claims Found!");
-
-            // 1 => get all the claims only with the status code (inbox -> assigned + pending, Arbitration -> Works, Collection , CustomerService)
-            var query = entities.Where(x => x.StatusCode == 500 || x.StatusCode == 501 ||
-                                             x.StatusCode == 502 || x.StatusCode == 503 ||
-                                             x.StatusCode == 504)
-                                  .AsQueryable();
-
-
-            // 2 => filter the data by any coloumn that the user seperated by comma
-            if (!string.IsNullOrWhiteSpace(cfg.Filter))
-            {
-                // query is passed by ref so the narrowed sequence replaces it for the loop below.
-                // It runs only when the filter text is not blank.
-                ApplyFilterOnColRowEntryable(ref query, cfg);
-            }
-
-            var claimDto = claims.MapToSearchPageResponse<Claim, AllClaimsSearchOptions>();
-            var claimComparer = entities.Count();
-
-            ICollection<AllClaims> allClaims = new List<AllClaims>();
-
-            foreach (var claim in query)
-            {
-                // Built from query, so only claims that passed the status-code and column filters
-                // appear here. The logic matches the other lists: the first pending, non-deleted
-                // assignment in the claim's app module, else an empty string.
-                allClaims.Add(new AllClaims()
-                {
-                    Id = claim.Id,
-                    ClaimID = claim.ClaimID,
-                    PracticeName = claim.PracticeName,
-                    DateOfService = claim.DateOfService,
-                    CreatedDate = claim.CreatedDate,
-                    AgingBucket = claim.AgingBucket,
-                    ChargeAmount = claim.ChargeAmount,
-                    MER = claim.MER,
-                    TotalPayment = claim.TotalPayment,
-                    InsuranceBalance = claim.InsuranceBalance,
-                    PayerType = claim.PayerType,
-                    ServiceType = claim.ServiceType,
-                    AssignedMember = claim.ClaimAssignments
-                        .Where(x => x.Status.ToLower() == "pending" && x.AppModuleId == claim.AppModuleId && !x.IsDeleted)
-                                  .FirstOrDefault()?.AssignedUser?.FullName
-                                  ?? string.Empty,
-                    Status = claim.Status,
-                    StatusCode = claim.StatusCode,
-                    CreatedBy = claim.CreatedBy,
-                    UpdatedBy = claim.UpdatedBy,
-                    CreatedAt = claim.CreatedAt,
-                    UpdatedAt = claim.UpdatedAt,
-                });
-            }
-
-
-            var response = claims.MapToSearchPageResponse<Claim, AllClaimsSearchOptions>();
-
-            return ApiResult.ResponseSuccess(response);
-        }
-        catch (Exception ex)
-        {
-            return ApiResult.ResponseServerError(ex.InnerException?.Message ?? ex.Message);
-        }
-    }
 
     /// <summary>
     /// Returns the signed-in user's claims in the current tenant, with the query transform chosen

@@ -27,4 +27,15 @@ public enum AppModulesEnum
   Insurance_AR = InsuranceARD2,
   Department1 = InsuranceARD1,
   Department2 = InsuranceARD2,
+  /// <summary>
+  /// Tabs and filters ClaimService names.
+  /// </summary>
+  CompletedClaims = 12,
+  /// <summary>
+  /// Other names ClaimService gives these members.
+  /// </summary>
+  D1 = InsuranceARD1,
+  D2 = InsuranceARD2,
+  PersonalPlace = InsuranceARD1,
+  ImportedClaim = InsuranceARD2
 }

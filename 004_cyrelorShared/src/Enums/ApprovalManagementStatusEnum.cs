@@ -8,5 +8,12 @@ public enum ApprovalManagementStatusEnum
     All,
     PendingSuggestions,
     PendingApproval,
-    ReAssigned
+    ReAssigned,
+    /// <summary>
+    /// Tabs and filters ClaimService names.
+    /// </summary>
+    Prebilling,
+    Requested,
+    Reported,
+    Completed
 }

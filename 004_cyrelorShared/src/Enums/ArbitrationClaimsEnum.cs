@@ -6,5 +6,9 @@ namespace cyrelor.Shared.Enums;
 public enum ArbitrationClaimsEnum
 {
   Imported,
-  Transferred
+  Transferred,
+  /// <summary>
+  /// Other names ClaimService gives these members.
+  /// </summary>
+  Arbitration = Imported
 }

@@ -27,5 +27,10 @@ public enum ArbitrationClaimsSearchOptions
   CreatedBy,
   UpdatedBy,
   CreatedAt,
-  UpdatedAt
+  UpdatedAt,
+  /// <summary>
+  /// Tabs and filters ClaimService names.
+  /// </summary>
+  AssignedUser,
+  AppModuleId
 }

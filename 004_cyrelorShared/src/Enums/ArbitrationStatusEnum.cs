@@ -9,5 +9,13 @@ public enum ArbitrationStatusEnum
   Assigned,
   PendingAssignments,
   Resolved,
-  NearDeadline
+  NearDeadline,
+  /// <summary>
+  /// Tabs and filters ClaimService names.
+  /// </summary>
+  Disputed,
+  /// <summary>
+  /// Other names ClaimService gives these members.
+  /// </summary>
+  Pending = PendingAssignments
 }

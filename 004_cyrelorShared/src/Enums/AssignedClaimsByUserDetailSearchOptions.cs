@@ -9,5 +9,10 @@ namespace cyrelor.Shared.Enums;
     PracticeName,
     RenderingProvider,
     PatientName,
-    ResponsiblePayer
-  }
+    ResponsiblePayer,
+    /// <summary>
+    /// Other names ClaimService gives these members.
+    /// </summary>
+    RenderProvider = RenderingProvider,
+    Practice = PracticeName
+}

@@ -10,5 +10,13 @@ namespace cyrelor.Shared.Enums;
     PendingClaimsCount,
     AssignedUserId,
     AssignedUserName,
-    AssignedDate
-  }
+    AssignedDate,
+    /// <summary>
+    /// Tabs and filters ClaimService names.
+    /// </summary>
+    WorkPercentage,
+    /// <summary>
+    /// Other names ClaimService gives these members.
+    /// </summary>
+    ID = AssignedUserId
+}

@@ -8,5 +8,9 @@ public enum ClaimDocumentSearchOptions
     All,
     Name,
     CreatedBy,
-    CreatedAt
-  }
+    CreatedAt,
+    /// <summary>
+    /// Other names ClaimService gives these members.
+    /// </summary>
+    FileName = Name
+}

@@ -7,5 +7,14 @@ public enum ClaimNotesSearchOptions
    {
     All,
     Notes,
-    PerformedBy
-  }
+    PerformedBy,
+    /// <summary>
+    /// Tabs and filters ClaimService names.
+    /// </summary>
+    LatesOnTop,
+    EarlierOnTop,
+    /// <summary>
+    /// Other names ClaimService gives these members.
+    /// </summary>
+    None = All
+}

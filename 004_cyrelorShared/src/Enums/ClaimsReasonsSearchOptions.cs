@@ -8,5 +8,14 @@ public enum ClaimsReasonsSearchOptions
   All,
   ReasonName,
   CreatedDate,
-  CreatedBy
+  CreatedBy,
+  /// <summary>
+  /// Tabs and filters ClaimService names.
+  /// </summary>
+  CreateAtClient,
+  /// <summary>
+  /// Other names ClaimService gives these members.
+  /// </summary>
+  Name = ReasonName,
+  CreateAt = CreatedDate
 }

@@ -8,5 +8,11 @@ public enum ClaimsStatusesSearchOptions
   All,
   StatusName,
   CreatedDate,
-  CreatedBy
+  CreatedBy,
+  /// <summary>
+  /// Tabs and filters ClaimService names.
+  /// </summary>
+  Last3Months,
+  MostRecentlyCreated,
+  UpdatedStatuses
 }

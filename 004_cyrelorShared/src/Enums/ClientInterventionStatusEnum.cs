@@ -8,5 +8,11 @@ public enum ClientInterventionStatusEnum
   All,
   Requested,
   Reported,
-  Completed
+  Completed,
+  /// <summary>
+  /// Tabs and filters ClaimService names.
+  /// </summary>
+  Scheduled,
+  Pending,
+  InReview
 }

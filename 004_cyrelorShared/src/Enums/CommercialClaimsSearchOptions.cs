@@ -27,5 +27,18 @@ public enum CommercialClaimsSearchOptions
   CreatedBy,
   UpdatedBy,
   CreatedAt,
-  UpdatedAt
+  UpdatedAt,
+  /// <summary>
+  /// Tabs and filters ClaimService names.
+  /// </summary>
+  AgingDueDate,
+  CreatedDateRange,
+  RetractionRate,
+  /// <summary>
+  /// Other names ClaimService gives these members.
+  /// </summary>
+  Client = PracticeName,
+  UpdatedDate = UpdatedAt,
+  Assigned = AssignedMember,
+  RetractionStatus = StatusCode
 }

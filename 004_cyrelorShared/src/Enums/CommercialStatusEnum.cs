@@ -9,5 +9,19 @@ public enum CommercialStatusEnum
   Assigned,
   PendingAssignments,
   Resolved,
-  NearDeadline
+  NearDeadline,
+  /// <summary>
+  /// Tabs and filters ClaimService names.
+  /// </summary>
+  OpenUnresolved,
+  OpenResolved,
+  DeniedUnresolved,
+  DeniedResolved,
+  PartialPaid,
+  PartiallyResolved,
+  Declined,
+  /// <summary>
+  /// Other names ClaimService gives these members.
+  /// </summary>
+  Pending = PendingAssignments
 }

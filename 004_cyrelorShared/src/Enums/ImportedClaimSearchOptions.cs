@@ -9,5 +9,10 @@ namespace cyrelor.Shared.Enums;
     ImportedClaimsCount,
     FileName,
     ImportedBy,
-    ImportedAt
-  }
+    ImportedAt,
+    /// <summary>
+    /// Other names ClaimService gives these members.
+    /// </summary>
+    ClaimImportedCount = ImportedClaimsCount,
+    Date = ImportedAt
+}

@@ -9,5 +9,13 @@ public enum LitigationStatusEnum
   Assigned,
   PendingAssignments,
   Resolved,
-  NearDeadline
+  NearDeadline,
+  /// <summary>
+  /// Tabs and filters ClaimService names.
+  /// </summary>
+  UnderLitigationRequestTab,
+  LitigationRequestTab,
+  LitigationRequestApp,
+  RespondersDashboard,
+  Dashboard
 }

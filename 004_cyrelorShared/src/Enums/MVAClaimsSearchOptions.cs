@@ -27,5 +27,17 @@ public enum MVAClaimsSearchOptions
   CreatedBy,
   UpdatedBy,
   CreatedAt,
-  UpdatedAt
+  UpdatedAt,
+  /// <summary>
+  /// Tabs and filters ClaimService names.
+  /// </summary>
+  AgingFromDate,
+  AgingToDate,
+  AssignedToId,
+  DirectPayment,
+  /// <summary>
+  /// Other names ClaimService gives these members.
+  /// </summary>
+  AssignedToName = AssignedMember,
+  CreatedById = CreatedBy
 }

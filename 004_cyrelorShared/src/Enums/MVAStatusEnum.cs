@@ -9,5 +9,17 @@ public enum MVAStatusEnum
   Assigned,
   PendingAssignments,
   Resolved,
-  NearDeadline
+  NearDeadline,
+  /// <summary>
+  /// Tabs and filters ClaimService names.
+  /// </summary>
+  Rejected,
+  Completed,
+  Unassigned,
+  InReview,
+  Reviewed,
+  /// <summary>
+  /// Other names ClaimService gives these members.
+  /// </summary>
+  Pending = PendingAssignments
 }

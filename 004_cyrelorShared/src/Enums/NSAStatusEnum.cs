@@ -10,5 +10,15 @@ public enum NSAStatusEnum
   PendingAssignments,
   ReAssigned,
   NearDeadline,
-  PendingDeadline
+  PendingDeadline,
+  /// <summary>
+  /// Tabs and filters ClaimService names.
+  /// </summary>
+  Reviewed,
+  Submitted,
+  /// <summary>
+  /// Other names ClaimService gives these members.
+  /// </summary>
+  Pending = PendingAssignments,
+  Reassigned = ReAssigned
 }

@@ -95,7 +95,19 @@ public class OrderByEnums
         [Description("c.createdAt")]
         CreatedAt,
         [Description("c.updatedAt")]
-        UpdatedAt
+        UpdatedAt,
+        [Description("c.id")]
+        Id,
+        /// <summary>
+        /// Other names ClaimService gives these orders.
+        /// </summary>
+        None = NoSort,
+        MER = Mer,
+        MedicalExpenseRatio = Mer,
+        ChargeID = ChargeId,
+        ChargesId = ChargeId,
+        ClaimConfigurationStatus = ClaimStatus,
+        ClaimConfigurationReason = ReasonInAR
     }
     /// <summary>
     /// Enum for Fee Schedule in orderby.
@@ -133,6 +145,13 @@ public class OrderByEnums
         CreatedByName,
         [Description("cd.CreatedAt")]
         CreatedAtDateOnlyFormatted,
+        /// <summary>
+        /// Other names ClaimService gives these orders.
+        /// </summary>
+        Nothing = NoSort,
+        GetClaimDocumentFileName = FileName,
+        GetClaimDocumentCreatedAt = CreatedAtDateOnlyFormatted,
+        GetClaimDocumentCreatedBy = CreatedByName
     }
     /// <summary>
     /// Enum for claim history in orderby.
@@ -146,6 +165,11 @@ public class OrderByEnums
         ImportedBy,
         [Description("ihc.createdat")]
         ImportedAt,
+        /// <summary>
+        /// Other names ClaimService gives these orders.
+        /// </summary>
+        None = NoSort,
+        ImportedFileName = FileName
     }
     /// <summary>
     /// Enum for  GetClaimStatus in orderby.
@@ -163,7 +187,13 @@ public class OrderByEnums
         [Description("u.fullname")]
         CreatedByName,
         [Description("ARCS.isactive")]
-        IsActive
+        IsActive,
+        /// <summary>
+        /// Other names ClaimService gives these orders.
+        /// </summary>
+        Name = Status,
+        Date = CreatedAtDateOnlyFormatted,
+        CreatedBy = CreatedByName
     }
     /// <summary>
     /// Enum for claim history in orderby.
@@ -269,8 +299,13 @@ public class OrderByEnums
         [Description("rs.CreatedAt")]
         CreatedAtDateOnlyFormatted,
         [Description("u.fullname")]
-        CreatedByName
-
+        CreatedByName,
+        /// <summary>
+        /// Other names ClaimService gives these orders.
+        /// </summary>
+        Name = Reason,
+        CreateAt = CreatedAtDateOnlyFormatted,
+        CreateBy = CreatedByName
     }
     /// <summary>
     /// Enum for  GetResolutiveStep in orderby.
@@ -283,7 +318,12 @@ public class OrderByEnums
         [Description("rs.CreatedAt")]
         CreatedAtDateOnlyFormatted,
         [Description("u.fullname")]
-        CreatedByName
+        CreatedByName,
+        /// <summary>
+        /// Other names ClaimService gives these orders.
+        /// </summary>
+        Date = CreatedAtDateOnlyFormatted,
+        By = CreatedByName
     }
     /// <summary>
     /// Enum for  GetWorkLoadManagement in orderby.
@@ -316,7 +356,13 @@ public class OrderByEnums
         /// that alias.
         /// </summary>
         [Description("createdAtTimeOnlyFormatted")]
-        CreatedAtDateOnlyFormatted
+        CreatedAtDateOnlyFormatted,
+        /// <summary>
+        /// Other names ClaimService gives these orders.
+        /// </summary>
+        Default = NoSort,
+        Creator = CreatedByName,
+        CreationDate = CreatedAtDateOnlyFormatted
     }
     /// <summary>
     /// Enum for Per Day Capacity in orderby.

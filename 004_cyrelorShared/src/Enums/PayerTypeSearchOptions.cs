@@ -8,5 +8,11 @@ public enum PayerTypeSearchOptions
     All,
     PayerType,
     CreatedBy,
-    CreatedAt
-  }
+    CreatedAt,
+    /// <summary>
+    /// Other names ClaimService gives these members.
+    /// </summary>
+    BySubject = PayerType,
+    ByCreator = CreatedBy,
+    ByDate = CreatedAt
+}

@@ -8,5 +8,10 @@ namespace cyrelor.Shared.Enums;
     All,
     Step,
     CreatedDate,
-    CreatedBy
-  }
+    CreatedBy,
+    /// <summary>
+    /// Other names ClaimService gives these members.
+    /// </summary>
+    Date = CreatedDate,
+    By = CreatedBy
+}

@@ -25,5 +25,11 @@ public enum TabbedClaimSearchOptions
   TransferredDepartment,
   ClientIntervention,
   DeclinedClaims,
-  UnIdentifedClaims
+  UnIdentifedClaims,
+  /// <summary>
+  /// Other names ClaimService gives these members.
+  /// </summary>
+  All = AllClaims,
+  Completed = CompletedClaims,
+  UnIdentifiedClaim = UnIdentifedClaims
 }

@@ -8,5 +8,10 @@ public enum TransferredDepartmentSearchOptions
     All,
     DepartmentName,
     CreatedDate,
-    CreatedBy
-  }
+    CreatedBy,
+    /// <summary>
+    /// Other names ClaimService gives these members.
+    /// </summary>
+    Department = DepartmentName,
+    Date = CreatedDate
+}

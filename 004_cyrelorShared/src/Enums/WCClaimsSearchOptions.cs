@@ -27,5 +27,18 @@ public enum WCClaimsSearchOptions
   CreatedBy,
   UpdatedBy,
   CreatedAt,
-  UpdatedAt
+  UpdatedAt,
+  /// <summary>
+  /// Tabs and filters ClaimService names.
+  /// </summary>
+  ClaimCompletedDate,
+  TotalNotePayment,
+  CombinedBalance,
+  ClaimID,
+  PracticeId,
+  /// <summary>
+  /// Other names ClaimService gives these members.
+  /// </summary>
+  UploadDate = CreatedAt,
+  TotalClaimPayment = TotalPayment
 }

@@ -9,5 +9,20 @@ public enum WCStatusEnum
   Assigned,
   PendingAssignments,
   Resolved,
-  NearDeadline
+  NearDeadline,
+  /// <summary>
+  /// Tabs and filters ClaimService names.
+  /// </summary>
+  SEARCH,
+  Aging,
+  Unassigned,
+  HasOpenT,
+  /// <summary>
+  /// Other names ClaimService gives these members.
+  /// </summary>
+  ALL = All,
+  ASSIGNED = Assigned,
+  RESOLVED = Resolved,
+  PENDING = PendingAssignments,
+  AllWcClaims = All
 }

@@ -15,7 +15,7 @@ using System.Threading.Tasks;
 using cyrelor.Domain.Repositories;
 using cyrelor.Domain.Dto;
 using cyrelor.Infrastructure.BackgroundJobs;
-using static cyrelor.Infrastructure.BackgroundJobs.ClaimAssignmentJob;
+using cyrelor.Infrastructure.BackgroundJobs.ClaimAssignmentJob;
 using System.Security.Cryptography;
 using cyrelor.Infrastructure.Data.Context;
 using Microsoft.Extensions.Options;

@@ -1,4 +1,3 @@
-using cyrelor.Application.Responses.SettingsDDL;
 using System.Collections.Generic;
 
 namespace cyrelor.Application.Responses.ClaimResponse;

@@ -193,4 +193,18 @@ public class Claim : BaseEntity, IAggregateRoot
     /// synchronized here.
     /// </summary>
     public Shared.Enums.ClaimStatusEnum ClaimStatus { get; set; }
+    /// <summary>
+    /// Columns ClaimService searches by; no import fills them yet.
+    /// </summary>
+    public string? PONFacilityName { get; set; }
+    public string? AssessmentName { get; set; }
+    public decimal? Claim_Total_Secondary_Payer_Paid_Amount { get; set; }
+    public decimal? Claim_Total_Tertiary_Payer_Paid_Amount { get; set; }
+    public decimal? EstimatedInsurance { get; set; }
+    public decimal? EstimatedPatient { get; set; }
+    public string? ServiceFacilityNPINumber { get; set; }
+    public string? BilledCptCodeDescription { get; set; }
+    public DateTime? AgingDueDate { get; set; }
+    public decimal? RetractionRate { get; set; }
+    public decimal? DirectPayment { get; set; }
 }

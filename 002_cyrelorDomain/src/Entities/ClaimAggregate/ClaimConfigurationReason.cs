@@ -25,4 +25,9 @@ public class ClaimConfigurationReason : BaseEntity,IAggregateRoot
         /// </summary>
         [ForeignKey("Id")]
         public Guid? AppModuleId { get; set; }
+    /// <summary>
+    /// Active or inactive, as ClaimConfigurationStatus.isActive (UpdateClaimsReasonStatus,
+    /// ClaimsReasonResponse.Status).
+    /// </summary>
+    public Shared.Enums.ClaimsReasonStatusEnum isActive { get; set; }
 }

@@ -20,5 +20,26 @@ public enum PermissionVisibilityLevel
   OnlyMyProfile=Self,
   Level1=All,
   Same=Self,
-  Global=All
+  Global=All,
+  /// <summary>
+  /// Tabs and filters ClaimService names.
+  /// </summary>
+  Team = 3,
+  /// <summary>
+  /// Other names ClaimService gives these members.
+  /// </summary>
+  full = All,
+  limited = Self,
+  AllRecords = All,
+  OnlyMyData = Self,
+  EntireData = All,
+  MemberLevelData = Self,
+  Personal = Self,
+  Public = All,
+  SelfOnly = Self,
+  Branch = All,
+  Own = Self,
+  Deny = Self,
+  Allow = All,
+  Default = None
 }
