@@ -1,0 +1,76 @@
+using System.Security.Claims;
+using Microsoft.EntityFrameworkCore;
+using Microsoft.Extensions.DependencyInjection;
+using cyrelor.Application.Interfaces;
+using cyrelor.Application.Requests.Claim;
+using cyrelor.Application.Responses.ClaimResponse;
+using cyrelor.Domain.Repositories;
+using cyrelor.Infrastructure.Data.Context;
+using cyrelor.Shared.Enums;
+using cyrelor.Shared.Extensions;
+using static cyrelor.Shared.Enums.OrderByEnums;
+using Claim = cyrelor.Domain.Entities.ClaimAggregate.Claim;
+using SecurityClaim = System.Security.Claims.Claim;
+
+namespace cyrelor.Tests;
+
+/// <summary>ClaimService's jobs for a registered tenant's admin, on claims added through the program.</summary>
+[Collection("program")]
+public class ClaimTests(ProgramFixture program)
+{
+    /// <summary>A registered tenant's admin, its "Insurance AR D1" module with a Commercial payer type, and its claims.</summary>
+    private sealed record Tenant(SecurityClaim[] Claims, Guid Admin, Guid Module, Guid PayerType, List<Claim> Rows);
+
+    private static T Get<T>(AsyncServiceScope scope) where T : notnull => scope.ServiceProvider.GetRequiredService<T>();
+
+    /// <summary>Patients Ann, Bob, Cid ... with balances 100, 200, 300 ... and the given claim type codes.</summary>
+    private async Task<Tenant> NewTenant(params string[] claimTypes)
+    {
+        var (claims, _) = await SignIn.NewTenant(program);
+        var admin = Guid.Parse(claims.First(c => c.Type == ClaimTypes.NameIdentifier).Value);
+        var tenant = Guid.Parse(claims.First(c => c.Type == "TenantId").Value);
+        await using var scope = program.Scope(claims);
+        var db = Get<DatabaseContext>(scope);
+        var service = Get<IClaimService>(scope);
+        var module = await db.AppModules.Where(m => m.TenantId == tenant && m.IsMainModule && m.Title == "Insurance AR D1").Select(m => m.Id).SingleAsync();
+        Assert.True((await service.AddFieldNames(new() { FieldName = "Payer Type", ModuleId = module })).IsSuccess);
+        var field = await db.ClaimConfigurationRuleFields.Where(f => f.TenantId == tenant && f.FieldName == "Payer Type").Select(f => f.Id).SingleAsync();
+        Assert.True((await service.AddFieldValue(new() { FieldId = field, FieldValue = "Commercial", ModuleId = module })).IsSuccess);
+        var payerType = await db.ClaimConfigurationRuleFieldValues.Where(v => v.FieldId == field).Select(v => v.Id).SingleAsync();
+        var rows = new List<Claim>();
+        foreach (var (type, i) in claimTypes.Select((t, i) => (t, i)))
+        {
+            var claim = new Claim();
+            foreach (var p in typeof(Claim).GetProperties().Where(p => p.PropertyType == typeof(string) && p.CanWrite))
+                p.SetValue(claim, "");
+            (claim.ClaimID, claim.ChargeID, claim.PatientName, claim.PracticeName, claim.PracticeDivision, claim.ClaimType) = (100 + i, $"CH-{i}", new[] { "Ann", "Bob", "Cid", "Dee", "Eve" }[i], "Northside Clinic", "d1", type);
+            (claim.PayerType, claim.PayerTypeId, claim.AppModuleId, claim.CreatedBy) = ("Commercial", payerType, module, admin);
+            (claim.InsuranceBalance, claim.TotalPayment, claim.CreatedDate, claim.DateOfService) = (100 * (i + 1), 10 * (i + 1), DateTime.UtcNow.Date, DateTime.UtcNow.Date.AddDays(-i));
+            await Get<IClaimRepository>(scope).AddClaimAsync(claim);
+            rows.Add(claim);
+        }
+        return new Tenant(claims, admin, module, payerType, rows);
+    }
+
+    [Fact]
+    public async Task The_all_claims_inbox_searches_sorts_and_pages_and_the_dashboard_lists_the_days_claims()
+    {
+        var t = await NewTenant("0", "0", "0");
+        await using var scope = program.Scope(t.Claims);
+        var service = Get<IClaimService>(scope);
+
+        var page = await service.GetAllClaimsByFilter(new() { PageSize = 2 }, t.Module, null, false, ClaimsOrderBy.PatientName, false);
+        Assert.True(page.IsSuccess, page.Message);
+        var inbox = (AllClaimsResponse)page.Value.Data;
+        Assert.Equal((3, 2, "Ann,Bob"), (page.Value.TotalCount, page.Value.TotalPages, string.Join(",", inbox.Claims!.Select(c => c.PatientName))));
+        Assert.Equal(3, inbox.TotalClaimsKPI);
+        var found = (AllClaimsResponse)(await service.GetAllClaimsByFilter(new() { FilterBy = AllClaimsSearchOptions.Patient_Name, SearchTerm = "Ci" }, t.Module, null, false)).Value.Data;
+        Assert.Equal("Cid", Assert.Single(found.Claims!).PatientName);
+
+        var today = DateTime.UtcNow.ToString("yyyy-MM-dd");
+        var dashboard = await service.GetDashboardAllClaimsByFilter(new(), today, today, null, t.Module, ClaimsOrderBy.InsuranceBalance, true);
+        Assert.True(dashboard.IsSuccess, dashboard.Message);
+        var all = (AllClaimsResponse)dashboard.Value.Data;
+        Assert.Equal(("300,200,100", 60m), (string.Join(",", all.Claims!.Select(c => c.InsuranceBalance.ToString("0"))), all.OutstandingARAmount));
+    }
+}
