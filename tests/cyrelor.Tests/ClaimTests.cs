@@ -19,12 +19,14 @@ namespace cyrelor.Tests;
 public class ClaimTests(ProgramFixture program)
 {
     /// <summary>A registered tenant's admin, its "Insurance AR D1" module with a Commercial payer type, and its claims.</summary>
-    private sealed record Tenant(SecurityClaim[] Claims, Guid Admin, Guid Module, Guid PayerType, List<Claim> Rows);
+    internal sealed record Tenant(SecurityClaim[] Claims, Guid Admin, Guid Module, Guid PayerType, List<Claim> Rows);
 
     private static T Get<T>(AsyncServiceScope scope) where T : notnull => scope.ServiceProvider.GetRequiredService<T>();
 
     /// <summary>Patients Ann, Bob, Cid ... with balances 100, 200, 300 ... and the given claim type codes.</summary>
-    private async Task<Tenant> NewTenant(params string[] claimTypes)
+    private Task<Tenant> NewTenant(params string[] claimTypes) => MakeTenant(program, claimTypes);
+
+    internal static async Task<Tenant> MakeTenant(ProgramFixture program, params string[] claimTypes)
     {
         var (claims, _) = await SignIn.NewTenant(program);
         var admin = Guid.Parse(claims.First(c => c.Type == ClaimTypes.NameIdentifier).Value);
@@ -43,7 +45,7 @@ public class ClaimTests(ProgramFixture program)
             var claim = new Claim();
             foreach (var p in typeof(Claim).GetProperties().Where(p => p.PropertyType == typeof(string) && p.CanWrite))
                 p.SetValue(claim, "");
-            (claim.ClaimID, claim.ChargeID, claim.PatientName, claim.PracticeName, claim.PracticeDivision, claim.ClaimType) = (100 + i, $"CH-{i}", new[] { "Ann", "Bob", "Cid", "Dee", "Eve" }[i], "Northside Clinic", "d1", type);
+            (claim.ClaimID, claim.ChargeID, claim.PatientName, claim.PracticeName, claim.PracticeDivision, claim.ClaimType) = (100 + i, $"CH-{i}", new[] { "Ann", "Bob", "Cid", "Dee", "Eve", "Fay" }[i], "Northside Clinic", "d1", type);
             (claim.PayerType, claim.PayerTypeId, claim.AppModuleId, claim.CreatedBy) = ("Commercial", payerType, module, admin);
             (claim.InsuranceBalance, claim.TotalPayment, claim.CreatedDate, claim.DateOfService) = (100 * (i + 1), 10 * (i + 1), DateTime.UtcNow.Date, DateTime.UtcNow.Date.AddDays(-i));
             await Get<IClaimRepository>(scope).AddClaimAsync(claim);
@@ -72,5 +74,33 @@ public class ClaimTests(ProgramFixture program)
         Assert.True(dashboard.IsSuccess, dashboard.Message);
         var all = (AllClaimsResponse)dashboard.Value.Data;
         Assert.Equal(("300,200,100", 60m), (string.Join(",", all.Claims!.Select(c => c.InsuranceBalance.ToString("0"))), all.OutstandingARAmount));
+    }
+
+    [Fact]
+    public async Task Each_category_tab_lists_its_claim_type_by_status_and_by_filter()
+    {
+        // Claim type codes as the tab getters read them: commercial 0, MVA 4, WC 5, arbitration 3,
+        // NSA and client intervention 1, litigation 2.
+        var t = await NewTenant("0", "4", "5", "3", "1", "2");
+        await using var scope = program.Scope(t.Claims);
+        var service = Get<IClaimService>(scope);
+        static string Ids(dynamic result) => result.IsSuccess ? string.Join(",", ((IEnumerable<ClaimResponseBase>)(result.Value is IEnumerable<ClaimResponseBase> ? result.Value : result.Value.Data.Claims)).Select(c => c.ClaimID).Order()) : result.Message;
+
+        Assert.Equal("100", Ids(await service.GetCommercialClaimsByFilter(CommercialStatusEnum.Assigned, new() { FilterBy = CommercialClaimsSearchOptions.Client, SearchTerm = "North" })));
+        Assert.Equal("101", Ids(await service.GetMVAClaimsByFilter(MVAStatusEnum.Pending, new() { FilterBy = MVAClaimsSearchOptions.PracticeName, SearchTerm = "North" })));
+        Assert.Equal("102", Ids(await service.GetWCClaimsByFilter(WCStatusEnum.Aging, new() { FilterBy = WCClaimsSearchOptions.PayerType, SearchTerm = "Comm" })));
+        Assert.Equal("103", Ids(await service.GetArbitrationClaimsByFilter(ArbitrationStatusEnum.Disputed, new() { FilterBy = ArbitrationClaimsSearchOptions.PatientName, SearchTerm = "D" })));
+        Assert.Equal("104", Ids(await service.GetNSAClaimsByFilter(NSAStatusEnum.Reviewed, new() { FilterBy = ClaimSearchOptions.PracticeName, SearchTerm = "Clinic" })));
+        Assert.Equal("105", Ids(await service.GetLitigationClaimsByFilter(LitigationStatusEnum.Dashboard, new())));
+        Assert.Equal("105", Ids(await service.GetLitigationClaims(0)));
+        // The status getters and the client intervention and approval tabs take every claim of the tenant.
+        const string all = "100,101,102,103,104,105";
+        foreach (var result in new dynamic[]
+        {
+            await service.GetCommercialClaims(CommercialStatusEnum.Resolved), await service.GetMVAClaims(MVAStatusEnum.Completed), await service.GetWCClaims(WCStatusEnum.PENDING),
+            await service.GetArbitrationClaims(ArbitrationStatusEnum.Pending), await service.GetNSAClaims(0), await service.GetClientInterventionClaims(0), await service.GetApprovalClaims(0),
+            await service.GetClientInterventionClaimsByFilter(ClientInterventionStatusEnum.Requested, new()), await service.GetApprovalClaimsByFilter(ApprovalManagementStatusEnum.PendingApproval, new())
+        })
+            Assert.Equal(all, Ids(result));
     }
 }

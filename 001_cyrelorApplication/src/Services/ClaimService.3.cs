@@ -114,7 +114,7 @@ public partial class ClaimService : IClaimService, IAppService
             .Include(x => x.ClaimAssignments).ThenInclude(p=>p.AssignedUser)
             .FilterByTenant(_tenantProvider)
             .AsQueryable()
-            .Where(c=>c.ClaimType.ToString() == "4")
+            .Where(c=>c.ClaimType == "4")
             .ApplyDynamicFilter(claimStatus)
             .ToSearchPageAsync(query, claimFilters);
 

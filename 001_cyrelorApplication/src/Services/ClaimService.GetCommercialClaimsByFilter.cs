@@ -77,9 +77,9 @@ public partial class ClaimService : IClaimService
 
             // Loads each claim with its assignments and their assigned users so the assigned
             // member can be read below without further queries. Only the current tenant's claims
-            // whose ClaimType renders as "0" are kept, then the status option is applied, and
+            // whose ClaimType is "0" are kept, then the status option is applied, and
             // paging runs with the selected search filter.
-            SearchPage<Claim, CommercialClaimsSearchOptions>? domains = await _context.Claims.Include(p => p.ClaimAssignments).ThenInclude(x => x.AssignedUser).FilterByTenant(_tenantProvider).AsQueryable().Where(c => c.ClaimType.ToString() == "0").ApplyDynamicFilter(currentStatusOption).ToSearchPageAsync<Claim, CommercialClaimsSearchOptions>(graphql, selectedSearchOption);
+            SearchPage<Claim, CommercialClaimsSearchOptions>? domains = await _context.Claims.Include(p => p.ClaimAssignments).ThenInclude(x => x.AssignedUser).FilterByTenant(_tenantProvider).AsQueryable().Where(c => c.ClaimType == "0").ApplyDynamicFilter(currentStatusOption).ToSearchPageAsync<Claim, CommercialClaimsSearchOptions>(graphql, selectedSearchOption);
 
 
             // check if claims exit
