@@ -8,6 +8,7 @@ using cyrelor.Domain.Repositories;
 using cyrelor.Infrastructure.Data.Context;
 using cyrelor.Shared.Enums;
 using cyrelor.Shared.Extensions;
+using cyrelor.Shared.Result;
 using static cyrelor.Shared.Enums.OrderByEnums;
 using Claim = cyrelor.Domain.Entities.ClaimAggregate.Claim;
 using SecurityClaim = System.Security.Claims.Claim;
@@ -102,5 +103,31 @@ public class ClaimTests(ProgramFixture program)
             await service.GetClientInterventionClaimsByFilter(ClientInterventionStatusEnum.Requested, new()), await service.GetApprovalClaimsByFilter(ApprovalManagementStatusEnum.PendingApproval, new())
         })
             Assert.Equal(all, Ids(result));
+    }
+
+    private static string Names(dynamic result) => result.IsSuccess ? string.Join(",", ((DynamicClaimsResponse)result.Value.Data).Claims.Select(c => c.PatientName).Order()) : result.Message;
+
+    [Fact]
+    public async Task The_work_queue_of_a_payer_type_lists_each_tab_with_its_counts_and_a_claim_shows_its_detail()
+    {
+        var t = await NewTenant("0", "0", "0");
+        await using var scope = program.Scope(t.Claims);
+        var service = Get<IClaimService>(scope);
+        Assert.True((await service.AssignClaimToUser(t.Rows[0].Id, t.Admin, t.Module)).IsSuccess);
+        Task<ApiResult<SearchPageResponse<ClaimSearchOptions>>> Tab(TabbedClaimSearchOptions tab, SearchPageRequest<ClaimSearchOptions>? request = null) =>
+            service.GetFilteredDynamicClaims(t.Module, t.PayerType, tab, request ?? new(), null, ClaimsOrderBy.PatientName, false);
+
+        Assert.Equal("Ann", Names(await Tab(TabbedClaimSearchOptions.AssignedClaims)));
+        Assert.Equal("Bob,Cid", Names(await Tab(TabbedClaimSearchOptions.PendingAssignments)));
+        Assert.Equal("Bob", Names(await Tab(TabbedClaimSearchOptions.AllClaims, new() { FilterBy = ClaimSearchOptions.PatientName, SearchTerm = "bo" })));
+        var queue = (DynamicClaimsResponse)(await Tab(TabbedClaimSearchOptions.AllClaims)).Value.Data;
+        Assert.Equal("AllClaims=3 AssignedClaims=1 PendingAssignments=2 PendingClaims=3 CompletedClaims=0 TotalClaimsKPI=3 AssignedClaimsKPI=1 PendingClaimsKPI=3 CompletedClaimsKPI=0",
+            string.Join(" ", queue.TabbedClaimCount!.Where(c => c.Count > 0 || c.Status.StartsWith("Completed")).Select(c => $"{c.Status}={c.Count}")));
+        Assert.Equal((3, 1, 3, true), (queue.TotalClaims, queue.AssignedClaims, queue.PendingClaims, queue.IsSupervisor));
+
+        var detail = (await service.GetClaimDetail(t.Rows[0].Id)).Value;
+        Assert.Equal(("CH-0", t.Admin, true, "Ann"), (detail.ChargeId, detail.AssignedUserOrTeam, detail.CanAssignToUserTeam, detail.PatientAndPayerInformation.Patient.PatientName));
+        Assert.True((await service.GetClaimDetails(t.Rows[0].Id)).IsSuccess);
+        Assert.Equal(("", null), ((await service.GetClaimStatusDetail(t.Rows[0].Id)).Value.ReasonInAr, (await service.GetClaimStatusDetail(t.Rows[0].Id)).Value.TransferredDepartmentId));
     }
 }

@@ -109,7 +109,7 @@ namespace cyrelor.Application.Services
             dynamic downloadFile = await _fileStorageService.GetFileUrlAsync(filePath, 30);
             if (downloadFile.Status == 200)
             {
-                return ApiResult.ResponseSuccess(downloadFile.Location);
+                return ApiResult.ResponseSuccess<string>(downloadFile.Location);
             }
 
             return ApiResult.ResponseServerError("An error occurred while downloading the document!");

@@ -66,7 +66,14 @@ namespace cyrelor.Application.Services
 
                 foreach (var claimAssignments in claimAssignment)
                 {
-                    claimListResponse.Add(new ClaimAssignmentResponse());
+                    claimListResponse.Add(new ClaimAssignmentResponse
+                    {
+                        Id = claimAssignments.Id,
+                        ImportedClaimId = claimAssignments.ClaimId,
+                        ImportedByID = claimAssignments.ImportedBy ?? Guid.Empty,
+                        CreatedAt = claimAssignments.CreatedAt,
+                        UpdatedAt = claimAssignments.UpdatedAt
+                    });
                 }
 
                 // Paging metadata comes from the repository page, and only Data is replaced

@@ -197,8 +197,9 @@ namespace cyrelor.Application.Services
                 }
 
                 // The repository result is not used. The caller always gets an empty
-                // ClaimDetailsResponse after the checks pass.
-                var claimDetails = _claimRepository.GetClaimDetails(claimId);
+                // ClaimDetailsResponse after the checks pass. It is awaited so that its query is
+                // done before the context is used again.
+                var claimDetails = await _claimRepository.GetClaimDetails(claimId);
 
                 return new ClaimDetailsResponse();
             }

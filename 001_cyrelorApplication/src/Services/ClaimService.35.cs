@@ -333,6 +333,7 @@ namespace cyrelor.Application.Services
             var query = _context.Claims.Include(u => u.Remarks)
                     .Include(p => p.Notes).Include(clm => clm.ClaimFollowUpAssignment)
                     .Include(clm => clm.UserCompletedClaim)
+                    .Include(clm => clm.ClaimConfigurationStatus).Include(clm => clm.ClaimConfigurationReason).Include(clm => clm.TransferredDepartment)
                     .Include(clm => clm.ClaimAssignments!).ThenInclude(p => p.AssignedUser)
                     .FilterByTenant(_tenantProvider).AsQueryable()
                     .ApplyDynamicFilter(visibilityFilter);

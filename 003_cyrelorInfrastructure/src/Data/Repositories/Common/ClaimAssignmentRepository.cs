@@ -3,7 +3,9 @@ using cyrelor.Domain.Entities;
 using cyrelor.Domain.Entities.ClaimAggregate;
 using cyrelor.Domain.Entities.Enrollment;
 using cyrelor.Domain.Repositories;
+using cyrelor.Domain.Entities.UserAggregate;
 using cyrelor.Infrastructure.Data.Context;
+using cyrelor.Infrastructure.Extensions;
 using cyrelor.Shared.Enums;
 using cyrelor.Shared.Extensions;
 using System;
@@ -19,10 +21,12 @@ namespace cyrelor.Infrastructure.Data.Repositories.Common
     public class ClaimAssignmentRepository : IClaimAssignmentRepository
     {
         private DatabaseContext _context;
+        private readonly ITenantProvider _tenantProvider;
         private bool disposedValue;
-        public ClaimAssignmentRepository(DatabaseContext context)
+        public ClaimAssignmentRepository(DatabaseContext context, ITenantProvider tenantProvider)
         {
             _context = context;
+            _tenantProvider = tenantProvider;
         }
 
         public void Add(ClaimAssignment entity)
@@ -56,7 +60,7 @@ namespace cyrelor.Infrastructure.Data.Repositories.Common
 
         /// <summary>
         /// Builds the page spec from the request, picks a filter from FilterBy, and runs the paged
-        /// query with ImportedBy loaded.
+        /// query over the current tenant's assignments.
         /// </summary>
         public async Task<SearchPage<ClaimAssignment, ClaimAssignmentSearchOptions>> GetClaimAssignments(SearchPageRequest<ClaimAssignmentSearchOptions> request)
         {
@@ -108,7 +112,7 @@ namespace cyrelor.Infrastructure.Data.Repositories.Common
             // Paging and ordering come from the specification. The search filter is passed
             // alongside it.
             return await _context.ClaimAssignments
-                .Include(a=>a.ImportedBy)
+                .FilterByTenant(_tenantProvider)
                 .ToSearchPageAsync(specification, searchTermFilter);
         }
 
