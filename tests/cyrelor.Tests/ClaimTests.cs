@@ -130,4 +130,51 @@ public class ClaimTests(ProgramFixture program)
         Assert.True((await service.GetClaimDetails(t.Rows[0].Id)).IsSuccess);
         Assert.Equal(("", null), ((await service.GetClaimStatusDetail(t.Rows[0].Id)).Value.ReasonInAr, (await service.GetClaimStatusDetail(t.Rows[0].Id)).Value.TransferredDepartmentId));
     }
+
+    [Fact]
+    public async Task A_claim_is_worked_into_another_department_approved_sent_back_and_another_declined()
+    {
+        var t = await NewTenant("0", "0");
+        var (worked, declined) = (t.Rows[0], t.Rows[1]);
+        await using var scope = program.Scope(t.Claims);
+        var service = Get<IClaimService>(scope);
+        var db = Get<DatabaseContext>(scope);
+        Assert.True((await service.AddClaimsStatus(new() { StatusName = "Denied", AppModuleId = t.Module })).IsSuccess);
+        Assert.True((await service.AddClaimsReason(new() { ReasonName = "Missing records", AppModuleId = t.Module })).IsSuccess);
+        Assert.True((await service.AddResolutiveStep(new() { ResolutiveStep = "Send records", AppModuleId = t.Module })).IsSuccess);
+        Assert.True((await service.AssignClaimToUser(worked.Id, t.Admin, t.Module)).IsSuccess);
+        var status = Assert.Single((await service.GetClaimStatusDdl(t.Module)).Value);
+        var reason = Assert.Single((await service.GetClaimReasonsDdl(t.Module)).Value);
+        var step = Assert.Single((await service.GetResolutiveStepsDdl(t.Module)).Value);
+        var d2 = (await service.GetTransferredDepartmentsDdl(t.Module)).Value.Single(d => d.Department == "Insurance AR D2").Id;
+
+        var update = await service.UpdateClaimDetail(new() { Id = worked.Id, ClaimConfigurationStatusId = status.Id, ClaimConfigurationReasonId = reason.Id, ResolutiveStepId = step.Id,
+            TransferredDepartmentId = d2, FollowUpAlertDays = 5, Note = "Payer wants records", Remarks = "Records team", IsCompleted = true });
+        Assert.True(update.IsSuccess, update.Message);
+        var detail = (await service.GetClaimStatusDetail(worked.Id)).Value;
+        Assert.Equal(("Missing records", "Send records", "Insurance AR D2"), (detail.ReasonInAr, detail.ResolutiveStep, detail.TransferredDepartment));
+        var pending = await service.GetFilteredDynamicClaims(t.Module, t.PayerType, TabbedClaimSearchOptions.PendingApproval, new(), null, ClaimsOrderBy.None);
+        Assert.Equal(("Ann", "Denied", "Insurance AR D2"), (Names(pending), ((DynamicClaimsResponse)pending.Value.Data).Claims[0].ClaimStatus, ((DynamicClaimsResponse)pending.Value.Data).Claims[0].TransferredDepartment));
+
+        // Approval needs the payer type in the department too.
+        Assert.Equal(ResultStatus.NotFound, (await service.ApprovePendingClaims(new() { ClaimsIdList = [worked.Id], ModuleId = t.Module })).Status);
+        var field = await db.ClaimConfigurationRuleFields.Where(f => f.ModuleId == t.Module).Select(f => f.Id).SingleAsync();
+        Assert.True((await service.AddFieldValue(new() { FieldId = field, FieldValue = "Commercial", ModuleId = d2 })).IsSuccess);
+        Assert.True((await service.ApprovePendingClaims(new() { ClaimsIdList = [worked.Id], ModuleId = t.Module })).IsSuccess);
+        db.ChangeTracker.Clear();
+        Assert.Equal((d2, "Completed"), (await db.Claims.Where(c => c.Id == worked.Id).Select(c => c.AppModuleId!.Value).SingleAsync(), (await db.ClaimAssignments.SingleAsync(a => a.ClaimId == worked.Id)).Status));
+
+        Assert.True((await service.SendBackClaim(new() { ClaimId = worked.Id, Note = "Not for us" })).IsSuccess);
+        Assert.Equal("Ann", Names(await service.GetFilteredDynamicClaims(t.Module, t.PayerType, TabbedClaimSearchOptions.ReAssignedClaims, new(), null, ClaimsOrderBy.None)));
+        db.ChangeTracker.Clear();
+        var back = await db.Claims.Include(c => c.Notes).Include(c => c.Remarks).Include(c => c.UserCompletedClaim).SingleAsync(c => c.Id == worked.Id);
+        Assert.Equal((t.Module, null, 5, "Records team", true), (back.AppModuleId!.Value, back.TransferredDepartmentId, back.FollowUPAlertDays, back.Remarks.Single().Remarks, back.UserCompletedClaim.IsCompleted));
+        Assert.Equal(3, back.Notes.Count(n => n.NoteDetail is "Payer wants records" or "Not for us" || n.NoteDetail.StartsWith("System Note: Claim marked for transfer from Insurance AR D1 to Insurance AR D2")));
+        Assert.Equal("False,True", string.Join(",", db.ClaimTransferHistory.Where(h => h.ClaimId == worked.Id).OrderBy(h => h.CreatedAt).Select(h => h.IsSentBack)));
+
+        Assert.True((await service.UpdateClaimDetail(new() { Id = declined.Id, TransferredDepartmentId = d2, Remarks = "To D2" })).IsSuccess);
+        Assert.True((await service.DeclinePendingClaims(new() { ClaimsIdList = [declined.Id], ModuleId = t.Module, Note = "Stays here" })).IsSuccess);
+        db.ChangeTracker.Clear();
+        Assert.Null((await db.Claims.SingleAsync(c => c.Id == declined.Id)).TransferredDepartmentId);
+    }
 }

@@ -335,7 +335,8 @@ public partial class ClaimService : IClaimService, IAppService
 
     /// <summary>
     /// Sends a claim back to the department it was last transferred from: the claim returns to
-    /// that module and payer type, its assignment there is marked sent back (the Re-Assigned tab),
+    /// that module, payer type and division, its assignment there is marked sent back (the
+    /// Re-Assigned tab),
     /// the transfer is recorded as sent back and the note is added.
     /// </summary>
     public async Task<ApiResult> SendBackClaim(AddClaimNoteRequest request)
@@ -361,6 +362,9 @@ public partial class ClaimService : IClaimService, IAppService
             }
             claim.AppModuleId = lastTransfer.FromDepartmentId;
             claim.TransferredDepartmentId = null;
+            // As approving into "Insurance AR D2" makes a claim d2, going back to D1 makes it d1.
+            if (await _context.AppModules.Where(m => m.Id == lastTransfer.FromDepartmentId).Select(m => m.Title).FirstOrDefaultAsync() == "Insurance AR D1")
+                claim.PracticeDivision = "d1";
             await _context.SaveChangesAsync();
 
             await _claimRepository.SaveClaimTransferHistory(claim.Id, fromDepartmentId, lastTransfer.FromDepartmentId, true);
