@@ -177,4 +177,31 @@ public class ClaimTests(ProgramFixture program)
         db.ChangeTracker.Clear();
         Assert.Null((await db.Claims.SingleAsync(c => c.Id == declined.Id)).TransferredDepartmentId);
     }
+
+    [Fact]
+    public async Task Notes_and_a_follow_up_alert_are_added_and_listed_and_the_ai_summary_comes_from_the_chat_model()
+    {
+        var t = await NewTenant("0");
+        var claim = t.Rows[0];
+        await using var scope = program.Scope(t.Claims);
+        var service = Get<IClaimService>(scope);
+        foreach (var note in new[] { "Called the payer", "Payer will reprocess" })
+            Assert.True((await service.AddClaimNote(new() { ClaimId = claim.Id, Note = note })).IsSuccess);
+        Assert.Equal(ResultStatus.BadRequest, (await service.AddClaimNote(new() { ClaimId = claim.Id, Note = "" })).Status);
+        var notes = (IEnumerable<ClaimNotesResponse>)(await service.GetClaimNotes(new(), claim.Id)).Value.Data;
+        Assert.Equal(["Payer will reprocess", "Called the payer"], notes.Select(n => n.Note));
+        Assert.All(notes, n => Assert.StartsWith("Org ", n.createdBy));
+
+        var alert = await service.AddClaimFollowUpAlert(new() { ClaimId = claim.Id, FollowUpAlertDays = 3, FollowUpDate = DateTime.UtcNow.AddDays(3), FollowUpUserId = t.Admin, NoteDetail = "Check the reprocessing" });
+        Assert.True(alert.IsSuccess, alert.Message);
+        Assert.Equal("3", (await service.GetClaimDetail(claim.Id)).Value.FollowUpAlertDays);
+        Assert.Equal(3, ((SearchPageResponse<ClaimNotesSearchOptions>)(await service.GetClaimNotes(new(), claim.Id)).Value).TotalCount);
+
+        // The chat stand-in answers with the first sentence of the last user message: the claim's summary line.
+        var summary = await service.GenerateAIBasedClaimSummary(claim.Id);
+        Assert.True(summary.IsSuccess, summary.Message);
+        Assert.StartsWith("Summary: Claim 100 (charge CH-0) for patient Ann at Northside Clinic", summary.Value);
+        Assert.Contains("[5 lines,", summary.Value); // the summary line, "Notes:" and the three notes
+        Assert.Equal(ResultStatus.NotFound, (await service.GenerateAIBasedClaimSummary(Guid.NewGuid())).Status);
+    }
 }

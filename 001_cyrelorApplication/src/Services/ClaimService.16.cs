@@ -298,6 +298,10 @@ namespace cyrelor.Application.Services
         {
             try
             {
+                // The request's validator (a note and a claim are required), as the other adds run theirs.
+                await request.ValidateAsync();
+                if (!request.IsValid)
+                    return ApiResult.ResponseBadRequest(new ErrorList(request.ValidationResult.Errors));
                 var userInfo = _currentUser.GetCurrentUser();
                 var user = await _context.Users.FilterByTenant(_tenantProvider)
                     .Where(query => query.Id == userInfo.Id)
