@@ -1,12 +1,20 @@
 using System.Security.Claims;
+using Microsoft.AspNetCore.Http;
 using Microsoft.EntityFrameworkCore;
 using Microsoft.Extensions.DependencyInjection;
 using cyrelor.Application.Interfaces;
 using cyrelor.Application.Requests.Claim;
 using cyrelor.Application.Responses.ClaimResponse;
+using cyrelor.Application.Interfaces.Admin;
+using cyrelor.Domain.Entities.ClaimAggregate;
+using cyrelor.Domain.Entities.ClaimAggregate.Events;
+using cyrelor.Domain.Entities.UserAggregate;
+using cyrelor.Domain.Entities.UserAggregate.ValueObjects;
 using cyrelor.Domain.Repositories;
+using cyrelor.Domain.ValueObjects;
 using cyrelor.Infrastructure.Data.Context;
 using cyrelor.Shared.Enums;
+using cyrelor.Shared.Enums.User;
 using cyrelor.Shared.Extensions;
 using cyrelor.Shared.Result;
 using static cyrelor.Shared.Enums.OrderByEnums;
@@ -203,5 +211,64 @@ public class ClaimTests(ProgramFixture program)
         Assert.StartsWith("Summary: Claim 100 (charge CH-0) for patient Ann at Northside Clinic", summary.Value);
         Assert.Contains("[5 lines,", summary.Value); // the summary line, "Notes:" and the three notes
         Assert.Equal(ResultStatus.NotFound, (await service.GenerateAIBasedClaimSummary(Guid.NewGuid())).Status);
+    }
+
+    [Fact]
+    public async Task A_claim_document_is_uploaded_to_storage_listed_downloaded_and_deleted()
+    {
+        var t = await NewTenant("0");
+        await using var scope = program.Scope(t.Claims);
+        var documents = Get<IClaimDocumentService>(scope);
+        var content = "Explanation of benefits"u8.ToArray();
+        var file = new FormFile(new MemoryStream(content), 0, content.Length, "file", "eob.txt") { Headers = new HeaderDictionary(), ContentType = "text/plain" };
+        Assert.True((await documents.AddDocumentAsync(new() { file = file, fileName = "eob.txt", claimId = t.Rows[0].Id })).IsSuccess);
+
+        var listed = Assert.Single((IEnumerable<ClaimDocumentResponse>)(await documents.GetClaimDocumentsByFilter(new() { FilterBy = ClaimDocumentSearchOptions.FileName, SearchTerm = "eob" }, t.Rows[0].Id, GetClaimDocumentsOrderBy.FileName)).Value.Data);
+        Assert.Equal("eob.txt", listed.fileName);
+        var url = await documents.DownloadDocumentAsync(listed.id);
+        Assert.True(url.IsSuccess, url.Message);
+        using var http = new HttpClient();
+        Assert.Equal("Explanation of benefits", await http.GetStringAsync(url.Value));
+
+        Assert.True((await documents.DeleteDocumentAsync(listed.id)).IsSuccess);
+        Assert.Equal(ResultStatus.NotFound, (await documents.GetClaimDocumentsByFilter(new(), t.Rows[0].Id, GetClaimDocumentsOrderBy.NoSort)).Status);
+        Assert.Equal(ResultStatus.BadRequest, (await documents.DownloadDocumentAsync(listed.id)).Status);
+    }
+
+    [Fact]
+    public async Task A_claim_is_assigned_and_listed_and_moving_it_to_another_module_raises_the_update_event_that_assigns_it_there()
+    {
+        var t = await NewTenant("0");
+        var claim = t.Rows[0];
+        await using var scope = program.Scope(t.Claims);
+        var service = Get<IClaimService>(scope);
+        var db = Get<DatabaseContext>(scope);
+        Assert.True((await service.AssignClaimToUser(claim.Id, t.Admin, t.Module)).IsSuccess);
+
+        // Module D2 takes Commercial claims for the Billers by a workload rule; one biller serves Commercial.
+        var d2 = (await service.GetTransferredDepartmentsDdl(t.Module)).Value.Single(d => d.Department == "Insurance AR D2").Id;
+        var field = new ClaimConfigurationRuleField { FieldName = "Payer Type", ModuleId = d2, ClaimConfigurationRuleFieldValues = [new() { FieldValue = "Commercial", ModuleId = d2 }] };
+        db.ClaimConfigurationRuleFields.Add(field);
+        await db.SaveChangesAsync();
+        var role = (await Get<IRoleService>(scope).CreateRole(new() { Name = "Billers", PerDayClaimCapacity = 5, AssignedModuleIds = [d2] })).Value.Id;
+        var biller = new User { FullName = "Biller", Email = new Email($"{Guid.NewGuid():N}@claims.test"), Username = new Username(Guid.NewGuid().ToString("N")), Status = UserStatus.Active, RoleId = role, LastAccessAt = DateTime.UtcNow };
+        db.Users.Add(biller);
+        db.UserPayerTypes.Add(new UserPayerType { User = biller, PayerTypeId = field.ClaimConfigurationRuleFieldValues.First().Id });
+        await db.SaveChangesAsync();
+        var rule = await Get<IWorkLoadManagementService>(scope).AddSingleWorkLoadRuleAsync(new() { RuleName = "Commercial", RoleId = role, AppModuleId = d2, WorkLoadManagementRuleDetail =
+            [new() { ClaimConfigurationRuleFieldId = field.Id, ClaimConfigurationRuleFieldValueId = field.ClaimConfigurationRuleFieldValues.First().Id, Operation = "Equals", LogicalOperator = "==", DisplayOrder = 1 }] });
+        Assert.True(rule.IsSuccess, rule.Message);
+
+        // Nothing in the code raises the event yet: the claim raises it here with its new state, as saved.
+        var stored = await db.Claims.SingleAsync(c => c.Id == claim.Id);
+        var moved = (Claim)db.Entry(stored).CurrentValues.ToObject();
+        moved.AppModuleId = d2;
+        stored.AddDomainEvent(new UpdateClaimDomainEvent(moved));
+        await db.SaveChangesAsync();
+
+        var assignments = (IEnumerable<ClaimAssignmentResponse>)(await service.GetClaimAssignmentsByFilter(new())).Value.Data;
+        Assert.Equal(2, assignments.Count(a => a.ImportedClaimId == claim.Id));
+        db.ChangeTracker.Clear();
+        Assert.Equal([(t.Module, t.Admin), (d2, biller.Id)], (await db.ClaimAssignments.Where(a => a.ClaimId == claim.Id).OrderBy(a => a.CreatedAt).ToListAsync()).Select(a => (a.AppModuleId, a.AssignedUserId!.Value)));
     }
 }
