@@ -170,7 +170,7 @@ namespace cyrelor.Application.Services
             }
 
             // The null argument leaves the search unrestricted to a single rule id.
-            return await _claimRepository.GetClaimConfigurationRules(appModuleId, request, null, user.Id, orderBy, orderByDesc);
+            return await _claimRepository.GetPagedClaimConfigurationRules(request, orderBy, orderByDesc, user.Id, appModuleId, null);
 
         }
         /// <summary>
@@ -189,8 +189,8 @@ namespace cyrelor.Application.Services
                     "There is no active user session found. Please log in to continue.");
             }
 
-            // Ordering is left at the repository defaults here because no orderBy is passed.
-            var result = await _claimRepository.GetClaimConfigurationRules(appModuleId, null, ruleId);
+            // Ordering is the listing's default: newest first.
+            var result = await _claimRepository.GetPagedClaimConfigurationRules(null, SegregationRulesOrderBy.LastCreated, true, null, appModuleId, ruleId);
 
             // The cast assumes the repository's Data is already a collection of
             // ClaimConfigurationRuleDto. If it is some other enumerable, the cast throws
