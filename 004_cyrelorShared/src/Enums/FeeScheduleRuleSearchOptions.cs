@@ -7,5 +7,6 @@ public enum FeeScheduleRuleSearchOptions
     All,
     Name,
     CreatedBy,
-    CreatedAt
+    CreatedAt,
+    Date = CreatedAt
   }

@@ -8,5 +8,6 @@ public enum FeeScheduleSearchOptions
     All,
     Name,
     CreatedBy,
-    CreatedAt
+    CreatedAt,
+    Start_Date = CreatedAt
   }

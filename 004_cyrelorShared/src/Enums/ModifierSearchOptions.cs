@@ -8,5 +8,6 @@ public enum ModifierSearchOptions
     All,
     Name,
     CreatedBy,
-    CreatedAt
+    CreatedAt,
+    CreationDate = CreatedAt
   }

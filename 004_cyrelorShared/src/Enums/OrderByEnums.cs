@@ -104,7 +104,10 @@ public class OrderByEnums
     {
         NoSort,
         [Description("AFS.Name")]
-        Name
+        Name,
+        [Description("AFS.CreatedAt")]
+        CreationDateTime,
+        Default = NoSort
     }
     /// <summary>
     /// Enum for  All users in orderby.
@@ -231,7 +234,11 @@ public class OrderByEnums
         [Description("u.fullname")]
         CreatedByName,
         [Description("afr.isactive")]
-        IsActive
+        IsActive,
+        None = NoSort,
+        Name = FeeScheduleName,
+        Date = CreatedAt,
+        CreatedBy = CreatedByName
     }
     /// <summary>
     /// Enum for  GetModifier in orderby.
@@ -242,7 +249,8 @@ public class OrderByEnums
         [Description("M.modifier")]
         ModifierName,
         [Description("M.isactive")]
-        IsActive
+        IsActive,
+        None = NoSort
     }
     /// <summary>
     /// Enum for  GetPayerType in orderby.

@@ -15,9 +15,8 @@ using cyrelor.Infrastructure.Extensions;
 using cyrelor.Infrastructure.Security.CurrentUserExtract;
 using cyrelor.Shared.Abstractions;
 using cyrelor.Shared.Enums;
-using cyrelor.Shared.Enums.OrderByEnums;
+using static cyrelor.Shared.Enums.OrderByEnums;
 using cyrelor.Shared.Extensions;
-using cyrelor.Shared.Helpers.IHelpers;
 using cyrelor.Shared.Result;
 
 namespace cyrelor.Application.Services.Enrollment
@@ -120,7 +119,7 @@ namespace cyrelor.Application.Services.Enrollment
         {
             try
             {
-                var page = SearchPageExtension.MapToSearchPage(request);
+                var page = SearchPageExtension.MapToSearchPage<FeeSchedule, FeeScheduleSearchOptions>(request);
 
                 var userId = _currentUserProvider.GetCurrentUser().Id;
 
@@ -190,7 +189,7 @@ namespace cyrelor.Application.Services.Enrollment
                             effectiveTo: data.EffectiveTo,
                             isArchived: data.IsArchived,
                             isActive: data.IsActive,
-                            createdBy: data.CreatedBy?.FullName ?? string.Empty,
+                            createdByName: data.CreatedBy?.FullName ?? string.Empty,
                             createdAt: data.CreatedAt
                         )
                     );

@@ -318,7 +318,6 @@ namespace cyrelor.Application.Services.MERCalculation
 
 
                 // Read Excel using EPPlus
-                ExcelPackage.LicenseContext = LicenseContext.Commercial;
                 using var excelPackage = new ExcelPackage(memoryStream);
                 // Only the first worksheet is read. Row 1 must be the header row.
                 var worksheet = excelPackage.Workbook.Worksheets[0];

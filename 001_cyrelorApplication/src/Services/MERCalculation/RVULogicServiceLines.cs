@@ -1,4 +1,3 @@
-using cyrelor.Domain.Entities.Claims;
 namespace cyrelor.Application.Services.MERCalculation
 {
     /// <summary>

@@ -3,7 +3,6 @@ using Microsoft.EntityFrameworkCore;
 using cyrelor.Application.Interfaces.PaymentValidation;
 using cyrelor.Application.Requests.PaymentValidation.Modifier;
 using cyrelor.Application.Responses.PaymentValidation.Modifier;
-using cyrelor.Application.Services.UserService;
 using cyrelor.Domain.Dto;
 using cyrelor.Domain.Entities;
 using cyrelor.Domain.Entities.PaymentValidation;
@@ -15,7 +14,7 @@ using cyrelor.Infrastructure.Extensions;
 using cyrelor.Infrastructure.Security.CurrentUserExtract;
 using cyrelor.Shared.Abstractions;
 using cyrelor.Shared.Enums;
-using cyrelor.Shared.Enums.OrderByEnums;
+using static cyrelor.Shared.Enums.OrderByEnums;
 using cyrelor.Shared.Extensions;
 using cyrelor.Shared.Result;
 

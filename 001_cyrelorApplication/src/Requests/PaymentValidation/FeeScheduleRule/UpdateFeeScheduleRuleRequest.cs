@@ -5,14 +5,13 @@ using Microsoft.AspNetCore.Http;
 namespace cyrelor.Application.Requests.PaymentValidation.FeeScheduleRule;
 
 /// <summary>
-/// Unlike creation, PayerTypeId and StateId are not nullable here, so leaving them out yields
-/// Guid.Empty.
+/// As in creation, PayerTypeId and StateId may be left out (null) for a rule that has none.
 /// </summary>
 public class UpdateFeeScheduleRuleRequest
 {
     public Guid Id  {get; set; }
-    public Guid PayerTypeId { get; set; }
-    public Guid StateId { get; set; }
+    public Guid? PayerTypeId { get; set; }
+    public Guid? StateId { get; set; }
     public string Rulename { get; set; } = string.Empty;
     /// <summary>
     /// The zip bounds default to "" and are not compared with each other.
