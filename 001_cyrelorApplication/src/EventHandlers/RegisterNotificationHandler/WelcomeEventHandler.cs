@@ -29,9 +29,10 @@ public class WelcomeEventHandler : INotificationHandler<UserRegistered>
     {
         var to = @event.User.Email.Address;
         // This overwrites any existing Setting with currency PKR, time zone Asia/Karachi, date
-        // format dd/MM/yyyy and 12-hour time format hh:mm tt; it only mutates the event's user
-        // object.
-        @event.User.Setting = new Setting("PKR", "Asia/Karachi", "dd/MM/yyyy", "hh:mm tt");
+        // format dd/MM/yyyy and 12-hour time format hh:mm tt, in the user's tenant (it is added
+        // during the save, after the context has stamped tenants); it only mutates the event's
+        // user object.
+        @event.User.Setting = new Setting("PKR", "Asia/Karachi", "dd/MM/yyyy", "hh:mm tt") { TenantId = @event.User.TenantId };
         var path = Path.Combine(FolderPath, $"WelcomeOnBoard.html");
         // The setting is assigned before the file read, so it is applied even if reading the
         // template or sending the mail fails.
