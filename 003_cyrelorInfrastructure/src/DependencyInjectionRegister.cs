@@ -29,6 +29,10 @@ using cyrelor.Infrastructure.FileParsers;
 using cyrelor.Shared.AppSettings;
 using Microsoft.EntityFrameworkCore;
 using Microsoft.Extensions.Options;
+using cyrelor.Infrastructure.BackgroundJobs;
+using cyrelor.Infrastructure.BackgroundJobs.ClaimAssignmentJob;
+using cyrelor.Infrastructure.BackgroundJobs.EmailNotifications;
+using cyrelor.Infrastructure.Reminders.BackgroundServices;
 
 namespace cyrelor.Infrastructure;
 
@@ -54,7 +58,8 @@ public static class DependencyInjectionRegister
             .AddPaymentServices(configuration, isProduction)
             .AddPersistence()
             .AddRepositories()
-            .AddTenantProvider();
+            .AddTenantProvider()
+            .AddBackgroundServices(configuration);
     }
 
     /// <summary>
@@ -127,12 +132,15 @@ public static class DependencyInjectionRegister
         return services;
     }
     /// <summary>
-    /// AddInfrastructure never calls this, so FluentEmail and SMTP are registered only if something
-    /// else invokes it.
+    /// FluentEmail and SMTP, the scheduled claim jobs (Worker) and the hourly marketing e-mail.
     /// </summary>
     private static IServiceCollection AddBackgroundServices(this IServiceCollection services, IConfiguration configuration)
     {
         services.AddEmailNotifications(configuration);
+        services.AddScoped<IEmailNotificationPublisher, NotificationPublisher>();
+        services.AddScoped<IClaimAssignmentService, ClaimAssignmentService>();
+        services.AddHostedService<Worker>();
+        services.AddHostedService<EmailBackgroundService>();
 
         return services;
     }
