@@ -72,7 +72,7 @@ public class InfrastructureTests(ProgramFixture program)
         Assert.Equal(0, await scope.ServiceProvider.GetRequiredService<IApprovalManagementRepository>().DeleteApprovalManagement(Guid.NewGuid()));
     }
 
-    [Fact(Skip = "ExcelParser needs an IClaimRepository in the container: ClaimRepository (issue 5)")]
+    [Fact]
     public async Task An_AR_workbook_comes_back_as_claims_per_charge_with_rules_and_payer_types_applied()
     {
         var tenantId = Guid.NewGuid();
