@@ -1,10 +1,13 @@
 using System.Security.Claims;
+using MediatR;
 using Microsoft.Extensions.DependencyInjection;
-using cyrelor.Application.Interfaces.MERCalculation;
+using cyrelor.Application.Command;
 using cyrelor.Application.Interfaces.PaymentValidation;
 using cyrelor.Application.Responses.ClaimResponse;
+using cyrelor.Application.Responses.PaymentValidation.MERCalculation;
 using cyrelor.Domain.Entities.PaymentValidation;
 using cyrelor.Shared.Enums;
+using cyrelor.Shared.Result;
 using static cyrelor.Tests.FeeScheduleTests;
 
 namespace cyrelor.Tests;
@@ -34,32 +37,45 @@ public class MerTests(ProgramFixture program)
         return Assert.Single((await rules.GetFeeScheduleRulesForDDL()).Value).Id;
     }
 
-    private static ClaimSnapshotForMER Snapshot(int claimId, string division, string state, params (string Cpt, string Units)[] lines) => new()
-    {
-        ClaimID = claimId, ChargeID = claimId, PracticeDivision = division, State = state, LocationName = "", DateOfService = new DateTime(2024, 5, 2),
-        PatientName = $"Patient {claimId}", ServiceLines = lines.Select(l => new MERServiceLine { CPT = l.Cpt, Units = l.Units }).ToList()
-    };
+    /// <summary>
+    /// Imports a claims workbook through ImportMERCalculationCommand: charge 1001 (D2, NY) has
+    /// three lines, 1002 is D1 in NY, 1003 is in NJ, where no rule applies.
+    /// </summary>
+    private static async Task<ApiResult<FileUploadResponse>> Import(AsyncServiceScope scope, Claim[] claims, Guid rule) =>
+        await Get<ISender>(scope).Send(new ImportMERCalculationCommand
+        {
+            AppModuleId = await Module(scope, claims), FeeScheduleRuleIds = [rule],
+            File = Workbook("claims.xlsx",
+                ["Charge ID", "Primary Claim ID", "Practice Division", "State", "Date of Service", "Procedure Code", "Units", "Patient Name"],
+                ["1001", "501", "D2", "NY", "2024-05-02", "99213", "1", "Jane Roe"],
+                ["1001", "501", "D2", "NY", "2024-05-02", "97110", "3", "Jane Roe"],
+                ["1001", "501", "D2", "NY", "2024-05-02", "97014", "2", "Jane Roe"],
+                ["1002", "502", "D1", "NY", "2024-05-03", "99213", "1", "John Doe"],
+                ["1003", "503", "D2", "NJ", "2024-05-03", "99213", "1", "Ann Poe"])
+        });
 
     [Fact]
-    public async Task Each_claim_line_gets_the_amount_its_rule_fee_schedule_modifier_and_bundling_give()
+    public async Task Each_imported_claim_line_gets_the_amount_its_rule_fee_schedule_modifier_and_bundling_give()
     {
         var (claims, _) = await SignIn.NewTenant(program);
         await using var scope = program.Scope(claims);
-        var rule = await NyRule(scope, claims);
-        var bundled = Snapshot(1001, "d2", "NY", ("99213", "1"), ("97110", "3"), ("97014", "2"));
-        var single = Snapshot(1002, "d1", "NY", ("99213", "1"));
-        var elsewhere = Snapshot(1003, "d2", "NJ", ("99213", "1"));
 
-        await Get<IMERCalculationService>(scope).CalculateMerAsync([bundled, single, elsewhere], [rule]);
+        var import = await Import(scope, claims, await NyRule(scope, claims));
 
-        // d2: PAR fees times 1.5 (modifier 50, its condition met). 99213 has the highest RVU: full.
-        // 97110: first unit 40*1.5*0.5 (RVU bundling) = 30, two more at half again = 15 + 15.
-        // 97014 is an add-on: never bundled, its second unit at half: 30 + 15.
-        Assert.Equal([150m, 60m, 45m], bundled.ServiceLines.Select(l => l.MER!.Value));
-        Assert.Equal(255m, bundled.MER);
-        // d1 prices at the Non-PAR fee; the modifier's condition fails, so no 1.5.
-        Assert.Equal(80m, single.MER);
-        Assert.Null(elsewhere.MER);
+        Assert.True(import.IsSuccess, import.Message);
+        Assert.Equal("claims.xlsx", import.Value.FileName);
+        Assert.EndsWith("_claims.xlsx", import.Value.UploadedFileName);
+        var byCharge = import.Value.Claims.ToDictionary(c => c.ChargeID!.Value);
+        // D2 (the parser lowercases it to the modifier's "d2"): PAR fees times 1.5 (modifier 50).
+        // 99213 has the highest RVU: full, 150. 97110: first unit 40*1.5*0.5 (RVU bundling) = 30,
+        // two more at half again, 15 + 15. 97014 is an add-on: never bundled, its second unit at
+        // half: 30 + 15.
+        Assert.Equal([150m, 60m, 45m], byCharge[1001].ServiceLines.Select(l => l.MER!.Value));
+        Assert.Equal(255m, byCharge[1001].MER);
+        // D1 prices at the Non-PAR fee; the modifier's condition fails, so no 1.5.
+        Assert.Equal(80m, byCharge[1002].MER);
+        // No rule fits NJ: the claim keeps the MER the file gave (none, so 0).
+        Assert.Equal(0m, byCharge[1003].MER);
     }
 
     [Fact]
@@ -68,22 +84,20 @@ public class MerTests(ProgramFixture program)
         var (claims, _) = await SignIn.NewTenant(program);
         await using var scope = program.Scope(claims);
         var snapshots = Get<IClaimSnapshotService>(scope);
-        var file = $"uploads/{Guid.NewGuid()}_claims.xlsx";
-        List<ClaimSnapshotForMER> imported = [Snapshot(2001, "d2", "NY", ("99213", "1"), ("97110", "2")), Snapshot(2002, "d2", "NY", ("97110", "1"))];
-        imported[0].MER = 250m;
-        imported[1].MER = 40m;
+        var import = (await Import(scope, claims, await NyRule(scope, claims))).Value;
+        var file = import.UploadedFileName;
 
-        Assert.True((await snapshots.AddClaimSnapshotsAsync(new() { FileName = "claims.xlsx", UploadedFileName = file, Claims = imported })).IsSuccess);
+        Assert.True((await snapshots.AddClaimSnapshotsAsync(import)).IsSuccess);
 
-        var page = await snapshots.GetClaimsByFilter(new() { PageSize = 1 }, OrderByEnums.GetMerClaimsOrderBy.Mer);
-        Assert.Equal((2, 2, true), (page.Value.TotalCount, page.Value.TotalPages, page.Value.HasNext));
-        var top = Assert.Single((List<ClaimSnapshotForMER>)page.Value.Data);
-        Assert.Equal((2001, 250m), (top.ClaimID, top.MER));
-        Assert.Equal(["97110", "99213"], top.ServiceLines.Select(l => l.CPT).Order());
-        Assert.Equal(2002, Assert.Single(Rows<ClaimSnapshotForMER>(await snapshots.GetClaimsByFilter(new() { FilterBy = ClaimSearchOptions.PatientName, SearchTerm = "2002" }, OrderByEnums.GetMerClaimsOrderBy.NoSort))).ClaimID);
+        var page = await snapshots.GetClaimsByFilter(new() { PageSize = 1 }, OrderByEnums.GetMerClaimsOrderBy.ChargeId, orderByDesc: false);
+        Assert.Equal((3, 3, true), (page.Value.TotalCount, page.Value.TotalPages, page.Value.HasNext));
+        var first = Assert.Single((List<ClaimSnapshotForMER>)page.Value.Data);
+        Assert.Equal((1001L, 501, 255m), (first.ChargeID, first.ClaimID, first.MER));
+        Assert.Equal([45m, 60m, 150m], first.ServiceLines.Select(l => l.MER!.Value).Order());
+        Assert.Equal(502, Assert.Single(Rows<ClaimSnapshotForMER>(await snapshots.GetClaimsByFilter(new() { FilterBy = ClaimSearchOptions.PatientName, SearchTerm = "Doe" }, OrderByEnums.GetMerClaimsOrderBy.NoSort))).ClaimID);
 
         var upload = Assert.Single(Rows<ImportedClaimHistoryResponse>(await snapshots.GetFilteredFileUploadHistory(new(), OrderByEnums.GetMerClaimHistoryOrderBy.ImportedAt)));
-        Assert.Equal(("claims.xlsx", file, 2), (upload.FileName, upload.UniqueFileName, upload.ImportedClaims));
+        Assert.Equal(("claims.xlsx", file, 3), (upload.FileName, upload.UniqueFileName, upload.ImportedClaims));
         Assert.False(string.IsNullOrEmpty(upload.ImportedBy));
         // In the tenant admin's settings (dd/MM/yyyy hh:mm tt), which a registered tenant has.
         Assert.Matches(@"^\d\d/\d\d/\d{4} \d\d:\d\d [AP]M$", upload.ImportedAt);
