@@ -8,5 +8,6 @@ public enum ALTemplateSearchOptions
   All,
   TemplateName,
   CreatedBy,
-  CreatedDate
+  CreatedDate,
+  CreatedAt = CreatedDate
 }

@@ -8,5 +8,6 @@ public enum ActionableStepSearchOptions
   StepName,
   IsActive,
   CreatedDate,
-  CreatedBy
+  CreatedBy,
+  CreatedAt = CreatedDate
 }

@@ -8,5 +8,6 @@ public enum AppealScriptSearchOptions
     ScriptName,
     ScriptContent,
     CreatedBy,
-    CreatedDate
+    CreatedDate,
+    CreatedAt = CreatedDate
   }

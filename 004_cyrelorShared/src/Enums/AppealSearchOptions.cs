@@ -13,4 +13,9 @@ public enum AppealSearchOptions
     CreatedAt,
     PayerName,
     DateOfService,
+    DateCreated = CreatedAt,
+    PatientNameKeyWord = PatientName,
+    PracticeNameKeyWord = PracticeName,
+    RenderingProviderKeyWord = RenderingProvider,
+    PayerNameKeyWord = PayerName,
 }

@@ -7,5 +7,6 @@ namespace cyrelor.Shared.Enums;
     All,
     TemplateName,
     CreatedBy,
-    CreatedDate
+    CreatedDate,
+    CreatedAt = CreatedDate
   }

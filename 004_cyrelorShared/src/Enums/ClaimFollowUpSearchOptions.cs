@@ -12,5 +12,8 @@ public enum ClaimFollowUpSearchOptions
     PayerName,
     DateOfService,
     CreatedBy,
-    CreatedDate
+    CreatedDate,
+    DateCreated = CreatedDate,
+    Practice = PracticeName,
+    Provider = RenderingProvider
   }

@@ -22,7 +22,9 @@ public class OrderByEnums
         [Description("createdByName")]
         CreatedByName,
         [Description("actionableStep.createdAt")]
-        CreatedAt
+        CreatedAt,
+        None = NoSort,
+        CreatedBy = CreatedByName
     }
     /// <summary>
     /// Enum for claims related appeal scripts in orderby.
@@ -35,7 +37,8 @@ public class OrderByEnums
         [Description("scriptContent")]
         ScriptContent,
         [Description("createdAt")]
-        CreatedAt
+        CreatedAt,
+        None = NoSort
     }
     /// <summary>
     /// Enum for Ar-m-er-reporting-claims in orderby.
@@ -256,7 +259,9 @@ public class OrderByEnums
         /// Sorts on a computed count alias, so the query must select it under this name.
         /// </summary>
         [Description("templateCount")]
-        NumberOfTemplates
+        NumberOfTemplates,
+        NoParameter = NoSort,
+        TemplateName = PayerType
     }
     /// <summary>
     /// Enum for  GetReason in orderby.

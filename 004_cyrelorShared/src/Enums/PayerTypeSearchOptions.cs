@@ -8,5 +8,6 @@ public enum PayerTypeSearchOptions
     All,
     PayerType,
     CreatedBy,
-    CreatedAt
+    CreatedAt,
+    CreatedByName = CreatedBy
   }

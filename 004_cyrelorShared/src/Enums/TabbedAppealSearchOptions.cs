@@ -7,5 +7,6 @@ public enum TabbedAppealSearchOptions
   AllClaims,
   PendingSubmission,
   PendingAppeals,
-  CompletedAppeals
+  CompletedAppeals,
+  AssignedAppeals
 }

@@ -30,5 +30,7 @@ namespace cyrelor.Application.Interfaces.Arbitration
         /// Paging and criteria come from ClaimFollowUpSearchOptions.
         /// </summary>
         Task<ApiResult<SearchPageResponse<ClaimFollowUpSearchOptions>>> GetClaimFollowUpsByFilter(SearchPageRequest<ClaimFollowUpSearchOptions> request);
+        Task<ApiResult<List<EmbeddedValueDto>>> GetPayerTypesForDDL(Guid moduleId);
+        Task<ApiResult<string>> DownloadClaimFollowUpPackage(Guid id);
     }
 }

@@ -1,4 +1,3 @@
-using cyrelor.Application.Responses.Comments;
 using cyrelor.Domain.Dto;
 
 namespace cyrelor.Application.Responses.AppealManagement;

@@ -1,4 +1,3 @@
-using cyrelor.Application.Responses.BillManagement;
 using cyrelor.Shared.Enums;
 using System;
 using System.Collections.Generic;

@@ -11,9 +11,8 @@ using cyrelor.Infrastructure.Extensions;
 using cyrelor.Infrastructure.Security.CurrentUserExtract;
 using cyrelor.Shared.Abstractions;
 using cyrelor.Shared.Enums;
-using cyrelor.Shared.Enums.OrderByEnums;
+using static cyrelor.Shared.Enums.OrderByEnums;
 using cyrelor.Shared.Extensions;
-using cyrelor.Shared.Response;
 using cyrelor.Shared.Result;
 using System.Linq.Expressions;
 

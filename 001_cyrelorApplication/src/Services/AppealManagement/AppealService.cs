@@ -3,12 +3,7 @@ using Microsoft.AspNetCore.Http;
 using Microsoft.EntityFrameworkCore;
 using cyrelor.Application.Interfaces.AppealManagement;
 using cyrelor.Application.Requests.AppealManagement;
-using cyrelor.Application.Requests.Integrations.OpenAI;
 using cyrelor.Application.Responses.AppealManagement;
-using cyrelor.Application.Responses.Integrations.OpenAI;
-using cyrelor.DataTransferObjects.AppealManagement;
-using cyrelor.DataTransferObjects.Integrations.OpenAI;
-using cyrelor.Domain.Constants;
 using cyrelor.Domain.Dto;
 using cyrelor.Domain.Entities;
 using cyrelor.Domain.Entities.AppealManagement;
@@ -450,6 +445,11 @@ public class AppealService : IAppealService, IAppService
         return ApiResult.ResponseServerError("An error occurred while fetching the appeal!");
     }
 
+    public async Task<ApiResult<List<Appeal>>> GetAllAppeals()
+    {
+        return await _context.Appeals.FilterByTenant(_tenantProvider).ToListAsync();
+    }
+
     public async Task<ApiResult<AppealClaimResponse>> GetClaimDetailsForAppeal(Guid claimId)
     {
         var claim = await _context.Claims
@@ -557,7 +557,7 @@ public class AppealService : IAppealService, IAppService
 
             DateTime dateSearchTerm = request.FilterBy == AppealSearchOptions.DateCreated ?
                         DateTime.TryParse(request.SearchTerm, out var date) ? date.Date : new DateTime() : new DateTime();
-            var funcQuery = request.FilterBy switch
+            Func<IQueryable<Appeal>, IQueryable<Appeal>> funcQuery = request.FilterBy switch
             {
                 AppealSearchOptions.PatientNameKeyWord => (IQueryable<Appeal> q) => q.Where(r => r.ClaimForAppeal.PatientName.Contains(request.SearchTerm)),
                 AppealSearchOptions.PracticeNameKeyWord => (IQueryable<Appeal> q) => q.Where(r => r.ClaimForAppeal.PracticeName.Contains(request.SearchTerm)),
@@ -733,7 +733,7 @@ public class AppealService : IAppealService, IAppService
             DateTime createdAt = DateTime.TryParse(request.SearchTerm, out var createDate) ? createDate.Date : new DateTime();
             DateTime updatedAt = DateTime.TryParse(request.SearchTerm, out var editDate) ? editDate.Date : new DateTime(); ;
 
-            var funcQuery = request.FilterBy switch
+            Func<IQueryable<Appeal>, IQueryable<Appeal>> funcQuery = request.FilterBy switch
             {
                 AppealSearchOptions.PatientNameKeyWord => (IQueryable<Appeal> q) => q.Where(r => r.ClaimForAppeal.PatientName.Contains(request.SearchTerm)),
                 AppealSearchOptions.PracticeNameKeyWord => (IQueryable<Appeal> q) => q.Where(r => r.ClaimForAppeal.PracticeName.Contains(request.SearchTerm)),

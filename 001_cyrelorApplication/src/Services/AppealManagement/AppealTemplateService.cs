@@ -107,7 +107,7 @@ namespace cyrelor.Application.Services.AppealManagement
             {
                 return ApiResult.ResponseBadRequest("Please enter a valid Appeal Template Id!");
             }
-            var fileResponse = await _fileStorageService.GetFileUrlAsync(result.FilePath, 30);
+            dynamic fileResponse = await _fileStorageService.GetFileUrlAsync(result.FilePath, 30);
             if (fileResponse.Status == 200)
             {
                 result.CompleteURL = fileResponse.Location;
@@ -167,12 +167,12 @@ namespace cyrelor.Application.Services.AppealManagement
         {
             try
             {
-                var searchPage = request.MapToSearchPage();
+                var searchPage = request.MapToSearchPage<Domain.Entities.AppealManagement.AppealTemplate, AppealTemplateSearchOptions>();
                 var currentUserId = _currentUserProvider.GetCurrentUser().Id;
                 var dateSearchTerm = request.FilterBy == AppealTemplateSearchOptions.CreatedAt
                     ? (DateTime.TryParse(request.SearchTerm, out var date) ? date : default(DateTime)).Date
                     : default(DateTime);
-                var applyFilterPredicate = request.FilterBy switch
+                Func<IQueryable<Domain.Entities.AppealManagement.AppealTemplate>, IQueryable<Domain.Entities.AppealManagement.AppealTemplate>> applyFilterPredicate = request.FilterBy switch
                 {
                     AppealTemplateSearchOptions.TemplateName =>
                      (IQueryable<Domain.Entities.AppealManagement.AppealTemplate> q) =>
@@ -248,7 +248,7 @@ namespace cyrelor.Application.Services.AppealManagement
             var profileImageRoot = _configuration["FilePaths:ProfileImages"];
             var newFileName = Guid.NewGuid().ToString() + "_" + file.FileName;
             var profileImagePath = Path.Combine(profileImageRoot, newFileName);
-            var uploadResult = await _fileStorageService.UploadFileAsync(file, profileImagePath,null);
+            dynamic uploadResult = await _fileStorageService.UploadFileAsync(file, profileImagePath,null);
             if (uploadResult.Status != 200)
             {
                 return ApiResult.ResponseConflict("Unable to update your profile image. Please upload a valid image file and try again.");
@@ -261,7 +261,7 @@ namespace cyrelor.Application.Services.AppealManagement
 
             };
             // Get the generated URL for the uploaded file
-            var fileResponse = await _fileStorageService.GetFileUrlAsync(profileImagePath, 30);
+            dynamic fileResponse = await _fileStorageService.GetFileUrlAsync(profileImagePath, 30);
             if (fileResponse.Status == 200)
             {
                 response.CompleteURL = fileResponse.Location;
@@ -296,9 +296,9 @@ GetFilteredPayerTypes(
         {
             try
             {
-                var searchPage = request.MapToSearchPage();
+                var searchPage = request.MapToSearchPage<PayerTypeDto, PayerTypeSearchOptions>();
                 var currentUser = this._currentUserProvider.GetCurrentUser();
-                var applyFilterPredicate = request.FilterBy switch
+                Func<IQueryable<PayerTypeDto>, IQueryable<PayerTypeDto>> applyFilterPredicate = request.FilterBy switch
                 {
                     PayerTypeSearchOptions.PayerType =>
                      (IQueryable<PayerTypeDto> q) =>

@@ -6,7 +6,6 @@ using AutoMapper;
 using AutoMapper.QueryableExtensions;
 using cyrelor.Domain.Dto;
 using cyrelor.Domain.Entities.Arbitration;
-using cyrelor.Domain.Entities.Common;
 using cyrelor.Domain.Entities.UserAggregate;
 using cyrelor.Shared.Result;
 using cyrelor.Shared.Abstractions;
@@ -120,7 +119,7 @@ namespace cyrelor.Application.Services.Arbitration
         {
             try
             {
-                var searchPageRequest = request.MapToSearchPage();
+                var searchPageRequest = request.MapToSearchPage<ArbitrationLitigationTemplate, ALTemplateSearchOptions>();
 
                 // This dereferences the current user without a null check, so a request with no
                 // user ends in the catch block as a server error.

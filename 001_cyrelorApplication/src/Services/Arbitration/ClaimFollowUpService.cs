@@ -22,7 +22,6 @@ using System;
 using System.Collections.Generic;
 using System.Linq;
 using System.Threading.Tasks;
-using static cyrelor.Shared.Enums.Enums;
 
 namespace cyrelor.Application.Services.Arbitration
 {
@@ -309,6 +308,11 @@ namespace cyrelor.Application.Services.Arbitration
                 
             
             return ApiResult.ResponseServerError("An error occurred while fetching the ClaimFollowUp!");
+        }
+
+        public async Task<ApiResult<List<ClaimFollowUp>>> GetAllClaimFollowUps()
+        {
+            return await _context.ClaimFollowUps.FilterByTenant(_tenantProvider).ToListAsync();
         }
 
         public async Task<ApiResult<bool>> UpdateClaimFollowUp(Requests.Arbitration.UpdateClaimFollowUpRequest ClaimFollowUp)
