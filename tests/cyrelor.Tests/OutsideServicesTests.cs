@@ -23,7 +23,7 @@ namespace cyrelor.Tests;
 [Collection("program")]
 public class OutsideServicesTests(ProgramFixture program)
 {
-    private static readonly HttpClient Http = new();
+    internal static readonly HttpClient Http = new();
     private static string Unique(string name) => $"tests/{Guid.NewGuid():N}/{name}";
 
     [Fact]
@@ -130,7 +130,7 @@ public class OutsideServicesTests(ProgramFixture program)
     private static async Task<string> Fetch(IFileStorageService storage, string name) =>
         await Http.GetStringAsync(Location(await storage.GetFileUrlAsync(name)));
 
-    private static byte[] Pdf(string text)
+    internal static byte[] Pdf(string text)
     {
         var builder = new PdfDocumentBuilder();
         var font = builder.AddStandard14Font(Standard14Font.Helvetica);
@@ -138,11 +138,11 @@ public class OutsideServicesTests(ProgramFixture program)
         return builder.Build();
     }
 
-    private static async Task<List<string>> PdfPages(string url)
+    internal static async Task<List<string>> PdfPages(string url)
     {
         using var document = PdfDocument.Open(await Http.GetByteArrayAsync(url));
         return document.GetPages().Select(p => string.Join(" ", p.GetWords().Select(w => w.Text))).ToList();
     }
 
-    private static async Task<string> PdfText(string url) => string.Join(" ", await PdfPages(url));
+    internal static async Task<string> PdfText(string url) => string.Join(" ", await PdfPages(url));
 }

@@ -43,7 +43,7 @@ public class StartTests(ProgramFixture program)
 
         Assert.Equal(52, await context.States.CountAsync());
         Assert.Equal(5, await context.RVUBundlingLogics.CountAsync());
-        Assert.Equal(7, await context.Placeholders.CountAsync());
+        Assert.Equal(7, await context.Placeholders.CountAsync(p => p.TenantId == tenant));
         Assert.True(await context.ClaimsConfigurationStatus.AnyAsync());
         Assert.True(await context.ResolutiveSteps.AnyAsync());
     }

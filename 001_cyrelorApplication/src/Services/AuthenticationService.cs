@@ -317,6 +317,11 @@ public class AuthenticationService : IAuthenticationService, IAppService
         await _context.SaveChangesAsync();
         // Per-tenant module data is seeded after the tenant exists, followed by the final commit.
         await _appModuleRepository.SaveAppModulesDataForNewTenant(tenant.Id);
+        // Appeal templates use the tenant's own placeholders, which only the seed writes (for the
+        // fixed tenant): the new tenant gets a copy of that set.
+        _context.Placeholders.AddRange(_context.Placeholders.AsNoTracking()
+            .Where(p => p.TenantId == Guid.Parse("5DD9A417-4FC8-4DC5-B1EB-4B3E919DA27A")).ToList()
+            .Select(p => new Domain.Entities.AppealManagement.Placeholder { Name = p.Name, ResolutionProperty = p.ResolutionProperty, TenantId = tenant.Id }));
         await _uow.CommitAsync();
 
         return ApiResult.ResponseSuccess("User registered successfully!");

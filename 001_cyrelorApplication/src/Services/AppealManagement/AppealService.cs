@@ -66,6 +66,8 @@ public class AppealService : IAppealService, IAppService
                 PrimaryPayerName = appeal.ClaimToCreate.PayerName,
                 AppModuleId = _context.AppModules.Where(x => x.Title == "Appeals Processing" && x.TenantId == _tenantProvider.GetCurrentTenantId()).FirstOrDefault()?.Id ?? Guid.Empty,
                 PracticeDivision = string.Empty,
+                ZipCode = string.Empty,
+                State = string.Empty,
                 PayerType = appeal.ClaimToCreate.PayerType ?? string.Empty,
                 BillingProvider = string.Empty,
                 ServicingProvider = string.Empty,
@@ -830,7 +832,7 @@ public class AppealService : IAppealService, IAppService
 
         int assignedAppealsCount = await _context.Appeals.FilterByTenant(_tenantProvider)
             .Where(x => (payerTypeId == Guid.Empty || x.Template.PayerTypeId == payerTypeId) && x.ClaimForAppeal.AppModuleId == appModule.Id
-                && x.ClaimForAppeal.ClaimAssignments != null && !x.ClaimForAppeal.ClaimAssignments.TrueForAll(ca => ca.IsDeleted))
+                && x.ClaimForAppeal.ClaimAssignments != null && !x.ClaimForAppeal.ClaimAssignments.All(ca => ca.IsDeleted))
             .CountAsync();
 
         int submittedAppealsCount = await _context.Appeals.FilterByTenant(_tenantProvider)
@@ -839,7 +841,7 @@ public class AppealService : IAppealService, IAppService
 
         int pendingAppealsCount = await _context.Appeals.FilterByTenant(_tenantProvider)
             .Where(c => (payerTypeId == Guid.Empty || c.Template.PayerTypeId == payerTypeId)
-             && c.ClaimForAppeal.AppModuleId == appModule.Id && c.ClaimForAppeal.ClaimAssignments == null && !c.ClaimForAppeal.ClaimAssignments.TrueForAll(ca => ca.IsDeleted))
+             && c.ClaimForAppeal.AppModuleId == appModule.Id && c.ClaimForAppeal.ClaimAssignments == null && !c.ClaimForAppeal.ClaimAssignments.All(ca => ca.IsDeleted))
             .CountAsync();
 
         var responseList = new List<TabbedAppealCount>()

@@ -56,6 +56,8 @@ namespace cyrelor.Application.Services.Arbitration
                     PrimaryPayerName = ClaimFollowUp.ClaimToCreate.PayerName,
                     AppModuleId = _context.AppModules.Where(x => x.Title == "ClaimFollowUps Processing" && x.TenantId == _tenantProvider.GetCurrentTenantId()).FirstOrDefault()?.Id ?? Guid.Empty,
                     PracticeDivision = string.Empty,
+                    ZipCode = string.Empty,
+                    State = string.Empty,
                     PayerType = ClaimFollowUp.ClaimToCreate.PayerType??string.Empty,
                     BillingProvider = string.Empty,
                     ServicingProvider = string.Empty,

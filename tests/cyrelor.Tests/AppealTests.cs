@@ -1,0 +1,214 @@
+using Microsoft.AspNetCore.Http;
+using Microsoft.Extensions.DependencyInjection;
+using cyrelor.Application.Interfaces.AppealManagement;
+using cyrelor.Application.Requests.AppealManagement;
+using cyrelor.Application.Requests.AppealManagement.ActionableStep;
+using cyrelor.Application.Requests.AppealManagement.AppealDocument;
+using cyrelor.Application.Requests.AppealManagement.AppealScript;
+using cyrelor.Application.Requests.AppealManagement.AppealTemplate;
+using cyrelor.Application.Responses.AppealManagement;
+using cyrelor.Application.Responses.ClaimResponse;
+using cyrelor.Domain.Entities.ClaimAggregate;
+using cyrelor.Domain.Entities.UserAggregate;
+using cyrelor.Infrastructure.Data.Context;
+using cyrelor.Shared.Enums;
+using cyrelor.Shared.Extensions;
+using static cyrelor.Tests.OutsideServicesTests;
+
+namespace cyrelor.Tests;
+
+/// <summary>Appeal templates, appeals with their documents, appeal scripts and actionable steps.</summary>
+[Collection("program")]
+public class AppealTests(ProgramFixture program)
+{
+    internal static IFormFile Upload(string name, string type, byte[] content) =>
+        new FormFile(new MemoryStream(content), 0, content.Length, "file", name) { Headers = new HeaderDictionary(), ContentType = type };
+
+    internal static Guid Module(IServiceProvider sp, string title)
+    {
+        var tenant = sp.GetRequiredService<ITenantProvider>().GetCurrentTenantId();
+        return sp.GetRequiredService<DatabaseContext>().AppModules.Single(m => m.Title == title && m.TenantId == tenant).Id;
+    }
+
+    /// <summary>A "Payer Type" field value of the module, as the claims pages add one.</summary>
+    internal static Guid PayerType(IServiceProvider sp, Guid module, string value)
+    {
+        var db = sp.GetRequiredService<DatabaseContext>();
+        var payerType = new ClaimConfigurationRuleFieldValue
+        {
+            FieldValue = value, ModuleId = module,
+            ClaimConfigurationRuleField = new ClaimConfigurationRuleField { FieldName = "Payer Type", ModuleId = module }
+        };
+        db.Add(payerType);
+        db.SaveChanges();
+        return payerType.Id;
+    }
+
+    /// <summary>Uploads a one-page PDF and adds it as a template with @patient_name at (72, 200).</summary>
+    internal static async Task<Guid> Template(IServiceProvider sp, Guid payerType, string text)
+    {
+        var templates = sp.GetRequiredService<IAppealTemplateService>();
+        var file = (await templates.UploadAppealTemplateFile(Upload("letter.pdf", "application/pdf", Pdf(text)), text)).Value;
+        var patient = (await templates.GetAllPlaceholders()).Value.Single(p => p.Value == "@patient_name").Id;
+        Assert.True((await templates.AddAppealTemplate(new CreateAppealTemplateRequest
+        {
+            TemplateName = text, PayerTypeId = payerType, FileName = file.FileName, FilePath = file.FilePath,
+            PlaceHolders = [new() { PlaceholderId = patient, x = 72, y = 200 }]
+        })).IsSuccess);
+        return sp.GetRequiredService<DatabaseContext>().AppealTemplates.Single(t => t.FilePath == file.FilePath).Id;
+    }
+
+    [Fact]
+    public async Task An_appeal_template_is_uploaded_added_changed_listed_and_filled_from_a_claim()
+    {
+        var (claims, _) = await SignIn.NewTenant(program);
+        await using var scope = program.Scope(claims);
+        var sp = scope.ServiceProvider;
+        var templates = sp.GetRequiredService<IAppealTemplateService>();
+        var module = Module(sp, "Appeals Processing");
+        var payerType = PayerType(sp, module, "Commercial");
+
+        Assert.Equal(ResultStatus.BadRequest, (await templates.UploadAppealTemplateFile(Upload("letter.txt", "text/plain", "hi"u8.ToArray()), "x")).Status);
+        var placeholders = (await templates.GetAllPlaceholders()).Value;
+        Assert.Equal(7, placeholders.Count); // the seeded set, copied for the new tenant
+        var id = await Template(sp, payerType, "Appeal letter");
+
+        var template = (await templates.GetAppealTemplateById(id)).Value;
+        Assert.Contains("Appeal letter", await PdfText(template.CompleteURL));
+        Assert.True((await templates.UpdateAppealTemplate(new UpdateAppealTemplateRequest
+        {
+            Id = id, TemplateName = "Appeal letter 2", PayerTypeId = payerType, FileName = template.FileName, FilePath = template.FilePath,
+            PlaceHolders = [new() { PlaceholderId = placeholders.Single(p => p.Value == "@practice_name").Id, x = 72, y = 250 }]
+        })).IsSuccess);
+        Assert.True((await templates.UpdateAppealTemplateStatus(id, false)).IsSuccess);
+        Assert.False((await templates.GetAppealTemplateById(id)).Value.IsActive);
+        Assert.True((await templates.UpdateAppealTemplateStatus(id, true)).IsSuccess);
+
+        var listed = ((List<AppealTemplateResponse>)(await templates.GetAppealTemplatesByFilter(new(), payerType)).Value.Data).Single();
+        Assert.Equal(("Appeal letter 2", true), (listed.TemplateName, listed.IsActive));
+        Assert.Equal(ResultStatus.NotFound, (await templates.GetAppealTemplatesByFilter(new(), Guid.NewGuid())).Status);
+        var payerTypes = (List<PayerTypeResponseWithTemplateCount>)(await templates.GetFilteredPayerTypes(new(), module, OrderByEnums.GetPayerTypeTemplateOrderBy.NoSort)).Value.Data;
+        Assert.Equal(("Commercial", 1), (payerTypes.Single().PayerType, payerTypes.Single().NumberOfTemplates));
+
+        var appeals = sp.GetRequiredService<IAppealService>();
+        var filled = (await appeals.FetchPreFilledTemplate(id, Guid.Empty, new CreateClaimForAppealRequest { PatientName = "JaneRoe", PracticeName = "OakClinic" })).Value;
+        var replaced = (await appeals.ReplaceAppealFilledTemplate(new UpdateFilledAppealTemplateRequest
+        {
+            FilePath = filled.TemplateName,
+            NewPlaceholders = [new() { PageNumber = 1, x = 72, y = 300, FieldType = FieldType.Text, FieldValue = "Denied" }]
+        })).Value;
+        var text = await PdfText(replaced.CompleteURL);
+        foreach (var value in new[] { "Appeal letter", "JaneRoe", "OakClinic", "Denied" })
+            Assert.Contains(value, text);
+    }
+
+    [Fact]
+    public async Task Appeals_are_made_for_a_new_and_an_existing_claim_changed_listed_packaged_and_deleted()
+    {
+        var (claims, _) = await SignIn.NewTenant(program);
+        await using var scope = program.Scope(claims);
+        var sp = scope.ServiceProvider;
+        var module = Module(sp, "Appeals Processing");
+        var payerType = PayerType(sp, module, "Commercial");
+        var templateId = await Template(sp, payerType, "Appeal letter");
+        var scripts = sp.GetRequiredService<IAppealScriptService>();
+        await scripts.AddAppealScript(new CreateAppealScriptRequest { ScriptName = "Call", ScriptContent = "Ask for review" });
+        var scriptId = (await scripts.GetAppealScriptsForDDL()).Value.Single().Id;
+        var appeals = sp.GetRequiredService<IAppealService>();
+        var documents = sp.GetRequiredService<IAppealDocumentService>();
+        async Task<CreateAppealDocumentsRequest> Document(string text) => (await documents.UploadAppealDocument(new CreateAppealDocumentRequest
+            { DocumentName = text, FileName = "doc.pdf", DocumentFile = Upload("doc.pdf", "application/pdf", Pdf(text)) })).Value;
+        CreateAppealRequest Request(string filled, CreateAppealDocumentsRequest document) => new()
+        {
+            TemplateId = templateId, FilledTemplateUrl = filled, RequiredDocuments = [document],
+            AppealDetails = new() { MVANumber = "4711", PolicyNumber = "P-1", AppealScriptId = scriptId },
+            AdditionalInformation = new() { ContactName = "Ann", ContactEmail = "ann@cyrelor.test", ContactPhoneNo = "555", AdditionalNotes = "" }
+        };
+
+        var onNew = Request("", await Document("Denial letter"));
+        onNew.ClaimToCreate = new() { PatientName = "JaneRoe", PracticeName = "OakClinic", ProviderName = "Dr Oak", PayerName = "Acme", PayerType = "Commercial" };
+        var first = (await appeals.CreateNewAppeal(onNew)).Value;
+        Assert.Equal((module, 4711), (first.ClaimForAppeal.AppModuleId, first.ClaimForAppeal.ClaimID));
+        Assert.StartsWith("CONF-Commercial-", first.ConfirmationNumber);
+
+        var filled = (await appeals.FetchPreFilledTemplate(templateId, first.ClaimForAppealId, null)).Value;
+        var onExisting = Request(filled.TemplateName, await Document("Medical record"));
+        onExisting.ClaimForAppealId = first.ClaimForAppealId;
+        var second = (await appeals.CreateNewAppeal(onExisting)).Value;
+        Assert.Contains("JaneRoe", await PdfText(second.TemplateUrl));
+
+        Assert.True((await appeals.UpdateAppeal(new UpdateAppealRequest
+        {
+            Id = second.Id, TemplateId = templateId, FilledTemplateUrl = filled.TemplateName,
+            AppealDetails = new() { MVANumber = "4711", PolicyNumber = "P-2", AppealScriptId = scriptId },
+            AdditionalInformation = new() { ContactName = "Bob", ContactEmail = "", ContactPhoneNo = "", AdditionalNotes = "" },
+            RequiredDocuments = [new() { DocumentName = "EOB", FileName = "eob.pdf", UploadedFilePath = (await Document("EOB")).UploadFilePath }]
+        })).IsSuccess);
+        var got = (await appeals.GetAppealById(second.Id)).Value;
+        Assert.Equal(("P-2", "Bob", "Call", 2), (got.AppealDetails.PolicyNumber, got.AdditionalInformation.ContactName, got.AppealDetails.Script.ScriptName, got.RequiredDocuments.Count));
+
+        Assert.Equal(2, (await appeals.GetAllAppeals()).Value.Count);
+        Assert.Equal(2, (await appeals.GetAppealsByFilter(new() { FilterBy = AppealSearchOptions.PatientNameKeyWord, SearchTerm = "Jane" })).Value.TotalCount);
+        var tabs = (DynamicAppealsResponse)(await appeals.GetFilteredDynamicAppeals(module, payerType, TabbedAppealSearchOptions.AllClaims, new())).Value.Data;
+        Assert.Equal((2, 2), (tabs.Appeals.Count, tabs.TabbedAppealCount.Single(t => t.Status == "SubmittedAppeals").Count));
+        Assert.Equal("Commercial", (await appeals.GetPayerTypesForDDL(module)).Value.Single().Value);
+
+        foreach (var _ in new[] { "merged", "stored merge" })
+        {
+            var package = await PdfPages((await appeals.DownloadAppealPackage(second.Id)).Value);
+            Assert.Equal(3, package.Count);
+            Assert.Contains("JaneRoe", package[0]);
+            Assert.Contains("Medical record", string.Join(" ", package));
+            Assert.Contains("EOB", string.Join(" ", package));
+        }
+
+        Assert.True((await appeals.DeleteAppeal(first.Id)).IsSuccess);
+        Assert.Equal(second.Id, (await appeals.GetAllAppeals()).Value.Single().Id);
+    }
+
+    [Fact]
+    public async Task Appeal_scripts_are_added_changed_listed_switched_and_deleted()
+    {
+        var (claims, _) = await SignIn.NewTenant(program);
+        await using var scope = program.Scope(claims);
+        var scripts = scope.ServiceProvider.GetRequiredService<IAppealScriptService>();
+        await scripts.AddAppealScript(new CreateAppealScriptRequest { ScriptName = "Call payer", ScriptContent = "Ask for review" });
+        Assert.Equal(ResultStatus.BadRequest, (await scripts.AddAppealScript(new CreateAppealScriptRequest())).Status);
+        var page = await scripts.GetAppealScriptsByFilter(new() { FilterBy = AppealScriptSearchOptions.ScriptName, SearchTerm = "Call" }, OrderByEnums.AppealScriptsOrderBy.ScriptName);
+        var id = ((List<AppealScriptResponse>)page.Value.Data).Single().Id;
+
+        Assert.True((await scripts.UpdateAppealScript(new UpdateAppealScriptRequest { Id = id, ScriptName = "Write payer", ScriptContent = "Send letter" })).IsSuccess);
+        Assert.True((await scripts.UpdateAppealScriptStatus(id, false)).IsSuccess);
+        var script = (await scripts.GetAppealScriptById(id)).Value;
+        Assert.Equal(("Write payer", "Send letter", false), (script.ScriptName, script.ScriptContent, script.IsActive));
+        Assert.Equal("Write payer", (await scripts.GetAppealScriptsForDDL()).Value.Single().Value);
+
+        Assert.True((await scripts.DeleteAppealScript(id)).IsSuccess);
+        Assert.Equal(ResultStatus.BadRequest, (await scripts.GetAppealScriptById(id)).Status);
+        Assert.Equal(ResultStatus.NotFound, (await scripts.GetAppealScriptsForDDL()).Status);
+    }
+
+    [Fact]
+    public async Task Actionable_steps_are_kept_per_module()
+    {
+        var (claims, _) = await SignIn.NewTenant(program);
+        await using var scope = program.Scope(claims);
+        var sp = scope.ServiceProvider;
+        var steps = sp.GetRequiredService<IActionableStepService>();
+        var (appeals, other) = (Module(sp, "Appeals Processing"), Module(sp, "MVA Arbitration & Litigation"));
+        await steps.AddActionableStep(new CreateActionableStepRequest { AppModuleId = appeals, StepName = "Call payer" });
+        await steps.AddActionableStep(new CreateActionableStepRequest { AppModuleId = other, StepName = "File demand" });
+        var page = await steps.GetActionableStepsByFilter(new() { FilterBy = ActionableStepSearchOptions.StepName, SearchTerm = "a" }, appeals, OrderByEnums.ActionableStepOrderBy.CreatedBy);
+        var id = ((List<ActionableStepResponse>)page.Value.Data).Single().Id;
+
+        Assert.True((await steps.UpdateActionableStep(new UpdateActionableStepRequest { Id = id, StepName = "Resubmit" })).IsSuccess);
+        Assert.True((await steps.UpdateActionableStepStatus(id, false)).IsSuccess);
+        var step = (await steps.GetActionableStepById(id)).Value;
+        Assert.Equal(("Resubmit", false, appeals), (step.StepName, step.IsActive, step.AppModuleId));
+        Assert.Equal("Resubmit", (await steps.GetActionableStepsForDDL(appeals)).Value.Single().Value);
+
+        Assert.True((await steps.DeleteActionableStep(id)).IsSuccess);
+        Assert.Equal(ResultStatus.NotFound, (await steps.GetActionableStepsForDDL(appeals)).Status);
+        Assert.Equal("File demand", (await steps.GetActionableStepsForDDL(other)).Value.Single().Value);
+    }
+}
