@@ -29,6 +29,10 @@ using cyrelor.Infrastructure.FileParsers;
 using cyrelor.Shared.AppSettings;
 using Microsoft.EntityFrameworkCore;
 using Microsoft.Extensions.Options;
+using cyrelor.Infrastructure.BackgroundJobs;
+using cyrelor.Infrastructure.BackgroundJobs.ClaimAssignmentJob;
+using cyrelor.Infrastructure.BackgroundJobs.EmailNotifications;
+using cyrelor.Infrastructure.Reminders.BackgroundServices;
 
 namespace cyrelor.Infrastructure;
 
@@ -54,7 +58,8 @@ public static class DependencyInjectionRegister
             .AddPaymentServices(configuration, isProduction)
             .AddPersistence()
             .AddRepositories()
-            .AddTenantProvider();
+            .AddTenantProvider()
+            .AddBackgroundServices(configuration);
     }
 
     /// <summary>
@@ -127,12 +132,15 @@ public static class DependencyInjectionRegister
         return services;
     }
     /// <summary>
-    /// AddInfrastructure never calls this, so FluentEmail and SMTP are registered only if something
-    /// else invokes it.
+    /// FluentEmail and SMTP, the scheduled claim jobs (Worker) and the hourly marketing e-mail.
     /// </summary>
     private static IServiceCollection AddBackgroundServices(this IServiceCollection services, IConfiguration configuration)
     {
         services.AddEmailNotifications(configuration);
+        services.AddScoped<IEmailNotificationPublisher, NotificationPublisher>();
+        services.AddScoped<IClaimAssignmentService, ClaimAssignmentService>();
+        services.AddHostedService<Worker>();
+        services.AddHostedService<EmailBackgroundService>();
 
         return services;
     }
@@ -197,11 +205,15 @@ public static class DependencyInjectionRegister
 
     private static IServiceCollection AddRepositories(this IServiceCollection services)
     {
-        // Registers every class assignable to IRepository in this assembly under all the
-        // interfaces it implements.
+        // Registers every class assignable to IRepository, and every IAppService class (the
+        // parsers), in this assembly under all the interfaces it implements.
         services.Scan(scan => scan
             .FromCallingAssembly()
             .AddClasses(impl => impl.AssignableTo<IRepository>())
+            .UsingRegistrationStrategy(RegistrationStrategy.Skip)
+            .AsImplementedInterfaces()
+            .WithScopedLifetime()
+            .AddClasses(impl => impl.AssignableTo<IAppService>())
             .UsingRegistrationStrategy(RegistrationStrategy.Skip)
             .AsImplementedInterfaces()
             .WithScopedLifetime());

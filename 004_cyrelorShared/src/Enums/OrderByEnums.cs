@@ -301,7 +301,10 @@ public class OrderByEnums
         [Description("arwlm.CreatedAt")]
         CreatedAt,
         [Description("u.fullname")]
-        CreatedBy
+        CreatedBy,
+        None = NoSort,
+        Name = WorkLoadName,
+        FilterDay = CreatedAt
     }
     /// <summary>
     /// Enum for Payer types in orderby.
@@ -357,6 +360,12 @@ public class OrderByEnums
         [Description("createdAtTimeOnlyFormatted")]
         CreatedAtDateOnlyFormatted,
         [Description("createdAt")]
-        LastCreated
+        LastCreated,
+        /// <summary>
+        /// Other names the claim repository gives these orders.
+        /// </summary>
+        CreatedAt = LastCreated,
+        Id = Rule,
+        CreatedBy = CreatedByUserName
     }
 }

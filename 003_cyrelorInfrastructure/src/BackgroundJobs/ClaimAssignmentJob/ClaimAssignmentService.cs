@@ -10,6 +10,8 @@ using cyrelor.Domain.Entities.UserAggregate;
 using cyrelor.Infrastructure.BackgroundJobs.EmailNotifications;
 using cyrelor.Infrastructure.Data.Context;
 using cyrelor.Shared.Abstractions;
+using cyrelor.Shared.Enums;
+using cyrelor.Shared.Enums.User;
 using System.Linq.Expressions;
 using System.Reflection;
 
@@ -236,7 +238,8 @@ namespace cyrelor.Infrastructure.BackgroundJobs.ClaimAssignmentJob
                     // AssignClaimsToUsers uses its own scope and context, so the new assignments
                     // are saved there. This happens before the cleared watch flags are saved
                     // below, and each save succeeds or fails on its own.
-                    await AssignClaimsToUsers(claims);
+                    foreach (var tenantClaims in claims.GroupBy(c => c.TenantId))
+                        await AssignClaimsToUsers(tenantClaims.ToList());
                 }
 
                 if (expiredWatches.Count > 0)
@@ -348,8 +351,8 @@ namespace cyrelor.Infrastructure.BackgroundJobs.ClaimAssignmentJob
         }
 
         /// <summary>
-        /// Assigns only the given claims, for example those from expired follow-up watches. Uses
-        /// the first tenant id that the Tenants query returns.
+        /// Assigns only the given claims, for example those from expired follow-up watches, under
+        /// the rules of the first claim's tenant.
         /// </summary>
         public async Task AssignClaimsToUsers(List<Claim> claims)
         {
@@ -363,7 +366,7 @@ namespace cyrelor.Infrastructure.BackgroundJobs.ClaimAssignmentJob
                 StartedAt = DateTime.UtcNow,
             };
 
-                var tenantId = await context.Tenants.Select(t => t.Id).FirstOrDefaultAsync();
+                var tenantId = claims.Select(c => c.TenantId).FirstOrDefault();
                 var approvalManagements = await context.ApprovalManagements.Where(x => !x.IsDeleted).ToListAsync();
                 await AssignClaimsBasedOnClaimList(context, claims, tenantId, approvalManagements, backgroundJob);
             Console.WriteLine("Message: Job completed!");
@@ -408,7 +411,7 @@ namespace cyrelor.Infrastructure.BackgroundJobs.ClaimAssignmentJob
                     var allUsers = await context.Users
                         .Include(u => u.UserPayerTypes)
                             .ThenInclude(pt => pt.PayerType)
-                        .Where(u => u.Status == 1 && !u.IsDeleted && u.RoleId != excludedRoleId)
+                        .Where(u => u.Status == UserStatus.Active && !u.IsDeleted && u.RoleId != excludedRoleId)
                         .Include(u => u.Email)
                         .Include(u => u.Role)
                         .ToListAsync();
@@ -485,7 +488,7 @@ namespace cyrelor.Infrastructure.BackgroundJobs.ClaimAssignmentJob
                     var allUsers = await context.Users
                         .Include(u => u.UserPayerTypes)
                             .ThenInclude(pt => pt.PayerType)
-                        .Where(u => u.Status == 1 && !u.IsDeleted && u.RoleId != excludedRoleId)
+                        .Where(u => u.Status == UserStatus.Active && !u.IsDeleted && u.RoleId != excludedRoleId)
                         .Include(u => u.Email)
                         .Include(u => u.Role)
                         .ToListAsync();
@@ -563,7 +566,7 @@ namespace cyrelor.Infrastructure.BackgroundJobs.ClaimAssignmentJob
                                      && ca.CreatedAt.Date == DateTime.UtcNow.Date
                                      && ca.AppModuleId == appModuleId
                                      && ca.Status != "Refunded"
-                                     && ca.Claim.ClaimStatus != 3
+                                     && ca.Claim.ClaimStatus != ClaimStatusEnum.PendingExternal
                                      && ca.Status.ToLower() == "pending"
                                     )
                         .Select(ca => new { ca.Claim.ClaimID, ca.CreatedAt })
