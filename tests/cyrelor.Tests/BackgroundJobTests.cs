@@ -35,11 +35,7 @@ public sealed class JobWorld
     {
         var w = new JobWorld();
         w.Role.PerDayClaimCapcacity = capacity;
-        w.Users = Enumerable.Range(1, users).Select(i => new User
-        {
-            FullName = $"Biller {i}", Email = new Email($"{Guid.NewGuid():N}@jobs.test"), Username = new Username(Guid.NewGuid().ToString("N")),
-            Status = UserStatus.Active, Role = w.Role, LastAccessAt = DateTime.UtcNow
-        }).ToList();
+        w.Users = Enumerable.Range(1, users).Select(i => NewUser($"Biller {i}", w.Role)).ToList();
         var field = new ClaimConfigurationRuleField { Id = Guid.NewGuid(), FieldName = "Payer Type", ModuleId = w.Module.Id };
         w.PayerType.FieldId = field.Id;
         w.PayerType.ModuleId = w.Module.Id;
@@ -58,6 +54,13 @@ public sealed class JobWorld
         });
         return w;
     }
+
+    /// <summary>An active user of the role who was in today.</summary>
+    public static User NewUser(string name, Role role) => new()
+    {
+        FullName = name, Email = new Email($"{Guid.NewGuid():N}@jobs.test"), Username = new Username(Guid.NewGuid().ToString("N")),
+        Status = UserStatus.Active, Role = role, LastAccessAt = DateTime.UtcNow
+    };
 
     /// <summary>Adds through the program's context in a scope of this tenant and saves.</summary>
     public async Task Save(ProgramFixture program, Action<DatabaseContext> add)

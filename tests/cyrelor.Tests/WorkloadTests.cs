@@ -7,9 +7,11 @@ using cyrelor.Application.Requests.Role;
 using cyrelor.Application.Requests.WorkLoadManagement;
 using cyrelor.Application.Responses.ApprovalManagement;
 using cyrelor.Application.Responses.WorkLoadManagement;
+using cyrelor.Domain.Entities.BackgroundJob;
 using cyrelor.Domain.Entities.ClaimAggregate;
 using cyrelor.Domain.Entities.RolePermissionAggregate;
 using cyrelor.Domain.Entities.UserAggregate;
+using cyrelor.Infrastructure.BackgroundJobs.ClaimAssignmentJob;
 using cyrelor.Infrastructure.Data.Context;
 using cyrelor.Shared.Abstractions;
 using cyrelor.Shared.Enums;
@@ -117,6 +119,41 @@ public class WorkloadTests(ProgramFixture program)
             Assert.Equal([1, 1], (await service.GetWorkLoadManagement()).Value.Select(r => r.WorkloadManagementRuleDetails.Count));
             Assert.Equal(["A", "B"], await Get<DatabaseContext>(scope).WorkLoadManagementRules.Where(r => r.RoleId == role).Select(r => r.RuleName).OrderBy(n => n).ToListAsync());
         }
+    }
+
+    [Fact]
+    public async Task A_saved_rule_gives_a_matching_claim_to_its_role_in_the_background_assignment()
+    {
+        var (claims, _) = await SignIn.NewTenant(program);
+        User coder, biller;
+        Claim claim;
+        await using (var scope = program.Scope(claims))
+        {
+            var context = Get<DatabaseContext>(scope);
+            var module = await Module(scope, "Insurance AR D1");
+            var (coders, billers) = (await NewRole(scope, "Coders", 5, module), await NewRole(scope, "Billers", 5, module));
+            var field = new ClaimConfigurationRuleField { FieldName = "Payer Type", ModuleId = module, ClaimConfigurationRuleFieldValues = [new() { FieldValue = "Commercial", ModuleId = module }] };
+            var commercial = field.ClaimConfigurationRuleFieldValues.First();
+            // Both users handle the payer type and have room; only the rule tells them apart.
+            (coder, biller) = (JobWorld.NewUser("Coder", await context.Roles.FindAsync(coders)), JobWorld.NewUser("Biller", await context.Roles.FindAsync(billers)));
+            context.AddRange(field, coder, biller);
+            context.UserPayerTypes.AddRange(new UserPayerType { UserId = coder.Id, PayerTypeId = commercial.Id }, new UserPayerType { UserId = biller.Id, PayerTypeId = commercial.Id });
+            context.PerDayCapacities.AddRange(new PerDayCapacity { RoleId = coders, AppModuleId = module, Capacity = 5, CreatedById = coder.Id }, new PerDayCapacity { RoleId = billers, AppModuleId = module, Capacity = 5, CreatedById = biller.Id });
+            await context.SaveChangesAsync();
+            var added = await Get<IWorkLoadManagementService>(scope).AddSingleWorkLoadRuleAsync(Rule("Commercial claims", coders, module, field));
+            Assert.True(added.IsSuccess, added.Message);
+            claim = new JobWorld { Module = await context.AppModules.FindAsync(module), PayerType = commercial }.NewClaim(1);
+            context.Claims.Add(claim);
+            await context.SaveChangesAsync();
+        }
+
+        using (var job = program.Factory.Services.CreateScope())
+            await job.ServiceProvider.GetRequiredService<IClaimAssignmentService>().AssignClaims();
+
+        using var check = program.Factory.Services.CreateScope();
+        var assignees = await check.ServiceProvider.GetRequiredService<DatabaseContext>().ClaimAssignments
+            .Where(a => a.ClaimId == claim.Id || a.AssignedUserId == biller.Id).Select(a => a.AssignedUserId).Distinct().ToListAsync();
+        Assert.Equal([coder.Id], assignees);
     }
 
     [Fact]
