@@ -1,6 +1,7 @@
 using FluentValidation;
 using Microsoft.Extensions.DependencyInjection;
 using Scrutor;
+using cyrelor.Application.Interfaces;
 using cyrelor.Application.Services;
 using cyrelor.Shared.Abstractions;
 using System.Diagnostics.CodeAnalysis;
@@ -39,6 +40,8 @@ public static class DependencyInjectionRegister
             .WithScopedLifetime());
         // Injected by class, not by interface, into AuthenticationService.
         services.AddScoped<DecryptionService>();
+        // ITenantSettingService is not an IAppService, so the scan passes it by.
+        services.AddScoped<ITenantSettingService, TenantSettingService>();
 
         return services;
     }

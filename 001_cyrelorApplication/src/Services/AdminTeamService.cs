@@ -4,22 +4,15 @@ using Microsoft.AspNetCore.Hosting.Server;
 using Microsoft.EntityFrameworkCore;
 using Microsoft.Extensions.Logging;
 using cyrelor.Application.Interfaces;
-using cyrelor.Application.Requests.Campaign;
 using cyrelor.Application.Requests.Role;
 using cyrelor.Application.Requests.Team;
-using cyrelor.Application.Responses.Lead;
-using cyrelor.Application.Responses.Label;
 using cyrelor.Application.Responses.Role;
-using cyrelor.Application.Responses.Tenant;
 using cyrelor.Application.Responses.Team;
 using cyrelor.Application.Responses.User;
-using cyrelor.Domain.Entities.AssigneeGroupAggregate;
-using cyrelor.Domain.Entities.EventRegistrationsAggregate;
 using cyrelor.Domain.Entities.RolePermissionAggregate;
 using cyrelor.Domain.Entities.UserAggregate;
 using cyrelor.Infrastructure.Data.Context;
 using cyrelor.Infrastructure.Extensions;
-using cyrelor.Infrastructure.Logger;
 using cyrelor.Infrastructure.Security.CurrentUserExtract;
 using cyrelor.Shared.Abstractions;
 using cyrelor.Shared.Enums;
@@ -40,7 +33,7 @@ namespace cyrelor.Application.Services
     /// scoped with FilterByTenant, and the reads and changes are also limited to teams whose
     /// CreatedById is the caller.
     /// </summary>
-    public class AdminTeamService : IAdminTeamService, IAppService
+    public class AdminTeamService : IAdminTeamService, ITeamService, IAppService
     {
         private readonly DatabaseContext _context;
         private readonly ICurrentUserProvider _currentUser;
@@ -148,7 +141,7 @@ namespace cyrelor.Application.Services
         {
             try
             {
-                var searchPage = request.MapToSearchPage();
+                var searchPage = request.MapToSearchPage<Team, TeamSearchOptions>();
 
 
                 var userInfo = _currentUser.GetCurrentUser();

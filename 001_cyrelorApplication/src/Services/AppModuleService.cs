@@ -65,9 +65,9 @@ namespace cyrelor.Application.Services
                 // A user without a role is passed Guid.Empty rather than null, so the repository
                 // always receives a concrete role value.
                 ICollection<AppModule> modules = await _appModuleRepository.GetModules(id, userSession.RoleId ?? Guid.Empty);
-                // Unlike the other readers, this does not test for null, so it relies on the
-                // repository returning an empty collection rather than null.
-                if (!modules.Any())
+                // Like the other readers, this tests for null, which the repository returns rather
+                // than an empty collection.
+                if (modules == null || !modules.Any())
                 {
                     return ApiResult.ResponseNotFound("No Modules found!");
                 }
@@ -87,7 +87,7 @@ namespace cyrelor.Application.Services
                         Status = item.IsActive
                     });
                 }
-                return ApiResult<ApiResult>.ResponseSuccess(modList);
+                return ApiResult<ApiResult>.ResponseSuccess((ICollection<ModulesResponse>)modList);
             }
             catch (Exception ex)
             {
@@ -186,7 +186,7 @@ namespace cyrelor.Application.Services
                         });
                     }
                 }
-                return ApiResult<ApiResult>.ResponseSuccess(modList);
+                return ApiResult<ApiResult>.ResponseSuccess((ICollection<CompleteSubModulesResponse>)modList);
             }
             catch (Exception ex)
             {
@@ -399,7 +399,7 @@ namespace cyrelor.Application.Services
                 // request is set to its default, not kept.
                 app_Module.Title = request.Title;
                 app_Module.Index = request.Index;
-                app_Module.ParentId = request.ParentId;
+                app_Module.ParentId = request.ParentId == Guid.Empty ? null : request.ParentId;
                 app_Module.IsMainModule = request.IsMainModule;
                 app_Module.PrimaryColor = request.PrimaryColor;
                 app_Module.SecondaryColor = request.SecondaryColor;

@@ -15,7 +15,7 @@ namespace cyrelor.Application.Services
 {
     public partial class UserService
     {
-        public async Task<ApiResult<SearchPageResponse<UserSearchOptions>>> GetAllUsersAsync(SearchPage<UserSearchOptions> request, OrderByEnums.GetAllUsersOrderBy orderBy, bool orderByDesc)
+        public async Task<ApiResult<SearchPageResponse<UserSearchOptions>>> GetAllUsers(SearchPageRequest<UserSearchOptions> request, OrderByEnums.GetAllUsersOrderBy orderBy, bool orderByDesc)
         {
             try
             {
@@ -28,8 +28,8 @@ namespace cyrelor.Application.Services
                 {
                     UserSearchOptions.ByUserName => query => query,
                     UserSearchOptions.ByDisplayName => query => query,
-                    UserSearchOptions.ByEmail => query => query.Where(x => x.Email.Address.ToLower().Contains(request.Next.ToLower())),
-                    UserSearchOptions.ByRoleName => query => query.Where(x => x.Role.Name.Contains(request.Next)),
+                    UserSearchOptions.ByEmail => query => query.Where(x => x.Email.Address.ToLower().Contains(request.SearchTerm.ToLower())),
+                    UserSearchOptions.ByRoleName => query => query.Where(x => x.Role.Name.Contains(request.SearchTerm)),
                     _ => query => query,
                 };
 

@@ -1,27 +1,17 @@
 using FluentValidation.Results;
-using Microsoft.Data.SqlClient;
 using Microsoft.EntityFrameworkCore;
 using cyrelor.Application.Interfaces;
-using cyrelor.Application.Requests.Common.ListFilter;
 using cyrelor.Application.Requests.User;
 using cyrelor.Application.Responses;
-using cyrelor.Application.Responses.Common;
 using cyrelor.Application.Responses.User;
-using cyrelor.Application.Validators.HospitalServiceValidations;
-using cyrelor.Application.Validators.UserValidations;
 using cyrelor.Domain.Entities.RolePermissionAggregate;
 using cyrelor.Domain.Entities.UserAggregate;
 using cyrelor.Domain.Entities.UserAggregate.ValueObjects;
 using cyrelor.Domain.ValueObjects;
 using cyrelor.Infrastructure.Extensions;
 using cyrelor.Infrastructure.Security.CurrentUserExtract;
-using cyrelor.Infrastructure.Security.PermissionHandler;
-using cyrelor.Infrastructure.SignalRHubs;
 using cyrelor.Shared.Abstractions;
-using cyrelor.Shared.Enums.Common;
-using cyrelor.Shared.Enums.Role;
 using cyrelor.Shared.Enums.User;
-using cyrelor.Shared.Pagination;
 using cyrelor.Shared.Result;
 using System.Linq;
 
@@ -29,7 +19,7 @@ namespace cyrelor.Application.Services;
 
 public partial class UserService : IUserService, IAppService
 {
-    public async Task<ApiResult<UserResponse>> GetCurrentUser(Guid id)
+    public async Task<ApiResult<UserResponse>> GetUserById(Guid id)
     {
         try
         {

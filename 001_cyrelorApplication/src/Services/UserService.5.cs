@@ -14,7 +14,7 @@ namespace cyrelor.Application.Services;
 
 public partial class UserService : IUserService, IAppService
 {
-    public async  Task<ApiResult<UserResponse>> GetCurrentUserAsync(Guid id)
+    public async  Task<ApiResult<UserResponse>> GetUserByRoleId(Guid id)
     {
         try
         {

@@ -5,6 +5,9 @@ using cyrelor.Shared.Enums;
 using cyrelor.Shared.Enums.User;
 using cyrelor.Application.Interfaces;
 using cyrelor.Application.Requests.User;
+using cyrelor.Application.Responses.User;
+using cyrelor.Domain.Entities.RolePermissionAggregate;
+using cyrelor.Domain.ValueObjects;
 using cyrelor.Domain.Entities.UserAggregate;
 using cyrelor.Domain.Entities.UserAggregate.Events.UserEvents;
 using cyrelor.Infrastructure.Data.Context;
@@ -21,6 +24,130 @@ public partial class UserService : IUserService, IAppService
      private readonly IAuthenticationService _authenticationService;
 
      private readonly ITenantProvider _tenantProvider;
+
+     public UserService(ICurrentUserProvider currentUser, DatabaseContext context, IAuthenticationService authenticationService, ITenantProvider tenantProvider)
+     {
+          _currentUser = currentUser;
+          _context = context;
+          _authenticationService = authenticationService;
+          _tenantProvider = tenantProvider;
+     }
+
+     /// <summary>
+     /// Adds a user to the caller's tenant with no password: the user is welcomed, the admin told,
+     /// and a verification mail sent whose token later verifies the account and sets the password.
+     /// </summary>
+     public async Task<ApiResult<UserResponse>> CreateUser(CreateUserRequest request)
+     {
+          try
+          {
+               await request.ValidateAsync();
+               if (!request.IsValid)
+               {
+                    return ApiResult.ResponseBadRequest(new ErrorList(request.ValidationResult.Errors));
+               }
+
+               var currentUser = _currentUser.GetCurrentUser();
+               var admin = await _context.Users.Where(query => query.Id == currentUser.Id).FilterByTenant(_tenantProvider)
+                    .FirstOrDefaultAsync();
+               if (admin is null)
+                    return ApiResult.ResponseUnauthorized("There is no active user session found. Please log in to continue.");
+
+               if (await _context.Users.AnyAsync(u => u.Email.Address == request.Email))
+                    return ApiResult.ResponseConflict($"The email '{request.Email}' has already been taken.");
+
+               var user = new User(request.UserName, new Email(request.Email), "", admin.Organization, request.CountryCode ?? "", request.PhoneNumber)
+               {
+                    Designation = request.Designation ?? "",
+                    RoleId = request.RoleID,
+                    TenantId = admin.TenantId
+               };
+               _context.Users.Add(user);
+               AddUserLinks(user, request.TeamsIds, request.AssignedModuleIds, request.AssignedPayerTypeIds);
+
+               var confirmationToken = _authenticationService.GenerateVerificationToken(user, TokenTypeEnum.VerifyEmail);
+               user.AddDomainEvent(new UserAdded(user));
+               user.AddDomainEvent(new UserVerificationEmailSent(user, confirmationToken));
+               admin.AddDomainEvent(new ToAdmin_UserAdded(admin, user));
+               await _context.SaveChangesAsync();
+
+               return await GetUserById(user.Id);
+          }
+          catch (Exception err)
+          {
+               return ApiResult.ResponseServerError(err.InnerException?.Message ?? err.Message);
+          }
+     }
+
+     /// <summary>
+     /// Overwrites the user's details and replaces its modules, payer types and team with those of
+     /// the request.
+     /// </summary>
+     public async Task<ApiResult<UserResponse>> UpdateUser(UpdateUserRequest request)
+     {
+          try
+          {
+               await request.ValidateAsync();
+               if (!request.IsValid)
+               {
+                    return ApiResult.ResponseBadRequest(new ErrorList(request.ValidationResult.Errors));
+               }
+
+               var user = await _context.Users.Where(query => query.Id == request.Id).FilterByTenant(_tenantProvider)
+                    .Include(u => u.UserTeams).Include(u => u.UserAppModules).Include(u => u.UserPayerTypes)
+                    .FirstOrDefaultAsync();
+               if (user is null)
+                    return ApiResult.ResponseNotFound("User not found!");
+
+               if (await _context.Users.AnyAsync(u => u.Id != user.Id && u.Email.Address == request.Email))
+                    return ApiResult.ResponseConflict($"The email '{request.Email}' has already been taken.");
+
+               user.SetFullName(request.UserName);
+               user.SetUsername(request.UserName.Replace(" ", ""));
+               user.SetEmail(request.Email);
+               user.SetDesignation(request.Designation ?? "");
+               user.SetPhohneNo(request.PhoneNumber);
+               user.CountryCode = request.CountryCode ?? "";
+               user.RoleId = request.RoleID;
+               foreach (var userTeam in user.UserTeams)
+                    userTeam.IsDeleted = true;
+               _context.UserAppModules.RemoveRange(user.UserAppModules);
+               _context.UserPayerTypes.RemoveRange(user.UserPayerTypes);
+               await _context.SaveChangesAsync();
+
+               AddUserLinks(user, request.TeamId == Guid.Empty ? null : [request.TeamId], request.AssignedModuleIds, request.AssignedPayerTypeIds);
+               await _context.SaveChangesAsync();
+
+               return await GetUserById(user.Id);
+          }
+          catch (Exception err)
+          {
+               return ApiResult.ResponseServerError(err.InnerException?.Message ?? err.Message);
+          }
+     }
+
+     /// <summary>
+     /// Soft-deletes a user of the caller's tenant.
+     /// </summary>
+     public async Task<ApiResult> DeleteUser(Guid roleID)
+     {
+          try
+          {
+               var user = await _context.Users.Where(query => query.Id == roleID).FilterByTenant(_tenantProvider)
+                    .FirstOrDefaultAsync();
+               if (user is null)
+                    return ApiResult.ResponseNotFound("User not found!");
+
+               user.IsDeleted = true;
+               await _context.SaveChangesAsync();
+
+               return ApiResult.ResponseSuccess("User Deleted Successfully!");
+          }
+          catch (Exception err)
+          {
+               return ApiResult.ResponseServerError(err.InnerException?.Message ?? err.Message);
+          }
+     }
 
      /// <summary>
      /// Activates or deactivates a user in the caller's tenant. It requires a signed-in caller and
@@ -133,5 +260,15 @@ public partial class UserService : IUserService, IAppService
           await _context.SaveChangesAsync();
 
           return ApiResult.ResponseSuccess("Leave request has been successfully submitted.");
+     }
+
+     /// <summary>
+     /// Adds the user's team, module and payer-type rows in the user's tenant.
+     /// </summary>
+     private void AddUserLinks(User user, Guid[]? teamIds, Guid[]? moduleIds, Guid[]? payerTypeIds)
+     {
+          _context.UserTeams.AddRange((teamIds ?? []).Distinct().Select(id => new UserTeam { UserId = user.Id, TeamId = id, TenantId = user.TenantId }));
+          _context.UserAppModules.AddRange((moduleIds ?? []).Distinct().Select(id => new UserAppModule { UserId = user.Id, AppModuleId = id, TenantId = user.TenantId }));
+          _context.UserPayerTypes.AddRange((payerTypeIds ?? []).Distinct().Select(id => new UserPayerType { UserId = user.Id, PayerTypeId = id, TenantId = user.TenantId }));
      }
 }

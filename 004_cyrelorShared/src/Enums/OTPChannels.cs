@@ -6,5 +6,7 @@ namespace cyrelor.Shared.Enums;
 public enum OTPChannels
     {
       SMS,
-      Email
+      Email,
+      WhatsApp,
+      Phone = WhatsApp
     }

@@ -120,6 +120,9 @@ public class OrderByEnums
         Role,
         [Description("d.Name")]
         Designation,
+        None = NoSort,
+        RoleName = AssignedModules,
+        Desigination = Designation,
     }
     /// <summary>
     /// Enum for  claim documents in orderby.

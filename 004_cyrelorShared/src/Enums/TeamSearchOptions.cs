@@ -8,5 +8,10 @@ namespace cyrelor.Shared.Enums;
     Name,
     CreatedAt,
     UserName,
-    UpdatedAt
+    UpdatedAt,
+    Id = All,
+    name = Name,
+    createdAt = CreatedAt,
+    users = UserName,
+    updatedAt = UpdatedAt
   }

@@ -11,5 +11,9 @@ public enum UserSearchOptions
     AssignedRole,
     AssignedModules,
     Designation,
-    TeamName
+    TeamName,
+    ByDisplayName,
+    ByUserName = UserName,
+    ByEmail = Email,
+    ByRoleName = AssignedRole
   }

@@ -31,7 +31,7 @@ public class WelcomeEventHandler : INotificationHandler<UserRegistered>
         // This overwrites any existing Setting with currency PKR, time zone Asia/Karachi, date
         // format dd/MM/yyyy and 12-hour time format hh:mm tt; it only mutates the event's user
         // object.
-        @event.User.Setting = new Setting("PKR", "Asia/Karachi", "dd/MM/yyyy", "hh:mm tt");
+        @event.User.Setting = new Setting("PKR", "Asia/Karachi", "dd/MM/yyyy", "hh:mm tt") { TenantId = @event.User.TenantId };
         var path = Path.Combine(FolderPath, $"WelcomeOnBoard.html");
         // The setting is assigned before the file read, so it is applied even if reading the
         // template or sending the mail fails.

@@ -7,11 +7,10 @@ namespace cyrelor.Application.Requests.Profile;
 public class ProfilePictureUpdateRequest
 {
     /// <summary>
-    /// Limit of 1048576 bytes (1024 × 1024, that is 1 MiB); the allowed list holds MIME types even
-    /// though the attribute name says extensions.
+    /// Limit of 1048576 bytes (1024 × 1024, that is 1 MiB); JPEG and PNG files, by extension.
     /// </summary>
     [Required]
     [FileSize(1048576)]
-    [AllowedFileExtensions(new string[] { "image/jpeg", "image/jpg", "image/png" })]
+    [AllowedFileExtensions(new string[] { ".jpeg", ".jpg", ".png" })]
     public IFormFile ProfileImage { get; set; }
 }

@@ -58,6 +58,8 @@ public class AppModule : BaseEntity, IAggregateRoot
     public bool IsTab { get; set; }
 
     public bool BothHide { get; set; }
+
+    public bool IsClaimRelated { get; set; }
     /// <summary>
     /// ParentModule and Children are the two ends of the self-reference on ParentId, and a null
     /// ParentId marks a root module.

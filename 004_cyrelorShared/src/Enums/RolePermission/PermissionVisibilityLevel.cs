@@ -18,5 +18,6 @@ public enum PermissionVisibilityLevel
   /// Other names the code gives the two levels.
   /// </summary>
   OnlyMyProfile=Self,
-  Level1=All
+  Level1=All,
+  Visible=All
 }

@@ -1,4 +1,3 @@
-using cyrelor.Domain.Entities.Admin.AppModule;
 using System;
 
 namespace cyrelor.Application.Requests.Admin.WorkloadManagement
