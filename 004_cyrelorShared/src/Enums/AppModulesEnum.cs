@@ -20,4 +20,11 @@ public enum AppModulesEnum
   AR_D1_INS = InsuranceARD1,
   AR_D2_INS = InsuranceARD2,
   AR_D1_PAT = PatientARManagement,
+  /// <summary>
+  /// Other names the claim repository gives the two insurance AR divisions.
+  /// </summary>
+  Clinical_AR = InsuranceARD1,
+  Insurance_AR = InsuranceARD2,
+  Department1 = InsuranceARD1,
+  Department2 = InsuranceARD2,
 }

@@ -22,7 +22,9 @@ public class OrderByEnums
         [Description("createdByName")]
         CreatedByName,
         [Description("actionableStep.createdAt")]
-        CreatedAt
+        CreatedAt,
+        None = NoSort,
+        CreatedBy = CreatedByName
     }
     /// <summary>
     /// Enum for claims related appeal scripts in orderby.
@@ -35,7 +37,8 @@ public class OrderByEnums
         [Description("scriptContent")]
         ScriptContent,
         [Description("createdAt")]
-        CreatedAt
+        CreatedAt,
+        None = NoSort
     }
     /// <summary>
     /// Enum for Ar-m-er-reporting-claims in orderby.
@@ -259,7 +262,9 @@ public class OrderByEnums
         /// Sorts on a computed count alias, so the query must select it under this name.
         /// </summary>
         [Description("templateCount")]
-        NumberOfTemplates
+        NumberOfTemplates,
+        NoParameter = NoSort,
+        TemplateName = PayerType
     }
     /// <summary>
     /// Enum for  GetReason in orderby.
@@ -299,7 +304,10 @@ public class OrderByEnums
         [Description("arwlm.CreatedAt")]
         CreatedAt,
         [Description("u.fullname")]
-        CreatedBy
+        CreatedBy,
+        None = NoSort,
+        Name = WorkLoadName,
+        FilterDay = CreatedAt
     }
     /// <summary>
     /// Enum for Payer types in orderby.
@@ -355,6 +363,12 @@ public class OrderByEnums
         [Description("createdAtTimeOnlyFormatted")]
         CreatedAtDateOnlyFormatted,
         [Description("createdAt")]
-        LastCreated
+        LastCreated,
+        /// <summary>
+        /// Other names the claim repository gives these orders.
+        /// </summary>
+        CreatedAt = LastCreated,
+        Id = Rule,
+        CreatedBy = CreatedByUserName
     }
 }

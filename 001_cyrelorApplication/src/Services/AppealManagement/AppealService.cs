@@ -3,12 +3,7 @@ using Microsoft.AspNetCore.Http;
 using Microsoft.EntityFrameworkCore;
 using cyrelor.Application.Interfaces.AppealManagement;
 using cyrelor.Application.Requests.AppealManagement;
-using cyrelor.Application.Requests.Integrations.OpenAI;
 using cyrelor.Application.Responses.AppealManagement;
-using cyrelor.Application.Responses.Integrations.OpenAI;
-using cyrelor.DataTransferObjects.AppealManagement;
-using cyrelor.DataTransferObjects.Integrations.OpenAI;
-using cyrelor.Domain.Constants;
 using cyrelor.Domain.Dto;
 using cyrelor.Domain.Entities;
 using cyrelor.Domain.Entities.AppealManagement;
@@ -71,6 +66,8 @@ public class AppealService : IAppealService, IAppService
                 PrimaryPayerName = appeal.ClaimToCreate.PayerName,
                 AppModuleId = _context.AppModules.Where(x => x.Title == "Appeals Processing" && x.TenantId == _tenantProvider.GetCurrentTenantId()).FirstOrDefault()?.Id ?? Guid.Empty,
                 PracticeDivision = string.Empty,
+                ZipCode = string.Empty,
+                State = string.Empty,
                 PayerType = appeal.ClaimToCreate.PayerType ?? string.Empty,
                 BillingProvider = string.Empty,
                 ServicingProvider = string.Empty,
@@ -450,6 +447,11 @@ public class AppealService : IAppealService, IAppService
         return ApiResult.ResponseServerError("An error occurred while fetching the appeal!");
     }
 
+    public async Task<ApiResult<List<Appeal>>> GetAllAppeals()
+    {
+        return await _context.Appeals.FilterByTenant(_tenantProvider).ToListAsync();
+    }
+
     public async Task<ApiResult<AppealClaimResponse>> GetClaimDetailsForAppeal(Guid claimId)
     {
         var claim = await _context.Claims
@@ -557,7 +559,7 @@ public class AppealService : IAppealService, IAppService
 
             DateTime dateSearchTerm = request.FilterBy == AppealSearchOptions.DateCreated ?
                         DateTime.TryParse(request.SearchTerm, out var date) ? date.Date : new DateTime() : new DateTime();
-            var funcQuery = request.FilterBy switch
+            Func<IQueryable<Appeal>, IQueryable<Appeal>> funcQuery = request.FilterBy switch
             {
                 AppealSearchOptions.PatientNameKeyWord => (IQueryable<Appeal> q) => q.Where(r => r.ClaimForAppeal.PatientName.Contains(request.SearchTerm)),
                 AppealSearchOptions.PracticeNameKeyWord => (IQueryable<Appeal> q) => q.Where(r => r.ClaimForAppeal.PracticeName.Contains(request.SearchTerm)),
@@ -733,7 +735,7 @@ public class AppealService : IAppealService, IAppService
             DateTime createdAt = DateTime.TryParse(request.SearchTerm, out var createDate) ? createDate.Date : new DateTime();
             DateTime updatedAt = DateTime.TryParse(request.SearchTerm, out var editDate) ? editDate.Date : new DateTime(); ;
 
-            var funcQuery = request.FilterBy switch
+            Func<IQueryable<Appeal>, IQueryable<Appeal>> funcQuery = request.FilterBy switch
             {
                 AppealSearchOptions.PatientNameKeyWord => (IQueryable<Appeal> q) => q.Where(r => r.ClaimForAppeal.PatientName.Contains(request.SearchTerm)),
                 AppealSearchOptions.PracticeNameKeyWord => (IQueryable<Appeal> q) => q.Where(r => r.ClaimForAppeal.PracticeName.Contains(request.SearchTerm)),
@@ -830,7 +832,7 @@ public class AppealService : IAppealService, IAppService
 
         int assignedAppealsCount = await _context.Appeals.FilterByTenant(_tenantProvider)
             .Where(x => (payerTypeId == Guid.Empty || x.Template.PayerTypeId == payerTypeId) && x.ClaimForAppeal.AppModuleId == appModule.Id
-                && x.ClaimForAppeal.ClaimAssignments != null && !x.ClaimForAppeal.ClaimAssignments.TrueForAll(ca => ca.IsDeleted))
+                && x.ClaimForAppeal.ClaimAssignments != null && !x.ClaimForAppeal.ClaimAssignments.All(ca => ca.IsDeleted))
             .CountAsync();
 
         int submittedAppealsCount = await _context.Appeals.FilterByTenant(_tenantProvider)
@@ -839,7 +841,7 @@ public class AppealService : IAppealService, IAppService
 
         int pendingAppealsCount = await _context.Appeals.FilterByTenant(_tenantProvider)
             .Where(c => (payerTypeId == Guid.Empty || c.Template.PayerTypeId == payerTypeId)
-             && c.ClaimForAppeal.AppModuleId == appModule.Id && c.ClaimForAppeal.ClaimAssignments == null && !c.ClaimForAppeal.ClaimAssignments.TrueForAll(ca => ca.IsDeleted))
+             && c.ClaimForAppeal.AppModuleId == appModule.Id && c.ClaimForAppeal.ClaimAssignments == null && !c.ClaimForAppeal.ClaimAssignments.All(ca => ca.IsDeleted))
             .CountAsync();
 
         var responseList = new List<TabbedAppealCount>()

@@ -19,5 +19,7 @@ public enum PermissionVisibilityLevel
   /// </summary>
   OnlyMyProfile=Self,
   Level1=All,
-  Visible=All
+  Visible=All,
+  Same=Self,
+  Global=All
 }
