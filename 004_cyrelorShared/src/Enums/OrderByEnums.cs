@@ -22,7 +22,9 @@ public class OrderByEnums
         [Description("createdByName")]
         CreatedByName,
         [Description("actionableStep.createdAt")]
-        CreatedAt
+        CreatedAt,
+        None = NoSort,
+        CreatedBy = CreatedByName
     }
     /// <summary>
     /// Enum for claims related appeal scripts in orderby.
@@ -35,7 +37,8 @@ public class OrderByEnums
         [Description("scriptContent")]
         ScriptContent,
         [Description("createdAt")]
-        CreatedAt
+        CreatedAt,
+        None = NoSort
     }
     /// <summary>
     /// Enum for Ar-m-er-reporting-claims in orderby.
@@ -123,6 +126,9 @@ public class OrderByEnums
         Role,
         [Description("d.Name")]
         Designation,
+        None = NoSort,
+        RoleName = AssignedModules,
+        Desigination = Designation,
     }
     /// <summary>
     /// Enum for  claim documents in orderby.
@@ -264,7 +270,9 @@ public class OrderByEnums
         /// Sorts on a computed count alias, so the query must select it under this name.
         /// </summary>
         [Description("templateCount")]
-        NumberOfTemplates
+        NumberOfTemplates,
+        NoParameter = NoSort,
+        TemplateName = PayerType
     }
     /// <summary>
     /// Enum for  GetReason in orderby.
@@ -304,7 +312,10 @@ public class OrderByEnums
         [Description("arwlm.CreatedAt")]
         CreatedAt,
         [Description("u.fullname")]
-        CreatedBy
+        CreatedBy,
+        None = NoSort,
+        Name = WorkLoadName,
+        FilterDay = CreatedAt
     }
     /// <summary>
     /// Enum for Payer types in orderby.

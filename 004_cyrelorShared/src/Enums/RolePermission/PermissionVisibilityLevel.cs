@@ -19,6 +19,7 @@ public enum PermissionVisibilityLevel
   /// </summary>
   OnlyMyProfile=Self,
   Level1=All,
+  Visible=All,
   Same=Self,
   Global=All
 }
