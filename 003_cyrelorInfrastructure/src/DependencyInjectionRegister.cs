@@ -218,8 +218,6 @@ public static class DependencyInjectionRegister
             .AsImplementedInterfaces()
             .WithScopedLifetime());
         services.AddScoped<ICsvParser, CsvParser>();
-        services.AddScoped<IExcelParser, ExcelParser>();
-        services.AddScoped<IFileParserService, FileParserService>();
 
         return services;
     }
