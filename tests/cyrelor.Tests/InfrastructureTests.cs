@@ -5,7 +5,6 @@ using Claim = System.Security.Claims.Claim;
 using Microsoft.AspNetCore.Http;
 using Microsoft.EntityFrameworkCore;
 using Microsoft.Extensions.DependencyInjection;
-using OfficeOpenXml;
 using SixLabors.ImageSharp;
 using SixLabors.ImageSharp.PixelFormats;
 using cyrelor.Domain.Entities.ClaimAggregate;
@@ -96,22 +95,15 @@ public class InfrastructureTests(ProgramFixture program)
         context.ClaimConfigurationRules.Add(rule);
         await context.SaveChangesAsync();
 
-        using var package = new ExcelPackage();
-        var sheet = package.Workbook.Worksheets.Add("AR");
-        object[][] rows =
-        [
+        var workbook = FeeScheduleTests.Workbook("ar.xlsx",
             ["Charge ID", "Practice Name", "Payer Type", "Charge Amount", "Insurance Balance", "Procedure Code"],
             ["100", "Clinic A", "Commercial", "$10.00", "5", "99213"],
             ["100", "Clinic A", "Commercial", "$20.00", "7", "99214"],
             ["", "", "", "", "", ""],
-            ["200", "Clinic B", "Medicare", "$40.00", "0", "99215"]
-        ];
-        for (var r = 0; r < rows.Length; r++)
-            for (var c = 0; c < rows[r].Length; c++)
-                sheet.Cells[r + 1, c + 1].Value = rows[r][c];
+            ["200", "Clinic B", "Medicare", "$40.00", "0", "99215"]);
         var parser = scope.ServiceProvider.GetRequiredService<IFileParserService>();
 
-        var records = await parser.ProcessFileAsync(new MemoryStream(package.GetAsByteArray()), ".xlsx", Guid.Empty, admin, module.Id, [], null!);
+        var records = await parser.ProcessFileAsync(workbook.OpenReadStream(), ".xlsx", Guid.Empty, admin, module.Id, [], null!);
 
         Assert.Equal(["100", "200"], records.Claims.Select(c => c.ChargeID).Order());
         var first = records.Claims.Single(c => c.ChargeID == "100");

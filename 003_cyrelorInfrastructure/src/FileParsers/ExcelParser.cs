@@ -382,7 +382,18 @@ namespace cyrelor.Infrastructure.FileParsers
                         WriteOff = claim.WriteOff,
                         PlaceOfService = claim.PlaceOfService,
                         ZipCode = claim.ZipCode,
-                        State = claim.State
+                        State = claim.State,
+                        TotalRVU = claim.TotalRVU,
+                        WorkRVU = claim.WorkRVU,
+                        ExpectedAmount = claim.ExpectedAmount,
+                        PercentageOfExpected = claim.PercentageOfExpected,
+                        MedicareAllowedAmount = claim.MedicareAllowedAmount,
+                        PercentageOfMedicare = claim.PercentageOfMedicare,
+                        LastStatementDate = claim.LastStatementDate,
+                        InsuranceAgingDate = claim.InsuranceAgingDate,
+                        PatientAgingDate = claim.PatientAgingDate,
+                        ARAgingByCreatedDate = claim.ARAgingByCreatedDate,
+                        ARAgingByServiceDate = claim.ARAgingByServiceDate
                     };
                     // Every row in the group, the representative included, becomes a service line.
                     // A failed line is logged and skipped, and the claim is kept.

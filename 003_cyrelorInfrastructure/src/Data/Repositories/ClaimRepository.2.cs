@@ -38,6 +38,7 @@ namespace cyrelor.Infrastructure.Data.Repositories
                     Id = w.Id,
                     AppModuleId = w.AppModuleId,
                     RoleId = w.RoleId,
+                    PayerTypeId = w.WorkLoadManagementRuleDetails.Where(d => d.ClaimConfigurationRuleField.FieldName.ToLower() == "payer type").Select(d => d.ClaimConfigurationRuleFieldValueId ?? Guid.Empty).FirstOrDefault(),
                     UpdatedAt = w.UpdatedAt,
                     UpdatedByID = w.UpdatedByID,
                     WorkLoadManagementRuleDetails = w.WorkLoadManagementRuleDetails.Select(d => new WorkLoadManagementRuleDetailsDto()

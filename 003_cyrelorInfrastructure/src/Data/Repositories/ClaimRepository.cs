@@ -376,9 +376,9 @@ namespace cyrelor.Infrastructure.Data.Repositories
                 if (payerTypeIdList.Any())
                 {
                     await SaveImportedClaims(insARRecord, fileName, uploadedFileName, appModuleId);
-                    // Assigns every incoming claim from the file, including ones that were skipped
-                    // or were not saved.
-                    await AssignClaimsToUsersAsync(insARRecord.Claims, appModuleId);
+                    // Assigns only the new claims saved above; claims of the file that were skipped
+                    // or matched a stored claim are not in ImportedClaims.
+                    await AssignClaimsToUsersAsync(insARRecord.ImportedClaims, appModuleId);
                 }
             }
             catch (Exception ex)

@@ -1,0 +1,91 @@
+using MediatR;
+using Microsoft.EntityFrameworkCore;
+using cyrelor.Application.Command;
+using cyrelor.Domain.Entities.Admin;
+using cyrelor.Domain.Entities.BackgroundJob;
+using cyrelor.Domain.Entities.ClaimAggregate;
+using cyrelor.Domain.Entities.RolePermissionAggregate;
+using cyrelor.Domain.Entities.UserAggregate;
+using cyrelor.Infrastructure.CloudStorage;
+using cyrelor.Infrastructure.Data.Context;
+using cyrelor.Infrastructure.Security.CurrentUserExtract;
+using cyrelor.Shared.Enums;
+using static cyrelor.Tests.FeeScheduleTests;
+
+namespace cyrelor.Tests;
+
+/// <summary>Insurance AR imports and sample file downloads, sent through MediatR.</summary>
+[Collection("program")]
+public class ImportTests(ProgramFixture program)
+{
+    [Fact]
+    public async Task An_AR_workbook_saves_its_ruled_claims_records_the_batch_stores_the_file_and_assigns_the_claims()
+    {
+        var (claims, _) = await SignIn.NewTenant(program);
+        await using var scope = program.Scope(claims);
+        var db = Get<DatabaseContext>(scope);
+        var module = await Module(scope, claims, "Insurance AR D1");
+        var admin = await db.Users.FindAsync(Get<ICurrentUserProvider>(scope).GetCurrentUser().Id);
+        // Payer types and the routing rule "Practice Name == Clinic A"; a biller of a role that a
+        // workload rule gives the Commercial claims, with room for them.
+        var (commercial, clinicA) = (new ClaimConfigurationRuleFieldValue { FieldValue = "Commercial", ModuleId = module }, new ClaimConfigurationRuleFieldValue { Id = Guid.NewGuid(), FieldValue = "Clinic A", ModuleId = module });
+        var payerType = new ClaimConfigurationRuleField { FieldName = "Payer Type", ModuleId = module, ClaimConfigurationRuleFieldValues = [commercial, new() { FieldValue = "Medicare", ModuleId = module }] };
+        var practice = new ClaimConfigurationRuleField { Id = Guid.NewGuid(), FieldName = "Practice Name", ModuleId = module, ClaimConfigurationRuleFieldValues = [clinicA] };
+        var role = new Role { Name = "Billers" };
+        var biller = JobWorld.NewUser("Biller", role);
+        var rule = new ClaimConfigurationRule { Rule = "Clinic A", AppModuleId = module, CreatedById = admin!.Id, UpdatedBy = admin };
+        rule.ClaimConfigurationRuleDetail.Add(new() { ClaimConfigurationRuleFieldId = practice.Id, ClaimConfigurationRuleFieldValueId = clinicA.Id, Operation = "==", LogicalOperator = "" });
+        var workload = new WorkLoadManagementRule { Role = role, AppModuleId = module, IsActive = true, CreatedByID = admin.Id, RuleName = "Commercial" };
+        workload.WorkLoadManagementRuleDetails.Add(new() { ClaimConfigurationRuleField = payerType, ClaimConfigurationRuleFieldValue = commercial, Operation = "Equals", LogicalOperator = "==", CreatedByID = admin.Id });
+        db.AddRange(payerType, practice, biller, rule, workload, new UserPayerType { User = biller, PayerType = commercial },
+            new PerDayCapacity { Role = role, AppModuleId = module, Capacity = 5, CreatedById = admin.Id });
+        await db.SaveChangesAsync();
+        ImportInsuranceARFileCommand Import(string name) => new()
+        {
+            AppModuleId = module, PayerTyeIdList = [commercial.Id],
+            File = Workbook(name,
+                ["Charge ID", "Primary Claim ID", "Practice Name", "Payer Type", "Patient Name", "Charge Amount", "Total Payment"],
+                ["100", "501", "Clinic A", "Commercial", "Jane Roe", "$10.00", "4"],
+                ["100", "501", "Clinic A", "Commercial", "Jane Roe", "$20.00", "6"],
+                // No rule routes Clinic B: not saved. Medicare is not among the payer types asked for: left out.
+                ["200", "502", "Clinic B", "Commercial", "John Doe", "$40.00", "0"],
+                ["300", "503", "Clinic A", "Medicare", "Ann Poe", "$50.00", "0"])
+        };
+
+        var import = await Get<ISender>(scope).Send(Import("ar.XLSX"));
+
+        Assert.True(import.IsSuccess, import.Message);
+        Assert.Equal((1, 10m, 1, 10m), (import.Value.TotalImportedClaims, import.Value.TotalImportedClaimsBalance, import.Value.TotalCommercialClaims, import.Value.TotalCommercialClaimsBalance));
+        db.ChangeTracker.Clear();
+        var saved = await db.Claims.Include(c => c.ServiceLines).Include(c => c.ClaimAssignments).Where(c => c.AppModuleId == module).SingleAsync();
+        Assert.Equal(("100", 30m, 2, rule.Id, commercial.Id, "Commercial"), (saved.ChargeID, saved.ChargeAmount, saved.ServiceLines.Count, saved.RuleID, saved.PayerTypeId!.Value, saved.PayerType));
+        Assert.Equal(biller.Id, Assert.Single(saved.ClaimAssignments).AssignedUserId);
+        var batch = await db.ClaimImportedHistory.Include(h => h.ImportedClaims).SingleAsync(h => h.AppModuleId == module);
+        Assert.Equal(("ar.XLSX", 1, saved.Id, admin.Id), (batch.ImportedFileName, batch.ImportedClaimsCount, Assert.Single(batch.ImportedClaims).ImportedClaimId!.Value, batch.ImportedByID!.Value));
+        Assert.StartsWith("uploads/", batch.UniqueFileName);
+        string url = ((dynamic)await Get<IFileStorageService>(scope).GetFileUrlAsync(batch.UniqueFileName)).Location;
+        Assert.NotEmpty(await new HttpClient().GetByteArrayAsync(url));
+
+        // The same file again updates the stored claim in place.
+        Assert.Equal("Financial information has been applied to 1 previously recorded claims.", (await Get<ISender>(scope).Send(Import("ar.xlsx"))).Value.UpdateMessage);
+        Assert.Equal(1, await db.Claims.CountAsync(c => c.AppModuleId == module));
+        // Any other extension: the parser refuses it and nothing is found to import.
+        var refused = await Get<ISender>(scope).Send(Import("ar.txt"));
+        Assert.Equal((ResultStatus.NotFound, "No valid records found."), (refused.Status, refused.Message));
+    }
+
+    [Fact]
+    public async Task Each_sample_file_downloads_through_its_signed_url()
+    {
+        var (claims, _) = await SignIn.NewTenant(program);
+        await using var scope = program.Scope(claims);
+        foreach (var sample in Enum.GetValues<DownloadFileEnum>())
+        {
+            var download = await Get<ISender>(scope).Send(new DownloadFileCommand { FileId = sample });
+
+            Assert.True(download.IsSuccess, download.Message);
+            Assert.Equal(await File.ReadAllBytesAsync(Path.Combine(AppContext.BaseDirectory, "SampleFiles", $"{sample}.xlsx")),
+                await new HttpClient().GetByteArrayAsync((string)download.Value.Url));
+        }
+    }
+}
