@@ -22,7 +22,9 @@ public class OrderByEnums
         [Description("createdByName")]
         CreatedByName,
         [Description("actionableStep.createdAt")]
-        CreatedAt
+        CreatedAt,
+        None = NoSort,
+        CreatedBy = CreatedByName
     }
     /// <summary>
     /// Enum for claims related appeal scripts in orderby.
@@ -35,7 +37,8 @@ public class OrderByEnums
         [Description("scriptContent")]
         ScriptContent,
         [Description("createdAt")]
-        CreatedAt
+        CreatedAt,
+        None = NoSort
     }
     /// <summary>
     /// Enum for Ar-m-er-reporting-claims in orderby.
@@ -116,7 +119,10 @@ public class OrderByEnums
     {
         NoSort,
         [Description("AFS.Name")]
-        Name
+        Name,
+        [Description("AFS.CreatedAt")]
+        CreationDateTime,
+        Default = NoSort
     }
     /// <summary>
     /// Enum for  All users in orderby.
@@ -132,6 +138,9 @@ public class OrderByEnums
         Role,
         [Description("d.Name")]
         Designation,
+        None = NoSort,
+        RoleName = AssignedModules,
+        Desigination = Designation,
     }
     /// <summary>
     /// Enum for  claim documents in orderby.
@@ -261,7 +270,11 @@ public class OrderByEnums
         [Description("u.fullname")]
         CreatedByName,
         [Description("afr.isactive")]
-        IsActive
+        IsActive,
+        None = NoSort,
+        Name = FeeScheduleName,
+        Date = CreatedAt,
+        CreatedBy = CreatedByName
     }
     /// <summary>
     /// Enum for  GetModifier in orderby.
@@ -272,7 +285,8 @@ public class OrderByEnums
         [Description("M.modifier")]
         ModifierName,
         [Description("M.isactive")]
-        IsActive
+        IsActive,
+        None = NoSort
     }
     /// <summary>
     /// Enum for  GetPayerType in orderby.
@@ -286,7 +300,9 @@ public class OrderByEnums
         /// Sorts on a computed count alias, so the query must select it under this name.
         /// </summary>
         [Description("templateCount")]
-        NumberOfTemplates
+        NumberOfTemplates,
+        NoParameter = NoSort,
+        TemplateName = PayerType
     }
     /// <summary>
     /// Enum for  GetReason in orderby.

@@ -9,10 +9,11 @@ public enum PayerTypeSearchOptions
     PayerType,
     CreatedBy,
     CreatedAt,
+    CreatedByName = CreatedBy,
     /// <summary>
     /// Other names ClaimService gives these members.
     /// </summary>
     BySubject = PayerType,
     ByCreator = CreatedBy,
     ByDate = CreatedAt
-}
+  }

@@ -22,7 +22,6 @@ using System;
 using System.Collections.Generic;
 using System.Linq;
 using System.Threading.Tasks;
-using static cyrelor.Shared.Enums.Enums;
 
 namespace cyrelor.Application.Services.Arbitration
 {
@@ -57,6 +56,8 @@ namespace cyrelor.Application.Services.Arbitration
                     PrimaryPayerName = ClaimFollowUp.ClaimToCreate.PayerName,
                     AppModuleId = _context.AppModules.Where(x => x.Title == "ClaimFollowUps Processing" && x.TenantId == _tenantProvider.GetCurrentTenantId()).FirstOrDefault()?.Id ?? Guid.Empty,
                     PracticeDivision = string.Empty,
+                    ZipCode = string.Empty,
+                    State = string.Empty,
                     PayerType = ClaimFollowUp.ClaimToCreate.PayerType??string.Empty,
                     BillingProvider = string.Empty,
                     ServicingProvider = string.Empty,
@@ -309,6 +310,11 @@ namespace cyrelor.Application.Services.Arbitration
                 
             
             return ApiResult.ResponseServerError("An error occurred while fetching the ClaimFollowUp!");
+        }
+
+        public async Task<ApiResult<List<ClaimFollowUp>>> GetAllClaimFollowUps()
+        {
+            return await _context.ClaimFollowUps.FilterByTenant(_tenantProvider).ToListAsync();
         }
 
         public async Task<ApiResult<bool>> UpdateClaimFollowUp(Requests.Arbitration.UpdateClaimFollowUpRequest ClaimFollowUp)

@@ -19,10 +19,11 @@ public enum PermissionVisibilityLevel
   /// </summary>
   OnlyMyProfile=Self,
   Level1=All,
+  Visible=All,
   Same=Self,
   Global=All,
   /// <summary>
-  /// Tabs and filters ClaimService names.
+  /// A level ClaimService names (the dashboard treats it as All); no permission is given it.
   /// </summary>
   Team = 3,
   /// <summary>
