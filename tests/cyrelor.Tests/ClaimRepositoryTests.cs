@@ -91,13 +91,7 @@ public class ClaimRepositoryTests(ProgramFixture program)
         var w = await JobWorld.Make(program, users: 1);
         var rules = new[] { "Commercial first", "Commercial second" }.Select(name => new ClaimConfigurationRule { Rule = name, AppModuleId = w.Module.Id, CreatedById = w.Users[0].Id }).ToArray();
         rules[1].ClaimConfigurationRuleDetail.Add(new ClaimConfigurationRuleDetail { ClaimConfigurationRuleFieldValueId = w.PayerType.Id, ClaimConfigurationRuleFieldId = w.PayerType.FieldId!.Value, Operation = "equals" });
-        await w.Save(program, db =>
-        {
-            db.ClaimConfigurationRules.AddRange(rules);
-            // The model maps UpdatedBy through a required shadow key of that name.
-            foreach (var rule in rules)
-                db.Entry(rule).Property("UpdatedById").CurrentValue = w.Users[0].Id;
-        });
+        await w.Save(program, db => db.ClaimConfigurationRules.AddRange(rules));
         await using var scope = program.Scope(w.Claims);
         var claims = scope.ServiceProvider.GetRequiredService<IClaimRepository>();
         async Task<List<ClaimConfigurationRuleDto>> Listed(ClaimsRulesSearchOptions by, string term, Guid? ruleId = null) =>

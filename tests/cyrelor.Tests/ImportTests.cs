@@ -1,5 +1,6 @@
 using MediatR;
 using Microsoft.EntityFrameworkCore;
+using Microsoft.Extensions.DependencyInjection;
 using cyrelor.Application.Command;
 using cyrelor.Domain.Entities.Admin;
 using cyrelor.Domain.Entities.BackgroundJob;
@@ -18,39 +19,55 @@ namespace cyrelor.Tests;
 [Collection("program")]
 public class ImportTests(ProgramFixture program)
 {
-    [Fact]
-    public async Task An_AR_workbook_saves_its_ruled_claims_records_the_batch_stores_the_file_and_assigns_the_claims()
+    /// <summary>
+    /// The tenant's "Insurance AR D1" with payer types Commercial and Medicare, a rule routing the
+    /// claims of "Clinic A" and a biller of a role that a workload rule gives the Commercial
+    /// claims, with room for them.
+    /// </summary>
+    internal sealed record Ar(Guid Module, User Admin, User Biller, ClaimConfigurationRule Rule, ClaimConfigurationRuleFieldValue Commercial)
     {
-        var (claims, _) = await SignIn.NewTenant(program);
-        await using var scope = program.Scope(claims);
+        /// <summary>An import of the Commercial claims of a workbook with these rows.</summary>
+        public ImportInsuranceARFileCommand Import(string name, params object[][] rows) => new()
+        {
+            AppModuleId = Module, PayerTyeIdList = [Commercial.Id],
+            File = Workbook(name, [["Charge ID", "Primary Claim ID", "Practice Name", "Payer Type", "Patient Name", "Charge Amount", "Total Payment"], .. rows])
+        };
+    }
+
+    internal static async Task<Ar> MakeAr(AsyncServiceScope scope, System.Security.Claims.Claim[] claims)
+    {
         var db = Get<DatabaseContext>(scope);
         var module = await Module(scope, claims, "Insurance AR D1");
         var admin = await db.Users.FindAsync(Get<ICurrentUserProvider>(scope).GetCurrentUser().Id);
-        // Payer types and the routing rule "Practice Name == Clinic A"; a biller of a role that a
-        // workload rule gives the Commercial claims, with room for them.
         var (commercial, clinicA) = (new ClaimConfigurationRuleFieldValue { FieldValue = "Commercial", ModuleId = module }, new ClaimConfigurationRuleFieldValue { Id = Guid.NewGuid(), FieldValue = "Clinic A", ModuleId = module });
         var payerType = new ClaimConfigurationRuleField { FieldName = "Payer Type", ModuleId = module, ClaimConfigurationRuleFieldValues = [commercial, new() { FieldValue = "Medicare", ModuleId = module }] };
         var practice = new ClaimConfigurationRuleField { Id = Guid.NewGuid(), FieldName = "Practice Name", ModuleId = module, ClaimConfigurationRuleFieldValues = [clinicA] };
         var role = new Role { Name = "Billers" };
         var biller = JobWorld.NewUser("Biller", role);
-        var rule = new ClaimConfigurationRule { Rule = "Clinic A", AppModuleId = module, CreatedById = admin!.Id, UpdatedBy = admin };
+        var rule = new ClaimConfigurationRule { Rule = "Clinic A", AppModuleId = module, CreatedById = admin!.Id };
         rule.ClaimConfigurationRuleDetail.Add(new() { ClaimConfigurationRuleFieldId = practice.Id, ClaimConfigurationRuleFieldValueId = clinicA.Id, Operation = "==", LogicalOperator = "" });
         var workload = new WorkLoadManagementRule { Role = role, AppModuleId = module, IsActive = true, CreatedByID = admin.Id, RuleName = "Commercial" };
         workload.WorkLoadManagementRuleDetails.Add(new() { ClaimConfigurationRuleField = payerType, ClaimConfigurationRuleFieldValue = commercial, Operation = "Equals", LogicalOperator = "==", CreatedByID = admin.Id });
         db.AddRange(payerType, practice, biller, rule, workload, new UserPayerType { User = biller, PayerType = commercial },
             new PerDayCapacity { Role = role, AppModuleId = module, Capacity = 5, CreatedById = admin.Id });
         await db.SaveChangesAsync();
-        ImportInsuranceARFileCommand Import(string name) => new()
-        {
-            AppModuleId = module, PayerTyeIdList = [commercial.Id],
-            File = Workbook(name,
-                ["Charge ID", "Primary Claim ID", "Practice Name", "Payer Type", "Patient Name", "Charge Amount", "Total Payment"],
-                ["100", "501", "Clinic A", "Commercial", "Jane Roe", "$10.00", "4"],
-                ["100", "501", "Clinic A", "Commercial", "Jane Roe", "$20.00", "6"],
-                // No rule routes Clinic B: not saved. Medicare is not among the payer types asked for: left out.
-                ["200", "502", "Clinic B", "Commercial", "John Doe", "$40.00", "0"],
-                ["300", "503", "Clinic A", "Medicare", "Ann Poe", "$50.00", "0"])
-        };
+        return new Ar(module, admin, biller, rule, commercial);
+    }
+
+    [Fact]
+    public async Task An_AR_workbook_saves_its_ruled_claims_records_the_batch_stores_the_file_and_assigns_the_claims()
+    {
+        var (claims, _) = await SignIn.NewTenant(program);
+        await using var scope = program.Scope(claims);
+        var db = Get<DatabaseContext>(scope);
+        var ar = await MakeAr(scope, claims);
+        var (module, admin, biller, rule, commercial) = ar;
+        ImportInsuranceARFileCommand Import(string name) => ar.Import(name,
+            ["100", "501", "Clinic A", "Commercial", "Jane Roe", "$10.00", "4"],
+            ["100", "501", "Clinic A", "Commercial", "Jane Roe", "$20.00", "6"],
+            // No rule routes Clinic B: not saved. Medicare is not among the payer types asked for: left out.
+            ["200", "502", "Clinic B", "Commercial", "John Doe", "$40.00", "0"],
+            ["300", "503", "Clinic A", "Medicare", "Ann Poe", "$50.00", "0"]);
 
         var import = await Get<ISender>(scope).Send(Import("ar.XLSX"));
 

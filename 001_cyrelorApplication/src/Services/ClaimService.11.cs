@@ -402,8 +402,8 @@ namespace cyrelor.Application.Services
         }
 
         /// <summary>
-        /// Shares the add request type and its validator. Only FieldName, UpdatedAt and IsDeleted
-        /// are set on the entity passed to the repository.
+        /// Shares the add request type and its validator. Only Id, FieldName, UpdatedAt and
+        /// IsDeleted are set on the entity passed to the repository.
         /// </summary>
         public async Task<ApiResult> UpdateFieldNames(AddClaimConfigurationRuleFieldRequest request)
         {
@@ -423,6 +423,7 @@ namespace cyrelor.Application.Services
 
             var claimConfigurationRuleFieldDto = new ClaimConfigurationRuleField
             {
+                Id = request.Id ?? Guid.Empty,
                 UpdatedAt = DateTime.Now,
                 FieldName = request.FieldName,
                 IsDeleted = false

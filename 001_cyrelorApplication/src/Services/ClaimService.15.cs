@@ -159,11 +159,11 @@ namespace cyrelor.Application.Services
                      "There is no active user session found. Please log in to continue.");
                 }
 
-                // The call is not awaited. Only a null result counts as failure, so any other
-                // returned value is reported as success.
-                var isDeleted = _claimRepository.DeleteFileUploadHistoryAndAllClaims(id, appModuleId);
+                // The repository gives the number of rows it removed; none means nothing was
+                // deleted.
+                var isDeleted = await _claimRepository.DeleteFileUploadHistoryAndAllClaims(id, appModuleId);
 
-                if (isDeleted == null)
+                if (isDeleted == 0)
                 {
                     return ApiResult.ResponseBadRequest("Unable to delete claims.");
                 }

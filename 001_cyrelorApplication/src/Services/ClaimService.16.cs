@@ -142,7 +142,7 @@ namespace cyrelor.Application.Services
                     return ApiResult.ResponseUnauthorized("There is no active user session found. Please log in to continue.");
                 }                
 
-                if (await _claimRepository.DeletePayerType(id) == 0)
+                if (await _claimRepository.DeleteFieldValue(id) == 0)
                 {
                     return ApiResult.ResponseFound("Unable to delete Payer Type.");
                 }
@@ -167,18 +167,11 @@ namespace cyrelor.Application.Services
                 {
                     return ApiResult.ResponseUnauthorized("There is no active user session found. Please log in to continue.");
                 }
-                var payerType = await _context.PayerTypes
-                    .FilterByTenant(_tenantProvider)
-                    .Where(payer => payer.Id == request.Id)
-                    .FirstOrDefaultAsync();
-                if (payerType == null)
+                // A payer type is a "Payer Type" field value; renaming it renames its sub-module too.
+                if (await _claimRepository.UpdateFieldValue(request.Id, null, request.Type, null) == 0)
                 {
                     return ApiResult.ResponseNotFound("Payer type not found to update.");
                 }
-                payerType.Type = request.Type;
-                payerType.UpdatedAt = DateTime.Now;
-                payerType.UpdatedBy = userInfo.Id;
-                await _context.SaveChangesAsync();
                 return ApiResult.ResponseSuccess("Payer type updated successfully.");
             }
             catch (Exception e)
@@ -213,17 +206,9 @@ namespace cyrelor.Application.Services
                 {
                     return ApiResult.ResponseUnauthorized("There is no active user session found. Please log in to continue.");
                 }
-                var payerType = new PayerType()
-                {
-                    Type = request.Type,
-                    CreatedAt = DateTime.Now,
-                    CreatedById = userInfo.Id
-                };
-                if (await _claimRepository.AddPayerType(payerType)==0)
-                {
-                    return ApiResult.ResponseNotModified("Unable to add Payer type.");
-                }
-                return ApiResult.ResponseSuccess("Payer type added successfully.");
+                // Payer types are the values of the module's "Payer Type" field, the store the
+                // payer-type listings, claims, users and rules use.
+                return await AddFieldValue(new AddClaimConfigurationRuleFieldValueRequest { FieldValue = request.Type, ModuleId = request.ModuleId, IsAddingPayerTypeValue = true });
             }
             catch (Exception e)
             {

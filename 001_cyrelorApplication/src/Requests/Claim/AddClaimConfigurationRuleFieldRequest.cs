@@ -7,6 +7,10 @@ namespace cyrelor.Application.Requests.Claim;
 
 public class AddClaimConfigurationRuleFieldRequest : BaseRequestWithValidation
 {
+    /// <summary>
+    /// The field to rename (UpdateFieldNames); unset when adding.
+    /// </summary>
+    public Guid? Id { get; set; }
     public string FieldName { get; set; }
     public DateTime CreatedAt { get; set; }
     public Guid? ModuleId { get; set; }

@@ -19,6 +19,7 @@ public class ClaimConfigurationRule : BaseEntity, IAggregateRoot
     public User CreatedBy { get; set; }
     [ForeignKey("Id")]
     public Guid? UpdateById { get; set; }
+    [ForeignKey("UpdateById")]
     public User UpdatedBy { get; set; }
     /// <summary>
     /// Initialized empty so details can be added right away on a new rule.

@@ -49,7 +49,7 @@ namespace cyrelor.Infrastructure.Data.Repositories
 				ClaimsRulesSearchOptions.Rules => (IQueryable<ClaimConfigurationRule> q) => q,
 				ClaimsRulesSearchOptions.CreatedBy => (IQueryable<ClaimConfigurationRule> q) => q.Where(cf => cf.CreatedBy.Username.UniqueName.Contains(request.SearchTerm)),
 				ClaimsRulesSearchOptions.Date => (IQueryable<ClaimConfigurationRule> q) => q.Where(cf => startDate.Date >= cf.CreatedAt.Date && endDate.Date <= cf.CreatedAt.Date),
-				ClaimsRulesSearchOptions.PayerType => (IQueryable<ClaimConfigurationRule> q) => q.Where(cf => _dbContext.PayerTypes.Any(p => p.Id == cf.PayerTypeId && p.Type.Contains((request.SearchTerm!)))),
+				ClaimsRulesSearchOptions.PayerType => (IQueryable<ClaimConfigurationRule> q) => q.Where(cf => _dbContext.ClaimConfigurationRuleFieldValues.Any(p => p.Id == cf.PayerTypeId && p.FieldValue.Contains((request.SearchTerm!)))),
 				_ => (IQueryable<ClaimConfigurationRule> q) => q
 			};
 

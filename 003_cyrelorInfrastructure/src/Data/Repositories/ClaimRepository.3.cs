@@ -298,7 +298,7 @@ namespace cyrelor.Infrastructure.Data.Repositories
 				try
 				{
 					qp.ClaimConfigurationRules.Add(claimConfigRule);
-					await qp.SaveChangesAsync();
+					rowsEffected = await qp.SaveChangesAsync();
 					await transaction.CommitAsync();
 				}
 				catch (Exception ex)
@@ -336,7 +336,7 @@ namespace cyrelor.Infrastructure.Data.Repositories
 					if (configurationRule != null)
 					{
 						configurationRule.Rule = claimConfigRule.Rule;
-						configurationRule.UpdateById = claimConfigRule.UpdateBy;
+						configurationRule.UpdateById = claimConfigRule.UpdateById;
 						configurationRule.UpdatedAt = claimConfigRule.UpdatedAt;
 
 						// Details are replaced wholesale: every existing detail is removed and the

@@ -86,7 +86,7 @@ public partial class ClaimRepository : IClaimRepository
                     var module = new AppModule()
                     {
                         Title = claimConfigurationRuleFieldValue.FieldValue,
-                        ParentId = System.Guid.Empty,
+                        ParentId = parentId?.Id,
                         IsMainModule = false,
                         GroupName = string.Empty,
                         PrimaryColor = "",
@@ -106,7 +106,7 @@ public partial class ClaimRepository : IClaimRepository
 
                     // If no "Admin" role exists, the admin permissions below are written with
                     // Guid.Empty as RoleId.
-                    var adminRoleId = _context.Roles.Where(r => r.Name == "Admin")?.Select(r => r.Id).FirstOrDefault();
+                    var adminRoleId = _context.Roles.FilterByTenant(_currentTenantService).Where(r => r.Name == "Admin")?.Select(r => r.Id).FirstOrDefault();
 
                     List<Permission> permissionList = new List<Permission>();
                     // Gives the admin role full rights on every payer-type module of the tenant,
