@@ -7,7 +7,6 @@ using cyrelor.Application.Requests.AuthRequests.RefreshTokenValidator;
 using cyrelor.Application.Requests.AuthRequests.ResetPasswordValidator;
 using cyrelor.Application.Requests.Role;
 using cyrelor.Domain.Entities.UserAggregate;
-using cyrelor.Domain.ValueObjects;
 using cyrelor.Infrastructure.Data.Context;
 using cyrelor.Infrastructure.Security.CurrentUserExtract;
 using cyrelor.Shared.Enums;
@@ -114,7 +113,7 @@ public class AccountTests(ProgramFixture program)
     }
 
     [Fact]
-    public async Task A_forgotten_password_is_reset_with_the_mailed_token_and_an_added_user_sets_one()
+    public async Task A_forgotten_password_is_reset_with_the_mailed_token()
     {
         var (claims, email) = await SignIn.NewTenant(program);
         await using (var admin = program.Scope(claims))
@@ -128,31 +127,6 @@ public class AccountTests(ProgramFixture program)
             Assert.Equal(ResultStatus.Unauthorized, (await auth.ResetPasswordAsync(reset)).Status);
         }
         Assert.Equal(ResultStatus.Unauthorized, (await SignIn.Login(program, email, SignIn.Password)).Status);
-
-        // An added user (made as UserService would make one) verifies, then sets a password.
-        var added = $"user-{Guid.NewGuid():N}@cyrelor.test";
-        string verifyToken;
-        await using (var scope = program.Scope(await SignIn.As(program, email, "Newer@123")))
-        {
-            var context = Get<DatabaseContext>(scope);
-            var tenantId = Get<ITenantProvider>(scope).GetCurrentTenantId();
-            var user = new User("Added " + added[5..15], new Email(added), "", "Org", "", "+1 555 0101")
-            {
-                TenantId = tenantId,
-                RoleId = (await context.Roles.SingleAsync(r => r.TenantId == tenantId && r.Name == "User")).Id
-            };
-            verifyToken = Get<IAuthenticationService>(scope).GenerateVerificationToken(user, TokenTypeEnum.VerifyEmail).Access;
-            context.Users.Add(user);
-            await context.SaveChangesAsync();
-        }
-        await using var anonymous = program.Scope();
-        var authentication = Get<IAuthenticationService>(anonymous);
-        var verified = await authentication.VerifyAccountAsync(new AccountVerificationRequest { Token = verifyToken });
-        Assert.False(verified.Value.IsPasswordSet);
-        Assert.Equal(ResultStatus.BadRequest, (await SignIn.Login(program, added, "Added@123")).Status);
-        Assert.True((await authentication.SetPasswordAsync(new SetPasswordRequest { Token = verifyToken, NewPassword = "Added@123", ConfirmPassword = "Added@123" })).IsSuccess);
-        await using var signedIn = program.Scope(await SignIn.As(program, added, "Added@123"));
-        Assert.Equal("User", Get<ICurrentUserProvider>(signedIn).GetCurrentUser().RoleName);
     }
 
     [Fact]

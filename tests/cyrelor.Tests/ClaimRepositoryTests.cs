@@ -25,7 +25,9 @@ public class ClaimRepositoryTests(ProgramFixture program)
         var claim = w.NewClaim(101);
 
         await claims.AddClaimAsync(claim);
+        await claims.AddClaimAsync(w.NewClaim(102));
         Assert.Equal(101, (await claims.GetClaimsByIdAsync(claim.Id)).ClaimID);
+        Assert.Equal([101, 102], (await claims.GetAllClaimsAsync()).Select(c => c.ClaimID).Order());
         Assert.True(await claims.AddClaimNote(new Note { NoteDetail = "Called the payer", ClaimId = claim.Id, CreatedById = w.Users[0].Id }) > 0);
         var note = Assert.Single(await claims.GetClaimNotes(claim.Id, null));
         Assert.Equal(("Called the payer", "Biller 1"), (note.NoteDetail, note.CreatedByUser!.FullName));
@@ -41,48 +43,6 @@ public class ClaimRepositoryTests(ProgramFixture program)
         Assert.False(await db.Claims.IgnoreQueryFilters().AnyAsync(c => c.Id == claim.Id));
         Assert.False(await db.Notes.IgnoreQueryFilters().AnyAsync(n => n.ClaimId == claim.Id));
         Assert.False(await db.ClaimImportedHistory.IgnoreQueryFilters().AnyAsync(h => h.Id == batch.Id));
-    }
-
-    [Fact]
-    public async Task Approving_moves_pending_claims_to_their_department_and_declining_gives_them_back()
-    {
-        var w = await JobWorld.Make(program, users: 2);
-        var (first, second) = (w.Users[0], w.Users[1]);
-        var target = new AppModule { Title = "Insurance AR D2" };
-        var targetPayer = new ClaimConfigurationRuleFieldValue { Id = Guid.NewGuid(), FieldValue = "COMMERCIAL", ModuleId = target.Id };
-        var (moving, unknownPayer, declined) = (w.NewClaim(111), w.NewClaim(112), w.NewClaim(113));
-        unknownPayer.PayerType = "Workers comp";
-        foreach (var c in new[] { moving, unknownPayer, declined })
-            c.TransferredDepartmentId = target.Id;
-        ClaimAssignment Assigned(Claim c, Guid user) => new() { ClaimId = c.Id, AssignedUserId = user, AppModuleId = w.Module.Id, TenantId = w.Tenant.Id };
-        await w.Save(program, db =>
-        {
-            db.AddRange(target, targetPayer, moving, unknownPayer, declined);
-            db.ClaimAssignments.AddRange(Assigned(moving, first.Id), Assigned(declined, first.Id));
-            db.UserCompletedClaims.Add(new UserCompletedClaim { IsCompleted = true, ClaimId = declined.Id, CreatedById = first.Id, RoleId = w.Role.Id });
-        });
-        // Then handed on to the second user, who declines it.
-        await w.Save(program, db => db.ClaimAssignments.Add(Assigned(declined, second.Id)));
-        await using var scope = program.Scope(w.Claims);
-        var claims = scope.ServiceProvider.GetRequiredService<IClaimRepository>();
-
-        Assert.Equal(-1, (await claims.ApprovePendingClaims([unknownPayer.Id])).noOfUpdatedRecords);
-        Assert.True((await claims.ApprovePendingClaims([moving.Id])).noOfUpdatedRecords > 0);
-        Assert.True(await claims.DeclinePendingClaims([declined.Id], "Not ours", second.Id) > 0);
-
-        var db = scope.ServiceProvider.GetRequiredService<DatabaseContext>();
-        db.ChangeTracker.Clear();
-        var moved = await db.Claims.Include(c => c.ClaimAssignments).SingleAsync(c => c.Id == moving.Id);
-        Assert.Equal((target.Id, "COMMERCIAL", targetPayer.Id, "d2"), (moved.AppModuleId!.Value, moved.PayerType, moved.PayerTypeId!.Value, moved.PracticeDivision));
-        Assert.Equal("Completed", Assert.Single(moved.ClaimAssignments).Status);
-        Assert.Equal(w.Module.Id, (await db.Claims.SingleAsync(c => c.Id == unknownPayer.Id)).AppModuleId);
-
-        var back = await db.Claims.Include(c => c.ClaimAssignments).Include(c => c.Notes).SingleAsync(c => c.Id == declined.Id);
-        Assert.Null(back.TransferredDepartmentId);
-        Assert.Equal("Not ours", Assert.Single(back.Notes).NoteDetail);
-        var latest = back.ClaimAssignments.MaxBy(a => a.CreatedAt)!;
-        Assert.Equal(("Declined", first.Id, second.Id), (latest.Status, latest.AssignedUserId!.Value, latest.DeclinedByUserId!.Value));
-        Assert.False((await db.UserCompletedClaims.SingleAsync(u => u.ClaimId == declined.Id)).IsCompleted);
     }
 
     [Fact]

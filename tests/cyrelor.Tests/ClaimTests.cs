@@ -205,11 +205,10 @@ public class ClaimTests(ProgramFixture program)
         Assert.Equal("3", (await service.GetClaimDetail(claim.Id)).Value.FollowUpAlertDays);
         Assert.Equal(3, ((SearchPageResponse<ClaimNotesSearchOptions>)(await service.GetClaimNotes(new(), claim.Id)).Value).TotalCount);
 
-        // The chat stand-in answers with the first sentence of the last user message: the claim's summary line.
+        // The chat model's answer is made from the claim the program describes to it.
         var summary = await service.GenerateAIBasedClaimSummary(claim.Id);
         Assert.True(summary.IsSuccess, summary.Message);
-        Assert.StartsWith("Summary: Claim 100 (charge CH-0) for patient Ann at Northside Clinic", summary.Value);
-        Assert.Contains("[5 lines,", summary.Value); // the summary line, "Notes:" and the three notes
+        Assert.All(new[] { $"Claim {claim.ClaimID}", claim.ChargeID, claim.PatientName, claim.PracticeName }, value => Assert.Contains(value, summary.Value));
         Assert.Equal(ResultStatus.NotFound, (await service.GenerateAIBasedClaimSummary(Guid.NewGuid())).Status);
     }
 

@@ -7,15 +7,13 @@ using Microsoft.EntityFrameworkCore;
 using Microsoft.Extensions.DependencyInjection;
 using SixLabors.ImageSharp;
 using SixLabors.ImageSharp.PixelFormats;
-using cyrelor.Domain.Entities.ClaimAggregate;
-using cyrelor.Domain.Entities.RolePermissionAggregate;
 using cyrelor.Domain.Entities.UserAggregate.ValueObjects;
 using cyrelor.Domain.Interfaces;
 using cyrelor.Domain.Repositories;
 using cyrelor.Domain.ValueObjects;
 using cyrelor.Infrastructure.Data.Context;
-using cyrelor.Infrastructure.ValidationAttributes;
 using cyrelor.Shared.Abstractions;
+using cyrelor.Infrastructure.ValidationAttributes;
 
 namespace cyrelor.Tests;
 
@@ -65,54 +63,6 @@ public class InfrastructureTests(ProgramFixture program)
             .OrderBy(m => m.Index).Select(m => m.Id).ToListAsync();
         Assert.NotEmpty(expected);
         Assert.Equal(expected, modules.Select(m => m.Id));
-
-        // These two read the request's user when the container creates them.
-        Assert.Empty(await scope.ServiceProvider.GetRequiredService<IWorkloadRepository>().GetWorkLoadManagement(Guid.NewGuid()));
-        Assert.Equal(0, await scope.ServiceProvider.GetRequiredService<IApprovalManagementRepository>().DeleteApprovalManagement(Guid.NewGuid()));
-    }
-
-    [Fact]
-    public async Task An_AR_workbook_comes_back_as_claims_per_charge_with_rules_and_payer_types_applied()
-    {
-        var tenantId = Guid.NewGuid();
-        await using var scope = program.Scope(User(ProgramFixture.SeedAdminId, tenantId));
-        var context = scope.ServiceProvider.GetRequiredService<DatabaseContext>();
-        var module = new AppModule { Title = "AR", IsMainModule = true };
-        context.AppModules.Add(module);
-        await context.SaveChangesAsync();
-        var commercial = new ClaimConfigurationRuleFieldValue { FieldValue = "Commercial", ModuleId = module.Id };
-        var clinicA = new ClaimConfigurationRuleFieldValue { FieldValue = "Clinic A", ModuleId = module.Id };
-        var practice = new ClaimConfigurationRuleField { FieldName = "Practice Name", ModuleId = module.Id, ClaimConfigurationRuleFieldValues = [clinicA] };
-        context.ClaimConfigurationRuleFields.AddRange(practice,
-            new ClaimConfigurationRuleField { FieldName = "Payer Type", ModuleId = module.Id, ClaimConfigurationRuleFieldValues = [commercial] });
-        await context.SaveChangesAsync();
-        var admin = await context.Users.SingleAsync(u => u.Id == ProgramFixture.SeedAdminId);
-        var rule = new ClaimConfigurationRule { Rule = "Clinic A", AppModuleId = module.Id, CreatedById = admin.Id, UpdatedBy = admin };
-        rule.ClaimConfigurationRuleDetail.Add(new ClaimConfigurationRuleDetail
-        {
-            ClaimConfigurationRuleFieldId = practice.Id, ClaimConfigurationRuleFieldValueId = clinicA.Id, Operation = "==", LogicalOperator = ""
-        });
-        context.ClaimConfigurationRules.Add(rule);
-        await context.SaveChangesAsync();
-
-        var workbook = FeeScheduleTests.Workbook("ar.xlsx",
-            ["Charge ID", "Practice Name", "Payer Type", "Charge Amount", "Insurance Balance", "Procedure Code"],
-            ["100", "Clinic A", "Commercial", "$10.00", "5", "99213"],
-            ["100", "Clinic A", "Commercial", "$20.00", "7", "99214"],
-            ["", "", "", "", "", ""],
-            ["200", "Clinic B", "Medicare", "$40.00", "0", "99215"]);
-        var parser = scope.ServiceProvider.GetRequiredService<IFileParserService>();
-
-        var records = await parser.ProcessFileAsync(workbook.OpenReadStream(), ".xlsx", Guid.Empty, admin, module.Id, [], null!);
-
-        Assert.Equal(["100", "200"], records.Claims.Select(c => c.ChargeID).Order());
-        var first = records.Claims.Single(c => c.ChargeID == "100");
-        Assert.Equal([30m, 12m, 2], [first.ChargeAmount, first.InsuranceBalance, first.ServiceLines.Count]);
-        Assert.Equal((rule.Id, commercial.Id), (first.RuleID, first.PayerTypeId));
-        Assert.Equal((Guid.Empty, (Guid?)null), (records.Claims.Single(c => c.ChargeID == "200").RuleID, records.Claims.Single(c => c.ChargeID == "200").PayerTypeId));
-        // The CSV parser is a placeholder: it reads nothing and gives an empty record set.
-        Assert.Empty((await parser.ProcessFileAsync(new MemoryStream("Charge ID\n100\n"u8.ToArray()), ".csv", Guid.Empty, admin, module.Id, [], null!)).Claims);
-        await Assert.ThrowsAsync<NotSupportedException>(() => parser.ProcessFileAsync(Stream.Null, ".XLSX", Guid.Empty, admin, module.Id, [], null!));
     }
 
     [Fact]

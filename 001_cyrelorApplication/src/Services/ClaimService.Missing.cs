@@ -336,8 +336,7 @@ public partial class ClaimService : IClaimService, IAppService
     /// <summary>
     /// Sends a claim back to the department it was last transferred from: the claim returns to
     /// that module, payer type and division, its assignment there is marked sent back (the
-    /// Re-Assigned tab),
-    /// the transfer is recorded as sent back and the note is added.
+    /// Re-Assigned tab), the transfer is recorded as sent back and the note is added.
     /// </summary>
     public async Task<ApiResult> SendBackClaim(AddClaimNoteRequest request)
     {

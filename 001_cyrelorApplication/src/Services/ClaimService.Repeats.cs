@@ -16,7 +16,8 @@ namespace cyrelor.Application.Services;
 
 public partial class ClaimService : IClaimService, IAppService
 {
-    // From ClaimService.cs: the copy that builds is AllClaims (ClaimService.33.cs), called by GetDashboardAllClaimsByFilter in ClaimService.Joins.cs; this one never sets response.Data.
+    // From ClaimService.cs: the copy that builds is AllClaims (ClaimService.33.cs), called by
+    // GetDashboardAllClaimsByFilter in ClaimService.Joins.cs; this one never sets response.Data.
     /// <summary>
     /// Lists tenant claims with no arbitration, created between startDate and endDate inclusive.
     /// Results are narrowed by the request's dynamic filter, the optional source, and the
@@ -169,7 +170,9 @@ public partial class ClaimService : IClaimService, IAppService
         }
     }
 
-    // From ClaimService.9.cs: the DbSet ClientInterventions holds response rows with an int Status, which the model has not; the member that builds is in ClaimService.Joins.cs (IClaimRepository.GetClientIntervnetionClaims).
+    // From ClaimService.9.cs: the DbSet ClientInterventions holds response rows with an int Status,
+    // which the model has not; the member that builds is in ClaimService.Missing.cs
+    // (IClaimRepository.GetClientIntervnetionClaims).
         public async Task<ApiResult<ICollection<ClientIntervention>>> GetClientInterventionClaims(int interventionClaimStatus)
         {
 
@@ -185,7 +188,9 @@ public partial class ClaimService : IClaimService, IAppService
             return ApiResult<ICollection<ClientIntervention>>.ResponseSuccess([result]);
         }
 
-    // From ClaimService.9.cs: the copy that builds is GetClientInterventionClaims(request, status) (ClaimService.31.cs); this one fills ClientInterventionClaims fields that do not exist with literal strings.
+    // From ClaimService.9.cs: the copy that builds is GetClientInterventionClaims(request, status)
+    // (ClaimService.31.cs); this one fills ClientInterventionClaims fields that do not exist with
+    // literal strings.
         public async Task<ApiResult<SearchPageResponse<ClaimSearchOptions>>> GetClientInterventionClaimsByFilter(ClientInterventionStatusEnum status, SearchPageRequest<ClaimSearchOptions> request)
         {
             try
@@ -290,7 +295,9 @@ public partial class ClaimService : IClaimService, IAppService
             }
         }
 
-    // From ClaimService.9.cs: the DbSet ApprovalActivateClaims holds response rows with an int Status; the member that builds is in ClaimService.Joins.cs (IClaimRepository.GetApprovalClaims).
+    // From ClaimService.9.cs: the DbSet ApprovalActivateClaims holds response rows with an int
+    // Status; the member that builds is in ClaimService.Missing.cs
+    // (IClaimRepository.GetApprovalClaims).
         public async Task<ApiResult<ICollection<ApprovalClaim>>> GetApprovalClaims(int approvalClaimStatus)
         {
 
@@ -305,7 +312,8 @@ public partial class ClaimService : IClaimService, IAppService
             return ApiResult<ICollection<ApprovalClaim>>.ResponseSuccess([result]);
         }
 
-    // From ClaimService.9.cs: the copy that builds is GetApprovalClaims(request, status) (ClaimService.24.cs).
+    // From ClaimService.9.cs: the copy that builds is GetApprovalClaims(request, status)
+    // (ClaimService.24.cs).
         public async Task<ApiResult<SearchPageResponse<ClaimSearchOptions>>> GetApprovalClaimsByFilter(ApprovalManagementStatusEnum status, SearchPageRequest<ClaimSearchOptions> request)
         {
             try
@@ -405,7 +413,10 @@ public partial class ClaimService : IClaimService, IAppService
             }
         }
 
-    // From ClaimService.9.cs, written against another code base (Payers by payer type, StatusCodeTabOption, FilterByStatus/FilterByAppModule/FilterByPayerType/OrderByDynamic, DisplayColumns, ClaimLoad.IsChanged): the copy that builds is GetDynamicClaims (ClaimService.35.cs).
+    // From ClaimService.9.cs, written against another code base (Payers by payer type,
+    // StatusCodeTabOption, FilterByStatus/FilterByAppModule/FilterByPayerType/OrderByDynamic,
+    // DisplayColumns, ClaimLoad.IsChanged): the copy that builds is GetDynamicClaims
+    // (ClaimService.35.cs).
         public async Task<ApiResult<SearchPageResponse<ClaimSearchOptions>>> GetFilteredDynamicClaims(
             Guid appModuleId,
             Guid payerTypeId,
@@ -567,7 +578,8 @@ public partial class ClaimService : IClaimService, IAppService
 
         }
 
-    // From ClaimService.10.cs: the copy that builds is GetClaimStatusesAsync (ClaimService.30.cs), with search and visibility.
+    // From ClaimService.10.cs: the copy that builds is GetClaimStatusesAsync (ClaimService.30.cs),
+    // with search and visibility.
     /// <summary>
     /// Lists the statuses of one module within the current tenant, ordered by the requested field
     /// and direction, and wraps them in a search-page response.
@@ -657,7 +669,9 @@ public partial class ClaimService : IClaimService, IAppService
         }
     }
 
-    // From ClaimService.13.cs, body written against another code base (SearchObject, PageNumber, OrderByCondition, GetPageData): the copy that builds is GetAllResolutiveSteps (ClaimService.36.cs).
+    // From ClaimService.13.cs, body written against another code base (SearchObject, PageNumber,
+    // OrderByCondition, GetPageData): the copy that builds is GetAllResolutiveSteps
+    // (ClaimService.36.cs).
         /// <summary>
         /// Only the Step ordering is handled. Any other enum value returns 400 even when steps
         /// exist.
@@ -677,7 +691,9 @@ public partial class ClaimService : IClaimService, IAppService
             return ApiResult.ResponseBadRequest("No Resolutive Steps Found");
         }
 
-    // From ClaimService.16.cs, body written against another code base (Search/Sort/Page/PerPage, Apply*AndGenerateResult, User.Name): the copy that builds is RetrieveClaimsNotes (ClaimService.26.cs).
+    // From ClaimService.16.cs, body written against another code base (Search/Sort/Page/PerPage,
+    // Apply*AndGenerateResult, User.Name): the copy that builds is RetrieveClaimsNotes
+    // (ClaimService.26.cs).
         public async Task<ApiResult<SearchPageResponse<ClaimNotesSearchOptions>>> GetClaimNotes(SearchPageRequest<ClaimNotesSearchOptions> request, Guid claimId)
         {
             try
@@ -723,7 +739,8 @@ public partial class ClaimService : IClaimService, IAppService
             }
         }
 
-    // From ClaimService.25.cs, written against another code base (_claimNotesRepository, userService): the copy that builds is RetrieveClaimsNotes (ClaimService.26.cs).
+    // From ClaimService.25.cs, written against another code base (_claimNotesRepository,
+    // userService): the copy that builds is RetrieveClaimsNotes (ClaimService.26.cs).
     /// <summary>
     /// Returns one page of a claim's notes, newest first, each with an author name and local time.
     /// Any exception becomes a server error result.
@@ -812,9 +829,10 @@ public partial class ClaimService : IClaimService, IAppService
                 AllClaimsSearchOptions.BillingProviderReportDate => q => q.Where(x => x.IsDeleted == false && x.BillingProviderReportDate == dateSearchTerm),
                 AllClaimsSearchOptions.GeneralNotes => q => q.Where(x => x.IsDeleted == false && EF.Functions.Like(x.ClaimNote, "%" + request.SearchTerm + "%")),
 
-    // From ClaimService.31.cs (GetClientInterventionClaims, the filter switch): arms written against
-    // another code base (PracticeName, AgingBucket and AssignedMember as value objects, Claim.Services
-    // with procedure codes, a nullable SearchTerm); those options search nothing there now.
+    // From ClaimService.31.cs (GetClientInterventionClaims, the filter switch): arms written
+    // against another code base (PracticeName, AgingBucket and AssignedMember as value objects,
+    // Claim.Services with procedure codes, a nullable SearchTerm); those options search nothing
+    // there now.
                     ClaimSearchOptions.DatesOfService => (IQueryable<Claim> q) => q.Where(x => x.DateOfService.Date == request.SearchTerm.GetValueOrDefault()),
                     ClaimSearchOptions.FacilityName => (IQueryable<Claim> q) => q.Where(x => x.PracticeName.Value == request.SearchTerm),
                     ClaimSearchOptions.AgingStatus => (IQueryable<Claim> q) => q.Where(x => x.AgingBucket.Value == request.SearchTerm),

@@ -1,4 +1,4 @@
-using System.Net;
+using System.Reflection;
 using System.Security.Cryptography;
 using Microsoft.EntityFrameworkCore;
 using cyrelor.Application.Interfaces;
@@ -21,6 +21,10 @@ namespace cyrelor.Application.Services
     {
         private const int ExpiryMinutes = 5;
         private const int MaximumAttempts = 3;
+        private const string EmailTemplatesFolderName = "EmailTemplates/OTP";
+
+        private static readonly string RootFolderPath = Path.GetDirectoryName(Assembly.GetExecutingAssembly().Location);
+        private static readonly string FolderPath = Path.Combine(RootFolderPath, EmailTemplatesFolderName);
 
         private readonly DatabaseContext _context;
         private readonly IEmailSender _emailSender;
@@ -57,8 +61,9 @@ namespace cyrelor.Application.Services
 
                 if (request.Channel == OTPChannels.Email)
                 {
-                    await _emailSender.SendEmailAsync(request.Email, "Your One-Time Passcode",
-                        $"<p>Your one-time passcode is <strong>{WebUtility.HtmlEncode(otp.Code)}</strong>.</p><p>It expires in {ExpiryMinutes} minutes.</p>");
+                    var templateHtml = await File.ReadAllTextAsync(Path.Combine(FolderPath, "OneTimePasscode.html"));
+                    templateHtml = templateHtml.Replace("{Code}", otp.Code).Replace("{ExpiryMinutes}", ExpiryMinutes.ToString());
+                    await _emailSender.SendEmailAsync(request.Email, "Your One-Time Passcode", templateHtml);
                 }
 
                 return ApiResult.ResponseSuccess(new SendOTPResponse { OTPId = otp.Id, Channel = otp.Channel });

@@ -20,7 +20,7 @@ public interface IClaimRepository:IAsyncRepository<Claim>
     /// Commits the changes that add and update operations have tracked.
     /// </summary>
     Task SaveChangesAsync();
-    Task<Claim> GetAllClaimsAsync();
+    Task<ICollection<Claim>> GetAllClaimsAsync();
     Task<Claim> GetClaimsByIdAsync(Guid id);
     Task<Claim> GetClaimsByClaimIdAsync(int claimId);
     Task AddClaimAsync(Claim claim);

@@ -49,9 +49,9 @@ namespace cyrelor.Infrastructure.Data.Repositories
 
         public Task<Claim> GetClaimsByIdAsync(Guid id) => GetClaimById(id);
 
-        public async Task<Claim> GetAllClaimsAsync()
+        public async Task<ICollection<Claim>> GetAllClaimsAsync()
         {
-            return await _dbContext.Claims.FilterByTenant(_tenantProvider).FirstOrDefaultAsync();
+            return await _dbContext.Claims.FilterByTenant(_tenantProvider).ToListAsync();
         }
 
         public async Task UpdateClaimAsync(Claim claim)

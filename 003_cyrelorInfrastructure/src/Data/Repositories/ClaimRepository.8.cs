@@ -28,8 +28,8 @@ public partial class ClaimRepository : IClaimRepository
         {
             appModuleTitle = await _dbContext.AppModules.Where(x => x.Id == appmoduleId).Select(x => x.Title).FirstOrDefaultAsync() ?? "";
         }
-        // Only claims whose import has completed are considered; this replaces the Claims list on
-        // the instance.
+        // Only claims whose import has completed are considered; this narrows the Claims list
+        // handed in.
         Claims = Claims.Where(x => x.ClaimStatus == ClaimStatusEnum.ImportCompleted).ToList();
 
         var userAssignmentList = new List<ClaimAssignment>();
