@@ -187,6 +187,32 @@ public class ClaimTests(ProgramFixture program)
     }
 
     [Fact]
+    public async Task A_claim_worked_in_its_own_department_keeps_what_was_entered_and_shows_it_in_its_details()
+    {
+        var t = await NewTenant("0");
+        var claim = t.Rows[0];
+        await using var scope = program.Scope(t.Claims);
+        var service = Get<IClaimService>(scope);
+        var db = Get<DatabaseContext>(scope);
+        Assert.True((await service.AddClaimsStatus(new() { StatusName = "Denied", AppModuleId = t.Module })).IsSuccess);
+        Assert.True((await service.AddClaimsReason(new() { ReasonName = "Missing records", AppModuleId = t.Module })).IsSuccess);
+        Assert.True((await service.AddResolutiveStep(new() { ResolutiveStep = "Send records", AppModuleId = t.Module })).IsSuccess);
+
+        var update = await service.UpdateClaimDetail(new() { Id = claim.Id, ClaimConfigurationStatusId = Assert.Single((await service.GetClaimStatusDdl(t.Module)).Value).Id,
+            ClaimConfigurationReasonId = Assert.Single((await service.GetClaimReasonsDdl(t.Module)).Value).Id, ResolutiveStepId = Assert.Single((await service.GetResolutiveStepsDdl(t.Module)).Value).Id,
+            FollowUpAlertDays = 5, Note = "Payer wants records", IsCompleted = true });
+        Assert.True(update.IsSuccess, update.Message);
+        db.ChangeTracker.Clear();
+        var saved = await db.Claims.Include(c => c.UserCompletedClaim).SingleAsync(c => c.Id == claim.Id);
+        Assert.Equal((t.Module, null, 5, true, false), (saved.AppModuleId!.Value, saved.TransferredDepartmentId, saved.FollowUPAlertDays, saved.UserCompletedClaim.IsCompleted, db.ClaimTransferHistory.Any(h => h.ClaimId == claim.Id)));
+
+        var details = (await service.GetClaimDetails(claim.Id)).Value;
+        Assert.Equal(("Denied", "Missing records", "Send records", "", "Payer wants records"),
+            (details.ClaimConfigurationStatus, details.ClaimConfigurationReason, details.ResolutiveStep, details.TransferredDepartment, Assert.Single(details.Notes)));
+        Assert.Equal(ResultStatus.NotFound, (await service.GetClaimDetails(Guid.NewGuid())).Status);
+    }
+
+    [Fact]
     public async Task Notes_and_a_follow_up_alert_are_added_and_listed_and_the_ai_summary_comes_from_the_chat_model()
     {
         var t = await NewTenant("0");

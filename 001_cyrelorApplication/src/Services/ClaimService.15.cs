@@ -196,12 +196,21 @@ namespace cyrelor.Application.Services
                        "There is no active user session found. Please log in to continue.");
                 }
 
-                // The repository result is not used. The caller always gets an empty
-                // ClaimDetailsResponse after the checks pass. It is awaited so that its query is
-                // done before the context is used again.
                 var claimDetails = await _claimRepository.GetClaimDetails(claimId);
+                if (claimDetails == null)
+                {
+                    return ApiResult<ClaimDetailsResponse>.ResponseNotFound("Claim not found for given id");
+                }
 
-                return new ClaimDetailsResponse();
+                return new ClaimDetailsResponse
+                {
+                    Id = claimDetails.Id,
+                    ClaimConfigurationStatus = claimDetails.ClaimConfigurationStatus?.Name ?? string.Empty,
+                    ClaimConfigurationReason = claimDetails.ClaimConfigurationReason?.Name ?? string.Empty,
+                    ResolutiveStep = claimDetails.ResolutiveStep?.Step ?? string.Empty,
+                    TransferredDepartment = claimDetails.TransferredDepartment?.Title ?? string.Empty,
+                    Notes = claimDetails.Notes.Select(n => n.NoteDetail).ToList()
+                };
             }
             catch (Exception ex)
             {
