@@ -18,7 +18,8 @@ public class MerTests(ProgramFixture program)
 {
     /// <summary>
     /// A NY fee schedule (the Facility row is never used; 97014 is an add-on), modifier 50 for
-    /// practice division d2, and a NY rule with RVU and unit bundling; returns the rule's id.
+    /// practice division D2, and a NY rule with RVU and unit bundling (add-on logic saved as not
+    /// selected); returns the rule's id.
     /// </summary>
     private static async Task<Guid> NyRule(AsyncServiceScope scope, Claim[] claims)
     {
@@ -29,17 +30,17 @@ public class MerTests(ProgramFixture program)
             ["97110", "NY", 0.5, "", 40, 30, "Non-Facility"],
             ["97014", "NY", 0.2, "", 20, 15, "Non-Facility", "", "", "", "", "", "", "", "", "Y"]);
         var modifier = await Get<IModifierService>(scope).AddModifier(new() { AppModuleId = module, ModifierName = "50",
-            ModifierConditions = [new() { ModifierConditionName = "Practice Division", ModifierConditionValue = "d2" }] });
+            ModifierConditions = [new() { ModifierConditionName = "Practice Division", ModifierConditionValue = "D2" }] });
         var rules = Get<IFeeScheduleRuleService>(scope);
         await rules.AddFeeScheduleRule(new() { Rulename = "NY", AppModuleId = module, FeeScheduleId = feeSchedule, IsStateSelected = true, StateId = NewYork,
             IsModifierSelected = true, ModifierId = modifier.Value.Id,
-            RVUBundlingLogics = [new() { LogicId = RvuLogic, IsSelected = true }, new() { LogicId = UnitLogic, IsSelected = true }] });
+            RVUBundlingLogics = [new() { LogicId = RvuLogic, IsSelected = true }, new() { LogicId = UnitLogic, IsSelected = true }, new() { LogicId = Guid.Parse("6732FAFF-B0C0-4360-83DD-92D5E55BEEA1"), IsSelected = false }] });
         return Assert.Single((await rules.GetFeeScheduleRulesForDDL()).Value).Id;
     }
 
     /// <summary>
     /// Imports a claims workbook through ImportMERCalculationCommand: charge 1001 (D2, NY) has
-    /// three lines, 1002 is D1 in NY, 1003 is in NJ, where no rule applies.
+    /// three lines, 1002 is D1 in New York (by name), 1003 is in NJ, where no rule applies.
     /// </summary>
     private static async Task<ApiResult<FileUploadResponse>> Import(AsyncServiceScope scope, Claim[] claims, Guid rule) =>
         await Get<ISender>(scope).Send(new ImportMERCalculationCommand
@@ -50,7 +51,7 @@ public class MerTests(ProgramFixture program)
                 ["1001", "501", "D2", "NY", "2024-05-02", "99213", "1", "Jane Roe"],
                 ["1001", "501", "D2", "NY", "2024-05-02", "97110", "3", "Jane Roe"],
                 ["1001", "501", "D2", "NY", "2024-05-02", "97014", "2", "Jane Roe"],
-                ["1002", "502", "D1", "NY", "2024-05-03", "99213", "1", "John Doe"],
+                ["1002", "502", "D1", "New York", "2024-05-03", "99213", "1", "John Doe"],
                 ["1003", "503", "D2", "NJ", "2024-05-03", "99213", "1", "Ann Poe"])
         });
 
@@ -66,13 +67,13 @@ public class MerTests(ProgramFixture program)
         Assert.Equal("claims.xlsx", import.Value.FileName);
         Assert.EndsWith("_claims.xlsx", import.Value.UploadedFileName);
         var byCharge = import.Value.Claims.ToDictionary(c => c.ChargeID!.Value);
-        // D2 (the parser lowercases it to the modifier's "d2"): PAR fees times 1.5 (modifier 50).
-        // 99213 has the highest RVU: full, 150. 97110: first unit 40*1.5*0.5 (RVU bundling) = 30,
-        // two more at half again, 15 + 15. 97014 is an add-on: never bundled, its second unit at
-        // half: 30 + 15.
+        // D2 (the parser lowercases it; the modifier's "D2" still matches): PAR fees times 1.5
+        // (modifier 50). 99213 has the highest RVU: full, 150. 97110: first unit 40*1.5*0.5 (RVU
+        // bundling) = 30, two more at half again, 15 + 15. 97014 is an add-on: never bundled, its
+        // second unit at half (the add-on logic is not selected): 30 + 15.
         Assert.Equal([150m, 60m, 45m], byCharge[1001].ServiceLines.Select(l => l.MER!.Value));
         Assert.Equal(255m, byCharge[1001].MER);
-        // D1 prices at the Non-PAR fee; the modifier's condition fails, so no 1.5.
+        // D1 prices at the Non-PAR fee of its state's row; the modifier's condition fails, so no 1.5.
         Assert.Equal(80m, byCharge[1002].MER);
         // No rule fits NJ: the claim keeps the MER the file gave (none, so 0).
         Assert.Equal(0m, byCharge[1003].MER);

@@ -228,10 +228,9 @@ namespace cyrelor.Application.Services.MERCalculation
                 else
                 {
 
-                    // In this path the abbreviation is looked up from LocationName, not State.
                     feeSchedule = feeDataList.FirstOrDefault(f =>
                        f.CPTCode == sl.CPT &&  // ← Match CPT code from service line
-                       (f.Region == claim.State || f.Region == GetStateAbbreviation(claim.LocationName)) &&
+                       (f.Region == claim.State || f.Region == GetStateAbbreviation(claim.State)) &&
                        f.PlaceOfService.Equals("Non-Facility", StringComparison.OrdinalIgnoreCase));
                     // The D1 division prices at the Non-PAR amount and all others at PAR. A line
                     // with no matching row is still added, with fee, RVU and add-on all at 0.
@@ -449,9 +448,9 @@ namespace cyrelor.Application.Services.MERCalculation
                 {
                     // The condition name, with spaces removed, must equal a property name on the
                     // claim. Example: "Practice Division" becomes PracticeDivision. The value is
-                    // compared as exact, case-sensitive text.
+                    // compared trimmed and without regard to case.
                     var propName = claim.GetType().GetProperty(condition.ModifierConditionName.Trim().Replace(" ", ""));
-                    if (propName != null && propName.GetValue(claim) != null && propName.GetValue(claim).ToString() == condition.ModifierConditionValue)
+                    if (propName != null && propName.GetValue(claim) != null && propName.GetValue(claim).ToString().Trim().Equals(condition.ModifierConditionValue?.Trim(), StringComparison.OrdinalIgnoreCase))
                     {
                         conditionMatched = true;
                         break;
@@ -476,17 +475,17 @@ namespace cyrelor.Application.Services.MERCalculation
         }
 
         /// <summary>
-        /// Tests whether the rule carries the logic by comparing each attached LogicId,
+        /// Tests whether the rule carries the logic by comparing each selected LogicId,
         /// upper-cased, with a fixed id per logic kind. Changing those ids changes which rules
         /// bundle.
         /// </summary>
         private static bool CheckForBundlingLogic(FeeScheduleRule rule, BundlingLogic logic)
         {
-            if (logic == BundlingLogic.RVULogic && rule.RVUBundlingLogics.Any(x => x.LogicId.ToString().ToUpper() == "AA7C2A55-E80D-41B2-81E8-EC42EAB9A172")) return true; // RVULogic   
-            else if (logic == BundlingLogic.UCRLogic && rule.RVUBundlingLogics.Any(x => x.LogicId.ToString().ToUpper() == "9368F081-ECC3-45A1-A1EA-3AF2C6965952")) return true; // UcrLogic 
-            else if (logic == BundlingLogic.UnitLogic && rule.RVUBundlingLogics.Any(x => x.LogicId.ToString().ToUpper() == "F4F186F5-D434-43DA-A459-6F896B6F74B7")) return true; // UnitLogic
-            else if (logic == BundlingLogic.AddonLogic && rule.RVUBundlingLogics.Any(x => x.LogicId.ToString().ToUpper() == "6732FAFF-B0C0-4360-83DD-92D5E55BEEA1")) return true; // AddonLogic 
-            else if (logic == BundlingLogic.PIPLogic && rule.RVUBundlingLogics.Any(x => x.LogicId.ToString().ToUpper() == "4F5C3F15-967F-4103-8B4B-B1084962A3D2")) return true; // PIPLogic 
+            if (logic == BundlingLogic.RVULogic && rule.RVUBundlingLogics.Any(x => x.IsSelected && x.LogicId.ToString().ToUpper() == "AA7C2A55-E80D-41B2-81E8-EC42EAB9A172")) return true; // RVULogic   
+            else if (logic == BundlingLogic.UCRLogic && rule.RVUBundlingLogics.Any(x => x.IsSelected && x.LogicId.ToString().ToUpper() == "9368F081-ECC3-45A1-A1EA-3AF2C6965952")) return true; // UcrLogic 
+            else if (logic == BundlingLogic.UnitLogic && rule.RVUBundlingLogics.Any(x => x.IsSelected && x.LogicId.ToString().ToUpper() == "F4F186F5-D434-43DA-A459-6F896B6F74B7")) return true; // UnitLogic
+            else if (logic == BundlingLogic.AddonLogic && rule.RVUBundlingLogics.Any(x => x.IsSelected && x.LogicId.ToString().ToUpper() == "6732FAFF-B0C0-4360-83DD-92D5E55BEEA1")) return true; // AddonLogic 
+            else if (logic == BundlingLogic.PIPLogic && rule.RVUBundlingLogics.Any(x => x.IsSelected && x.LogicId.ToString().ToUpper() == "4F5C3F15-967F-4103-8B4B-B1084962A3D2")) return true; // PIPLogic 
 
             return false;
         }
@@ -632,7 +631,7 @@ namespace cyrelor.Application.Services.MERCalculation
 
                     feeSchedule = feeDataList.FirstOrDefault(f =>
                        f.CPTCode == sl.CPT &&  // ← Match CPT code from service line
-                       (f.Region == claim.State || f.Region == GetStateAbbreviation(claim.LocationName)) &&
+                       (f.Region == claim.State || f.Region == GetStateAbbreviation(claim.State)) &&
                        f.PlaceOfService.Equals("Non-Facility", StringComparison.OrdinalIgnoreCase));
                     serviceLines.Add(new RVULogicServiceLines { ServiceLineId = sl.Id, FeeAmount = isD1Division ? feeSchedule?.NonPARAmount ?? 0 : feeSchedule?.PARAmount ?? 0, RVU = feeSchedule?.RVU ?? 0, IsAddon = feeSchedule?.IsAddOn ?? false, Units = Convert.ToDouble(sl.Units ?? "1") });
                 }
@@ -696,7 +695,7 @@ namespace cyrelor.Application.Services.MERCalculation
                 foreach (var condition in ruleModifier.ModifierConditions)
                 {
                     var propName = claim.GetType().GetProperty(condition.ModifierConditionName.Trim().Replace(" ", ""));
-                    if (propName != null && propName.GetValue(claim) != null && propName.GetValue(claim).ToString() == condition.ModifierConditionValue)
+                    if (propName != null && propName.GetValue(claim) != null && propName.GetValue(claim).ToString().Trim().Equals(condition.ModifierConditionValue?.Trim(), StringComparison.OrdinalIgnoreCase))
                     {
                         conditionMatched = true;
                         break;
