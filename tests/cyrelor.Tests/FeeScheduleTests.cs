@@ -103,6 +103,11 @@ public class FeeScheduleTests(ProgramFixture program)
         Assert.True((await service.DeleteFeeSchedule(id)).IsSuccess);
         Assert.Equal(ResultStatus.NotFound, (await service.GetFeeScheduleById(id)).Status);
         Assert.Equal(ResultStatus.NotFound, (await service.GetFeeSchedulesByFilter(new(), module)).Status);
+
+        // The listing's default order: newest first.
+        foreach (var name in new[] { "PIP 2023", "PIP 2025" })
+            await service.AddFeeSchedule(new() { AppModuleId = module, Name = name, EffectiveFrom = new(2024, 1, 1), EffectiveTo = new(2024, 12, 31), FeeScheduleDocument = doc });
+        Assert.Equal(["PIP 2025", "PIP 2023"], Rows<FeeScheduleResponse>(await service.GetFeeSchedulesByFilter(new(), module)).Select(r => r.name));
     }
 
     [Fact]

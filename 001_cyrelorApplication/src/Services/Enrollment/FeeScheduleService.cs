@@ -114,7 +114,7 @@ namespace cyrelor.Application.Services.Enrollment
             return ApiResult.ResponseSuccess(feeSchedule);
         }
 
-        public async Task<ApiResult<SearchPageResponse<FeeScheduleSearchOptions>>> GetFeeSchedulesByFilter(SearchPageRequest<FeeScheduleSearchOptions> request, Guid appModuleId, bool archived = false, FeeScheduleOrderBy orderBy = FeeScheduleOrderBy.Default, bool orderByDesc = true
+        public async Task<ApiResult<SearchPageResponse<FeeScheduleSearchOptions>>> GetFeeSchedulesByFilter(SearchPageRequest<FeeScheduleSearchOptions> request, Guid appModuleId, bool archived = false, FeeScheduleOrderBy orderBy = FeeScheduleOrderBy.CreationDateTime, bool orderByDesc = true
             )
         {
             try
@@ -147,13 +147,14 @@ namespace cyrelor.Application.Services.Enrollment
            .AsQueryable()
            .ApplyDynamicFilter(whereClauses);
 
-                // Default keeps whatever order the query already has; only Name adds an explicit
-                // sort, and orderByDesc defaults to true.
+                // Default keeps whatever order the query already has; Name and CreationDateTime
+                // (the default, newest first) add an explicit sort, and orderByDesc defaults to true.
                 if (orderBy != FeeScheduleOrderBy.Default)
                 {
                     query = orderBy switch
                     {
                         FeeScheduleOrderBy.Name => orderByDesc ? query.OrderByDescending(u => u.Name) : query.OrderBy(u => u.Name),
+                        FeeScheduleOrderBy.CreationDateTime => orderByDesc ? query.OrderByDescending(u => u.CreatedAt) : query.OrderBy(u => u.CreatedAt),
 
 
                         _ => query // fallback, just in case
