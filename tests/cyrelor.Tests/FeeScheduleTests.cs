@@ -125,9 +125,11 @@ public class FeeScheduleTests(ProgramFixture program)
         Assert.Equal([RvuLogic, Guid.Parse("6732FAFF-B0C0-4360-83DD-92D5E55BEEA1"), UnitLogic, Guid.Parse("4F5C3F15-967F-4103-8B4B-B1084962A3D2"), Guid.Parse("9368F081-ECC3-45A1-A1EA-3AF2C6965952")],
             (await service.GetBundlingLogicsForDDL()).Value.Select(l => l.Id));
 
-        Assert.True((await service.AddFeeScheduleRule(new() { Rulename = "NY PIP", AppModuleId = module, FeeScheduleId = feeSchedule, IsStateSelected = true, StateId = NewYork,
-            RVUBundlingLogics = [new() { LogicId = RvuLogic, IsSelected = true }, new() { LogicId = UnitLogic, IsSelected = true }] })).IsSuccess);
-        var id = Assert.Single((await service.GetFeeScheduleRulesForDDL()).Value).Id;
+        var added = await service.AddFeeScheduleRule(new() { Rulename = "NY PIP", AppModuleId = module, FeeScheduleId = feeSchedule, IsStateSelected = true, StateId = NewYork,
+            RVUBundlingLogics = [new() { LogicId = RvuLogic, IsSelected = true }, new() { LogicId = UnitLogic, IsSelected = true }] });
+        Assert.True(added.IsSuccess, added.Message);
+        var id = added.Value.Id;
+        Assert.Equal(id, Assert.Single((await service.GetFeeScheduleRulesForDDL()).Value).Id);
         var rule = (await service.GetFeeScheduleRuleById(id)).Value;
         Assert.Equal((NewYork, feeSchedule), (rule.StateId, rule.FeeScheduleId));
         Assert.Equal([RvuLogic, UnitLogic], rule.RVUBundlingLogics.Select(l => l.LogicId).Order());

@@ -64,7 +64,7 @@ namespace cyrelor.Application.Services.PaymentValidation
             };
 
             _feeScheduleRepository.Add(fls);
-            return ApiResult.ResponseSuccess("Rule Added Successfully.");
+            return ApiResult.ResponseSuccess(fls, "Rule Added Successfully.");
         }
 
         private async Task<FeeScheduleRule?> GetRuleForTenantAsync(Guid id)
