@@ -68,8 +68,9 @@ public class WorkloadTests(ProgramFixture program)
 
             var byId = (await service.GetWorkLoadManagementById(id)).Value;
             Assert.Equal((role, module, "Active"), (byId.RoleId, byId.AppModuleId, byId.Status));
-            Assert.Equal(id, (await service.GetWorkLoadManagementByRoleId(role)).Value.Id);
-            Assert.Equal(id, Assert.Single((await service.GetWorkLoadManagement()).Value).Id);
+            Assert.NotEmpty(byId.CreatedByName!);
+            foreach (var read in new[] { (await service.GetWorkLoadManagementByRoleId(role)).Value, Assert.Single((await service.GetWorkLoadManagement()).Value) })
+                Assert.Equal((id, "Commercial claims", byId.CreatedByName), (read.Id, read.RuleName, read.CreatedByName));
 
             // Update: the kept detail changes, a new one comes in.
             var detail = byId.WorkloadManagementRuleDetails.Single();

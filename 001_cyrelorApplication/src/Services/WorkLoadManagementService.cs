@@ -164,7 +164,7 @@ namespace cyrelor.Application.Services
             foreach (var item in workloadManagementsResult)
             {
                 workloadManagements.Add(new WorkLoadResponse(item.Id, item.RoleId,
-                    item.RoleName,
+                    item.RuleName,
                     item.AppModuleId,
                     item.CreatedAt,
                     item.CreatedByID,
@@ -274,7 +274,7 @@ namespace cyrelor.Application.Services
             }
             var workLoadResponse = new WorkLoadResponse(
                 workloadManagement.Id
-                , workloadManagement.RoleId, workloadManagement.RoleName,
+                , workloadManagement.RoleId, workloadManagement.RuleName,
                 workloadManagement.AppModuleId,
                 workloadManagement.CreatedAt,
                 workloadManagement.CreatedByID,

@@ -119,6 +119,8 @@ namespace cyrelor.Infrastructure.Data.Repositories
                     RoleName = _context.Roles.Where(p => p.Id == obj.RoleId).Select(p => p.Name).FirstOrDefault(),
                     UpdatedAt = obj.UpdatedAt,
                     UpdatedByID = obj.UpdatedByID,
+                    CreatedByName = obj.CreatedBy.FullName,
+                    RuleName = obj.RuleName,
                     IsActive = obj.IsActive,
                     WorkLoadManagementRuleDetails = obj.WorkLoadManagementRuleDetails.Select(detail => new WorkLoadManagementRuleDetailsDto
                     {
@@ -321,6 +323,8 @@ namespace cyrelor.Infrastructure.Data.Repositories
                     RoleName = _context.Roles.Where(p => p.Id == obj.RoleId).Select(p => p.Name).FirstOrDefault(),
                     UpdatedAt = obj.UpdatedAt,
                     UpdatedByID = obj.UpdatedByID,
+                    CreatedByName = obj.CreatedBy.FullName,
+                    RuleName = obj.RuleName,
                     IsActive = obj.IsActive,
                     WorkLoadManagementRuleDetails = obj.WorkLoadManagementRuleDetails.Select(detail => new WorkLoadManagementRuleDetailsDto
                     {
