@@ -56,7 +56,7 @@ public class UserTests(ProgramFixture program)
         Assert.Equal(ResultStatus.Conflict, (await users.CreateUser(NewUser("Jane Again", jane, roleId, modules[0].Id))).Status);
         var johnId = (await users.CreateUser(NewUser("John Roe", john, roleId, modules[0].Id))).Value.Id;
 
-        var updated = await users.UpdateUser(new UpdateUserRequest { Id = created.Value.Id, UserName = "Jane Doe", Email = jane, RoleID = roleId, Designation = "Coder", PhoneNumber = "555 0102", AssignedModuleIds = [modules[1].Id] });
+        var updated = await users.UpdateUser(new UpdateUserRequest { Id = created.Value.Id, UserName = "Jane Doe", Email = jane, RoleID = roleId, Designation = "Coder", CountryCode = "+44", PhoneNumber = "555 0102", AssignedModuleIds = [modules[1].Id] });
         Assert.True(updated.IsSuccess, updated.Message);
         Assert.Equal(("janedoe", "Coder", modules[1].Title), (updated.Value.UserName, updated.Value.Designation, updated.Value.AssignedModules.Single().Name));
 
@@ -65,6 +65,8 @@ public class UserTests(ProgramFixture program)
         Assert.True(page.IsSuccess, page.Message);
         Assert.Equal((2, 2, 2), (page.Value.TotalCount, page.Value.TotalPages, page.Value.CurrentPage));
         Assert.Single((List<UserResponse>)page.Value.Data);
+        async Task<string> Found(UserSearchOptions by, string term) => string.Join(",", ((List<UserResponse>)(await users.GetAllUsers(new() { FilterBy = by, SearchTerm = term }, OrderByEnums.GetAllUsersOrderBy.None, false)).Value.Data).Select(u => u.UserName));
+        Assert.Equal(("janedoe", "johnroe"), (await Found(UserSearchOptions.ByUserName, "JANED"), await Found(UserSearchOptions.ByDisplayName, "john r")));
         Assert.Equal(3, (await users.GetAllUsersForDDL()).Value.Count);
         Assert.Equal("User", (await users.GetUserByRoleId(roleId)).Value.Role);
 
@@ -81,12 +83,15 @@ public class UserTests(ProgramFixture program)
         await using (var next = program.Scope(claims))
             Assert.True((await Get<IUserService>(next).UpdateUserStatus(false, created.Value.Id)).IsSuccess);
         Assert.Equal(UserStatus.InActive, (await context.Users.AsNoTracking().SingleAsync(u => u.Id == created.Value.Id)).Status);
+        Assert.True((await users.GetUserById(created.Value.Id)).Value.IsPasswordSet);
 
         Assert.True((await users.UpdateUserLeaves(new CreateUserLeaveRequest { UserId = johnId, StartDate = new DateTime(2026, 3, 2), EndDate = new DateTime(2026, 3, 5), Reason = "Away" })).IsSuccess);
         Assert.Equal(3, (await context.UserLeaves.SingleAsync(l => l.UserId == johnId)).NumberOfDays);
 
         Assert.True((await users.DeleteUser(johnId)).IsSuccess);
         Assert.Equal(ResultStatus.NotFound, (await users.GetUserById(johnId)).Status);
+        var byRole = (await users.GetUserByRoleId(roleId)).Value;
+        Assert.Equal(("+44", "555 0102", true), (byRole.CountryCode, byRole.PhoneNumber, byRole.IsPasswordSet));
     }
 
     [Fact]
@@ -97,7 +102,8 @@ public class UserTests(ProgramFixture program)
         var teams = Get<ITeamService>(scope);
         var context = Get<DatabaseContext>(scope);
         var tenantId = Get<ITenantProvider>(scope).GetCurrentTenantId();
-        var adminId = (await context.Users.SingleAsync(u => u.Email.Address == email)).Id;
+        var admin = await context.Users.SingleAsync(u => u.Email.Address == email);
+        var adminId = admin.Id;
         var modules = await context.AppModules.Where(m => m.TenantId == tenantId && m.IsMainModule).OrderBy(m => m.Index).Take(2).ToListAsync();
 
         Assert.True((await teams.CreateTeam(new CreateTeamRequest { TeamName = "North", UserIds = [adminId], ModuleIds = [modules[0].Id] })).IsSuccess);
@@ -107,7 +113,7 @@ public class UserTests(ProgramFixture program)
         Assert.True((await teams.UpdateTeam(new UpdateTeamRequest { Id = id, TeamName = "North East", UserIds = [adminId], ModuleIds = [modules[1].Id] })).IsSuccess);
         var page = await teams.GetTeams(new SearchPageRequest<TeamSearchOptions> { FilterBy = TeamSearchOptions.name, SearchTerm = "East" });
         var team = Assert.Single((List<TeamResponse>)page.Value.Data);
-        Assert.Equal(("North East", modules[1].Title), (team.Name, team.TeamModules.Single().ModuleName));
+        Assert.Equal(("North East", modules[1].Title, admin.FullName), (team.Name, team.TeamModules.Single().ModuleName, team.TeamUsers.Single().FullName));
         Assert.Equal(adminId, (await teams.GetTeamById(id)).Value.TeamUsers.Single().Id);
 
         Assert.True((await teams.DeleteTeam(id)).IsSuccess);

@@ -202,7 +202,7 @@ namespace cyrelor.Application.Services
                             .Select(x => new TeamUserDetails()
                             {
                                 Id = x.Id,
-                                FullName = x.Username.UniqueName,
+                                FullName = x.FullName,
 
                             }).ToArray(),
 

@@ -21,13 +21,13 @@ namespace cyrelor.Application.Services
             {
                 var search = request.MapToSearchPage<User, UserSearchOptions>();
 
-                // Only the email and role-name options narrow the set. Email matching lowercases
-                // both sides, so case is ignored. Role-name matching uses Contains as given. Every
-                // other option passes the query through unchanged.
+                // User-name, display-name and email matching lowercase both sides, so case is
+                // ignored. Role-name matching uses Contains as given. Every other option passes the
+                // query through unchanged.
                 Func<IQueryable<User>, IQueryable<User>> users = request.FilterBy switch
                 {
-                    UserSearchOptions.ByUserName => query => query,
-                    UserSearchOptions.ByDisplayName => query => query,
+                    UserSearchOptions.ByUserName => query => query.Where(x => x.Username.UniqueName.ToLower().Contains(request.SearchTerm.ToLower())),
+                    UserSearchOptions.ByDisplayName => query => query.Where(x => x.FullName.ToLower().Contains(request.SearchTerm.ToLower())),
                     UserSearchOptions.ByEmail => query => query.Where(x => x.Email.Address.ToLower().Contains(request.SearchTerm.ToLower())),
                     UserSearchOptions.ByRoleName => query => query.Where(x => x.Role.Name.Contains(request.SearchTerm)),
                     _ => query => query,

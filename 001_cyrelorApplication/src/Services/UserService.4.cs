@@ -67,7 +67,8 @@ public partial class UserService : IUserService, IAppService
                         .Select(ua => new AssignedModule { Id = ua.AppModule.Id, Name = ua.AppModule.Title })
                         .ToArray(),
                     user.CountryCode,
-                    PhoneNumber = user.PhoneNo
+                    PhoneNumber = user.PhoneNo,
+                    IsPasswordSet = !string.IsNullOrEmpty(user.HashedPassword)
                 })
                 .FirstOrDefaultAsync();
 
@@ -89,7 +90,7 @@ public partial class UserService : IUserService, IAppService
                     data.AssignedPayerTypes,
                     data.CountryCode,
                     data.PhoneNumber,
-                    false
+                    data.IsPasswordSet
                 )
             );
 

@@ -68,7 +68,10 @@ public partial class UserService : IUserService, IAppService
                                     {
                                         Id = ua.AppModule.Id,
                                         Name = ua.AppModule.Title
-                                    }).ToArray()
+                                    }).ToArray(),
+                    user.CountryCode,
+                    user.PhoneNo,
+                    IsPasswordSet = !string.IsNullOrEmpty(user.HashedPassword)
                 })
                 .FirstOrDefaultAsync();
 
@@ -88,7 +91,7 @@ public partial class UserService : IUserService, IAppService
                     query.CreatedAt,
                     (int)query.Status,
                     query.AssignedModules,
-                    query.AssignedPayerTypes, "", "", false
+                    query.AssignedPayerTypes, query.CountryCode, query.PhoneNo, query.IsPasswordSet
                     );
 
             return ApiResult.ResponseSuccess(response);
