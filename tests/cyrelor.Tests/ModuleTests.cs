@@ -35,18 +35,19 @@ public class ModuleTests(ProgramFixture program)
         Assert.Equal(["All Claims", "Workflows", "Rules"], subs.Take(3).Select(s => s.Title));
         Assert.Equal(ResultStatus.NotFound, (await modules.GetModules(Guid.NewGuid())).Status);
 
-        // Two items under Workflows, both granted to the admin's role, make Workflows expandable.
-        var workflows = subs.Single(s => s.Title == "Workflows").Id;
-        foreach (var title in new[] { "Open", "Closed" })
-            Assert.True((await modules.AddModule(new CreateAppModuleRequest { Title = title, ParentId = workflows, IsMainModule = false })).IsSuccess);
-        var items = await context.AppModules.Where(m => m.ParentId == workflows).ToListAsync();
+        // Two items under Workflows and one under Rules, all granted to the admin's role, make both expandable.
+        var (workflows, rules) = (subs.Single(s => s.Title == "Workflows").Id, subs.Single(s => s.Title == "Rules").Id);
+        foreach (var (title, parent) in new[] { ("Open", workflows), ("Closed", workflows), ("Payer rules", rules) })
+            Assert.True((await modules.AddModule(new CreateAppModuleRequest { Title = title, ParentId = parent, IsMainModule = false })).IsSuccess);
+        var items = await context.AppModules.Where(m => m.ParentId == workflows || m.ParentId == rules).ToListAsync();
         await Get<IPermissionService>(scope).SavePermissions(new PermissionsRequest
         {
-            permissions = items.Select(i => new PermissionVM { MainModuleId = main.Id, SubModuleId = workflows, SubModuleItemId = i.Id, RoleId = admin.RoleId!.Value }).ToList()
+            permissions = items.Select(i => new PermissionVM { MainModuleId = main.Id, SubModuleId = i.ParentId!.Value, SubModuleItemId = i.Id, RoleId = admin.RoleId!.Value }).ToList()
         });
         var tree = (await modules.GetCompleteSubModules(main.Id)).Value;
         Assert.Equal(10, tree.Count);
         Assert.Equal(["Open", "Closed"], tree.Single(t => t.SubModule.Title == "Workflows").SubModuleItems.Select(i => i.Title).Order().Reverse());
+        Assert.Equal(["Payer rules"], tree.Single(t => t.SubModule.Title == "Rules").SubModuleItems.Select(i => i.Title));
 
         var role = await Get<IRoleService>(scope).CreateRole(new CreateRoleRequest { Name = "Coder", AssignedModuleIds = [main.Id] });
         Assert.Equal([main.Id], (await modules.GetMainModulesByRoleId(role.Value.Id)).Value.Select(m => m.Id));

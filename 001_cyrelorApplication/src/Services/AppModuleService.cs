@@ -150,14 +150,6 @@ namespace cyrelor.Application.Services
                         // Children are matched by ParentId against the sub-module's Id, so a child
                         // appears only under its direct parent and never under deeper ancestors.
                         var childModules = modules.Where(m => m.ParentId == item.Id);
-                        // A sub-module with exactly one child is reported with an empty
-                        // SubModuleItems list, as if it had none. Two or more children are all
-                        // listed. Changing this changes what the client treats as an expandable
-                        // entry.
-                        if (childModules.Count() == 1)
-                        {
-                            childModules = null;
-                        }
                         var subModuleItems = new List<ModulesResponse>();
                         if (childModules != null)
                         {
