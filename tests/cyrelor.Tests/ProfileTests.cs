@@ -114,17 +114,20 @@ public class ProfileTests(ProgramFixture program)
     {
         await using var scope = program.Scope();
         var otps = Get<IOTPService>(scope);
+        var to = "";
         async Task<(Guid Id, string Code)> Send()
         {
-            var to = $"otp-{Guid.NewGuid():N}@cyrelor.test";
+            to = $"otp-{Guid.NewGuid():N}@cyrelor.test";
             var sent = await otps.SendOTP(new SendOTPRequest { Email = to, Channel = OTPChannels.Email, OTPFor = OTPFor.ProfileChangePassword });
             Assert.True(sent.IsSuccess, sent.Message);
             return (sent.Value.OTPId, Regex.Match((await SignIn.Mail(to, "Your One-Time Passcode")).HtmlBody, @"\d{6}").Value);
         }
-        VerifyOTPRequest Verify(Guid id, string code) => new() { OTPId = id, Code = code, Email = "otp@cyrelor.test", Channel = OTPChannels.Email, OTPFor = OTPFor.ProfileChangePassword };
+        VerifyOTPRequest Verify(Guid id, string code, string? email = null) => new() { OTPId = id, Code = code, Email = email ?? to, Channel = OTPChannels.Email, OTPFor = OTPFor.ProfileChangePassword };
 
         var (id, code) = await Send();
         var wrong = code == "000000" ? "111111" : "000000";
+        // The code is good only for the address it was sent to.
+        Assert.Equal(ResultStatus.NotFound, (await otps.VerifyOTP(Verify(id, code, "other@cyrelor.test"))).Status);
         Assert.Equal(ResultStatus.BadRequest, (await otps.VerifyOTP(Verify(id, wrong))).Status);
         var verified = await otps.VerifyOTP(Verify(id, code));
         Assert.Equal(("True", OTPChannels.Email), (verified.Value.Verified, verified.Value.Channel));

@@ -82,7 +82,7 @@ namespace cyrelor.Application.Services
                     return ApiResult.ResponseBadRequest(new ErrorList(request.ValidationResult.Errors));
                 }
 
-                var otp = await _context.OTP.Where(o => o.Id == request.OTPId && o.OTPFor == request.OTPFor && o.Channel == request.Channel)
+                var otp = await _context.OTP.Where(o => o.Id == request.OTPId && o.Email == request.Email && o.OTPFor == request.OTPFor && o.Channel == request.Channel)
                     .FirstOrDefaultAsync();
                 if (otp == null)
                     return ApiResult.ResponseNotFound("No OTP found! Please request a new one.");
