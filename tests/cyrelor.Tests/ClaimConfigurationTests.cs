@@ -1,5 +1,8 @@
+using System.Collections.Concurrent;
 using MediatR;
 using Microsoft.EntityFrameworkCore;
+using Microsoft.Extensions.Logging;
+using Microsoft.Extensions.Logging.Abstractions;
 using OfficeOpenXml;
 using cyrelor.Application.Interfaces;
 using cyrelor.Application.Responses.ClaimResponse;
@@ -54,6 +57,10 @@ public class ClaimConfigurationTests(ProgramFixture program)
         var db = Get<DatabaseContext>(scope);
         Assert.Equal(["200"], await db.Claims.Where(c => c.AppModuleId == ar.Module).Select(c => c.ChargeID).ToListAsync());
         Assert.Equal(ResultStatus.BadRequest, (await service.DeleteFileUploadHistoryAndAllClaims(january.Id, ar.Module)).Status);
+        // The claim left goes with its service lines, assignment and import record.
+        var deleted = await service.DeleteClaims(ar.Module);
+        Assert.True(deleted.IsSuccess, deleted.Message);
+        Assert.False(await db.Claims.AnyAsync(c => c.AppModuleId == ar.Module));
     }
 
     [Fact]
@@ -71,6 +78,7 @@ public class ClaimConfigurationTests(ProgramFixture program)
 
         var status = Rows<ClaimsStatusResponse>(await service.GetClaimsStatuses()).Single(s => s.Status == "Denied");
         Assert.Equal(["Appealed", "Denied"], Rows<ClaimsStatusResponse>(await service.GetClaimsStatusesByFilter(new() { FilterBy = ClaimsStatusesSearchOptions.Last3Months, SearchTerm = Today }, module, GetClaimStatusOrderBy.Name, false)).Select(s => s.Status));
+        Assert.Equal(["Denied"], Rows<ClaimsStatusResponse>(await service.GetClaimsStatusesByFilter(new() { FilterBy = ClaimsStatusesSearchOptions.StatusName, SearchTerm = "Den" }, module, GetClaimStatusOrderBy.Name, false)).Select(s => s.Status));
         Assert.True((await service.UpdateClaimsStatusName(status.Id, "Rejected")).IsSuccess);
         Assert.True((await service.UpdateClaimsStatusStatus(status.Id, ClaimsStatusStatusEnum.InActive)).IsSuccess);
         var read = (await service.GetClaimsStatusById(status.Id)).Value;
@@ -84,6 +92,7 @@ public class ClaimConfigurationTests(ProgramFixture program)
         Assert.True((await service.UpdateClaimsReasonStatus(reason.Id, ClaimsReasonStatusEnum.InActive)).IsSuccess);
         var readReason = (await service.GetClaimsReasonById(reason.Id)).Value;
         Assert.Equal(("Rejected reason", ClaimsReasonStatusEnum.InActive), (readReason.Reason, readReason.Status));
+        Assert.Equal(ClaimsReasonStatusEnum.InActive, Assert.Single(Rows<ClaimsReasonResponse>(await service.GetClaimsReasonsByFilter(new() { FilterBy = ClaimsReasonsSearchOptions.Name, SearchTerm = "Rejected" }, module, GetReasonOrderBy.Name))).Status);
         Assert.True((await service.DeleteClaimsReason(reason.Id)).IsSuccess);
         Assert.Equal(["Appealed reason"], (await service.GetClaimReasonsDdl(module)).Value.Select(r => r.Reason));
     }
@@ -100,6 +109,7 @@ public class ClaimConfigurationTests(ProgramFixture program)
 
         var steps = Rows<ResolutiveStepResponse>(await service.GetResolutiveStepsByFilter(new() { FilterBy = ResolutiveStepSearchOptions.Date, SearchTerm = Today }, module, GetResolutiveStepOrderBy.Step, false));
         Assert.Equal(["Call payer", "Send records"], steps.Select(s => s.Step));
+        Assert.Equal(["Send records"], Rows<ResolutiveStepResponse>(await service.GetResolutiveStepsByFilter(new() { FilterBy = ResolutiveStepSearchOptions.Step, SearchTerm = "Send" }, module, GetResolutiveStepOrderBy.Step, false)).Select(s => s.Step));
         Assert.True((await service.UpdateResolutiveStep(new() { Id = steps[0].Id, ResolutiveStep = "Call the payer" })).IsSuccess);
         Assert.Equal("Call the payer", (await service.GetResolutiveStepById(steps[0].Id)).Value.Step);
         Assert.True((await service.DeleteResolutiveStep(steps[1].Id)).IsSuccess);
@@ -132,6 +142,9 @@ public class ClaimConfigurationTests(ProgramFixture program)
         Assert.Equal("Rule added successfully!", added.Value);
         var rule = Assert.Single(Rows<ClaimConfigurationRuleDto>(await service.GetClaimConfigurationRules(new() { FilterBy = ClaimsRulesSearchOptions.PayerType, SearchTerm = "Comm" }, t.Module, SegregationRulesOrderBy.Rule)));
         Assert.Equal(("Clinic A", "Practice Name", "Clinic A"), (rule.Rule, rule.ClaimConfigurationRuleDetail.Single().FieldName, rule.ClaimConfigurationRuleDetail.Single().FieldValue));
+        var range = $"{DateTime.UtcNow.AddDays(-1):MM/dd/yyyy},{DateTime.UtcNow.AddDays(1):MM/dd/yyyy}";
+        Assert.Equal(rule.Id, Assert.Single(Rows<ClaimConfigurationRuleDto>(await service.GetClaimConfigurationRules(new() { FilterBy = ClaimsRulesSearchOptions.Date, SearchTerm = range }, t.Module, SegregationRulesOrderBy.Rule))).Id);
+        Assert.Equal(ResultStatus.NotFound, (await service.GetClaimConfigurationRules(new() { FilterBy = ClaimsRulesSearchOptions.Rules, SearchTerm = "Clinic B" }, t.Module, SegregationRulesOrderBy.Rule)).Status);
 
         var detail = rule.ClaimConfigurationRuleDetail.Single();
         Assert.True((await service.UpdateClaimConfigurationRule(new() { Id = rule.Id, Rule = "Clinic B",
@@ -181,17 +194,34 @@ public class ClaimConfigurationTests(ProgramFixture program)
         var t = await ClaimTests.MakeTenant(program, "0", "0");
         await using var scope = program.Scope(t.Claims);
         var service = Get<IClaimService>(scope);
-        Assert.True((await service.AddPayerType(new() { Type = "Auto", ModuleId = t.Module })).IsSuccess);
+        // Each new payer type's sub-module gets the admin's permissions once, and nothing fails on the way.
+        var log = new RepositoryLog();
+        Get<ILoggerFactory>(scope).AddProvider(log);
+        foreach (var type in new[] { "Auto", "Medicaid" })
+            Assert.True((await service.AddPayerType(new() { Type = type, ModuleId = t.Module })).IsSuccess);
+        var db = Get<DatabaseContext>(scope);
+        Assert.Equal([1, 1], await db.AppModules.Where(m => m.ParentModule!.ParentId == t.Module && m.PayerTypeId != null).Select(m => db.Permissions.Count(p => p.AppModuleId == m.Id)).ToListAsync());
+        Assert.Empty(log.Messages);
         var auto = (await service.GetPayerTypes(t.Module)).Value.Single(p => p.Value == "Auto").Id;
         Assert.Equal(auto, Assert.Single(Rows<PayerTypeResponse>(await service.GetFilteredPayerTypes(new() { FilterBy = PayerTypeSearchOptions.BySubject, SearchTerm = "Au" }, t.Module, PayerTypeOrderBy.PayerType))).Id);
         Assert.True((await service.UpdatePayerType(new() { Id = auto, Type = "Auto Insurance" })).IsSuccess);
-        Assert.Equal(["Auto Insurance", "Commercial"], (await service.GetPayerTypes(t.Module)).Value.Select(p => p.Value).Order());
+        Assert.Equal(["Auto Insurance", "Commercial", "Medicaid"], (await service.GetPayerTypes(t.Module)).Value.Select(p => p.Value).Order());
 
         Assert.True((await service.AssignPayerTypesToClaims(new() { ClaimIds = t.Rows.Select(c => c.Id).ToList(), PayerTypeId = auto, AppModuleId = t.Module })).IsSuccess);
-        var db = Get<DatabaseContext>(scope);
         Assert.All(await db.Claims.Where(c => c.AppModuleId == t.Module).ToListAsync(), c => Assert.Equal(("Auto Insurance", auto), (c.PayerType, c.PayerTypeId!.Value)));
         Assert.True((await service.DeletePayerType(auto)).IsSuccess);
-        Assert.Equal(["Commercial"], (await service.GetPayerTypes(t.Module)).Value.Select(p => p.Value));
+        Assert.Equal(["Commercial", "Medicaid"], (await service.GetPayerTypes(t.Module)).Value.Select(p => p.Value).Order());
+    }
+
+    /// <summary>What ClaimRepository logs once this is added to the program's logger factory.</summary>
+    private sealed class RepositoryLog : ILoggerProvider, ILogger
+    {
+        public readonly ConcurrentQueue<string> Messages = new();
+        public ILogger CreateLogger(string category) => category.EndsWith(".ClaimRepository") ? this : NullLogger.Instance;
+        public void Log<TState>(LogLevel level, EventId id, TState state, Exception? exception, Func<TState, Exception?, string> format) => Messages.Enqueue(format(state, exception));
+        public bool IsEnabled(LogLevel level) => true;
+        public IDisposable? BeginScope<TState>(TState state) where TState : notnull => null;
+        public void Dispose() { }
     }
 
     [Fact]

@@ -199,6 +199,8 @@ public class ClaimTests(ProgramFixture program)
         var notes = (IEnumerable<ClaimNotesResponse>)(await service.GetClaimNotes(new(), claim.Id)).Value.Data;
         Assert.Equal(["Payer will reprocess", "Called the payer"], notes.Select(n => n.Note));
         Assert.All(notes, n => Assert.StartsWith("Org ", n.createdBy));
+        Assert.Equal(["Called the payer", "Payer will reprocess"], ((IEnumerable<ClaimNotesResponse>)(await service.GetClaimNotes(new() { FilterBy = ClaimNotesSearchOptions.EarlierOnTop }, claim.Id)).Value.Data).Select(n => n.Note));
+        Assert.Equal("Called the payer", Assert.Single((IEnumerable<ClaimNotesResponse>)(await service.GetClaimNotes(new() { FilterBy = ClaimNotesSearchOptions.Notes, SearchTerm = "Called" }, claim.Id)).Value.Data).Note);
 
         var alert = await service.AddClaimFollowUpAlert(new() { ClaimId = claim.Id, FollowUpAlertDays = 3, FollowUpDate = DateTime.UtcNow.AddDays(3), FollowUpUserId = t.Admin, NoteDetail = "Check the reprocessing" });
         Assert.True(alert.IsSuccess, alert.Message);

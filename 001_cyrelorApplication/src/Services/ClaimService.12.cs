@@ -42,7 +42,7 @@ public partial class ClaimService : IClaimService, IAppService
             CreatedById = userInfo.Id
         };
 
-        int res = await _claimRepository.AddFieldValue(newEntry, request.ModuleId!.Value, request.IsAddingPayerTypeValue, getUser.RoleId);
+        int res = await _claimRepository.AddFieldValue(newEntry, request.ModuleId!.Value, request.IsAddingPayerTypeValue, getUser.RoleId, new List<Guid>());
 
         string message = string.Empty;
         if (res == 0)

@@ -31,11 +31,13 @@ public partial class ClaimService : IClaimService, IAppService
         {
             var searchRequest = request.MapToSearchPage<Note, ClaimNotesSearchOptions>();
 
-            // Maps FilterBy to an ordering for the note query; None and any unknown value leave
-            // the query unordered.
+            // Maps FilterBy to a search or an ordering for the note query; None and any unknown
+            // value leave the query unordered.
             Func<IQueryable<Note>, IQueryable<Note>> sorter = request.FilterBy switch
             {
                 ClaimNotesSearchOptions.None => q => q,
+
+                ClaimNotesSearchOptions.Notes => q => q.Where(x => x.NoteDetail.Contains(request.SearchTerm)),
 
                 ClaimNotesSearchOptions.LatesOnTop => q =>
                     q.OrderByDescending(x => x.CreatedAt),
@@ -91,9 +93,10 @@ public partial class ClaimService : IClaimService, IAppService
             // 🔹 Map Response
             var noteResponses = new List<ClaimNotesResponse>();
 
-            // Re-sorts only the current page, newest first, whatever FilterBy asked for; the
-            // database order chosen by the sorter only decides which notes land on this page.
-            notesList = notesList.OrderByDescending(p => p.CreatedAt).ToList();
+            // Re-sorts only the current page, newest first, unless FilterBy asked for the earliest on
+            // top; the database order chosen by the sorter decides which notes land on this page.
+            if (request.FilterBy != ClaimNotesSearchOptions.EarlierOnTop)
+                notesList = notesList.OrderByDescending(p => p.CreatedAt).ToList();
 
             foreach (var item in notesList)
             {

@@ -127,6 +127,7 @@ public partial class ClaimService : IClaimService, IAppService
                     Reason = item.Name,
                     CreatedById = item.CreatedById,
                     CreatedByName = item.CreatedBy != null ? item.CreatedBy.Username.UniqueName : string.Empty,
+                    Status = item.isActive,
                     UpdateBy = item.UpdateById,
                     CreatedAt = item.CreatedAt,
                     UpdatedAt = item.UpdatedAt,

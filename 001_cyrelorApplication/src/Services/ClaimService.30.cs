@@ -69,6 +69,7 @@ namespace cyrelor.Application.Services
                 // row. UpdatedStatuses and unknown options pass the query through unchanged.
                 Func<IQueryable<ClaimConfigurationStatus>, IQueryable<ClaimConfigurationStatus>> includes = request.FilterBy switch
                 {
+                    ClaimsStatusesSearchOptions.StatusName => q => q.Where(status => status.Name.Contains(request.SearchTerm)),
                     ClaimsStatusesSearchOptions.MostRecentlyCreated => q => q.Where(status => status.CreatedAt >= StartDate && status.CreatedAt <= EndDate),
                     ClaimsStatusesSearchOptions.Last3Months => q => q.Where(status => status.CreatedAt >= StartDate && status.CreatedAt <= EndDate),
                     ClaimsStatusesSearchOptions.UpdatedStatuses => q => q,

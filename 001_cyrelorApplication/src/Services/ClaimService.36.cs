@@ -49,7 +49,7 @@ public partial class ClaimService : IClaimService, IAppService
             // entries up to, but not at, midnight starting 11 March.
             Func<IQueryable<ResolutiveStep>, IQueryable<ResolutiveStep>> dateFilter = request.FilterBy switch
             {
-                ResolutiveStepSearchOptions.Step => q => q,
+                ResolutiveStepSearchOptions.Step => q => q.Where(r => r.Step.Contains(request.SearchTerm)),
                 ResolutiveStepSearchOptions.Date => q => q.Where(r => r.CreatedAt >= StartDate && r.CreatedAt < EndDate.AddDays(1)),
                 ResolutiveStepSearchOptions.By => q => q,
                 _ => q => q

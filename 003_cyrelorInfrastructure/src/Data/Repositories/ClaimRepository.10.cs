@@ -43,12 +43,12 @@ namespace cyrelor.Infrastructure.Data.Repositories
 				(startDate, endDate) = cyrelor.Shared.Abstractions.IAppService.ParseDateRange(request.SearchTerm);
 			}
 			// The filter is built before the base query and applied through ApplyDynamicFilter;
-			// Rules and unknown options leave the set unfiltered.
+			// unknown options leave the set unfiltered.
 			Func<IQueryable<ClaimConfigurationRule>, IQueryable<ClaimConfigurationRule>> query = request.FilterBy switch
 			{
-				ClaimsRulesSearchOptions.Rules => (IQueryable<ClaimConfigurationRule> q) => q,
+				ClaimsRulesSearchOptions.Rules => (IQueryable<ClaimConfigurationRule> q) => q.Where(cf => cf.Rule.Contains(request.SearchTerm)),
 				ClaimsRulesSearchOptions.CreatedBy => (IQueryable<ClaimConfigurationRule> q) => q.Where(cf => cf.CreatedBy.Username.UniqueName.Contains(request.SearchTerm)),
-				ClaimsRulesSearchOptions.Date => (IQueryable<ClaimConfigurationRule> q) => q.Where(cf => startDate.Date >= cf.CreatedAt.Date && endDate.Date <= cf.CreatedAt.Date),
+				ClaimsRulesSearchOptions.Date => (IQueryable<ClaimConfigurationRule> q) => q.Where(cf => cf.CreatedAt.Date >= startDate.Date && cf.CreatedAt.Date <= endDate.Date),
 				ClaimsRulesSearchOptions.PayerType => (IQueryable<ClaimConfigurationRule> q) => q.Where(cf => _dbContext.ClaimConfigurationRuleFieldValues.Any(p => p.Id == cf.PayerTypeId && p.FieldValue.Contains((request.SearchTerm!)))),
 				_ => (IQueryable<ClaimConfigurationRule> q) => q
 			};

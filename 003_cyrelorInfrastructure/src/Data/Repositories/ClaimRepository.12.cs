@@ -74,6 +74,16 @@ namespace cyrelor.Infrastructure.Data.Repositories
             var claim = await _dbContext.Claims.FilterByTenant(_tenantProvider).Where(c => c.Id == id).FirstOrDefaultAsync();
             if (claim != null)
             {
+                // Its dependents go first, as DeleteFileUploadHistoryAndAllClaims removes them.
+                _dbContext.Notes.RemoveRange(_dbContext.Notes.Where(p => p.ClaimId == id));
+                _dbContext.ServiceLines.RemoveRange(_dbContext.ServiceLines.Where(p => p.ClaimId == id));
+                _dbContext.ClaimAssignments.RemoveRange(_dbContext.ClaimAssignments.Where(p => p.ClaimId == id));
+                _dbContext.Remarks.RemoveRange(_dbContext.Remarks.Where(p => p.ClaimId == id));
+                _dbContext.UserCompletedClaims.RemoveRange(_dbContext.UserCompletedClaims.Where(p => p.ClaimId == id));
+                _dbContext.ClaimFollowUpAssignments.RemoveRange(_dbContext.ClaimFollowUpAssignments.Where(p => p.ClaimId == id));
+                _dbContext.ClaimDocuments.RemoveRange(_dbContext.ClaimDocuments.Where(p => p.ClaimId == id));
+                _dbContext.ClaimTransferHistory.RemoveRange(_dbContext.ClaimTransferHistory.Where(p => p.ClaimId == id));
+                _dbContext.ImportedClaims.RemoveRange(_dbContext.ImportedClaims.Where(p => p.ImportedClaimId == id));
                 _dbContext.Claims.Remove(claim);
                 await _dbContext.SaveChangesAsync();
             }

@@ -109,9 +109,8 @@ public partial class ClaimRepository : IClaimRepository
                     var adminRoleId = _context.Roles.FilterByTenant(_currentTenantService).Where(r => r.Name == "Admin")?.Select(r => r.Id).FirstOrDefault();
 
                     List<Permission> permissionList = new List<Permission>();
-                    // Gives the admin role full rights on every payer-type module of the tenant,
-                    // not only the new one. With 3 such modules this adds 3 rows.
-                    foreach (var id in list.Where(id => id.PayerTypeId != null))
+                    // Gives the admin role full rights on the new payer-type module.
+                    foreach (var id in list.Where(id => id.Id == module.Id))
                     {
                         //if user add a new payer type then assign root , parents and payers type permission to admin
                         permissionList.Add(new Permission()
