@@ -1,4 +1,5 @@
 using MediatR;
+using Microsoft.AspNetCore.Http;
 using Microsoft.EntityFrameworkCore;
 using Microsoft.Extensions.DependencyInjection;
 using cyrelor.Application.Command;
@@ -89,6 +90,13 @@ public class ImportTests(ProgramFixture program)
         // Any other extension: the parser refuses it and nothing is found to import.
         var refused = await Get<ISender>(scope).Send(Import("ar.txt"));
         Assert.Equal((ResultStatus.NotFound, "No valid records found."), (refused.Status, refused.Message));
+    }
+
+    /// <summary>A .csv holding these rows, the first being the headers.</summary>
+    internal static IFormFile Csv(string name, params object[][] rows)
+    {
+        var bytes = System.Text.Encoding.UTF8.GetBytes(string.Join("\r\n", rows.Select(r => string.Join(",", r))));
+        return new FormFile(new MemoryStream(bytes), 0, bytes.Length, "file", name) { Headers = new HeaderDictionary(), ContentType = "text/csv" };
     }
 
     [Fact]

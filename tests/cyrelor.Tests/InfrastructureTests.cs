@@ -95,12 +95,15 @@ public class InfrastructureTests(ProgramFixture program)
         context.ClaimConfigurationRules.Add(rule);
         await context.SaveChangesAsync();
 
-        var workbook = FeeScheduleTests.Workbook("ar.xlsx",
+        object[][] rows =
+        [
             ["Charge ID", "Practice Name", "Payer Type", "Charge Amount", "Insurance Balance", "Procedure Code"],
             ["100", "Clinic A", "Commercial", "$10.00", "5", "99213"],
             ["100", "Clinic A", "Commercial", "$20.00", "7", "99214"],
             ["", "", "", "", "", ""],
-            ["200", "Clinic B", "Medicare", "$40.00", "0", "99215"]);
+            ["200", "Clinic B", "Medicare", "$40.00", "0", "99215"]
+        ];
+        var workbook = FeeScheduleTests.Workbook("ar.xlsx", rows);
         var parser = scope.ServiceProvider.GetRequiredService<IFileParserService>();
 
         var records = await parser.ProcessFileAsync(workbook.OpenReadStream(), ".xlsx", Guid.Empty, admin, module.Id, [], null!);
@@ -110,8 +113,12 @@ public class InfrastructureTests(ProgramFixture program)
         Assert.Equal([30m, 12m, 2], [first.ChargeAmount, first.InsuranceBalance, first.ServiceLines.Count]);
         Assert.Equal((rule.Id, commercial.Id), (first.RuleID, first.PayerTypeId));
         Assert.Equal((Guid.Empty, (Guid?)null), (records.Claims.Single(c => c.ChargeID == "200").RuleID, records.Claims.Single(c => c.ChargeID == "200").PayerTypeId));
-        // The CSV parser is a placeholder: it reads nothing and gives an empty record set.
-        Assert.Empty((await parser.ProcessFileAsync(new MemoryStream("Charge ID\n100\n"u8.ToArray()), ".csv", Guid.Empty, admin, module.Id, [], null!)).Claims);
+        // The same rows as .csv give the same claims, and the same MER snapshots (all but ids and times).
+        var csv = ImportTests.Csv("ar.csv", rows);
+        static string Json(object records) => System.Text.RegularExpressions.Regex.Replace(System.Text.Json.JsonSerializer.Serialize(records), "\"(Id|CreatedAt)\":\"[^\"]*\"", "");
+        Assert.Equal(Json(records), Json(await parser.ProcessFileAsync(csv.OpenReadStream(), ".csv", Guid.Empty, admin, module.Id, [], null!)));
+        Assert.Equal(Json(await parser.ProcessFileForMERAsync(workbook.OpenReadStream(), ".xlsx", Guid.Empty, admin, module.Id)),
+            Json((await parser.ProcessFileForMERAsync(csv.OpenReadStream(), ".csv", Guid.Empty, admin, module.Id))!));
         await Assert.ThrowsAsync<NotSupportedException>(() => parser.ProcessFileAsync(Stream.Null, ".XLSX", Guid.Empty, admin, module.Id, [], null!));
     }
 

@@ -31,12 +31,21 @@ namespace cyrelor.Infrastructure.FileParsers
             _tenantProvider = tenantProvider;
         }
         /// <summary>
-        /// Reads only the first worksheet. Row 1 holds the headers and data starts at row 2. A
-        /// row-level failure is logged and only that row is dropped. Failures outside the row loop
-        /// are logged and rethrown. An empty payerTypeIdList, or a null or empty
-        /// unIdentifiedClaimIdList, turns that filter off.
+        /// Reads only the first worksheet.
         /// </summary>
         public async Task<InsuranceARRecords> ParseAsync(Stream stream, Guid ruleID, User currentUser, Guid appModuleId, ICollection<Guid> payerTypeIdList, ICollection<string> unIdentifiedClaimIdList)
+        {
+            using var excelPackage = new ExcelPackage(stream);
+            return await ParseAsync(excelPackage.Workbook.Worksheets[0], ruleID, currentUser, appModuleId, payerTypeIdList, unIdentifiedClaimIdList); // Assuming the Excel file has a single worksheet
+        }
+
+        /// <summary>
+        /// Reads the given worksheet (CsvParser hands one holding a .csv). Row 1 holds the headers
+        /// and data starts at row 2. A row-level failure is logged and only that row is dropped.
+        /// Failures outside the row loop are logged and rethrown. An empty payerTypeIdList, or a
+        /// null or empty unIdentifiedClaimIdList, turns that filter off.
+        /// </summary>
+        public async Task<InsuranceARRecords> ParseAsync(ExcelWorksheet worksheet, Guid ruleID, User currentUser, Guid appModuleId, ICollection<Guid> payerTypeIdList, ICollection<string> unIdentifiedClaimIdList)
         {
             try
             {
@@ -59,8 +68,6 @@ namespace cyrelor.Infrastructure.FileParsers
                 var insuranceAR = new InsuranceARRecords();
                 string practiceDivision = string.Empty;
                 var arModelList = new Dictionary<string, List<ARModel>>();
-                using var excelPackage = new ExcelPackage(stream);
-                var worksheet = excelPackage.Workbook.Worksheets[0]; // Assuming the Excel file has a single worksheet
 
                 // EPPlus leaves Dimension null on a sheet with no cells. In that case this throws
                 // and the outer catch rethrows.
@@ -454,6 +461,12 @@ namespace cyrelor.Infrastructure.FileParsers
         /// </summary>
         public async Task<InsuranceARRecordsForMER> ParseForMERAsync(Stream stream, Guid ruleID, User currentUser, Guid appModuleId)
         {
+            using var excelPackage = new ExcelPackage(stream);
+            return await ParseForMERAsync(excelPackage.Workbook.Worksheets[0], ruleID, currentUser, appModuleId); // Assuming the Excel file has a single worksheet
+        }
+
+        public async Task<InsuranceARRecordsForMER> ParseForMERAsync(ExcelWorksheet worksheet, Guid ruleID, User currentUser, Guid appModuleId)
+        {
             try
             {
                 #region Get Rules  
@@ -471,8 +484,6 @@ namespace cyrelor.Infrastructure.FileParsers
                 var payerType = string.Empty;
                 var practiceDivision = string.Empty;
                 var arModelList = new Dictionary<string, List<ARModel>>();
-                using var excelPackage = new ExcelPackage(stream);
-                var worksheet = excelPackage.Workbook.Worksheets[0]; // Assuming the Excel file has a single worksheet
 
                 var rowCount = worksheet.Dimension.Rows;
                 var colCount = worksheet.Dimension.Columns;

@@ -1,3 +1,4 @@
+using OfficeOpenXml;
 using cyrelor.Domain.Entities.ClaimAggregate;
 using cyrelor.Domain.Entities.UserAggregate;
 using cyrelor.Shared.Abstractions;
@@ -14,4 +15,13 @@ public interface IExcelParser : IAppService
         ICollection<Guid> payerTypeIdList, ICollection<string>? unIdentifiedClaimIdList);
     
     Task<InsuranceARRecordsForMER> ParseForMERAsync(Stream stream, Guid ruleID, User currentUser, Guid appModuleId);
+
+    /// <summary>
+    /// The same two parses over rows already read into a worksheet, headers in row 1 (CsvParser
+    /// reads a .csv into one).
+    /// </summary>
+    Task<InsuranceARRecords> ParseAsync(ExcelWorksheet worksheet, Guid ruleId, User currentUser, Guid appModuleId,
+        ICollection<Guid> payerTypeIdList, ICollection<string>? unIdentifiedClaimIdList);
+
+    Task<InsuranceARRecordsForMER> ParseForMERAsync(ExcelWorksheet worksheet, Guid ruleID, User currentUser, Guid appModuleId);
 }

@@ -22,15 +22,14 @@ public class FileParserService : IFileParserService, IAppService
     public async Task<InsuranceARRecords> ProcessFileAsync(Stream fileStream, string fileExtension, Guid ruleId, User currentUser, Guid appModuleId, ICollection<Guid> payerTypeIdList, ICollection<string> unIdentifiedClaimIdList)
     {
         // The extension is matched exactly, including the leading dot and letter case, so ".XLSX"
-        // or "xlsx" throws NotSupportedException. Only the spreadsheet reader receives the user,
-        // module and claim-list arguments.
+        // or "xlsx" throws NotSupportedException.
         return fileExtension switch
         {
             ".xlsx" or ".xls" =>
                 await _excelParser.ParseAsync(fileStream, ruleId, currentUser, appModuleId, payerTypeIdList, unIdentifiedClaimIdList),
 
             ".csv" =>
-                await _csvParser.ParseAsync(fileStream, ruleId),
+                await _csvParser.ParseAsync(fileStream, ruleId, currentUser, appModuleId, payerTypeIdList, unIdentifiedClaimIdList),
 
             _ => throw new NotSupportedException("Unsupported file format")
         };
@@ -48,7 +47,7 @@ public class FileParserService : IFileParserService, IAppService
                 await _excelParser.ParseForMERAsync(fileStream, ruleId, currentUser, appModuleId),
 
             ".csv" =>
-                await _csvParser.ParseForMERAsync(fileStream, ruleId),
+                await _csvParser.ParseForMERAsync(fileStream, ruleId, currentUser, appModuleId),
 
             _ => throw new NotSupportedException("Unsupported file format")
         };
