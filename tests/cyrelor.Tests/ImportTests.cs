@@ -100,6 +100,31 @@ public class ImportTests(ProgramFixture program)
     }
 
     [Fact]
+    public async Task An_import_routes_by_every_rule_of_the_module()
+    {
+        var (claims, _) = await SignIn.NewTenant(program);
+        await using var scope = program.Scope(claims);
+        var db = Get<DatabaseContext>(scope);
+        var ar = await MakeAr(scope, claims);
+        var practice = ar.Rule.ClaimConfigurationRuleDetail.Single().ClaimConfigurationRuleFieldId;
+        // Ten rules more than "Clinic A", each routing its own clinic: eleven in all.
+        for (var n = 1; n <= 10; n++)
+        {
+            var clinic = new ClaimConfigurationRuleFieldValue { Id = Guid.NewGuid(), FieldId = practice, FieldValue = $"Clinic {n}", ModuleId = ar.Module };
+            var rule = new ClaimConfigurationRule { Rule = $"Clinic {n}", AppModuleId = ar.Module, CreatedById = ar.Admin.Id };
+            rule.ClaimConfigurationRuleDetail.Add(new() { ClaimConfigurationRuleFieldId = practice, ClaimConfigurationRuleFieldValueId = clinic.Id, Operation = "==", LogicalOperator = "" });
+            db.AddRange(clinic, rule);
+        }
+        await db.SaveChangesAsync();
+
+        var import = await Get<ISender>(scope).Send(ar.Import("ar.xlsx", Enumerable.Range(0, 11)
+            .Select(n => new object[] { $"{100 + n}", $"{500 + n}", n == 0 ? "Clinic A" : $"Clinic {n}", "Commercial", "Jane Roe", "$10.00", "0" }).ToArray()));
+
+        Assert.True(import.IsSuccess, import.Message);
+        Assert.Equal(11, import.Value.TotalImportedClaims);
+    }
+
+    [Fact]
     public async Task Each_sample_file_downloads_through_its_signed_url()
     {
         var (claims, _) = await SignIn.NewTenant(program);

@@ -29,9 +29,9 @@ namespace cyrelor.Infrastructure.Data.Repositories
 	Guid? appModuleId = null,
 	Guid? ruleId = null)
 		{
-			// A null request becomes a default request, so the method pages with its defaults
-			// rather than failing.
-			request ??= new SearchPageRequest<ClaimsRulesSearchOptions>();
+			// A null request lists every matching rule on one page, so an import sees all the rules
+			// of its module.
+			request ??= new SearchPageRequest<ClaimsRulesSearchOptions> { PageSize = int.MaxValue };
 			var source = request.MapToSearchPage<ClaimConfigurationRule, ClaimsRulesSearchOptions>();
 
 			// The full range is only replaced when filtering by Date, so other filters never
