@@ -292,9 +292,9 @@ namespace cyrelor.Infrastructure.FileParsers
             {
                 try
                 {
-                    // ChargeAmount is still text here, so this ordering is by string. For example,
-                    // "900" sorts above "1000", and the "900" row becomes the representative.
-                    var claim = dict.Value.OrderByDescending(p => p.ChargeAmount).FirstOrDefault();
+                    // The line with the largest charge amount (by value; the amount is still text
+                    // here) is the representative.
+                    var claim = dict.Value.OrderByDescending(p => p.ChargeAmount.ToDecimal()).FirstOrDefault();
                     // Fields that are not summed (for example PatientResponsibility, WriteOff,
                     // Units and dates) are taken from the representative row alone.
                     Claim claimSnapshot = new Claim
@@ -663,9 +663,9 @@ namespace cyrelor.Infrastructure.FileParsers
             {
                 try
                 {
-                    // The representative row is chosen by string order of ChargeAmount, as in
+                    // The representative row is the one with the largest ChargeAmount value, as in
                     // SetClaimObject.
-                    var claim = dict.Value.OrderByDescending(p => p.ChargeAmount).FirstOrDefault();
+                    var claim = dict.Value.OrderByDescending(p => p.ChargeAmount.ToDecimal()).FirstOrDefault();
                     ClaimSnapshotForMER claimSnapshot = new()
                     {
                         AccountType = claim.AccountType,
