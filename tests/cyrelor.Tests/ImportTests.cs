@@ -3,6 +3,8 @@ using Microsoft.AspNetCore.Http;
 using Microsoft.EntityFrameworkCore;
 using Microsoft.Extensions.DependencyInjection;
 using cyrelor.Application.Command;
+using cyrelor.Application.Interfaces;
+using cyrelor.Application.Responses.ClaimResponse;
 using cyrelor.Domain.Entities.Admin;
 using cyrelor.Domain.Entities.BackgroundJob;
 using cyrelor.Domain.Entities.ClaimAggregate;
@@ -97,6 +99,28 @@ public class ImportTests(ProgramFixture program)
     {
         var bytes = System.Text.Encoding.UTF8.GetBytes(string.Join("\r\n", rows.Select(r => string.Join(",", r))));
         return new FormFile(new MemoryStream(bytes), 0, bytes.Length, "file", name) { Headers = new HeaderDictionary(), ContentType = "text/csv" };
+    }
+
+    [Fact]
+    public async Task A_csv_imports_each_claim_described_by_its_largest_line_and_listed_in_the_tab_of_its_claim_type()
+    {
+        var (claims, _) = await SignIn.NewTenant(program);
+        await using var scope = program.Scope(claims);
+        var ar = await MakeAr(scope, claims);
+
+        var import = await Get<ISender>(scope).Send(new ImportInsuranceARFileCommand { AppModuleId = ar.Module, PayerTyeIdList = [ar.Commercial.Id],
+            File = Csv("ar.csv", ["Charge ID", "Primary Claim ID", "Practice Name", "Payer Type", "Charge Amount", "Procedure Code", "Units", "Claim Type"],
+                ["100", "501", "Clinic A", "Commercial", "$150.00", "99213", "2", "0"],
+                ["100", "501", "Clinic A", "Commercial", "$90.50", "97110", "1", "0"]) });
+
+        Assert.True(import.IsSuccess, import.Message);
+        var saved = await Get<DatabaseContext>(scope).Claims.SingleAsync(c => c.AppModuleId == ar.Module);
+        // The larger line (150.00, though "90.50" sorts above it as text) gives the code and units.
+        Assert.Equal((240.50m, "99213", 2, "0"), (saved.ChargeAmount, saved.ProcedureCode, saved.Units, saved.ClaimType));
+        // Claim type 0 is commercial.
+        var tab = await Get<IClaimService>(scope).GetCommercialClaimsByFilter(CommercialStatusEnum.Assigned, new());
+        Assert.True(tab.IsSuccess, tab.Message);
+        Assert.Equal(501, Assert.Single(((CommercialClaimsResponse)tab.Value.Data).Claims).ClaimID);
     }
 
     [Fact]
