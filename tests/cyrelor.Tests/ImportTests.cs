@@ -1,12 +1,16 @@
 using MediatR;
+using Microsoft.AspNetCore.Http;
 using Microsoft.EntityFrameworkCore;
 using Microsoft.Extensions.DependencyInjection;
 using cyrelor.Application.Command;
+using cyrelor.Application.Interfaces;
+using cyrelor.Application.Responses.ClaimResponse;
 using cyrelor.Domain.Entities.Admin;
 using cyrelor.Domain.Entities.BackgroundJob;
 using cyrelor.Domain.Entities.ClaimAggregate;
 using cyrelor.Domain.Entities.RolePermissionAggregate;
 using cyrelor.Domain.Entities.UserAggregate;
+using cyrelor.Domain.Interfaces;
 using cyrelor.Infrastructure.CloudStorage;
 using cyrelor.Infrastructure.Data.Context;
 using cyrelor.Infrastructure.Security.CurrentUserExtract;
@@ -89,6 +93,72 @@ public class ImportTests(ProgramFixture program)
         // Any other extension: the parser refuses it and nothing is found to import.
         var refused = await Get<ISender>(scope).Send(Import("ar.txt"));
         Assert.Equal((ResultStatus.NotFound, "No valid records found."), (refused.Status, refused.Message));
+    }
+
+    /// <summary>A .csv holding these rows, the first being the headers.</summary>
+    internal static IFormFile Csv(string name, params object[][] rows)
+    {
+        var bytes = System.Text.Encoding.UTF8.GetBytes(string.Join("\r\n", rows.Select(r => string.Join(",", r))));
+        return new FormFile(new MemoryStream(bytes), 0, bytes.Length, "file", name) { Headers = new HeaderDictionary(), ContentType = "text/csv" };
+    }
+
+    [Fact]
+    public async Task A_csv_imports_each_claim_described_by_its_largest_line_and_listed_in_the_tab_of_its_claim_type()
+    {
+        var (claims, _) = await SignIn.NewTenant(program);
+        await using var scope = program.Scope(claims);
+        var ar = await MakeAr(scope, claims);
+
+        object[][] rows =
+        [
+            ["Charge ID", "Primary Claim ID", "Practice Name", "Payer Type", "Charge Amount", "Procedure Code", "Units", "Claim Type"],
+            ["100", "501", "Clinic A", "Commercial", "$150.00", "99213", "2", "0"],
+            ["100", "501", "Clinic A", "Commercial", "$90.50", "97110", "1", "0"],
+            ["200", "502", "Clinic B", "Medicare", "$40.00", "99215", "1", "4"]
+        ];
+        // The same rows as .csv and as .xlsx give the same claims and MER snapshots (all but ids and times).
+        var parser = Get<IFileParserService>(scope);
+        static string Json(object records) => System.Text.RegularExpressions.Regex.Replace(System.Text.Json.JsonSerializer.Serialize(records), "\"(Id|CreatedAt)\":\"[^\"]*\"", "");
+        Assert.Equal(Json(await parser.ProcessFileAsync(Workbook("ar.xlsx", rows).OpenReadStream(), ".xlsx", Guid.Empty, ar.Admin, ar.Module, [], null!)),
+            Json(await parser.ProcessFileAsync(Csv("ar.csv", rows).OpenReadStream(), ".csv", Guid.Empty, ar.Admin, ar.Module, [], null!)));
+        Assert.Equal(Json(await parser.ProcessFileForMERAsync(Workbook("ar.xlsx", rows).OpenReadStream(), ".xlsx", Guid.Empty, ar.Admin, ar.Module)),
+            Json((await parser.ProcessFileForMERAsync(Csv("ar.csv", rows).OpenReadStream(), ".csv", Guid.Empty, ar.Admin, ar.Module))!));
+
+        var import = await Get<ISender>(scope).Send(new ImportInsuranceARFileCommand { AppModuleId = ar.Module, PayerTyeIdList = [ar.Commercial.Id], File = Csv("ar.csv", rows) });
+
+        Assert.True(import.IsSuccess, import.Message);
+        var saved = await Get<DatabaseContext>(scope).Claims.SingleAsync(c => c.AppModuleId == ar.Module);
+        // The larger line (150.00, though "90.50" sorts above it as text) gives the code and units.
+        Assert.Equal((240.50m, "99213", 2, "0"), (saved.ChargeAmount, saved.ProcedureCode, saved.Units, saved.ClaimType));
+        // Claim type 0 is commercial.
+        var tab = await Get<IClaimService>(scope).GetCommercialClaimsByFilter(CommercialStatusEnum.Assigned, new());
+        Assert.True(tab.IsSuccess, tab.Message);
+        Assert.Equal(501, Assert.Single(((CommercialClaimsResponse)tab.Value.Data).Claims).ClaimID);
+    }
+
+    [Fact]
+    public async Task An_import_routes_by_every_rule_of_the_module()
+    {
+        var (claims, _) = await SignIn.NewTenant(program);
+        await using var scope = program.Scope(claims);
+        var db = Get<DatabaseContext>(scope);
+        var ar = await MakeAr(scope, claims);
+        var practice = ar.Rule.ClaimConfigurationRuleDetail.Single().ClaimConfigurationRuleFieldId;
+        // Ten rules more than "Clinic A", each routing its own clinic: eleven in all.
+        for (var n = 1; n <= 10; n++)
+        {
+            var clinic = new ClaimConfigurationRuleFieldValue { Id = Guid.NewGuid(), FieldId = practice, FieldValue = $"Clinic {n}", ModuleId = ar.Module };
+            var rule = new ClaimConfigurationRule { Rule = $"Clinic {n}", AppModuleId = ar.Module, CreatedById = ar.Admin.Id };
+            rule.ClaimConfigurationRuleDetail.Add(new() { ClaimConfigurationRuleFieldId = practice, ClaimConfigurationRuleFieldValueId = clinic.Id, Operation = "==", LogicalOperator = "" });
+            db.AddRange(clinic, rule);
+        }
+        await db.SaveChangesAsync();
+
+        var import = await Get<ISender>(scope).Send(ar.Import("ar.xlsx", Enumerable.Range(0, 11)
+            .Select(n => new object[] { $"{100 + n}", $"{500 + n}", n == 0 ? "Clinic A" : $"Clinic {n}", "Commercial", "Jane Roe", "$10.00", "0" }).ToArray()));
+
+        Assert.True(import.IsSuccess, import.Message);
+        Assert.Equal(11, import.Value.TotalImportedClaims);
     }
 
     [Fact]

@@ -31,12 +31,21 @@ namespace cyrelor.Infrastructure.FileParsers
             _tenantProvider = tenantProvider;
         }
         /// <summary>
-        /// Reads only the first worksheet. Row 1 holds the headers and data starts at row 2. A
-        /// row-level failure is logged and only that row is dropped. Failures outside the row loop
-        /// are logged and rethrown. An empty payerTypeIdList, or a null or empty
-        /// unIdentifiedClaimIdList, turns that filter off.
+        /// Reads only the first worksheet.
         /// </summary>
         public async Task<InsuranceARRecords> ParseAsync(Stream stream, Guid ruleID, User currentUser, Guid appModuleId, ICollection<Guid> payerTypeIdList, ICollection<string> unIdentifiedClaimIdList)
+        {
+            using var excelPackage = new ExcelPackage(stream);
+            return await ParseAsync(excelPackage.Workbook.Worksheets[0], ruleID, currentUser, appModuleId, payerTypeIdList, unIdentifiedClaimIdList); // Assuming the Excel file has a single worksheet
+        }
+
+        /// <summary>
+        /// Reads the given worksheet (CsvParser hands one holding a .csv). Row 1 holds the headers
+        /// and data starts at row 2. A row-level failure is logged and only that row is dropped.
+        /// Failures outside the row loop are logged and rethrown. An empty payerTypeIdList, or a
+        /// null or empty unIdentifiedClaimIdList, turns that filter off.
+        /// </summary>
+        public async Task<InsuranceARRecords> ParseAsync(ExcelWorksheet worksheet, Guid ruleID, User currentUser, Guid appModuleId, ICollection<Guid> payerTypeIdList, ICollection<string> unIdentifiedClaimIdList)
         {
             try
             {
@@ -59,8 +68,6 @@ namespace cyrelor.Infrastructure.FileParsers
                 var insuranceAR = new InsuranceARRecords();
                 string practiceDivision = string.Empty;
                 var arModelList = new Dictionary<string, List<ARModel>>();
-                using var excelPackage = new ExcelPackage(stream);
-                var worksheet = excelPackage.Workbook.Worksheets[0]; // Assuming the Excel file has a single worksheet
 
                 // EPPlus leaves Dimension null on a sheet with no cells. In that case this throws
                 // and the outer catch rethrows.
@@ -131,6 +138,7 @@ namespace cyrelor.Infrastructure.FileParsers
                             PayerTypeId = payerObj?.Id,
                             AccountStatus = columnIndexMap.ContainsKey("Account Status") ? worksheet.Cells[row, columnIndexMap.GetValueOrDefault("Account Status")].Text : string.Empty,
                             AccountType = columnIndexMap.ContainsKey("Account Type") ? worksheet.Cells[row, columnIndexMap.GetValueOrDefault("Account Type")].Text : string.Empty,
+                            ClaimType = columnIndexMap.ContainsKey("Claim Type") ? worksheet.Cells[row, columnIndexMap.GetValueOrDefault("Claim Type")].Text : string.Empty,
                             Adjustment = columnIndexMap.ContainsKey("Adjustment") ? worksheet.Cells[row, columnIndexMap.GetValueOrDefault("Adjustment")].Text : string.Empty,
                             Appeal = columnIndexMap.ContainsKey("Appeal") ? worksheet.Cells[row, columnIndexMap.GetValueOrDefault("Appeal")].Text : string.Empty,
                             ARAgebyCreatedDate = columnIndexMap.ContainsKey("AR Age by Created Date") ? worksheet.Cells[row, columnIndexMap.GetValueOrDefault("AR Age by Created Date")].Text : string.Empty,
@@ -285,9 +293,9 @@ namespace cyrelor.Infrastructure.FileParsers
             {
                 try
                 {
-                    // ChargeAmount is still text here, so this ordering is by string. For example,
-                    // "900" sorts above "1000", and the "900" row becomes the representative.
-                    var claim = dict.Value.OrderByDescending(p => p.ChargeAmount).FirstOrDefault();
+                    // The line with the largest charge amount (by value; the amount is still text
+                    // here) is the representative.
+                    var claim = dict.Value.OrderByDescending(p => p.ChargeAmount.ToDecimal()).FirstOrDefault();
                     // Fields that are not summed (for example PatientResponsibility, WriteOff,
                     // Units and dates) are taken from the representative row alone.
                     Claim claimSnapshot = new Claim
@@ -454,6 +462,12 @@ namespace cyrelor.Infrastructure.FileParsers
         /// </summary>
         public async Task<InsuranceARRecordsForMER> ParseForMERAsync(Stream stream, Guid ruleID, User currentUser, Guid appModuleId)
         {
+            using var excelPackage = new ExcelPackage(stream);
+            return await ParseForMERAsync(excelPackage.Workbook.Worksheets[0], ruleID, currentUser, appModuleId); // Assuming the Excel file has a single worksheet
+        }
+
+        public async Task<InsuranceARRecordsForMER> ParseForMERAsync(ExcelWorksheet worksheet, Guid ruleID, User currentUser, Guid appModuleId)
+        {
             try
             {
                 #region Get Rules  
@@ -471,8 +485,6 @@ namespace cyrelor.Infrastructure.FileParsers
                 var payerType = string.Empty;
                 var practiceDivision = string.Empty;
                 var arModelList = new Dictionary<string, List<ARModel>>();
-                using var excelPackage = new ExcelPackage(stream);
-                var worksheet = excelPackage.Workbook.Worksheets[0]; // Assuming the Excel file has a single worksheet
 
                 var rowCount = worksheet.Dimension.Rows;
                 var colCount = worksheet.Dimension.Columns;
@@ -521,6 +533,7 @@ namespace cyrelor.Infrastructure.FileParsers
                             PayerType = payerObj?.FieldValue,
                             AccountStatus = columnIndexMap.ContainsKey("Account Status") ? worksheet.Cells[row, columnIndexMap.GetValueOrDefault("Account Status")].Text : string.Empty,
                             AccountType = columnIndexMap.ContainsKey("Account Type") ? worksheet.Cells[row, columnIndexMap.GetValueOrDefault("Account Type")].Text : string.Empty,
+                            ClaimType = columnIndexMap.ContainsKey("Claim Type") ? worksheet.Cells[row, columnIndexMap.GetValueOrDefault("Claim Type")].Text : string.Empty,
                             Adjustment = columnIndexMap.ContainsKey("Adjustment") ? worksheet.Cells[row, columnIndexMap.GetValueOrDefault("Adjustment")].Text : string.Empty,
                             Appeal = columnIndexMap.ContainsKey("Appeal") ? worksheet.Cells[row, columnIndexMap.GetValueOrDefault("Appeal")].Text : string.Empty,
                             ARAgebyCreatedDate = columnIndexMap.ContainsKey("AR Age by Created Date") ? worksheet.Cells[row, columnIndexMap.GetValueOrDefault("AR Age by Created Date")].Text : string.Empty,
@@ -652,9 +665,9 @@ namespace cyrelor.Infrastructure.FileParsers
             {
                 try
                 {
-                    // The representative row is chosen by string order of ChargeAmount, as in
+                    // The representative row is the one with the largest ChargeAmount value, as in
                     // SetClaimObject.
-                    var claim = dict.Value.OrderByDescending(p => p.ChargeAmount).FirstOrDefault();
+                    var claim = dict.Value.OrderByDescending(p => p.ChargeAmount.ToDecimal()).FirstOrDefault();
                     ClaimSnapshotForMER claimSnapshot = new()
                     {
                         AccountType = claim.AccountType,
