@@ -557,7 +557,7 @@ public class AppealService : IAppealService, IAppService
             var searchPage = request.MapToSearchPage<Appeal, AppealSearchOptions>();
             var currentUserId = _currentUserProvider.GetCurrentUser().Id;
 
-            DateTime dateSearchTerm = request.FilterBy == AppealSearchOptions.DateCreated ?
+            DateTime dateSearchTerm = request.FilterBy is AppealSearchOptions.DateCreated or AppealSearchOptions.DateOfService ?
                         DateTime.TryParse(request.SearchTerm, out var date) ? date.Date : new DateTime() : new DateTime();
             Func<IQueryable<Appeal>, IQueryable<Appeal>> funcQuery = request.FilterBy switch
             {
@@ -565,8 +565,8 @@ public class AppealService : IAppealService, IAppService
                 AppealSearchOptions.PracticeNameKeyWord => (IQueryable<Appeal> q) => q.Where(r => r.ClaimForAppeal.PracticeName.Contains(request.SearchTerm)),
                 AppealSearchOptions.RenderingProviderKeyWord => (IQueryable<Appeal> q) => q.Where(r => r.ClaimForAppeal.RenderingProvider.Contains(request.SearchTerm)),
                 AppealSearchOptions.PayerNameKeyWord => (IQueryable<Appeal> q) => q.Where(r => r.ClaimForAppeal.PrimaryPayerName.Contains(request.SearchTerm)),
-                AppealSearchOptions.DateCreated => (IQueryable<Appeal> q) => q.Where(r => r.CreatedAt.Date.ToString().Contains(dateSearchTerm.Date.ToString())),
-                AppealSearchOptions.DateOfService => (IQueryable<Appeal> q) => q.Where(r => r.ClaimForAppeal.DateOfService.ToString().Contains(dateSearchTerm.Date.ToString())),
+                AppealSearchOptions.DateCreated => (IQueryable<Appeal> q) => q.Where(r => r.CreatedAt.Date == dateSearchTerm.Date),
+                AppealSearchOptions.DateOfService => (IQueryable<Appeal> q) => q.Where(r => r.ClaimForAppeal.DateOfService.Value.Date == dateSearchTerm.Date),
                 _ => (IQueryable<Appeal> q) => q,
             };
 
@@ -741,8 +741,8 @@ public class AppealService : IAppealService, IAppService
                 AppealSearchOptions.PracticeNameKeyWord => (IQueryable<Appeal> q) => q.Where(r => r.ClaimForAppeal.PracticeName.Contains(request.SearchTerm)),
                 AppealSearchOptions.RenderingProviderKeyWord => (IQueryable<Appeal> q) => q.Where(r => r.ClaimForAppeal.RenderingProvider.Contains(request.SearchTerm)),
                 AppealSearchOptions.PayerNameKeyWord => (IQueryable<Appeal> q) => q.Where(r => r.ClaimForAppeal.PrimaryPayerName.Contains(request.SearchTerm)),
-                AppealSearchOptions.DateCreated => (IQueryable<Appeal> q) => q.Where(r => r.CreatedAt.Date.ToString().Contains(createdAt.Date.ToString())),
-                AppealSearchOptions.DateOfService => (IQueryable<Appeal> q) => q.Where(r => r.ClaimForAppeal.DateOfService.ToString().Contains(updatedAt.Date.ToString())),
+                AppealSearchOptions.DateCreated => (IQueryable<Appeal> q) => q.Where(r => r.CreatedAt.Date == createdAt.Date),
+                AppealSearchOptions.DateOfService => (IQueryable<Appeal> q) => q.Where(r => r.ClaimForAppeal.DateOfService.Value.Date == updatedAt.Date),
                 _ => (IQueryable<Appeal> q) => q,
             };
 

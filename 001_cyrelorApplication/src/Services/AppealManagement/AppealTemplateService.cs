@@ -180,7 +180,7 @@ namespace cyrelor.Application.Services.AppealManagement
     
                     AppealTemplateSearchOptions.CreatedAt =>
                        (IQueryable<Domain.Entities.AppealManagement.AppealTemplate> q) =>
-                         q.Where(r => r.CreatedAt.Date.ToString().Contains(dateSearchTerm.Date.ToString())),
+                         q.Where(r => r.CreatedAt.Date == dateSearchTerm.Date),
 
                     _ =>
                          (IQueryable<Domain.Entities.AppealManagement.AppealTemplate> q) => q
@@ -298,6 +298,7 @@ GetFilteredPayerTypes(
             {
                 var searchPage = request.MapToSearchPage<PayerTypeDto, PayerTypeSearchOptions>();
                 var currentUser = this._currentUserProvider.GetCurrentUser();
+                DateTime.TryParse(request.SearchTerm, out var dateSearchTerm);
                 Func<IQueryable<PayerTypeDto>, IQueryable<PayerTypeDto>> applyFilterPredicate = request.FilterBy switch
                 {
                     PayerTypeSearchOptions.PayerType =>
@@ -308,7 +309,7 @@ GetFilteredPayerTypes(
                         q.Where(r => r.CreatedByName.Contains(request.SearchTerm)),
                     PayerTypeSearchOptions.CreatedAt =>
                        (IQueryable<PayerTypeDto> q) =>
-                         q.Where(r => r.CreatedAt.Date.ToString().Contains(request.SearchTerm)),
+                         q.Where(r => r.CreatedAt.Date == dateSearchTerm.Date),
                     _ =>
                          (IQueryable<PayerTypeDto> q) => q
                 };

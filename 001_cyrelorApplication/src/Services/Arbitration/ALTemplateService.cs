@@ -126,7 +126,7 @@ namespace cyrelor.Application.Services.Arbitration
                 var currentUserId = _currentUserProvider.GetCurrentUser().Id;
 
                 // When SearchTerm does not parse, parsedDate stays DateTime.MinValue, and the
-                // CreatedAt filter then compares against that date's text.
+                // CreatedAt filter then compares against that date.
                 DateTime.TryParse(request.SearchTerm, out DateTime parsedDate);
                 DateTime dateSearchTerm = request.FilterBy == ALTemplateSearchOptions.CreatedAt ? (parsedDate != null ? parsedDate : default).Date : default;
 
@@ -134,7 +134,7 @@ namespace cyrelor.Application.Services.Arbitration
                 Func<IQueryable<ArbitrationLitigationTemplate>, IQueryable<ArbitrationLitigationTemplate>> preCondition = request.FilterBy switch
                 {
                     ALTemplateSearchOptions.TemplateName => query => query.Where(r => r.TemplateName.Contains(request.SearchTerm)),
-                    ALTemplateSearchOptions.CreatedAt => query => query.Where(r => r.CreatedAt.Date.ToString().Contains(dateSearchTerm.Date.ToString())),
+                    ALTemplateSearchOptions.CreatedAt => query => query.Where(r => r.CreatedAt.Date == dateSearchTerm.Date),
                     _ => query => query
                 };
 

@@ -368,7 +368,7 @@ namespace cyrelor.Application.Services.Arbitration
                 var searchPageEntity = request.MapToSearchPage<Domain.Entities.Arbitration.ClaimFollowUp, ClaimFollowUpSearchOptions>();
                 var tenantId = _currentUserProvider.GetCurrentUser().Id;
 
-                var dateSearchTerm = request.FilterBy == ClaimFollowUpSearchOptions.DateCreated && DateTime.TryParse(request.SearchTerm, out DateTime date) ? date.Date :
+                var dateSearchTerm = request.FilterBy is ClaimFollowUpSearchOptions.DateCreated or ClaimFollowUpSearchOptions.DateOfService && DateTime.TryParse(request.SearchTerm, out DateTime date) ? date.Date :
                         new DateTime();
                 Func<IQueryable<ClaimFollowUp>, IQueryable<ClaimFollowUp>> query = request.FilterBy switch
                 {
@@ -376,8 +376,8 @@ namespace cyrelor.Application.Services.Arbitration
                     ClaimFollowUpSearchOptions.Practice => q => q.Where(r => r.Claim.PracticeName.Contains(request.SearchTerm)),
                     ClaimFollowUpSearchOptions.Provider => q => q.Where(r => r.Claim.RenderingProvider.Contains(request.SearchTerm)),
                     ClaimFollowUpSearchOptions.PayerName => q => q.Where(r => r.Claim.PrimaryPayerName.Contains(request.SearchTerm)),
-                    ClaimFollowUpSearchOptions.DateCreated => q => q.Where(r => r.CreatedAt.Date.ToString().Contains(dateSearchTerm.Date.ToString())),
-                    ClaimFollowUpSearchOptions.DateOfService => q => q.Where(r => r.Claim.DateOfService.ToString().Contains(dateSearchTerm.Date.ToString())),
+                    ClaimFollowUpSearchOptions.DateCreated => q => q.Where(r => r.CreatedAt.Date == dateSearchTerm.Date),
+                    ClaimFollowUpSearchOptions.DateOfService => q => q.Where(r => r.Claim.DateOfService.Value.Date == dateSearchTerm.Date),
                     _ => q => q
                 };
 
