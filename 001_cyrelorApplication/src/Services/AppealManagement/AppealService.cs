@@ -757,10 +757,14 @@ public class AppealService : IAppealService, IAppService
             switch (tabbedAppealSearchOption)
             {
                 case TabbedAppealSearchOptions.PendingSubmission:
+                    appealQuery = appealQuery.Where(x => x.IsMarkedAsDraft);
                     break;
                 case TabbedAppealSearchOptions.AssignedAppeals:
+                    appealQuery = appealQuery.Where(x => x.ClaimForAppeal.ClaimAssignments != null && !x.ClaimForAppeal.ClaimAssignments.All(ca => ca.IsDeleted));
                     break;
                 case TabbedAppealSearchOptions.CompletedAppeals:
+                    // Its count is 0: no appeal is completed.
+                    appealQuery = appealQuery.Where(x => false);
                     break;
             }
 
