@@ -231,6 +231,7 @@ public class AppealService : IAppealService, IAppService
                 MergedDocumentsUrl = string.Empty,
                 SubmissionOption = (SubmissionOptionEnum)appeal.SubmissionOption,
                 FaxNumber = appeal.FaxNumber,
+                ActionableStepId = appeal.ActionableStepId,
                 AppealDetails = new()
                 {
                     DateOfAccident = appeal.AppealDetails?.DateOfAccident ?? DateTime.MinValue,
