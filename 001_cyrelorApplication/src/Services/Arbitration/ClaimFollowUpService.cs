@@ -272,6 +272,8 @@ namespace cyrelor.Application.Services.Arbitration
                 var ClaimFollowUpToReturn = new ClaimFollowUpResponse()
                 {
                     Id = entityToFetch.Id,
+                    ClaimId = entityToFetch.ClaimId,
+                    ALTemplateId = entityToFetch.ArbitrationLitigationTemplateId,
                     Claim = claimToReturn,
                     IsMarkedAsDraft = entityToFetch.IsMarkedAsDraft,
                     CreatedAt = entityToFetch.CreatedAt,
