@@ -47,6 +47,7 @@ namespace cyrelor.Application.Services.Arbitration
             var ALTemplate = new ArbitrationLitigationTemplate
             {
                 TemplateName = request.TemplateName,
+                IsActive = request.IsActive,
                 CreatedAt = DateTime.Now,
                 CreatedById = _currentUserProvider.GetCurrentUser()?.Id ?? Guid.Empty,
                 PayerTypeId = request.PayerTypeId,
