@@ -54,9 +54,10 @@ public class AppealService : IAppealService, IAppService
             return ApiResult.ResponseBadRequest("Please enter a valid template id!");
 
         Appeal entityToAdd = new();
+        Claim? claimDetails = null;
         if(appeal.ClaimForAppealId == Guid.Empty)
         {
-            var claimDetails = new Claim
+            claimDetails = new Claim
             {
                 ClaimID = appeal.AppealDetails?.MVANumber != null ? Convert.ToInt32(appeal.AppealDetails?.MVANumber) : 0,
                 PatientName = appeal.ClaimToCreate.PatientName,
@@ -169,9 +170,6 @@ public class AppealService : IAppealService, IAppService
                 ClaimFollowUpAssignmentId = null,
             };
 
-            _context.Claims.Add(claimDetails);
-            await _context.SaveChangesAsync();
-
             appeal.ClaimForAppealId = claimDetails.Id;
         }
 
@@ -252,6 +250,12 @@ public class AppealService : IAppealService, IAppService
                     UpdatedAt = null
                 }
             };
+        }
+
+        if (claimDetails != null)
+        {
+            _context.Claims.Add(claimDetails);
+            await _context.SaveChangesAsync();
         }
 
         if (appeal.RequiredDocuments != null && appeal.RequiredDocuments.Any())

@@ -43,10 +43,11 @@ namespace cyrelor.Application.Services.Arbitration
                 return ApiResult.ResponseBadRequest("Please enter a valid template id!");
 
             var entityToAdd = new ClaimFollowUp();
+            Domain.Entities.ClaimAggregate.Claim? claimToCreate = null;
 
             if (ClaimFollowUp.ClaimId == Guid.Empty)
             {
-                var claimToCreate = new Domain.Entities.ClaimAggregate.Claim()
+                claimToCreate = new Domain.Entities.ClaimAggregate.Claim()
                 {
                     ClaimID = 0,
                     PatientName = ClaimFollowUp.ClaimToCreate.PatientName,
@@ -158,8 +159,6 @@ namespace cyrelor.Application.Services.Arbitration
                     ClaimFollowUpAssignmentId = null
                 };
 
-                _context.Claims.Add(claimToCreate);
-                await _context.SaveChangesAsync();
                 ClaimFollowUp.ClaimId = claimToCreate.Id;
             }
             
@@ -192,6 +191,11 @@ namespace cyrelor.Application.Services.Arbitration
                     UpdatedById  = Guid.Empty,
                     ArbitrationLitigationTemplateId = ClaimFollowUp.ALTemplateId
                 };
+            }
+            if (claimToCreate != null)
+            {
+                _context.Claims.Add(claimToCreate);
+                await _context.SaveChangesAsync();
             }
             if (ClaimFollowUp.ClaimFollowUpDocuments != null && ClaimFollowUp.ClaimFollowUpDocuments.Any())
             {
