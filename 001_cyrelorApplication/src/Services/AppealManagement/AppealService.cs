@@ -63,8 +63,8 @@ public class AppealService : IAppealService, IAppService
                 PatientName = appeal.ClaimToCreate.PatientName,
                 PracticeName = appeal.ClaimToCreate.PracticeName,
                 DateOfService = appeal.ClaimToCreate.DateOfService,
-                RenderingProvider = appeal.ClaimToCreate.ProviderName,
-                PrimaryPayerName = appeal.ClaimToCreate.PayerName,
+                RenderingProvider = appeal.ClaimToCreate.ProviderName ?? string.Empty,
+                PrimaryPayerName = appeal.ClaimToCreate.PayerName ?? string.Empty,
                 AppModuleId = _context.AppModules.Where(x => x.Title == "Appeals Processing" && x.TenantId == _tenantProvider.GetCurrentTenantId()).FirstOrDefault()?.Id ?? Guid.Empty,
                 PracticeDivision = string.Empty,
                 ZipCode = string.Empty,
@@ -196,10 +196,10 @@ public class AppealService : IAppealService, IAppService
                 AppealDetails = new()
                 {
                     DateOfAccident = appeal.AppealDetails.DateOfAccident,
-                    MVANumber = appeal.AppealDetails.MVANumber,
-                    PolicyNumber = appeal.AppealDetails.PolicyNumber,
+                    MVANumber = appeal.AppealDetails.MVANumber ?? string.Empty,
+                    PolicyNumber = appeal.AppealDetails.PolicyNumber ?? string.Empty,
                     AttorneyInformation = appeal.AppealDetails.AttorneyInformation,
-                    AppealScriptId = appeal.AppealDetails.AppealScriptId,
+                    AppealScriptId = appeal.AppealDetails.AppealScriptId == Guid.Empty ? null : appeal.AppealDetails.AppealScriptId,
                     CreatedAt = DateTime.Now,
                     UpdatedAt = null
                 },
@@ -507,10 +507,10 @@ public class AppealService : IAppealService, IAppService
         _appealRepository.Update(appealToUpdate);
 
         var appealDetails = appealToUpdate.AppealDetails ?? new AppealDetails();
-        appealDetails.MVANumber = appeal.AppealDetails.MVANumber;
-        appealDetails.PolicyNumber = appeal.AppealDetails.PolicyNumber;
+        appealDetails.MVANumber = appeal.AppealDetails.MVANumber ?? string.Empty;
+        appealDetails.PolicyNumber = appeal.AppealDetails.PolicyNumber ?? string.Empty;
         appealDetails.DateOfAccident = appeal.AppealDetails.DateOfAccident;
-        appealDetails.AppealScriptId = appeal.AppealDetails.AppealScriptId;
+        appealDetails.AppealScriptId = appeal.AppealDetails.AppealScriptId == Guid.Empty ? null : appeal.AppealDetails.AppealScriptId;
         _context.AppealDetails.Update(appealDetails);
 
         var additionalInformation = appealToUpdate.AdditionalInformation ?? new AdditionalAppealInformation();
