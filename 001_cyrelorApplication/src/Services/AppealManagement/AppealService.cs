@@ -495,6 +495,9 @@ public class AppealService : IAppealService, IAppService
             return ApiResult.ResponseBadRequest("No appeal found with the id specified!");
 
         appealToUpdate.IsMarkedAsDraft = appeal.IsMarkedAsDraft;
+        // The stored package is merged anew when its documents or its filled template change.
+        if (appeal.RequiredDocuments.Any() || appealToUpdate.FilledTemplateUrl != appeal.FilledTemplateUrl || appealToUpdate.TemplateId != appeal.TemplateId)
+            appealToUpdate.MergedDocumentsUrl = string.Empty;
         appealToUpdate.FilledTemplateUrl = appeal.FilledTemplateUrl;
         appealToUpdate.TemplateId = appeal.TemplateId;
 

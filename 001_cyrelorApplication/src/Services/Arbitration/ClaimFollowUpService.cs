@@ -332,6 +332,9 @@ namespace cyrelor.Application.Services.Arbitration
                 return ApiResult.ResponseBadRequest("No ClaimFollowUp found with the id specified!");
             entityToUpdate.IsMarkedAsDraft = ClaimFollowUp.IsMarkedAsDraft;
             
+            // The stored package is merged anew when its documents or its template change.
+            if (ClaimFollowUp.ClaimFollowUpDocuments.Any() || entityToUpdate.ArbitrationLitigationTemplateId != ClaimFollowUp.ALTemplateId)
+                entityToUpdate.MergedDocumentsUrl = string.Empty;
             entityToUpdate.ArbitrationLitigationTemplateId = ClaimFollowUp.ALTemplateId;
             _ClaimFollowUpRepository.Update(entityToUpdate);
 
