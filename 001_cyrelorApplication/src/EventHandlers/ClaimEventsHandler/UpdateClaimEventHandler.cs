@@ -37,11 +37,12 @@ public class UpdateClaimEventHandler : INotificationHandler<UpdateClaimDomainEve
     }
     public async Task Handle(UpdateClaimDomainEvent notification, CancellationToken cancellationToken)
     {
-        var existingClaim = _context.Claims.Find(notification.claim.Id);
+        // The save that publishes the event has not run yet, so the stored row still holds the
+        // module the claim leaves.
+        var existingClaim = await _context.Claims.AsNoTracking().FirstOrDefaultAsync(c => c.Id == notification.claim.Id, cancellationToken);
         if (existingClaim != null)
         {
-            // Assignment runs only when the stored module differs from the incoming one. This
-            // relies on Find returning the stored state before any change is applied.
+            // Assignment runs only when the stored module differs from the incoming one.
             if (existingClaim.AppModuleId != notification.claim.AppModuleId)
             {
                 await AssignClaimsToUsersAsync(notification.claim);
@@ -133,10 +134,9 @@ public class UpdateClaimEventHandler : INotificationHandler<UpdateClaimDomainEve
                 }
             }
 
-            // Saves only when at least one workload rule exists. At most one assignment is added
-            // per claim.
+            // Added only when at least one workload rule exists; the save that published the event
+            // stores them with the claim. At most one assignment is added per claim.
             await _context.ClaimAssignments.AddRangeAsync(claimAssignments);
-            await _context.SaveChangesAsync();
         }
     }
     private async Task<Guid> ApplyWorkloadManagementRules(Claim claim, WorkLoadManagementDto workLoadManagementRule)

@@ -8,6 +8,7 @@ using cyrelor.Domain.Dto;
 using cyrelor.Domain.Entities;
 using cyrelor.Domain.Entities.AppealManagement;
 using cyrelor.Domain.Entities.ClaimAggregate;
+using cyrelor.Domain.Entities.ClaimAggregate.Events;
 using cyrelor.Domain.Entities.UserAggregate;
 using cyrelor.Domain.Repositories.AppealManagement;
 using cyrelor.Infrastructure.CloudStorage;
@@ -254,6 +255,7 @@ public class AppealService : IAppealService, IAppService
 
         if (claimDetails != null)
         {
+            claimDetails.AddDomainEvent(new CreateClaimDomainEvent(claimDetails));
             _context.Claims.Add(claimDetails);
             await _context.SaveChangesAsync();
         }

@@ -7,6 +7,7 @@ using cyrelor.Application.Responses.Arbitration;
 using cyrelor.Domain.Dto;
 using cyrelor.Domain.Entities.Arbitration;
 using cyrelor.Domain.Entities.ClaimAggregate;
+using cyrelor.Domain.Entities.ClaimAggregate.Events;
 using cyrelor.Domain.Entities.RolePermissionAggregate;
 using cyrelor.Domain.Entities.UserAggregate;
 using cyrelor.Domain.Repositories.Arbitration;
@@ -194,6 +195,7 @@ namespace cyrelor.Application.Services.Arbitration
             }
             if (claimToCreate != null)
             {
+                claimToCreate.AddDomainEvent(new CreateClaimDomainEvent(claimToCreate));
                 _context.Claims.Add(claimToCreate);
                 await _context.SaveChangesAsync();
             }

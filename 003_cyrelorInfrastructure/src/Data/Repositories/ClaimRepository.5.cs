@@ -8,6 +8,7 @@ using Microsoft.EntityFrameworkCore;
 using cyrelor.Domain.Dto;
 using cyrelor.Domain.Entities;
 using cyrelor.Domain.Entities.ClaimAggregate;
+using cyrelor.Domain.Entities.ClaimAggregate.Events;
 using cyrelor.Domain.Entities.RolePermissionAggregate;
 using cyrelor.Domain.Entities.UserAggregate;
 using cyrelor.Domain.Repositories;
@@ -418,6 +419,8 @@ public partial class ClaimRepository : IClaimRepository
                     claim.PayerType = payerTypeItem?.FieldValue;
                     claim.PayerTypeId = payerTypeItem == null ? null : payerTypeItem.Id;
                     claim.AppModuleId = claim.TransferredDepartmentId == null ? null : claim.TransferredDepartmentId.Value;
+                    // The save below publishes it: the claim is assigned in its new module.
+                    claim.AddDomainEvent(new UpdateClaimDomainEvent(claim));
                 }
             }
 
@@ -428,11 +431,7 @@ public partial class ClaimRepository : IClaimRepository
                 claimAssignment.Status = "Completed";
             }
 
-            // The save must come before reassignment so the claims are routed by their new module
-            // and payer type.
             result = await qp.SaveChangesAsync();
-            claimAssignments = new List<ClaimAssignment>();
-            await AssignClaimsToUsersAsync(pendingClaims);
 
         }
         catch (Exception ex)
