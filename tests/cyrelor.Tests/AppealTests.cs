@@ -8,9 +8,13 @@ using cyrelor.Application.Requests.AppealManagement.AppealScript;
 using cyrelor.Application.Requests.AppealManagement.AppealTemplate;
 using cyrelor.Application.Responses.AppealManagement;
 using cyrelor.Application.Responses.ClaimResponse;
+using cyrelor.Domain.Entities.Admin;
+using cyrelor.Domain.Entities.BackgroundJob;
 using cyrelor.Domain.Entities.ClaimAggregate;
+using cyrelor.Domain.Entities.RolePermissionAggregate;
 using cyrelor.Domain.Entities.UserAggregate;
 using cyrelor.Infrastructure.Data.Context;
+using cyrelor.Infrastructure.Security.CurrentUserExtract;
 using cyrelor.Shared.Enums;
 using cyrelor.Shared.Extensions;
 using static cyrelor.Tests.OutsideServicesTests;
@@ -58,6 +62,21 @@ public class AppealTests(ProgramFixture program)
         return sp.GetRequiredService<DatabaseContext>().AppealTemplates.Single(t => t.FilePath == file.FilePath).Id;
     }
 
+    /// <summary>A biller with room for 5 claims a day, whom a workload rule of the module gives the claims of this payer type.</summary>
+    internal static Guid Biller(IServiceProvider sp, Guid module, Guid payerType)
+    {
+        var db = sp.GetRequiredService<DatabaseContext>();
+        var admin = sp.GetRequiredService<ICurrentUserProvider>().GetCurrentUser().Id;
+        var role = new Role { Name = "Billers" };
+        var biller = JobWorld.NewUser("Biller", role);
+        var workload = new WorkLoadManagementRule { Role = role, AppModuleId = module, IsActive = true, CreatedByID = admin, RuleName = "Billers" };
+        workload.WorkLoadManagementRuleDetails.Add(new() { ClaimConfigurationRuleFieldId = db.ClaimConfigurationRuleFieldValues.Single(v => v.Id == payerType).FieldId!.Value,
+            ClaimConfigurationRuleFieldValueId = payerType, Operation = "Equals", LogicalOperator = "==", CreatedByID = admin });
+        db.AddRange(biller, workload, new UserPayerType { User = biller, PayerTypeId = payerType }, new PerDayCapacity { Role = role, AppModuleId = module, Capacity = 5, CreatedById = admin });
+        db.SaveChanges();
+        return biller.Id;
+    }
+
     [Fact]
     public async Task An_appeal_template_is_uploaded_added_changed_listed_and_filled_from_a_claim()
     {
@@ -84,10 +103,12 @@ public class AppealTests(ProgramFixture program)
         Assert.False((await templates.GetAppealTemplateById(id)).Value.IsActive);
         Assert.True((await templates.UpdateAppealTemplateStatus(id, true)).IsSuccess);
 
-        var listed = ((List<AppealTemplateResponse>)(await templates.GetAppealTemplatesByFilter(new(), payerType)).Value.Data).Single();
+        // Date filters compare the day, whatever its text.
+        var today = DateTime.Today.ToShortDateString();
+        var listed = ((List<AppealTemplateResponse>)(await templates.GetAppealTemplatesByFilter(new() { FilterBy = AppealTemplateSearchOptions.CreatedAt, SearchTerm = today }, payerType)).Value.Data).Single();
         Assert.Equal(("Appeal letter 2", true), (listed.TemplateName, listed.IsActive));
         Assert.Equal(ResultStatus.NotFound, (await templates.GetAppealTemplatesByFilter(new(), Guid.NewGuid())).Status);
-        var payerTypes = (List<PayerTypeResponseWithTemplateCount>)(await templates.GetFilteredPayerTypes(new(), module, OrderByEnums.GetPayerTypeTemplateOrderBy.NoSort)).Value.Data;
+        var payerTypes = (List<PayerTypeResponseWithTemplateCount>)(await templates.GetFilteredPayerTypes(new() { FilterBy = PayerTypeSearchOptions.CreatedAt, SearchTerm = today }, module, OrderByEnums.GetPayerTypeTemplateOrderBy.NoSort)).Value.Data;
         Assert.Equal(("Commercial", 1), (payerTypes.Single().PayerType, payerTypes.Single().NumberOfTemplates));
 
         var appeals = sp.GetRequiredService<IAppealService>();
@@ -125,8 +146,16 @@ public class AppealTests(ProgramFixture program)
             AdditionalInformation = new() { ContactName = "Ann", ContactEmail = "ann@cyrelor.test", ContactPhoneNo = "555", AdditionalNotes = "" }
         };
 
+        var biller = Biller(sp, module, payerType);
+        var db = sp.GetRequiredService<DatabaseContext>();
+        // A refused appeal leaves no claim behind.
+        Assert.Equal(ResultStatus.BadRequest, (await appeals.CreateNewAppeal(new() { TemplateId = templateId, ClaimToCreate = new() { PatientName = "Nobody", PracticeName = "OakClinic", ProviderName = "Dr Oak", PayerName = "Acme" } })).Status);
+        Assert.False(db.Claims.Any(c => c.PatientName == "Nobody"));
+
+        // No rendering provider, payer, policy number or script: stored empty.
         var onNew = Request("", await Document("Denial letter"));
-        onNew.ClaimToCreate = new() { PatientName = "JaneRoe", PracticeName = "OakClinic", ProviderName = "Dr Oak", PayerName = "Acme", PayerType = "Commercial" };
+        onNew.AppealDetails = new() { MVANumber = "4711" };
+        onNew.ClaimToCreate = new() { PatientName = "JaneRoe", PracticeName = "OakClinic", PayerType = "Commercial", DateOfService = new DateTime(2026, 1, 5) };
         var first = (await appeals.CreateNewAppeal(onNew)).Value;
         Assert.Equal((module, 4711), (first.ClaimForAppeal.AppModuleId, first.ClaimForAppeal.ClaimID));
         Assert.StartsWith("CONF-Commercial-", first.ConfirmationNumber);
@@ -136,21 +165,36 @@ public class AppealTests(ProgramFixture program)
         onExisting.ClaimForAppealId = first.ClaimForAppealId;
         var second = (await appeals.CreateNewAppeal(onExisting)).Value;
         Assert.Contains("JaneRoe", await PdfText(second.TemplateUrl));
+        Assert.Equal("Call", (await appeals.GetAppealById(second.Id)).Value.AppealDetails.Script.ScriptName);
+        // The new claim was assigned as an imported one is, once: the appeal on it made no claim.
+        Assert.Equal(biller, db.ClaimAssignments.Single(a => a.ClaimId == first.ClaimForAppealId).AssignedUserId);
+        Assert.Equal(2, (await PdfPages((await appeals.DownloadAppealPackage(second.Id)).Value)).Count);
 
         Assert.True((await appeals.UpdateAppeal(new UpdateAppealRequest
         {
             Id = second.Id, TemplateId = templateId, FilledTemplateUrl = filled.TemplateName,
-            AppealDetails = new() { MVANumber = "4711", PolicyNumber = "P-2", AppealScriptId = scriptId },
+            AppealDetails = new() { PolicyNumber = "P-2" },
             AdditionalInformation = new() { ContactName = "Bob", ContactEmail = "", ContactPhoneNo = "", AdditionalNotes = "" },
             RequiredDocuments = [new() { DocumentName = "EOB", FileName = "eob.pdf", UploadedFilePath = (await Document("EOB")).UploadFilePath }]
         })).IsSuccess);
         var got = (await appeals.GetAppealById(second.Id)).Value;
-        Assert.Equal(("P-2", "Bob", "Call", 2), (got.AppealDetails.PolicyNumber, got.AdditionalInformation.ContactName, got.AppealDetails.Script.ScriptName, got.RequiredDocuments.Count));
+        Assert.Equal(("P-2", "", "Bob", null, 2), (got.AppealDetails.PolicyNumber, got.AppealDetails.MVANumber, got.AdditionalInformation.ContactName, got.AppealDetails.Script, got.RequiredDocuments.Count));
 
-        Assert.Equal(2, (await appeals.GetAllAppeals()).Value.Count);
-        Assert.Equal(2, (await appeals.GetAppealsByFilter(new() { FilterBy = AppealSearchOptions.PatientNameKeyWord, SearchTerm = "Jane" })).Value.TotalCount);
-        var tabs = (DynamicAppealsResponse)(await appeals.GetFilteredDynamicAppeals(module, payerType, TabbedAppealSearchOptions.AllClaims, new())).Value.Data;
-        Assert.Equal((2, 2), (tabs.Appeals.Count, tabs.TabbedAppealCount.Single(t => t.Status == "SubmittedAppeals").Count));
+        var steps = sp.GetRequiredService<IActionableStepService>();
+        await steps.AddActionableStep(new CreateActionableStepRequest { AppModuleId = module, StepName = "Call payer" });
+        var step = (await steps.GetActionableStepsForDDL(module)).Value.Single().Id;
+        var draft = (await appeals.CreateNewAppeal(new() { ClaimForAppealId = first.ClaimForAppealId, TemplateId = templateId, IsMarkedAsDraft = true, ActionableStepId = step })).Value;
+        Assert.Equal(step, draft.ActionableStepId);
+
+        Assert.Equal(3, (await appeals.GetAllAppeals()).Value.Count);
+        Assert.Equal(3, (await appeals.GetAppealsByFilter(new() { FilterBy = AppealSearchOptions.PatientNameKeyWord, SearchTerm = "Jane" })).Value.TotalCount);
+        Assert.Equal(3, (await appeals.GetAppealsByFilter(new() { FilterBy = AppealSearchOptions.DateOfService, SearchTerm = "2026-01-05" })).Value.TotalCount);
+        async Task<DynamicAppealsResponse> Tab(TabbedAppealSearchOptions tab, SearchPageRequest<AppealSearchOptions> request) =>
+            (DynamicAppealsResponse)(await appeals.GetFilteredDynamicAppeals(module, payerType, tab, request)).Value.Data;
+        var tabs = await Tab(TabbedAppealSearchOptions.AllClaims, new() { FilterBy = AppealSearchOptions.DateCreated, SearchTerm = DateTime.Today.ToShortDateString() });
+        Assert.Equal((3, 2, 1), (tabs.Appeals.Count, tabs.TabbedAppealCount.Single(t => t.Status == "SubmittedAppeals").Count, tabs.TabbedAppealCount.Single(t => t.Status == "PendingSubmission").Count));
+        Assert.Equal(draft.Id, (await Tab(TabbedAppealSearchOptions.PendingSubmission, new())).Appeals.Single().Id);
+        Assert.Empty((await Tab(TabbedAppealSearchOptions.CompletedAppeals, new())).Appeals);
         Assert.Equal("Commercial", (await appeals.GetPayerTypesForDDL(module)).Value.Single().Value);
 
         foreach (var _ in new[] { "merged", "stored merge" })
@@ -163,7 +207,7 @@ public class AppealTests(ProgramFixture program)
         }
 
         Assert.True((await appeals.DeleteAppeal(first.Id)).IsSuccess);
-        Assert.Equal(second.Id, (await appeals.GetAllAppeals()).Value.Single().Id);
+        Assert.Equal(new[] { second.Id, draft.Id }.Order(), (await appeals.GetAllAppeals()).Value.Select(a => a.Id).Order());
     }
 
     [Fact]

@@ -7,7 +7,6 @@ using cyrelor.Application.Requests.Claim;
 using cyrelor.Application.Responses.ClaimResponse;
 using cyrelor.Application.Interfaces.Admin;
 using cyrelor.Domain.Entities.ClaimAggregate;
-using cyrelor.Domain.Entities.ClaimAggregate.Events;
 using cyrelor.Domain.Entities.UserAggregate;
 using cyrelor.Domain.Entities.UserAggregate.ValueObjects;
 using cyrelor.Domain.Repositories;
@@ -236,7 +235,7 @@ public class ClaimTests(ProgramFixture program)
     }
 
     [Fact]
-    public async Task A_claim_is_assigned_and_listed_and_moving_it_to_another_module_raises_the_update_event_that_assigns_it_there()
+    public async Task A_claim_is_assigned_and_listed_and_approving_its_move_to_another_module_raises_the_update_event_that_assigns_it_there()
     {
         var t = await NewTenant("0");
         var claim = t.Rows[0];
@@ -259,12 +258,10 @@ public class ClaimTests(ProgramFixture program)
             [new() { ClaimConfigurationRuleFieldId = field.Id, ClaimConfigurationRuleFieldValueId = field.ClaimConfigurationRuleFieldValues.First().Id, Operation = "Equals", LogicalOperator = "==", DisplayOrder = 1 }] });
         Assert.True(rule.IsSuccess, rule.Message);
 
-        // Nothing in the code raises the event yet: the claim raises it here with its new state, as saved.
-        var stored = await db.Claims.SingleAsync(c => c.Id == claim.Id);
-        var moved = (Claim)db.Entry(stored).CurrentValues.ToObject();
-        moved.AppModuleId = d2;
-        stored.AddDomainEvent(new UpdateClaimDomainEvent(moved));
-        await db.SaveChangesAsync();
+        var marked = await service.UpdateClaimDetail(new() { Id = claim.Id, TransferredDepartmentId = d2, Remarks = "Billing" });
+        Assert.True(marked.IsSuccess, marked.Message);
+        var approved = await service.ApprovePendingClaims(new() { ClaimsIdList = [claim.Id], ModuleId = t.Module });
+        Assert.True(approved.IsSuccess, approved.Message);
 
         var assignments = (IEnumerable<ClaimAssignmentResponse>)(await service.GetClaimAssignmentsByFilter(new())).Value.Data;
         Assert.Equal(2, assignments.Count(a => a.ImportedClaimId == claim.Id));
