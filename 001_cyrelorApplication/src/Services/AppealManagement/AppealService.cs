@@ -8,6 +8,7 @@ using cyrelor.Domain.Dto;
 using cyrelor.Domain.Entities;
 using cyrelor.Domain.Entities.AppealManagement;
 using cyrelor.Domain.Entities.ClaimAggregate;
+using cyrelor.Domain.Entities.ClaimAggregate.Events;
 using cyrelor.Domain.Entities.UserAggregate;
 using cyrelor.Domain.Repositories.AppealManagement;
 using cyrelor.Infrastructure.CloudStorage;
@@ -54,16 +55,17 @@ public class AppealService : IAppealService, IAppService
             return ApiResult.ResponseBadRequest("Please enter a valid template id!");
 
         Appeal entityToAdd = new();
+        Claim? claimDetails = null;
         if(appeal.ClaimForAppealId == Guid.Empty)
         {
-            var claimDetails = new Claim
+            claimDetails = new Claim
             {
                 ClaimID = appeal.AppealDetails?.MVANumber != null ? Convert.ToInt32(appeal.AppealDetails?.MVANumber) : 0,
                 PatientName = appeal.ClaimToCreate.PatientName,
                 PracticeName = appeal.ClaimToCreate.PracticeName,
                 DateOfService = appeal.ClaimToCreate.DateOfService,
-                RenderingProvider = appeal.ClaimToCreate.ProviderName,
-                PrimaryPayerName = appeal.ClaimToCreate.PayerName,
+                RenderingProvider = appeal.ClaimToCreate.ProviderName ?? string.Empty,
+                PrimaryPayerName = appeal.ClaimToCreate.PayerName ?? string.Empty,
                 AppModuleId = _context.AppModules.Where(x => x.Title == "Appeals Processing" && x.TenantId == _tenantProvider.GetCurrentTenantId()).FirstOrDefault()?.Id ?? Guid.Empty,
                 PracticeDivision = string.Empty,
                 ZipCode = string.Empty,
@@ -169,9 +171,6 @@ public class AppealService : IAppealService, IAppService
                 ClaimFollowUpAssignmentId = null,
             };
 
-            _context.Claims.Add(claimDetails);
-            await _context.SaveChangesAsync();
-
             appeal.ClaimForAppealId = claimDetails.Id;
         }
 
@@ -198,10 +197,10 @@ public class AppealService : IAppealService, IAppService
                 AppealDetails = new()
                 {
                     DateOfAccident = appeal.AppealDetails.DateOfAccident,
-                    MVANumber = appeal.AppealDetails.MVANumber,
-                    PolicyNumber = appeal.AppealDetails.PolicyNumber,
+                    MVANumber = appeal.AppealDetails.MVANumber ?? string.Empty,
+                    PolicyNumber = appeal.AppealDetails.PolicyNumber ?? string.Empty,
                     AttorneyInformation = appeal.AppealDetails.AttorneyInformation,
-                    AppealScriptId = appeal.AppealDetails.AppealScriptId,
+                    AppealScriptId = appeal.AppealDetails.AppealScriptId == Guid.Empty ? null : appeal.AppealDetails.AppealScriptId,
                     CreatedAt = DateTime.Now,
                     UpdatedAt = null
                 },
@@ -231,6 +230,7 @@ public class AppealService : IAppealService, IAppService
                 MergedDocumentsUrl = string.Empty,
                 SubmissionOption = (SubmissionOptionEnum)appeal.SubmissionOption,
                 FaxNumber = appeal.FaxNumber,
+                ActionableStepId = appeal.ActionableStepId,
                 AppealDetails = new()
                 {
                     DateOfAccident = appeal.AppealDetails?.DateOfAccident ?? DateTime.MinValue,
@@ -251,6 +251,13 @@ public class AppealService : IAppealService, IAppService
                     UpdatedAt = null
                 }
             };
+        }
+
+        if (claimDetails != null)
+        {
+            claimDetails.AddDomainEvent(new CreateClaimDomainEvent(claimDetails));
+            _context.Claims.Add(claimDetails);
+            await _context.SaveChangesAsync();
         }
 
         if (appeal.RequiredDocuments != null && appeal.RequiredDocuments.Any())
@@ -490,6 +497,9 @@ public class AppealService : IAppealService, IAppService
             return ApiResult.ResponseBadRequest("No appeal found with the id specified!");
 
         appealToUpdate.IsMarkedAsDraft = appeal.IsMarkedAsDraft;
+        // The stored package is merged anew when its documents or its filled template change.
+        if (appeal.RequiredDocuments.Any() || appealToUpdate.FilledTemplateUrl != appeal.FilledTemplateUrl || appealToUpdate.TemplateId != appeal.TemplateId)
+            appealToUpdate.MergedDocumentsUrl = string.Empty;
         appealToUpdate.FilledTemplateUrl = appeal.FilledTemplateUrl;
         appealToUpdate.TemplateId = appeal.TemplateId;
 
@@ -502,10 +512,10 @@ public class AppealService : IAppealService, IAppService
         _appealRepository.Update(appealToUpdate);
 
         var appealDetails = appealToUpdate.AppealDetails ?? new AppealDetails();
-        appealDetails.MVANumber = appeal.AppealDetails.MVANumber;
-        appealDetails.PolicyNumber = appeal.AppealDetails.PolicyNumber;
+        appealDetails.MVANumber = appeal.AppealDetails.MVANumber ?? string.Empty;
+        appealDetails.PolicyNumber = appeal.AppealDetails.PolicyNumber ?? string.Empty;
         appealDetails.DateOfAccident = appeal.AppealDetails.DateOfAccident;
-        appealDetails.AppealScriptId = appeal.AppealDetails.AppealScriptId;
+        appealDetails.AppealScriptId = appeal.AppealDetails.AppealScriptId == Guid.Empty ? null : appeal.AppealDetails.AppealScriptId;
         _context.AppealDetails.Update(appealDetails);
 
         var additionalInformation = appealToUpdate.AdditionalInformation ?? new AdditionalAppealInformation();
@@ -557,7 +567,7 @@ public class AppealService : IAppealService, IAppService
             var searchPage = request.MapToSearchPage<Appeal, AppealSearchOptions>();
             var currentUserId = _currentUserProvider.GetCurrentUser().Id;
 
-            DateTime dateSearchTerm = request.FilterBy == AppealSearchOptions.DateCreated ?
+            DateTime dateSearchTerm = request.FilterBy is AppealSearchOptions.DateCreated or AppealSearchOptions.DateOfService ?
                         DateTime.TryParse(request.SearchTerm, out var date) ? date.Date : new DateTime() : new DateTime();
             Func<IQueryable<Appeal>, IQueryable<Appeal>> funcQuery = request.FilterBy switch
             {
@@ -565,8 +575,8 @@ public class AppealService : IAppealService, IAppService
                 AppealSearchOptions.PracticeNameKeyWord => (IQueryable<Appeal> q) => q.Where(r => r.ClaimForAppeal.PracticeName.Contains(request.SearchTerm)),
                 AppealSearchOptions.RenderingProviderKeyWord => (IQueryable<Appeal> q) => q.Where(r => r.ClaimForAppeal.RenderingProvider.Contains(request.SearchTerm)),
                 AppealSearchOptions.PayerNameKeyWord => (IQueryable<Appeal> q) => q.Where(r => r.ClaimForAppeal.PrimaryPayerName.Contains(request.SearchTerm)),
-                AppealSearchOptions.DateCreated => (IQueryable<Appeal> q) => q.Where(r => r.CreatedAt.Date.ToString().Contains(dateSearchTerm.Date.ToString())),
-                AppealSearchOptions.DateOfService => (IQueryable<Appeal> q) => q.Where(r => r.ClaimForAppeal.DateOfService.ToString().Contains(dateSearchTerm.Date.ToString())),
+                AppealSearchOptions.DateCreated => (IQueryable<Appeal> q) => q.Where(r => r.CreatedAt.Date == dateSearchTerm.Date),
+                AppealSearchOptions.DateOfService => (IQueryable<Appeal> q) => q.Where(r => r.ClaimForAppeal.DateOfService.Value.Date == dateSearchTerm.Date),
                 _ => (IQueryable<Appeal> q) => q,
             };
 
@@ -741,8 +751,8 @@ public class AppealService : IAppealService, IAppService
                 AppealSearchOptions.PracticeNameKeyWord => (IQueryable<Appeal> q) => q.Where(r => r.ClaimForAppeal.PracticeName.Contains(request.SearchTerm)),
                 AppealSearchOptions.RenderingProviderKeyWord => (IQueryable<Appeal> q) => q.Where(r => r.ClaimForAppeal.RenderingProvider.Contains(request.SearchTerm)),
                 AppealSearchOptions.PayerNameKeyWord => (IQueryable<Appeal> q) => q.Where(r => r.ClaimForAppeal.PrimaryPayerName.Contains(request.SearchTerm)),
-                AppealSearchOptions.DateCreated => (IQueryable<Appeal> q) => q.Where(r => r.CreatedAt.Date.ToString().Contains(createdAt.Date.ToString())),
-                AppealSearchOptions.DateOfService => (IQueryable<Appeal> q) => q.Where(r => r.ClaimForAppeal.DateOfService.ToString().Contains(updatedAt.Date.ToString())),
+                AppealSearchOptions.DateCreated => (IQueryable<Appeal> q) => q.Where(r => r.CreatedAt.Date == createdAt.Date),
+                AppealSearchOptions.DateOfService => (IQueryable<Appeal> q) => q.Where(r => r.ClaimForAppeal.DateOfService.Value.Date == updatedAt.Date),
                 _ => (IQueryable<Appeal> q) => q,
             };
 
@@ -757,10 +767,14 @@ public class AppealService : IAppealService, IAppService
             switch (tabbedAppealSearchOption)
             {
                 case TabbedAppealSearchOptions.PendingSubmission:
+                    appealQuery = appealQuery.Where(x => x.IsMarkedAsDraft);
                     break;
                 case TabbedAppealSearchOptions.AssignedAppeals:
+                    appealQuery = appealQuery.Where(x => x.ClaimForAppeal.ClaimAssignments != null && !x.ClaimForAppeal.ClaimAssignments.All(ca => ca.IsDeleted));
                     break;
                 case TabbedAppealSearchOptions.CompletedAppeals:
+                    // Its count is 0: no appeal is completed.
+                    appealQuery = appealQuery.Where(x => false);
                     break;
             }
 

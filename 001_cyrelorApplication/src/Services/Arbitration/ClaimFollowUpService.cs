@@ -7,6 +7,7 @@ using cyrelor.Application.Responses.Arbitration;
 using cyrelor.Domain.Dto;
 using cyrelor.Domain.Entities.Arbitration;
 using cyrelor.Domain.Entities.ClaimAggregate;
+using cyrelor.Domain.Entities.ClaimAggregate.Events;
 using cyrelor.Domain.Entities.RolePermissionAggregate;
 using cyrelor.Domain.Entities.UserAggregate;
 using cyrelor.Domain.Repositories.Arbitration;
@@ -43,10 +44,11 @@ namespace cyrelor.Application.Services.Arbitration
                 return ApiResult.ResponseBadRequest("Please enter a valid template id!");
 
             var entityToAdd = new ClaimFollowUp();
+            Domain.Entities.ClaimAggregate.Claim? claimToCreate = null;
 
             if (ClaimFollowUp.ClaimId == Guid.Empty)
             {
-                var claimToCreate = new Domain.Entities.ClaimAggregate.Claim()
+                claimToCreate = new Domain.Entities.ClaimAggregate.Claim()
                 {
                     ClaimID = 0,
                     PatientName = ClaimFollowUp.ClaimToCreate.PatientName,
@@ -158,8 +160,6 @@ namespace cyrelor.Application.Services.Arbitration
                     ClaimFollowUpAssignmentId = null
                 };
 
-                _context.Claims.Add(claimToCreate);
-                await _context.SaveChangesAsync();
                 ClaimFollowUp.ClaimId = claimToCreate.Id;
             }
             
@@ -192,6 +192,12 @@ namespace cyrelor.Application.Services.Arbitration
                     UpdatedById  = Guid.Empty,
                     ArbitrationLitigationTemplateId = ClaimFollowUp.ALTemplateId
                 };
+            }
+            if (claimToCreate != null)
+            {
+                claimToCreate.AddDomainEvent(new CreateClaimDomainEvent(claimToCreate));
+                _context.Claims.Add(claimToCreate);
+                await _context.SaveChangesAsync();
             }
             if (ClaimFollowUp.ClaimFollowUpDocuments != null && ClaimFollowUp.ClaimFollowUpDocuments.Any())
             {
@@ -272,6 +278,8 @@ namespace cyrelor.Application.Services.Arbitration
                 var ClaimFollowUpToReturn = new ClaimFollowUpResponse()
                 {
                     Id = entityToFetch.Id,
+                    ClaimId = entityToFetch.ClaimId,
+                    ALTemplateId = entityToFetch.ArbitrationLitigationTemplateId,
                     Claim = claimToReturn,
                     IsMarkedAsDraft = entityToFetch.IsMarkedAsDraft,
                     CreatedAt = entityToFetch.CreatedAt,
@@ -326,6 +334,9 @@ namespace cyrelor.Application.Services.Arbitration
                 return ApiResult.ResponseBadRequest("No ClaimFollowUp found with the id specified!");
             entityToUpdate.IsMarkedAsDraft = ClaimFollowUp.IsMarkedAsDraft;
             
+            // The stored package is merged anew when its documents or its template change.
+            if (ClaimFollowUp.ClaimFollowUpDocuments.Any() || entityToUpdate.ArbitrationLitigationTemplateId != ClaimFollowUp.ALTemplateId)
+                entityToUpdate.MergedDocumentsUrl = string.Empty;
             entityToUpdate.ArbitrationLitigationTemplateId = ClaimFollowUp.ALTemplateId;
             _ClaimFollowUpRepository.Update(entityToUpdate);
 
@@ -368,7 +379,7 @@ namespace cyrelor.Application.Services.Arbitration
                 var searchPageEntity = request.MapToSearchPage<Domain.Entities.Arbitration.ClaimFollowUp, ClaimFollowUpSearchOptions>();
                 var tenantId = _currentUserProvider.GetCurrentUser().Id;
 
-                var dateSearchTerm = request.FilterBy == ClaimFollowUpSearchOptions.DateCreated && DateTime.TryParse(request.SearchTerm, out DateTime date) ? date.Date :
+                var dateSearchTerm = request.FilterBy is ClaimFollowUpSearchOptions.DateCreated or ClaimFollowUpSearchOptions.DateOfService && DateTime.TryParse(request.SearchTerm, out DateTime date) ? date.Date :
                         new DateTime();
                 Func<IQueryable<ClaimFollowUp>, IQueryable<ClaimFollowUp>> query = request.FilterBy switch
                 {
@@ -376,8 +387,8 @@ namespace cyrelor.Application.Services.Arbitration
                     ClaimFollowUpSearchOptions.Practice => q => q.Where(r => r.Claim.PracticeName.Contains(request.SearchTerm)),
                     ClaimFollowUpSearchOptions.Provider => q => q.Where(r => r.Claim.RenderingProvider.Contains(request.SearchTerm)),
                     ClaimFollowUpSearchOptions.PayerName => q => q.Where(r => r.Claim.PrimaryPayerName.Contains(request.SearchTerm)),
-                    ClaimFollowUpSearchOptions.DateCreated => q => q.Where(r => r.CreatedAt.Date.ToString().Contains(dateSearchTerm.Date.ToString())),
-                    ClaimFollowUpSearchOptions.DateOfService => q => q.Where(r => r.Claim.DateOfService.ToString().Contains(dateSearchTerm.Date.ToString())),
+                    ClaimFollowUpSearchOptions.DateCreated => q => q.Where(r => r.CreatedAt.Date == dateSearchTerm.Date),
+                    ClaimFollowUpSearchOptions.DateOfService => q => q.Where(r => r.Claim.DateOfService.Value.Date == dateSearchTerm.Date),
                     _ => q => q
                 };
 
