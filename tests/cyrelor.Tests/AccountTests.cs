@@ -175,6 +175,9 @@ public class AccountTests(ProgramFixture program)
         var role = (await roles.GetRoleById(id)).Value;
         Assert.Equal(("Senior Coder", 30), (role.Name, role.PerDayClaimCapacityedAt));
         Assert.Equal(new[] { modules[1].Id, modules[2].Id }.Order(), role.AssignedModules.Select(m => m.Id!.Value).Order());
+        // The daily capacity the claim assignment reads: one per module of the role.
+        var capacities = Get<DatabaseContext>(scope).PerDayCapacities.AsNoTracking().Where(p => p.RoleId == id);
+        Assert.Equal(new[] { (modules[1].Id, 30), (modules[2].Id, 30) }.Order(), (await capacities.ToListAsync()).Select(p => (p.AppModuleId, p.Capacity)).Order());
 
         // Lists hide the Admin role.
         Assert.Equal(["Senior Coder", "User"], (await roles.GetRoles()).Value.Select(r => r.Name));
@@ -187,5 +190,6 @@ public class AccountTests(ProgramFixture program)
         Assert.Equal(ResultStatus.Conflict, (await roles.DeleteRole(adminRoleId)).Status);
         Assert.True((await roles.DeleteRole(id)).IsSuccess);
         Assert.Equal(ResultStatus.NotFound, (await roles.GetRoleById(id)).Status);
+        Assert.False(await capacities.AnyAsync());
     }
 }

@@ -1,6 +1,8 @@
 using Microsoft.EntityFrameworkCore;
 using Microsoft.Extensions.DependencyInjection;
 using MimeKit;
+using cyrelor.Application.Interfaces;
+using cyrelor.Application.Requests.Role;
 using cyrelor.Domain.Entities.Admin;
 using cyrelor.Domain.Entities.BackgroundJob;
 using cyrelor.Domain.Entities.ClaimAggregate;
@@ -34,7 +36,6 @@ public sealed class JobWorld
     public static async Task<JobWorld> Make(ProgramFixture program, int users = 2, int capacity = 2)
     {
         var w = new JobWorld();
-        w.Role.PerDayClaimCapcacity = capacity;
         w.Users = Enumerable.Range(1, users).Select(i => NewUser($"Biller {i}", w.Role)).ToList();
         var field = new ClaimConfigurationRuleField { Id = Guid.NewGuid(), FieldName = "Payer Type", ModuleId = w.Module.Id };
         w.PayerType.FieldId = field.Id;
@@ -50,8 +51,12 @@ public sealed class JobWorld
             db.AddRange(w.Tenant, w.Module, w.Role, field, w.PayerType, rule);
             db.Users.AddRange(w.Users);
             db.UserPayerTypes.AddRange(w.Users.Select(u => new UserPayerType { UserId = u.Id, PayerTypeId = w.PayerType.Id, TenantId = w.Tenant.Id }));
-            db.PerDayCapacities.Add(new PerDayCapacity { Role = w.Role, AppModuleId = w.Module.Id, Capacity = capacity, CreatedById = w.Users[0].Id });
         });
+        // The role's module and daily capacity are saved through the role service.
+        await using var scope = program.Scope(w.Claims);
+        var saved = await scope.ServiceProvider.GetRequiredService<IRoleService>()
+            .UpdateRole(new UpdateRoleRequest { Id = w.Role.Id, Name = w.Role.Name, PerDayClaimCapacity = capacity, AssignedModuleIds = [w.Module.Id] });
+        Assert.True(saved.IsSuccess, saved.Message);
         return w;
     }
 

@@ -2,6 +2,8 @@ using MediatR;
 using Microsoft.EntityFrameworkCore;
 using Microsoft.Extensions.DependencyInjection;
 using cyrelor.Application.Command;
+using cyrelor.Application.Interfaces;
+using cyrelor.Application.Requests.Role;
 using cyrelor.Domain.Entities.Admin;
 using cyrelor.Domain.Entities.BackgroundJob;
 using cyrelor.Domain.Entities.ClaimAggregate;
@@ -42,14 +44,14 @@ public class ImportTests(ProgramFixture program)
         var (commercial, clinicA) = (new ClaimConfigurationRuleFieldValue { FieldValue = "Commercial", ModuleId = module }, new ClaimConfigurationRuleFieldValue { Id = Guid.NewGuid(), FieldValue = "Clinic A", ModuleId = module });
         var payerType = new ClaimConfigurationRuleField { FieldName = "Payer Type", ModuleId = module, ClaimConfigurationRuleFieldValues = [commercial, new() { FieldValue = "Medicare", ModuleId = module }] };
         var practice = new ClaimConfigurationRuleField { Id = Guid.NewGuid(), FieldName = "Practice Name", ModuleId = module, ClaimConfigurationRuleFieldValues = [clinicA] };
-        var role = new Role { Name = "Billers" };
+        var created = await Get<IRoleService>(scope).CreateRole(new CreateRoleRequest { Name = "Billers", PerDayClaimCapacity = 5, AssignedModuleIds = [module] });
+        var role = (await db.Roles.FindAsync(created.Value.Id))!;
         var biller = JobWorld.NewUser("Biller", role);
         var rule = new ClaimConfigurationRule { Rule = "Clinic A", AppModuleId = module, CreatedById = admin!.Id };
         rule.ClaimConfigurationRuleDetail.Add(new() { ClaimConfigurationRuleFieldId = practice.Id, ClaimConfigurationRuleFieldValueId = clinicA.Id, Operation = "==", LogicalOperator = "" });
         var workload = new WorkLoadManagementRule { Role = role, AppModuleId = module, IsActive = true, CreatedByID = admin.Id, RuleName = "Commercial" };
         workload.WorkLoadManagementRuleDetails.Add(new() { ClaimConfigurationRuleField = payerType, ClaimConfigurationRuleFieldValue = commercial, Operation = "Equals", LogicalOperator = "==", CreatedByID = admin.Id });
-        db.AddRange(payerType, practice, biller, rule, workload, new UserPayerType { User = biller, PayerType = commercial },
-            new PerDayCapacity { Role = role, AppModuleId = module, Capacity = 5, CreatedById = admin.Id });
+        db.AddRange(payerType, practice, biller, rule, workload, new UserPayerType { User = biller, PayerType = commercial });
         await db.SaveChangesAsync();
         return new Ar(module, admin, biller, rule, commercial);
     }

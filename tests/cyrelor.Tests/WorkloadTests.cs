@@ -138,7 +138,6 @@ public class WorkloadTests(ProgramFixture program)
             (coder, biller) = (JobWorld.NewUser("Coder", await context.Roles.FindAsync(coders)), JobWorld.NewUser("Biller", await context.Roles.FindAsync(billers)));
             context.AddRange(field, coder, biller);
             context.UserPayerTypes.AddRange(new UserPayerType { UserId = coder.Id, PayerTypeId = commercial.Id }, new UserPayerType { UserId = biller.Id, PayerTypeId = commercial.Id });
-            context.PerDayCapacities.AddRange(new PerDayCapacity { RoleId = coders, AppModuleId = module, Capacity = 5, CreatedById = coder.Id }, new PerDayCapacity { RoleId = billers, AppModuleId = module, Capacity = 5, CreatedById = biller.Id });
             await context.SaveChangesAsync();
             var added = await Get<IWorkLoadManagementService>(scope).AddSingleWorkLoadRuleAsync(Rule("Commercial claims", coders, module, field));
             Assert.True(added.IsSuccess, added.Message);

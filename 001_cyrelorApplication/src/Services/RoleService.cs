@@ -3,6 +3,7 @@ using cyrelor.Application.Interfaces;
 using cyrelor.Application.Requests.Role;
 using cyrelor.Application.Responses;
 using cyrelor.Application.Responses.Role;
+using cyrelor.Domain.Entities.BackgroundJob;
 using cyrelor.Domain.Entities.RolePermissionAggregate;
 using cyrelor.Domain.Entities.UserAggregate;
 using cyrelor.Infrastructure.Data.Context;
@@ -33,8 +34,8 @@ namespace cyrelor.Application.Services
         }
 
         /// <summary>
-        /// Creates the role and one RoleAppModule row per assigned module. AssignedPayerTypeIds has
-        /// no role link to be stored in.
+        /// Creates the role with one RoleAppModule row and one PerDayCapacity row per assigned
+        /// module. AssignedPayerTypeIds has no role link to be stored in.
         /// </summary>
         public async Task<ApiResult<RoleResponse>> CreateRole(CreateRoleRequest request)
         {
@@ -67,6 +68,7 @@ namespace cyrelor.Application.Services
                 _context.Roles.Add(role);
                 _context.RoleAppModules.AddRange(request.AssignedModuleIds.Distinct()
                     .Select(id => new RoleAppModule() { RoleId = role.Id, AppModuleId = id, TenantId = role.TenantId }));
+                _context.PerDayCapacities.AddRange(NewCapacities(role, request.AssignedModuleIds.Distinct(), user.Id));
                 await _context.SaveChangesAsync();
 
                 return await GetRoleById(role.Id);
@@ -151,7 +153,8 @@ namespace cyrelor.Application.Services
         }
 
         /// <summary>
-        /// Soft-deletes the role and its module links; refused while users still hold the role.
+        /// Soft-deletes the role, its module links and capacities; refused while users still hold
+        /// the role.
         /// </summary>
         public async Task<ApiResult> DeleteRole(Guid roleID)
         {
@@ -172,6 +175,10 @@ namespace cyrelor.Application.Services
                 {
                     item.IsDeleted = true;
                 }
+                foreach (var item in await _context.PerDayCapacities.Where(p => p.RoleId == roleID).ToListAsync())
+                {
+                    item.IsDeleted = true;
+                }
                 await _context.SaveChangesAsync();
 
                 return ApiResult.ResponseSuccess("Role Deleted Successfully");
@@ -184,7 +191,9 @@ namespace cyrelor.Application.Services
 
         /// <summary>
         /// Renames the role, sets its capacity and replaces its module links. The old links are
-        /// removed, not flagged, since a link's key (role, module, tenant) can be stored once.
+        /// removed, not flagged, since a link's key (role, module, tenant) can be stored once. The
+        /// capacity rows of kept modules take the new capacity, those of dropped modules are
+        /// flagged deleted and new modules get one.
         /// </summary>
         public async Task<ApiResult> UpdateRole(UpdateRoleRequest request)
         {
@@ -213,10 +222,18 @@ namespace cyrelor.Application.Services
                 role.PerDayClaimCapcacity = request.PerDayClaimCapacity;
                 role.UpdatedAt = DateTime.UtcNow;
                 _context.RoleAppModules.RemoveRange(role.AssignedRoleAppModules);
+                var capacities = await _context.PerDayCapacities.Where(p => p.RoleId == role.Id).ToListAsync();
+                foreach (var item in capacities)
+                {
+                    item.Capacity = role.PerDayClaimCapcacity ?? 0;
+                    item.IsDeleted = !request.AssignedModuleIds.Contains(item.AppModuleId);
+                }
                 await _context.SaveChangesAsync();
 
                 _context.RoleAppModules.AddRange(request.AssignedModuleIds.Distinct()
                     .Select(id => new RoleAppModule() { RoleId = role.Id, AppModuleId = id, TenantId = role.TenantId }));
+                _context.PerDayCapacities.AddRange(NewCapacities(role,
+                    request.AssignedModuleIds.Distinct().Where(id => !capacities.Any(c => c.AppModuleId == id)), _currentUser.GetCurrentUser().Id));
                 await _context.SaveChangesAsync();
 
                 return ApiResult.ResponseSuccess("Role Updated Successfully");
@@ -238,6 +255,12 @@ namespace cyrelor.Application.Services
                 .Include(r => r.AssignedRoleAppModules).ThenInclude(ra => ra.AppModule)
                 .FilterByTenant(_tenantProvider)
                 .OrderBy(r => r.Name);
+
+        /// <summary>
+        /// The role's daily claim capacity in each of these modules, which claim assignment reads.
+        /// </summary>
+        private static IEnumerable<PerDayCapacity> NewCapacities(Role role, IEnumerable<Guid> moduleIds, Guid userId) =>
+            moduleIds.Select(id => new PerDayCapacity() { RoleId = role.Id, AppModuleId = id, Capacity = role.PerDayClaimCapcacity ?? 0, CreatedById = userId, TenantId = role.TenantId }).ToList();
 
         private static RoleResponse ToResponse(Role role) =>
             new RoleResponse(
