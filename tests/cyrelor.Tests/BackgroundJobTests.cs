@@ -151,26 +151,41 @@ public class BackgroundJobTests(ProgramFixture program)
         Assert.True(run.IsSucceeded);
     }
 
+    /// <summary>A supervisor whose role approves the work of the world's role.</summary>
+    private static async Task<User> Supervisor(ProgramFixture program, JobWorld w)
+    {
+        var supervisorRole = new Role { Name = "Supervisor" };
+        var supervisor = new User { FullName = "Sue Pervisor", Email = new Email($"{Guid.NewGuid():N}@jobs.test"), Username = new Username(Guid.NewGuid().ToString("N")), Status = UserStatus.Active, Role = supervisorRole };
+        await w.Save(program, db =>
+        {
+            db.AddRange(supervisorRole, supervisor);
+            db.ApprovalManagements.Add(new ApprovalManagement { RoleId = w.Role.Id, SupervisorRole = supervisorRole, AppModuleId = w.Module.Id, CreatedById = w.Users[0].Id, UpdatedById = w.Users[0].Id });
+        });
+        return supervisor;
+    }
+
     [Fact]
     public async Task Performance_and_follow_up_notifications_mail_the_filled_templates_and_mark_the_follow_up_sent()
     {
-        var w = await JobWorld.Make(program, users: 1, capacity: 1);
-        var user = w.Users[0];
-        var supervisorRole = new Role { Name = "Supervisor" };
-        var supervisor = new User { FullName = "Sue Pervisor", Email = new Email($"{Guid.NewGuid():N}@jobs.test"), Username = new Username(Guid.NewGuid().ToString("N")), Status = UserStatus.Active, Role = supervisorRole };
+        var w = await JobWorld.Make(program, users: 3, capacity: 1);
+        var (user, slow, idle) = (w.Users[0], w.Users[1], w.Users[2]);
+        var supervisor = await Supervisor(program, w);
         var done = new[] { w.NewClaim(71), w.NewClaim(72) };
         var followed = w.NewClaim(73);
         var followUp = new ClaimFollowUpAssignment { Claim = followed, FollowUpUserId = user.Id, FollowUpDate = DateTime.UtcNow, NoteDetail = "Call the payer" };
+        var waiting = new ClaimAssignment { Claim = w.NewClaim(74), AssignedUserId = slow.Id, AppModuleId = w.Module.Id, TenantId = w.Tenant.Id };
         await w.Save(program, db =>
         {
-            db.AddRange(supervisorRole, supervisor, followUp);
-            db.ApprovalManagements.Add(new ApprovalManagement { RoleId = w.Role.Id, SupervisorRole = supervisorRole, AppModuleId = w.Module.Id, CreatedById = user.Id, UpdatedById = user.Id });
+            db.AddRange(followUp, waiting);
             // Two claims completed in the last day against a role capacity of one.
             db.ClaimAssignments.AddRange(done.Select(c => new ClaimAssignment { Claim = c, AssignedUserId = user.Id, AppModuleId = w.Module.Id, Status = "Completed", TenantId = w.Tenant.Id }));
         });
 
         using (var scope = JobScope())
         {
+            // The second user's claim has been waiting for two days; the third user holds none.
+            await scope.ServiceProvider.GetRequiredService<DatabaseContext>().ClaimAssignments.Where(a => a.Id == waiting.Id)
+                .ExecuteUpdateAsync(a => a.SetProperty(x => x.CreatedAt, DateTime.UtcNow.AddDays(-2)));
             var jobs = scope.ServiceProvider.GetRequiredService<IClaimAssignmentService>();
             await jobs.SendPerformanceNotification();
             await jobs.SendFollowUpNotification();
@@ -180,6 +195,9 @@ public class BackgroundJobTests(ProgramFixture program)
         Assert.Contains($"Biller 1 ({user.Email.Address}) completed these claims: ", high);
         Assert.Contains("71", high);
         Assert.Contains("72", high);
+        var low = (await Mail.To(supervisor.Email.Address, "Low Efficiency Notification")).HtmlBody;
+        Assert.Contains($"Hello Biller 2 ({slow.Email.Address}), you have 1 pending claims: 74.", low);
+        Assert.DoesNotContain(SignIn.Mails(supervisor.Email.Address, "Low Efficiency Notification"), m => m.HtmlBody.Contains(idle.Email.Address));
         var due = (await Mail.To(user.Email.Address, "Follow Up Notification")).HtmlBody;
         Assert.Contains($"Hello Biller 1 ({user.Email.Address}), claim 73 is due", due);
         Assert.Contains("Notes: Call the payer", due);

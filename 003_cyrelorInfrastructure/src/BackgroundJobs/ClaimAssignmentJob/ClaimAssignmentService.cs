@@ -81,7 +81,7 @@ namespace cyrelor.Infrastructure.BackgroundJobs.ClaimAssignmentJob
                         var yesterdayCompletedClaims = allUserAssignments.Where(x => x.AssignedUserId == user.Id && x.Status.ToLower() == "completed" && IsClaimFromYesterday(x.CreatedAt)).ToList();
 
                         //previous day earliest claim
-                        var previousDayEarliestClaim = allUserAssignments.OrderBy(c => c.CreatedAt).FirstOrDefault();
+                        var previousDayEarliestClaim = allUserAssignments.Where(x => x.AssignedUserId == user.Id).OrderBy(c => c.CreatedAt).FirstOrDefault();
 
                         int perDayCBP = yesterdayCompletedClaims.Count;
                         var userCapacity = user.Role.PerDayClaimCapcacity;
