@@ -10,6 +10,7 @@ using cyrelor.Domain.Entities.RolePermissionAggregate;
 using cyrelor.Domain.Entities.UserAggregate;
 using cyrelor.Domain.Entities.UserAggregate.ValueObjects;
 using cyrelor.Domain.ValueObjects;
+using cyrelor.Infrastructure.BackgroundJobs;
 using cyrelor.Infrastructure.BackgroundJobs.ClaimAssignmentJob;
 using cyrelor.Infrastructure.Data.Context;
 using cyrelor.Infrastructure.Reminders.BackgroundServices;
@@ -103,14 +104,14 @@ public static class Mail
 {
     private static readonly string Folder = Path.Combine(Environment.GetEnvironmentVariable("STANDINS_DATA") ?? "/tmp/cyrelor-standins", "mail");
 
-    public static async Task<MimeMessage> To(string address, string subject, DateTime? since = null)
+    public static async Task<MimeMessage> To(string address, string subject, DateTime? since = null, string? about = null)
     {
         since ??= DateTime.UtcNow.AddMinutes(-10);
         for (var end = DateTime.UtcNow.AddSeconds(30); DateTime.UtcNow < end; await Task.Delay(250))
             foreach (var file in new DirectoryInfo(Folder).EnumerateFiles("*.eml").Where(f => f.LastWriteTimeUtc >= since))
             {
                 var message = MimeMessage.Load(file.FullName);
-                if (message.To.Mailboxes.Any(m => m.Address == address) && message.Subject == subject)
+                if (message.To.Mailboxes.Any(m => m.Address == address) && message.Subject == subject && (about == null || message.HtmlBody.Contains(about)))
                     return message;
             }
         throw new Xunit.Sdk.XunitException($"No mail \"{subject}\" to {address}");
@@ -252,6 +253,36 @@ public class BackgroundJobTests(ProgramFixture program)
         var db = scope.ServiceProvider.GetRequiredService<DatabaseContext>();
         await JobWorld.Until(() => db.ClaimAssignments.AnyAsync(a => a.ClaimId == claim.Id), 60);
         Assert.True(await db.BackgroundJobs.AnyAsync(j => j.JobName == "RecurringClaimAssignment" && j.IsSucceeded && j.ClaimIds!.Contains(claim.Id.ToString())));
+    }
+
+    [Fact]
+    public async Task The_worker_runs_the_daily_leave_notice_listing_each_absent_users_own_claims()
+    {
+        var w = await JobWorld.Make(program, users: 2);
+        var supervisor = await Supervisor(program, w);
+        var claims = new[] { w.NewClaim(9001), w.NewClaim(9002), w.NewClaim(9003) };
+        // A time zone where it is now noon: the daily jobs are due.
+        var hour = DateTime.UtcNow.Hour;
+        var zone = $"Etc/GMT{(hour > 12 ? "+" : "-")}{Math.Abs(12 - hour)}";
+        await w.Save(program, db =>
+        {
+            db.ClaimAssignments.AddRange(claims.Select((c, i) => new ClaimAssignment { Claim = c, AssignedUserId = w.Users[i % 2].Id, AppModuleId = w.Module.Id, TenantId = w.Tenant.Id }));
+            db.Settings.AddRange(w.Users.Select(u => new Setting("USD", zone, "MM/dd/yyyy", "hh:mm tt") { UserId = u.Id }));
+        });
+        using (var scope = JobScope())
+            // Neither biller has been in for three days.
+            await scope.ServiceProvider.GetRequiredService<DatabaseContext>().Users.Where(u => u.RoleId == w.Role.Id)
+                .ExecuteUpdateAsync(u => u.SetProperty(x => x.LastAccessAt, DateTime.UtcNow.AddDays(-3)));
+
+        // A second instance of the program's worker: its schedule has run nothing yet.
+        var started = DateTime.UtcNow;
+        using var worker = ActivatorUtilities.CreateInstance<Worker>(program.Factory.Services);
+        await worker.StartAsync(CancellationToken.None);
+        async Task<string[]> Listed(User user) => (await Mail.To(supervisor.Email.Address, "User Leave Notification", started, user.Email.Address)).HtmlBody
+            .Split("holds these claims: ")[1].Split('.')[0].Split(", ").Order().ToArray();
+        Assert.Equal(["9001", "9003"], await Listed(w.Users[0]));
+        Assert.Equal(["9002"], await Listed(w.Users[1]));
+        await worker.StopAsync(CancellationToken.None);
     }
 
     [Fact]

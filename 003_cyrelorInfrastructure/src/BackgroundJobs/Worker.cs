@@ -53,6 +53,13 @@ public class Worker : BackgroundService
             },
             new()
             {
+                Name = "UserLeavesNotification",
+                TimeOfDay = TimeSpan.FromHours(8),
+                Interval = TimeSpan.FromDays(1),
+                Action = service => service.CheckForUserLeaves()
+            },
+            new()
+            {
                 Name = "AssignOnFollowUpFailure",
                 TimeOfDay = TimeSpan.FromHours(8).Add(TimeSpan.FromMinutes(33)),
                 Interval = TimeSpan.FromDays(1),

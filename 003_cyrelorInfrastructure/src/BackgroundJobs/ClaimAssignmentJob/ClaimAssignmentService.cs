@@ -300,9 +300,8 @@ namespace cyrelor.Infrastructure.BackgroundJobs.ClaimAssignmentJob
                         var userSupervisor = users.FirstOrDefault(x => x.RoleId == userApprovalManagement.SupervisorRoleId);
 
                         // The supervisor's name falls back to a fixed string and the address to a
-                        // fixed supervisor address. The claim list is built from
-                        // allUserAssignments as it stands, with no per-user filter applied.
-                        await _notificationPublisher.NotifyUserOnLeave(!string.IsNullOrEmpty(userSupervisor.FullName) ? userSupervisor.FullName : "Developer Test", !string.IsNullOrEmpty(userSupervisor.Email.Address) ? userSupervisor.Email.Address : "supervisor@company.example", CancellationToken.None, !string.IsNullOrEmpty(user.FullName) ? user.FullName : user.Username.UniqueName, user.Email.Address, allUserAssignments.Select(c => c.Claim.ClaimID).ToList());
+                        // fixed supervisor address. The claim list holds this user's claims only.
+                        await _notificationPublisher.NotifyUserOnLeave(!string.IsNullOrEmpty(userSupervisor.FullName) ? userSupervisor.FullName : "Developer Test", !string.IsNullOrEmpty(userSupervisor.Email.Address) ? userSupervisor.Email.Address : "supervisor@company.example", CancellationToken.None, !string.IsNullOrEmpty(user.FullName) ? user.FullName : user.Username.UniqueName, user.Email.Address, allUserAssignments.Where(x => x.AssignedUserId == user.Id).Select(c => c.Claim.ClaimID).ToList());
                     }
                 }
             }
