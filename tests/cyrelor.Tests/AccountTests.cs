@@ -107,7 +107,9 @@ public class AccountTests(ProgramFixture program)
         var second = await auth.RefreshTokenAsync(new RefreshTokenRequest(first.RefreshToken));
         Assert.True(second.IsSuccess, second.Message);
         Assert.NotEqual(first.RefreshToken, second.Value.RefreshToken);
-        Assert.Contains(SignIn.Claims(program, second.Value.AccessToken), c => c.Type == "TenantId");
+        var refreshed = SignIn.Claims(program, second.Value.AccessToken);
+        Assert.Contains(refreshed, c => c.Type == "TenantId");
+        Assert.Contains(refreshed, c => c.Type == "RoleName" && c.Value == "Admin");
 
         Assert.Equal(ResultStatus.Unauthorized, (await auth.RefreshTokenAsync(new RefreshTokenRequest(first.RefreshToken))).Status);
         Assert.Equal(ResultStatus.Unauthorized, (await auth.RefreshTokenAsync(new RefreshTokenRequest("unknown"))).Status);

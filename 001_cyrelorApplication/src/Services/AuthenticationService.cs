@@ -204,6 +204,7 @@ public class AuthenticationService : IAuthenticationService, IAppService
             var user = await _context.Users
                 .Include(u => u.Tokens.Where(t => t.Refresh == request.Token))
                 .Include(u => u.Setting)
+                .Include(u => u.Role)
                 .FirstOrDefaultAsync(u => u.Tokens.Any(t => t.Refresh == request.Token));
 
             // An unknown refresh token and an expired one get the same message, so a caller cannot
