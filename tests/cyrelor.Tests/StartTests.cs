@@ -65,6 +65,11 @@ public class StartTests(ProgramFixture program)
         Assert.Equal(local.ToString("MM/dd/yyyy"), status.CreatedAtDateOnlyFormatted);
         Assert.True(DateTime.TryParseExact(status.CreatedAtFormatted, "MM/dd/yyyy hh:mm tt", CultureInfo.CurrentCulture, DateTimeStyles.None, out _));
 
+        // A synchronous save stamps the change as an async one does.
+        status.Name += " renamed";
+        context.SaveChanges();
+        Assert.NotNull(status.UpdatedAt);
+
         status.IsDeleted = true;
         await context.SaveChangesAsync();
         context.ChangeTracker.Clear();

@@ -10,15 +10,25 @@ using Microsoft.EntityFrameworkCore;
 public class CreateOrUpdateAuditableEntitiesInterceptor : SaveChangesInterceptor
 {
     /// <summary>
-    /// Stamps audit times in UTC just before EF Core writes the changes. Only the async save path
-    /// is overridden here.
+    /// Stamps audit times in UTC just before EF Core writes the changes, on the sync and the async
+    /// save path alike.
     /// </summary>
+    public override InterceptionResult<int> SavingChanges(DbContextEventData eventData, InterceptionResult<int> result)
+    {
+        Stamp(eventData.Context);
+        return base.SavingChanges(eventData, result);
+    }
+
     public override async ValueTask<InterceptionResult<int>> SavingChangesAsync(DbContextEventData eventData, InterceptionResult<int> result, CancellationToken cancellationToken = new CancellationToken())
     {
-        DbContext? context = eventData.Context;
+        Stamp(eventData.Context);
+        return await base.SavingChangesAsync(eventData, result, cancellationToken);
+    }
 
+    private static void Stamp(DbContext? context)
+    {
         if (context is null)
-            return await base.SavingChangesAsync(eventData, result, cancellationToken);
+            return;
 
         foreach (EntityEntry<IAuditableEntity> entry in context.ChangeTracker.Entries<IAuditableEntity>())
         {
@@ -33,8 +43,5 @@ public class CreateOrUpdateAuditableEntitiesInterceptor : SaveChangesInterceptor
                 entry.Property(nameof(IAuditableEntity.UpdatedAt)).CurrentValue = DateTime.UtcNow;
                 
         }
-
-
-        return await base.SavingChangesAsync(eventData, result, cancellationToken);
     }
 }
