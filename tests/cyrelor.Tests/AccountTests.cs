@@ -35,6 +35,9 @@ public class AccountTests(ProgramFixture program)
         Assert.Equal("Admin", user.Role.Name);
         Assert.Equal(["Admin", "User"], await context.Roles.Where(r => r.TenantId == tenant.Id).Select(r => r.Name).OrderBy(n => n).ToListAsync());
         Assert.Equal(53, await context.AppModules.CountAsync(m => m.TenantId == tenant.Id));
+        // As the seed does for the fixed tenant's admin: rights on every module, links to the 12 main ones.
+        Assert.Equal((53, 12, 12), (await context.Permissions.CountAsync(p => p.RoleId == user.RoleId),
+            await context.RoleAppModules.CountAsync(r => r.RoleId == user.RoleId), await context.UserAppModules.CountAsync(u => u.UserId == user.Id)));
         Assert.Equal(UserStatus.InActive, user.Status);
         Assert.NotNull(await SignIn.Mail(email, "Welcome On Board"));
         Assert.NotEmpty(SignIn.Token(await SignIn.Mail(email, "Account Verification")));

@@ -25,7 +25,6 @@ public class ModuleTests(ProgramFixture program)
         await using var scope = program.Scope(claims);
         var modules = Get<IAppModule>(scope);
         var context = Get<DatabaseContext>(scope);
-        var tenantId = Get<ITenantProvider>(scope).GetCurrentTenantId();
         var admin = await context.Users.SingleAsync(u => u.Email.Address == email);
         var mains = (await modules.GetMainModules()).Value;
         Assert.Equal(12, mains.Count);
@@ -50,10 +49,8 @@ public class ModuleTests(ProgramFixture program)
 
         var role = await Get<IRoleService>(scope).CreateRole(new CreateRoleRequest { Name = "Coder", AssignedModuleIds = [main.Id] });
         Assert.Equal([main.Id], (await modules.GetMainModulesByRoleId(role.Value.Id)).Value.Select(m => m.Id));
-        Assert.Equal(ResultStatus.NotFound, (await modules.GetMainModulesAssignedToUser()).Status);
-        context.UserAppModules.Add(new UserAppModule { UserId = admin.Id, AppModuleId = main.Id, TenantId = tenantId });
-        await context.SaveChangesAsync();
-        Assert.Equal([main.Id], (await modules.GetMainModulesAssignedToUser()).Value.Select(m => m.Id));
+        // Registration links the new admin to every main module, as the seed does for its admin.
+        Assert.Equal(mains.Select(m => m.Id).Order(), (await modules.GetMainModulesAssignedToUser()).Value.Select(m => m.Id).Order());
 
         Assert.True((await modules.AddModule(new CreateAppModuleRequest { Title = "Quality Audit", Index = 99, PrimaryColor = "#123456" })).IsSuccess);
         var added = (await modules.GetMainModules()).Value.Single(m => m.Name == "Quality Audit");

@@ -75,8 +75,9 @@ public class ProfileTests(ProgramFixture program)
 
             var profile = (await profiles.GetProfile()).Value;
             Assert.Equal((email, "Admin", admin.FullName), (profile.Email, profile.RoleName, profile.FullName));
-            var main = Assert.Single(profile.AllPermissions);
-            Assert.Equal(("Insurance AR D1", subs[0]), (main.MainModuleName, main.Permissions.Single().ModuleName));
+            // Registration gave the admin's role rights on every module; the saved one is among them.
+            var main = Assert.Single(profile.AllPermissions, m => m.MainModuleName == "Insurance AR D1");
+            Assert.Contains(subs[0], main.Permissions.Select(p => p.ModuleName));
 
             var updated = (await profiles.UpdateProfile(new ProfileUpdateRequest { FullName = "Ann Lee", Organization = "Clinic", PhoneNo = "555 0199" })).Value;
             Assert.Equal(("Ann Lee", "Clinic", "555 0199"), (updated.FullName, updated.Organization, updated.Phone));

@@ -318,6 +318,11 @@ public class AuthenticationService : IAuthenticationService, IAppService
         await _context.SaveChangesAsync();
         // Per-tenant module data is seeded after the tenant exists, followed by the final commit.
         await _appModuleRepository.SaveAppModulesDataForNewTenant(tenant.Id);
+        // The new Admin role and user get the permissions and module links the seed gives the
+        // fixed tenant's admin.
+        await DatabaseContextSeed.AddPermissionsForAdminUser(_context, tenant.Id.ToString());
+        await DatabaseContextSeed.AddRoleAppModulesForAdminUser(_context, tenant.Id.ToString());
+        await DatabaseContextSeed.AddUserAppModulesForAdminUser(_context, tenant.Id.ToString(), newUser.Email.Address);
         // Appeal templates use the tenant's own placeholders, which only the seed writes (for the
         // fixed tenant): the new tenant gets a copy of that set.
         _context.Placeholders.AddRange(_context.Placeholders.AsNoTracking()

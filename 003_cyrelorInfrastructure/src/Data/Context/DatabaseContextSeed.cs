@@ -160,20 +160,21 @@ public static class DatabaseContextSeed
 
     /// <summary>
     /// Grants the admin role full rights, with view, create, update, delete, import and Level1
-    /// visibility, on every module of the fixed tenant that it has no permission for yet. Running
-    /// it again adds only the modules that were added since the last run.
+    /// visibility, on every module of the tenant (the fixed one unless another is given) that it
+    /// has no permission for yet. Running it again adds only the modules that were added since the
+    /// last run.
     /// </summary>
-    public static async Task AddPermissionsForAdminUser(DatabaseContext context)
+    public static async Task AddPermissionsForAdminUser(DatabaseContext context, string tenantId = "5DD9A417-4FC8-4DC5-B1EB-4B3E919DA27A")
     {
         try
         {
-            // Only the modules of the fixed tenant get admin permissions.
+            // Only the modules of the tenant get its admin permissions.
             var modules = context.AppModules
-                .Where(a => a.TenantId == Guid.Parse("5DD9A417-4FC8-4DC5-B1EB-4B3E919DA27A")).ToList();
+                .Where(a => a.TenantId == Guid.Parse(tenantId)).ToList();
 
             // FirstOrDefault gives a nullable id. When no role is named Admin, the id is null, and
             // the permission lookup matches rows whose RoleId is null.
-            var adminRoleId = context.Roles.Where(r => r.Name == "Admin")
+            var adminRoleId = context.Roles.Where(r => r.Name == "Admin" && r.TenantId == Guid.Parse(tenantId))
                 ?.Select(r => r.Id)
                 .FirstOrDefault();
 
@@ -202,7 +203,7 @@ public static class DatabaseContextSeed
                     VisibilityLevel = PermissionVisibilityLevel.Level1,
                     RoleId = adminRoleId ?? Guid.Empty,
                     AppModuleId = module.Id,
-                    TenantId = Guid.TryParse("5DD9A417-4FC8-4DC5-B1EB-4B3E919DA27A", out var globalTenantId)
+                    TenantId = Guid.TryParse(tenantId, out var globalTenantId)
                         ? globalTenantId
                         : Guid.Empty
                 });
@@ -219,16 +220,17 @@ public static class DatabaseContextSeed
 
     /// <summary>
     /// Links the admin role to the main modules only, meaning those with IsMainModule set, of the
-    /// fixed tenant. Links that already exist are skipped, so the step can run more than once.
+    /// tenant (the fixed one unless another is given). Links that already exist are skipped, so
+    /// the step can run more than once.
     /// </summary>
-    public static async Task AddRoleAppModulesForAdminUser(DatabaseContext context)
+    public static async Task AddRoleAppModulesForAdminUser(DatabaseContext context, string tenantId = "5DD9A417-4FC8-4DC5-B1EB-4B3E919DA27A")
     {
         try
         {
             var modules = context.AppModules
-                .Where(a => a.TenantId == Guid.Parse("5DD9A417-4FC8-4DC5-B1EB-4B3E919DA27A") && a.IsMainModule).ToList();
+                .Where(a => a.TenantId == Guid.Parse(tenantId) && a.IsMainModule).ToList();
 
-            var adminRoleId = context.Roles.Where(r => r.Name == "Admin")
+            var adminRoleId = context.Roles.Where(r => r.Name == "Admin" && r.TenantId == Guid.Parse(tenantId))
                 ?.Select(r => r.Id)
                 .FirstOrDefault();
 
@@ -249,7 +251,7 @@ public static class DatabaseContextSeed
                 {
                     RoleId = adminRoleId ?? Guid.Empty,
                     AppModuleId = module.Id,
-                     TenantId = Guid.TryParse("5DD9A417-4FC8-4DC5-B1EB-4B3E919DA27A", out var globalTenantId)
+                     TenantId = Guid.TryParse(tenantId, out var globalTenantId)
                         ? globalTenantId
                         : Guid.Empty
                 });
@@ -264,19 +266,19 @@ public static class DatabaseContextSeed
     }
 
     /// <summary>
-    /// Links the admin user, found by email address, to each main module of the fixed tenant that
-    /// it is not linked to yet.
+    /// Links the admin user, found by email address, to each main module of the tenant (the fixed
+    /// one unless another is given) that it is not linked to yet.
     /// </summary>
-    public static async Task AddUserAppModulesForAdminUser(DatabaseContext context)
+    public static async Task AddUserAppModulesForAdminUser(DatabaseContext context, string tenantId = "5DD9A417-4FC8-4DC5-B1EB-4B3E919DA27A", string adminEmail = "admin@yopmail.com")
     {
         try
         {
             var modules = context.AppModules
-                .Where(a => a.TenantId == Guid.Parse("5DD9A417-4FC8-4DC5-B1EB-4B3E919DA27A") && a.IsMainModule).ToList();
+                .Where(a => a.TenantId == Guid.Parse(tenantId) && a.IsMainModule).ToList();
 
             // If no user has this address, the id is null and the lookup of existing links matches
             // rows whose UserId is null.
-            var adminUserId = context.Users.Where(r => r.Email.Address == "admin@yopmail.com")
+            var adminUserId = context.Users.Where(r => r.Email.Address == adminEmail)
                 .FirstOrDefault()?.Id;
 
             var existingUserAppModuleModuleIds = context.UserAppModules
@@ -296,7 +298,7 @@ public static class DatabaseContextSeed
                 {
                     UserId = adminUserId ?? Guid.Empty,
                     AppModuleId = module.Id,
-                     TenantId = Guid.TryParse("5DD9A417-4FC8-4DC5-B1EB-4B3E919DA27A", out var globalTenantId)
+                     TenantId = Guid.TryParse(tenantId, out var globalTenantId)
                         ? globalTenantId
                         : Guid.Empty
                 });
