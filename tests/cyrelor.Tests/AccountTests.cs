@@ -34,6 +34,9 @@ public class AccountTests(ProgramFixture program)
         Assert.Equal("Admin", user.Role.Name);
         Assert.Equal(["Admin", "User"], await context.Roles.Where(r => r.TenantId == tenant.Id).Select(r => r.Name).OrderBy(n => n).ToListAsync());
         Assert.Equal(53, await context.AppModules.CountAsync(m => m.TenantId == tenant.Id));
+        // As the seed does for the fixed tenant's admin: rights on every module, links to the 12 main ones.
+        Assert.Equal((53, 12, 12), (await context.Permissions.CountAsync(p => p.RoleId == user.RoleId),
+            await context.RoleAppModules.CountAsync(r => r.RoleId == user.RoleId), await context.UserAppModules.CountAsync(u => u.UserId == user.Id)));
         Assert.Equal(UserStatus.InActive, user.Status);
         Assert.NotNull(await SignIn.Mail(email, "Welcome On Board"));
         Assert.NotEmpty(SignIn.Token(await SignIn.Mail(email, "Account Verification")));
@@ -106,7 +109,9 @@ public class AccountTests(ProgramFixture program)
         var second = await auth.RefreshTokenAsync(new RefreshTokenRequest(first.RefreshToken));
         Assert.True(second.IsSuccess, second.Message);
         Assert.NotEqual(first.RefreshToken, second.Value.RefreshToken);
-        Assert.Contains(SignIn.Claims(program, second.Value.AccessToken), c => c.Type == "TenantId");
+        var refreshed = SignIn.Claims(program, second.Value.AccessToken);
+        Assert.Contains(refreshed, c => c.Type == "TenantId");
+        Assert.Contains(refreshed, c => c.Type == "RoleName" && c.Value == "Admin");
 
         Assert.Equal(ResultStatus.Unauthorized, (await auth.RefreshTokenAsync(new RefreshTokenRequest(first.RefreshToken))).Status);
         Assert.Equal(ResultStatus.Unauthorized, (await auth.RefreshTokenAsync(new RefreshTokenRequest("unknown"))).Status);
@@ -149,6 +154,9 @@ public class AccountTests(ProgramFixture program)
         var role = (await roles.GetRoleById(id)).Value;
         Assert.Equal(("Senior Coder", 30), (role.Name, role.PerDayClaimCapacityedAt));
         Assert.Equal(new[] { modules[1].Id, modules[2].Id }.Order(), role.AssignedModules.Select(m => m.Id!.Value).Order());
+        // The daily capacity the claim assignment reads: one per module of the role.
+        var capacities = Get<DatabaseContext>(scope).PerDayCapacities.AsNoTracking().Where(p => p.RoleId == id);
+        Assert.Equal(new[] { (modules[1].Id, 30), (modules[2].Id, 30) }.Order(), (await capacities.ToListAsync()).Select(p => (p.AppModuleId, p.Capacity)).Order());
 
         // Lists hide the Admin role.
         Assert.Equal(["Senior Coder", "User"], (await roles.GetRoles()).Value.Select(r => r.Name));
@@ -161,5 +169,6 @@ public class AccountTests(ProgramFixture program)
         Assert.Equal(ResultStatus.Conflict, (await roles.DeleteRole(adminRoleId)).Status);
         Assert.True((await roles.DeleteRole(id)).IsSuccess);
         Assert.Equal(ResultStatus.NotFound, (await roles.GetRoleById(id)).Status);
+        Assert.False(await capacities.AnyAsync());
     }
 }

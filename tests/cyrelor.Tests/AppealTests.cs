@@ -1,11 +1,13 @@
 using Microsoft.AspNetCore.Http;
 using Microsoft.Extensions.DependencyInjection;
+using cyrelor.Application.Interfaces;
 using cyrelor.Application.Interfaces.AppealManagement;
 using cyrelor.Application.Requests.AppealManagement;
 using cyrelor.Application.Requests.AppealManagement.ActionableStep;
 using cyrelor.Application.Requests.AppealManagement.AppealDocument;
 using cyrelor.Application.Requests.AppealManagement.AppealScript;
 using cyrelor.Application.Requests.AppealManagement.AppealTemplate;
+using cyrelor.Application.Requests.Role;
 using cyrelor.Application.Responses.AppealManagement;
 using cyrelor.Application.Responses.ClaimResponse;
 using cyrelor.Domain.Entities.Admin;
@@ -63,17 +65,18 @@ public class AppealTests(ProgramFixture program)
     }
 
     /// <summary>A biller with room for 5 claims a day, whom a workload rule of the module gives the claims of this payer type.</summary>
-    internal static Guid Biller(IServiceProvider sp, Guid module, Guid payerType)
+    internal static async Task<Guid> Biller(IServiceProvider sp, Guid module, Guid payerType)
     {
         var db = sp.GetRequiredService<DatabaseContext>();
         var admin = sp.GetRequiredService<ICurrentUserProvider>().GetCurrentUser().Id;
-        var role = new Role { Name = "Billers" };
+        var created = await sp.GetRequiredService<IRoleService>().CreateRole(new CreateRoleRequest { Name = "Billers", PerDayClaimCapacity = 5, AssignedModuleIds = [module] });
+        var role = (await db.Roles.FindAsync(created.Value.Id))!;
         var biller = JobWorld.NewUser("Biller", role);
         var workload = new WorkLoadManagementRule { Role = role, AppModuleId = module, IsActive = true, CreatedByID = admin, RuleName = "Billers" };
         workload.WorkLoadManagementRuleDetails.Add(new() { ClaimConfigurationRuleFieldId = db.ClaimConfigurationRuleFieldValues.Single(v => v.Id == payerType).FieldId!.Value,
             ClaimConfigurationRuleFieldValueId = payerType, Operation = "Equals", LogicalOperator = "==", CreatedByID = admin });
-        db.AddRange(biller, workload, new UserPayerType { User = biller, PayerTypeId = payerType }, new PerDayCapacity { Role = role, AppModuleId = module, Capacity = 5, CreatedById = admin });
-        db.SaveChanges();
+        db.AddRange(biller, workload, new UserPayerType { User = biller, PayerTypeId = payerType });
+        await db.SaveChangesAsync();
         return biller.Id;
     }
 
@@ -146,7 +149,7 @@ public class AppealTests(ProgramFixture program)
             AdditionalInformation = new() { ContactName = "Ann", ContactEmail = "ann@cyrelor.test", ContactPhoneNo = "555", AdditionalNotes = "" }
         };
 
-        var biller = Biller(sp, module, payerType);
+        var biller = await Biller(sp, module, payerType);
         var db = sp.GetRequiredService<DatabaseContext>();
         // A refused appeal leaves no claim behind.
         Assert.Equal(ResultStatus.BadRequest, (await appeals.CreateNewAppeal(new() { TemplateId = templateId, ClaimToCreate = new() { PatientName = "Nobody", PracticeName = "OakClinic", ProviderName = "Dr Oak", PayerName = "Acme" } })).Status);

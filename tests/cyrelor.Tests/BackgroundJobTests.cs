@@ -1,6 +1,8 @@
 using Microsoft.EntityFrameworkCore;
 using Microsoft.Extensions.DependencyInjection;
 using MimeKit;
+using cyrelor.Application.Interfaces;
+using cyrelor.Application.Requests.Role;
 using cyrelor.Domain.Entities.Admin;
 using cyrelor.Domain.Entities.BackgroundJob;
 using cyrelor.Domain.Entities.ClaimAggregate;
@@ -8,6 +10,7 @@ using cyrelor.Domain.Entities.RolePermissionAggregate;
 using cyrelor.Domain.Entities.UserAggregate;
 using cyrelor.Domain.Entities.UserAggregate.ValueObjects;
 using cyrelor.Domain.ValueObjects;
+using cyrelor.Infrastructure.BackgroundJobs;
 using cyrelor.Infrastructure.BackgroundJobs.ClaimAssignmentJob;
 using cyrelor.Infrastructure.Data.Context;
 using cyrelor.Infrastructure.Reminders.BackgroundServices;
@@ -34,7 +37,6 @@ public sealed class JobWorld
     public static async Task<JobWorld> Make(ProgramFixture program, int users = 2, int capacity = 2)
     {
         var w = new JobWorld();
-        w.Role.PerDayClaimCapcacity = capacity;
         w.Users = Enumerable.Range(1, users).Select(i => NewUser($"Biller {i}", w.Role)).ToList();
         var field = new ClaimConfigurationRuleField { Id = Guid.NewGuid(), FieldName = "Payer Type", ModuleId = w.Module.Id };
         w.PayerType.FieldId = field.Id;
@@ -50,8 +52,12 @@ public sealed class JobWorld
             db.AddRange(w.Tenant, w.Module, w.Role, field, w.PayerType, rule);
             db.Users.AddRange(w.Users);
             db.UserPayerTypes.AddRange(w.Users.Select(u => new UserPayerType { UserId = u.Id, PayerTypeId = w.PayerType.Id, TenantId = w.Tenant.Id }));
-            db.PerDayCapacities.Add(new PerDayCapacity { Role = w.Role, AppModuleId = w.Module.Id, Capacity = capacity, CreatedById = w.Users[0].Id });
         });
+        // The role's module and daily capacity are saved through the role service.
+        await using var scope = program.Scope(w.Claims);
+        var saved = await scope.ServiceProvider.GetRequiredService<IRoleService>()
+            .UpdateRole(new UpdateRoleRequest { Id = w.Role.Id, Name = w.Role.Name, PerDayClaimCapacity = capacity, AssignedModuleIds = [w.Module.Id] });
+        Assert.True(saved.IsSuccess, saved.Message);
         return w;
     }
 
@@ -98,14 +104,14 @@ public static class Mail
 {
     private static readonly string Folder = Path.Combine(Environment.GetEnvironmentVariable("STANDINS_DATA") ?? "/tmp/cyrelor-standins", "mail");
 
-    public static async Task<MimeMessage> To(string address, string subject, DateTime? since = null)
+    public static async Task<MimeMessage> To(string address, string subject, DateTime? since = null, string? about = null)
     {
         since ??= DateTime.UtcNow.AddMinutes(-10);
         for (var end = DateTime.UtcNow.AddSeconds(30); DateTime.UtcNow < end; await Task.Delay(250))
             foreach (var file in new DirectoryInfo(Folder).EnumerateFiles("*.eml").Where(f => f.LastWriteTimeUtc >= since))
             {
                 var message = MimeMessage.Load(file.FullName);
-                if (message.To.Mailboxes.Any(m => m.Address == address) && message.Subject == subject)
+                if (message.To.Mailboxes.Any(m => m.Address == address) && message.Subject == subject && (about == null || message.HtmlBody.Contains(about)))
                     return message;
             }
         throw new Xunit.Sdk.XunitException($"No mail \"{subject}\" to {address}");
@@ -146,26 +152,41 @@ public class BackgroundJobTests(ProgramFixture program)
         Assert.True(run.IsSucceeded);
     }
 
+    /// <summary>A supervisor whose role approves the work of the world's role.</summary>
+    private static async Task<User> Supervisor(ProgramFixture program, JobWorld w)
+    {
+        var supervisorRole = new Role { Name = "Supervisor" };
+        var supervisor = new User { FullName = "Sue Pervisor", Email = new Email($"{Guid.NewGuid():N}@jobs.test"), Username = new Username(Guid.NewGuid().ToString("N")), Status = UserStatus.Active, Role = supervisorRole };
+        await w.Save(program, db =>
+        {
+            db.AddRange(supervisorRole, supervisor);
+            db.ApprovalManagements.Add(new ApprovalManagement { RoleId = w.Role.Id, SupervisorRole = supervisorRole, AppModuleId = w.Module.Id, CreatedById = w.Users[0].Id, UpdatedById = w.Users[0].Id });
+        });
+        return supervisor;
+    }
+
     [Fact]
     public async Task Performance_and_follow_up_notifications_mail_the_filled_templates_and_mark_the_follow_up_sent()
     {
-        var w = await JobWorld.Make(program, users: 1, capacity: 1);
-        var user = w.Users[0];
-        var supervisorRole = new Role { Name = "Supervisor" };
-        var supervisor = new User { FullName = "Sue Pervisor", Email = new Email($"{Guid.NewGuid():N}@jobs.test"), Username = new Username(Guid.NewGuid().ToString("N")), Status = UserStatus.Active, Role = supervisorRole };
+        var w = await JobWorld.Make(program, users: 3, capacity: 1);
+        var (user, slow, idle) = (w.Users[0], w.Users[1], w.Users[2]);
+        var supervisor = await Supervisor(program, w);
         var done = new[] { w.NewClaim(71), w.NewClaim(72) };
         var followed = w.NewClaim(73);
         var followUp = new ClaimFollowUpAssignment { Claim = followed, FollowUpUserId = user.Id, FollowUpDate = DateTime.UtcNow, NoteDetail = "Call the payer" };
+        var waiting = new ClaimAssignment { Claim = w.NewClaim(74), AssignedUserId = slow.Id, AppModuleId = w.Module.Id, TenantId = w.Tenant.Id };
         await w.Save(program, db =>
         {
-            db.AddRange(supervisorRole, supervisor, followUp);
-            db.ApprovalManagements.Add(new ApprovalManagement { RoleId = w.Role.Id, SupervisorRole = supervisorRole, AppModuleId = w.Module.Id, CreatedById = user.Id, UpdatedById = user.Id });
+            db.AddRange(followUp, waiting);
             // Two claims completed in the last day against a role capacity of one.
             db.ClaimAssignments.AddRange(done.Select(c => new ClaimAssignment { Claim = c, AssignedUserId = user.Id, AppModuleId = w.Module.Id, Status = "Completed", TenantId = w.Tenant.Id }));
         });
 
         using (var scope = JobScope())
         {
+            // The second user's claim has been waiting for two days; the third user holds none.
+            await scope.ServiceProvider.GetRequiredService<DatabaseContext>().ClaimAssignments.Where(a => a.Id == waiting.Id)
+                .ExecuteUpdateAsync(a => a.SetProperty(x => x.CreatedAt, DateTime.UtcNow.AddDays(-2)));
             var jobs = scope.ServiceProvider.GetRequiredService<IClaimAssignmentService>();
             await jobs.SendPerformanceNotification();
             await jobs.SendFollowUpNotification();
@@ -175,6 +196,9 @@ public class BackgroundJobTests(ProgramFixture program)
         Assert.Contains($"Biller 1 ({user.Email.Address}) completed these claims: ", high);
         Assert.Contains("71", high);
         Assert.Contains("72", high);
+        var low = (await Mail.To(supervisor.Email.Address, "Low Efficiency Notification")).HtmlBody;
+        Assert.Contains($"Hello Biller 2 ({slow.Email.Address}), you have 1 pending claims: 74.", low);
+        Assert.DoesNotContain(SignIn.Mails(supervisor.Email.Address, "Low Efficiency Notification"), m => m.HtmlBody.Contains(idle.Email.Address));
         var due = (await Mail.To(user.Email.Address, "Follow Up Notification")).HtmlBody;
         Assert.Contains($"Hello Biller 1 ({user.Email.Address}), claim 73 is due", due);
         Assert.Contains("Notes: Call the payer", due);
@@ -229,6 +253,36 @@ public class BackgroundJobTests(ProgramFixture program)
         var db = scope.ServiceProvider.GetRequiredService<DatabaseContext>();
         await JobWorld.Until(() => db.ClaimAssignments.AnyAsync(a => a.ClaimId == claim.Id), 60);
         Assert.True(await db.BackgroundJobs.AnyAsync(j => j.JobName == "RecurringClaimAssignment" && j.IsSucceeded && j.ClaimIds!.Contains(claim.Id.ToString())));
+    }
+
+    [Fact]
+    public async Task The_worker_runs_the_daily_leave_notice_listing_each_absent_users_own_claims()
+    {
+        var w = await JobWorld.Make(program, users: 2);
+        var supervisor = await Supervisor(program, w);
+        var claims = new[] { w.NewClaim(9001), w.NewClaim(9002), w.NewClaim(9003) };
+        // A time zone where it is now noon: the daily jobs are due.
+        var hour = DateTime.UtcNow.Hour;
+        var zone = $"Etc/GMT{(hour > 12 ? "+" : "-")}{Math.Abs(12 - hour)}";
+        await w.Save(program, db =>
+        {
+            db.ClaimAssignments.AddRange(claims.Select((c, i) => new ClaimAssignment { Claim = c, AssignedUserId = w.Users[i % 2].Id, AppModuleId = w.Module.Id, TenantId = w.Tenant.Id }));
+            db.Settings.AddRange(w.Users.Select(u => new Setting("USD", zone, "MM/dd/yyyy", "hh:mm tt") { UserId = u.Id }));
+        });
+        using (var scope = JobScope())
+            // Neither biller has been in for three days.
+            await scope.ServiceProvider.GetRequiredService<DatabaseContext>().Users.Where(u => u.RoleId == w.Role.Id)
+                .ExecuteUpdateAsync(u => u.SetProperty(x => x.LastAccessAt, DateTime.UtcNow.AddDays(-3)));
+
+        // A second instance of the program's worker: its schedule has run nothing yet.
+        var started = DateTime.UtcNow;
+        using var worker = ActivatorUtilities.CreateInstance<Worker>(program.Factory.Services);
+        await worker.StartAsync(CancellationToken.None);
+        async Task<string[]> Listed(User user) => (await Mail.To(supervisor.Email.Address, "User Leave Notification", started, user.Email.Address)).HtmlBody
+            .Split("holds these claims: ")[1].Split('.')[0].Split(", ").Order().ToArray();
+        Assert.Equal(["9001", "9003"], await Listed(w.Users[0]));
+        Assert.Equal(["9002"], await Listed(w.Users[1]));
+        await worker.StopAsync(CancellationToken.None);
     }
 
     [Fact]

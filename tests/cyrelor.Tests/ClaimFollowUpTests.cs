@@ -60,7 +60,7 @@ public class ClaimFollowUpTests(ProgramFixture program)
         async Task<CreateClaimFollowUpDocumentResponse> Document(string text) => (await documents.UploadClaimFollowUpDocument(new CreateClaimFollowUpDocumentRequest
             { DocumentName = text, FileName = "doc.pdf", DocumentFile = Upload("doc.pdf", "application/pdf", Pdf(text)) })).Value;
         var followUps = sp.GetRequiredService<IClaimFollowUpService>();
-        var biller = Biller(sp, Module(sp, "ClaimFollowUps Processing"), payerType);
+        var biller = await Biller(sp, Module(sp, "ClaimFollowUps Processing"), payerType);
         var db = sp.GetRequiredService<DatabaseContext>();
         CreateClaimForAppealRequest Claim(string patient) => new() { PatientName = patient, PracticeName = "OakClinic", ProviderName = "Dr Oak", PayerName = "Acme", PayerType = "Arbitration", DateOfService = new DateTime(2026, 1, 5) };
 
