@@ -186,7 +186,7 @@ public class AppealTests(ProgramFixture program)
         var steps = sp.GetRequiredService<IActionableStepService>();
         await steps.AddActionableStep(new CreateActionableStepRequest { AppModuleId = module, StepName = "Call payer" });
         var step = (await steps.GetActionableStepsForDDL(module)).Value.Single().Id;
-        var draft = (await appeals.CreateNewAppeal(new() { ClaimForAppealId = first.ClaimForAppealId, TemplateId = templateId, IsMarkedAsDraft = true, ActionableStepId = step })).Value;
+        var draft = (await appeals.CreateNewAppeal(new() { ClaimForAppealId = first.ClaimForAppealId, TemplateId = templateId, IsMarkedAsDraft = true, ActionableStepId = step, AppealDetails = new() })).Value;
         Assert.Equal(step, draft.ActionableStepId);
 
         Assert.Equal(3, (await appeals.GetAllAppeals()).Value.Count);

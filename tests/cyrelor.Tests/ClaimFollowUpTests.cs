@@ -62,7 +62,7 @@ public class ClaimFollowUpTests(ProgramFixture program)
         var followUps = sp.GetRequiredService<IClaimFollowUpService>();
         var biller = await Biller(sp, Module(sp, "ClaimFollowUps Processing"), payerType);
         var db = sp.GetRequiredService<DatabaseContext>();
-        CreateClaimForAppealRequest Claim(string patient) => new() { PatientName = patient, PracticeName = "OakClinic", ProviderName = "Dr Oak", PayerName = "Acme", PayerType = "Arbitration", DateOfService = new DateTime(2026, 1, 5) };
+        CreateClaimForAppealRequest Claim(string patient) => new() { PatientName = patient, PracticeName = "OakClinic", PayerType = "Arbitration", DateOfService = new DateTime(2026, 1, 5) };
 
         var first = (await followUps.CreateNewClaimFollowUp(new CreateClaimFollowUpRequest
             { ALTemplateId = templateId, ClaimFollowUpDocuments = [await Document("Itemized bill")], ClaimToCreate = Claim("JaneRoe") })).Value;

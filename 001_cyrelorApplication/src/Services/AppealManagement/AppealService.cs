@@ -237,7 +237,7 @@ public class AppealService : IAppealService, IAppService
                     MVANumber = appeal.AppealDetails?.MVANumber ?? string.Empty,
                     PolicyNumber = appeal.AppealDetails?.PolicyNumber ?? string.Empty,
                     AttorneyInformation = appeal.AppealDetails?.AttorneyInformation ?? string.Empty,
-                    AppealScriptId = appeal.AppealDetails?.AppealScriptId,
+                    AppealScriptId = appeal.AppealDetails?.AppealScriptId == Guid.Empty ? null : appeal.AppealDetails?.AppealScriptId,
                     CreatedAt = DateTime.Now,
                     UpdatedAt = null
                 },
