@@ -134,5 +134,12 @@ public class UserTests(ProgramFixture program)
         var refused = Request();
         new CustomAuthorizeAttribute("Manager").OnAuthorization(refused);
         Assert.Equal(403, Assert.IsType<JsonResult>(refused.Result).StatusCode);
+
+        // A role whose name merely contains the required one is refused.
+        var tenantId = Get<ITenantProvider>(scope).GetCurrentTenantId();
+        await Get<DatabaseContext>(scope).Roles.Where(r => r.TenantId == tenantId && r.Name == "Admin").ExecuteUpdateAsync(s => s.SetProperty(r => r.Name, "SuperAdmin"));
+        var superAdmin = Request();
+        new CustomAuthorizeAttribute("Admin").OnAuthorization(superAdmin);
+        Assert.Equal(403, Assert.IsType<JsonResult>(superAdmin.Result).StatusCode);
     }
 }

@@ -53,9 +53,9 @@ namespace cyrelor.Application.AuthorizationAttribute
 
             var userRole = response.Value?.Role ?? string.Empty;
 
-            // Matching is by substring on the stored role, so a required "Admin" also passes a
-            // role of "SuperAdmin". An empty role list always forbids.
-            if (!_requiredRoles.Any(requiredRole => userRole.Contains(requiredRole)))
+            // Matching requires the stored role to equal a required role exactly, so a required
+            // "Admin" does not pass a role of "SuperAdmin". An empty role list always forbids.
+            if (!_requiredRoles.Any(requiredRole => string.Equals(userRole, requiredRole, StringComparison.Ordinal)))
             {
                 // Lists every required role in the response body, for example "Requires roles:
                 // Admin, Manager".
