@@ -107,6 +107,7 @@ namespace cyrelor.Application.Command
                 catch (Exception ex)
                 {
                     _logger.LogError(ex.InnerException?.Message ?? ex.Message);
+                    return ApiResult.ResponseServerError(ex.Message);
                 }
                 _logger.LogInformation("setting imported claims count and repsonse object");
                 var importedClaims = SetImportedClaimResponse(records);
