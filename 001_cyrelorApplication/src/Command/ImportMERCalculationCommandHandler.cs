@@ -85,7 +85,8 @@ namespace cyrelor.Application.Command
                 }
                 catch (Exception ex)
                 {
-                    _logger.LogInformation(ex.InnerException?.Message ?? ex.Message);
+                    _logger.LogError(ex, ex.InnerException?.Message ?? ex.Message);
+                    return ApiResult.ResponseServerError(ex.InnerException?.Message ?? ex.Message);
                 }
 
                 var data = new FileUploadResponse
