@@ -5,7 +5,7 @@ namespace cyrelor.Application.Requests.Claim;
 /// <summary>
 /// Declares no rules.
 /// </summary>
-public class ApproveClaimsRequestValidator : AbstractValidator<ApproveClaimsRequestValidator>
+public class ApproveClaimsRequestValidator : AbstractValidator<ApproveClaimsRequest>
 {
       
 }
