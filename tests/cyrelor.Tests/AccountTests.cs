@@ -148,7 +148,7 @@ public class AccountTests(ProgramFixture program)
         var id = created.Value.Id;
         Assert.Equal((20, 2), (created.Value.PerDayClaimCapacityedAt, created.Value.AssignedModules.Length));
 
-        Assert.Equal(ResultStatus.BadRequest, (await roles.UpdateRole(new UpdateRoleRequest { Id = id, Name = "Cod" })).Status);
+        Assert.Equal(ResultStatus.BadRequest, (await roles.UpdateRole(new UpdateRoleRequest { Id = id, Name = "C" })).Status);
         var updated = await roles.UpdateRole(new UpdateRoleRequest { Id = id, Name = "Senior Coder", PerDayClaimCapacity = 30, AssignedModuleIds = [modules[1].Id, modules[2].Id] });
         Assert.True(updated.IsSuccess, updated.Message);
         var role = (await roles.GetRoleById(id)).Value;

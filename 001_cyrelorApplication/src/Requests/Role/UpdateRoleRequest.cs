@@ -26,9 +26,8 @@ public class UpdateRoleRequestValidator : AbstractValidator<UpdateRoleRequest>
 {
     public UpdateRoleRequestValidator()
     {
-        // Needs 5 or more characters, so a role created with a 2 to 4 character name fails on
-        // update unless it is renamed.
+        // Needs 2 or more characters, the same length accepted when a role is created.
         RuleFor(req => req.Name).NotEmpty().WithMessage("{PropertyName} is required.")
-            .MinimumLength(5).WithMessage("The {PropertyName} length must not be less than {MinLength} characters.");
+            .MinimumLength(2).WithMessage("The {PropertyName} length must not be less than {MinLength} characters.");
     }
 }
