@@ -3,8 +3,8 @@ using FluentValidation;
 namespace cyrelor.Application.Requests.Team
 {
     /// <summary>
-    /// Renaming allows at most 16 characters, while creation allows 100, so a longer name that was
-    /// accepted at creation fails here.
+    /// Renaming allows at most 100 characters, the same as creation, so a name that was
+    /// accepted at creation also passes here.
     /// </summary>
     public class UpdateTeamRequestValidator : AbstractValidator<UpdateTeamRequest>
     {
@@ -17,7 +17,7 @@ namespace cyrelor.Application.Requests.Team
             RuleFor(req => req.TeamName)
                 .NotEmpty().WithMessage("{PropertyName} is required.")
                 .MinimumLength(2).WithMessage("The {PropertyName} length must not be less than {MinLength} characters.")
-                .MaximumLength(16).WithMessage("The {PropertyName} length must not be more than {MaxLength} characters.")
+                .MaximumLength(100).WithMessage("The {PropertyName} length must not be more than {MaxLength} characters.")
                 .WithName("team name");
         }
     }
