@@ -59,6 +59,7 @@ public class UserTests(ProgramFixture program)
         var updated = await users.UpdateUser(new UpdateUserRequest { Id = created.Value.Id, UserName = "Jane Doe", Email = jane, RoleID = roleId, Designation = "Coder", CountryCode = "+44", PhoneNumber = "555 0102", AssignedModuleIds = [modules[1].Id] });
         Assert.True(updated.IsSuccess, updated.Message);
         Assert.Equal(("janedoe", "Coder", modules[1].Title), (updated.Value.UserName, updated.Value.Designation, updated.Value.AssignedModules.Single().Name));
+        Assert.Equal(ResultStatus.BadRequest, (await users.UpdateUser(new UpdateUserRequest { Id = created.Value.Id, UserName = "Jane Doe", Email = jane, RoleID = roleId, PhoneNumber = "555 0102" })).Status);
 
         // The list hides the admin; searched by e-mail, one a page, sorted by role.
         var page = await users.GetAllUsers(new SearchPageRequest<UserSearchOptions> { FilterBy = UserSearchOptions.ByEmail, SearchTerm = id, PageSize = 1, CurrentPage = 2 }, OrderByEnums.GetAllUsersOrderBy.Role, false);

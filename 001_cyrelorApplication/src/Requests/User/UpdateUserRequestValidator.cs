@@ -34,7 +34,7 @@ public class UpdateUserRequestValidator : AbstractValidator<UpdateUserRequest>
         RuleFor(req => req.AssignedModuleIds)
             .NotEmpty()
             .WithMessage("At least one module ID is required")
-            .Must(ids => ids.All(id => id != Guid.Empty))
+            .Must(ids => ids == null || ids.All(id => id != Guid.Empty))
             .WithMessage("Module IDs cannot contain empty GUIDs");
     }
 }
