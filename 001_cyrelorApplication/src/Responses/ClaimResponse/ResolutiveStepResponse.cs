@@ -7,7 +7,7 @@ namespace cyrelor.Application.Responses.ClaimResponse
         public Guid? CreatedById { get; set; }
         public string CreatedByName { get; set; }      
         public Guid? UpdatedById { get; set; }
-        public Guid? UpdatedByName { get; set; }
+        public string UpdatedByName { get; set; }
         /// <summary>
         /// Both timestamps are nullable, so consumers must handle a missing creation or update
         /// time.
