@@ -160,7 +160,7 @@ namespace cyrelor.Application.Services
                     TeamSearchOptions.Id => q => q,
                     TeamSearchOptions.name => q => q.Where(t => t.Name.Contains(request.SearchTerm)),
                     TeamSearchOptions.createdAt => q => q.Where(t => t.CreatedAt.Date == createdAt),
-                    TeamSearchOptions.updatedAt => q => q.Where(t => t.UpdatedAt == updatedAt),
+                    TeamSearchOptions.updatedAt => q => q.Where(t => t.UpdatedAt >= updatedAt && t.UpdatedAt < updatedAt.AddDays(1)),
                     TeamSearchOptions.users =>
                         q => q.Where(u => u.UserTeams.Any(ut => ut.IsDeleted == false && ut.User.FullName.Contains(request.SearchTerm))),
                     _ => q => q
