@@ -13,6 +13,7 @@ using cyrelor.Infrastructure.Data.Context;
 using cyrelor.Infrastructure.Extensions;
 using cyrelor.Infrastructure.Security.CurrentUserExtract;
 using cyrelor.Shared.Abstractions;
+using cyrelor.Shared.Enums;
 using cyrelor.Shared.Result;
 using cyrelor.Shared.Utility;
 namespace cyrelor.Application.Services
@@ -399,7 +400,7 @@ namespace cyrelor.Application.Services
                 app_Module.ChildsInTabs = request.ChildsInTabs;
                 app_Module.RuleId = request.RuleId;
                 app_Module.PayerTypeId = request.PayerTypeId;
-                app_Module.UpdatedAt = DateTime.MinValue;
+                app_Module.UpdatedAt = DateTime.UtcNow;
                 app_Module.IsActive = request.Status;
                 // Update marks the whole entity as modified, so all columns are written, not just
                 // the changed ones.
@@ -466,6 +467,10 @@ namespace cyrelor.Application.Services
         public async Task<ApiResult<List<MainModuleDDLResponse>>> GetMainModuleDDls()
         {
             var res = await GetMainModules();
+            if (res.Value == null)
+            {
+                return res.Status == ResultStatus.InternalServerError ? ApiResult.ResponseServerError(res.Message) : ApiResult.ResponseNotFound(res.Message);
+            }
             return _mapper.Map<List<MainModuleDDLResponse>>(res.Value
                                                             .Where(m => m.Status == true));
         }
