@@ -113,6 +113,9 @@ public class AppealTests(ProgramFixture program)
         Assert.Equal(ResultStatus.NotFound, (await templates.GetAppealTemplatesByFilter(new(), Guid.NewGuid())).Status);
         var payerTypes = (List<PayerTypeResponseWithTemplateCount>)(await templates.GetFilteredPayerTypes(new() { FilterBy = PayerTypeSearchOptions.CreatedAt, SearchTerm = today }, module, OrderByEnums.GetPayerTypeTemplateOrderBy.NoSort)).Value.Data;
         Assert.Equal(("Commercial", 1), (payerTypes.Single().PayerType, payerTypes.Single().NumberOfTemplates));
+        // Sorted before paging: a page of one holds the payer type with the fewest templates.
+        PayerType(sp, module, "Auto");
+        Assert.Equal("Auto", ((List<PayerTypeResponseWithTemplateCount>)(await templates.GetFilteredPayerTypes(new() { PageSize = 1 }, module, OrderByEnums.GetPayerTypeTemplateOrderBy.NumberOfTemplates, false)).Value.Data).Single().PayerType);
 
         var appeals = sp.GetRequiredService<IAppealService>();
         var filled = (await appeals.FetchPreFilledTemplate(id, Guid.Empty, new CreateClaimForAppealRequest { PatientName = "JaneRoe", PracticeName = "OakClinic" })).Value;

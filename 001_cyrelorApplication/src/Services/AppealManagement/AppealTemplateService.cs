@@ -313,7 +313,8 @@ GetFilteredPayerTypes(
                     _ =>
                          (IQueryable<PayerTypeDto> q) => q
                 };
-                var techfieldValues = await _context.ClaimConfigurationRuleFieldValues
+                var tenantId = _tenantProvider.GetCurrentTenantId();
+                IQueryable<PayerTypeDto> payerTypeQuery = _context.ClaimConfigurationRuleFieldValues
                     .Include(r => r.ClaimConfigurationRuleField)
                     .Include(r => r.CreatedBy)
                     .Where(clm =>
@@ -329,7 +330,16 @@ GetFilteredPayerTypes(
                         CreatedById = g.CreatedBy == null ? Guid.Empty : g.CreatedBy.Id,
                         CreatedAt = g.CreatedAt
                     })
-                    .AsQueryable()
+                    .AsQueryable();
+                payerTypeQuery = orderBy switch
+                {
+                    OrderByEnums.GetPayerTypeTemplateOrderBy.TemplateName =>
+                     orderByDesc ? payerTypeQuery.OrderByDescending(u => u.PayerType) : payerTypeQuery.OrderBy(u => u.PayerType),
+                    OrderByEnums.GetPayerTypeTemplateOrderBy.NumberOfTemplates =>
+                     orderByDesc ? payerTypeQuery.OrderByDescending(u => _context.AppealTemplates.Count(x => x.TenantId == tenantId && x.PayerTypeId == u.Id)) : payerTypeQuery.OrderBy(u => _context.AppealTemplates.Count(x => x.TenantId == tenantId && x.PayerTypeId == u.Id)),
+                    _ => payerTypeQuery,
+                };
+                var techfieldValues = await payerTypeQuery
                     .ToSearchPageAsync(searchPage, applyFilterPredicate);
                 if (techfieldValues is null || !techfieldValues.Data.Any())
                 {
