@@ -143,6 +143,7 @@ namespace cyrelor.Application.Services
                 }
 
                 var result = await _context.ApprovalManagements.Include(p => p.Role)
+                   .FilterByTenant(_tenantProvider)
                    .Where(p => p.AppModuleId == moduleId).ToListAsync();
 
                 var lst = new List<ApprovalManagementResponse>();
@@ -220,9 +221,9 @@ namespace cyrelor.Application.Services
 
                 return ApiResult.ResponseSuccess("Approval management deleted successfully.");
             }
-            catch (Exception)
+            catch (Exception ex)
             {
-                return ApiResult.ResponseSuccess("");
+                return ApiResult.ResponseServerError(ex.InnerException?.Message ?? ex.Message);
             }
         }
     }
