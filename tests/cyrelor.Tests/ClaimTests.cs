@@ -251,6 +251,7 @@ public class ClaimTests(ProgramFixture program)
 
         var listed = Assert.Single((IEnumerable<ClaimDocumentResponse>)(await documents.GetClaimDocumentsByFilter(new() { FilterBy = ClaimDocumentSearchOptions.FileName, SearchTerm = "eob" }, t.Rows[0].Id, GetClaimDocumentsOrderBy.FileName)).Value.Data);
         Assert.Equal("eob.txt", listed.fileName);
+        Assert.Equal(listed.id, Assert.Single((IEnumerable<ClaimDocumentResponse>)(await documents.GetClaimDocumentsByFilter(new() { FilterBy = ClaimDocumentSearchOptions.CreatedAt, SearchTerm = DateTime.UtcNow.ToString("yyyy-MM-dd") }, t.Rows[0].Id, GetClaimDocumentsOrderBy.GetClaimDocumentCreatedAt)).Value.Data).id);
         var url = await documents.DownloadDocumentAsync(listed.id);
         Assert.True(url.IsSuccess, url.Message);
         using var http = new HttpClient();

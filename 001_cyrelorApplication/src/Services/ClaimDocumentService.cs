@@ -131,7 +131,7 @@ namespace cyrelor.Application.Services
                 {
                     ClaimDocumentSearchOptions.FileName => q => q.Where(r => r.FileName.Contains(request.SearchTerm)),
                     ClaimDocumentSearchOptions.CreatedAt => q => q
-                    .Where(r => r.CreatedAt.Date.ToString().Contains(dateSearchTerm.Date.ToString())),
+                    .Where(r => r.CreatedAt.Date == dateSearchTerm),
                     ClaimDocumentSearchOptions.CreatedBy => q => q.Where(r => r.CreatedBy.Username.UniqueName.Contains(request.SearchTerm)),
                     _ => q => q                  
                 };
