@@ -117,6 +117,7 @@ public class ClaimConfigurationTests(ProgramFixture program)
 
         Assert.True((await service.AddTransferredDepartment(new() { Department = "Records" })).IsSuccess);
         var department = Assert.Single(Rows<TransferredDepartmentResponse>(await service.GetTransferredDepartmentsByFilter(new() { FilterBy = TransferredDepartmentSearchOptions.Department, SearchTerm = "Rec" })));
+        Assert.Equal(department.Id, Assert.Single(Rows<TransferredDepartmentResponse>(await service.GetTransferredDepartmentsByFilter(new() { FilterBy = TransferredDepartmentSearchOptions.Date, SearchTerm = Today }))).Id);
         Assert.True((await service.UpdateTransferredDepartment(new() { Id = department.Id, Department = "Medical Records" })).IsSuccess);
         Assert.Equal("Medical Records", Assert.Single(Rows<TransferredDepartmentResponse>(await service.GetTransferredDepartmentsByFilter(new()))).Department);
         Assert.True((await service.DeleteDepartment(department.Id)).IsSuccess);
@@ -167,6 +168,7 @@ public class ClaimConfigurationTests(ProgramFixture program)
         var field = (await service.GetFieldNamesListByModuleId(t.Module)).Value.Single(f => f.FieldName == "Practice").Id;
         Assert.True((await service.UpdateFieldNames(new() { Id = field, FieldName = "Practice Name", ModuleId = t.Module })).IsSuccess);
         Assert.True((await service.AddFieldValue(new() { FieldId = field, FieldValue = "Clinic A", ModuleId = t.Module })).IsSuccess);
+        Assert.Equal(ResultStatus.Conflict, (await service.AddFieldValue(new() { FieldId = field, FieldValue = "clinic a", ModuleId = t.Module })).Status);
         var value = Assert.Single((await service.GetFieldValuesByFieldNameByModuleId("practice name", t.Module)).Value).Id;
         Assert.True((await service.UpdateFieldValue(value, field, "Clinic B")).IsSuccess);
         Assert.True((await service.UpdateClaimConfigFieldValueStatus(value, false)).IsSuccess);

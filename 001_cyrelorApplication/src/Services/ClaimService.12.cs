@@ -46,9 +46,9 @@ public partial class ClaimService : IClaimService, IAppService
 
         string message = string.Empty;
         if (res == 0)
-            message = "Claim configuration rule field value not saved.";
+            return ApiResult.ResponseNotFound("Claim configuration rule field value not saved.");
         else if (res == -1)
-            message = "value already exists.";
+            return ApiResult.ResponseConflict("value already exists.");
         else if (request.IsAddingPayerTypeValue)
             message = "Payer type added successfully.";
         else
@@ -68,7 +68,7 @@ public partial class ClaimService : IClaimService, IAppService
         int result = await _claimRepository.UpdateFieldValue(id, fieldId, fieldValue, null);
 
         if (result == 0)
-            return ApiResult.ResponseFound("Payer type value not found.");
+            return ApiResult.ResponseNotFound("Payer type value not found.");
         return ApiResult.ResponseSuccess("Payer Type Updated Successfully.");
     }
 
@@ -96,7 +96,7 @@ public partial class ClaimService : IClaimService, IAppService
 
         int result = await _claimRepository.DeleteFieldValue(id);
         if (result == 0)
-            return ApiResult.ResponseSuccess("Unable to delete Claim Configuration Rule Field Value.");
+            return ApiResult.ResponseNotFound("Unable to delete Claim Configuration Rule Field Value.");
 
         return ApiResult.ResponseSuccess($"Claim Configuration Rule Field Value were removed.");
     }
@@ -192,7 +192,7 @@ public partial class ClaimService : IClaimService, IAppService
             Func<IQueryable<TransferredDepartment>, IQueryable<TransferredDepartment>> filter = request.FilterBy switch
             {
                 TransferredDepartmentSearchOptions.Department => (IQueryable<TransferredDepartment> q) => q.Where(r => r.Department.Contains(request.SearchTerm)),
-                TransferredDepartmentSearchOptions.Date => (IQueryable<TransferredDepartment> q) => q.Where(r => r.CreatedAt.Date.ToString().Contains(dateSearchTerm.Date.ToString())),
+                TransferredDepartmentSearchOptions.Date => (IQueryable<TransferredDepartment> q) => q.Where(r => r.CreatedAt.Date == dateSearchTerm.Date),
                 _ => (IQueryable<TransferredDepartment> q) => q
             };
 

@@ -144,7 +144,7 @@ namespace cyrelor.Application.Services
 
                 if (await _claimRepository.DeleteFieldValue(id) == 0)
                 {
-                    return ApiResult.ResponseFound("Unable to delete Payer Type.");
+                    return ApiResult.ResponseNotFound("Unable to delete Payer Type.");
                 }
                 return ApiResult.ResponseSuccess("Payer type deleted successfully.");
             }
