@@ -40,6 +40,7 @@ public class ClaimConfigurationTests(ProgramFixture program)
         Assert.Equal((2, 2, "february.xlsx"), (page.TotalCount, page.TotalPages, Assert.Single((IEnumerable<ImportedClaimHistoryResponse>)page.Data).FileName));
         var january = Assert.Single(Rows<ImportedClaimHistoryResponse>(await service.GetFilteredFileUploadHistory(new() { FilterBy = ImportedClaimSearchOptions.FileName, SearchTerm = "jan" }, ar.Module, GetClaimHistoryOrderBy.NoSort)));
         Assert.Equal((1, ar.Admin.Id), (january.ImportedClaims, january.ImportedByID!.Value));
+        Assert.Equal(2, Rows<ImportedClaimHistoryResponse>(await service.GetFilteredFileUploadHistory(new() { FilterBy = ImportedClaimSearchOptions.Date, SearchTerm = Today }, ar.Module, GetClaimHistoryOrderBy.NoSort)).Count);
 
         var today = DateTime.UtcNow.ToString("yyyy-MM-dd");
         var byUser = (AssignedClaimsByUserResponses)(await service.GetFileUploadHistoryByUser(today, new(), "january.xlsx", ar.Admin.Id)).Value.Data;

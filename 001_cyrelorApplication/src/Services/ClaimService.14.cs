@@ -66,8 +66,8 @@ public partial class ClaimService : IClaimService, IAppService
                 ImportedClaimSearchOptions.FileName => q => q.Where(r => r.ImportedFileName!.Contains(request.SearchTerm)),
                 ImportedClaimSearchOptions.ClaimImportedCount => q => q.Where(r => r.ImportedClaimsCount.ToString() == request.SearchTerm),
                 ImportedClaimSearchOptions.Date => q =>
-                    q.Where(r => DateTime.Parse(r.CreatedAtFormatted).Date >= StartDate.Date &&
-                                 DateTime.Parse(r.CreatedAtFormatted).Date <= EndDate.Date),
+                    q.Where(r => r.CreatedAt.Date >= StartDate.Date &&
+                                 r.CreatedAt.Date <= EndDate.Date),
                 ImportedClaimSearchOptions.ImportedBy => q => q.Where(r => r.ImportedBy.Username.UniqueName.Contains(request.SearchTerm)),
                 _ => q => q // Default case returns all records without filtering
             };
