@@ -107,7 +107,7 @@ namespace cyrelor.Application.Services
                 }
 
                 // Check is supervisor wehn updating the claim detail.
-                var userApprovBySuperVisor = await _context.ApprovalManagements.FilterByTenant(_tenantProvider).Where(a=> a.SupervisorRoleId == user.Role.Id).ToListAsync();
+                var userApprovBySuperVisor = await _context.ApprovalManagements.FilterByTenant(_tenantProvider).Where(a=> a.SupervisorRoleId == (user.RoleId ?? Guid.Empty)).ToListAsync();
                 if (userApprovBySuperVisor.Count > 0)
                 {
                     var (ApprovalResponse, ApprovalMessage) = await _claimRepository.ApprovePendingClaims([request.Id]);
