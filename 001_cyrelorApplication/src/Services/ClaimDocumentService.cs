@@ -146,7 +146,7 @@ namespace cyrelor.Application.Services
                     query = orderBy switch
                     {
                         GetClaimDocumentsOrderBy.GetClaimDocumentFileName => orderByDesc ? query.OrderByDescending(u => u.FileName) : query.OrderBy(u => u.FileName),
-                        GetClaimDocumentsOrderBy.GetClaimDocumentCreatedAt => orderByDesc ? query.OrderByDescending(u => u.CreatedAtDateOnlyFormatted) : query.OrderBy(u => u.CreatedAtDateOnlyFormatted),
+                        GetClaimDocumentsOrderBy.GetClaimDocumentCreatedAt => orderByDesc ? query.OrderByDescending(u => u.CreatedAt) : query.OrderBy(u => u.CreatedAt),
                         GetClaimDocumentsOrderBy.GetClaimDocumentCreatedBy => orderByDesc ? query.OrderByDescending(u => u.CreatedBy.Username.UniqueName) : query.OrderBy(u => u.CreatedBy.Username.UniqueName),
                         _ => query,
                     };

@@ -130,8 +130,8 @@ namespace cyrelor.Application.Services
                                 : query.OrderBy(u => u.CreatedByName),
                         PayerTypeOrderBy.CreationDate =>
                             orderByDesc
-                                ? query.OrderByDescending(u => u.CreatedAtDateOnlyFormatted)
-                                : query.OrderBy(u => u.CreatedAtDateOnlyFormatted),
+                                ? query.OrderByDescending(u => u.CreatedAt)
+                                : query.OrderBy(u => u.CreatedAt),
                         _ => query,
                     };
                 }

@@ -93,8 +93,8 @@ public partial class ClaimService : IClaimService, IAppService
                 query.OrderBy(u => u.Name),
                 GetReasonOrderBy.CreateAt =>
                 orderByDesc ?
-                query.OrderByDescending(u => u.CreatedAtFormatted) :
-                query.OrderBy(u => u.CreatedAtFormatted),
+                query.OrderByDescending(u => u.CreatedAt) :
+                query.OrderBy(u => u.CreatedAt),
                 GetReasonOrderBy.CreateBy =>
                 !orderByDesc ?
                 query.OrderBy(u => u.CreatedBy != null && u.CreatedBy.Username != null ? u.CreatedBy.Username.UniqueName : null) :

@@ -113,7 +113,7 @@ namespace cyrelor.Application.Services
                         orderByDesc ? queryable.OrderByDescending(u => u.Name) : queryable.OrderBy(u => u.Name),
 
                     GetClaimStatusOrderBy.Date =>
-                        orderByDesc ? queryable.OrderByDescending(u => u.CreatedAtFormatted) : queryable.OrderBy(u => u.CreatedAtFormatted),
+                        orderByDesc ? queryable.OrderByDescending(u => u.CreatedAt) : queryable.OrderBy(u => u.CreatedAt),
                     GetClaimStatusOrderBy.CreatedBy =>
                         orderByDesc ? queryable.OrderByDescending(u => u.CreatedBy.Username != null ? u.CreatedBy.Username.UniqueName : null)
                          : queryable.OrderBy(u => u.CreatedBy.Username != null ? u.CreatedBy.Username.UniqueName : null),

@@ -84,8 +84,8 @@ public partial class ClaimService : IClaimService, IAppService
                     orderByDesc ? query.OrderByDescending(u => u.Step) :
                     query.OrderBy(u => u.Step),
                 GetResolutiveStepOrderBy.Date =>
-                    orderByDesc ? query.OrderByDescending(u => u.CreatedAtFormatted) :
-                    query.OrderBy(u => u.CreatedAtFormatted),
+                    orderByDesc ? query.OrderByDescending(u => u.CreatedAt) :
+                    query.OrderBy(u => u.CreatedAt),
                 GetResolutiveStepOrderBy.By =>
                     orderByDesc ? query.OrderByDescending(u => u.CreatedBy != null && u.CreatedBy.Username != null ? u.CreatedBy.Username.UniqueName : null) :
                     query.OrderBy(u => u.CreatedBy != null && u.CreatedBy.Username != null ? u.CreatedBy.Username.UniqueName : null),

@@ -484,8 +484,7 @@ namespace cyrelor.Application.Services
                 // are not guaranteed to be stable between calls.
                 if (orderBy != OrderByEnums.GetWorkLoadManagementOrderBy.None)
                 {
-                    // FilterDay sorts on the formatted creation text, so the order follows the
-                    // string form and not the underlying DateTime.
+                    // FilterDay sorts on the creation time itself, so the order is chronological.
                     query = orderBy switch
                     {
                         OrderByEnums.GetWorkLoadManagementOrderBy.Name =>
@@ -494,8 +493,8 @@ namespace cyrelor.Application.Services
                                 : query.OrderBy(u => u.RuleName),
                         OrderByEnums.GetWorkLoadManagementOrderBy.FilterDay =>
                             orderByDesc
-                                ? query.OrderByDescending(u => u.CreatedAtFormatted)
-                                : query.OrderBy(u => u.CreatedAtFormatted),
+                                ? query.OrderByDescending(u => u.CreatedAt)
+                                : query.OrderBy(u => u.CreatedAt),
                         OrderByEnums.GetWorkLoadManagementOrderBy.CreatedBy =>
                             orderByDesc
                                 ? query.OrderByDescending(u => u.CreatedBy.FullName)

@@ -73,7 +73,7 @@ namespace cyrelor.Infrastructure.Data.Repositories
 			{
 				OrderByEnums.SegregationRulesOrderBy.Id => orderByDesc ? qurey.OrderByDescending(u => u.Rule) : qurey.OrderBy(u => u.Rule),
 				OrderByEnums.SegregationRulesOrderBy.CreatedBy => orderByDesc ? qurey.OrderByDescending(u => u.CreatedBy.Username.UniqueName) : qurey.OrderBy(u => u.CreatedBy.Username.UniqueName),
-				OrderByEnums.SegregationRulesOrderBy.CreatedAtDateOnlyFormatted => orderByDesc ? qurey.OrderByDescending(u => u.CreatedAtDateOnlyFormatted) : qurey.OrderBy(u => u.CreatedAtDateOnlyFormatted),
+				OrderByEnums.SegregationRulesOrderBy.CreatedAtDateOnlyFormatted => orderByDesc ? qurey.OrderByDescending(u => u.CreatedAt) : qurey.OrderBy(u => u.CreatedAt),
 				_ => qurey
 			};
 			var fetchedData =
