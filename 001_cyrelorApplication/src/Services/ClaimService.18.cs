@@ -54,7 +54,7 @@ namespace cyrelor.Application.Services
             else if (request.SearchOption == AllClaimsSearchOptions.UpdatedBy)
                 claims = claims.Where(t => t.UpdatedBy.ToString().Contains(request.SearchTerm));
             else if (request.SearchOption == AllClaimsSearchOptions.StatusCode)
-                claims = claims.Where(t => t.Status.Contains(request.SearchTerm));
+                claims = claims.Where(t => t.StatusCode.Contains(request.SearchTerm));
 
             // Both bounds must be set. If either is missing, no date filter is applied and the
             // choice in DateOption is ignored.
@@ -196,7 +196,7 @@ namespace cyrelor.Application.Services
             else if (request.SearchOption == AllClaimsSearchOptions.UpdatedBy)
                 claims = claims.Where(t => t.UpdatedBy.ToString().Contains(request.SearchTerm));
             else if (request.SearchOption == AllClaimsSearchOptions.StatusCode)
-                claims = claims.Where(t => t.Status.Contains(request.SearchTerm));
+                claims = claims.Where(t => t.StatusCode.Contains(request.SearchTerm));
 
             if (request.DateSearch != null && request.DateSearch.StartDate != null && request.DateSearch.EndDate != null)
             {
