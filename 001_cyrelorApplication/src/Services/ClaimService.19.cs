@@ -208,8 +208,8 @@ namespace cyrelor.Application.Services
             {
                 // Check if the new combination already exists for another claim
                 int searchVisitId = dto.VisitID ?? claim.VisitID;
-                string searchFullMRN = dto.FullMRN ?? claim.FullMRN;
-                string searchInsuranceCode = dto.InsuranceCode ?? claim.InsuranceCode;
+                string searchFullMRN = string.IsNullOrEmpty(dto.FullMRN) ? claim.FullMRN : dto.FullMRN;
+                string searchInsuranceCode = string.IsNullOrEmpty(dto.InsuranceCode) ? claim.InsuranceCode : dto.InsuranceCode;
 
                 // The claim's own id is passed in so the repository can leave this claim out of
                 // the duplicate match.
