@@ -100,7 +100,7 @@ namespace cyrelor.Application.Services
             return new Paginatable<ClaimDto>
             {
                 Data = mapper.Map<List<ClaimDto>>(claims.Data),
-                TotalCount = await unitOfWork.CountAll(),
+                TotalCount = await queryableClaims.CountAsync(),
                 PageNumber = request.PageNumber,
                 PageSize = request.PageSize,
                 TotalPages = claims.TotalPages,
