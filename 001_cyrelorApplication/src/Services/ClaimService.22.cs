@@ -115,8 +115,7 @@ namespace cyrelor.Application.Services
                 .Include(x => x.IDsRequested)
                 .Include(x => x.IDsReceived)
                 .Include(x => x.NotificationTracker)
-                .Include(x => x.ClaimsNotes.Where(x => x.NoteType == NoteType.ClinicNote))
-                .Include(x => x.ClaimsNotes.Where(x => x.NoteType == NoteType.ClaimNote))
+                .Include(x => x.ClaimsNotes.Where(x => x.NoteType == NoteType.ClinicNote || x.NoteType == NoteType.ClaimNote))
                 .Include(x => x.DxCodes)
                 .Include(x => x.ClaimConfigurationBatch)
                 .Include(x => x.ClaimConfigurationPriority)
@@ -166,8 +165,8 @@ namespace cyrelor.Application.Services
             var userInfo = _currentUser.GetCurrentUser();
 
             var reasons = await _claimConfigurationReason.FilterByAsync(request,
-                q => q.Where(r => r.Name.Contains(request.SearchTerm)),
-                q => q.Where(r => r.CreatedBy.Username.UniqueName.Contains(request.SearchTerm)));
+                q => q.Where(r => (accessabilityLevel != PermissionVisibilityLevel.ClinicOnly || r.ClinicId == userInfo.ClinicId) && r.Name.Contains(request.SearchTerm)),
+                q => q.Where(r => (accessabilityLevel != PermissionVisibilityLevel.ClinicOnly || r.ClinicId == userInfo.ClinicId) && r.CreatedBy.Username.UniqueName.Contains(request.SearchTerm)));
 
             var reasonsResult = AutoMapperServices.FilterPaging<
                 ClaimConfigurationReason,
@@ -236,9 +235,11 @@ namespace cyrelor.Application.Services
         {
             var accessabilityLevel = await _visibilityLevelService.GetPermissionVisibilityLevel(moduleId);
 
+            var userInfo = _currentUser.GetCurrentUser();
+
             var getResult = await _claimConfigurationStatus.FilterByAsync(request,
-                q => q.Where(r => r.Name.Contains(request.SearchTerm)),
-                q => q.Where(r => r.CreatedBy.Username.UniqueName.Contains(request.SearchTerm)));
+                q => q.Where(r => (accessabilityLevel != PermissionVisibilityLevel.ClinicOnly || r.ClinicId == userInfo.ClinicId) && r.Name.Contains(request.SearchTerm)),
+                q => q.Where(r => (accessabilityLevel != PermissionVisibilityLevel.ClinicOnly || r.ClinicId == userInfo.ClinicId) && r.CreatedBy.Username.UniqueName.Contains(request.SearchTerm)));
 
             var paginationResult = AutoMapperServices.FilterPaging<ClaimConfigurationStatus,
                 ClaimsStatusesSearchOptions,
@@ -451,9 +452,9 @@ namespace cyrelor.Application.Services
             var query = _claimNotes.GetAllQuerable().Where(x => x.ClaimId == claimId);
 
             var notes = await _claimNotes.FilterByAsync(request,
-                q => q.Where(n => n.NoteDetail.Contains(request.SearchTerm)),
-                q => q.Where(n => n.CreatedByUser.FullName.Contains(request.SearchTerm)
-                             || n.CreatedByUser.Username.UniqueName.Contains(request.SearchTerm)));
+                q => q.Where(n => n.ClaimId == claimId && n.NoteDetail.Contains(request.SearchTerm)),
+                q => q.Where(n => n.ClaimId == claimId && (n.CreatedByUser.FullName.Contains(request.SearchTerm)
+                             || n.CreatedByUser.Username.UniqueName.Contains(request.SearchTerm))));
 
             var notesResult = AutoMapperServices.FilterPaging<Note, ClaimNotesSearchOptions, NoteResponse>(notes);
 
@@ -598,7 +599,7 @@ namespace cyrelor.Application.Services
             response.PhysicianList = _mapper.Map<IEnumerable<PhysicianClaimList>>(getPhysicianList);
 
 
-            var isThereAnyDaysAgo = response.ClaimsNotes.FirstOrDefault(x => (x.CreatedAt.Date == response.ClaimSubmittedDate.Date) && (x.NoteType == NoteType.ClinicNote));
+            var isThereAnyDaysAgo = response.ClaimsNotes.Where(x => x.NoteType == NoteType.ClinicNote).OrderBy(x => x.CreatedAt).FirstOrDefault();
 
             if (isThereAnyDaysAgo != null)
             {
