@@ -209,6 +209,11 @@ public class ClaimTests(ProgramFixture program)
         Assert.Equal(("Denied", "Missing records", "Send records", "", "Payer wants records"),
             (details.ClaimConfigurationStatus, details.ClaimConfigurationReason, details.ResolutiveStep, details.TransferredDepartment, Assert.Single(details.Notes)));
         Assert.Equal(ResultStatus.NotFound, (await service.GetClaimDetails(Guid.NewGuid())).Status);
+        // Without a payer type the claim is unidentified; that inbox, sorted by status, shows its status too.
+        saved.PayerTypeId = null;
+        await db.SaveChangesAsync();
+        db.ChangeTracker.Clear();
+        Assert.Equal("Denied", Assert.Single(((AllClaimsResponse)(await service.GetAllClaimsByFilter(new(), t.Module, null, true, ClaimsOrderBy.ClaimStatus)).Value.Data).Claims!).ClaimStatus);
     }
 
     [Fact]

@@ -160,14 +160,16 @@ namespace cyrelor.Application.Services
                 if (isShowingUnIdentifiedClaims)
                 {
                     // This replaces the base query rather than narrowing it, so the
-                    // module-assignment rule and the Includes above do not carry over; only the
-                    // tenant and visibility filters are applied again. A claim with no PayerTypeId
-                    // matches here whatever its module.
+                    // module-assignment rule does not carry over; the tenant and visibility filters
+                    // and the status and reason Includes are applied again. A claim with no
+                    // PayerTypeId matches here whatever its module.
                     query = _context.Claims
                         .Where(x => (x.AppModuleId == appModuleId && x.RuleID == Guid.Parse("00000000-0000-0000-0000-000000000000"))
                                  || x.PayerTypeId == null
                                  || x.PayerTypeId == Guid.Parse("00000000-0000-0000-0000-000000000000"))
                         .FilterByTenant(_tenantProvider)
+                        .Include(x => x.ClaimConfigurationStatus)
+                        .Include(x => x.ClaimConfigurationReason)
                         .ApplyDynamicFilter(visibilityFilter);
                 }
                 else
@@ -241,10 +243,10 @@ namespace cyrelor.Application.Services
                         query = orderByDesc is true ? query.OrderByDescending(u => u.AssignedMember) : query.OrderBy(u => u.AssignedMember);
                         break;
                     case ClaimsOrderBy.ClaimStatus:
-                        query = orderByDesc is true ? query.OrderByDescending(u => u.ClaimConfigurationStatus) : query.OrderBy(u => u.ClaimConfigurationStatus);
+                        query = orderByDesc is true ? query.OrderByDescending(u => u.ClaimConfigurationStatus.Name) : query.OrderBy(u => u.ClaimConfigurationStatus.Name);
                         break;
                     case ClaimsOrderBy.ReasonInAR:
-                        query = orderByDesc is true ? query.OrderByDescending(u => u.ClaimConfigurationReason) : query.OrderBy(u => u.ClaimConfigurationReason);
+                        query = orderByDesc is true ? query.OrderByDescending(u => u.ClaimConfigurationReason.Name) : query.OrderBy(u => u.ClaimConfigurationReason.Name);
                         break;
                     case ClaimsOrderBy.CreatedBy:
                         query = orderByDesc is true ? query.OrderByDescending(u => u.CreatedBy) : query.OrderBy(u => u.CreatedBy);
@@ -374,7 +376,7 @@ namespace cyrelor.Application.Services
                     ClaimsByAgingBucket = 0,
                     OutstandingARAmount = res.Select(c => c.TotalPayment).Sum(),
                     ResolutionRate = 0,
-                    LastImportedClaims = tabbedCounts.FirstOrDefault(p => p.Status.ToLower() == "AllClaims".ToLower()).Count,
+                    LastImportedClaims = lastImportedClaimsCount,
 
                     TotalClaimsKPI = tabbedCounts.FirstOrDefault(p => p.Status.ToLower() == "TotalClaimsKPI".ToLower()).Count,
                     ImportedClaimsKPI= tabbedCounts.FirstOrDefault(p => p.Status.ToLower() == "ImportedClaimsKPI".ToLower()).Count,

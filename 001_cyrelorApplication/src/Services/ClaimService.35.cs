@@ -179,12 +179,12 @@ namespace cyrelor.Application.Services
                                 : query.OrderBy(u => u.AssignedMember),
                         OrderByEnums.ClaimsOrderBy.ClaimConfigurationStatus =>
                             orderByDesc ?
-                            query.OrderByDescending(u => u.ClaimConfigurationStatus) :
-                            query.OrderBy(u => u.ClaimConfigurationStatus),
+                            query.OrderByDescending(u => u.ClaimConfigurationStatus.Name) :
+                            query.OrderBy(u => u.ClaimConfigurationStatus.Name),
                         OrderByEnums.ClaimsOrderBy.ClaimConfigurationReason =>
                             orderByDesc
-                                ? query.OrderByDescending(u => u.ClaimConfigurationReason)
-                                : query.OrderBy(u => u.ClaimConfigurationReason),
+                                ? query.OrderByDescending(u => u.ClaimConfigurationReason.Name)
+                                : query.OrderBy(u => u.ClaimConfigurationReason.Name),
                         OrderByEnums.ClaimsOrderBy.CreatedBy =>
                             orderByDesc
                                 ? query.OrderByDescending(u => u.CreatedBy)
