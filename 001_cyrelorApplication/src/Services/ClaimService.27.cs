@@ -102,7 +102,7 @@ public partial class ClaimService : IClaimService, IAppService
 			// compared, which selects the group branch below unless that default is OwnerOnly.
 			var permission = await _dataContext.RoleModulePermissions
 				.AsNoTracking()
-				.Where(x => x.RoleId == roleId && user.CompanyId == x.CompanyId)
+				.Where(x => x.RoleId == roleId && user.CompanyId == x.CompanyId && x.ModuleId == moduleId)
 				.Select(x => x.PermissionVisibilityLevel)
 				.FirstOrDefaultAsync();
 
