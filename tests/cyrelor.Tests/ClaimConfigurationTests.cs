@@ -9,6 +9,7 @@ using cyrelor.Application.Responses.ClaimResponse;
 using cyrelor.Domain.Dto;
 using cyrelor.Domain.Entities.ClaimAggregate;
 using cyrelor.Domain.Entities.PaymentValidation;
+using cyrelor.Domain.Entities.RolePermissionAggregate;
 using cyrelor.Infrastructure.Data.Context;
 using cyrelor.Shared.Enums;
 using cyrelor.Shared.Result;
@@ -25,6 +26,19 @@ public class ClaimConfigurationTests(ProgramFixture program)
     private static readonly string Today = DateTime.UtcNow.ToString("MM/dd/yyyy");
 
     private static List<T> Rows<T>(dynamic result) => result.IsSuccess ? ((IEnumerable<T>)result.Value.Data).ToList() : throw new Xunit.Sdk.XunitException((string)result.Message);
+
+    /// <summary>A call by a new user of the tenant's "User" role, with default permissions (own rows only) on these sub-modules of the module. The caller's scope loses its request, so it comes last.</summary>
+    private async Task<T> AsClerk<T>(System.Security.Claims.Claim[] claims, Guid module, Func<IClaimService, Task<T>> call, params string[] subModules)
+    {
+        await using var scope = program.Scope(claims);
+        var db = Get<DatabaseContext>(scope);
+        var tenant = claims.Single(c => c.Type == "TenantId");
+        var clerk = JobWorld.NewUser("Clerk", await db.Roles.SingleAsync(r => r.TenantId == Guid.Parse(tenant.Value) && r.Name == "User"));
+        db.AddRange([clerk, .. subModules.Select(title => new Permission { Role = clerk.Role, AppModuleId = db.AppModules.Single(m => m.ParentId == module && m.Title == title).Id })]);
+        await db.SaveChangesAsync();
+        await using var asClerk = program.Scope(tenant, new(System.Security.Claims.ClaimTypes.NameIdentifier, clerk.Id.ToString()));
+        return await call(Get<IClaimService>(asClerk));
+    }
 
     [Fact]
     public async Task Upload_history_lists_and_drills_down_the_batches_downloads_a_file_and_deletes_a_batch_with_its_claims()
@@ -96,6 +110,8 @@ public class ClaimConfigurationTests(ProgramFixture program)
         Assert.Equal(ClaimsReasonStatusEnum.InActive, Assert.Single(Rows<ClaimsReasonResponse>(await service.GetClaimsReasonsByFilter(new() { FilterBy = ClaimsReasonsSearchOptions.Name, SearchTerm = "Rejected" }, module, GetReasonOrderBy.Name))).Status);
         Assert.True((await service.DeleteClaimsReason(reason.Id)).IsSuccess);
         Assert.Equal(["Appealed reason"], (await service.GetClaimReasonsDdl(module)).Value.Select(r => r.Reason));
+        // A user whose role has no Reason permission in the module is shown none of its reasons.
+        Assert.Equal(ResultStatus.NotFound, (await AsClerk(claims, module, s => s.GetClaimsReasonsByFilter(new(), module, GetReasonOrderBy.Name))).Status);
     }
 
     [Fact]

@@ -66,13 +66,12 @@ public partial class ClaimService : IClaimService, IAppService
 
             var visibility = await _visibilityLevelService.GetVisibilityAsync(userId, "Reason", moduleId);
 
-            // An unknown visibility level falls through to no filter, which means all records in
-            // the module are shown, just as AllRecords does.
+            // An unknown visibility level falls through to a filter that shows no records.
             Func<IQueryable<ClaimConfigurationReason>, IQueryable<ClaimConfigurationReason>> filterFunc = visibility switch
             {
                 PermissionVisibilityLevel.AllRecords => q => q,
                 PermissionVisibilityLevel.OnlyMyData => q => q.Where(p => p.CreatedById == userId),
-                _ => q => q
+                _ => q => q.Where(p => false)
             };
 
             // Module and tenant filters are applied before the search filter, so a search never
