@@ -51,7 +51,7 @@ namespace cyrelor.Application.Services
 
 
                 // One row per assigned user and day. WorkedClaimsCount counts completed claims
-                // created by that user across all days and tenants, not only the chosen day.
+                // created by that user on the chosen day, across all tenants.
                 var searchResult = await searchDateQuery
                         .GroupBy(ic => new
                         {
@@ -67,7 +67,7 @@ namespace cyrelor.Application.Services
                             AssignedClaimsCount = g.Count(),
                             PendingClaimsCount = 0,
                             WorkedClaimsCount = _context
-                            .UserCompletedClaims.Count(p => p.IsCompleted && p.CreatedById == g.Key.AssignedUserId)
+                            .UserCompletedClaims.Count(p => p.IsCompleted && p.CreatedById == g.Key.AssignedUserId && p.CreatedAt.Date == g.Key.CreatedDate)
                         }).AsQueryable().ToSearchPageAsync(searchPageQueryable, filter);
 
 
@@ -86,11 +86,11 @@ namespace cyrelor.Application.Services
                                 .Select(p => p.ImportedClaimId)
                                 .ToListAsync();
 
-                // Counts assignment rows, not distinct claims. A claim assigned twice adds two,
-                // and UnAssignedClaims can then go below zero, e.g. 10 imported with 12 assignment
-                // rows gives -2.
+                // Counts distinct assigned claims, so a claim assigned more than once adds one.
                 var importedClaims = await _context.ClaimAssignments
                     .Where(p => importedClaimsList.Contains((Guid?)p.ClaimId))
+                    .Select(p => p.ClaimId)
+                    .Distinct()
                      .ToListAsync();
 
                 var resutleList = searchResult.Data.ToList();
