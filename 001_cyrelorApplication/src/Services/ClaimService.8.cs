@@ -66,7 +66,7 @@ public partial class ClaimService : IClaimService, IAppService
 
             // Text columns match by substring through Contains, the other branches by Equals
             // against the raw search term; CreatedDate compares date parts only, UpdatedAt
-            // compares the full value to a midnight date, and an unlisted option leaves the query
+            // matches any time within the searched date, and an unlisted option leaves the query
             // unfiltered.
             Func<IQueryable<Claim>, IQueryable<Claim>> filter = request.FilterBy switch{
                 ClaimSearchOptions.AgingBucket => q => q.Where(t => t.AgingBucket.Equals(request.SearchTerm)),
@@ -84,7 +84,7 @@ public partial class ClaimService : IClaimService, IAppService
                 ClaimSearchOptions.ChargeAmount => q => q.Where(t => t.ChargeAmount.Equals(request.SearchTerm)),
                 ClaimSearchOptions.IsDeleted => q => q.Where(t => t.IsDeleted.Equals(request.SearchTerm)),
                 ClaimSearchOptions.CreatedDate => q => q.Where(t => t.CreatedAt.Date == createdAt),
-                ClaimSearchOptions.UpdatedAt =>q => q.Where(t => t.UpdatedAt == updatedAt),
+                ClaimSearchOptions.UpdatedAt =>q => q.Where(t => t.UpdatedAt >= updatedAt && t.UpdatedAt < updatedAt.AddDays(1)),
                 ClaimSearchOptions.CreatedBy=> q => q.Where(t => t.CreatedBy.Equals(request.SearchTerm)),
                 ClaimSearchOptions.UpdatedBy => q => q.Where(t => t.UpdatedBy.Equals(request.SearchTerm)),
                 _ => q => q
