@@ -74,6 +74,8 @@ public class ClaimTests(ProgramFixture program)
         var inbox = (AllClaimsResponse)page.Value.Data;
         Assert.Equal((3, 2, "Ann,Bob"), (page.Value.TotalCount, page.Value.TotalPages, string.Join(",", inbox.Claims!.Select(c => c.PatientName))));
         Assert.Equal(3, inbox.TotalClaimsKPI);
+        // The commercial tab totals all of its claims, not only those of the page.
+        Assert.Equal(3, ((CommercialClaimsResponse)(await service.GetCommercialClaimsByFilter(CommercialStatusEnum.All, new() { PageSize = 2 })).Value.Data).TotalClaims);
         var found = (AllClaimsResponse)(await service.GetAllClaimsByFilter(new() { FilterBy = AllClaimsSearchOptions.Patient_Name, SearchTerm = "Ci" }, t.Module, null, false)).Value.Data;
         Assert.Equal("Cid", Assert.Single(found.Claims!).PatientName);
 

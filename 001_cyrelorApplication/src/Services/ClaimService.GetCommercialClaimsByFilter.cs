@@ -94,7 +94,7 @@ public partial class ClaimService : IClaimService
                 return ApiResult.ResponseNotFound("No Claims Found!");
             }
 
-            int totalClaims = claims.Count();
+            int totalClaims = domains.TotalCount;
 
             ICollection<CommercialClaims> commercialClaims = new List<CommercialClaims>();
             foreach (Claim claim in claims)
@@ -133,7 +133,7 @@ public partial class ClaimService : IClaimService
                 AssignedClaims = 0,
                 PendingClaims = 0,
                 ResolvedClaims = 0,
-                TotalClaims = 0
+                TotalClaims = totalClaims
             };
 
 
