@@ -108,6 +108,9 @@ public class FeeScheduleTests(ProgramFixture program)
         foreach (var name in new[] { "PIP 2023", "PIP 2025" })
             await service.AddFeeSchedule(new() { AppModuleId = module, Name = name, EffectiveFrom = new(2024, 1, 1), EffectiveTo = new(2024, 12, 31), FeeScheduleDocument = doc });
         Assert.Equal(["PIP 2025", "PIP 2023"], Rows<FeeScheduleResponse>(await service.GetFeeSchedulesByFilter(new(), module)).Select(r => r.name));
+        // A new tenant's dropdown lists none of them.
+        await using var other = program.Scope((await SignIn.NewTenant(program)).Claims);
+        Assert.Empty((await Get<IFeeScheduleService>(other).GetFeeSchedulesForDDL()).Value);
     }
 
     [Fact]

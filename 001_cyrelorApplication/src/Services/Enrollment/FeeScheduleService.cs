@@ -214,9 +214,10 @@ namespace cyrelor.Application.Services.Enrollment
         public async Task<ApiResult<List<EmbeddedValueDto>>> GetFeeSchedulesForDDL()
         {
             // The dropdown lists only schedules that are active, unarchived and not deleted.
-            // Unlike the filtered list, it applies no tenant or module scope.
+            // It is scoped to the current tenant but, unlike the filtered list, applies no module scope.
             return ApiResult.ResponseSuccess(_context.FeeSchedules
                 .Where(x => !x.IsDeleted && x.IsActive && !x.IsArchived)
+                .FilterByTenant(_tenantProvider)
                 .Select(x => new EmbeddedValueDto
                 {
                     Id = x.Id,
