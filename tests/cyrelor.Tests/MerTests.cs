@@ -80,6 +80,19 @@ public class MerTests(ProgramFixture program)
     }
 
     [Fact]
+    public async Task A_fee_schedule_workbook_that_cannot_be_read_fails_the_import()
+    {
+        var (claims, _) = await SignIn.NewTenant(program);
+        await using var scope = program.Scope(claims);
+        var module = await Module(scope, claims);
+        // Notes in two columns past the headers: two blank headers.
+        var feeSchedule = await FeeSchedule(scope, module, "NY PIP", ["99213", "NY", 1.5, "", 100, 80, "Non-Facility", "", "", "", "", "", "", "", "", "", "note", "note"]);
+        var rule = await Get<IFeeScheduleRuleService>(scope).AddFeeScheduleRule(new() { Rulename = "NY", AppModuleId = module, FeeScheduleId = feeSchedule, RVUBundlingLogics = [] });
+
+        Assert.Equal(ResultStatus.InternalServerError, (await Import(scope, claims, rule.Value.Id)).Status);
+    }
+
+    [Fact]
     public async Task The_claims_of_an_import_are_saved_listed_by_page_shown_in_the_upload_history_and_deleted_as_a_batch()
     {
         var (claims, _) = await SignIn.NewTenant(program);

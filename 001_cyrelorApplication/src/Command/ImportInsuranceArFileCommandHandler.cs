@@ -96,6 +96,7 @@ namespace cyrelor.Application.Command
                     catch (Exception ex)
                     {
                         _logger.LogError(ex.InnerException?.Message ?? ex.Message);
+                        return ApiResult.ResponseServerError(ex.Message);
                     }
                 }
                 try

@@ -287,9 +287,9 @@ namespace cyrelor.Application.Services.MERCalculation
         }
 
         /// <summary>
-        /// Reads only the first document. Any failure (link, download, a missing or duplicate
-        /// header, a bad sheet) yields an empty list, and every line then prices at 0 or is
-        /// dropped.
+        /// Reads only the first document. A non-200 link status yields an empty list, and every
+        /// line then prices at 0 or is dropped. Other failures (download, a missing or duplicate
+        /// header, a bad sheet) are passed on to the caller.
         /// </summary>
         private async Task<List<FeeScheduleData>> LoadFeeScheduleData(List<FeeScheduleDocument> documents)
         {
@@ -321,7 +321,7 @@ namespace cyrelor.Application.Services.MERCalculation
                 // Only the first worksheet is read. Row 1 must be the header row.
                 var worksheet = excelPackage.Workbook.Worksheets[0];
                 // Maps trimmed header text to its 1-based column index. ToDictionary throws on a
-                // repeated header, which the catch turns into an empty result.
+                // repeated header, which is passed on to the caller.
                 var columnMap = Enumerable.Range(1, worksheet.Dimension.Columns)
                              .ToDictionary(i => worksheet.Cells[1, i].Text.Trim());
 
@@ -334,7 +334,7 @@ namespace cyrelor.Application.Services.MERCalculation
                      row++)
                 {
                     // Every indexed header except the add-on one is required. A missing column
-                    // throws KeyNotFoundException and the whole file is discarded.
+                    // throws KeyNotFoundException, which is passed on to the caller.
                     var data = new FeeScheduleData
                     {
                         CPTCode = worksheet.Cells[row, columnMap["CPT Code"]].Text.Trim(),
@@ -374,8 +374,8 @@ namespace cyrelor.Application.Services.MERCalculation
             }
             catch
             {
-                // Return empty list on error
-                return new List<FeeScheduleData>();
+                // Pass the error on to the caller
+                throw;
             }
 
             return feeData;
