@@ -26,7 +26,11 @@ namespace cyrelor.Application.Services
             // Only the role query is filtered by tenant; the user and settings queries are
             // narrowed through the role id.
             var adminRole = await _context.Roles.Where(r=>r.Name=="Admin").FilterByTenant(_tenantProvider).FirstOrDefaultAsync();
+            if (adminRole == null)
+                return null;
             var adminUser = await _context.Users.Where(u=>u.RoleId==adminRole.Id).FirstOrDefaultAsync();
+            if (adminUser == null)
+                return null;
             // Returns null when that user has no settings record.
             return await _context.Settings.Where(u => u.UserId== adminUser.Id).FirstOrDefaultAsync();
         }
