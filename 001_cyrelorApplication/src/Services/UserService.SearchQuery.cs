@@ -35,7 +35,7 @@ public partial class UserService
                UserId=U.Id,
                UserName = U.Username,
                UserEmail = U.Email,
-               RoleName = (Guid?)U.Role.Id,
+               RoleName = U.Role != null ? U.Role.Name : null,
                UserTeams = U.UserTeams.Select(x => new UserTeamVM
                {
                     TeamId = x.TeamId,
