@@ -87,7 +87,7 @@ public class UserTests(ProgramFixture program)
         Assert.True((await users.GetUserById(created.Value.Id)).Value.IsPasswordSet);
 
         Assert.True((await users.UpdateUserLeaves(new CreateUserLeaveRequest { UserId = johnId, StartDate = new DateTime(2026, 3, 2), EndDate = new DateTime(2026, 3, 5), Reason = "Away" })).IsSuccess);
-        Assert.Equal(3, (await context.UserLeaves.SingleAsync(l => l.UserId == johnId)).NumberOfDays);
+        Assert.Equal(4, (await context.UserLeaves.SingleAsync(l => l.UserId == johnId)).NumberOfDays);
 
         Assert.True((await users.DeleteUser(johnId)).IsSuccess);
         Assert.Equal(ResultStatus.NotFound, (await users.GetUserById(johnId)).Status);

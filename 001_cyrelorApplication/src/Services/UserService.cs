@@ -250,7 +250,7 @@ public partial class UserService : IUserService, IAppService
                UserId = request.UserId,
                StartDate = request.StartDate,
                EndDate = request.EndDate,
-               NumberOfDays = (request.EndDate - request.StartDate).Days,
+               NumberOfDays = (request.EndDate.Date - request.StartDate.Date).Days + 1,
                Reason = request.Reason,
                Status = "",
                IsHalfLeave = request.IsHalfLeave
