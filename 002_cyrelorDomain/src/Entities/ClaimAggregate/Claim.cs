@@ -157,10 +157,10 @@ public class Claim : BaseEntity, IAggregateRoot
     public ClaimConfigurationReason? ClaimConfigurationReason { get; set; }
     /// <summary>
     /// Marks the key that goes with the ClaimConfigurationStatus navigation below; the attribute
-    /// names "Id" and not this property, so the relationship mapping should be checked before
+    /// names that navigation, so the relationship mapping should be checked before
     /// renaming either side.
     /// </summary>
-    [ForeignKey("Id")]
+    [ForeignKey("ClaimConfigurationStatus")]
     public Guid? ClaimConfigurationStatusId { get; set; }
     public ClaimConfigurationStatus ClaimConfigurationStatus { get; set; }
     /// <summary>
