@@ -17,10 +17,9 @@ public class ClaimAssignment : BaseEntity, IAggregateRoot
     public Claim Claim { get; set; }  // Link to the Claim table
 
     /// <summary>
-    /// Defaults to Guid.Empty and not null, so a new unassigned row carries an empty user key that
-    /// a required user relationship would reject.
+    /// Defaults to null, so a new unassigned row carries no user key.
     /// </summary>
-    public Guid? AssignedUserId { get; set; }= Guid.Empty;
+    public Guid? AssignedUserId { get; set; }= null;
 
     [ForeignKey("AssignedUserId")]
     public User AssignedUser { get; set; }  // Link to the user assigned to the claim
