@@ -10,11 +10,11 @@ namespace cyrelor.Domain.Entities.PaymentValidation
     public class FeeScheduleRVUBundlingLogic : BaseEntity, IAggregateRoot, IAuditableEntity
     {
         public FeeScheduleRule Rule { get; set; } = default!;
-        [ForeignKey("Id")]
+        [ForeignKey("Rule")]
         public Guid RuleId { get; set; } = default!;
 
         public RVUBundlingLogic Logic { get; set; } = default!;
-        [ForeignKey("Id")]
+        [ForeignKey("Logic")]
         public Guid LogicId { get; set; } = default!;
 
         /// <summary>
