@@ -15,10 +15,10 @@ namespace cyrelor.Domain.Entities.PaymentValidation
     {
         public string Rulename { get; set; } = string.Empty;
         public ClaimConfigurationRuleFieldValue? PayerType { get; set; }
-        [ForeignKey("Id")]
+        [ForeignKey("PayerType")]
         public Guid? PayerTypeId { get; set; }
         public State? State { get; set; }
-        [ForeignKey("Id")]
+        [ForeignKey("State")]
         public Guid? StateId { get; set; }
         public bool IsPayerTypeSelected { get; set; }
         public bool IsStateSelected { get; set; }
@@ -33,7 +33,7 @@ namespace cyrelor.Domain.Entities.PaymentValidation
         /// <summary>
         /// FeeScheduleId is required, so every rule names a schedule even when all filters are off.
         /// </summary>
-        [ForeignKey("Id")]
+        [ForeignKey("FeeSchedule")]
         public Guid FeeScheduleId { get; set; }
         public bool IsModifierSelected { get; set; }
         public ModifierAggregate? Modifier { get; set; }
@@ -52,7 +52,7 @@ namespace cyrelor.Domain.Entities.PaymentValidation
         public Guid? UpdatedById { get; set; }
 
         public AppModule? AppModule { get; set; }
-        [ForeignKey("Id")]
+        [ForeignKey("AppModule")]
         public Guid AppModuleId { get; set; }
         /// <summary>
         /// Percentile is free text and holds no numeric type.
