@@ -11,7 +11,7 @@ namespace cyrelor.Domain.Entities.ClaimAggregate;
 public class ClaimImportedHistory : BaseEntity, IAggregateRoot
 {
     [ForeignKey("ImportedBy")]
-    public Guid? ImportedByID { get; set; }= Guid.Empty;
+    public Guid? ImportedByID { get; set; }
     public string ImportedFileName { get; set; } = string.Empty;
     public User ImportedBy { get; set; }
     /// <summary>

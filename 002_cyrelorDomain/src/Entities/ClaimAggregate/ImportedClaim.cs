@@ -15,9 +15,9 @@ public class ImportedClaim : BaseEntity,IAggregateRoot
     public Claim? Claim { get; set; }
   
     /// <summary>
-    /// Defaults to Guid.Empty, so an unset importer is an empty key, not null.
+    /// Defaults to null, so an unset importer carries no user key.
     /// </summary>
-    public Guid? ImportedByID { get; set; } = Guid.Empty;
+    public Guid? ImportedByID { get; set; }
     public string ImportedFileName { get; set; } = string.Empty;
     [ForeignKey("ImportedByID")]
     public User? ImportedBy { get; set; }

@@ -14,7 +14,7 @@ namespace cyrelor.Domain.Entities.PaymentValidation
 
         public User? ImportedBy { get; set; }
         [ForeignKey("ImportedBy")]
-        public Guid? ImportedByID { get; set; } = Guid.Empty;
+        public Guid? ImportedByID { get; set; }
 
         public string ImportedFileName { get; set; } = string.Empty;
 
