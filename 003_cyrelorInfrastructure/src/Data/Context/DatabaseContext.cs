@@ -615,13 +615,13 @@ public sealed class DatabaseContext : DbContext
         }
 
         var settings = GetTenantAdminSettings();
-        TimeZoneInfo localZone = TimeZoneInfo.FindSystemTimeZoneById(settings.Timezone);
+        TimeZoneInfo localZone = settings is null ? TimeZoneInfo.Utc : TimeZoneInfo.FindSystemTimeZoneById(settings.Timezone);
         var localTime = TimeZoneInfo.ConvertTimeFromUtc(dateValue, localZone);
 
         // The default time format here is "HH:mm:ss". With no custom settings, an input of 14:05
         // UTC and a zone one hour ahead of UTC gives a result ending in " 15:05:00".
-        string timeFormat = settings.TimeFormat ?? "HH:mm:ss";
-        string dateFormat = settings.DateFormat ?? "yyyy-MM-dd";
+        string timeFormat = settings?.TimeFormat ?? "HH:mm:ss";
+        string dateFormat = settings?.DateFormat ?? "yyyy-MM-dd";
         return localTime.ToString(dateFormat + " " +timeFormat);
     }
     
