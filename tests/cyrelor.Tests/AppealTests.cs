@@ -214,6 +214,15 @@ public class AppealTests(ProgramFixture program)
 
         Assert.True((await appeals.DeleteAppeal(first.Id)).IsSuccess);
         Assert.Equal(new[] { second.Id, draft.Id }.Order(), (await appeals.GetAllAppeals()).Value.Select(a => a.Id).Order());
+
+        // Appeals made at the same time each get a confirmation number of their own.
+        var numbers = await Task.WhenAll(Enumerable.Range(0, 4).Select(async _ =>
+        {
+            await using var each = program.Scope(claims);
+            return (await each.ServiceProvider.GetRequiredService<IAppealService>().CreateNewAppeal(new() { ClaimForAppealId = first.ClaimForAppealId, TemplateId = templateId,
+                FilledTemplateUrl = "", AppealDetails = new(), AdditionalInformation = onNew.AdditionalInformation })).Value.ConfirmationNumber;
+        }));
+        Assert.Equal(4, numbers.Distinct().Count());
     }
 
     [Fact]

@@ -57,6 +57,10 @@ namespace cyrelor.Infrastructure.Data.Repositories.AppealManagement
 
                 try
                 {
+                    // Appeals made at the same time wait here in turn, so each reads the
+                    // confirmation number that the one before it saved.
+                    await _context.Database.ExecuteSqlRawAsync("LOCK TABLE \"Appeals\" IN SHARE ROW EXCLUSIVE MODE");
+
                     var template = _context.AppealTemplates
                 .Where(ap => ap.Id == appeal.TemplateId)
                 .FirstOrDefault();
