@@ -33,6 +33,7 @@ public class ApprovalManagementRepository : IApprovalManagementRepository
     {
         int rowsAffected = 0;
         var approvalManagementList = new List<ApprovalManagement>();
+        bool pendingDelete = false;
         try
         {
             if (approvalManagementDtoList.Any())
@@ -46,9 +47,8 @@ public class ApprovalManagementRepository : IApprovalManagementRepository
                 if (existingApprovalMgts.Any() == true)
                 {
                     _dbContext.ApprovalManagements.RemoveRange(existingApprovalMgts);
-                    // The delete is committed on its own before the inserts, so if the insert save
-                    // later fails the module is left with no rules and the error is only logged.
-                    rowsAffected = await _dbContext.SaveChangesAsync();
+                    // The delete is committed together with the inserts in a single save below.
+                    pendingDelete = true;
                 }
                 foreach (var m in approvalManagementDtoList)
                 {
@@ -78,19 +78,18 @@ public class ApprovalManagementRepository : IApprovalManagementRepository
                 }
 
             }
-            if (approvalManagementList.Count > 0)
+            if (approvalManagementList.Count > 0 || pendingDelete)
             {
                 await _dbContext.ApprovalManagements.AddRangeAsync(approvalManagementList);
-                // When rows were inserted this overwrites the delete count, so the result is the
-                // inserted row count, not deletes plus inserts.
+                // Deletes and inserts are saved together, so the result counts both.
                 rowsAffected = await _dbContext.SaveChangesAsync();
 
             }
         }
         catch (Exception ex)
         {
-            // Errors are swallowed and only the message is logged; the caller sees the count from
-            // whatever save last succeeded, or 0.
+            // Errors are swallowed and only the message is logged; nothing is saved and the caller
+            // sees 0.
             _logger.LogInformationWithContext(ex.InnerException?.Message ?? ex.Message);
         }
         return rowsAffected;
