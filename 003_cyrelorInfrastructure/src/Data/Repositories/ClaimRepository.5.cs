@@ -407,7 +407,7 @@ public partial class ClaimRepository : IClaimRepository
 
                     // Payer types match by name, ignoring case. The claim then takes the module's
                     // own spelling and Id.
-                    var payerTypeItem = payerTypes.FirstOrDefault(p => p.ModuleId.Value == claim.TransferredDepartmentId.Value && p.FieldValue.ToLower() == claim.PayerType.ToLower());
+                    var payerTypeItem = payerTypes.FirstOrDefault(p => p.ModuleId.Value == claim.TransferredDepartmentId.Value && string.Equals(p.FieldValue, claim.PayerType, StringComparison.OrdinalIgnoreCase));
                     if (payerTypeItem == null)
                     {
                         return (-1, "Pending claims could not be approved. Payer type " + claim.PayerType + " is not defined in the Module " + appModule.Title);
