@@ -67,6 +67,9 @@ public class ImportTests(ProgramFixture program)
         var db = Get<DatabaseContext>(scope);
         var ar = await MakeAr(scope, claims);
         var (module, admin, biller, rule, commercial) = ar;
+        // A biller whose only leave is a half day still takes claims.
+        db.UserLeaves.Add(new() { UserId = biller.Id, StartDate = DateTime.UtcNow.Date, EndDate = DateTime.UtcNow.Date, IsHalfLeave = true });
+        await db.SaveChangesAsync();
         ImportInsuranceARFileCommand Import(string name) => ar.Import(name,
             ["100", "501", "Clinic A", "Commercial", "Jane Roe", "$10.00", "4"],
             ["100", "501", "Clinic A", "Commercial", "Jane Roe", "$20.00", "6"],

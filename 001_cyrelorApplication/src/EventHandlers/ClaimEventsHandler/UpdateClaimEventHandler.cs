@@ -114,7 +114,7 @@ public class UpdateClaimEventHandler : INotificationHandler<UpdateClaimDomainEve
                                     {
                                         AssignedUserId = assignedUser.Id,
                                         ClaimId = claim.Id,
-                                        CreatedAt = claim.CreatedAt,
+                                        CreatedAt = DateTime.UtcNow,
                                         ImportedBy = claim.CreatedBy,
                                         IsDeleted = claim.IsDeleted,
                                         AppModuleId = (Guid)claim.AppModuleId,

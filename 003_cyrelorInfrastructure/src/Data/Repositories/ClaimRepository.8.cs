@@ -79,7 +79,7 @@ public partial class ClaimRepository : IClaimRepository
                         Value = x.PayerType.FieldValue
                     }).ToList(),
                     RoleId = user.RoleId.Value,
-                    IsHalfLeave = user.UserLeaves != null && user.UserLeaves.Any() ? user.UserLeaves.Where(leave => !leave.IsHalfLeave).FirstOrDefault().IsHalfLeave : false,
+                    IsHalfLeave = user.UserLeaves != null && user.UserLeaves.Any() ? user.UserLeaves.Where(leave => !leave.IsHalfLeave).FirstOrDefault()?.IsHalfLeave ?? false : false,
                     User = user,
                     PerDayCapacity = perDayCapacity != null && perDayCapacity.Any(x => x.AppModuleId == appmoduleId) ? perDayCapacity.Where(x => x.AppModuleId == appmoduleId).FirstOrDefault().Capacity : 0
                 });
@@ -126,7 +126,7 @@ public partial class ClaimRepository : IClaimRepository
                                     {
                                         AssignedUserId = assignedUser.Id,
                                         ClaimId = claim.Id,
-                                        CreatedAt = claim.CreatedAt,
+                                        CreatedAt = DateTime.UtcNow,
                                         ImportedBy = claim.CreatedBy,
                                         IsDeleted = claim.IsDeleted,
                                         TenantId = _tenantProvider.GetCurrentTenantId(),
