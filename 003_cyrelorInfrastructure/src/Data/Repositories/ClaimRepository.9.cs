@@ -62,8 +62,8 @@ public partial class ClaimRepository : IClaimRepository, IAsyncRepository<Claim>
                     // Only the self case loads File with the rules; the other cases pass a null
                     // include expression.
                     includeExpr = (c) => c.Include(x => x.File);
-                    // Ids of rules whose file this user created; used below to also show AllFiles
-                    // rules whose CreatorId is one of these ids.
+                    // Ids of rules whose file this user created; AllFiles rules below are matched
+                    // on their CreatorId being this user.
                     var createdByEmployeeRuleIds = await context.ClaimConfigurationRules
                         .AsNoTracking()
                         .Where(r => r.File != null && r.File.CreatedById == userId)
@@ -74,7 +74,7 @@ public partial class ClaimRepository : IClaimRepository, IAsyncRepository<Claim>
                         .AsNoTracking()
                         .Where(r => r.File != null && r.File.CreatedById == userId
                         || r.File != null && r.File.AssignedToUserId == userId
-                        || r.File != null && r.AllFiles == true && createdByEmployeeRuleIds.Contains(r.CreatorId!.Value))
+                        || r.File != null && r.AllFiles == true && r.CreatorId == userId)
                         .ApplyAsync(request, includeExpr, x => x.ClaimConfigurationRuleDto, cancellationToken);
                     claimsRules = rulesForEmployeeList;
                     break;
@@ -90,9 +90,8 @@ public partial class ClaimRepository : IClaimRepository, IAsyncRepository<Claim>
                     // share this user's parent (siblings, including the user).
                     var branchesAdmin = await repositoryFactory.Repository<ApplicationUser>().Query(x => x.ParentId == userId,
                         x => x.Branch).Select(x => x.Branch).ToListAsync();
-                    // When admin.ParentId is null this compares ParentId to null, so it matches
-                    // users with no parent.
-                    var branchesEmployee = await repositoryFactory.Repository<ApplicationUser>().Query(x => x.ParentId == admin.ParentId,
+                    // When admin.ParentId is null this matches only the user itself.
+                    var branchesEmployee = await repositoryFactory.Repository<ApplicationUser>().Query(x => x.ParentId == admin.ParentId && (admin.ParentId != null || x.Id == admin.Id),
                         x => x.Branch).Select(x => x.Branch).ToListAsync();
                     branchesEmployee.AddRange(branchesAdmin);
 
@@ -119,9 +118,10 @@ public partial class ClaimRepository : IClaimRepository, IAsyncRepository<Claim>
                         ApplicationUserType_AssociationWorker.DisplayValue
                     };
 
-                    // Despite the name, this holds every user whose type is one of the four
-                    // organization types, not only admins.
+                    // Despite the name, this holds the requester and the requester's parent when
+                    // their type is one of the four organization types, not only admins.
                     var admins = await repositoryFactory.Repository<ApplicationUser>().Query(x =>
+                        (x.Id == employee.Id || x.Id == employee.ParentId) &&
                         !string.IsNullOrEmpty(x.UserType) && orgEntityTypes.Contains(x.UserType), tracking: false)
                         .Select(x => x.Id)
                         .ToArrayAsync(cancellationToken);
