@@ -97,6 +97,10 @@ public class ImportTests(ProgramFixture program)
         // Any other extension: the parser refuses it and nothing is found to import.
         var refused = await Get<ISender>(scope).Send(Import("ar.txt"));
         Assert.Equal((ResultStatus.NotFound, "No valid records found."), (refused.Status, refused.Message));
+        // Two charges of one patient, clinic and payer: a new import updates each by its Charge ID.
+        foreach (var amount in new[] { "$10.00", "$20.00" })
+            Assert.True((await Get<ISender>(scope).Send(ar.Import("ar.xlsx", ["400", "504", "Clinic A", "Commercial", "Jane Roe", amount, "0"], ["500", "505", "Clinic A", "Commercial", "Jane Roe", "$5.00", "0"]))).IsSuccess);
+        Assert.Equal([("100", 30m), ("400", 20m), ("500", 5m)], (await db.Claims.Where(c => c.AppModuleId == module).OrderBy(c => c.ChargeID).ToListAsync()).Select(c => (c.ChargeID, c.ChargeAmount)));
     }
 
     /// <summary>A .csv holding these rows, the first being the headers.</summary>

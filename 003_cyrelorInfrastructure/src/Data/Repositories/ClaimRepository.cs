@@ -59,7 +59,7 @@ namespace cyrelor.Infrastructure.Data.Repositories
         /// Imports one batch of insurance AR claims. Stored claims that match are overwritten in
         /// place, and new claims are inserted only when they carry a rule. Everything goes to the
         /// database in a single save, then the import is recorded and the claims are assigned.
-        /// Errors are logged and never rethrown, so the caller always sees a completed task.
+        /// A failed save is logged and rethrown; other errors are logged and never rethrown.
         /// </summary>
         public async Task AddRangeAsync(
       InsuranceARRecords insARRecord,
@@ -71,6 +71,7 @@ namespace cyrelor.Infrastructure.Data.Repositories
         {
 
             var payerNames = new List<string>();
+            Exception? saveFailure = null;
             try
             {
                 List<Claim> _allNewClaims = new List<Claim>();
@@ -116,14 +117,14 @@ namespace cyrelor.Infrastructure.Data.Repositories
                                 clm.ResponsiblePayer.Trim().ToLower() == claim.ResponsiblePayer.Trim().ToLower() &&
                                 clm.RenderingProvider.Trim().ToLower() == claim.RenderingProvider.Trim().ToLower() &&
                                 clm.PatientName.Trim().ToLower() == claim.PatientName.Trim().ToLower() &&
-                                clm.PatientName.Trim().ToLower() == claim.PatientName.Trim().ToLower()
+                                clm.ChargeID == claim.ChargeID
                             ).FirstOrDefault();
 
                         if (_existingClaim != null)
                         {
                             _existingClaim.AccountType = claim.AccountType;
                             _existingClaim.ClaimType = claim.ClaimType;
-                            _existingClaim.AgingBucket = claim.Adjustment.ToDecimal();
+                            _existingClaim.AgingBucket = claim.AgingBucket;
                             _existingClaim.Appeal = claim.Appeal;
                             _existingClaim.ARAgeByCreatedDate = claim.ARAgeByCreatedDate;
                             _existingClaim.ARAgeByServiceDate = claim.ARAgeByServiceDate;
@@ -295,8 +296,8 @@ namespace cyrelor.Infrastructure.Data.Repositories
                     {
                        
                             // Inserts and updates share one SaveChanges. If it fails, nothing from
-                            // this batch is written, the failure is only logged, and the steps
-                            // after it still run.
+                            // this batch is written, the failure is logged and passed on to the
+                            // caller, and the import is neither recorded nor assigned.
                             await _dbContext.SaveChangesAsync();
                             // Left unchanged when no stored claim was updated, and empty when the
                             // save is reached with only inserts.
@@ -342,11 +343,13 @@ namespace cyrelor.Infrastructure.Data.Repositories
                     }
 
                     logger.LogError(fuex.InnerException?.Message ?? fuex.Message);
+                    saveFailure = fuex;
+                    throw;
                 }
 
 
-                // Set even when the save failed, so the counts and the recorded import follow the
-                // parsed claims, not what was stored.
+                // Reached only when the save succeeded or was skipped. The counts and the recorded
+                // import follow the parsed claims, not what was stored.
                 insARRecord.ImportedClaims = _allNewClaims;
                 List<ClaimConfigurationRuleField> claimConfigurationRuleFields = await GetClaimConfigurationFieldDetail(
                             fieldName: "payer type",
@@ -381,10 +384,10 @@ namespace cyrelor.Infrastructure.Data.Repositories
                     await AssignClaimsToUsersAsync(insARRecord.ImportedClaims, appModuleId);
                 }
             }
-            catch (Exception ex)
+            catch (Exception ex) when (ex != saveFailure)
             {
-                // Logs and swallows any failure, including a failure of the import record or of
-                // assignment.
+                // Logs and swallows any failure but the failed save, including a failure of the
+                // import record or of assignment.
                 _logger.LogError("ClaimRepository > AddRangeAsync");
                 _logger.LogError(ex.InnerException?.Message ?? ex.Message);
             }
