@@ -50,7 +50,7 @@ namespace cyrelor.Infrastructure.Data.Repositories
                 var query = from claim in _context.Claims
                             from clauses in _context.Set<IncomingClauses>().Where(condition => claim.Id == condition.ClaimId).DefaultIfEmpty()
                             join articleFiles in _context.Set<ArticleFileMapping>().Include(a => a.IncomingClauseArticleFile).AsEnumerable() on claim.Id equals articleFiles.IncomingClauseArticleFile.FirstOrDefault().ClaimId into articleFilesGroup
-                            from file in articleFilesGroup
+                            from file in articleFilesGroup.DefaultIfEmpty()
                             from incomingClauseValidationTemplate in _context.Set<IncomingClauseValidationTemplate>().Where(condition => condition.Id == clauses.IncomingClauseValidationTemplateId).DefaultIfEmpty()
                             from claimTemplate in _context.Set<ClaimTemplate>().Where(condition => condition.Id == incomingClauseValidationTemplate.ClaimTemplateId).DefaultIfEmpty()
                             join clauseValidations in _context.Set<ClauseValidation>().AsEnumerable() on new { ClaimId = claim.Id, ClaimTemplateId = claimTemplate.Id }
@@ -331,6 +331,7 @@ namespace cyrelor.Infrastructure.Data.Repositories
                             // supplies the "previous responsible" label. A step "Review" with role
                             // title "Manager" gives "Review (Manager)".
                             var approvalManagement = await _context.Set<ApprovalManagement>()
+                                 .Include(a => a.ApprovingEmployee).ThenInclude(e => e.Role)
                                  .Where(a => a.CreatedBy == currentUserId).OrderByDescending(a => a.CreatedTime).AsNoTracking().FirstOrDefaultAsync();
 
                             if (approvalManagement != null)
@@ -473,6 +474,7 @@ namespace cyrelor.Infrastructure.Data.Repositories
                             // branch: the acting user's latest approval, or "-" with the BaseUser
                             // role title.
                             var approvalManagement = await _context.Set<ApprovalManagement>()
+                                 .Include(a => a.ApprovingEmployee).ThenInclude(e => e.Role)
                                  .Where(a => a.CreatedBy == currentUserId).OrderByDescending(a => a.CreatedTime).AsNoTracking().FirstOrDefaultAsync();
 
                             if (approvalManagement != null)
