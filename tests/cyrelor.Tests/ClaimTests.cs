@@ -300,6 +300,8 @@ public class ClaimTests(ProgramFixture program)
 
         var assignments = (IEnumerable<ClaimAssignmentResponse>)(await service.GetClaimAssignmentsByFilter(new())).Value.Data;
         Assert.Equal(2, assignments.Count(a => a.ImportedClaimId == claim.Id));
+        var today = (IEnumerable<ClaimAssignmentResponse>)(await service.GetClaimAssignmentsByFilter(new() { FilterBy = ClaimAssignmentSearchOptions.Date, SearchTerm = DateTime.UtcNow.ToString("yyyy-MM-dd") })).Value.Data;
+        Assert.Equal(2, today.Count(a => a.ImportedClaimId == claim.Id));
         db.ChangeTracker.Clear();
         Assert.Equal([(t.Module, t.Admin), (d2, biller.Id)], (await db.ClaimAssignments.Where(a => a.ClaimId == claim.Id).OrderBy(a => a.CreatedAt).ToListAsync()).Select(a => (a.AppModuleId, a.AssignedUserId!.Value)));
     }

@@ -66,12 +66,14 @@ namespace cyrelor.Infrastructure.Data.Repositories.Common
         {
             var specification = request.MapToSearchPage<ClaimAssignment, ClaimAssignmentSearchOptions>();
             DateTime searchDate;
+            DateTime normalizedSearchDate = default;
+            Guid ImportedBy = Guid.Empty;
             if (request.FilterBy == ClaimAssignmentSearchOptions.Date)
             {
                 // A term that cannot be parsed falls back to DateTime's default. .Date drops the
                 // time, so any time on the same day normalizes to midnight.
                 var parsed = DateTime.TryParse(request.SearchTerm, out searchDate) ? searchDate : default;
-                var normalizedSearchDate = parsed.Date; // ignore time
+                normalizedSearchDate = parsed.Date; // ignore time
             }
 
             if (request.FilterBy == ClaimAssignmentSearchOptions.Amount)
@@ -85,7 +87,7 @@ namespace cyrelor.Infrastructure.Data.Repositories.Common
             {
 
                 // Guid.Empty stands for a term that is not a valid GUID.
-                var ImportedBy = Guid.TryParse(request.SearchTerm, out var userNameGuidFilter)
+                ImportedBy = Guid.TryParse(request.SearchTerm, out var userNameGuidFilter)
                             ? userNameGuidFilter
                             : Guid.Empty;
             }
@@ -96,11 +98,11 @@ namespace cyrelor.Infrastructure.Data.Repositories.Common
                     searchTermFilter = q => q.Where(c =>  c.ClaimId.Equals(request.SearchTerm));
                     break;
                 case ClaimAssignmentSearchOptions.ImportedBy:
-                    searchTermFilter = q => q.Where(c => c.ImportedBy.Equals(request.SearchTerm));
+                    searchTermFilter = q => q.Where(c => c.ImportedBy == ImportedBy);
 
                     break;
                 case ClaimAssignmentSearchOptions.Date:
-                    searchTermFilter = q => q.Where(c => c.CreatedAt.Equals(request.SearchTerm));
+                    searchTermFilter = q => q.Where(c => c.CreatedAt.Date == normalizedSearchDate);
                     break;
                 // Options without a case apply no filter, so the page is drawn from all
                 // assignments.
