@@ -52,11 +52,12 @@ namespace cyrelor.Infrastructure.Data.Repositories.PaymentValidation
         }
 
         /// <summary>
-        /// Loads the rule with its bundling logic, or returns null when no row has this id.
+        /// Loads the rule with its bundling logic, or returns null when no row of the current tenant has this id.
         /// </summary>
         public async Task<FeeScheduleRule?> GetByIdAsync(Guid id, bool readOnly = false)
             => await _context.FeeScheduleRules
                 .Include(x => x.RVUBundlingLogics)
+                .FilterByTenant(_tenantProvider)
                 .FirstOrDefaultAsync(x => x.Id == id);
 
         public void Remove(FeeScheduleRule entity)
