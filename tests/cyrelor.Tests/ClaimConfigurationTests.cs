@@ -141,6 +141,9 @@ public class ClaimConfigurationTests(ProgramFixture program)
         Assert.Equal(ResultStatus.NotFound, (await service.GetTransferredDepartmentsByFilter(new())).Status);
         // The claim's department dropdown offers the tenant's other main modules.
         Assert.Contains("Insurance AR D2", (await service.GetTransferredDepartmentsDdl(module)).Value.Select(d => d.Department));
+        // A user who may see only their own departments is shown none of the admin's.
+        Assert.True((await service.AddTransferredDepartment(new() { Department = "Billing" })).IsSuccess);
+        Assert.Equal(ResultStatus.NotFound, (await AsClerk(claims, module, s => s.GetTransferredDepartmentsByFilter(new()), "Transferred Department")).Status);
     }
 
     [Fact]

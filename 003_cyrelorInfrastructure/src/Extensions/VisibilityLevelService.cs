@@ -66,9 +66,9 @@ namespace cyrelor.Infrastructure.Extensions
                         .Where(x => x.RoleId == user.RoleId ).Where(p => string.IsNullOrEmpty(visibilityFor) || p.AppModule.Title == visibilityFor)
                         .Where(p =>
                         (payerTypeId == null || p.AppModule.PayerTypeId == payerTypeId))
-                            .AsEnumerable().FirstOrDefault(p => GetMainModule(p.AppModule, allModules) is AppModule m
-                                        ? m.Id == appModuleId
-                                        : appModuleId == null);
+                            .AsEnumerable().FirstOrDefault(p => appModuleId == null
+                                        || (GetMainModule(p.AppModule, allModules) is AppModule m
+                                            && m.Id == appModuleId));
                 }
 
 
