@@ -167,6 +167,20 @@ public class ImportTests(ProgramFixture program)
 
         Assert.True(import.IsSuccess, import.Message);
         Assert.Equal(11, import.Value.TotalImportedClaims);
+        // Two rules of two conditions, "Clinic B" or "Clinic C" and "Jane Roe": each is judged on its own conditions.
+        var (patientName, janeRoe) = (Guid.NewGuid(), new ClaimConfigurationRuleFieldValue { Id = Guid.NewGuid(), FieldValue = "Jane Roe", ModuleId = ar.Module });
+        db.Add(new ClaimConfigurationRuleField { Id = patientName, FieldName = "Patient Name", ModuleId = ar.Module, ClaimConfigurationRuleFieldValues = [janeRoe] });
+        foreach (var clinic in new[] { "Clinic B", "Clinic C" })
+        {
+            var value = new ClaimConfigurationRuleFieldValue { Id = Guid.NewGuid(), FieldId = practice, FieldValue = clinic, ModuleId = ar.Module };
+            var rule = new ClaimConfigurationRule { Rule = clinic, AppModuleId = ar.Module, CreatedById = ar.Admin.Id };
+            rule.ClaimConfigurationRuleDetail.Add(new() { ClaimConfigurationRuleFieldId = practice, ClaimConfigurationRuleFieldValueId = value.Id, Operation = "==", LogicalOperator = "", IsConditionStart = true });
+            rule.ClaimConfigurationRuleDetail.Add(new() { ClaimConfigurationRuleFieldId = patientName, ClaimConfigurationRuleFieldValueId = janeRoe.Id, Operation = "==", LogicalOperator = "AND", IsConditionEnd = true, DisplayOrder = 1 });
+            db.AddRange(value, rule);
+        }
+        await db.SaveChangesAsync();
+        import = await Get<ISender>(scope).Send(ar.Import("ar.xlsx", ["200", "502", "Clinic B", "Commercial", "Jane Roe", "$10.00", "0"], ["300", "503", "Clinic C", "Commercial", "Jane Roe", "$10.00", "0"]));
+        Assert.Equal(2, import.Value.TotalImportedClaims);
     }
 
     [Fact]

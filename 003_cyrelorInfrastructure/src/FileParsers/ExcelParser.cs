@@ -303,7 +303,7 @@ namespace cyrelor.Infrastructure.FileParsers
                         AppModuleId = appModuleId,
                         AccountType = claim.AccountType,
                         ClaimType = claim.ClaimType,
-                        AgingBucket = claim.Adjustment.ToDecimal(),
+                        AgingBucket = claim.AgingBucket,
                         Appeal = claim.Appeal,
                         ARAgeByCreatedDate = claim.ARAgebyCreatedDate,
                         ARAgeByServiceDate = claim.ARAgebyServiceDate,
@@ -672,7 +672,7 @@ namespace cyrelor.Infrastructure.FileParsers
                     {
                         AccountType = claim.AccountType,
                         ClaimType = claim.ClaimType,
-                        AgingBucket = claim.Adjustment.ToDecimal(),
+                        AgingBucket = claim.AgingBucket,
                         Appeal = claim.Appeal,
                         ARAgeByCreatedDate = claim.ARAgebyCreatedDate,
                         ARAgeByServiceDate = claim.ARAgebyServiceDate,
@@ -906,13 +906,17 @@ namespace cyrelor.Infrastructure.FileParsers
 
             try
             {
-                // These values, and the block list, are declared outside the rule loop, so they
-                // carry over from one rule to the next.
+                // These values, and the block list, are declared outside the rule loop and are
+                // reset at the start of each rule.
                 bool currentResult = false;
                 bool blockResult = false;
                 int count = 0;
                 foreach (var rule in claimConfigurationRules)
                 {
+                    claimConfigurationRulesBlock.Clear();
+                    currentResult = false;
+                    blockResult = false;
+                    count = 0;
                     foreach (var ruleDetail in rule.ClaimConfigurationRuleDetail)
                     {
                         try
