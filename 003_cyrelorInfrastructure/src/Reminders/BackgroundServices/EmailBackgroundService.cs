@@ -85,7 +85,6 @@ public class EmailBackgroundService : IHostedService, IDisposable
         catch (Exception e)
         {
             Console.WriteLine(e);
-            throw;
         }
    
     }
