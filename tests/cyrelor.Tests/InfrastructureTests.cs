@@ -82,6 +82,7 @@ public class InfrastructureTests(ProgramFixture program)
         Assert.Equal("The file size cannot exceed 1 MB.", Error(new FileSizeAttribute(1048576), large));
         Assert.Equal("Only the following file types are allowed: .png, .jpg.", Error(new AllowedFileExtensionsAttribute([".png", ".jpg"]), Png("face.gif", 2, 2)));
         Assert.Equal("Image dimensions must be 2x2 pixels.", Error(new ImageDimensionsAttribute { Width = 2, Height = 2 }, Png("face.png", 3, 2)));
+        Assert.Equal("The file is not a valid image.", Error(new ImageDimensionsAttribute { Width = 2, Height = 2 }, large));
         Assert.Equal("The email `admin@yopmail.com` has already been taken. Please try again with a different email.",
             Error(new EmailExistsAttribute(), "admin@yopmail.com"));
     }

@@ -17,13 +17,20 @@ public class ImageDimensionsAttribute : ValidationAttribute
             return ValidationResult.Success;
         }
 
-        // The whole image is decoded just to read its size; content that is not an image makes
-        // Load throw rather than return a validation error.
-        using var image = Image.Load(file.OpenReadStream());
-        // Dimensions must match exactly; a larger or smaller image is rejected.
-        if (image.Width != Width || image.Height != Height)
+        // The whole image is decoded just to read its size; content that is not an image is
+        // reported as a validation error.
+        try
         {
-            return new ValidationResult($"Image dimensions must be {Width}x{Height} pixels.");
+            using var image = Image.Load(file.OpenReadStream());
+            // Dimensions must match exactly; a larger or smaller image is rejected.
+            if (image.Width != Width || image.Height != Height)
+            {
+                return new ValidationResult($"Image dimensions must be {Width}x{Height} pixels.");
+            }
+        }
+        catch (ImageFormatException)
+        {
+            return new ValidationResult("The file is not a valid image.");
         }
 
         return ValidationResult.Success;
