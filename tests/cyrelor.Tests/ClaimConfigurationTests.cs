@@ -93,6 +93,7 @@ public class ClaimConfigurationTests(ProgramFixture program)
 
         var status = Rows<ClaimsStatusResponse>(await service.GetClaimsStatuses()).Single(s => s.Status == "Denied");
         Assert.Equal(["Appealed", "Denied"], Rows<ClaimsStatusResponse>(await service.GetClaimsStatusesByFilter(new() { FilterBy = ClaimsStatusesSearchOptions.Last3Months, SearchTerm = Today }, module, GetClaimStatusOrderBy.Name, false)).Select(s => s.Status));
+        Assert.Equal(["Appealed", "Denied"], Rows<ClaimsStatusResponse>(await service.GetClaimsStatusesByFilter(new() { FilterBy = ClaimsStatusesSearchOptions.Last3Months, SearchTerm = $"{DateTime.UtcNow.AddDays(-1):MM/dd/yyyy},{Today}" }, module, GetClaimStatusOrderBy.Name, false)).Select(s => s.Status));
         Assert.Equal(["Denied"], Rows<ClaimsStatusResponse>(await service.GetClaimsStatusesByFilter(new() { FilterBy = ClaimsStatusesSearchOptions.StatusName, SearchTerm = "Den" }, module, GetClaimStatusOrderBy.Name, false)).Select(s => s.Status));
         Assert.True((await service.UpdateClaimsStatusName(status.Id, "Rejected")).IsSuccess);
         Assert.True((await service.UpdateClaimsStatusStatus(status.Id, ClaimsStatusStatusEnum.InActive)).IsSuccess);

@@ -44,13 +44,13 @@ public partial class ClaimService : IClaimService, IAppService
                 (StartDate, EndDate) = IAppService.ParseDateRange(request.SearchTerm);
             }
 
-            // The date filter keeps CreatedAt on or after StartDate and before the day after
-            // EndDate, so the whole end day is included; e.g. a range ending 10 March keeps
-            // entries up to, but not at, midnight starting 11 March.
+            // The date filter keeps CreatedAt from StartDate to EndDate, which covers the whole end
+            // day; e.g. a range ending 10 March keeps entries up to, but not at, midnight starting
+            // 11 March.
             Func<IQueryable<ResolutiveStep>, IQueryable<ResolutiveStep>> dateFilter = request.FilterBy switch
             {
                 ResolutiveStepSearchOptions.Step => q => q.Where(r => r.Step.Contains(request.SearchTerm)),
-                ResolutiveStepSearchOptions.Date => q => q.Where(r => r.CreatedAt >= StartDate && r.CreatedAt < EndDate.AddDays(1)),
+                ResolutiveStepSearchOptions.Date => q => q.Where(r => r.CreatedAt >= StartDate && r.CreatedAt <= EndDate),
                 ResolutiveStepSearchOptions.By => q => q,
                 _ => q => q
             };
