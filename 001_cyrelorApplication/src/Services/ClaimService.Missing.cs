@@ -194,7 +194,8 @@ public partial class ClaimService : IClaimService, IAppService
     }
 
     /// <summary>
-    /// As UpdateClaimsStatusStatus, on the reasons (UpdateReasonStatusAsync in part 37 is empty).
+    /// As UpdateClaimsStatusStatus, on the reasons (UpdateReasonStatusAsync in
+    /// ClaimService.TabCountAndReasonStatus.cs is empty).
     /// </summary>
     public async Task<ApiResult> UpdateClaimsReasonStatus(Guid id, ClaimsReasonStatusEnum IsActive)
     {

@@ -16,8 +16,8 @@ namespace cyrelor.Application.Services;
 
 public partial class ClaimService : IClaimService, IAppService
 {
-    // From ClaimService.cs: the copy that builds is AllClaims (ClaimService.33.cs), called by
-    // GetDashboardAllClaimsByFilter in ClaimService.Joins.cs; this one never sets response.Data.
+    // From ClaimService.cs: the copy that builds is AllClaims (ClaimService.AllClaims.cs), called
+    // by GetDashboardAllClaimsByFilter in ClaimService.Joins.cs; this one never sets response.Data.
     /// <summary>
     /// Lists tenant claims with no arbitration, created between startDate and endDate inclusive.
     /// Results are narrowed by the request's dynamic filter, the optional source, and the
@@ -170,9 +170,9 @@ public partial class ClaimService : IClaimService, IAppService
         }
     }
 
-    // From ClaimService.9.cs: the DbSet ClientInterventions holds response rows with an int Status,
-    // which the model has not; the member that builds is in ClaimService.Missing.cs
-    // (IClaimRepository.GetClientIntervnetionClaims).
+    // From ClaimService.GetLitigationClaimsByFilter.cs: the DbSet ClientInterventions holds
+    // response rows with an int Status, which the model has not; the member that builds is in
+    // ClaimService.Missing.cs (IClaimRepository.GetClientIntervnetionClaims).
         public async Task<ApiResult<ICollection<ClientIntervention>>> GetClientInterventionClaims(int interventionClaimStatus)
         {
 
@@ -188,9 +188,9 @@ public partial class ClaimService : IClaimService, IAppService
             return ApiResult<ICollection<ClientIntervention>>.ResponseSuccess([result]);
         }
 
-    // From ClaimService.9.cs: the copy that builds is GetClientInterventionClaims(request, status)
-    // (ClaimService.31.cs); this one fills ClientInterventionClaims fields that do not exist with
-    // literal strings.
+    // From ClaimService.GetLitigationClaimsByFilter.cs: the copy that builds is
+    // GetClientInterventionClaims(request, status) (ClaimService.GetClientInterventionClaims.cs);
+    // this one fills ClientInterventionClaims fields that do not exist with literal strings.
         public async Task<ApiResult<SearchPageResponse<ClaimSearchOptions>>> GetClientInterventionClaimsByFilter(ClientInterventionStatusEnum status, SearchPageRequest<ClaimSearchOptions> request)
         {
             try
@@ -295,8 +295,8 @@ public partial class ClaimService : IClaimService, IAppService
             }
         }
 
-    // From ClaimService.9.cs: the DbSet ApprovalActivateClaims holds response rows with an int
-    // Status; the member that builds is in ClaimService.Missing.cs
+    // From ClaimService.GetLitigationClaimsByFilter.cs: the DbSet ApprovalActivateClaims holds
+    // response rows with an int Status; the member that builds is in ClaimService.Missing.cs
     // (IClaimRepository.GetApprovalClaims).
         public async Task<ApiResult<ICollection<ApprovalClaim>>> GetApprovalClaims(int approvalClaimStatus)
         {
@@ -312,8 +312,8 @@ public partial class ClaimService : IClaimService, IAppService
             return ApiResult<ICollection<ApprovalClaim>>.ResponseSuccess([result]);
         }
 
-    // From ClaimService.9.cs: the copy that builds is GetApprovalClaims(request, status)
-    // (ClaimService.24.cs).
+    // From ClaimService.GetLitigationClaimsByFilter.cs: the copy that builds is
+    // GetApprovalClaims(request, status) (ClaimService.GetApprovalClaims.cs).
         public async Task<ApiResult<SearchPageResponse<ClaimSearchOptions>>> GetApprovalClaimsByFilter(ApprovalManagementStatusEnum status, SearchPageRequest<ClaimSearchOptions> request)
         {
             try
@@ -413,10 +413,10 @@ public partial class ClaimService : IClaimService, IAppService
             }
         }
 
-    // From ClaimService.9.cs, written against another code base (Payers by payer type,
-    // StatusCodeTabOption, FilterByStatus/FilterByAppModule/FilterByPayerType/OrderByDynamic,
-    // DisplayColumns, ClaimLoad.IsChanged): the copy that builds is GetDynamicClaims
-    // (ClaimService.35.cs).
+    // From ClaimService.GetLitigationClaimsByFilter.cs, written against another code base (Payers
+    // by payer type, StatusCodeTabOption, FilterByStatus/FilterByAppModule/FilterByPayerType/
+    // OrderByDynamic, DisplayColumns, ClaimLoad.IsChanged): the copy that builds is
+    // GetDynamicClaims (ClaimService.DynamicClaims.cs).
         public async Task<ApiResult<SearchPageResponse<ClaimSearchOptions>>> GetFilteredDynamicClaims(
             Guid appModuleId,
             Guid payerTypeId,
@@ -578,8 +578,8 @@ public partial class ClaimService : IClaimService, IAppService
 
         }
 
-    // From ClaimService.10.cs: the copy that builds is GetClaimStatusesAsync (ClaimService.30.cs),
-    // with search and visibility.
+    // From ClaimService.ReasonsAndStatuses.cs: the copy that builds is GetClaimStatusesAsync
+    // (ClaimService.GetClaimStatusesAsync.cs), with search and visibility.
     /// <summary>
     /// Lists the statuses of one module within the current tenant, ordered by the requested field
     /// and direction, and wraps them in a search-page response.
@@ -669,9 +669,9 @@ public partial class ClaimService : IClaimService, IAppService
         }
     }
 
-    // From ClaimService.13.cs, body written against another code base (SearchObject, PageNumber,
-    // OrderByCondition, GetPageData): the copy that builds is GetAllResolutiveSteps
-    // (ClaimService.36.cs).
+    // From ClaimService.DepartmentsAndResolutiveSteps.cs, body written against another code base
+    // (SearchObject, PageNumber, OrderByCondition, GetPageData): the copy that builds is
+    // GetAllResolutiveSteps (ClaimService.GetAllResolutiveSteps.cs).
         /// <summary>
         /// Only the Step ordering is handled. Any other enum value returns 400 even when steps
         /// exist.
@@ -691,9 +691,9 @@ public partial class ClaimService : IClaimService, IAppService
             return ApiResult.ResponseBadRequest("No Resolutive Steps Found");
         }
 
-    // From ClaimService.16.cs, body written against another code base (Search/Sort/Page/PerPage,
-    // Apply*AndGenerateResult, User.Name): the copy that builds is RetrieveClaimsNotes
-    // (ClaimService.26.cs).
+    // From ClaimService.ClaimEditsAndPayerTypes.cs, body written against another code base
+    // (Search/Sort/Page/PerPage, Apply*AndGenerateResult, User.Name): the copy that builds is
+    // RetrieveClaimsNotes (ClaimService.NotesAndStatusDetails.cs).
         public async Task<ApiResult<SearchPageResponse<ClaimNotesSearchOptions>>> GetClaimNotes(SearchPageRequest<ClaimNotesSearchOptions> request, Guid claimId)
         {
             try
@@ -739,8 +739,9 @@ public partial class ClaimService : IClaimService, IAppService
             }
         }
 
-    // From ClaimService.25.cs, written against another code base (_claimNotesRepository,
-    // userService): the copy that builds is RetrieveClaimsNotes (ClaimService.26.cs).
+    // From ClaimService.GetClaimById.cs, written against another code base (_claimNotesRepository,
+    // userService): the copy that builds is RetrieveClaimsNotes
+    // (ClaimService.NotesAndStatusDetails.cs).
     /// <summary>
     /// Returns one page of a claim's notes, newest first, each with an author name and local time.
     /// Any exception becomes a server error result.
@@ -816,7 +817,7 @@ public partial class ClaimService : IClaimService, IAppService
         }
     }
 
-    // From ClaimService.33.cs (AllClaims, the searchFilter switch): arms written against another
+    // From ClaimService.AllClaims.cs (the searchFilter switch): arms written against another
     // code base (Claim.MPIN, Imprest, ChequeDate, DepositDate, BillingProviderReportDate, ClaimNote,
     // AssociationType, EncounterProviderLastName, PatientAccountNumber); those options search
     // nothing there now.
@@ -829,7 +830,7 @@ public partial class ClaimService : IClaimService, IAppService
                 AllClaimsSearchOptions.BillingProviderReportDate => q => q.Where(x => x.IsDeleted == false && x.BillingProviderReportDate == dateSearchTerm),
                 AllClaimsSearchOptions.GeneralNotes => q => q.Where(x => x.IsDeleted == false && EF.Functions.Like(x.ClaimNote, "%" + request.SearchTerm + "%")),
 
-    // From ClaimService.31.cs (GetClientInterventionClaims, the filter switch): arms written
+    // From ClaimService.GetClientInterventionClaims.cs (the filter switch): arms written
     // against another code base (PracticeName, AgingBucket and AssignedMember as value objects,
     // Claim.Services with procedure codes, a nullable SearchTerm); those options search nothing
     // there now.
