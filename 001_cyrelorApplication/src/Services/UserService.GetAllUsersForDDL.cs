@@ -6,7 +6,8 @@ using cyrelor.Shared.Result;
 namespace cyrelor.Application.Services
 {
     /// <summary>
-    /// Moved here from UserService.3.cs, whose other members were written against another code base.
+    /// Moved here from UserService.GetUserAsync.cs, whose other members were written against
+    /// another code base.
     /// </summary>
     public partial class UserService
     {
