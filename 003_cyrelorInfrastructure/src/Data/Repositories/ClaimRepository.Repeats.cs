@@ -10,11 +10,12 @@ namespace cyrelor.Infrastructure.Data.Repositories
 {
     public partial class ClaimRepository : IClaimRepository
     {
-        // From ClaimRepository.10.cs: both fields are declared in ClaimRepository.cs.
+        // From ClaimRepository.PagedConfigurationRules.cs: both fields are declared in ClaimRepository.cs.
 		private readonly DatabaseContext _dbContext;
 		private readonly IVisibilityLevelService _visibilityLevelService;
 
-        // From ClaimRepository.4.cs: the copy in ClaimRepository.7.cs builds (it creates the payer-type module, permissions and user links).
+        // From ClaimRepository.FieldNamesAndValues.cs: the copy in ClaimRepository.AddFieldValue.cs builds
+        // (it creates the payer-type module, permissions and user links).
         /// <summary>
         /// Addfields the value.
         /// </summary>
@@ -40,8 +41,9 @@ namespace cyrelor.Infrastructure.Data.Repositories
             return isSaveChanges;
         }
 
-        // From ClaimRepository.4.cs: the copy in ClaimRepository.11.cs builds; this one writes ClaimChange rows and
-        // Claim members (Note, Completed, ExportWorkLoadUser, Remarks as text) the entities do not have.
+        // From ClaimRepository.FieldNamesAndValues.cs: the copy in ClaimRepository.UpdateClaimDetail.cs
+        // builds; this one writes ClaimChange rows and Claim members (Note, Completed, ExportWorkLoadUser,
+        // Remarks as text) the entities do not have.
         /// <summary>
         /// Updates the claim detail.
         /// </summary>
