@@ -39,12 +39,12 @@ public partial class ClaimRepository : IClaimRepository
                 IsSentBack = isSentBack
             };
             
-            qp.ClaimTransferHistory.Add(newHistory);
-            result = await qp.SaveChangesAsync();
+            _dbContext.ClaimTransferHistory.Add(newHistory);
+            result = await _dbContext.SaveChangesAsync();
         }
         catch (Exception ex)
         {
-            qq.LogInformationWithContext((ex.InnerException ?? ex).Message);     
+            _logger.LogInformationWithContext((ex.InnerException ?? ex).Message);     
             return result;
         }
         return result;
@@ -54,7 +54,7 @@ public partial class ClaimRepository : IClaimRepository
     {
         // Counts rows whose CreatedAt date equals the server's local date, so the day boundary
         // follows the server clock, not UTC.
-        var completedClaims = await qp.UserCompletedClaims.FilterByTenant(qr)
+        var completedClaims = await _dbContext.UserCompletedClaims.FilterByTenant(_tenantProvider)
             .Where(clm => clm.IsCompleted == true && clm.CreatedById == id && clm.CreatedAt.Date == DateTime.Today.Date)
             .ToListAsync();
 
@@ -70,8 +70,8 @@ public partial class ClaimRepository : IClaimRepository
             return 0;
         }
 
-        qp.Remarks.Add(remarks);
-        return await qp.SaveChangesAsync();
+        _dbContext.Remarks.Add(remarks);
+        return await _dbContext.SaveChangesAsync();
     }
 
     public async Task<int> AddUserCompletedClaim(UserCompletedClaim completedClaim)
@@ -81,8 +81,8 @@ public partial class ClaimRepository : IClaimRepository
             return 0;
         }
 
-        qp.UserCompletedClaims.Add(completedClaim);
-        return await qp.SaveChangesAsync();
+        _dbContext.UserCompletedClaims.Add(completedClaim);
+        return await _dbContext.SaveChangesAsync();
     }
 
   
@@ -91,12 +91,12 @@ public partial class ClaimRepository : IClaimRepository
         int result = 0;
         try
         {
-            await qp.Notes.AddAsync(note);
-            result = await qp.SaveChangesAsync();
+            await _dbContext.Notes.AddAsync(note);
+            result = await _dbContext.SaveChangesAsync();
         }
         catch (Exception ex)
         {
-            qq.LogInformationWithContext((ex.InnerException ?? ex).Message);
+            _logger.LogInformationWithContext((ex.InnerException ?? ex).Message);
         }
 
         return result;
@@ -107,12 +107,12 @@ public partial class ClaimRepository : IClaimRepository
         int result = 0;
         try
         {
-            await qp.Notes.AddRangeAsync(notes);
-            result = await qp.SaveChangesAsync();
+            await _dbContext.Notes.AddRangeAsync(notes);
+            result = await _dbContext.SaveChangesAsync();
         }
         catch (Exception ex)
         {
-            qq.LogInformationWithContext((ex.InnerException ?? ex).Message);
+            _logger.LogInformationWithContext((ex.InnerException ?? ex).Message);
         }
         
         return result;
@@ -126,9 +126,9 @@ public partial class ClaimRepository : IClaimRepository
     {
         try
         {
-            var notesQuery = qp.Notes.Include(notes => notes.CreatedByUser)
+            var notesQuery = _dbContext.Notes.Include(notes => notes.CreatedByUser)
                                      .Where(note => note.ClaimId == claimId)
-                                     .FilterByTenant(qr)
+                                     .FilterByTenant(_tenantProvider)
                                      .ApplyDynamicFilter(filter);
 
 
@@ -136,7 +136,7 @@ public partial class ClaimRepository : IClaimRepository
         }
         catch (Exception ex)
         {
-            qq.LogInformationWithContext((ex.InnerException ?? ex).Message);
+            _logger.LogInformationWithContext((ex.InnerException ?? ex).Message);
             // Errors yield an empty list, so callers cannot tell a failure from a claim with no
             // notes.
             return new List<Note>();
@@ -148,12 +148,12 @@ public partial class ClaimRepository : IClaimRepository
         int result = 0;
         try
         {
-            await qp.TransferredDepartments.AddAsync(department);
-            result = await qp.SaveChangesAsync();
+            await _dbContext.TransferredDepartments.AddAsync(department);
+            result = await _dbContext.SaveChangesAsync();
         }
         catch (Exception ex)
         {
-            qq.LogInformationWithContext((ex.InnerException ?? ex).Message);
+            _logger.LogInformationWithContext((ex.InnerException ?? ex).Message);
         }
 
         return result;
@@ -182,7 +182,7 @@ public partial class ClaimRepository : IClaimRepository
              
             // Keeps one follow-up per claim: an existing row is updated in place, otherwise the
             // passed assignment is inserted.
-            var existingAssignment = await qp.ClaimFollowUpAssignments
+            var existingAssignment = await _dbContext.ClaimFollowUpAssignments
                 .Where(c => c.ClaimId == followUpAssignment.ClaimId)
                 .FirstOrDefaultAsync();
 
@@ -192,18 +192,18 @@ public partial class ClaimRepository : IClaimRepository
                 existingAssignment.NoteDetail = followUpAssignment.NoteDetail;
                 existingAssignment.FollowUpDate = followUpAssignment.FollowUpDate;
                 existingAssignment.UpdateById = userId;
-                qp.ClaimFollowUpAssignments.Update(existingAssignment);
+                _dbContext.ClaimFollowUpAssignments.Update(existingAssignment);
             }
             else
             {
-                  await qp.ClaimFollowUpAssignments.AddAsync(followUpAssignment);
+                  await _dbContext.ClaimFollowUpAssignments.AddAsync(followUpAssignment);
             }
                     
-            result = await qp.SaveChangesAsync();
+            result = await _dbContext.SaveChangesAsync();
         }
         catch (Exception ex)
         {
-            qq.LogInformationWithContext((ex.InnerException ?? ex).Message);
+            _logger.LogInformationWithContext((ex.InnerException ?? ex).Message);
         }
 
         return result;
@@ -214,12 +214,12 @@ public partial class ClaimRepository : IClaimRepository
         int result = 0;
         try
         {
-            await qp.PayerTypes.AddAsync(payerType);
-            result = await qp.SaveChangesAsync();
+            await _dbContext.PayerTypes.AddAsync(payerType);
+            result = await _dbContext.SaveChangesAsync();
         }
         catch (Exception ex)
         {
-            qq.LogInformationWithContext((ex.InnerException ?? ex).Message);
+            _logger.LogInformationWithContext((ex.InnerException ?? ex).Message);
         }
 
         return result;
@@ -232,16 +232,16 @@ public partial class ClaimRepository : IClaimRepository
         {
             // The tenant filter means an id from another tenant, like an unknown id, deletes
             // nothing and returns 0.
-            var payerTypeToDelete = qp.PayerTypes.FilterByTenant(qr).Where(p => p.Id == id).FirstOrDefault();
+            var payerTypeToDelete = _dbContext.PayerTypes.FilterByTenant(_tenantProvider).Where(p => p.Id == id).FirstOrDefault();
             if (payerTypeToDelete != null)
             {
-                qp.PayerTypes.Remove(payerTypeToDelete);
-                result = await qp.SaveChangesAsync();
+                _dbContext.PayerTypes.Remove(payerTypeToDelete);
+                result = await _dbContext.SaveChangesAsync();
             }
         }
         catch (Exception ex)
         {
-            qq.LogInformationWithContext((ex.InnerException ?? ex).Message);
+            _logger.LogInformationWithContext((ex.InnerException ?? ex).Message);
         }
 
         return result;
@@ -257,11 +257,11 @@ public partial class ClaimRepository : IClaimRepository
     {
         var groupedRule = rule.WorkLoadManagementRuleDetails.GroupBy(d => d.ClaimConfigurationRuleField.Value.Replace(" ", "").ToLower());
         
-        var practiceMgmtD1ModuleId = qp.AppModules
+        var practiceMgmtD1ModuleId = _dbContext.AppModules
                                     .Where(m => m.Id == Guid.Parse("2665FD8E-59F3-4B56-B991-5510A85C64D8"))
                                     .Select(m => m.Id)
                                     .FirstOrDefault();
-        var practiceMgmtD2ModuleId = qp.AppModules
+        var practiceMgmtD2ModuleId = _dbContext.AppModules
                                    .Where(m => m.Id == Guid.Parse("3665FD8E-59F3-4B56-B991-5510A86C69D9"))
                                    .Select(m => m.Id)
                                    .FirstOrDefault();
@@ -380,18 +380,18 @@ public partial class ClaimRepository : IClaimRepository
         int result = 0;
         try
         {
-            List<Claim> pendingClaims = await qp.Claims
+            List<Claim> pendingClaims = await _dbContext.Claims
                                 .Include(x=>x.AppModule)
-                                .FilterByTenant(qr)
+                                .FilterByTenant(_tenantProvider)
                                 .Where(claim => claimsIdList.Contains(claim.Id))
                                 .ToListAsync();
-            List<ClaimAssignment> claimAssignments = await qp.ClaimAssignments.FilterByTenant(qr)
+            List<ClaimAssignment> claimAssignments = await _dbContext.ClaimAssignments.FilterByTenant(_tenantProvider)
                                 .Where(claim => claim.ClaimId != Guid.Empty && claimsIdList.Contains(claim.ClaimId))
                                 .ToListAsync();
             List<Guid?> newAppModuleIdList = pendingClaims.Select(p => p.TransferredDepartmentId).Distinct().ToList();
             // Loads the payer types of all target modules once, so the loop does not query them
             // per claim.
-            List<ClaimConfigurationRuleFieldValue> payerTypes = await qp.ClaimConfigurationRuleFieldValues.FilterByTenant(qr)
+            List<ClaimConfigurationRuleFieldValue> payerTypes = await _dbContext.ClaimConfigurationRuleFieldValues.FilterByTenant(_tenantProvider)
                                                     .Where(p => newAppModuleIdList.Contains(p.ModuleId.Value)).ToListAsync();
 
             foreach (Claim claim in pendingClaims)
@@ -400,8 +400,8 @@ public partial class ClaimRepository : IClaimRepository
                 // assignments are still completed below.
                 if (claim.TransferredDepartmentId != null)
                 {
-                    var appModule = await qp.AppModules
-                                                 .FilterByTenant(qr)
+                    var appModule = await _dbContext.AppModules
+                                                 .FilterByTenant(_tenantProvider)
                                                  .Where(m => m.Id == claim.TransferredDepartmentId.Value)
                                                  .FirstOrDefaultAsync();
 
@@ -431,12 +431,12 @@ public partial class ClaimRepository : IClaimRepository
                 claimAssignment.Status = "Completed";
             }
 
-            result = await qp.SaveChangesAsync();
+            result = await _dbContext.SaveChangesAsync();
 
         }
         catch (Exception ex)
         {
-            qq.LogInformationWithContext((ex.InnerException ?? ex).Message);
+            _logger.LogInformationWithContext((ex.InnerException ?? ex).Message);
         }
 
         return (result, "");

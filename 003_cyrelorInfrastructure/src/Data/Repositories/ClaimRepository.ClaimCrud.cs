@@ -15,17 +15,14 @@ namespace cyrelor.Infrastructure.Data.Repositories
         // The other parts name the constructor's services differently; these are those names.
         private DatabaseContext _context => _dbContext;
         private DatabaseContext _Context => _dbContext;
-        private DatabaseContext qp => _dbContext;
-        private ITenantProvider qr => _tenantProvider;
         private ITenantProvider _tenantResolver => _tenantProvider;
         private ITenantProvider _tenantInfo => _tenantProvider;
         private ITenantProvider _currentTenantService => _tenantProvider;
         private ITenantProvider _dbTenant => _tenantProvider;
-        private ILogger<ClaimRepository> qq => _logger;
         private ILogger<ClaimRepository> _Logger => _logger;
         private ICurrentUserProvider _currentUserService => _currentUserProvider;
 
-        // Moved from ClaimRepositoryV9.12.cs, whose other members are written against another code base.
+        // Moved from ClaimRepository.RulesListAndDisposition.cs, whose other members are written against another code base.
         /// <summary>
         /// Loads one claim with its status, reason, steps, department, service lines, notes and
         /// assignments. A claim of another tenant is never returned. An unknown id or a foreign

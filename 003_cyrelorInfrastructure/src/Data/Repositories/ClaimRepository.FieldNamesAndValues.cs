@@ -27,19 +27,19 @@ namespace cyrelor.Infrastructure.Data.Repositories
         public async Task<List<ClaimConfigurationRuleField>> GetFieldNamesList(Guid moduleId)
         {
             // Returns the fields of one module, limited to the current tenant.
-            return await qp.ClaimConfigurationRuleFields.FilterByTenant(qr).Where(p => p.ModuleId == moduleId).ToListAsync();
+            return await _dbContext.ClaimConfigurationRuleFields.FilterByTenant(_tenantProvider).Where(p => p.ModuleId == moduleId).ToListAsync();
         }
         /// <summary>
         /// Uses the same filter as GetFieldNamesList.
         /// </summary>
         public async Task<List<ClaimConfigurationRuleField>> GetFieldNamesListByModuleId(Guid id)
         {
-            return await qp.ClaimConfigurationRuleFields.FilterByTenant(qr).Where(x => x.ModuleId == id).ToListAsync();
+            return await _dbContext.ClaimConfigurationRuleFields.FilterByTenant(_tenantProvider).Where(x => x.ModuleId == id).ToListAsync();
         }
         /// <summary>
         /// Values must match both the field and the module, limited to the current tenant.
         /// </summary>
-        public async Task<List<ClaimConfigurationRuleFieldValue>> GetFieldValues(Guid id, Guid moduleId) => await qp.ClaimConfigurationRuleFieldValues.FilterByTenant(qr).Where(p => p.FieldId == id && p.ModuleId == moduleId).ToListAsync();
+        public async Task<List<ClaimConfigurationRuleFieldValue>> GetFieldValues(Guid id, Guid moduleId) => await _dbContext.ClaimConfigurationRuleFieldValues.FilterByTenant(_tenantProvider).Where(p => p.FieldId == id && p.ModuleId == moduleId).ToListAsync();
         /// <summary>
         /// Gets the claim configuration rules.
         /// </summary>
@@ -80,7 +80,7 @@ namespace cyrelor.Infrastructure.Data.Repositories
             // The Guids are written into the SQL as quoted literals, and a missing userId becomes
             // the keyword NULL. The full result set is loaded here and paged in memory below, so
             // the cost grows with the module's rule count.
-            var totalItems = await qp.Database.ExecuteAndLoadObjectsAsync<ClaimsRulesSearchOptions>(string.Format(template, string.Concat("'", appModuleId, "'"), userId.HasValue ? string.Concat("'", userId, "'") : "NULL"));
+            var totalItems = await _dbContext.Database.ExecuteAndLoadObjectsAsync<ClaimsRulesSearchOptions>(string.Format(template, string.Concat("'", appModuleId, "'"), userId.HasValue ? string.Concat("'", userId, "'") : "NULL"));
             // A missing request falls back to page 1 with 10 rows.
             if (request == null)
             {
@@ -115,7 +115,7 @@ namespace cyrelor.Infrastructure.Data.Repositories
             // && binds tighter than ||, so a blank or whitespace name returns every field of the
             // tenant across all modules, with their values. The module filter applies only when a
             // name is given. Names compare trimmed and case-insensitive.
-            return await qp.ClaimConfigurationRuleFields.FilterByTenant(qr).Include(configFieldValue => configFieldValue.ClaimConfigurationRuleFieldValues).Where(c => fieldName.Trim() == string.Empty || c.FieldName.ToLower().Trim() == fieldName.ToLower().Trim() && c.ModuleId == appModuleid).ToListAsync().ConfigureAwait(false);
+            return await _dbContext.ClaimConfigurationRuleFields.FilterByTenant(_tenantProvider).Include(configFieldValue => configFieldValue.ClaimConfigurationRuleFieldValues).Where(c => fieldName.Trim() == string.Empty || c.FieldName.ToLower().Trim() == fieldName.ToLower().Trim() && c.ModuleId == appModuleid).ToListAsync().ConfigureAwait(false);
         }
         /// <summary>
         /// Adds the field names.
@@ -127,11 +127,11 @@ namespace cyrelor.Infrastructure.Data.Repositories
             int isSaveChanges = 0;
             // Field names must be unique per module within the tenant, compared trimmed and
             // case-insensitive. A duplicate returns 0 and nothing is added.
-            if (!await qp.ClaimConfigurationRuleFields.FilterByTenant(qr).AnyAsync(p => p.FieldName.Trim().ToLower() == claimConfigurationRuleField.FieldName.Trim().ToLower()
+            if (!await _dbContext.ClaimConfigurationRuleFields.FilterByTenant(_tenantProvider).AnyAsync(p => p.FieldName.Trim().ToLower() == claimConfigurationRuleField.FieldName.Trim().ToLower()
              && claimConfigurationRuleField.ModuleId == p.ModuleId).ConfigureAwait(false))
             {
-                await qp.ClaimConfigurationRuleFields.AddAsync(claimConfigurationRuleField).ConfigureAwait(false);
-                isSaveChanges = await qp.SaveChangesAsync().ConfigureAwait(false);
+                await _dbContext.ClaimConfigurationRuleFields.AddAsync(claimConfigurationRuleField).ConfigureAwait(false);
+                isSaveChanges = await _dbContext.SaveChangesAsync().ConfigureAwait(false);
             }
             return isSaveChanges;
         }
@@ -143,7 +143,7 @@ namespace cyrelor.Infrastructure.Data.Repositories
         public async Task<int> UpdateFieldNames(ClaimConfigurationRuleField claimConfigurationRuleField)
         {
             int isSaveChanges = 0;
-            var fieldName = qp.ClaimConfigurationRuleFields.FilterByTenant(qr).Where(p => p.Id == claimConfigurationRuleField.Id).FirstOrDefault();
+            var fieldName = _dbContext.ClaimConfigurationRuleFields.FilterByTenant(_tenantProvider).Where(p => p.Id == claimConfigurationRuleField.Id).FirstOrDefault();
 
             // Returns 0 when no field with this id exists in the tenant. Only FieldName and
             // UpdatedAt are copied.
@@ -151,7 +151,7 @@ namespace cyrelor.Infrastructure.Data.Repositories
             {
                 fieldName.FieldName = claimConfigurationRuleField.FieldName;
                 fieldName.UpdatedAt = claimConfigurationRuleField.UpdatedAt;
-                isSaveChanges = await qp.SaveChangesAsync().ConfigureAwait(false);
+                isSaveChanges = await _dbContext.SaveChangesAsync().ConfigureAwait(false);
             }
             return isSaveChanges;
         }
@@ -173,33 +173,33 @@ namespace cyrelor.Infrastructure.Data.Repositories
 
                     // Existing assignments are replaced, not merged. All user links for the payer
                     // type and the permissions of its linked app module are deleted first.
-                    var assignedPayerTypes = await qp.UserPayerTypes.Where(p => p.PayerTypeId == payerTypeId).ToListAsync();
+                    var assignedPayerTypes = await _dbContext.UserPayerTypes.Where(p => p.PayerTypeId == payerTypeId).ToListAsync();
                     
-                    qp.UserPayerTypes.RemoveRange(assignedPayerTypes);
+                    _dbContext.UserPayerTypes.RemoveRange(assignedPayerTypes);
 
-                    var appmodules = qp.AppModules.FirstOrDefault(a => a.PayerTypeId == payerTypeId);
+                    var appmodules = _dbContext.AppModules.FirstOrDefault(a => a.PayerTypeId == payerTypeId);
 
                     if(appmodules != null)
                     {
-                        var appNodulePermissions = await qp.Permissions.Where(p => p.AppModuleId == appmodules.Id).ToListAsync();
-                        qp.Permissions.RemoveRange(appNodulePermissions);
+                        var appNodulePermissions = await _dbContext.Permissions.Where(p => p.AppModuleId == appmodules.Id).ToListAsync();
+                        _dbContext.Permissions.RemoveRange(appNodulePermissions);
                     }
                                         
                     // This save commits the removals on their own. If adding the new links or
                     // permissions fails later, the removals stay and the method returns false.
-                    await qp.SaveChangesAsync();
+                    await _dbContext.SaveChangesAsync();
 
                     List<UserPayerType> usePayerList = new List<UserPayerType>();
                     foreach (Guid userId in userIdList)
                     {
                         usePayerList.Add(new UserPayerType { CreatedAt = DateTime.UtcNow, PayerTypeId = payerTypeId, UserId = userId, IsDeleted = false });
                     }
-                    await qp.UserPayerTypes.AddRangeAsync(usePayerList);
-                    await qp.SaveChangesAsync();
+                    await _dbContext.UserPayerTypes.AddRangeAsync(usePayerList);
+                    await _dbContext.SaveChangesAsync();
 
                    // One view-only permission is added per distinct role of the listed users, so
                    // several users sharing a role add a single row.
-                   var assignedUserList = qp.Users.Where(p => userIdList.Contains(p.Id)).Select(p=>p.RoleId).Distinct().ToList();
+                   var assignedUserList = _dbContext.Users.Where(p => userIdList.Contains(p.Id)).Select(p=>p.RoleId).Distinct().ToList();
                     List<Permission> permissions = new List<Permission>();
                     foreach (var item in assignedUserList)
                     {
@@ -209,22 +209,22 @@ namespace cyrelor.Infrastructure.Data.Repositories
                             VisibilityLevel = PermissionVisibilityLevel.Same,
                             RoleId  = item.Value,
                             AppModuleId = payerTypeId,
-                            TenantId = Guid.TryParse( qr.GetCurrentTenantId().ToString(), out var tenantId) ? tenantId : Guid.Empty
+                            TenantId = Guid.TryParse( _tenantProvider.GetCurrentTenantId().ToString(), out var tenantId) ? tenantId : Guid.Empty
                         } );
                     }
 
                     if (permissions.Count > 0)
                     {
-                        qp.Permissions.AddRange(permissions);
-                        await qp.SaveChangesAsync(); 
+                        _dbContext.Permissions.AddRange(permissions);
+                        await _dbContext.SaveChangesAsync(); 
                     }
                    
                 }
                 else // remove all payertype assignment
                 {  
-                    var assignedPayerTypes = await qp.UserPayerTypes.Where(p => p.PayerTypeId == payerTypeId).ToListAsync();
-                    qp.UserPayerTypes.RemoveRange(assignedPayerTypes);
-                    await qp.SaveChangesAsync();
+                    var assignedPayerTypes = await _dbContext.UserPayerTypes.Where(p => p.PayerTypeId == payerTypeId).ToListAsync();
+                    _dbContext.UserPayerTypes.RemoveRange(assignedPayerTypes);
+                    await _dbContext.SaveChangesAsync();
                 }
                 bResult = true;
             }
@@ -248,23 +248,23 @@ namespace cyrelor.Infrastructure.Data.Repositories
         {
             int isSaveChanges = 0;
             
-            var configurationRuleFieldValue = qp.ClaimConfigurationRuleFieldValues.FilterByTenant(qr).Where(p => p.Id == id).FirstOrDefault();
+            var configurationRuleFieldValue = _dbContext.ClaimConfigurationRuleFieldValues.FilterByTenant(_tenantProvider).Where(p => p.Id == id).FirstOrDefault();
             if (configurationRuleFieldValue != null)
             {
                 configurationRuleFieldValue.FieldValue = fieldValue;
                 configurationRuleFieldValue.UpdatedAt = DateTime.UtcNow;
                 // The app module linked to this value through PayerTypeId is renamed so its title
                 // stays in step with the value.
-                var existingAppModule = qp.AppModules.Where(x => x.PayerTypeId == configurationRuleFieldValue.Id).FirstOrDefault();
+                var existingAppModule = _dbContext.AppModules.Where(x => x.PayerTypeId == configurationRuleFieldValue.Id).FirstOrDefault();
                 if (existingAppModule != null)
                 {
                     existingAppModule.Title = fieldValue;
-                    qp.AppModules.Update(existingAppModule);
+                    _dbContext.AppModules.Update(existingAppModule);
                 }
                 // The returned count covers only this save. The payer-type reassignment runs after
                 // it, and its outcome is not reported. A null user list leaves assignments
                 // unchanged.
-                isSaveChanges = await qp.SaveChangesAsync().ConfigureAwait(false);
+                isSaveChanges = await _dbContext.SaveChangesAsync().ConfigureAwait(false);
 
                 //Add user payer types as well
                 await AssignPayerTypeToUsers(configurationRuleFieldValue.Id, userIdList);
@@ -284,20 +284,20 @@ namespace cyrelor.Infrastructure.Data.Repositories
                 // The values are loaded with the field so EF Core can apply the relationship's
                 // delete behaviour to them when the field is removed. Errors are logged and 0 is
                 // returned.
-                var claimconfigfields = await qp.ClaimConfigurationRuleFields
+                var claimconfigfields = await _dbContext.ClaimConfigurationRuleFields
                .Include(c => c.ClaimConfigurationRuleFieldValues)
                .Where(clm => clm.Id == claimConfigurationRuleFieldID)
-               .FilterByTenant(qr).FirstOrDefaultAsync().ConfigureAwait(false);
+               .FilterByTenant(_tenantProvider).FirstOrDefaultAsync().ConfigureAwait(false);
 
                 if (claimconfigfields != null)
                 {
-                    qp.ClaimConfigurationRuleFields.Remove(claimconfigfields);
-                    result = await qp.SaveChangesAsync();
+                    _dbContext.ClaimConfigurationRuleFields.Remove(claimconfigfields);
+                    result = await _dbContext.SaveChangesAsync();
                 }
             }
             catch(Exception ex)
             {
-                qq.LogInformationWithContext(ex.InnerException?.Message ?? ex.Message);
+                _logger.LogInformationWithContext(ex.InnerException?.Message ?? ex.Message);
             }
             return result;
         }
@@ -316,43 +316,43 @@ namespace cyrelor.Infrastructure.Data.Repositories
                 // a failure midway leaves earlier deletions committed. The error is logged and the
                 // last assigned count is returned, or 0 if none was assigned. A value not found in
                 // the tenant returns 0.
-                var claimConfigFieldValue = await qp.ClaimConfigurationRuleFieldValues.Where(clm => clm.Id == claimConfigurationRuleFieldValueId).FilterByTenant(qr).FirstOrDefaultAsync().ConfigureAwait(false);
+                var claimConfigFieldValue = await _dbContext.ClaimConfigurationRuleFieldValues.Where(clm => clm.Id == claimConfigurationRuleFieldValueId).FilterByTenant(_tenantProvider).FirstOrDefaultAsync().ConfigureAwait(false);
                 if (claimConfigFieldValue != null)
                 {
-                    var fieldConfigId = await qp.AppModules.FirstOrDefaultAsync(p => p.PayerTypeId == claimConfigurationRuleFieldValueId);
+                    var fieldConfigId = await _dbContext.AppModules.FirstOrDefaultAsync(p => p.PayerTypeId == claimConfigurationRuleFieldValueId);
                     var appModule = fieldConfigId;
                     if(appModule != null)
                     {
-                        var appmodulePermissions = await qp.Permissions.Where(p => p.AppModuleId == appModule.Id).ToListAsync();
+                        var appmodulePermissions = await _dbContext.Permissions.Where(p => p.AppModuleId == appModule.Id).ToListAsync();
 
-                        qp.Permissions.RemoveRange(appmodulePermissions);
-                        qp.AppModules.Remove(appModule);
-                        await qp.SaveChangesAsync();
+                        _dbContext.Permissions.RemoveRange(appmodulePermissions);
+                        _dbContext.AppModules.Remove(appModule);
+                        await _dbContext.SaveChangesAsync();
                     }
 
                     //After Deleting PayertypeValue We need to delete rules associated with it
-                    var ruleDetails = await qp.WorkLoadManagementRuleDetails.Where(rule => rule.ClaimConfigurationRuleFieldValueId == claimConfigurationRuleFieldValueId).ToListAsync();
+                    var ruleDetails = await _dbContext.WorkLoadManagementRuleDetails.Where(rule => rule.ClaimConfigurationRuleFieldValueId == claimConfigurationRuleFieldValueId).ToListAsync();
                     if (ruleDetails.Count > 0)
                     {
-                        qp.WorkLoadManagementRuleDetails.RemoveRange(ruleDetails);
-                        await qp.SaveChangesAsync();
+                        _dbContext.WorkLoadManagementRuleDetails.RemoveRange(ruleDetails);
+                        await _dbContext.SaveChangesAsync();
                     }
 
-                    var userPayerTypes = await qp.UserPayerTypes.Where(p => p.PayerTypeId == claimConfigurationRuleFieldValueId).ToListAsync();
+                    var userPayerTypes = await _dbContext.UserPayerTypes.Where(p => p.PayerTypeId == claimConfigurationRuleFieldValueId).ToListAsync();
 
                     if (userPayerTypes != null && userPayerTypes.Count > 0)
                     {
-                        qp.UserPayerTypes.RemoveRange(userPayerTypes);
-                        result = await qp.SaveChangesAsync();
+                        _dbContext.UserPayerTypes.RemoveRange(userPayerTypes);
+                        result = await _dbContext.SaveChangesAsync();
                     }
 
-                    qp.ClaimConfigurationRuleFieldValues.Remove(claimConfigFieldValue);
-                    result = await qp.SaveChangesAsync();
+                    _dbContext.ClaimConfigurationRuleFieldValues.Remove(claimConfigFieldValue);
+                    result = await _dbContext.SaveChangesAsync();
                 }
             }
             catch (Exception ex)
             {
-                qq.LogInformationWithContext(ex.InnerException?.Message ?? ex.Message);
+                _logger.LogInformationWithContext(ex.InnerException?.Message ?? ex.Message);
             }
             return result;
         }

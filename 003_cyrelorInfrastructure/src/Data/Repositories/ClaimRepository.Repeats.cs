@@ -31,12 +31,12 @@ namespace cyrelor.Infrastructure.Data.Repositories
             // Values must be unique per module within the tenant, compared trimmed and
             // case-insensitive, whichever field they belong to. A duplicate returns 0 and nothing
             // is added.
-            var validate =  qp.ClaimConfigurationRuleFieldValues.FilterByTenant(qr).AsNoTracking().Where(p => p.FieldValue.Trim().ToLower() == claimConfigurationRuleFieldValue.FieldValue.Trim().ToLower() 
+            var validate =  _dbContext.ClaimConfigurationRuleFieldValues.FilterByTenant(_tenantProvider).AsNoTracking().Where(p => p.FieldValue.Trim().ToLower() == claimConfigurationRuleFieldValue.FieldValue.Trim().ToLower() 
                                                                                                          && claimConfigurationRuleFieldValue.ModuleId == p.ModuleId);
                        if (!await validate.AnyAsync().ConfigureAwait(false))
             {
-                await qp.ClaimConfigurationRuleFieldValues.AddAsync(claimConfigurationRuleFieldValue).ConfigureAwait(false);
-                isSaveChanges = await qp.SaveChangesAsync().ConfigureAwait(false);
+                await _dbContext.ClaimConfigurationRuleFieldValues.AddAsync(claimConfigurationRuleFieldValue).ConfigureAwait(false);
+                isSaveChanges = await _dbContext.SaveChangesAsync().ConfigureAwait(false);
             }
             return isSaveChanges;
         }
@@ -72,21 +72,21 @@ namespace cyrelor.Infrastructure.Data.Repositories
             string saveClaimDetailResult = "";
             // The claim is loaded without tracking. The Update call below attaches it and marks
             // every column modified, so the whole row is written, not only the changed fields.
-            var claimData = qp.Claims.AsNoTracking().FilterByTenant(qr).Where(p => p.Id == id).FirstOrDefault();
+            var claimData = _dbContext.Claims.AsNoTracking().FilterByTenant(_tenantProvider).Where(p => p.Id == id).FirstOrDefault();
             // A claim that is missing or outside the tenant returns 0 with no message.
             if (claimData != null)
             {
                 // Each new lookup resolves to its display text, or to empty text when the id is
                 // null or not found in the tenant.
-                var claimConfigStatus = qp.ClaimConfigurationStatuses.FilterByTenant(qr)
+                var claimConfigStatus = _dbContext.ClaimConfigurationStatuses.FilterByTenant(_tenantProvider)
                     .AsNoTracking().FirstOrDefault(p => p.Id == claimConfigurationStatusId)?.Text ?? "";
-                var claimConfigReason = qp.ClaimConfigurationReasons.FilterByTenant(qr)
+                var claimConfigReason = _dbContext.ClaimConfigurationReasons.FilterByTenant(_tenantProvider)
                     .AsNoTracking().FirstOrDefault(p => p.Id == claimConfigurationReasonId)?.ClaimConfigureReason ?? "";
-                var transferDepartment = qp.ClaimTransferredDepartments.FilterByTenant(qr)
+                var transferDepartment = _dbContext.ClaimTransferredDepartments.FilterByTenant(_tenantProvider)
                     .AsNoTracking().FirstOrDefault(p => p.Id == transferredDepartmentId)?.Department ?? "";
-                var resolutiveStepValue = qp.ResolutiveSteps.FilterByTenant(qr)
+                var resolutiveStepValue = _dbContext.ResolutiveSteps.FilterByTenant(_tenantProvider)
                     .AsNoTracking().FirstOrDefault(p => p.Id == resolutiveStepId)?.StepText ?? "";
-                var actionAbleStepValue = qp.ActionAbleSteps.FilterByTenant(qr)
+                var actionAbleStepValue = _dbContext.ActionAbleSteps.FilterByTenant(_tenantProvider)
                     .AsNoTracking().FirstOrDefault(p => p.Id == actionAbleStepId)?.StepText ?? "";
 
                 // This is built before claimData is changed so the Old fields read the stored
@@ -97,11 +97,11 @@ namespace cyrelor.Infrastructure.Data.Repositories
                     Id = Guid.NewGuid(),
                     ClaimId = id,
                     UserId = currentUserId,
-                    OldClaimConfigurationStatus = claimData.ClaimConfigurationStatusId == null ? "" : qp.ClaimConfigurationStatuses.FilterByTenant(qr).FirstOrDefault(p => p.Id == claimData.ClaimConfigurationStatusId)?.Text ?? "",
-                    OldClaimConfigurationReason = claimData.ClaimConfigurationReasonId == null ? "" : qp.ClaimConfigurationReasons.FilterByTenant(qr).FirstOrDefault(p => p.Id == claimData.ClaimConfigurationReasonId)?.ClaimConfigureReason ?? "",
+                    OldClaimConfigurationStatus = claimData.ClaimConfigurationStatusId == null ? "" : _dbContext.ClaimConfigurationStatuses.FilterByTenant(_tenantProvider).FirstOrDefault(p => p.Id == claimData.ClaimConfigurationStatusId)?.Text ?? "",
+                    OldClaimConfigurationReason = claimData.ClaimConfigurationReasonId == null ? "" : _dbContext.ClaimConfigurationReasons.FilterByTenant(_tenantProvider).FirstOrDefault(p => p.Id == claimData.ClaimConfigurationReasonId)?.ClaimConfigureReason ?? "",
                     OldNote = claimData.Note,
-                    OldResolutiveSTEP = claimData.ResolutiveStepId == null ? "" : qp.ResolutiveSteps.FilterByTenant(qr).FirstOrDefault(p => p.Id == claimData.ResolutiveStepId)?.StepText ?? "",
-                    OldTransferredDepartment = claimData.TransferredDepartmentId == null ? "" : qp.ClaimTransferredDepartments.FilterByTenant(qr).FirstOrDefault(p => p.Id == claimData.TransferredDepartmentId)?.Department ?? "",
+                    OldResolutiveSTEP = claimData.ResolutiveStepId == null ? "" : _dbContext.ResolutiveSteps.FilterByTenant(_tenantProvider).FirstOrDefault(p => p.Id == claimData.ResolutiveStepId)?.StepText ?? "",
+                    OldTransferredDepartment = claimData.TransferredDepartmentId == null ? "" : _dbContext.ClaimTransferredDepartments.FilterByTenant(_tenantProvider).FirstOrDefault(p => p.Id == claimData.TransferredDepartmentId)?.Department ?? "",
                     OldRemarks = claimData.Remarks,
                     OldFollowUpAlertDays = claimData.FollowUpAlertDays ?? 0,
                     OldCompleted = claimData.Completed ?? false,
@@ -113,7 +113,7 @@ namespace cyrelor.Infrastructure.Data.Repositories
                     NewRemarks = remarks,
                     NewFollowUpAlertDays = followUpAlertDays ?? 0,
                     NewCompleted = isCompleted,
-                    CreatedByFullName = qp.Users.FilterByTenant(qr).Where(p => p.Id == currentUserId).Select(p => $"{p.FirstName} {p.SurName}").FirstOrDefault()
+                    CreatedByFullName = _dbContext.Users.FilterByTenant(_tenantProvider).Where(p => p.Id == currentUserId).Select(p => $"{p.FirstName} {p.SurName}").FirstOrDefault()
                 };
 
                 // Zero clears the follow-up days to null, null keeps the stored value, and any
@@ -160,15 +160,15 @@ namespace cyrelor.Infrastructure.Data.Repositories
                 {
                     claimData.Completed = isCompleted;
                 }
-                qp.ClaimChanges.AddAsync(claimChange).ConfigureAwait(false);
+                _dbContext.ClaimChanges.AddAsync(claimChange).ConfigureAwait(false);
                 if (roleId == AuthConstants.DefaultNonAdminRoleId)
                 {
                     //for non admin user export data through this functionality and lock that item so could not be edit by any non admin user.
                     claimData.ExportWorkLoadUser = currentUserId;
                 }
-                qp.Claims.Update(claimData);
+                _dbContext.Claims.Update(claimData);
                 saveClaimDetailResult = "Successfully Saved";
-                isSaveChanges = await qp.SaveChangesAsync().ConfigureAwait(false);
+                isSaveChanges = await _dbContext.SaveChangesAsync().ConfigureAwait(false);
             }
             return (isSaveChanges, saveClaimDetailResult);
         }

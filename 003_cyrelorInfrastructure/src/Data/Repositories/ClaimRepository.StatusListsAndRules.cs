@@ -28,10 +28,10 @@ namespace cyrelor.Infrastructure.Data.Repositories
 
 			// Only this queue loads assignments with their assigned users. The other queue methods
 			// return claims without them.
-			return await qp.Claims
+			return await _dbContext.Claims
 				.Include(x => x.ClaimAssignments)
 				.ThenInclude(p => p.AssignedUser)
-				.FilterByTenant(qr)
+				.FilterByTenant(_tenantProvider)
 				.ToListAsync();
 
 		}
@@ -41,8 +41,8 @@ namespace cyrelor.Infrastructure.Data.Repositories
 			if (nsaClaimStatus > 0)
 				return null;
 
-			return await qp.Claims
-				.FilterByTenant(qr)
+			return await _dbContext.Claims
+				.FilterByTenant(_tenantProvider)
 				.ToListAsync();
 		}
 
@@ -51,8 +51,8 @@ namespace cyrelor.Infrastructure.Data.Repositories
 			if (litigationClaimStatus > 0)
 				return null;
 
-			return await qp.Claims
-				.FilterByTenant(qr)
+			return await _dbContext.Claims
+				.FilterByTenant(_tenantProvider)
 				.ToListAsync();
 		}
 
@@ -61,8 +61,8 @@ namespace cyrelor.Infrastructure.Data.Repositories
 			if (litigationClaimStatus > 0)
 				return null;
 
-			return await qp.Claims
-				.FilterByTenant(qr)
+			return await _dbContext.Claims
+				.FilterByTenant(_tenantProvider)
 				.ToListAsync();
 		}
 
@@ -71,8 +71,8 @@ namespace cyrelor.Infrastructure.Data.Repositories
 			if (approvalClaimStatus > 0)
 				return null;
 
-			return await qp.Claims
-				.FilterByTenant(qr)
+			return await _dbContext.Claims
+				.FilterByTenant(_tenantProvider)
 				.ToListAsync();
 		}
 
@@ -81,8 +81,8 @@ namespace cyrelor.Infrastructure.Data.Repositories
 			if (approvalClaimStatus > 0)
 				return null;
 
-			return await qp.Claims
-				.FilterByTenant(qr)
+			return await _dbContext.Claims
+				.FilterByTenant(_tenantProvider)
 				.ToListAsync();
 		}
 
@@ -91,8 +91,8 @@ namespace cyrelor.Infrastructure.Data.Repositories
 			if (clientInterventionClaimStatus > 0)
 				return null;
 
-			return await qp.Claims
-				.FilterByTenant(qr)
+			return await _dbContext.Claims
+				.FilterByTenant(_tenantProvider)
 				.ToListAsync();
 		}
 
@@ -101,8 +101,8 @@ namespace cyrelor.Infrastructure.Data.Repositories
 			if (clientInterventionClaimStatus > 0)
 				return null;
 
-			return await qp.Claims
-				.FilterByTenant(qr)
+			return await _dbContext.Claims
+				.FilterByTenant(_tenantProvider)
 				.ToListAsync();
 		}
 
@@ -111,13 +111,13 @@ namespace cyrelor.Infrastructure.Data.Repositories
 		/// </summary>
 		public async Task<Claim> GetClaimDetails(Guid claimId)
 		{
-			return await qp.Claims
+			return await _dbContext.Claims
 				.Include(x => x.ClaimConfigurationStatus)
 				.Include(c => c.ClaimConfigurationReason)
 				.Include(c => c.ResolutiveStep)
 				.Include(clm => clm.TransferredDepartment)
 				.Include(c => c.Notes)
-				.FilterByTenant(qr)
+				.FilterByTenant(_tenantProvider)
 				.Where(c => c.Id == claimId)
 				.FirstOrDefaultAsync();
 		}
@@ -135,15 +135,15 @@ namespace cyrelor.Infrastructure.Data.Repositories
 
 		public async Task<ICollection<Claim>> GetClaimAssignments()
 		{
-			return await qp.Claims
-				.FilterByTenant(qr)
+			return await _dbContext.Claims
+				.FilterByTenant(_tenantProvider)
 				.ToListAsync();
 		}
 
 		public async Task<ICollection<Claim>> GetClaimAssignmentsByFilter()
 		{
-			return await qp.Claims
-				.FilterByTenant(qr)
+			return await _dbContext.Claims
+				.FilterByTenant(_tenantProvider)
 				.ToListAsync();
 		}
 
@@ -156,8 +156,8 @@ namespace cyrelor.Infrastructure.Data.Repositories
 
 		public async Task AddClaimAssignmentAsync(List<ClaimAssignment> claimAssignmentList)
 		{
-			await qp.ClaimAssignments.AddRangeAsync(claimAssignmentList);
-			await qp.SaveChangesAsync();
+			await _dbContext.ClaimAssignments.AddRangeAsync(claimAssignmentList);
+			await _dbContext.SaveChangesAsync();
 		}
 
 		/// <summary>
@@ -171,10 +171,10 @@ namespace cyrelor.Infrastructure.Data.Repositories
 			try
 			{
 				// Step 1: Find the existing record
-				var claim = await qp.Claims.FilterByTenant(qr).Where(c => c.Id == claimId).FirstOrDefaultAsync();
+				var claim = await _dbContext.Claims.FilterByTenant(_tenantProvider).Where(c => c.Id == claimId).FirstOrDefaultAsync();
 				// Only the first assignment row for this claim is read, so only that one is
 				// reassigned.
-				var claimAssignment = await qp.ClaimAssignments.Where(clm => clm.ClaimId == claimId).FilterByTenant(qr).FirstOrDefaultAsync();
+				var claimAssignment = await _dbContext.ClaimAssignments.Where(clm => clm.ClaimId == claimId).FilterByTenant(_tenantProvider).FirstOrDefaultAsync();
 
 				if (claimAssignment != null)
 				{
@@ -183,7 +183,7 @@ namespace cyrelor.Infrastructure.Data.Repositories
 					claimAssignment.AppModuleId = moduleId;
 
 					// Step 3: Save the changes
-					rowsEffected = await qp.SaveChangesAsync();
+					rowsEffected = await _dbContext.SaveChangesAsync();
 				}
 				else
 				{
@@ -210,8 +210,8 @@ namespace cyrelor.Infrastructure.Data.Repositories
 			}
 			catch (Exception ex)
 			{
-				qq.LogError("ClaimRepository > AssignCLaimToUser");
-				qq.LogError(ex.InnerException?.Message ?? ex.Message);
+				_logger.LogError("ClaimRepository > AssignCLaimToUser");
+				_logger.LogError(ex.InnerException?.Message ?? ex.Message);
 			}
 			return rowsEffected;
 		}
@@ -223,13 +223,13 @@ namespace cyrelor.Infrastructure.Data.Repositories
 			{
 				return null;
 			}
-			return qp.ImportedClaims.Where(x => x.ImportedFileName == filename).FirstOrDefault();
+			return _dbContext.ImportedClaims.Where(x => x.ImportedFileName == filename).FirstOrDefault();
 		}
 
 		public async Task AddImportedClaimsAsync(List<ImportedClaim> importedClaimsList)
 		{
-			await qp.ImportedClaims.AddRangeAsync(importedClaimsList);
-			await qp.SaveChangesAsync();
+			await _dbContext.ImportedClaims.AddRangeAsync(importedClaimsList);
+			await _dbContext.SaveChangesAsync();
 		}
 
 		private async Task SaveClaimAssignment(List<ClaimAssignment> claimAssignments)
@@ -256,8 +256,8 @@ namespace cyrelor.Infrastructure.Data.Repositories
 
 				// The history row is saved first so the imported claims below can point at it
 				// through ClaimImportedHistoryId.
-				var result = await qp.ClaimImportedHistory.AddAsync(claimImportedHistory);
-				await qp.SaveChangesAsync();
+				var result = await _dbContext.ClaimImportedHistory.AddAsync(claimImportedHistory);
+				await _dbContext.SaveChangesAsync();
 
 				List<ImportedClaim> importedClaimsList = new List<ImportedClaim>();
 				foreach (var claim in records.ImportedClaims)
@@ -280,8 +280,8 @@ namespace cyrelor.Infrastructure.Data.Repositories
 			}
 			catch (Exception ex)
 			{
-				qq.LogError("ClaimRepository > SaveImportedClaims");
-				qq.LogError(ex.InnerException?.Message ?? ex.Message);
+				_logger.LogError("ClaimRepository > SaveImportedClaims");
+				_logger.LogError(ex.InnerException?.Message ?? ex.Message);
 			}
 		}
 
@@ -291,19 +291,19 @@ namespace cyrelor.Infrastructure.Data.Repositories
 			int rowsEffected = 0;
 			// A retrying execution strategy requires a user transaction to run inside
 			// ExecuteAsync, and the whole delegate is replayed on a transient failure.
-			var strategy = qp.Database.CreateExecutionStrategy();
+			var strategy = _dbContext.Database.CreateExecutionStrategy();
 			await strategy.ExecuteAsync(async () =>
 			{
-				using var transaction = await qp.Database.BeginTransactionAsync();
+				using var transaction = await _dbContext.Database.BeginTransactionAsync();
 				try
 				{
-					qp.ClaimConfigurationRules.Add(claimConfigRule);
-					rowsEffected = await qp.SaveChangesAsync();
+					_dbContext.ClaimConfigurationRules.Add(claimConfigRule);
+					rowsEffected = await _dbContext.SaveChangesAsync();
 					await transaction.CommitAsync();
 				}
 				catch (Exception ex)
 				{
-					qq.LogError(ex.InnerException?.Message ?? ex.Message);
+					_logger.LogError(ex.InnerException?.Message ?? ex.Message);
 					await transaction.RollbackAsync();
 					// The exception is rethrown after rollback so the execution strategy and the
 					// caller both see the failure.
@@ -315,8 +315,8 @@ namespace cyrelor.Infrastructure.Data.Repositories
 		}
 		public async Task<int> AddClaimConfigurationRuleDetail(ICollection<ClaimConfigurationRuleDetail> claimConfigRuleDetail)
 		{
-			await qp.ClaimConfigurationRuleDetails.AddRangeAsync(claimConfigRuleDetail);
-			return await qp.SaveChangesAsync();
+			await _dbContext.ClaimConfigurationRuleDetails.AddRangeAsync(claimConfigRuleDetail);
+			return await _dbContext.SaveChangesAsync();
 		}
 
 		/// <summary>
@@ -325,13 +325,13 @@ namespace cyrelor.Infrastructure.Data.Repositories
 		public async Task<int> UpdateClaimConfigurationRule(ClaimConfigurationRuleDto claimConfigRule)
 		{
 			int rowsEffected = 0;
-			var strategy = qp.Database.CreateExecutionStrategy();
+			var strategy = _dbContext.Database.CreateExecutionStrategy();
 			await strategy.ExecuteAsync(async () =>
 			{
-				using var transaction = await qp.Database.BeginTransactionAsync();
+				using var transaction = await _dbContext.Database.BeginTransactionAsync();
 				try
 				{
-					ClaimConfigurationRule configurationRule = await qp.ClaimConfigurationRules.FilterByTenant(qr).Where(p => p.Id == claimConfigRule.Id).FirstOrDefaultAsync();
+					ClaimConfigurationRule configurationRule = await _dbContext.ClaimConfigurationRules.FilterByTenant(_tenantProvider).Where(p => p.Id == claimConfigRule.Id).FirstOrDefaultAsync();
 
 					if (configurationRule != null)
 					{
@@ -341,10 +341,10 @@ namespace cyrelor.Infrastructure.Data.Repositories
 
 						// Details are replaced wholesale: every existing detail is removed and the
 						// submitted ones are inserted in the same save.
-						List<ClaimConfigurationRuleDetail> claimConfigurationRuleDetails = await qp.ClaimConfigurationRuleDetails
+						List<ClaimConfigurationRuleDetail> claimConfigurationRuleDetails = await _dbContext.ClaimConfigurationRuleDetails
 							.Where(p => p.ClaimConfigurationRuleId == claimConfigRule.Id)
 							.ToListAsync();
-						qp.ClaimConfigurationRuleDetails.RemoveRange(claimConfigurationRuleDetails);
+						_dbContext.ClaimConfigurationRuleDetails.RemoveRange(claimConfigurationRuleDetails);
 
 						var claimConfigRuleDetails = new List<ClaimConfigurationRuleDetail>();
 
@@ -368,14 +368,14 @@ namespace cyrelor.Infrastructure.Data.Repositories
 							};
 							claimConfigRuleDetails.Add(ccrd);
 						}
-						qp.ClaimConfigurationRuleDetails.AddRange(claimConfigRuleDetails);
+						_dbContext.ClaimConfigurationRuleDetails.AddRange(claimConfigRuleDetails);
 						// Update marks every column of the rule as modified, not only the three
 						// set above.
-						qp.ClaimConfigurationRules.Update(configurationRule);
+						_dbContext.ClaimConfigurationRules.Update(configurationRule);
 
 						// The count covers the removed details, the inserted details and the rule
 						// row together.
-						var i = await qp.SaveChangesAsync();
+						var i = await _dbContext.SaveChangesAsync();
 						rowsEffected = i;
 
 						await transaction.CommitAsync();
@@ -383,7 +383,7 @@ namespace cyrelor.Infrastructure.Data.Repositories
 				}
 				catch (Exception ex)
 				{
-					qq.LogError(ex.InnerException?.Message ?? ex.Message);
+					_logger.LogError(ex.InnerException?.Message ?? ex.Message);
 					await transaction.RollbackAsync();
 					throw;
 				}
@@ -397,15 +397,15 @@ namespace cyrelor.Infrastructure.Data.Repositories
 		/// </summary>
 		public async Task<int> DeleteClaimConfigurationRule(Guid id)
 		{
-			var claimConfigurationRule = await qp.ClaimConfigurationRules.FilterByTenant(qr).Where(p => p.Id == id).FirstOrDefaultAsync();
-			List<ClaimConfigurationRuleDetail> claimConfigurationRuleDetails = await qp.ClaimConfigurationRuleDetails
-				.FilterByTenant(qr)
+			var claimConfigurationRule = await _dbContext.ClaimConfigurationRules.FilterByTenant(_tenantProvider).Where(p => p.Id == id).FirstOrDefaultAsync();
+			List<ClaimConfigurationRuleDetail> claimConfigurationRuleDetails = await _dbContext.ClaimConfigurationRuleDetails
+				.FilterByTenant(_tenantProvider)
 				.Where(p => p.ClaimConfigurationRuleId == id)
 				.ToListAsync();
-			qp.ClaimConfigurationRuleDetails.RemoveRange(claimConfigurationRuleDetails);
-			await qp.SaveChangesAsync();
-			qp.ClaimConfigurationRules.Remove(claimConfigurationRule);
-			return await qp.SaveChangesAsync();
+			_dbContext.ClaimConfigurationRuleDetails.RemoveRange(claimConfigurationRuleDetails);
+			await _dbContext.SaveChangesAsync();
+			_dbContext.ClaimConfigurationRules.Remove(claimConfigurationRule);
+			return await _dbContext.SaveChangesAsync();
 		}
 	}
 
