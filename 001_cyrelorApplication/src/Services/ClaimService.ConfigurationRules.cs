@@ -228,7 +228,7 @@ namespace cyrelor.Application.Services
                 PayerTypeId = claimConfigRuleRequest.PayerTypeId,
                 IsDeleted = false,
                 AppModuleId = claimConfigRuleRequest.AppModuleId,
-                ClaimConfigurationRuleDetail = await GetClaimConfiguraitonRuleDetails(claimConfigRuleRequest.ClaimConfigurationRuleDetail.ToList(), userInfo.Id)
+                ClaimConfigurationRuleDetail = await GetClaimConfigurationRuleDetails(claimConfigRuleRequest.ClaimConfigurationRuleDetail.ToList(), userInfo.Id)
             };
 
             // The return value is the repository's affected-row count; any value above zero counts
@@ -269,7 +269,7 @@ namespace cyrelor.Application.Services
                 UpdatedAt = DateTime.Now,
                 UpdateById = userInfo.Id,
                 Rule = claimConfigRuleRequest?.Rule ?? "",
-                ClaimConfigurationRuleDetail = await GetClaimConfiguraitonRuleDetails(claimConfigRuleRequest.ClaimConfigurationRuleDetail.ToList(), userInfo.Id)
+                ClaimConfigurationRuleDetail = await GetClaimConfigurationRuleDetails(claimConfigRuleRequest.ClaimConfigurationRuleDetail.ToList(), userInfo.Id)
             };
 
             int updateCount = await _claimRepository.UpdateClaimConfigurationRule(claimConfigRuleDto);
@@ -308,7 +308,7 @@ namespace cyrelor.Application.Services
         /// item and is marked not deleted. DisplayOrder and the condition start and end flags are
         /// copied as sent and are not checked here.
         /// </summary>
-        private async Task<List<ClaimConfigurationRuleDetail>> GetClaimConfiguraitonRuleDetails(List<CreateClaimConfigurationRuleDetailRequest> claimConfigDetailRequest,
+        private async Task<List<ClaimConfigurationRuleDetail>> GetClaimConfigurationRuleDetails(List<CreateClaimConfigurationRuleDetailRequest> claimConfigDetailRequest,
             Guid createdById)
         {
             // The method has no awaits, so it completes synchronously; the async signature only
@@ -340,7 +340,7 @@ namespace cyrelor.Application.Services
         /// UpdatedAt and UpdatedByID instead of the created fields. The createdById parameter is
         /// stored as the updater.
         /// </summary>
-        private async Task<List<ClaimConfigurationRuleDetailDto>> GetClaimConfiguraitonRuleDetails(List<UpdateClaimConfigurationRuleDetailRequest> updatelaimConfigDetailRequest,
+        private async Task<List<ClaimConfigurationRuleDetailDto>> GetClaimConfigurationRuleDetails(List<UpdateClaimConfigurationRuleDetailRequest> updatelaimConfigDetailRequest,
             Guid createdById)
         {
             var claimConfigRuleDetailDto = new List<ClaimConfigurationRuleDetailDto>();

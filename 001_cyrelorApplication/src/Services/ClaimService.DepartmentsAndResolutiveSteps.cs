@@ -164,12 +164,12 @@ namespace cyrelor.Application.Services
         {
             // Filters on TenantId directly instead of calling FilterByTenant, so the two tenant
             // checks must be kept in step.
-            var feedback = _context.ResolutiveSteps.Where(x => x.Id == id && x.TenantId == _tenantProvider.GetCurrentTenantId()).FirstOrDefault();
+            var resolutiveStep = _context.ResolutiveSteps.Where(x => x.Id == id && x.TenantId == _tenantProvider.GetCurrentTenantId()).FirstOrDefault();
 
-            if (feedback is null)
+            if (resolutiveStep is null)
                 return ApiResult.ResponseBadRequest("Please provide a valid step id!");
 
-            return ApiResult.ResponseSuccess(feedback);
+            return ApiResult.ResponseSuccess(resolutiveStep);
         }
 
 

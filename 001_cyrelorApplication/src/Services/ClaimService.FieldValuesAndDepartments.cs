@@ -101,7 +101,7 @@ public partial class ClaimService : IClaimService, IAppService
         return ApiResult.ResponseSuccess($"Claim Configuration Rule Field Value were removed.");
     }
 
-    private string DeterMineClaimStatus(Claim claim)
+    private string DetermineClaimStatus(Claim claim)
     {
         var payableStatus = string.Empty;
 

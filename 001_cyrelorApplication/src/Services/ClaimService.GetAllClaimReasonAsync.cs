@@ -20,14 +20,14 @@ public partial class ClaimService : IClaimService, IAppService
         try
         {
             var currentUser = _currentUser.GetCurrentUser();
-            var dbContext = await _context.Users
+            var user = await _context.Users
             .Where(query => query.Id == currentUser.Id)
             .FilterByTenant(_tenantProvider)
             .FirstOrDefaultAsync();
 
             // The user must exist in the current tenant; otherwise the call is refused as
             // unauthorized.
-            if (dbContext == null)
+            if (user == null)
             {
                 return ApiResult.ResponseUnauthorized(
                         "There is no active user session found. Please log in to continue.");

@@ -47,7 +47,7 @@ namespace cyrelor.Application.Services
                 // any non-date field. Only the day is kept: input "5 March 14:30" becomes midnight
                 // on 5 March, and it matches every claim from that day.
                 var dateSearchTerm = (request.FilterBy is ArbitrationClaimsSearchOptions.DateOfService or ArbitrationClaimsSearchOptions.CreatedDate or ArbitrationClaimsSearchOptions.CreatedAt or ArbitrationClaimsSearchOptions.UpdatedAt) ?
-                    DateTime.TryParse(request.SearchTerm, out DateTime query) ? query.Date : DateTime.MinValue : DateTime.MinValue;
+                    DateTime.TryParse(request.SearchTerm, out DateTime parsedDate) ? parsedDate.Date : DateTime.MinValue : DateTime.MinValue;
                 // Non-numeric text, or a non-numeric field, becomes 0. Such a search then matches
                 // claims whose value converts to 0, not zero claims. Text "12.5" matches a stored
                 // 12.50 because decimal equality ignores trailing zeros.

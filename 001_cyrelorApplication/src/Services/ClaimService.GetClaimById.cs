@@ -198,7 +198,7 @@ public partial class ClaimService :
                     },
                     ClaimsStatus = new ClaimsStatus
                     {
-                        ClaimStatus = DeterMineClaimStatus(claim),
+                        ClaimStatus = DetermineClaimStatus(claim),
                         ReasonInAr = claim.ClaimConfigurationReason?.Name ?? string.Empty,
                         ResolutiveStep = claim.ResolutiveStep?.Step ?? string.Empty,
                         TransferredDepartment = claim.TransferredDepartment?.Title ?? string.Empty,

@@ -67,7 +67,7 @@ namespace cyrelor.Application.Services
 
                 // MostRecentlyCreated filters on the full-range dates set above, so it keeps every
                 // row. UpdatedStatuses and unknown options pass the query through unchanged.
-                Func<IQueryable<ClaimConfigurationStatus>, IQueryable<ClaimConfigurationStatus>> includes = request.FilterBy switch
+                Func<IQueryable<ClaimConfigurationStatus>, IQueryable<ClaimConfigurationStatus>> searchFilter = request.FilterBy switch
                 {
                     ClaimsStatusesSearchOptions.StatusName => q => q.Where(status => status.Name.Contains(request.SearchTerm)),
                     ClaimsStatusesSearchOptions.MostRecentlyCreated => q => q.Where(status => status.CreatedAt >= StartDate && status.CreatedAt <= EndDate),
@@ -80,18 +80,18 @@ namespace cyrelor.Application.Services
                 // unrecognised level leave the query unfiltered.
                 var visibilityLevel = await _visibilityLevelService.GetVisibilityAsync(userId, "Status", moduleId);
 
-                Func<IQueryable<ClaimConfigurationStatus>, IQueryable<ClaimConfigurationStatus>> visibilityIncludes;
+                Func<IQueryable<ClaimConfigurationStatus>, IQueryable<ClaimConfigurationStatus>> visibilityFilter;
 
                 switch (visibilityLevel)
                 {
                     case PermissionVisibilityLevel.Personal:
-                        visibilityIncludes = q => q.Where(x => x.CreatedById == userId);
+                        visibilityFilter = q => q.Where(x => x.CreatedById == userId);
                         break;
                     case PermissionVisibilityLevel.Public:
-                        visibilityIncludes = q => q;
+                        visibilityFilter = q => q;
                         break;
                     default:
-                        visibilityIncludes = q => q;
+                        visibilityFilter = q => q;
                         break;
                 }
 
@@ -101,7 +101,7 @@ namespace cyrelor.Application.Services
                     .ClaimsConfigurationStatus
                     .Where(s => s.AppModuleId == moduleId)
                     .FilterByTenant(_tenantProvider)
-                    .ApplyDynamicFilter(q => visibilityIncludes(includes(q)))
+                    .ApplyDynamicFilter(q => visibilityFilter(searchFilter(q)))
                     .AsQueryable();
 
 

@@ -167,11 +167,11 @@ public partial class ClaimService : IClaimService, IAppService
             if (claim == null)
                 return ApiResult.ResponseNotFound("Claim Detail Not Found.");
 
-            // The status comes from DeterMineClaimStatus; the fields below copy ids and names from
+            // The status comes from DetermineClaimStatus; the fields below copy ids and names from
             // the loaded navigations.
             var claimStatusResult = new ClaimsStatusDetailResponse
             {
-                ClaimStatus = DeterMineClaimStatus(claim),
+                ClaimStatus = DetermineClaimStatus(claim),
                 ClaimConfigurationStatusId = claim.ClaimConfigurationStatusId ?? null,
                 // A missing reason, step, department or actionable step gives an empty name while its
                 // id stays null.

@@ -161,12 +161,12 @@ namespace cyrelor.Application.Services
         public async Task<ApiResult<SearchPageResponse<ClaimsReasonsSearchOptions>>> GetClaimConfigurationReasonsWithPagination(SearchPageRequest<ClaimsReasonsSearchOptions> request
             , Guid moduleId)
         {
-            var accessabilityLevel = await _visibilityLevelService.GetPermissionVisibilityLevel(moduleId);
+            var accessibilityLevel = await _visibilityLevelService.GetPermissionVisibilityLevel(moduleId);
             var userInfo = _currentUser.GetCurrentUser();
 
             var reasons = await _claimConfigurationReason.FilterByAsync(request,
-                q => q.Where(r => (accessabilityLevel != PermissionVisibilityLevel.ClinicOnly || r.ClinicId == userInfo.ClinicId) && r.Name.Contains(request.SearchTerm)),
-                q => q.Where(r => (accessabilityLevel != PermissionVisibilityLevel.ClinicOnly || r.ClinicId == userInfo.ClinicId) && r.CreatedBy.Username.UniqueName.Contains(request.SearchTerm)));
+                q => q.Where(r => (accessibilityLevel != PermissionVisibilityLevel.ClinicOnly || r.ClinicId == userInfo.ClinicId) && r.Name.Contains(request.SearchTerm)),
+                q => q.Where(r => (accessibilityLevel != PermissionVisibilityLevel.ClinicOnly || r.ClinicId == userInfo.ClinicId) && r.CreatedBy.Username.UniqueName.Contains(request.SearchTerm)));
 
             var reasonsResult = AutoMapperServices.FilterPaging<
                 ClaimConfigurationReason,
@@ -182,13 +182,13 @@ namespace cyrelor.Application.Services
              , string toSt
              , Guid moduleId)
         {
-            var accessabilityLevel = await _visibilityLevelService.GetPermissionVisibilityLevel(moduleId);
+            var accessibilityLevel = await _visibilityLevelService.GetPermissionVisibilityLevel(moduleId);
 
             var userInfo = _currentUser.GetCurrentUser();
 
             var query = _claimConfigurationReason.GetAllQuerable();
 
-            switch (accessabilityLevel)
+            switch (accessibilityLevel)
             {
                 case PermissionVisibilityLevel.ClinicOnly:
                     query = query.Where(q => q.ClinicId == userInfo.ClinicId);
@@ -233,13 +233,13 @@ namespace cyrelor.Application.Services
         public async Task<ApiResult<SearchPageResponse<ClaimsStatusesSearchOptions>>> GetClaimConfigurationStatusesWithPagination(SearchPageRequest<ClaimsStatusesSearchOptions> request
             , Guid moduleId)
         {
-            var accessabilityLevel = await _visibilityLevelService.GetPermissionVisibilityLevel(moduleId);
+            var accessibilityLevel = await _visibilityLevelService.GetPermissionVisibilityLevel(moduleId);
 
             var userInfo = _currentUser.GetCurrentUser();
 
             var getResult = await _claimConfigurationStatus.FilterByAsync(request,
-                q => q.Where(r => (accessabilityLevel != PermissionVisibilityLevel.ClinicOnly || r.ClinicId == userInfo.ClinicId) && r.Name.Contains(request.SearchTerm)),
-                q => q.Where(r => (accessabilityLevel != PermissionVisibilityLevel.ClinicOnly || r.ClinicId == userInfo.ClinicId) && r.CreatedBy.Username.UniqueName.Contains(request.SearchTerm)));
+                q => q.Where(r => (accessibilityLevel != PermissionVisibilityLevel.ClinicOnly || r.ClinicId == userInfo.ClinicId) && r.Name.Contains(request.SearchTerm)),
+                q => q.Where(r => (accessibilityLevel != PermissionVisibilityLevel.ClinicOnly || r.ClinicId == userInfo.ClinicId) && r.CreatedBy.Username.UniqueName.Contains(request.SearchTerm)));
 
             var paginationResult = AutoMapperServices.FilterPaging<ClaimConfigurationStatus,
                 ClaimsStatusesSearchOptions,
@@ -253,13 +253,13 @@ namespace cyrelor.Application.Services
             , string toSt
             , Guid moduleId)
         {
-            var accessabilityLevel = await _visibilityLevelService.GetPermissionVisibilityLevel(moduleId);
+            var accessibilityLevel = await _visibilityLevelService.GetPermissionVisibilityLevel(moduleId);
 
             var userInfo = _currentUser.GetCurrentUser();
 
             var query = _claimConfigurationStatus.GetAllQuerable();
 
-            switch (accessabilityLevel)
+            switch (accessibilityLevel)
             {
                 case PermissionVisibilityLevel.ClinicOnly:
                     query = query.Where(q => q.ClinicId == userInfo.ClinicId);
@@ -306,7 +306,7 @@ namespace cyrelor.Application.Services
         public async Task<ApiResult<SearchPageResponse<ResolutiveStepSearchOptions>>> GetResolutveStepWithPagination(SearchPageRequest<ResolutiveStepSearchOptions> request
          , Guid moduleId)
         {
-            var accessabilityLevel = await _visibilityLevelService.GetPermissionVisibilityLevel(moduleId);
+            var accessibilityLevel = await _visibilityLevelService.GetPermissionVisibilityLevel(moduleId);
             var userInfo = _currentUser.GetCurrentUser();
 
             var query = _resolutiveStepsRepository.GetAllQuerable();

@@ -238,20 +238,20 @@ namespace cyrelor.Application.Services
                 // This lists departments as main modules of the current tenant and leaves out the
                 // module given, so a claim is never offered a transfer to the department it
                 // already belongs to.
-                var userGroups = await _context.AppModules.FilterByTenant(_tenantProvider)
+                var departments = await _context.AppModules.FilterByTenant(_tenantProvider)
                 .Where(p => p.IsMainModule == true && p.Id != appModuleID)
                 .ToListAsync();
 
                 // ToListAsync does not return null, so only the empty case can happen here. No
                 // matching departments gives not found rather than an empty list.
-                if (userGroups == null || userGroups.Count == 0)
+                if (departments == null || departments.Count == 0)
                 {
                     return ApiResult<ICollection<DepartmentDDL_Response>>.ResponseNotFound("No departments Found!");
                 }
 
                 ICollection<DepartmentDDL_Response> response = new List<DepartmentDDL_Response>();
 
-                foreach (var item in userGroups)
+                foreach (var item in departments)
                 {
                     // Each pick list item carries only the id and title, in the order the database
                     // returns them, because no ordering is applied.
@@ -285,18 +285,18 @@ namespace cyrelor.Application.Services
 
                 // Statuses are limited to the given module and the current tenant. An id with no
                 // configured statuses, including Guid.Empty, gives not found.
-                var userGroups = await _context.ClaimsConfigurationStatus
+                var statuses = await _context.ClaimsConfigurationStatus
                 .Where(P => P.AppModuleId == appModuleID).FilterByTenant(_tenantProvider)
                 .ToListAsync();
 
-                if (userGroups == null || userGroups.Count == 0)
+                if (statuses == null || statuses.Count == 0)
                 {
                     return ApiResult<ICollection<ClaimStatusDDL_Response>>.ResponseNotFound("No Claim Configuration Status Found!");
                 }
 
                 ICollection<ClaimStatusDDL_Response> response = new List<ClaimStatusDDL_Response>();
 
-                foreach (var item in userGroups)
+                foreach (var item in statuses)
                 {
                     response.Add(new ClaimStatusDDL_Response(item.Id, item.Name));
                 }
@@ -328,18 +328,18 @@ namespace cyrelor.Application.Services
 
                 // Reasons follow the same rule as statuses: they are limited to the given module
                 // and tenant, and finding none gives not found.
-                var userGroups = await _context.ClaimConfigurationReasons
+                var reasons = await _context.ClaimConfigurationReasons
                 .Where(p => p.AppModuleId == appModuleID).FilterByTenant(_tenantProvider)
                 .ToListAsync();
 
-                if (userGroups == null || userGroups.Count == 0)
+                if (reasons == null || reasons.Count == 0)
                 {
                     return ApiResult<ICollection<ClaimConfigurationReasonDDL_Response>>.ResponseNotFound("No Claim Configuration Reason Found!");
                 }
 
                 ICollection<ClaimConfigurationReasonDDL_Response> response = new List<ClaimConfigurationReasonDDL_Response>();
 
-                foreach (var item in userGroups)
+                foreach (var item in reasons)
                 {
                     response.Add(new ClaimConfigurationReasonDDL_Response(item.Id, item.Name));
                 }

@@ -68,9 +68,9 @@ public partial class ClaimService : IClaimService, IAppService
     {
         try
         {
-            var defualt = new SearchPageRequest<AllClaimsSearchOptions>();
+            var defaultRequest = new SearchPageRequest<AllClaimsSearchOptions>();
 
-            var cfg = defualt.MapToSearchPage<Claim, AllClaimsSearchOptions>();
+            var cfg = defaultRequest.MapToSearchPage<Claim, AllClaimsSearchOptions>();
 
             var currentUser = _currentUser.GetCurrentUser();
             var userId = currentUser.Id;
@@ -160,9 +160,9 @@ public partial class ClaimService : IClaimService, IAppService
     {
         try
         {
-            var defualt = new SearchPageRequest<CommercialClaimsSearchOptions>();
+            var defaultRequest = new SearchPageRequest<CommercialClaimsSearchOptions>();
 
-            var cfg = defualt.MapToSearchPage<Claim, CommercialClaimsSearchOptions>();
+            var cfg = defaultRequest.MapToSearchPage<Claim, CommercialClaimsSearchOptions>();
 
             var currentUser = _currentUser.GetCurrentUser();
             var userId = currentUser.Id;
