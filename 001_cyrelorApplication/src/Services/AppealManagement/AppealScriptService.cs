@@ -194,11 +194,11 @@ namespace cyrelor.Application.Services.AppealManagement
                 return ApiResult.ResponseBadRequest("Please enter a valid Appeal Script Id!");
             }
 
-            var article = await _AppealScriptRepository.GetByIdAsync(id);
-            if (article != null)
+            var appealScript = await _AppealScriptRepository.GetByIdAsync(id);
+            if (appealScript != null)
             {
-                article.IsActive = status;
-                _AppealScriptRepository.Update(article);
+                appealScript.IsActive = status;
+                _AppealScriptRepository.Update(appealScript);
                 return ApiResult.ResponseSuccess("Appeal Script status updated successfully!");
             }
             return ApiResult.ResponseServerError("An error occurred while deleting the appeal Script!");
@@ -206,12 +206,12 @@ namespace cyrelor.Application.Services.AppealManagement
 
         public async Task<ApiResult<List<EmbeddedValueDto>>> GetAppealScriptsForDDL()
         {
-            var KeywordsList = await _context.AppealScripts.FilterByTenant(_tenantProvider).ToListAsync();
-            if (KeywordsList == null || !KeywordsList.Any())
+            var appealScripts = await _context.AppealScripts.FilterByTenant(_tenantProvider).ToListAsync();
+            if (appealScripts == null || !appealScripts.Any())
             {
                 return ApiResult.ResponseNotFound("No Appeal Steps Found!");
             }
-            return ApiResult.ResponseSuccess(KeywordsList.Select(x => new EmbeddedValueDto { Id = x.Id, Value = x.ScriptName }).ToList());
+            return ApiResult.ResponseSuccess(appealScripts.Select(x => new EmbeddedValueDto { Id = x.Id, Value = x.ScriptName }).ToList());
 
         }
     }
