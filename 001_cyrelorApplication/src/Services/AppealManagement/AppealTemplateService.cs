@@ -339,18 +339,18 @@ GetFilteredPayerTypes(
                      orderByDesc ? payerTypeQuery.OrderByDescending(u => _context.AppealTemplates.Count(x => x.TenantId == tenantId && x.PayerTypeId == u.Id)) : payerTypeQuery.OrderBy(u => _context.AppealTemplates.Count(x => x.TenantId == tenantId && x.PayerTypeId == u.Id)),
                     _ => payerTypeQuery,
                 };
-                var techfieldValues = await payerTypeQuery
+                var payerTypes = await payerTypeQuery
                     .ToSearchPageAsync(searchPage, applyFilterPredicate);
-                if (techfieldValues is null || !techfieldValues.Data.Any())
+                if (payerTypes is null || !payerTypes.Data.Any())
                 {
                     return ApiResult.ResponseNotFound("Payer types not Found!");
                 }
-                var techFieldValueResponseInfos = new List<PayerTypeResponseWithTemplateCount>();
+                var payerTypeResponses = new List<PayerTypeResponseWithTemplateCount>();
 
                 var appealsquery = await _context.AppealTemplates.Where(x=>x.TenantId == _tenantProvider.GetCurrentTenantId()).Select(x=> new { x.Id, x.PayerTypeId, Name = x.TemplateName }).ToListAsync() ;
-                foreach (var item in techfieldValues.Data.ToList())
+                foreach (var item in payerTypes.Data.ToList())
                 {
-                    techFieldValueResponseInfos.Add(new PayerTypeResponseWithTemplateCount
+                    payerTypeResponses.Add(new PayerTypeResponseWithTemplateCount
                     {
                         Id = item.Id,
                         PayerType = item.PayerType,
@@ -362,17 +362,17 @@ GetFilteredPayerTypes(
                 }
                 if(orderBy != OrderByEnums.GetPayerTypeTemplateOrderBy.NoParameter)
                 {
-                    techFieldValueResponseInfos = orderBy switch
+                    payerTypeResponses = orderBy switch
                     {
                         OrderByEnums.GetPayerTypeTemplateOrderBy.TemplateName =>
-                         orderByDesc?techFieldValueResponseInfos.OrderByDescending(u => u.PayerType).ToList() : techFieldValueResponseInfos.OrderBy(u => u.PayerType).ToList(),
+                         orderByDesc?payerTypeResponses.OrderByDescending(u => u.PayerType).ToList() : payerTypeResponses.OrderBy(u => u.PayerType).ToList(),
                         OrderByEnums.GetPayerTypeTemplateOrderBy.NumberOfTemplates =>
-                         orderByDesc ? techFieldValueResponseInfos.OrderByDescending(u => u.NumberOfTemplates).ToList() : techFieldValueResponseInfos.OrderBy(u => u.NumberOfTemplates).ToList(),
-                        _ =>techFieldValueResponseInfos,
+                         orderByDesc ? payerTypeResponses.OrderByDescending(u => u.NumberOfTemplates).ToList() : payerTypeResponses.OrderBy(u => u.NumberOfTemplates).ToList(),
+                        _ =>payerTypeResponses,
                     };
                 }
-                var result = techfieldValues.MapToSearchPageResponse();
-                result.Data = techFieldValueResponseInfos;
+                var result = payerTypes.MapToSearchPageResponse();
+                result.Data = payerTypeResponses;
                 return ApiResult.ResponseSuccess(result);
             }
             catch (Exception ex)
