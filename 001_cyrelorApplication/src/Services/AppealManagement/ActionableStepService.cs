@@ -132,7 +132,7 @@ namespace cyrelor.Application.Services.AppealManagement
                 // Picks one filter from FilterBy; any other option leaves the query unfiltered.
                 // The IsActive option matches against the text form of the boolean, so the search
                 // term must be part of that text.
-                Func<IQueryable<ActionableStep>, IQueryable<ActionableStep>> SerachCriteriaFun = request.FilterBy switch
+                Func<IQueryable<ActionableStep>, IQueryable<ActionableStep>> searchFilter = request.FilterBy switch
                 {
                     ActionableStepSearchOptions.StepName => q => q.Where(r => r.StepName.Contains(request.SearchTerm)),
                     ActionableStepSearchOptions.CreatedAt => q => q.Where(r => r.CreatedAt.Date >= StartDate.Date && r.CreatedAt.Date <= EndDate.Date),
@@ -144,7 +144,7 @@ namespace cyrelor.Application.Services.AppealManagement
                 // Narrows to the current tenant and the given module before the search filter
                 // runs. CreatedBy is included so the creator's full name is loaded for the
                 // response.
-                var query = _context.ActionableSteps.FilterByTenant(_tenantProvider).Where(ac => ac.AppModuleId == appModuleId).Include(x => x.CreatedBy).AsQueryable().ApplyDynamicFilter(SerachCriteriaFun);
+                var query = _context.ActionableSteps.FilterByTenant(_tenantProvider).Where(ac => ac.AppModuleId == appModuleId).Include(x => x.CreatedBy).AsQueryable().ApplyDynamicFilter(searchFilter);
 
                 // With None, no ordering is applied and paging runs on the order the store
                 // returns.
