@@ -13,14 +13,14 @@ public class StripePaymentService : IPaymentService
     private const string StripeSecretKey = "your_stripe_secret_key";
     private const string StripePublicKey = "your_stripe_public_key";
 
-    private readonly TokenService _tokenCreateOptions;
+    private readonly TokenService _tokenService;
     private readonly CustomerService _customerService;
     private readonly ChargeService _chargeService;
     
-    public StripePaymentService(TokenService tokenCreateOptions,
+    public StripePaymentService(TokenService tokenService,
         CustomerService customerService, ChargeService chargeService)
     {
-        _tokenCreateOptions = tokenCreateOptions;
+        _tokenService = tokenService;
         _customerService = customerService;
         _chargeService = chargeService;
 
@@ -53,7 +53,7 @@ public class StripePaymentService : IPaymentService
         };
         // The token id is the only link between the card and the customer created below; the card
         // is stored with Stripe, not here.
-        Token token = await _tokenCreateOptions.CreateAsync(cardTokenCreateOptions, cancellationToken: cancellationToken);
+        Token token = await _tokenService.CreateAsync(cardTokenCreateOptions, cancellationToken: cancellationToken);
         
         // Add Stripe Customer
         CustomerCreateOptions customerCreateOptions = new()
