@@ -19,17 +19,17 @@ namespace cyrelor.Application.Services.PaymentValidation
 {
     public class FeeScheduleRuleService : IFeeScheduleRuleService
     {
-        private readonly IFeeScheduleRuleRepository _feeScheduleRepository;
+        private readonly IFeeScheduleRuleRepository _feeScheduleRuleRepository;
         DatabaseContext _context;
         private readonly ICurrentUserProvider _currentUserProvider;
         private readonly ITenantProvider _tenantProvider;
 
-        public FeeScheduleRuleService(IFeeScheduleRuleRepository feeScheduleRepository,
+        public FeeScheduleRuleService(IFeeScheduleRuleRepository feeScheduleRuleRepository,
             DatabaseContext context,
             ICurrentUserProvider currentUserProvider,
             ITenantProvider tenantProvider)
         {
-            _feeScheduleRepository = feeScheduleRepository;
+            _feeScheduleRuleRepository = feeScheduleRuleRepository;
             _context = context;
             _currentUserProvider = currentUserProvider;
             _tenantProvider = tenantProvider;
@@ -37,7 +37,7 @@ namespace cyrelor.Application.Services.PaymentValidation
         public async Task<ApiResult<FeeScheduleRule>> AddFeeScheduleRule(CreateFeeScheduleRuleRequest request)
         {
             // Links start with only LogicId and IsSelected; their RuleId is not set here.
-            var fls = new FeeScheduleRule
+            var rule = new FeeScheduleRule
             {
                 Rulename = request.Rulename,
                 PayerTypeId = request.PayerTypeId,
@@ -63,45 +63,45 @@ namespace cyrelor.Application.Services.PaymentValidation
                 }).ToList()
             };
 
-            _feeScheduleRepository.Add(fls);
-            return ApiResult.ResponseSuccess(fls, "Rule Added Successfully.");
+            _feeScheduleRuleRepository.Add(rule);
+            return ApiResult.ResponseSuccess(rule, "Rule Added Successfully.");
         }
 
         private async Task<FeeScheduleRule?> GetRuleForTenantAsync(Guid id)
         {
-            var fls = await _feeScheduleRepository.GetByIdAsync(id);
+            var rule = await _feeScheduleRuleRepository.GetByIdAsync(id);
             // A rule counts as found only if the repository returns it and it also passes the
             // tenant filter, so ids belonging to another tenant yield null just like missing ids.
             // This costs two queries per lookup.
-            if (fls == null || !await _context.FeeScheduleRules.FilterByTenant(_tenantProvider).AnyAsync(r => r.Id == id))
+            if (rule == null || !await _context.FeeScheduleRules.FilterByTenant(_tenantProvider).AnyAsync(r => r.Id == id))
             {
                 return null;
             }
-            return fls;
+            return rule;
         }
 
         public async Task<ApiResult<bool>> DeleteFeeScheduleRule(Guid id)
         {
-            var fls = await GetRuleForTenantAsync(id);
-            if (fls == null)
+            var rule = await GetRuleForTenantAsync(id);
+            if (rule == null)
             {
                 return ApiResult.ResponseBadRequest("Rule not found for the id specified!");
             }
             // Soft delete: the row stays in the database and is hidden by the IsDeleted checks in
             // the search and dropdown queries.
-            fls.IsDeleted = true;
-            _feeScheduleRepository.Update(fls);
+            rule.IsDeleted = true;
+            _feeScheduleRuleRepository.Update(rule);
             return ApiResult.ResponseSuccess("Rule Deleted Successfully.");
         }
 
         public async Task<ApiResult<FeeScheduleRule>> GetFeeScheduleRuleById(Guid id)
         {
-            var fls = await GetRuleForTenantAsync(id);
-            if (fls == null)
+            var rule = await GetRuleForTenantAsync(id);
+            if (rule == null)
             {
                 return ApiResult.ResponseBadRequest("Rule not found for the id specified!");
             }
-            return fls;
+            return rule;
         }
 
         public async Task<ApiResult<SearchPageResponse<FeeScheduleRuleSearchOptions>>> GetFeeScheduleRulesByFilter(SearchPageRequest<FeeScheduleRuleSearchOptions> request, Guid appModuleId, GetMerFeeRulesOrderBy orderBy, bool orderByDesc = true)
@@ -185,11 +185,11 @@ namespace cyrelor.Application.Services.PaymentValidation
 
                 // Paging metadata comes from the entity page; only Data is swapped for the
                 // response projection.
-                SearchPageResponse<FeeScheduleRuleSearchOptions> fls = mers.MapToSearchPageResponse<FeeScheduleRule, FeeScheduleRuleSearchOptions>();
+                SearchPageResponse<FeeScheduleRuleSearchOptions> response = mers.MapToSearchPageResponse<FeeScheduleRule, FeeScheduleRuleSearchOptions>();
 
-                fls.Data = feeSchedules;
+                response.Data = feeSchedules;
 
-                return ApiResult.ResponseSuccess(fls);
+                return ApiResult.ResponseSuccess(response);
             }
             catch (Exception e)
             {
@@ -232,35 +232,35 @@ namespace cyrelor.Application.Services.PaymentValidation
 
         public async Task<ApiResult<bool>> UpdateFeeScheduleRule(UpdateFeeScheduleRuleRequest request)
         {
-            var fls = await GetRuleForTenantAsync(request.Id);
+            var rule = await GetRuleForTenantAsync(request.Id);
 
-            if (fls == null)
+            if (rule == null)
             {
                 return ApiResult.ResponseBadRequest("Rule not found for the id specified!");
             }
 
-            fls.Rulename = request.Rulename;
-            fls.PayerTypeId = request.PayerTypeId;
-            fls.StateId = request.StateId;
-            fls.MinZipValue = request.MinZipValue;
-            fls.MaxZipValue = request.MaxZipValue;
-            fls.IsPayerTypeSelected = request.IsPayerTypeSelected;
-            fls.IsStateSelected = request.IsStateSelected;
-            fls.IsZipSelected = request.IsZipSelected;
-            fls.FeeScheduleId = request.FeeScheduleId;
-            fls.IsModifierSelected = request.IsModifierSelected;
-            fls.ModifierId = request.ModifierId;
-            fls.Percentile = request.Percentile;
+            rule.Rulename = request.Rulename;
+            rule.PayerTypeId = request.PayerTypeId;
+            rule.StateId = request.StateId;
+            rule.MinZipValue = request.MinZipValue;
+            rule.MaxZipValue = request.MaxZipValue;
+            rule.IsPayerTypeSelected = request.IsPayerTypeSelected;
+            rule.IsStateSelected = request.IsStateSelected;
+            rule.IsZipSelected = request.IsZipSelected;
+            rule.FeeScheduleId = request.FeeScheduleId;
+            rule.IsModifierSelected = request.IsModifierSelected;
+            rule.ModifierId = request.ModifierId;
+            rule.Percentile = request.Percentile;
             // Only the selection fields are copied; AppModuleId, CreatedById and CreatedAt are
             // kept from the stored rule.
-            _context.FeeScheduleRules.Update(fls);
+            _context.FeeScheduleRules.Update(rule);
 
 
             // Get IDs of bundling logics in the request
             var requestIds = request.RVUBundlingLogics.Where(x => x.Id != Guid.Empty).Select(x => x.Id).ToList();
 
             // Get bundling logics in the DB that are NOT in the request
-            var idsToDelete = fls.RVUBundlingLogics.Where(x => !requestIds.Contains(x.Id)).ToList();
+            var idsToDelete = rule.RVUBundlingLogics.Where(x => !requestIds.Contains(x.Id)).ToList();
 
             // Remove them from context
             _context.FeeScheduleRVUBundlingLogics.RemoveRange(idsToDelete);
@@ -271,7 +271,7 @@ namespace cyrelor.Application.Services.PaymentValidation
             // mirrors the request.
             foreach (var item in request.RVUBundlingLogics)
             {
-                var existing = fls.RVUBundlingLogics.FirstOrDefault(l => l.Id == item.Id);
+                var existing = rule.RVUBundlingLogics.FirstOrDefault(l => l.Id == item.Id);
                 if (existing != null)
                 {
                     // Update flag
@@ -283,7 +283,7 @@ namespace cyrelor.Application.Services.PaymentValidation
                     // Add new
                     var newLogic = new FeeScheduleRVUBundlingLogic
                     {
-                        RuleId = fls.Id,
+                        RuleId = rule.Id,
                         LogicId = item.LogicId,
                         IsSelected = item.IsSelected
                     };
@@ -299,17 +299,17 @@ namespace cyrelor.Application.Services.PaymentValidation
 
         public async Task<ApiResult<bool>> UpdateFeeScheduleRuleStatus(Guid id, bool status)
         {
-            var fls = await GetRuleForTenantAsync(id);
+            var rule = await GetRuleForTenantAsync(id);
 
-            if (fls == null)
+            if (rule == null)
             {
                 return ApiResult.ResponseBadRequest("Rule not found for the id specified!");
             }
 
             // Only the IsActive flag changes; inactive rules drop out of the rule dropdown but
             // still appear in the search.
-            fls.IsActive = status;
-            _feeScheduleRepository.Update(fls);
+            rule.IsActive = status;
+            _feeScheduleRuleRepository.Update(rule);
             return ApiResult.ResponseSuccess("Rule Deleted Successfully.");
         }
     }
