@@ -78,7 +78,7 @@ namespace cyrelor.Infrastructure.BackgroundJobs.ClaimAssignmentJob
                         var userSupervisor = allUsers.FirstOrDefault(x => x.RoleId == userApprovalManagement.SupervisorRoleId);
 
                         //previous day completed
-                        var yesterdayCompletedClaims = allUserAssignments.Where(x => x.AssignedUserId == user.Id && x.Status.ToLower() == "completed" && IsClaimFromYesterday(x.CreatedAt)).ToList();
+                        var yesterdayCompletedClaims = allUserAssignments.Where(x => x.AssignedUserId == user.Id && x.Status.ToLower() == "completed" && IsClaimFromLast24Hours(x.CreatedAt)).ToList();
 
                         //previous day earliest claim
                         var previousDayEarliestClaim = allUserAssignments.Where(x => x.AssignedUserId == user.Id).OrderBy(c => c.CreatedAt).FirstOrDefault();
@@ -291,7 +291,7 @@ namespace cyrelor.Infrastructure.BackgroundJobs.ClaimAssignmentJob
 
             foreach (var user in users)
             {
-                if (!HasUserLoggedInToday(user))
+                if (!HasUserLoggedInWithin48Hours(user))
                 {
                     var userApprovalManagement = approvalManagements.Where(ap => ap.RoleId == user.RoleId && !ap.IsDeleted).FirstOrDefault();
 
@@ -308,11 +308,11 @@ namespace cyrelor.Infrastructure.BackgroundJobs.ClaimAssignmentJob
         }
 
         /// <summary>
-        /// Despite the name, the window is 48 hours, not the current day. Example: last access 47
+        /// The window is the last 48 hours, not the current day. Example: last access 47
         /// hours ago counts as logged in, and 49 hours ago does not. A user with no LastAccessAt
         /// always counts as not logged in.
         /// </summary>
-        private static bool HasUserLoggedInToday(User user)
+        private static bool HasUserLoggedInWithin48Hours(User user)
         {
             if (user.LastAccessAt.HasValue)
             {
@@ -417,7 +417,7 @@ namespace cyrelor.Infrastructure.BackgroundJobs.ClaimAssignmentJob
 
                     if (isPastNoon)
                     {
-                        allUsers = allUsers.Where(u => HasUserLoggedInToday(u)).ToList();
+                        allUsers = allUsers.Where(u => HasUserLoggedInWithin48Hours(u)).ToList();
                     }
 
                     var workloadRules = await GetWorkLoadManagement(context, tenantId);
@@ -494,7 +494,7 @@ namespace cyrelor.Infrastructure.BackgroundJobs.ClaimAssignmentJob
 
                     if (isPastNoon)
                     {
-                        allUsers = allUsers.Where(u => HasUserLoggedInToday(u)).ToList();
+                        allUsers = allUsers.Where(u => HasUserLoggedInWithin48Hours(u)).ToList();
                     }
 
                     var workloadRules = await GetWorkLoadManagement(context, tenantId);
@@ -549,9 +549,9 @@ namespace cyrelor.Infrastructure.BackgroundJobs.ClaimAssignmentJob
         private async Task<List<UserAssignedClaims>> CreateUserAssignedClaimsBasedonAppModule(DatabaseContext context, Guid appModuleId, List<User> users)
         {
             var userAssignedClaims = new List<UserAssignedClaims>();
-            var perDayCapcacity = await context.PerDayCapacities.Where(x => x.AppModuleId == appModuleId && !x.IsDeleted && x.IsActive).ToListAsync();
+            var perDayCapacities = await context.PerDayCapacities.Where(x => x.AppModuleId == appModuleId && !x.IsDeleted && x.IsActive).ToListAsync();
 
-            if (perDayCapcacity != null)
+            if (perDayCapacities != null)
             {
 
                 foreach (var user in users)
@@ -578,7 +578,7 @@ namespace cyrelor.Infrastructure.BackgroundJobs.ClaimAssignmentJob
                         Id = user.Id,
                         RoleId = user.RoleId ?? Guid.Empty,
                         PayerTypes = user.UserPayerTypes.Select(pt => new EmbeddedValueDto { Id = pt.PayerTypeId, Value = pt.PayerType?.FieldValue ?? string.Empty }).ToList(),
-                        PerDayCapacity = perDayCapcacity.Where(x => x.RoleId == user.RoleId).Select(x => x.Capacity).FirstOrDefault(),
+                        PerDayCapacity = perDayCapacities.Where(x => x.RoleId == user.RoleId).Select(x => x.Capacity).FirstOrDefault(),
                         AssignedClaimsCount = claimsCount
                     });
                 }
@@ -854,11 +854,11 @@ namespace cyrelor.Infrastructure.BackgroundJobs.ClaimAssignmentJob
         private static bool IsClaimOlderThanOneDay(DateTime createdDate)
         {
             // Example: a claim created exactly 24 hours ago passes both this check and
-            // IsClaimFromYesterday. At 25 hours it passes only this one.
+            // IsClaimFromLast24Hours. At 25 hours it passes only this one.
             return (DateTime.UtcNow - createdDate) >= TimeSpan.FromHours(24);
         }
 
-        private static bool IsClaimFromYesterday(DateTime createdDate)
+        private static bool IsClaimFromLast24Hours(DateTime createdDate)
         {
             return (DateTime.UtcNow - createdDate) <= TimeSpan.FromHours(24);
         }
