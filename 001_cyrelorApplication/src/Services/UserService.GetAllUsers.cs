@@ -24,7 +24,7 @@ namespace cyrelor.Application.Services
                 // User-name, display-name and email matching lowercase both sides, so case is
                 // ignored. Role-name matching uses Contains as given. Every other option passes the
                 // query through unchanged.
-                Func<IQueryable<User>, IQueryable<User>> users = request.FilterBy switch
+                Func<IQueryable<User>, IQueryable<User>> searchFilter = request.FilterBy switch
                 {
                     UserSearchOptions.ByUserName => query => query.Where(x => x.Username.UniqueName.ToLower().Contains(request.SearchTerm.ToLower())),
                     UserSearchOptions.ByDisplayName => query => query.Where(x => x.FullName.ToLower().Contains(request.SearchTerm.ToLower())),
@@ -48,7 +48,7 @@ namespace cyrelor.Application.Services
                 // Hides accounts with this fixed role id, and also any role named "Admin" in any
                 // letter case. Both checks stay in the same tenant-scoped query. No tracking is
                 // needed because the results are only read and projected.
-                var users1 = _context.Users.FilterByTenant(_tenantProvider)
+                var usersQuery = _context.Users.FilterByTenant(_tenantProvider)
                 .Where(query => query.RoleId != Guid.Parse("5DD9A762-4FC8-4DC5-B1EB-4B3E919DA27A"))
                 .Where(query => query.Role.Name.ToLower() != "Admin".ToLower())
                 .AsNoTracking()
@@ -59,7 +59,7 @@ namespace cyrelor.Application.Services
                     .ThenInclude(ua => ua.AppModule)
                 .Include(u => u.UserPayerTypes)
                     .ThenInclude(up => up.PayerType)
-                .ApplyDynamicFilter(users);
+                .ApplyDynamicFilter(searchFilter);
 
 
                 // With None, rows keep whatever order the query already has before paging.
@@ -68,26 +68,26 @@ namespace cyrelor.Application.Services
                     switch (orderBy)
                     {
                         case OrderByEnums.GetAllUsersOrderBy.UserName:
-                            users1 = orderByDesc
-                                ? users1.OrderByDescending(u => u.Username.UniqueName)
-                                : users1.OrderBy(u => u.Username.UniqueName);
+                            usersQuery = orderByDesc
+                                ? usersQuery.OrderByDescending(u => u.Username.UniqueName)
+                                : usersQuery.OrderBy(u => u.Username.UniqueName);
                             break;
                         // This sorts on the title of each user's first assigned module, not on the
                         // role.
                         case OrderByEnums.GetAllUsersOrderBy.RoleName:
-                            users1 = orderByDesc
-                                ? users1.OrderByDescending(u => u.UserAppModules.FirstOrDefault().AppModule.Title)
-                                : users1.OrderBy(u => u.UserAppModules.FirstOrDefault().AppModule.Title);
+                            usersQuery = orderByDesc
+                                ? usersQuery.OrderByDescending(u => u.UserAppModules.FirstOrDefault().AppModule.Title)
+                                : usersQuery.OrderBy(u => u.UserAppModules.FirstOrDefault().AppModule.Title);
                             break;
                         case OrderByEnums.GetAllUsersOrderBy.Role:
-                            users1 = orderByDesc
-                                ? users1.OrderByDescending(u => u.Role)
-                                : users1.OrderBy(u => u.Role);
+                            usersQuery = orderByDesc
+                                ? usersQuery.OrderByDescending(u => u.Role)
+                                : usersQuery.OrderBy(u => u.Role);
                             break;
                         case OrderByEnums.GetAllUsersOrderBy.Desigination:
-                            users1 = orderByDesc
-                                ? users1.OrderByDescending(u => u.Designation)
-                                : users1.OrderBy(u => u.Designation);
+                            usersQuery = orderByDesc
+                                ? usersQuery.OrderByDescending(u => u.Designation)
+                                : usersQuery.OrderBy(u => u.Designation);
                             break;
                     }
 
@@ -96,7 +96,7 @@ namespace cyrelor.Application.Services
                 // Paging runs before the projection, so only one page of users is loaded with its
                 // related rows. Modules arrive already ordered by title through the filtered
                 // Include.
-                var searchUsers = await users1.ToSearchPageAsync(search);
+                var searchUsers = await usersQuery.ToSearchPageAsync(search);
 
                 // Team links marked deleted are dropped here, so a user whose only team link is
                 // deleted gets an empty team list. IsPasswordSet is true only when a non-empty
@@ -134,17 +134,17 @@ namespace cyrelor.Application.Services
                     IsPasswordSet = !string.IsNullOrEmpty(user.HashedPassword)
                 }).ToListAsync();
 
-                var users2 = await query;
+                var userRows = await query;
 
                 // An empty page, whether from no matches or a page index past the end, returns
                 // not-found rather than a successful empty list.
-                if (!users2.Any())
+                if (!userRows.Any())
                 {
                     return (ApiResult<SearchPageResponse<UserSearchOptions>>)ApiResult.ResponseNotFound("No User Found!");
                 }
 
                 var list = new List<UserResponse>();
-                foreach (var userItem in users2)
+                foreach (var userItem in userRows)
                 {
                     // A user without a role gets an empty role name and Guid.Empty as the role id,
                     // so the response never carries null for either.
