@@ -361,20 +361,20 @@ namespace cyrelor.Application.Services
                 entity.IsDeleted = true;
                 _context.Teams.Update(entity);
 
-                var l1 = entity.UserTeams?.ToArray();
-                var l2 = entity.Modules?.ToArray();
+                var userTeams = entity.UserTeams?.ToArray();
+                var teamModules = entity.Modules?.ToArray();
 
-                if (l1 != null)
+                if (userTeams != null)
                 {
-                    foreach (var item in l1)
+                    foreach (var item in userTeams)
                     {
                         item.IsDeleted = true;
                     }
                 }
-                _context.UserTeams.UpdateRange(l1);
-                if (l2 != null)
+                _context.UserTeams.UpdateRange(userTeams);
+                if (teamModules != null)
                 {
-                    foreach (var item in l2)
+                    foreach (var item in teamModules)
                     {
                         item.IsDeleted = true;
                     }
