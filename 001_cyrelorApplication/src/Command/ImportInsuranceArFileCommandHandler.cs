@@ -64,13 +64,13 @@ namespace cyrelor.Application.Command
                 try
                 {
                     _logger.LogInformation("processing file.");
-                    var payrTIdLst = request.PayerTyeIdList;
+                    var payerTypeIds = request.PayerTyeIdList;
                     if (request.UnIdentifiedClaimIdList != null && request.UnIdentifiedClaimIdList.Any())
                     {
-                        payrTIdLst = new List<Guid>();
-                        payrTIdLst.Add(Guid.Parse("00000000-0000-0000-0000-000000000000"));
+                        payerTypeIds = new List<Guid>();
+                        payerTypeIds.Add(Guid.Parse("00000000-0000-0000-0000-000000000000"));
                     }
-                    records = await _fileParserService.ProcessFileAsync(stream, extension, request.RuleID, sessionUser, request.AppModuleId, payrTIdLst, request.UnIdentifiedClaimIdList);
+                    records = await _fileParserService.ProcessFileAsync(stream, extension, request.RuleID, sessionUser, request.AppModuleId, payerTypeIds, request.UnIdentifiedClaimIdList);
                     _logger.LogInformation("processed file.");
                 }
                 catch (Exception ex)
@@ -128,8 +128,8 @@ namespace cyrelor.Application.Command
         }
         private ImportClaimsResponse SetImportedClaimResponse(InsuranceARRecords records)
         {
-            var lst = records.RuleList;
-            var c = new ImportClaimsResponse()
+            var rules = records.RuleList;
+            var response = new ImportClaimsResponse()
             {
                 RuleList = records.RuleList,
                 TotalImportedClaims = records.TotalImportedClaims,
@@ -139,28 +139,28 @@ namespace cyrelor.Application.Command
                 TotalImportedSuccessfullyClaims = records.TotalImportedClaims,
                 TotalImportedSuccessfullyClaimsBalance = records.TotalImportedClaimsBalance
             };
-            var rl = new RuleDto();
-            rl = lst.Where(p => p.Name.ToLower().Trim().Contains("litigation")).FirstOrDefault();
-            c.TotalLitigationClaims = rl?.TotalClaimsCount ?? 0;
-            c.TotalLitigationClaimsBalance = rl?.TotalClaimsBalance ?? 0;
-            rl = lst.Where(p => p.Name.ToLower().Trim().Contains("mva")).FirstOrDefault();
-            c.TotalMVAClaims = rl?.TotalClaimsCount ?? 0;
-            c.TotalMVAClaimsBalance = rl?.TotalClaimsBalance ?? 0;
-            rl = lst.Where(p => p.Name.ToLower().Trim().Contains("nsa")).FirstOrDefault();
-            c.TotalNSAClaims = rl?.TotalClaimsCount ?? 0;
-            c.TotalNSAClaimsBalance = rl?.TotalClaimsBalance ?? 0;
-            rl = lst.Where(p => p.Name.ToLower().Trim().Contains("wc")).FirstOrDefault();
-            c.TotalWCClaims = rl?.TotalClaimsCount ?? 0;
-            c.TotalWCClaimsBalance = rl?.TotalClaimsBalance ?? 0;
-            rl = lst.Where(p => p.Name.ToLower().Trim().Contains("arbitration")).FirstOrDefault();
-            c.TotalArbitrationClaims = rl?.TotalClaimsCount ?? 0;
-            c.TotalArbitrationClaimsBalance = rl?.TotalClaimsBalance ?? 0;
-            rl = lst.Where(p => p.Name.ToLower().Trim().Contains("commercial")).FirstOrDefault();
-            c.TotalCommercialClaims = rl?.TotalClaimsCount ?? 0;
-            c.TotalCommercialClaimsBalance = rl?.TotalClaimsBalance ?? 0;
-            c.UnIdentifiedClaims = records.UnIdentifiedClaims;
-            c.UpdateMessage = records.UpdateMessage;
-            return c;
+            var rule = new RuleDto();
+            rule = rules.Where(p => p.Name.ToLower().Trim().Contains("litigation")).FirstOrDefault();
+            response.TotalLitigationClaims = rule?.TotalClaimsCount ?? 0;
+            response.TotalLitigationClaimsBalance = rule?.TotalClaimsBalance ?? 0;
+            rule = rules.Where(p => p.Name.ToLower().Trim().Contains("mva")).FirstOrDefault();
+            response.TotalMVAClaims = rule?.TotalClaimsCount ?? 0;
+            response.TotalMVAClaimsBalance = rule?.TotalClaimsBalance ?? 0;
+            rule = rules.Where(p => p.Name.ToLower().Trim().Contains("nsa")).FirstOrDefault();
+            response.TotalNSAClaims = rule?.TotalClaimsCount ?? 0;
+            response.TotalNSAClaimsBalance = rule?.TotalClaimsBalance ?? 0;
+            rule = rules.Where(p => p.Name.ToLower().Trim().Contains("wc")).FirstOrDefault();
+            response.TotalWCClaims = rule?.TotalClaimsCount ?? 0;
+            response.TotalWCClaimsBalance = rule?.TotalClaimsBalance ?? 0;
+            rule = rules.Where(p => p.Name.ToLower().Trim().Contains("arbitration")).FirstOrDefault();
+            response.TotalArbitrationClaims = rule?.TotalClaimsCount ?? 0;
+            response.TotalArbitrationClaimsBalance = rule?.TotalClaimsBalance ?? 0;
+            rule = rules.Where(p => p.Name.ToLower().Trim().Contains("commercial")).FirstOrDefault();
+            response.TotalCommercialClaims = rule?.TotalClaimsCount ?? 0;
+            response.TotalCommercialClaimsBalance = rule?.TotalClaimsBalance ?? 0;
+            response.UnIdentifiedClaims = records.UnIdentifiedClaims;
+            response.UpdateMessage = records.UpdateMessage;
+            return response;
         }
     }
 }
