@@ -4,7 +4,7 @@ namespace cyrelor.Application.Responses
 {
     public sealed class TokenResponse(string accessToken, DateTime created, DateTime expiration, string refreshToken, Guid roleId) : IResponse
     {
-        private readonly Guid roleId1 = roleId;
+        private readonly Guid _roleId = roleId;
 
         public string AccessToken { get; } = accessToken;
         public DateTime Created { get; } = created;
@@ -15,6 +15,6 @@ namespace cyrelor.Application.Responses
         /// Negative if Expiration precedes Created.
         /// </summary>
         public int ExpiresIn => (int)Expiration.Subtract(Created).TotalSeconds;
-        public Guid RoleId => roleId1;
+        public Guid RoleId => _roleId;
     }
 }
