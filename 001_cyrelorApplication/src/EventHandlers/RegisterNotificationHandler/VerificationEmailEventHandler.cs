@@ -43,12 +43,12 @@ public class VerificationEmailEventHandler : INotificationHandler<OnRegisterUser
         }  
         // Development uses FrontEnd:LocalURL and other environments use FrontEnd:URL; a missing
         // key returns null from configuration.
-        var path2 = _env.IsDevelopment()?  _configuration["FrontEnd:LocalURL"] : _configuration["FrontEnd:URL"];
+        var baseUrl = _env.IsDevelopment()?  _configuration["FrontEnd:LocalURL"] : _configuration["FrontEnd:URL"];
         // The token is filled in first, so any "{BaseURL}" inside the token would be replaced here
         // as well.
         while (templateHtml.Contains("{BaseURL}"))
         {
-            templateHtml = templateHtml.Replace("{BaseURL}", path2);
+            templateHtml = templateHtml.Replace("{BaseURL}", baseUrl);
         }
 
 

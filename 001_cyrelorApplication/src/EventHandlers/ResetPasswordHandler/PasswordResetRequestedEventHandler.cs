@@ -42,12 +42,12 @@ public class PasswordResetRequestedEventHandler : INotificationHandler<PasswordR
         }  
         // Development uses FrontEnd:LocalURL and all other environments use FrontEnd:URL; an
         // absent key returns null from configuration.
-        var path2 = _env.IsDevelopment()?  _configuration["FrontEnd:LocalURL"] : _configuration["FrontEnd:URL"];
+        var baseUrl = _env.IsDevelopment()?  _configuration["FrontEnd:LocalURL"] : _configuration["FrontEnd:URL"];
         // Placeholders are filled in order, so a token containing "{BaseURL}" would also be
         // replaced here.
         while (templateHtml.Contains("{BaseURL}"))
         {
-            templateHtml = templateHtml.Replace("{BaseURL}", path2);
+            templateHtml = templateHtml.Replace("{BaseURL}", baseUrl);
         }
 
 

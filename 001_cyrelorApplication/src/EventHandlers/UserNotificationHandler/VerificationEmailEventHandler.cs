@@ -43,12 +43,12 @@ public class VerificationEmailEventHandler : INotificationHandler<UserEvents.Use
         }  
         // Development uses FrontEnd:LocalURL and every other environment uses FrontEnd:URL; a
         // missing key returns null from configuration.
-        var path2 = _env.IsDevelopment()?  _configuration["FrontEnd:LocalURL"] : _configuration["FrontEnd:URL"];
+        var baseUrl = _env.IsDevelopment()?  _configuration["FrontEnd:LocalURL"] : _configuration["FrontEnd:URL"];
         // The token is substituted before the base URL, so a token that contains "{BaseURL}" would
         // also be replaced.
         while (templateHtml.Contains("{BaseURL}"))
         {
-            templateHtml = templateHtml.Replace("{BaseURL}", path2);
+            templateHtml = templateHtml.Replace("{BaseURL}", baseUrl);
         }
 
 
