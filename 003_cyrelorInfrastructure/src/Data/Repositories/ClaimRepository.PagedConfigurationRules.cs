@@ -60,7 +60,7 @@ namespace cyrelor.Infrastructure.Data.Repositories
 
 			// Matches AppModuleId exactly, so when appModuleId is null only rules with no module
 			// come back, not all modules.
-			var qurey = _dbContext.ClaimConfigurationRules
+			var rulesQuery = _dbContext.ClaimConfigurationRules
 		.Where(cf => cf.AppModuleId == appModuleId)
 		.Where(cf => ruleId == null || cf.Id == ruleId)
 		.Include(x => x.ClaimConfigurationRuleDetail)
@@ -69,20 +69,20 @@ namespace cyrelor.Infrastructure.Data.Repositories
 
 			// Sorting happens before ToSearchPageAsync so paging is done on the ordered set; an
 			// unknown orderBy leaves the order to the database.
-			qurey = orderBy switch
+			rulesQuery = orderBy switch
 			{
-				OrderByEnums.SegregationRulesOrderBy.Id => orderByDesc ? qurey.OrderByDescending(u => u.Rule) : qurey.OrderBy(u => u.Rule),
-				OrderByEnums.SegregationRulesOrderBy.CreatedBy => orderByDesc ? qurey.OrderByDescending(u => u.CreatedBy.Username.UniqueName) : qurey.OrderBy(u => u.CreatedBy.Username.UniqueName),
-				OrderByEnums.SegregationRulesOrderBy.CreatedAtDateOnlyFormatted => orderByDesc ? qurey.OrderByDescending(u => u.CreatedAt) : qurey.OrderBy(u => u.CreatedAt),
-				_ => qurey
+				OrderByEnums.SegregationRulesOrderBy.Id => orderByDesc ? rulesQuery.OrderByDescending(u => u.Rule) : rulesQuery.OrderBy(u => u.Rule),
+				OrderByEnums.SegregationRulesOrderBy.CreatedBy => orderByDesc ? rulesQuery.OrderByDescending(u => u.CreatedBy.Username.UniqueName) : rulesQuery.OrderBy(u => u.CreatedBy.Username.UniqueName),
+				OrderByEnums.SegregationRulesOrderBy.CreatedAtDateOnlyFormatted => orderByDesc ? rulesQuery.OrderByDescending(u => u.CreatedAt) : rulesQuery.OrderBy(u => u.CreatedAt),
+				_ => rulesQuery
 			};
 			var fetchedData =
-	 await qurey.ToSearchPageAsync(source);
+	 await rulesQuery.ToSearchPageAsync(source);
 
 
 			// Checked after paging, so an out-of-range page number on a non-empty set also returns
 			// not-found rather than an empty page.
-			if (qurey is null || !fetchedData.Data.Any())
+			if (rulesQuery is null || !fetchedData.Data.Any())
 				return ApiResult.ResponseNotFound("No Rules Found!");
 
 			// FieldName and FieldValue are looked up per condition by id and stay null when no
