@@ -245,9 +245,9 @@ namespace cyrelor.Infrastructure.FileParsers
                             {
                                 // The row is re-read from the worksheet by header name. Rule
                                 // fields therefore refer to file columns, not ARModel properties.
-                                ApplyClaimConfiguraitonRulesNew(result.Value.Data, worksheet, columnIndexMap, claim, row, isInsARD1, isInsARD2);
+                                ApplyClaimConfigurationRulesNew(result.Value.Data, worksheet, columnIndexMap, claim, row, isInsARD1, isInsARD2);
                             }
-                            else if (!isPATARD1 && !isInsARD1 && !isInsARD2) { ApplyClaimConfiguraitonRulesNew(result.Value.Data, worksheet, columnIndexMap, claim, row, isInsARD1, isInsARD2); }
+                            else if (!isPATARD1 && !isInsARD1 && !isInsARD2) { ApplyClaimConfigurationRulesNew(result.Value.Data, worksheet, columnIndexMap, claim, row, isInsARD1, isInsARD2); }
                             #endregion
                         }
                         catch (Exception ex)
@@ -827,7 +827,7 @@ namespace cyrelor.Infrastructure.FileParsers
         /// ignoring case and whitespace. Details for missing columns are ignored. The first rule
         /// whose checked details all match wins, and Guid.Empty means no match.
         /// </summary>
-        private Guid ApplyClaimConfiguraitonRules(List<ClaimConfigurationRuleDto> claimConfigurationRules, ExcelWorksheet worksheet, Dictionary<string, int> columnIndexMap, ARModel claim, int row, bool isInsARD1, bool isInsARD2)
+        private Guid ApplyClaimConfigurationRules(List<ClaimConfigurationRuleDto> claimConfigurationRules, ExcelWorksheet worksheet, Dictionary<string, int> columnIndexMap, ARModel claim, int row, bool isInsARD1, bool isInsARD2)
         {
             var ruleId = Guid.Empty;
             var practiceName = columnIndexMap.ContainsKey("Practice Name") ? worksheet.Cells[row, columnIndexMap.GetValueOrDefault("Practice Name")].Text : string.Empty;
@@ -893,7 +893,7 @@ namespace cyrelor.Infrastructure.FileParsers
         /// LogicalOperator joins each condition to the one before it. Groups are then joined left
         /// to right. Guid.Empty means no rule matched.
         /// </summary>
-        private Guid ApplyClaimConfiguraitonRulesNew(List<ClaimConfigurationRuleDto> claimConfigurationRules, ExcelWorksheet worksheet, Dictionary<string, int> columnIndexMap, ARModel claim, int row, bool isInsARD1, bool isInsARD2)
+        private Guid ApplyClaimConfigurationRulesNew(List<ClaimConfigurationRuleDto> claimConfigurationRules, ExcelWorksheet worksheet, Dictionary<string, int> columnIndexMap, ARModel claim, int row, bool isInsARD1, bool isInsARD2)
         {
             var ruleId = Guid.Empty;
             var claimConfigurationRulesBlock = new List<ClaimConfigurationRulesBlock>();
