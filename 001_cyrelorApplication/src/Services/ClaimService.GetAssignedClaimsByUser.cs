@@ -88,7 +88,7 @@ namespace cyrelor.Application.Services
 
                 // Counts distinct assigned claims, so a claim assigned more than once adds one.
                 var importedClaims = await _context.ClaimAssignments
-                    .Where(p => importedClaimsList.Contains((Guid?)p.ClaimId))
+                    .Where(p => importedClaimsList.Contains(p.ClaimId))
                     .Select(p => p.ClaimId)
                     .Distinct()
                      .ToListAsync();

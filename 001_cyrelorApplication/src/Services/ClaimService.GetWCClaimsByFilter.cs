@@ -113,7 +113,7 @@ public partial class ClaimService : IClaimService, IAppService
                     var claims = pages.Data.ToList();
                     if (!claims.Any())
                     {
-                        return (ApiResult<SearchPageResponse<WCClaimsSearchOptions>>)ApiResult.ResponseNotFound("No Claims Found!");
+                        return ApiResult.ResponseNotFound("No Claims Found!");
                     }
 
                     var filterClaims = new List<WCClaims>();
@@ -171,14 +171,14 @@ public partial class ClaimService : IClaimService, IAppService
 
                     return ApiResult<ApiResult>.ResponseSuccess(response);
             }
-            return (ApiResult<SearchPageResponse<WCClaimsSearchOptions>>)ApiResult.ResponseNotFound("No Claims Found!");
+            return ApiResult.ResponseNotFound("No Claims Found!");
         }
         catch (Exception ex)
         {
             // The message returned is the inner exception's when there is one, otherwise the
             // exception's own. Any failure in building the query, reading the current user or
             // mapping ends here.
-            return (ApiResult<SearchPageResponse<WCClaimsSearchOptions>>)ApiResult.ResponseServerError(ex.InnerException?.Message ?? ex.Message);
+            return ApiResult.ResponseServerError(ex.InnerException?.Message ?? ex.Message);
         }
     }
 

@@ -41,7 +41,7 @@ namespace cyrelor.Application.Services
 
                 if (loginUserInfo == null)
                 {
-                    return (ApiResult<SearchPageResponse<UserSearchOptions>>)ApiResult.ResponseBadRequest("There is no active user session found. Please log in to continue.");
+                    return ApiResult.ResponseBadRequest("There is no active user session found. Please log in to continue.");
                 }
 
 
@@ -140,7 +140,7 @@ namespace cyrelor.Application.Services
                 // not-found rather than a successful empty list.
                 if (!userRows.Any())
                 {
-                    return (ApiResult<SearchPageResponse<UserSearchOptions>>)ApiResult.ResponseNotFound("No User Found!");
+                    return ApiResult.ResponseNotFound("No User Found!");
                 }
 
                 var list = new List<UserResponse>();
@@ -162,7 +162,7 @@ namespace cyrelor.Application.Services
             {
                 // The inner exception's message is preferred when there is one, because it usually
                 // holds the database-level cause.
-                return (ApiResult<SearchPageResponse<UserSearchOptions>>)ApiResult.ResponseServerError(ex.InnerException?.Message ?? ex.Message);
+                return ApiResult.ResponseServerError(ex.InnerException?.Message ?? ex.Message);
             }
         }
     }

@@ -164,11 +164,11 @@ public class GoogleCloudStorageService : IFileStorageService
                                                                 .ToList())
                             {
                                 string value = string.Empty;
-                                var adjustedX = (float)placeholder.x;
+                                var adjustedX = placeholder.x;
                                 // Placeholder coordinates use a top-left origin, while PDF space
                                 // starts at the bottom-left. For example, on a 792-point-high
                                 // page, y = 100 is drawn at 692.
-                                var adjustedY = pageHeight - (float)placeholder.y;
+                                var adjustedY = pageHeight - placeholder.y;
 
                                 var resolutionProperty = placeholder.Placeholder.ResolutionProperty;
 
