@@ -37,8 +37,7 @@ namespace cyrelor.Shared.Extensions
         {
             if (filter == null)
                 return query;
-            var filteredQuery = filter(query);
-            return filteredQuery;
+            return filter(query);
         }
 
         /// <summary>

@@ -456,7 +456,7 @@ namespace cyrelor.Application.Services.Arbitration
 
         public async Task<ApiResult<List<EmbeddedValueDto>>> GetPayerTypesForDDL(Guid moduleId)
         {
-            var data = await _context.ClaimConfigurationRuleFieldValues
+            return await _context.ClaimConfigurationRuleFieldValues
                 .Include(r => r.ClaimConfigurationRuleField)
                 .Include(r => r.CreatedBy)
                 .Where(clm => clm.ClaimConfigurationRuleField.FieldName.Trim().ToLower() == "payer type" && clm.ClaimConfigurationRuleField.ModuleId==moduleId)
@@ -467,7 +467,6 @@ namespace cyrelor.Application.Services.Arbitration
                     Value = g.FieldValue ?? string.Empty
                 })
                 .ToListAsync();
-            return data;
         }
 
         public async Task<ApiResult<string>> DownloadClaimFollowUpPackage(Guid id)

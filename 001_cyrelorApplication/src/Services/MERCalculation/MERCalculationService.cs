@@ -249,13 +249,12 @@ namespace cyrelor.Application.Services.MERCalculation
                               (f.Region == claimState || f.Region == claim.LocationName) &&
                               f.PlaceOfService.Equals("Non-Facility", StringComparison.OrdinalIgnoreCase));
 
-            var baseFee =
+            return
                          (claim.PracticeDivision.ToLower() == "d1"
                          ? feeSchedule?.NonPARAmount ?? 0
                          : feeSchedule?.PARAmount ?? 0)
                          * modifierAdjustment
                          * (claim.Units ?? 1);
-            return baseFee;
         }
 
 
@@ -648,13 +647,12 @@ namespace cyrelor.Application.Services.MERCalculation
                               (f.Region == claimState || f.Region == claim.LocationName) &&
                               f.PlaceOfService.Equals("Non-Facility", StringComparison.OrdinalIgnoreCase));
 
-            var baseFee =
+            return
                          (claim.PracticeDivision.ToLower() == "d1"
                          ? feeSchedule?.NonPARAmount ?? 0
                          : feeSchedule?.PARAmount ?? 0)
                          * modifierAdjustment
                          * (claim.Units ?? 1);
-            return baseFee;
         }
 
         private static FeeScheduleRule? GetApplicableRule(Claim claim, List<FeeScheduleRule> rules)

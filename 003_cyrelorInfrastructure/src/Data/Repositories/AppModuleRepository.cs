@@ -226,8 +226,7 @@ namespace cyrelor.Infrastructure.Data.Repositories
         {
             // FindAsync looks up by key only, returning an already tracked instance before
             // querying, so the tenant and IsDeleted filters used by the list methods do not apply.
-            var module = await _context.AppModules.FindAsync(id);
-            return module;
+            return await _context.AppModules.FindAsync(id);
         }
 
         public async Task RemoveModule(Guid id)

@@ -30,7 +30,7 @@ namespace cyrelor.Infrastructure.Data.Repositories
         /// </summary>
         public async Task<Claim> GetClaimById(Guid id)
         {
-            var selectedClaim = _context.Claims
+            return _context.Claims
                                   .Include(clm => clm.ClaimConfigurationStatus)
                                   .Include(clm => clm.ClaimConfigurationReason)
                                   .Include(clm => clm.ResolutiveStep)
@@ -41,7 +41,6 @@ namespace cyrelor.Infrastructure.Data.Repositories
                                   .Include(clm => clm.ClaimAssignments)
                                   .Where(clm => clm.Id == id && clm.TenantId == _tenantProvider.GetCurrentTenantId()) 
                                   .FirstOrDefault();
-            return selectedClaim;
         }
 
         public Task<Claim> GetClaimsByIdAsync(Guid id) => GetClaimById(id);

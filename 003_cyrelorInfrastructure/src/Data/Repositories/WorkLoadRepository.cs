@@ -103,7 +103,7 @@ namespace cyrelor.Infrastructure.Data.Repositories
         /// </summary>
         public async Task<List<WorkLoadManagementDto>> GetWorkLoadManagement(Guid tenantId)
         {
-            var result = await _context.WorkLoadManagementRules
+            return await _context.WorkLoadManagementRules
                 .Include(p => p.WorkLoadManagementRuleDetails).ThenInclude(x => x.ClaimConfigurationRuleField)
                 .Include(p => p.WorkLoadManagementRuleDetails).ThenInclude(p => p.ClaimConfigurationRuleFieldValue)
                 .Include(x => x.CreatedBy)
@@ -145,7 +145,6 @@ namespace cyrelor.Infrastructure.Data.Repositories
                         UpdatedAt = detail.UpdatedAt
                     }).ToList()
                 }).ToListAsync();
-            return result;
         }
 
         /// <summary>
@@ -310,7 +309,7 @@ namespace cyrelor.Infrastructure.Data.Repositories
         /// </summary>
         public async Task<WorkLoadManagementDto> GetWorkLoadManagementByRoleId(Guid roleId)
         {
-            var result = _context.WorkLoadManagementRules
+            return _context.WorkLoadManagementRules
                 .Where(p => p.RoleId == roleId && !p.IsDeleted && p.TenantId == _tenantProvider.GetCurrentTenantId())
                 .Select(obj => new WorkLoadManagementDto
                 {
@@ -345,7 +344,6 @@ namespace cyrelor.Infrastructure.Data.Repositories
                     UpdatedAtTimeOnlyFormatted = obj.UpdatedAtTimeOnlyFormatted,
                     UpdatedAtDateOnlyFormatted = obj.UpdatedAtDateOnlyFormatted
                 }).FirstOrDefault();
-            return result;
         }
 
         /// <summary>
@@ -371,7 +369,7 @@ namespace cyrelor.Infrastructure.Data.Repositories
         /// </summary>
         public async Task<WorkLoadManagementDto> GetWorkLoadManagementById(Guid id)
         {
-            var result = _context.WorkLoadManagementRules
+            return _context.WorkLoadManagementRules
                 .Where(p => p.Id == id && !p.IsDeleted && p.TenantId == _tenantProvider.GetCurrentTenantId())
                 .Select(obj => new WorkLoadManagementDto
                 {
@@ -411,7 +409,6 @@ namespace cyrelor.Infrastructure.Data.Repositories
                     UpdatedAtTimeOnlyFormatted = obj.UpdatedAtTimeOnlyFormatted,
                     UpdatedAtDateOnlyFormatted = obj.UpdatedAtDateOnlyFormatted
                 }).FirstOrDefault();
-            return result;
         }
 
         /// <summary>

@@ -68,8 +68,7 @@ namespace cyrelor.Infrastructure.Data.Repositories.AppealManagement
         {
             // Null when no step has this id or it is flagged deleted; CreatedBy is loaded with the
             // step.
-            var actionableStep = await _context.ActionableSteps.Where(x => x.Id == id && x.IsDeleted == false).Include(x => x.CreatedBy).FirstOrDefaultAsync();
-            return actionableStep;
+            return await _context.ActionableSteps.Where(x => x.Id == id && x.IsDeleted == false).Include(x => x.CreatedBy).FirstOrDefaultAsync();
         }
 
         public void Update(ActionableStep entity)

@@ -68,9 +68,8 @@ namespace cyrelor.Infrastructure.Data.Repositories.AppealManagement
         {
             // Null when no template has this id or it is flagged deleted; its placeholders are
             // loaded with it.
-            var template = await _context.AppealTemplates.Where(x => x.Id == id && x.IsDeleted == false).
+            return await _context.AppealTemplates.Where(x => x.Id == id && x.IsDeleted == false).
                 Include(x => x.TemplatePlaceholders).FirstOrDefaultAsync();
-            return template;
         }
 
         public void Update(AppealTemplate entity)

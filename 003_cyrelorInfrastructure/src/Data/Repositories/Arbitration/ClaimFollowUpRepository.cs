@@ -157,7 +157,7 @@ public class ClaimFollowUpRepository : IClaimFollowupRepository
     public async Task<ClaimFollowUp> GetByIdAsync(Guid id, bool readOnly = false)
     {
         // Soft-deleted and other tenants' follow-ups yield null; readOnly has no effect.
-        var claimFollowUp = await _context.ClaimFollowUps
+        return await _context.ClaimFollowUps
             .Where(x => x.Id == id && !x.IsDeleted && x.TenantId == _tenantProvider.GetCurrentTenantId())
             .Include(x => x.Claim)
             .ThenInclude(x => x.ServiceLines)
@@ -165,7 +165,6 @@ public class ClaimFollowUpRepository : IClaimFollowupRepository
             .ThenInclude(n => n.Notes)
             .Include(x => x.ClaimFollowUpDocuments)
             .FirstOrDefaultAsync();
-        return claimFollowUp;
     }
 
     public void Remove(ClaimFollowUp entity)

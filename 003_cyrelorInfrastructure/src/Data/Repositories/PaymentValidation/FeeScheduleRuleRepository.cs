@@ -104,14 +104,13 @@ namespace cyrelor.Infrastructure.Data.Repositories.PaymentValidation
         /// </summary>
         public async Task<List<FeeScheduleRule>> GetRulesAsync()
         {
-            var fee = await _context.FeeScheduleRules
+            return await _context.FeeScheduleRules
                 .Include(x => x.FeeSchedule)
                 .Include(x => x.State)
                 .Include(x => x.RVUBundlingLogics)
                 .Include(x => x.Modifier)
                 .FilterByTenant(_tenantProvider)
                 .ToListAsync();
-            return fee;
         }
         /// <summary>
         /// Loads the same data as GetRulesAsync plus the payer type. Ids that are not found, or
@@ -120,7 +119,7 @@ namespace cyrelor.Infrastructure.Data.Repositories.PaymentValidation
         /// </summary>
         public async Task<List<FeeScheduleRule>> GetRulesByIdsAsync(List<Guid> ruleIds)
         {
-            var fee = await _context.FeeScheduleRules
+            return await _context.FeeScheduleRules
                 .Include(x => x.FeeSchedule)
                 .Include(x => x.State)
                 .Include(x => x.RVUBundlingLogics)
@@ -129,7 +128,6 @@ namespace cyrelor.Infrastructure.Data.Repositories.PaymentValidation
                 .Where(x => ruleIds.Contains(x.Id))
                 .FilterByTenant(_tenantProvider)
                 .ToListAsync();
-            return fee;
         }
     }
 }
