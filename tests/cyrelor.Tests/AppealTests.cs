@@ -83,6 +83,7 @@ public class AppealTests(ProgramFixture program)
     [Fact]
     public async Task An_appeal_template_is_uploaded_added_changed_listed_and_filled_from_a_claim()
     {
+        var otherTenantsClaim = (await ClaimTests.MakeTenant(program, "0")).Rows[0].Id;
         var (claims, _) = await SignIn.NewTenant(program);
         await using var scope = program.Scope(claims);
         var sp = scope.ServiceProvider;
@@ -118,7 +119,8 @@ public class AppealTests(ProgramFixture program)
         Assert.Equal("Auto", ((List<PayerTypeResponseWithTemplateCount>)(await templates.GetFilteredPayerTypes(new() { PageSize = 1 }, module, OrderByEnums.GetPayerTypeTemplateOrderBy.NumberOfTemplates, false)).Value.Data).Single().PayerType);
 
         var appeals = sp.GetRequiredService<IAppealService>();
-        var filled = (await appeals.FetchPreFilledTemplate(id, Guid.Empty, new CreateClaimForAppealRequest { PatientName = "JaneRoe", PracticeName = "OakClinic" })).Value;
+        // Another tenant's claim (patient Ann) is not found: the template is filled from the claim information given.
+        var filled = (await appeals.FetchPreFilledTemplate(id, otherTenantsClaim, new CreateClaimForAppealRequest { PatientName = "JaneRoe", PracticeName = "OakClinic" })).Value;
         var replaced = (await appeals.ReplaceAppealFilledTemplate(new UpdateFilledAppealTemplateRequest
         {
             FilePath = filled.TemplateName,

@@ -45,6 +45,10 @@ namespace cyrelor.Application.Services
         {
             if (request.file != null)
             {
+                // The claim must be one of the current tenant's.
+                if (!_context.Claims.FilterByTenant(_tenantProvider).Any(x => x.Id == request.claimId))
+                    return ApiResult.ResponseBadRequest("No claim found with the id specified!");
+
                 var basePath = _configuration["FilePaths:ProfileImages"];
                 //extract extension from filename
 

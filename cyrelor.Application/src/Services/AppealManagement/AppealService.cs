@@ -649,11 +649,11 @@ public class AppealService : IAppealService, IAppService
         var result = new FilledTemplateResponse();
 
         var template = _context.AppealTemplates
-                .Where(x => x.Id == templateId && x.IsActive && !x.IsDeleted)
+                .Where(x => x.Id == templateId && x.IsActive && !x.IsDeleted).FilterByTenant(_tenantProvider)
                 .Include(x => x.TemplatePlaceholders).ThenInclude(x => x.Placeholder)
                 .FirstOrDefault();
 
-        var getClaim = _context.Claims.Where(x => x.Id == claimId && !x.IsDeleted)
+        var getClaim = _context.Claims.Where(x => x.Id == claimId && !x.IsDeleted).FilterByTenant(_tenantProvider)
                     .FirstOrDefault();
 
         if (getClaim == null)
