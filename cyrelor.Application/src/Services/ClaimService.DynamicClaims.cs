@@ -58,6 +58,12 @@ namespace cyrelor.Application.Services
                     EndDateObject = DateTime.MaxValue;
                 }
 
+                // An amount term is one number, matched exactly, or two separated by a comma: a
+                // range with both ends included, e.g. "100,200".
+                var amounts = (request.SearchTerm ?? "").Split(',');
+                decimal.TryParse(amounts[0], out var minAmount);
+                var maxAmount = amounts.Length > 1 && decimal.TryParse(amounts[1], out var parsedMax) ? parsedMax : minAmount;
+
                 Func<IQueryable<Claim>, IQueryable<Claim>> predicate = request.FilterBy switch
                 {
                     ClaimSearchOptions.ChargeId => (IQueryable<Claim> q) => q.Where(c => c.ChargeID.ToLower().Contains(request.SearchTerm.ToLower())),
@@ -66,15 +72,15 @@ namespace cyrelor.Application.Services
                     ClaimSearchOptions.RenderingProvider => q => q.Where(c => c.RenderingProvider.ToLower().Contains(request.SearchTerm.ToLower())),
                     ClaimSearchOptions.PatientName => q => q.Where(c => c.PatientName.ToLower().Contains(request.SearchTerm.ToLower())),
                     ClaimSearchOptions.AgingBucket => q => q.Where(c => c.CreatedDate >= StartDateObject && c.CreatedDate <= EndDateObject),
-                    ClaimSearchOptions.ChargeAmount => q => q.Where(c => c.ChargeAmount >= Convert.ToDecimal(StartDateObject)
-                    && c.ChargeAmount <= Convert.ToDecimal(EndDateObject)),
+                    ClaimSearchOptions.ChargeAmount => q => q.Where(c => c.ChargeAmount >= minAmount
+                    && c.ChargeAmount <= maxAmount),
                     ClaimSearchOptions.AssignedMember => q => q.Where(c => c.AssignedMember.ToLower().Contains(request.SearchTerm.ToLower())),
                     ClaimSearchOptions.PayerType => q => q.Where(c => c.PayerType.ToLower().Contains(request.SearchTerm.ToLower())),
                     ClaimSearchOptions.ResponsiblePayer => q => q.Where(c => c.ResponsiblePayer.ToLower().Contains(request.SearchTerm.ToLower())),
-                    ClaimSearchOptions.TotalAmount => q => q.Where(c => c.TotalPayment >= Convert.ToDecimal(StartDateObject)
-                    && c.TotalPayment <= Convert.ToDecimal(EndDateObject)),
-                    ClaimSearchOptions.MedicalExpenseRatio => q => q.Where(c => c.MER >= Convert.ToDecimal(StartDateObject)
-                    && c.MER <= Convert.ToDecimal(EndDateObject)),
+                    ClaimSearchOptions.TotalAmount => q => q.Where(c => c.TotalPayment >= minAmount
+                    && c.TotalPayment <= maxAmount),
+                    ClaimSearchOptions.MedicalExpenseRatio => q => q.Where(c => c.MER >= minAmount
+                    && c.MER <= maxAmount),
                     ClaimSearchOptions.InsuranceBalance => q => q.Where(c => c.InsuranceBalance.ToString().ToLower().Contains(request.SearchTerm.ToLower())),
                     ClaimSearchOptions.ClaimConfigurationStatus => q => q.Where(c => c.ClaimConfigurationStatus.Name.ToLower().Contains(request.SearchTerm.ToLower())),
                     ClaimSearchOptions.ClaimConfigurationReason => q => q.Where(c => c.ClaimConfigurationReason!.Name.ToLower().Contains(request.SearchTerm.ToLower())),
@@ -318,7 +324,7 @@ namespace cyrelor.Application.Services
                     Expression<Func<Claim, bool>> assignedMemberCondition =
                         c => c.ClaimAssignments.Any(p => p.AssignedUserId == userInfo.Id);
 
-                    if (user.Role.Name.ToLower() == "admin")
+                    if (user.Role.Name.ToLower() != "admin")
                     {
                         return q.Where(assignedMemberCondition);
                     }

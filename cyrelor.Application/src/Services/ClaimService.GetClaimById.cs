@@ -209,9 +209,9 @@ public partial class ClaimService :
 
             return ApiResult.ResponseSuccess(response);
         }
-        catch (Exception)
+        catch (Exception ex)
         {
-            return ApiResult.ResponseSuccess("");
+            return ApiResult.ResponseServerError(ex.InnerException?.Message ?? ex.Message);
         }
     }
 
