@@ -143,6 +143,29 @@ namespace cyrelor.Application.Services
                          .ApplyDynamicFilter(dateFilter)
                          .ApplyDynamicFilter(searchFilter);
 
+                // The arbitration split applies only to the module with this exact id, before
+                // sorting and paging, so pages and totals hold only the claims of the source.
+                if (appModuleId == Guid.Parse("C8B24B21-4116-48D7-AFA6-9E9E086A78B7"))
+                {
+                    // The imported claim ids for this module are loaded into memory and sent to
+                    // the query as a list.
+                    var arbitrationImportedIds = _context.ImportedClaims
+                    .Where(c => c.AppModuleId == appModuleId).Select(c => c.ImportedClaimId).ToList();
+
+                    // Only the Arbitration source shows imported claims. A null source or any
+                    // other value hides them.
+                    if (source == ArbitrationClaimsEnum.Arbitration)
+                    {
+                        query = query
+            .Where(c => arbitrationImportedIds.Contains(c.Id)); // Show only arbitration claims
+                    }
+                    else
+                    {
+                        query = query
+            .Where(c => !arbitrationImportedIds.Contains(c.Id)); // Hide arbitration claims
+                    }
+                }
+
                 // Sorting happens before paging so each page is a slice of the full ordered
                 // result. An orderBy value with no mapping leaves the rows in database order, so
                 // pages may not come back in a stable order.
@@ -172,41 +195,15 @@ namespace cyrelor.Application.Services
                 };
 
                 // Paging runs in the database, so TotalCount and the page contents reflect every
-                // filter above but not the arbitration split below.
+                // filter above, the arbitration split included.
                 var parsedSearchPage = await sortedQuery.ToSearchPageAsync(searchPage);
 
                 // A null result or an empty page goes straight to the not-found response.
                 if (parsedSearchPage is not null && parsedSearchPage.Data.Any())
                 {
-                    // The arbitration split applies only to the module with this exact id. Other
-                    // modules return the page as it is.
-                    if (appModuleId == Guid.Parse("C8B24B21-4116-48D7-AFA6-9E9E086A78B7"))
-                    {
-                        // The imported claim ids for this module are loaded into memory so the
-                        // split can be done on the page already fetched.
-                        var arbitrationImportedIds = _context.ImportedClaims
-                        .Where(c => c.AppModuleId == appModuleId).Select(c => c.ImportedClaimId).ToList();
-
-                        // Only the Arbitration source shows imported claims. A null source or any
-                        // other value hides them.
-                        if (source == ArbitrationClaimsEnum.Arbitration)
-                        {
-                            parsedSearchPage.Data = parsedSearchPage.Data
-                .Where(c => arbitrationImportedIds.Contains(c.Id)); // Show only arbitration claims
-                        }
-                        else
-                        {
-                            parsedSearchPage.Data = parsedSearchPage.Data
-                .Where(c => !arbitrationImportedIds.Contains(c.Id)); // Hide arbitration claims
-                        }
-                    }
-
-                    // Materialising once here keeps the in-memory filter above from running again
-                    // each time the claims are read.
+                    // Materialising once here reads the page's rows once.
                     var claims = parsedSearchPage.Data.ToList();
 
-                    // The split can empty a non-empty page, and that case also ends in the
-                    // not-found response.
                     if (claims.Any())
                     {
                         int assignedClaimsCount = claims.Count();
@@ -241,11 +238,10 @@ namespace cyrelor.Application.Services
                             });
                         }
 
-                        // The paging metadata is taken from the search page as it was after the
-                        // split.
+                        // The paging metadata is taken from the search page.
                         var mapedData = parsedSearchPage.MapToSearchPageResponse();
                         // The assigned, pending, resolved, aging and resolution figures are always
-                        // zero here. TotalClaims is the count from before the split.
+                        // zero here. TotalClaims is the search page's count.
                         mapedData.Data = new ClaimResponse.AllClaimsResponse
                         {
                             Claims = claimResp.ToList(),

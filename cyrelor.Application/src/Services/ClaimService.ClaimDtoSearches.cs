@@ -249,14 +249,14 @@ namespace cyrelor.Application.Services
 
             // Each branch below requires a non-null SearchTerm. A null term skips all of them
             // except VisitDate, which only needs DateSearch.
-            if (request.SearchOption == AllClaimsSearchOptions.AgingBucket && request.SearchTerm != null)
+            if (request.SearchOption == AllClaimsSearchOptions.DateOfService && request.SearchTerm != null)
             {
                 // Parse throws FormatException on text that is not a date. The match is exact,
                 // including the time of day.
                 DateTime dateSearchTerm = DateTime.Parse(request.SearchTerm);
                 claims = claims.Where(c => c.DateOfService == dateSearchTerm);
             }
-            else if (request.SearchOption == AllClaimsSearchOptions.AgingBucket && request.SearchTerm != null)
+            else if (request.SearchOption == AllClaimsSearchOptions.CreatedDate && request.SearchTerm != null)
             {
                 DateTime dateSearchTerm = DateTime.Parse(request.SearchTerm);
                 claims = claims.Where(c => c.CreatedDate == dateSearchTerm);

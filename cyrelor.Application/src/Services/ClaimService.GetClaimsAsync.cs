@@ -58,6 +58,15 @@ namespace cyrelor.Application.Services
                 includes: null,
                 applyAsTrackingList: applyAsTrackingList);
             Func<IQueryable<Claim>, IQueryable<Claim>> specification = searchRequest.GetSpecification();
+            // The creation-date range and, in the arbitration module, the source narrow the rows
+            // too, as in AllClaims: a date that does not parse sets no limit on its side.
+            var sDate = DateTime.TryParse(startDate, out var sD) ? sD.Date : DateTime.MinValue;
+            var eDate = DateTime.TryParse(endDate, out var eD) ? eD.Date.AddDays(1).AddTicks(-1) : DateTime.MaxValue;
+            var arbitrationImportedIds = appModuleId == Guid.Parse("C8B24B21-4116-48D7-AFA6-9E9E086A78B7")
+                ? _context.ImportedClaims.Where(c => c.AppModuleId == appModuleId).Select(c => c.ImportedClaimId).ToList() : null;
+            var optionSpecification = specification;
+            specification = q => optionSpecification(q).Where(x => x.CreatedAt >= sDate && x.CreatedAt <= eDate
+                && (arbitrationImportedIds == null || arbitrationImportedIds.Contains(x.Id) == (source == ArbitrationClaimsEnum.Arbitration)));
 
             // Count and page share one specification so the total matches the filtered rows being
             // paged.
@@ -74,7 +83,7 @@ namespace cyrelor.Application.Services
 
             var result = await SearchAsync(searchRequest);
 
-            return ApiResult<SearchPageResponse<AllClaimsSearchOptions>>.Success;
+            return ApiResult.ResponseSuccess(result.MapToSearchPageResponse());
         }
 
 

@@ -547,6 +547,12 @@ public partial class ClaimService : IClaimService, IAppService
                     resolvedCount = _context.Claims.FilterByTenant(_tenantProvider).FilterByStatus(0).FilterByAppModule(appModuleId)
                         .FilterByPayerType(payerTypeId).Count();
                     break;
+                // The status tabs the filter above supports are counted as the claim line items.
+                case TabbedClaimSearchOptions.PendingItems:
+                case TabbedClaimSearchOptions.AwaitingAction:
+                case TabbedClaimSearchOptions.Rejected:
+                case TabbedClaimSearchOptions.Suspended:
+                case TabbedClaimSearchOptions.Closed:
                 case TabbedClaimSearchOptions.ClaimLineItems:
                     claimCount = _context.Claims.FilterByTenant(_tenantProvider).FilterByStatus(0).FilterByAppModule(appModuleId)
                         .FilterByPayerType(payerTypeId).Count();
@@ -557,11 +563,9 @@ public partial class ClaimService : IClaimService, IAppService
                     break;
 
                     default:
-                    // Only the four line-item tabs are handled here; any other tab value throws.
-                    // This sits outside any try block, so the exception reaches the caller instead
-                    // of becoming an error result. It also fires for the status tabs
-                    // (PendingItems, AwaitingAction and so on), after the page query has already
-                    // run.
+                    // Only the four line-item tabs and the five status tabs are handled here; any
+                    // other tab value throws. This sits outside any try block, so the exception
+                    // reaches the caller instead of becoming an error result.
                     throw new ArgumentException($"{nameof(tabbedClaimSearchOption)} {tabbedClaimSearchOption} not found");
             }
 
