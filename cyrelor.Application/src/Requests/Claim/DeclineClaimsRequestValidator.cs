@@ -5,7 +5,7 @@ namespace cyrelor.Application.Requests.Claim;
 /// <summary>
 /// Declares no rules.
 /// </summary>
-public class DeclineClaimsRequestValidator :AbstractValidator<DeclineClaimsRequestValidator>
+public class DeclineClaimsRequestValidator :AbstractValidator<DeclineClaimsRequest>
 {
     
 }

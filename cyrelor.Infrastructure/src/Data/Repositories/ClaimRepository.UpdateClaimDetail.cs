@@ -108,13 +108,14 @@ namespace cyrelor.Infrastructure.Data.Repositories
                         // Supervisors come from the approval rules of the module the claim now
                         // belongs to.
                         var approvalManagements = await _context.ApprovalManagements.Include(p => p.SupervisorRole).ThenInclude(p => p.Users).Where(p => p.AppModuleId == claimDetail.AppModuleId).ToListAsync();
-                        if (approvalManagements.Any())
+                        // The first rule's supervisor role is used, and the first user in that
+                        // role gets the assignment; a role without users gets none.
+                        var supervisor = approvalManagements.FirstOrDefault()?.SupervisorRole.Users.FirstOrDefault();
+                        if (supervisor != null)
                         {
                             var claimAssignment = new ClaimAssignment();
                             claimAssignment.AppModuleId = claimDetail.AppModuleId.Value;
-                            // The first rule's supervisor role is used, and the first user in
-                            // that role gets the assignment.
-                            claimAssignment.AssignedUserId = approvalManagements.FirstOrDefault().SupervisorRole.Users.FirstOrDefault().Id;
+                            claimAssignment.AssignedUserId = supervisor.Id;
                             claimAssignment.ClaimId = claimDetail.Id;
                             // A claim with no payer type gets Guid.Empty.
                             claimAssignment.PayerTypeId = claimDetail.PayerTypeId != null ? claimDetail.PayerTypeId.GetValueOrDefault() : Guid.Empty;

@@ -68,6 +68,7 @@ namespace cyrelor.Infrastructure.Data.Repositories.Common
             DateTime searchDate;
             DateTime normalizedSearchDate = default;
             Guid ImportedBy = Guid.Empty;
+            decimal amount = 0;
             if (request.FilterBy == ClaimAssignmentSearchOptions.Date)
             {
                 // A term that cannot be parsed falls back to DateTime's default. .Date drops the
@@ -80,7 +81,7 @@ namespace cyrelor.Infrastructure.Data.Repositories.Common
             {
                 // When parsing fails, TryParse sets amount to zero, so a bad term and "0" look the
                 // same.
-                decimal.TryParse(request.SearchTerm, out var amount);
+                decimal.TryParse(request.SearchTerm, out amount);
             }
 
             if (request.FilterBy == ClaimAssignmentSearchOptions.ImportedBy)
@@ -95,7 +96,7 @@ namespace cyrelor.Infrastructure.Data.Repositories.Common
             switch (request.FilterBy)
             {
                 case ClaimAssignmentSearchOptions.Amount:
-                    searchTermFilter = q => q.Where(c =>  c.ClaimId.Equals(request.SearchTerm));
+                    searchTermFilter = q => q.Where(c => c.Claim.ChargeAmount == amount);
                     break;
                 case ClaimAssignmentSearchOptions.ImportedBy:
                     searchTermFilter = q => q.Where(c => c.ImportedBy == ImportedBy);
