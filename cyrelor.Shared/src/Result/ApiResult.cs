@@ -149,7 +149,7 @@ public class ApiResult<T> : IApiResult
         new(ResultStatus.Conflict) { Message = message };
 
     public static ApiResult<T> ResponseConflict<T>(T value, string successMessage) =>
-        new(ResultStatus.Ok)
+        new(ResultStatus.Conflict)
         {
             Value = value,
             Message = successMessage

@@ -11,7 +11,7 @@ public class CustomUtility
 
         string[] names = fullName.Split(new[] { ' ' }, StringSplitOptions.RemoveEmptyEntries);
 
-        if (names.Length == 1)
+        if (names.Length == 1 && fullName.ToLower() != "pre-authorization")
         {
             if (names[0].Length < 2)
             {

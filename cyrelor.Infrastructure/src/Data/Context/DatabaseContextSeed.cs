@@ -118,7 +118,7 @@ public static class DatabaseContextSeed
 
             try
             {
-                await AddEntitiesIfNotExistsAsync<ResolutiveStep>(context, "ResolutiveStepARD1.json", a => a.Id);
+                await AddEntitiesIfNotExistsAsync<ResolutiveStep>(context, "ResolutiveStepA&L.json", a => a.Id);
             }
             catch (Exception)
             {
