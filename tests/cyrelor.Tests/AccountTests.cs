@@ -62,9 +62,9 @@ public class AccountTests(ProgramFixture program)
         Assert.True(verified.IsSuccess, verified.Message);
         Assert.True(verified.Value.IsPasswordSet);
         Assert.NotNull(await SignIn.Mail(email, "Account Verified"));
-        // Again: a success that says so and still tells whether a password is set.
+        // Again: a conflict that says so and still tells whether a password is set.
         var again = await auth.VerifyAccountAsync(new AccountVerificationRequest { Token = token });
-        Assert.Equal(("Your account has already been verified.", true), (again.Message, again.Value.IsPasswordSet));
+        Assert.Equal((ResultStatus.Conflict, "Your account has already been verified.", true), (again.Status, again.Message, again.Value.IsPasswordSet));
         Assert.Equal(ResultStatus.Conflict, (await auth.ResendAccountVerificationEmailAsync(new() { Email = email })).Status);
         Assert.Equal(ResultStatus.Unauthorized, (await auth.VerifyAccountAsync(new AccountVerificationRequest { Token = "unknown" })).Status);
     }

@@ -7,12 +7,14 @@ using cyrelor.Application.Requests.Claim;
 using cyrelor.Application.Responses.ClaimResponse;
 using cyrelor.Application.Interfaces.Admin;
 using cyrelor.Domain.Entities.ClaimAggregate;
+using cyrelor.Domain.Entities.RolePermissionAggregate;
 using cyrelor.Domain.Entities.UserAggregate;
 using cyrelor.Domain.Entities.UserAggregate.ValueObjects;
 using cyrelor.Domain.Repositories;
 using cyrelor.Domain.ValueObjects;
 using cyrelor.Infrastructure.Data.Context;
 using cyrelor.Shared.Enums;
+using cyrelor.Shared.Enums.RolePermission;
 using cyrelor.Shared.Enums.User;
 using cyrelor.Shared.Extensions;
 using cyrelor.Shared.Result;
@@ -50,9 +52,7 @@ public class ClaimTests(ProgramFixture program)
         var rows = new List<Claim>();
         foreach (var (type, i) in claimTypes.Select((t, i) => (t, i)))
         {
-            var claim = new Claim();
-            foreach (var p in typeof(Claim).GetProperties().Where(p => p.PropertyType == typeof(string) && p.CanWrite))
-                p.SetValue(claim, "");
+            var claim = NewClaim();
             (claim.ClaimID, claim.ChargeID, claim.PatientName, claim.PracticeName, claim.PracticeDivision, claim.ClaimType) = (100 + i, $"CH-{i}", new[] { "Ann", "Bob", "Cid", "Dee", "Eve", "Fay" }[i], "Northside Clinic", "d1", type);
             (claim.PayerType, claim.PayerTypeId, claim.AppModuleId, claim.CreatedBy) = ("Commercial", payerType, module, admin);
             (claim.InsuranceBalance, claim.TotalPayment, claim.CreatedDate, claim.DateOfService) = (100 * (i + 1), 10 * (i + 1), DateTime.UtcNow.Date, DateTime.UtcNow.Date.AddDays(-i));
@@ -60,6 +60,15 @@ public class ClaimTests(ProgramFixture program)
             rows.Add(claim);
         }
         return new Tenant(claims, admin, module, payerType, rows);
+    }
+
+    /// <summary>A claim whose text columns are all empty.</summary>
+    private static Claim NewClaim()
+    {
+        var claim = new Claim();
+        foreach (var p in typeof(Claim).GetProperties().Where(p => p.PropertyType == typeof(string) && p.CanWrite))
+            p.SetValue(claim, "");
+        return claim;
     }
 
     [Fact]
@@ -84,6 +93,34 @@ public class ClaimTests(ProgramFixture program)
         Assert.True(dashboard.IsSuccess, dashboard.Message);
         var all = (AllClaimsResponse)dashboard.Value.Data;
         Assert.Equal(("300,200,100", 60m), (string.Join(",", all.Claims!.Select(c => c.InsuranceBalance.ToString("0"))), all.OutstandingARAmount));
+    }
+
+    [Fact]
+    public async Task The_arbitration_modules_dashboard_pages_only_the_claims_of_the_chosen_source()
+    {
+        // The seeded tenant's "MVA Arbitration & Litigation" module splits its claims by whether it imported them.
+        var arbitration = Guid.Parse("C8B24B21-4116-48D7-AFA6-9E9E086A78B7");
+        await using var scope = program.Scope(await SignIn.As(program, "admin@yopmail.com", "Admin@12345"));
+        var db = Get<DatabaseContext>(scope);
+        var tag = Guid.NewGuid().ToString("N")[..8];
+        foreach (var (name, id) in new[] { ("a1", 1), ("a2", 2), ("n1", 3), ("n2", 4) })
+        {
+            var claim = NewClaim();
+            (claim.PatientName, claim.ClaimID, claim.PracticeDivision, claim.AppModuleId) = ($"{tag}-{name}", id, "d1", arbitration);
+            await Get<IClaimRepository>(scope).AddClaimAsync(claim);
+            if (name[0] == 'a')
+                db.ImportedClaims.Add(new ImportedClaim { ImportedClaimId = claim.Id, AppModuleId = arbitration });
+        }
+        await db.SaveChangesAsync();
+
+        // A page of two, sorted by patient: the imported claims come first but belong to the other source.
+        foreach (var (source, expected) in new[] { ((ArbitrationClaimsEnum?)null, "3,4"), (ArbitrationClaimsEnum.Arbitration, "1,2") })
+        {
+            var page = await Get<IClaimService>(scope).GetDashboardAllClaimsByFilter(new() { PageSize = 2, FilterBy = AllClaimsSearchOptions.PatientName, SearchTerm = tag },
+                null!, null!, source, arbitration, ClaimsOrderBy.PatientName, false);
+            Assert.True(page.IsSuccess, page.Message);
+            Assert.Equal((2, expected), (page.Value.TotalCount, string.Join(",", ((AllClaimsResponse)page.Value.Data).Claims!.Select(c => c.ClaimID))));
+        }
     }
 
     [Fact]
@@ -129,6 +166,10 @@ public class ClaimTests(ProgramFixture program)
         Assert.Equal("Ann", Names(await Tab(TabbedClaimSearchOptions.AssignedClaims)));
         Assert.Equal("Bob,Cid", Names(await Tab(TabbedClaimSearchOptions.PendingAssignments)));
         Assert.Equal("Bob", Names(await Tab(TabbedClaimSearchOptions.AllClaims, new() { FilterBy = ClaimSearchOptions.PatientName, SearchTerm = "bo" })));
+        // An amount is one number or a range: total payments are 10, 20 and 30.
+        Assert.Equal("Bob,Cid", Names(await Tab(TabbedClaimSearchOptions.AllClaims, new() { FilterBy = ClaimSearchOptions.TotalAmount, SearchTerm = "15,30" })));
+        Assert.Equal("Bob", Names(await Tab(TabbedClaimSearchOptions.AllClaims, new() { FilterBy = ClaimSearchOptions.TotalAmount, SearchTerm = "20" })));
+
         var queue = (DynamicClaimsResponse)(await Tab(TabbedClaimSearchOptions.AllClaims)).Value.Data;
         Assert.Equal("AllClaims=3 AssignedClaims=1 PendingAssignments=2 PendingClaims=3 CompletedClaims=0 TotalClaimsKPI=3 AssignedClaimsKPI=1 PendingClaimsKPI=3 CompletedClaimsKPI=0",
             string.Join(" ", queue.TabbedClaimCount!.Where(c => c.Count > 0 || c.Status.StartsWith("Completed")).Select(c => $"{c.Status}={c.Count}")));
@@ -138,6 +179,19 @@ public class ClaimTests(ProgramFixture program)
         Assert.Equal(("CH-0", t.Admin, true, "Ann"), (detail.ChargeId, detail.AssignedUserOrTeam, detail.CanAssignToUserTeam, detail.PatientAndPayerInformation.Patient.PatientName));
         Assert.True((await service.GetClaimDetails(t.Rows[0].Id)).IsSuccess);
         Assert.Equal(("", null), ((await service.GetClaimStatusDetail(t.Rows[0].Id)).Value.ReasonInAr, (await service.GetClaimStatusDetail(t.Rows[0].Id)).Value.TransferredDepartmentId));
+
+        // A clerk who sees member-level data of "All Claims" lists only the claims assigned to him; a user without a role gets an error, not an empty detail.
+        var db = Get<DatabaseContext>(scope);
+        var tenantClaim = t.Claims.Single(c => c.Type == "TenantId");
+        var clerk = JobWorld.NewUser("Clerk", await db.Roles.SingleAsync(r => r.TenantId == Guid.Parse(tenantClaim.Value) && r.Name == "User"));
+        var roleless = JobWorld.NewUser("Roleless", null!);
+        db.AddRange(clerk, roleless, new Permission { Role = clerk.Role, AppModuleId = db.AppModules.Single(m => m.ParentId == t.Module && m.Title == "All Claims").Id, VisibilityLevel = PermissionVisibilityLevel.MemberLevelData });
+        await db.SaveChangesAsync();
+        Assert.True((await service.AssignClaimToUser(t.Rows[1].Id, clerk.Id, t.Module)).IsSuccess);
+        await using (var asClerk = program.Scope(tenantClaim, new(ClaimTypes.NameIdentifier, clerk.Id.ToString()), new("RoleName", "User")))
+            Assert.Equal("Bob", Names(await Get<IClaimService>(asClerk).GetFilteredDynamicClaims(t.Module, t.PayerType, TabbedClaimSearchOptions.AllClaims, new(), null, ClaimsOrderBy.PatientName, false)));
+        await using (var asRoleless = program.Scope(tenantClaim, new(ClaimTypes.NameIdentifier, roleless.Id.ToString())))
+            Assert.Equal(ResultStatus.InternalServerError, (await Get<IClaimService>(asRoleless).GetClaimDetail(t.Rows[0].Id)).Status);
     }
 
     [Fact]
@@ -182,7 +236,10 @@ public class ClaimTests(ProgramFixture program)
         Assert.Equal("False,True", string.Join(",", db.ClaimTransferHistory.Where(h => h.ClaimId == worked.Id).OrderBy(h => h.CreatedAt).Select(h => h.IsSentBack)));
 
         Assert.True((await service.UpdateClaimDetail(new() { Id = declined.Id, TransferredDepartmentId = d2, Remarks = "To D2" })).IsSuccess);
-        Assert.True((await service.DeclinePendingClaims(new() { ClaimsIdList = [declined.Id], ModuleId = t.Module, Note = "Stays here" })).IsSuccess);
+        var decline = new DeclineClaimsRequest { ClaimsIdList = [declined.Id], ModuleId = t.Module, Note = "Stays here" };
+        await decline.ValidateAsync();
+        Assert.True(decline.IsValid);
+        Assert.True((await service.DeclinePendingClaims(decline)).IsSuccess);
         db.ChangeTracker.Clear();
         Assert.Null((await db.Claims.SingleAsync(c => c.Id == declined.Id)).TransferredDepartmentId);
     }
@@ -198,6 +255,10 @@ public class ClaimTests(ProgramFixture program)
         Assert.True((await service.AddClaimsStatus(new() { StatusName = "Denied", AppModuleId = t.Module })).IsSuccess);
         Assert.True((await service.AddClaimsReason(new() { ReasonName = "Missing records", AppModuleId = t.Module })).IsSuccess);
         Assert.True((await service.AddResolutiveStep(new() { ResolutiveStep = "Send records", AppModuleId = t.Module })).IsSuccess);
+        // The module's approval rule names a supervisor role that no one holds yet: no one is handed the completed claim.
+        var adminRole = await db.Users.Where(u => u.Id == t.Admin).Select(u => u.RoleId!.Value).SingleAsync();
+        db.ApprovalManagements.Add(new() { RoleId = adminRole, SupervisorRole = new() { Name = "Supervisors" }, AppModuleId = t.Module, CreatedById = t.Admin });
+        await db.SaveChangesAsync();
 
         var update = await service.UpdateClaimDetail(new() { Id = claim.Id, ClaimConfigurationStatusId = Assert.Single((await service.GetClaimStatusDdl(t.Module)).Value).Id,
             ClaimConfigurationReasonId = Assert.Single((await service.GetClaimReasonsDdl(t.Module)).Value).Id, ResolutiveStepId = Assert.Single((await service.GetResolutiveStepsDdl(t.Module)).Value).Id,
@@ -250,11 +311,15 @@ public class ClaimTests(ProgramFixture program)
     public async Task A_claim_document_is_uploaded_to_storage_listed_downloaded_and_deleted()
     {
         var t = await NewTenant("0");
+        var other = (await NewTenant("0")).Rows[0].Id;
         await using var scope = program.Scope(t.Claims);
         var documents = Get<IClaimDocumentService>(scope);
         var content = "Explanation of benefits"u8.ToArray();
         var file = new FormFile(new MemoryStream(content), 0, content.Length, "file", "eob.txt") { Headers = new HeaderDictionary(), ContentType = "text/plain" };
         Assert.True((await documents.AddDocumentAsync(new() { file = file, fileName = "eob.txt", claimId = t.Rows[0].Id })).IsSuccess);
+        // Another tenant's claim takes no document.
+        Assert.Equal(ResultStatus.BadRequest, (await documents.AddDocumentAsync(new() { file = file, fileName = "eob.txt", claimId = other })).Status);
+        Assert.False(await Get<DatabaseContext>(scope).ClaimDocuments.AnyAsync(d => d.ClaimId == other));
 
         var listed = Assert.Single((IEnumerable<ClaimDocumentResponse>)(await documents.GetClaimDocumentsByFilter(new() { FilterBy = ClaimDocumentSearchOptions.FileName, SearchTerm = "eob" }, t.Rows[0].Id, GetClaimDocumentsOrderBy.FileName)).Value.Data);
         Assert.Equal("eob.txt", listed.fileName);
@@ -302,6 +367,9 @@ public class ClaimTests(ProgramFixture program)
         Assert.Equal(2, assignments.Count(a => a.ImportedClaimId == claim.Id));
         var today = (IEnumerable<ClaimAssignmentResponse>)(await service.GetClaimAssignmentsByFilter(new() { FilterBy = ClaimAssignmentSearchOptions.Date, SearchTerm = DateTime.UtcNow.ToString("yyyy-MM-dd") })).Value.Data;
         Assert.Equal(2, today.Count(a => a.ImportedClaimId == claim.Id));
+        await db.Claims.Where(c => c.Id == claim.Id).ExecuteUpdateAsync(c => c.SetProperty(x => x.ChargeAmount, 250.5m));
+        var byAmount = (IEnumerable<ClaimAssignmentResponse>)(await service.GetClaimAssignmentsByFilter(new() { FilterBy = ClaimAssignmentSearchOptions.Amount, SearchTerm = "250.5" })).Value.Data;
+        Assert.Equal(2, byAmount.Count(a => a.ImportedClaimId == claim.Id));
         db.ChangeTracker.Clear();
         Assert.Equal([(t.Module, t.Admin), (d2, biller.Id)], (await db.ClaimAssignments.Where(a => a.ClaimId == claim.Id).OrderBy(a => a.CreatedAt).ToListAsync()).Select(a => (a.AppModuleId, a.AssignedUserId!.Value)));
     }

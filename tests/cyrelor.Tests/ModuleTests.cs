@@ -29,6 +29,7 @@ public class ModuleTests(ProgramFixture program)
         var mains = (await modules.GetMainModules()).Value;
         Assert.Equal(12, mains.Count);
         var main = mains.Single(m => m.Name == "Insurance AR D1");
+        Assert.Equal("PA", mains.Single(m => m.Name == "Pre-Authorization").Abbreviation);
 
         var subs = (await modules.GetModules(main.Id)).Value;
         Assert.Equal(["All Claims", "Workflows", "Rules"], subs.Take(3).Select(s => s.Title));

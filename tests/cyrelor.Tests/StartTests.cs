@@ -45,7 +45,9 @@ public class StartTests(ProgramFixture program)
         Assert.Equal(5, await context.RVUBundlingLogics.CountAsync());
         Assert.Equal(7, await context.Placeholders.CountAsync(p => p.TenantId == tenant));
         Assert.True(await context.ClaimsConfigurationStatus.AnyAsync());
-        Assert.True(await context.ResolutiveSteps.AnyAsync());
+        // Resolutive steps are seeded for Insurance AR D1 and for MVA Arbitration & Litigation.
+        foreach (var module in new[] { "2665FD8E-59F3-4B56-B991-5510A85C64D8", "C8B24B21-4116-48D7-AFA6-9E9E086A78B7" })
+            Assert.True(await context.ResolutiveSteps.AnyAsync(s => s.AppModuleId == Guid.Parse(module)));
     }
 
     [Fact]
