@@ -195,12 +195,25 @@ public class AppealTests(ProgramFixture program)
         Assert.Equal(step, draft.ActionableStepId);
 
         Assert.Equal(3, (await appeals.GetAllAppeals()).Value.Count);
-        Assert.Equal(3, (await appeals.GetAppealsByFilter(new() { FilterBy = AppealSearchOptions.PatientNameKeyWord, SearchTerm = "Jane" })).Value.TotalCount);
+        // The listing shows when each appeal was made, and by whom.
+        var listed = (List<AppealResponse>)(await appeals.GetAppealsByFilter(new() { FilterBy = AppealSearchOptions.PatientNameKeyWord, SearchTerm = "Jane" })).Value.Data;
+        Assert.Equal(3, listed.Count);
+        Assert.All(listed, a => Assert.Equal((db.Appeals.Find(a.Id)!.CreatedAt, db.Appeals.Find(a.Id)!.CreatedById), (a.CreatedAt, a.CreatedById)));
         Assert.Equal(3, (await appeals.GetAppealsByFilter(new() { FilterBy = AppealSearchOptions.DateOfService, SearchTerm = "2026-01-05" })).Value.TotalCount);
         async Task<DynamicAppealsResponse> Tab(TabbedAppealSearchOptions tab, SearchPageRequest<AppealSearchOptions> request) =>
             (DynamicAppealsResponse)(await appeals.GetFilteredDynamicAppeals(module, payerType, tab, request)).Value.Data;
         var tabs = await Tab(TabbedAppealSearchOptions.AllClaims, new() { FilterBy = AppealSearchOptions.DateCreated, SearchTerm = DateTime.Today.ToShortDateString() });
         Assert.Equal((3, 2, 1), (tabs.Appeals.Count, tabs.TabbedAppealCount.Single(t => t.Status == "SubmittedAppeals").Count, tabs.TabbedAppealCount.Single(t => t.Status == "PendingSubmission").Count));
+        // The appeals of a claim that is assigned are counted as assigned; once its assignment is deleted, as pending.
+        int Count(DynamicAppealsResponse response, string status) => response.TabbedAppealCount.Single(t => t.Status == status).Count;
+        Assert.Equal((3, 0), (Count(tabs, "AssignedAppeals"), Count(tabs, "PendingAppeals")));
+        var assignment = db.ClaimAssignments.Single(a => a.ClaimId == first.ClaimForAppealId);
+        assignment.IsDeleted = true;
+        await db.SaveChangesAsync();
+        var unassigned = await Tab(TabbedAppealSearchOptions.AllClaims, new());
+        Assert.Equal((0, 3), (Count(unassigned, "AssignedAppeals"), Count(unassigned, "PendingAppeals")));
+        assignment.IsDeleted = false;
+        await db.SaveChangesAsync();
         Assert.Equal(draft.Id, (await Tab(TabbedAppealSearchOptions.PendingSubmission, new())).Appeals.Single().Id);
         Assert.Empty((await Tab(TabbedAppealSearchOptions.CompletedAppeals, new())).Appeals);
         Assert.Equal("Commercial", (await appeals.GetPayerTypesForDDL(module)).Value.Single().Value);
@@ -216,6 +229,11 @@ public class AppealTests(ProgramFixture program)
 
         Assert.True((await appeals.DeleteAppeal(first.Id)).IsSuccess);
         Assert.Equal(new[] { second.Id, draft.Id }.Order(), (await appeals.GetAllAppeals()).Value.Select(a => a.Id).Order());
+        // An accident number that is not a number gives the new claim no claim id.
+        var lettered = await appeals.CreateNewAppeal(new() { TemplateId = templateId, FilledTemplateUrl = "", AppealDetails = new() { MVANumber = "MVA-12" },
+            AdditionalInformation = onNew.AdditionalInformation, ClaimToCreate = new() { PatientName = "JohnRoe", PracticeName = "OakClinic", PayerType = "Commercial" } });
+        Assert.True(lettered.IsSuccess, lettered.Message);
+        Assert.Equal(0, lettered.Value.ClaimForAppeal.ClaimID);
 
         // Appeals made at the same time each get a confirmation number of their own.
         var numbers = await Task.WhenAll(Enumerable.Range(0, 4).Select(async _ =>

@@ -86,7 +86,10 @@ public class ClaimFollowUpTests(ProgramFixture program)
         var got = (await followUps.GetClaimFollowUpById(second.Id)).Value;
         Assert.Equal(("JaneRoe", first.ClaimId, templateId, 2), (got.Claim!.PatientName, got.ClaimId, got.ALTemplateId, got.ClaimFollowUpDocuments.Count));
         Assert.Equal(2, (await followUps.GetAllClaimFollowUps()).Value.Count);
-        Assert.Equal(2, (await followUps.GetClaimFollowUpsByFilter(new() { FilterBy = ClaimFollowUpSearchOptions.Practice, SearchTerm = "Oak" })).Value.TotalCount);
+        // The search shows when each follow-up was made.
+        var found = (List<ClaimFollowUpResponse>)(await followUps.GetClaimFollowUpsByFilter(new() { FilterBy = ClaimFollowUpSearchOptions.Practice, SearchTerm = "Oak" })).Value.Data;
+        Assert.Equal(2, found.Count);
+        Assert.All(found, f => Assert.Equal(db.ClaimFollowUps.Find(f.Id)!.CreatedAt, f.CreatedAt));
         foreach (var (by, day) in new[] { (ClaimFollowUpSearchOptions.DateCreated, DateTime.Today), (ClaimFollowUpSearchOptions.DateOfService, new DateTime(2026, 1, 5)) })
             Assert.Equal(2, (await followUps.GetClaimFollowUpsByFilter(new() { FilterBy = by, SearchTerm = day.ToShortDateString() })).Value.TotalCount);
         Assert.Equal("Arbitration", (await followUps.GetPayerTypesForDDL(module)).Value.Single().Value);

@@ -60,7 +60,7 @@ public class AppealService : IAppealService, IAppService
         {
             claimDetails = new Claim
             {
-                ClaimID = appeal.AppealDetails?.MVANumber != null ? Convert.ToInt32(appeal.AppealDetails?.MVANumber) : 0,
+                ClaimID = int.TryParse(appeal.AppealDetails?.MVANumber, out var mvaNumber) ? mvaNumber : 0,
                 PatientName = appeal.ClaimToCreate.PatientName,
                 PracticeName = appeal.ClaimToCreate.PracticeName,
                 DateOfService = appeal.ClaimToCreate.DateOfService,
@@ -401,7 +401,7 @@ public class AppealService : IAppealService, IAppService
                 },
                 IsMarkedAsDraft = appeal.IsMarkedAsDraft,
                 CreatedAt = appeal.CreatedAt,
-                CreatedById = _currentUserProvider.GetCurrentUser()?.Id ?? Guid.Empty,
+                CreatedById = appeal.CreatedById,
                 UpdatedAt = appeal.UpdatedAt,
                 UpdatedById = Guid.Empty,
                 SubmissionOption = appeal.SubmissionOption,
@@ -624,8 +624,8 @@ public class AppealService : IAppealService, IAppService
                         StatusCode = appeal.ClaimForAppeal.StatusCode
                     },
                     IsMarkedAsDraft = appeal.IsMarkedAsDraft,
-                    CreatedAt = DateTime.Now,
-                    CreatedById = _currentUserProvider.GetCurrentUser()?.Id ?? Guid.Empty,
+                    CreatedAt = appeal.CreatedAt,
+                    CreatedById = appeal.CreatedById,
                 });
             }
 
@@ -834,7 +834,7 @@ public class AppealService : IAppealService, IAppService
 
     private async Task<List<TabbedAppealCount>> GetTabbedAppealsCounts(CurrentUser userInfo, Guid payerTypeId)
     {
-        var appModule = await _context.AppModules.Where(x => x.IsMainModule && x.Title == "Appeals Processing").FirstOrDefaultAsync();
+        var appModule = await _context.AppModules.FilterByTenant(_tenantProvider).Where(x => x.IsMainModule && x.Title == "Appeals Processing").FirstOrDefaultAsync();
 
         int allAppealsCount = await _context.Appeals.FilterByTenant(_tenantProvider)
             .Where(x => payerTypeId == Guid.Empty || x.Template.PayerTypeId == payerTypeId)
@@ -855,7 +855,7 @@ public class AppealService : IAppealService, IAppService
 
         int pendingAppealsCount = await _context.Appeals.FilterByTenant(_tenantProvider)
             .Where(c => (payerTypeId == Guid.Empty || c.Template.PayerTypeId == payerTypeId)
-             && c.ClaimForAppeal.AppModuleId == appModule.Id && c.ClaimForAppeal.ClaimAssignments == null && !c.ClaimForAppeal.ClaimAssignments.All(ca => ca.IsDeleted))
+             && c.ClaimForAppeal.AppModuleId == appModule.Id && c.ClaimForAppeal.ClaimAssignments.All(ca => ca.IsDeleted))
             .CountAsync();
 
         var responseList = new List<TabbedAppealCount>()

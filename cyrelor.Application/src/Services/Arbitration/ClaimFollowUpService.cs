@@ -283,7 +283,7 @@ namespace cyrelor.Application.Services.Arbitration
                     Claim = claimToReturn,
                     IsMarkedAsDraft = entityToFetch.IsMarkedAsDraft,
                     CreatedAt = entityToFetch.CreatedAt,
-                    CreatedById = _currentUserProvider.GetCurrentUser()?.Id ?? Guid.Empty,
+                    CreatedById = entityToFetch.CreatedById,
                     UpdatedAt = entityToFetch.UpdatedAt,
                     UpdatedById = Guid.Empty,
                     ConfirmationNumber = entityToFetch.ConfirmationNumber
@@ -437,8 +437,8 @@ namespace cyrelor.Application.Services.Arbitration
                                 StatusCode = followUp.Claim.StatusCode
                             },
                             IsMarkedAsDraft = followUp.IsMarkedAsDraft,
-                            CreatedAt = DateTime.Now,
-                            CreatedById = _currentUserProvider.GetCurrentUser()?.Id ?? Guid.Empty,
+                            CreatedAt = followUp.CreatedAt,
+                            CreatedById = followUp.CreatedById,
                         }
                     );
                 }
