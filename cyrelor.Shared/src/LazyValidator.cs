@@ -34,7 +34,7 @@ namespace cyrelor.Shared
             var lazyValidator = new Lazy<IValidator>(() => Activator.CreateInstance<TValidator>(),
                 LazyThreadSafetyMode.ExecutionAndPublication);
 
-            return Cache.GetOrAdd(typeof(TValidator).Name, _ => lazyValidator);
+            return Cache.GetOrAdd(typeof(TValidator).FullName!, _ => lazyValidator);
         }
     }
 }

@@ -82,17 +82,21 @@ public class ClaimTests(ProgramFixture program)
         Assert.True(page.IsSuccess, page.Message);
         var inbox = (AllClaimsResponse)page.Value.Data;
         Assert.Equal((3, 2, "Ann,Bob"), (page.Value.TotalCount, page.Value.TotalPages, string.Join(",", inbox.Claims!.Select(c => c.PatientName))));
-        Assert.Equal(3, inbox.TotalClaimsKPI);
+        // The KPIs and the outstanding AR (the payments 10, 20 and 30) total all of the claims, not only those of the page.
+        Assert.Equal((3, 60m), (inbox.TotalClaimsKPI, inbox.OutstandingARAmount));
         // The commercial tab totals all of its claims, not only those of the page.
         Assert.Equal(3, ((CommercialClaimsResponse)(await service.GetCommercialClaimsByFilter(CommercialStatusEnum.All, new() { PageSize = 2 })).Value.Data).TotalClaims);
         var found = (AllClaimsResponse)(await service.GetAllClaimsByFilter(new() { FilterBy = AllClaimsSearchOptions.Patient_Name, SearchTerm = "Ci" }, t.Module, null, false)).Value.Data;
         Assert.Equal("Cid", Assert.Single(found.Claims!).PatientName);
 
         var today = DateTime.UtcNow.ToString("yyyy-MM-dd");
-        var dashboard = await service.GetDashboardAllClaimsByFilter(new(), today, today, null, t.Module, ClaimsOrderBy.InsuranceBalance, true);
+        var dashboard = await service.GetDashboardAllClaimsByFilter(new() { PageSize = 2 }, today, today, null, t.Module, ClaimsOrderBy.InsuranceBalance, true);
         Assert.True(dashboard.IsSuccess, dashboard.Message);
         var all = (AllClaimsResponse)dashboard.Value.Data;
-        Assert.Equal(("300,200,100", 60m), (string.Join(",", all.Claims!.Select(c => c.InsuranceBalance.ToString("0"))), all.OutstandingARAmount));
+        Assert.Equal(("300,200", 60m), (string.Join(",", all.Claims!.Select(c => c.InsuranceBalance.ToString("0"))), all.OutstandingARAmount));
+        await Get<DatabaseContext>(scope).Claims.Where(c => c.Id == t.Rows[1].Id).ExecuteUpdateAsync(c => c.SetProperty(x => x.AgingBucket, 30m));
+        var aged = await service.GetDashboardAllClaimsByFilter(new() { FilterBy = AllClaimsSearchOptions.AgingBucket, SearchTerm = "30" }, today, today, null, t.Module, ClaimsOrderBy.None, true);
+        Assert.Equal(101, Assert.Single(((AllClaimsResponse)aged.Value.Data).Claims!).ClaimID);
     }
 
     [Fact]
@@ -260,9 +264,10 @@ public class ClaimTests(ProgramFixture program)
         db.ApprovalManagements.Add(new() { RoleId = adminRole, SupervisorRole = new() { Name = "Supervisors" }, AppModuleId = t.Module, CreatedById = t.Admin });
         await db.SaveChangesAsync();
 
-        var update = await service.UpdateClaimDetail(new() { Id = claim.Id, ClaimConfigurationStatusId = Assert.Single((await service.GetClaimStatusDdl(t.Module)).Value).Id,
+        var work = new UpdateClaimDetailRequest { Id = claim.Id, ClaimConfigurationStatusId = Assert.Single((await service.GetClaimStatusDdl(t.Module)).Value).Id,
             ClaimConfigurationReasonId = Assert.Single((await service.GetClaimReasonsDdl(t.Module)).Value).Id, ResolutiveStepId = Assert.Single((await service.GetResolutiveStepsDdl(t.Module)).Value).Id,
-            FollowUpAlertDays = 5, Note = "Payer wants records", IsCompleted = true });
+            FollowUpAlertDays = 5, Note = "Payer wants records", IsCompleted = true };
+        var update = await service.UpdateClaimDetail(work);
         Assert.True(update.IsSuccess, update.Message);
         db.ChangeTracker.Clear();
         var saved = await db.Claims.Include(c => c.UserCompletedClaim).SingleAsync(c => c.Id == claim.Id);
@@ -272,6 +277,13 @@ public class ClaimTests(ProgramFixture program)
         Assert.Equal(("Denied", "Missing records", "Send records", "", "Payer wants records"),
             (details.ClaimConfigurationStatus, details.ClaimConfigurationReason, details.ResolutiveStep, details.TransferredDepartment, Assert.Single(details.Notes)));
         Assert.Equal(ResultStatus.NotFound, (await service.GetClaimDetails(Guid.NewGuid())).Status);
+        // Once the role has a user, completing the claim hands it to that supervisor and its previous assignment to the current user.
+        var supervisor = JobWorld.NewUser("Sue", await db.ApprovalManagements.Where(a => a.AppModuleId == t.Module).Select(a => a.SupervisorRole).SingleAsync());
+        var previous = new ClaimAssignment { ClaimId = claim.Id, AssignedUser = JobWorld.NewUser("Bill", await db.Roles.SingleAsync(r => r.Id == adminRole)), AppModuleId = t.Module };
+        db.AddRange(supervisor, previous);
+        await db.SaveChangesAsync();
+        Assert.True((await service.UpdateClaimDetail(work)).IsSuccess);
+        Assert.Equal([t.Admin, supervisor.Id], await db.ClaimAssignments.Where(a => a.ClaimId == claim.Id).OrderBy(a => a.CreatedAt).Select(a => a.AssignedUserId!.Value).ToListAsync());
         // Without a payer type the claim is unidentified; that inbox, sorted by status, shows its status too.
         saved.PayerTypeId = null;
         await db.SaveChangesAsync();

@@ -131,6 +131,8 @@ public class ImportTests(ProgramFixture program)
             Json(await parser.ProcessFileAsync(Csv("ar.csv", rows).OpenReadStream(), ".csv", Guid.Empty, ar.Admin, ar.Module, [], null!)));
         Assert.Equal(Json(await parser.ProcessFileForMERAsync(Workbook("ar.xlsx", rows).OpenReadStream(), ".xlsx", Guid.Empty, ar.Admin, ar.Module)),
             Json((await parser.ProcessFileForMERAsync(Csv("ar.csv", rows).OpenReadStream(), ".csv", Guid.Empty, ar.Admin, ar.Module))!));
+        // The MER parse routes by the module's rules too, so a rule id keeps Clinic A's claim.
+        Assert.Equal([100L], (await parser.ProcessFileForMERAsync(Csv("ar.csv", rows).OpenReadStream(), ".csv", ar.Rule.Id, ar.Admin, ar.Module))!.Claims.Select(c => c.ChargeID));
 
         var import = await Get<ISender>(scope).Send(new ImportInsuranceARFileCommand { AppModuleId = ar.Module, PayerTyeIdList = [ar.Commercial.Id], File = Csv("ar.csv", rows) });
 

@@ -81,6 +81,7 @@ namespace cyrelor.Application.Services
                 AllClaimsSearchOptions.MER => q => q.Where(x => x.IsDeleted == false && x.MER == decimalSearchTerm),
                 AllClaimsSearchOptions.TotalPayment => q => q.Where(x => x.IsDeleted == false && x.TotalPayment == decimalSearchTerm),
                 AllClaimsSearchOptions.InsuranceBalance => q => q.Where(x => x.IsDeleted == false && x.InsuranceBalance == decimalSearchTerm),
+                AllClaimsSearchOptions.AgingBucket => q => q.Where(x => x.IsDeleted == false && x.AgingBucket == decimalSearchTerm),
                 AllClaimsSearchOptions.PayerType => q => q.Where(x => x.IsDeleted == false && EF.Functions.Like(x.PayerType, "%" + request.SearchTerm + "%")),
                 AllClaimsSearchOptions.ResponsiblePayer => q => q.Where(x => x.IsDeleted == false && EF.Functions.Like(x.ResponsiblePayer, "%" + request.SearchTerm + "%")),
                 AllClaimsSearchOptions.RenderingProvider => q => q.Where(x => x.IsDeleted == false && EF.Functions.Like(x.RenderingProvider, "%" + request.SearchTerm + "%")),
@@ -250,7 +251,7 @@ namespace cyrelor.Application.Services
                             ResolvedClaims = 0,
                             TotalClaims = parsedSearchPage.TotalCount,
                             ClaimsByAgingBucket = 0,
-                            OutstandingARAmount = claimResp.Select(c => c.TotalPayment).Sum(),
+                            OutstandingARAmount = await query.SumAsync(c => c.TotalPayment),
                             ResolutionRate = 0,
                         };
 

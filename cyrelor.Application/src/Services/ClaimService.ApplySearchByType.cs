@@ -374,7 +374,7 @@ namespace cyrelor.Application.Services
                         - tabbedCounts.FirstOrDefault(p => p.Status.ToLower() == "CompletedClaims".ToLower()).Count,
                     WorkedClaims = tabbedCounts.FirstOrDefault(p => p.Status.ToLower() == "WorkedClaims".ToLower()).Count,
                     ClaimsByAgingBucket = 0,
-                    OutstandingARAmount = res.Select(c => c.TotalPayment).Sum(),
+                    OutstandingARAmount = await query.SumAsync(c => c.TotalPayment),
                     ResolutionRate = 0,
                     LastImportedClaims = lastImportedClaimsCount,
 

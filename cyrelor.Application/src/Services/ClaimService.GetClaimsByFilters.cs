@@ -160,7 +160,7 @@ namespace cyrelor.Application.Services
 
         private async Task UpdateAssignClaim(Claim claim)
         {
-            var assignedClaim = (await _unitOfWork.Repository<ClaimAssignment>().GetAllAsync()).FirstOrDefault(x => x.Status.ToLower() == "pending" && !x.IsDeleted && x.AppModuleId == claim.AppModuleId);
+            var assignedClaim = (await _unitOfWork.Repository<ClaimAssignment>().GetAllAsync()).FirstOrDefault(x => x.Status.ToLower() == "pending" && !x.IsDeleted && x.AppModuleId == claim.AppModuleId && x.ClaimId == claim.Id);
 
             if (assignedClaim == null) return;
 

@@ -176,16 +176,15 @@ public partial class ClaimService : IClaimService, IAppService
         public async Task<ApiResult<ICollection<ClientIntervention>>> GetClientInterventionClaims(int interventionClaimStatus)
         {
 
-            // Only the first matching intervention is returned, wrapped in a one-element
-            // collection. More matches are dropped, and no match yields NotFound.
-            var result = await _context.ClientInterventions.FilterByTenant(_tenantProvider).Where(x => x.Status == interventionClaimStatus).FirstOrDefaultAsync();
+            // Every matching intervention is returned, and no match yields NotFound.
+            var result = await _context.ClientInterventions.FilterByTenant(_tenantProvider).Where(x => x.Status == interventionClaimStatus).ToListAsync();
 
-            if (result == null)
+            if (result.Count == 0)
             {
                 return ApiResult<ICollection<ClientIntervention>>.ResponseNotFound();
             }
 
-            return ApiResult<ICollection<ClientIntervention>>.ResponseSuccess([result]);
+            return ApiResult<ICollection<ClientIntervention>>.ResponseSuccess(result);
         }
 
     // From ClaimService.GetLitigationClaimsByFilter.cs: the copy that builds is

@@ -456,9 +456,9 @@ namespace cyrelor.Infrastructure.FileParsers
         }
         #region For MER File Parsing
         /// <summary>
-        /// Variant for expected-reimbursement files. It uses the same column mapping, but it has no
-        /// payer-type or claim-list filter and it never applies the routing rules. The rules and
-        /// field values loaded here are used only to look up the payer type.
+        /// Variant for expected-reimbursement files. It uses the same column mapping and routing
+        /// rules, but it has no payer-type or claim-list filter. The field values loaded here are
+        /// used only to look up the payer type.
         /// </summary>
         public async Task<InsuranceARRecordsForMER> ParseForMERAsync(Stream stream, Guid ruleID, User currentUser, Guid appModuleId)
         {
@@ -628,9 +628,19 @@ namespace cyrelor.Infrastructure.FileParsers
                             IsDeleted = false
                         };
                         #endregion
+                        // The rules are applied as in ParseAsync, a failure logged and the row kept.
+                        try
+                        {
+                            if (!isPATARD1 && ((isInsARD1 && claim.PracticeDivision.ToLower() == "d1") || (isInsARD2 && claim.PracticeDivision.ToLower() == "d2")))
+                            {
+                                ApplyClaimConfigurationRulesNew(result.Value.Data, worksheet, columnIndexMap, claim, row, isInsARD1, isInsARD2);
+                            }
+                            else if (!isPATARD1 && !isInsARD1 && !isInsARD2) { ApplyClaimConfigurationRulesNew(result.Value.Data, worksheet, columnIndexMap, claim, row, isInsARD1, isInsARD2); }
+                        }
+                        catch (Exception ex)
+                        { _logger.LogError(ex.InnerException?.Message ?? ex.Message); }
                         #region check for segregation
-                        // No rules are applied in this method, so RuleID is whatever ARModel
-                        // starts with when the filter compares it.
+                        // A non-empty ruleID keeps only the rows routed to that rule.
                         if (ruleID != Guid.Empty && claim.RuleID != ruleID) { continue; }
                         #endregion
                         // Groups lines under their Charge ID, as in ParseAsync.

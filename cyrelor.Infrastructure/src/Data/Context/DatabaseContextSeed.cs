@@ -620,9 +620,11 @@ public static class DatabaseContextSeed
             }
             catch (Exception ex)
             {
-                // Save failures are wrapped here, and the outer catch wraps them a second time.
-                // Callers therefore see an InvalidOperationException whose inner exception is also
-                // an InvalidOperationException.
+                // The rows that failed are detached, so the saves of later groups do not retry
+                // them. Save failures are wrapped here, and the outer catch wraps them a second
+                // time. Callers therefore see an InvalidOperationException whose inner exception
+                // is also an InvalidOperationException.
+                foreach (var entry in context.ChangeTracker.Entries().Where(e => e.State != EntityState.Unchanged).ToList()) entry.State = EntityState.Detached;
                 throw new InvalidOperationException($"Failed to seed data for {typeof(TEntity).Name} from {fileName}", ex);
             }
         }

@@ -20,7 +20,7 @@ public partial class ClaimRepository : IClaimRepository
     /// <summary>
     /// Saves the value unless its text already exists in the value's module, and returns the number
     /// of rows saved or -1 for a duplicate. For payer types it also creates a menu module, grants
-    /// permissions to it, and links it to users.
+    /// permissions to it, and links it to users, and returns 0 when one of these steps fails.
     /// </summary>
     public async Task<int> AddFieldValue(ClaimConfigurationRuleFieldValue claimConfigurationRuleFieldValue, Guid moduleId, bool isAddingPayerTypeValue = false, Guid? roleId = null, List<Guid> userIdList = null)
     {
@@ -74,8 +74,8 @@ public partial class ClaimRepository : IClaimRepository
 
             if (result > 0 && isAddingPayerTypeValue)
             {
-                // Any failure while adding the module, permissions or user links is only logged.
-                // The field value stays saved and the caller still gets the positive result.
+                // Any failure while adding the module, permissions or user links is logged and
+                // returns 0. The field value stays saved.
                 try
                 {
                     // The new module goes after the current children of moduleId. With 3 children
@@ -129,7 +129,7 @@ public partial class ClaimRepository : IClaimRepository
                     }
 
                     //get the roles of the selected users
-                    var adminUserIds = _context.Users.Where(p => userIdList.Contains(p.Id)).Select(p => p.RoleId).Distinct().ToList();
+                    var adminUserIds = _context.Users.Where(p => userIdList.Contains(p.Id) && p.RoleId != null).Select(p => p.RoleId).Distinct().ToList();
 
                     //for those roles only the new payer type will be assigned
                     if (adminUserIds.Any())
@@ -184,6 +184,7 @@ public partial class ClaimRepository : IClaimRepository
                 catch (Exception ex)
                 {
                     _logger.LogInformationWithContext(ex.InnerException?.Message ?? ex.Message);
+                    result = 0;
                 }
             }
 

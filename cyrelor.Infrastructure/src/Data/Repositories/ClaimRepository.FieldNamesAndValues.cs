@@ -69,7 +69,7 @@ namespace cyrelor.Infrastructure.Data.Repositories
                                                 ) For XML PATH('')),1,1,'') as RuleParentFieldValue,
                                                 Stuff((Select ', '+e.FieldValue From ClaimConfigurationRuleFieldValues as e where Id in
                                                   (Select Top 1 ClaimConfigurationRuleFieldValueId from WorkLoadManagementDetails As w Where w.WorkloadRuleId=ccr.Id)
-                                                ) for XML PATH(''),1,1,'') As RuleChildFieldValue,
+                                                for XML PATH('')),1,1,'') As RuleChildFieldValue,
 																									    Case When UserId IS NOT NULL THEN (Select FirstName+' '+SurName From Users where Id=ccr.UserId)
 																										Else 'Global' END as UserGroup,
                                                 Case WHEN SetFieldId is not null THEN (Select Count(*) From WorkLoadManagementDetails Where WorkloadRuleId=ccr.Id) Else (Select Count(*) From WorkLoadManagementRuleDetails Where WorkloadRuleId=ccr.Id) END as RuleCount,ccr.formulae
@@ -198,8 +198,8 @@ namespace cyrelor.Infrastructure.Data.Repositories
                     await _dbContext.SaveChangesAsync();
 
                    // One view-only permission is added per distinct role of the listed users, so
-                   // several users sharing a role add a single row.
-                   var assignedUserList = _dbContext.Users.Where(p => userIdList.Contains(p.Id)).Select(p=>p.RoleId).Distinct().ToList();
+                   // several users sharing a role add a single row; users without a role add none.
+                   var assignedUserList = _dbContext.Users.Where(p => userIdList.Contains(p.Id) && p.RoleId != null).Select(p=>p.RoleId).Distinct().ToList();
                     List<Permission> permissions = new List<Permission>();
                     foreach (var item in assignedUserList)
                     {
@@ -208,7 +208,7 @@ namespace cyrelor.Infrastructure.Data.Repositories
                             IsView = true, IsCreate=false, IsUpdate = false, IsDelete=false, IsImport=false,
                             VisibilityLevel = PermissionVisibilityLevel.Same,
                             RoleId  = item.Value,
-                            AppModuleId = payerTypeId,
+                            AppModuleId = appmodules.Id,
                             TenantId = Guid.TryParse( _tenantProvider.GetCurrentTenantId().ToString(), out var tenantId) ? tenantId : Guid.Empty
                         } );
                     }
@@ -262,12 +262,12 @@ namespace cyrelor.Infrastructure.Data.Repositories
                     _dbContext.AppModules.Update(existingAppModule);
                 }
                 // The returned count covers only this save. The payer-type reassignment runs after
-                // it, and its outcome is not reported. A null user list leaves assignments
+                // it, and a failed reassignment returns 0. A null user list leaves assignments
                 // unchanged.
                 isSaveChanges = await _dbContext.SaveChangesAsync().ConfigureAwait(false);
 
                 //Add user payer types as well
-                await AssignPayerTypeToUsers(configurationRuleFieldValue.Id, userIdList);
+                if (userIdList != null && !await AssignPayerTypeToUsers(configurationRuleFieldValue.Id, userIdList)) isSaveChanges = 0;
             }
             return isSaveChanges;
         }

@@ -121,10 +121,10 @@ namespace cyrelor.Infrastructure.Data.Repositories
                             claimAssignment.PayerTypeId = claimDetail.PayerTypeId != null ? claimDetail.PayerTypeId.GetValueOrDefault() : Guid.Empty;
                             _context.ClaimAssignments.Add(claimAssignment);
                             // The query runs against the database, so the assignment added
-                            // above is not yet included. Ordering newest first and skipping
-                            // one selects the second-newest stored assignment, which is handed
-                            // to the current user.
-                            var claimAssignments = await _context.ClaimAssignments.FilterByTenant(_tenantInfo).Where(claim => claim.ClaimId != Guid.Empty && claim.ClaimId == claimDetail.Id).Where(ca => ca != null).OrderByDescending(ca => ca.CreatedAt).Skip(1).FirstOrDefaultAsync();
+                            // above is not yet included. Ordering newest first selects the
+                            // newest stored assignment, the previous one, which is handed to the
+                            // current user.
+                            var claimAssignments = await _context.ClaimAssignments.FilterByTenant(_tenantInfo).Where(claim => claim.ClaimId != Guid.Empty && claim.ClaimId == claimDetail.Id).Where(ca => ca != null).OrderByDescending(ca => ca.CreatedAt).FirstOrDefaultAsync();
                             if (claimAssignments != null)
                             {
                                 claimAssignments.AssignedUserId = currentUserId;

@@ -59,7 +59,7 @@ namespace cyrelor.Infrastructure.Data.Repositories
                     // that reuse their keys can be tracked without a key conflict.
                     await _context.SaveChangesAsync();
                     await _context.WorkLoadManagementRules.AddRangeAsync(workloadManagementList);
-                    await _context.SaveChangesAsync();
+                    rowsEffected = await _context.SaveChangesAsync();
                     await transaction.CommitAsync();
                 }
                 catch (Exception ex)
