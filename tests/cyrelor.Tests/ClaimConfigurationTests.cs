@@ -234,6 +234,10 @@ public class ClaimConfigurationTests(ProgramFixture program)
         Assert.All(await db.Claims.Where(c => c.AppModuleId == t.Module).ToListAsync(), c => Assert.Equal(("Auto Insurance", auto), (c.PayerType, c.PayerTypeId!.Value)));
         Assert.True((await service.DeletePayerType(auto)).IsSuccess);
         Assert.Equal(["Commercial", "Medicaid"], (await service.GetPayerTypes(t.Module)).Value.Select(p => p.Value).Order());
+        // Without a role named Admin its permissions on the new sub-module can't be saved, and adding the payer type says so.
+        var adminRole = await db.Users.Where(u => u.Id == t.Admin).Select(u => u.RoleId).SingleAsync();
+        await db.Roles.Where(r => r.Id == adminRole).ExecuteUpdateAsync(r => r.SetProperty(x => x.Name, "Owners"));
+        Assert.False((await service.AddPayerType(new() { Type = "Tricare", ModuleId = t.Module })).IsSuccess);
     }
 
     /// <summary>What ClaimRepository logs once this is added to the program's logger factory.</summary>

@@ -628,14 +628,11 @@ namespace cyrelor.Infrastructure.FileParsers
                             IsDeleted = false
                         };
                         #endregion
-                        // The rules are applied as in ParseAsync, a failure logged and the row kept.
+                        // The rules are applied to the same rows as in ParseAsync, a failure logged and the row kept.
                         try
                         {
-                            if (!isPATARD1 && ((isInsARD1 && claim.PracticeDivision.ToLower() == "d1") || (isInsARD2 && claim.PracticeDivision.ToLower() == "d2")))
-                            {
+                            if (!isPATARD1 && ((!isInsARD1 && !isInsARD2) || (isInsARD1 && claim.PracticeDivision.ToLower() == "d1") || (isInsARD2 && claim.PracticeDivision.ToLower() == "d2")))
                                 ApplyClaimConfigurationRulesNew(result.Value.Data, worksheet, columnIndexMap, claim, row, isInsARD1, isInsARD2);
-                            }
-                            else if (!isPATARD1 && !isInsARD1 && !isInsARD2) { ApplyClaimConfigurationRulesNew(result.Value.Data, worksheet, columnIndexMap, claim, row, isInsARD1, isInsARD2); }
                         }
                         catch (Exception ex)
                         { _logger.LogError(ex.InnerException?.Message ?? ex.Message); }
